@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Lucent.Mac;
+
+public partial class EqualizerWindow : Window
+{
+}

@@ -1,0 +1,70 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Threading;
+
+namespace Lucent.Mac;
+
+public partial class EqualizerWindow : Window
+{
+    private void curveChanged(object a, RoutedEventArgs b)
+    {
+        RedrawCurve();
+    }
+
+    private void updateBands()
+    {
+        ((Visual)BandsLabel).IsVisible = true;
+    }
+
+    private void updateBandsMargin()
+    {
+        ((Layoutable)BandsGroup).Margin = new Thickness(8, 0, 8, 0);
+    }
+    
+    // Y-axis position in pixels, given a dB value
+    
+    private static double DbToY(double db, ref rs _)
+    {
+        // Clamps db to plus or minus CurveRangeDb, leaving a 4 px margin at top and bottom.
+        // Example: height 200, CurveRangeDb 12, db 6 gives 100 - 6*96/12 = 52.
+        return _.height / 2 - Math.Clamp(db, -CurveRangeDb, CurveRangeDb) * (_.height / 2 - 4) / CurveRangeDb;
+    }
+    
+    private void saveButtonClicked(object a, RoutedEventArgs b)
+    {
+        StartSaving();
+    }
+    
+    private void deleteButtonClicked(object a, RoutedEventArgs b)
+    {
+        // Posts the delete menu to the UI thread so it opens after this click handler returns.
+        Dispatcher.UIThread.Post(ShowDeleteMenu, default(DispatcherPriority));
+    }
+    
+    private void onToggleClicked(int band, double db)
+    {
+        Eq.Gains[band] = db;
+        // A hand-edited gain no longer matches any saved preset.
+        Eq.PresetName = null;
+        ClassicChanged();
+    }
+    
+    private void onPreampChanged(double db)
+    {
+        Eq.PreampDb = db;
+        ClassicChanged();
+    }
+    
+    private void SourcesShown(object a, EventArgs b)
+    {
+        RefreshClassic();
+    }
+    
+    private void SourcesHidden(object a, EventArgs b)
+    {
+        RefreshClassic();
+    }
+}

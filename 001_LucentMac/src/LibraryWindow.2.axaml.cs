@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Lucent.Core;
+using Lucent.Mac.Windows;
+
+namespace Lucent.Mac;
+
+public partial class LibraryWindow : ToolWindow
+{
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Lucent.Mac;
+
+public partial class RecordWindow : Window
+{
+}

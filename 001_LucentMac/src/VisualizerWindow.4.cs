@@ -1,0 +1,7 @@
+using Lucent.Mac.Windows;
+
+namespace Lucent.Mac;
+
+public partial class VisualizerWindow : ToolWindow
+{
+}
