@@ -156,7 +156,7 @@ public sealed class ClassicPlaylistFrame : IClassicSurface
         int[] columns = [1, 7, 12, 20, 25];
         char[] chars = [counting ? '-' : ' ', minutes[0], minutes[1], secs[0], secs[1]];
         for (int i = 0; i < chars.Length; i++)
-            _canvas.Text(Skin, chars[i].ToString(), left + columns[i], top, anchor: 5);
+            _canvas.Text(Skin, chars[i].ToString(), left + columns[i], top, width: 5);
     }
 
     private int HandleTravel => Math.Max(0, Height - TopHeight - BottomHeight - ScrollHandle.Height);

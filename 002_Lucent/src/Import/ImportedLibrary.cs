@@ -30,6 +30,9 @@ public sealed record ImportedTrack
 	public DateTime? LastPlayed { get; init; }
 	public bool Loved { get; init; }
 
+	/// <summary>The other player counted plays, a rating or a last play for it.</summary>
+	public bool HasStats => Plays > 0 || Rating > 0 || LastPlayed != null;
+
 	/// <summary>"Artist – Title", or the file's name when there are no tags, so a wizard that
 	/// can't read a track's tags can still show one.</summary>
 	public string Label => !string.IsNullOrWhiteSpace(Title)

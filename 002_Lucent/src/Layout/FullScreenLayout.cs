@@ -77,6 +77,39 @@ public static partial class FullScreenLayout
         return withSpace[Math.Max(0, next)];
     }
 
+    /// <summary>
+    /// Arranges the windows in the given style as one block no bigger than it needs to be, with
+    /// the player where it is now and the rest around it. Where that block would run off the
+    /// screen or over a locked window it moves to the nearest place that has room; where there is
+    /// none, or there is no player, the windows fill the screen as <see cref="Arrange(TileRect, IReadOnlyList{TileWindow}, TileStyle)"/> does.
+    /// </summary>
+    public static TileResult ArrangeAround(
+        TileRect screen,
+        IReadOnlyList<TileWindow> windows,
+        IReadOnlyDictionary<string, TileRect> now,
+        TileStyle style)
+    {
+        var player = windows.FirstOrDefault(window => window.Kind == TileKind.Player);
+        if (player == null || !now.TryGetValue(player.Key, out var playerNow)) return Arrange(screen, windows, style);
+        var locked = windows.Where(window => window.LockedAt.HasValue && window.Kind != TileKind.Player)
+            .Select(window => window.LockedAt.Value).ToList();
+        // The block is laid out at the screen's corner without the locked windows, then moved so
+        // the player lands where it is.
+        var (width, height, placed) = CompactSize(screen,
+            windows.Where(window => !window.LockedAt.HasValue || window.Kind == TileKind.Player)
+                .Select(window => window.Kind == TileKind.Player ? window with { LockedAt = null } : window).ToList());
+        var block = Arrange(new TileRect(screen.Left, screen.Top, Math.Min(width, screen.Width), height), placed, style);
+        if (!block.Places.TryGetValue(player.Key, out var playerAt)) return Arrange(screen, windows, style);
+        var dx = playerNow.Left - playerAt.Left;
+        var dy = playerNow.Top - playerAt.Top;
+        // A locked player may not move, so only a block that leaves it in place will do.
+        var shifted = Shifted(block, dx, dy, screen, locked, true)
+            ?? (player.LockedAt.HasValue ? null : Shifted(block, dx, dy, screen, locked, false));
+        if (shifted == null) return Arrange(screen, windows, style);
+        shifted.LeftOut.AddRange(block.LeftOut);
+        return shifted;
+    }
+
     private static (double Width, double Height, List<TileWindow> Placed) CompactSize(
         TileRect screen, List<TileWindow> windows)
     {
@@ -84,7 +117,7 @@ public static partial class FullScreenLayout
         var visualiser = windows.FirstOrDefault(window => window.Kind == TileKind.Equalizer);
         var queue = windows.FirstOrDefault(window => window.Kind == TileKind.Queue);
         var others = windows.Where(window => window.Kind is TileKind.Library or TileKind.Artwork).ToList();
-        var main = windows.Where(window => window.Kind is TileKind.Caption or TileKind.Lyrics or TileKind.Widgets)
+        var main = windows.Where(window => window.Kind is TileKind.Visuals or TileKind.Video or TileKind.Analyzer or TileKind.Radio or TileKind.Editor)
             .OrderBy(window => window.Kind).ToList();
         var column = Math.Max(player.Width, visualiser?.Width ?? 0);
         // The queue takes at least its minimum height, or four fifths of the column. For example,
@@ -241,7 +274,7 @@ public static partial class FullScreenLayout
         // Under the player: the queue. Beside it: the library and the artwork, and the rest.
         var sideQueues = free.Where(window => window.Kind == TileKind.Queue).ToList();
         var side = free.Where(window => window.Kind is TileKind.Library or TileKind.Artwork).OrderBy(window => window.Kind).ToList();
-        var others = free.Where(window => window.Kind is TileKind.Caption or TileKind.Lyrics or TileKind.Widgets)
+        var others = free.Where(window => window.Kind is TileKind.Visuals or TileKind.Video or TileKind.Analyzer or TileKind.Radio or TileKind.Editor)
             .OrderBy(window => window.Kind).ToList();
         // Inserting at 1 keeps the first of the others first, since the first window packed into a
         // region takes its full width.
@@ -379,7 +412,7 @@ public static partial class FullScreenLayout
             && side.Sum(window => window.MinHeight) <= underHeight + 0.5)
             return side.ToList();
         var chosen = side.FirstOrDefault(window => window.Kind == TileKind.Artwork && Fits(window))
-                     ?? main.Skip(1).FirstOrDefault(window => window.Kind is TileKind.Queue or TileKind.Widgets && Fits(window))
+                     ?? main.Skip(1).FirstOrDefault(window => window.Kind is TileKind.Queue or TileKind.Video or TileKind.Analyzer or TileKind.Radio or TileKind.Editor && Fits(window))
                      ?? side.FirstOrDefault(window => window.Kind == TileKind.Library && Fits(window));
         return chosen == null ? [] : [chosen];
     }

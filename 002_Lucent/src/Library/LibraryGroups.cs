@@ -66,7 +66,7 @@ public static class LibraryGroups
             // The year the album came out, taken from the oldest song that has
             // one — a re-release adds its own, later, year to the same name.
             uint year = songs.Select(song => song.Track?.Tags.Year ?? 0)
-                .Where(y => y != 0).DefaultIfEmpty(0).Min();
+                .Where(y => y != 0).DefaultIfEmpty(0u).Min();
             // The first song's spelling of the album name stands for the whole group.
             AlbumInfo info = new(songs[0].Album, ArtistOf(songs), year);
             foreach (LibraryItem song in songs)
@@ -174,7 +174,7 @@ public static class LibraryGroups
             // Album order keeps an album's songs together in track order, within the sorts where
             // songs are not ranked by name.
             bool albumOrder = settings.LibrarySortColumn is null &&
-                settings.LibrarySort is LibrarySort.Indexing or LibrarySort.Database or LibrarySort.Artist;
+                settings.LibrarySort is LibrarySort.Newest or LibrarySort.Oldest or LibrarySort.Artist;
             bool byName = settings.LibrarySortColumn is null &&
                 settings.LibrarySort is LibrarySort.Title or LibrarySort.FileName;
             _albumOrder = albumOrder;

@@ -27,7 +27,7 @@ public static class SavedPlaylistOrder
     }
 
     /// <summary>Whether sorting by the column needs the saved songs' play statistics.</summary>
-    public static bool NeedsStats(LibraryColumn? column) => column is LibraryColumn.Plays or LibraryColumn.Changed or LibraryColumn.LastPlayed;
+    public static bool NeedsStats(LibraryColumn? column) => column is LibraryColumn.Plays or LibraryColumn.Rating or LibraryColumn.LastPlayed;
 
     private sealed class Order : IComparer
     {

@@ -12,7 +12,7 @@ public static class SearchText
     public static string[] Words(string text) => Fold(text).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>A song's fields joined by line breaks into one folded run.</summary>
-    public static string Key(IEnumerable<string> fields) => Fold(string.Join('\n', fields));
+    public static string Key(params IEnumerable<string> fields) => Fold(string.Join('\n', fields));
 
     /// <summary>Whether a song's key holds every word of what a search box says.</summary>
     public static bool Matches(string key, IReadOnlyList<string> words)

@@ -81,11 +81,11 @@ public sealed partial class TempoKeyFiller : IDisposable
     private readonly AutoResetEvent _wake = new AutoResetEvent(false);
     private readonly CancellationTokenSource _stop = new CancellationTokenSource();
 
-    public TempoKeyFiller(Func<string, bool> isBusy, Func<string, Func<Task>, Task> runReleased, Action<Action> post)
+    public TempoKeyFiller(Func<string, bool> isBusy, Func<string, Func<Task>, Task> runReleased, Action<Action> runOnMain)
     {
         _isBusy = isBusy;
         _runReleased = runReleased;
-        _post = post;
+        _post = runOnMain;
         _checkedPath = Path.Combine(AppDataFolder.Path, "tempo-key-checked.txt");
         _checked = LoadChecked(_checkedPath);
         // A background thread, so an app that never calls Dispose can still exit.
