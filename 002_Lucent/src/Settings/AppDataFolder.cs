@@ -17,8 +17,8 @@ public static class AppDataFolder
     {
         get
         {
-            string root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            // Without an application data folder the data goes under the user profile.
+            string root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+            // Without a place for application data (no home set) the data goes under the user profile.
             return string.IsNullOrEmpty(root)
                 ? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config")
                 : root;

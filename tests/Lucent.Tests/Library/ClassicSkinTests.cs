@@ -1,0 +1,57 @@
+using System.IO.Compression;
+using Lucent.Audio;
+using Lucent.ClassicSkins;
+using Xunit;
+
+namespace Lucent.Tests.Library;
+
+public class ClassicSkinTests
+{
+    static byte[] Wsz(bool withMain = true)
+    {
+        using var stream = new MemoryStream();
+        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            void Add(string name, byte[] data)
+            {
+                using var entry = zip.CreateEntry(name).Open();
+                entry.Write(data);
+            }
+            // Packed one folder down, as many skins are.
+            if (withMain) Add("MySkin/Main.bmp", TestFiles.Bmp(275, 116, (x, y) => x < 100 ? 0x102030u : 0x405060u));
+            Add("MySkin/cbuttons.bmp", TestFiles.Bmp(136, 36, (x, y) => 0xAA0000u));
+            Add("MySkin/viscolor.txt", "255,0,0 // red\n0, 255, 0\n"u8.ToArray());
+        }
+        return stream.ToArray();
+    }
+
+    [Fact]
+    public void ASkinLoadsAndItsSpritesDraw()
+    {
+        using var file = new MemoryStream(Wsz());
+        var skin = ClassicSkin.Load(file, "MySkin", null);
+
+        Assert.Equal("MySkin", skin.Name);
+        Assert.NotNull(skin.Sheet("main"));
+        Assert.Equal(0xFFFF0000u, skin.VisColors[0]);
+        Assert.Equal(0xFF00FF00u, skin.VisColors[1]);
+
+        var canvas = new SkinCanvas(300, 120);
+        canvas.Draw(skin, ClassicSprites.Main, 10, 2);
+        Assert.Equal(0xFF102030u, canvas.Pixels[2 * 300 + 10]);
+        Assert.Equal(0xFF405060u, canvas.Pixels[50 * 300 + 10 + 150]);
+        Assert.Equal(0u, canvas.Pixels[0]);
+
+        // The whole player window draws from the skin's sheets.
+        var player = new ClassicPlayer(skin, new AudioCapture());
+        player.Render();
+        Assert.Equal(0xFF405060u, player.Pixels[60 * 275 + 200]);
+    }
+
+    [Fact]
+    public void AZipWithoutAMainWindowIsNoSkin()
+    {
+        using var file = new MemoryStream(Wsz(withMain: false));
+        Assert.Throws<InvalidDataException>(() => ClassicSkin.Load(file, "Broken", null));
+    }
+}
