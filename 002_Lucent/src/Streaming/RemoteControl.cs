@@ -283,6 +283,10 @@ public sealed partial class RemoteControl : IDisposable
         }, state => state with { Repeat = next });
     }
 
+    /// <summary>Whether the player lets Lucent change its shuffle and has said what it is.</summary>
+    public bool HasShuffle => Player is IRemoteModes && State?.Shuffle is not null;
+    public bool HasRepeat => Player is IRemoteModes && State?.Repeat is not null;
+
     /// <summary>What the shuffle button says, going by what it will do and what the player is doing now.</summary>
     public string ShuffleTip => HasShuffle
         ? State!.Shuffle == true

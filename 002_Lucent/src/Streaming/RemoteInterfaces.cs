@@ -1,3 +1,5 @@
+using Lucent.Settings;
+
 namespace Lucent.Streaming;
 
 /// <summary>
@@ -34,6 +36,17 @@ public interface IRemoteLists
     Task PlayFromListAsync(RemoteList list, RemoteTrack track, CancellationToken cancel);
 }
 
+public interface IRemoteModes
+{
+    Task SetShuffleAsync(bool on, CancellationToken cancel);
+    Task SetRepeatAsync(RepeatMode mode, CancellationToken cancel);
+    /// <summary>
+    /// Whether repeating the whole list makes sense for what is playing now; where it doesn't,
+    /// repeat goes from off straight to one.
+    /// </summary>
+    bool RepeatsAll(RemoteState state) => true;
+}
+
 public interface IRemoteNotifier
 {
     /// <summary>
@@ -49,6 +62,36 @@ public interface IRemoteOpener
     /// </summary>
     bool IsOpen { get; }
     Task OpenAsync(CancellationToken cancel);
+}
+
+/// <summary>
+/// The one ability every remote has: read what the app plays and press its buttons.
+/// </summary>
+public interface IRemotePlayer : IDisposable
+{
+    string Name { get; }
+    /// <summary>
+    /// Why the app's queue can't be listed, said in "Up next" instead; null when there is nothing
+    /// to say.
+    /// </summary>
+    string? ListLimit => null;
+    /// <summary>
+    /// Null when the app plays nothing it will tell of.
+    /// </summary>
+    Task<RemoteState?> ReadAsync(CancellationToken cancel);
+    /// <summary>
+    /// How long to wait before reading again when nothing asks sooner.
+    /// </summary>
+    TimeSpan ReadAgainAfter(RemoteState? state) => state?.IsPlaying == true ? TimeSpan.FromSeconds(1) : TimeSpan.FromSeconds(3);
+    Task PlayAsync(CancellationToken cancel);
+    Task PauseAsync(CancellationToken cancel);
+    Task NextAsync(CancellationToken cancel);
+    Task PreviousAsync(CancellationToken cancel);
+    Task SeekAsync(TimeSpan position, CancellationToken cancel);
+    /// <summary>
+    /// The track's cover as picture bytes, or null when there is none.
+    /// </summary>
+    Task<byte[]?> ArtworkAsync(RemoteTrack track, CancellationToken cancel);
 }
 
 public interface IRemotePlaylistMaker
