@@ -110,11 +110,11 @@ public sealed class EditSession
         {
             var entries = new List<HistoryEntry>(_undo.Count + _redo.Count + 1)
             {
-                new(_baseDescription, Details: null, _baseTime, Ahead: false),
+                new(_baseDescription, Details: null, _baseTime, IsUndone: false),
             };
 
-            entries.AddRange(_undo.Select(step => new HistoryEntry(step.Description, step.Details, step.Time, Ahead: false)));
-            entries.AddRange(_redo.Reverse<HistoryStep>().Select(step => new HistoryEntry(step.Description, step.Details, step.Time, Ahead: true)));
+            entries.AddRange(_undo.Select(step => new HistoryEntry(step.Description, step.Details, step.Time, IsUndone: false)));
+            entries.AddRange(_redo.Reverse<HistoryStep>().Select(step => new HistoryEntry(step.Description, step.Details, step.Time, IsUndone: true)));
             return entries;
         }
     }

@@ -41,7 +41,7 @@ public static class VideoCopy
 
 	/// <summary>Whether the format is a video at all.</summary>
 	public static bool IsVideo(VideoCopyFormat format)
-		=> format is VideoCopyFormat.NewVideo or VideoCopyFormat.Hevc;
+		=> format is VideoCopyFormat.H264 or VideoCopyFormat.Hevc;
 
 	/// <summary>The extension a format's file is saved with.</summary>
 	public static string Extension(VideoCopyFormat format)

@@ -1,6 +1,7 @@
 namespace Lucent.Editor;
 
 
+#if REPEAT // Repeats of VideoCopyFormat and VideoCopyQuality: the callers use the copies in VideoCopyModels.cs.
 /// <summary>
 /// What the video picture is saved as, chosen as a container a person asks for rather than as a
 /// codec and suffix.
@@ -27,6 +28,8 @@ public enum VideoCopyQuality
 	High,
 	Lossless,
 }
+
+#endif
 
 /// <summary>
 /// What a video copy asks for.

@@ -59,7 +59,7 @@ public sealed class NormalizeEffect(NormalizeTarget target, double level) : IAud
     public NormalizeTarget Target { get; } = target;
     public double Level { get; } = level;
 
-    public string Description => Target == NormalizeTarget.PeakLevel
+    public string Description => Target == NormalizeTarget.Peak
         ? "Normalize to " + Format(Level) + " dB"
         : "Normalize to " + Format(Level) + " LUFS";
 
@@ -75,7 +75,7 @@ public sealed class NormalizeEffect(NormalizeTarget target, double level) : IAud
         }
 
         double gainDb;
-        if (Target == NormalizeTarget.PeakLevel)
+        if (Target == NormalizeTarget.Peak)
         {
             // For example, a peak of 0.5 (about -6 dB) and a target of -1 dB give a gain of about
             // +5 dB.

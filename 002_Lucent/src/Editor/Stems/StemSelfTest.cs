@@ -60,7 +60,7 @@ public static class StemSelfTest
             {
                 // A second, processor-only splitter, so the comparison doesn't depend on what the
                 // first one chose.
-                using var onProcessor = StemSplitter.Open(StemModel.FilePath, onGraphicsCard: false);
+                using var onProcessor = StemSplitter.Open(StemModel.FilePath, useGraphicsCard: false);
                 var check = onProcessor.Split(music, null, default);
                 for (int i = 0; i < stems.Stems.Count; i++)
                 {

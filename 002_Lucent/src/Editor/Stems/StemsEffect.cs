@@ -37,12 +37,8 @@ public sealed class StemsEffect(IReadOnlyList<string> sources) : IAudioEffect
 
         // The note says where it ran.
         var splitter = StemModel.Splitter;
-        // The with-copy only changes the local context; the caller's context is left as it was.
-        context = context with
-        {
-            Note = $"{Description}: done. {splitter.DeviceNote} " +
-                   $"{(OperatingSystem.IsMacOS() ? "⌘Z" : "Ctrl+Z")} undoes it."
-        };
+        context.Note = $"{Description}: done. {splitter.DeviceNote} " +
+                       $"{(OperatingSystem.IsMacOS() ? "⌘Z" : "Ctrl+Z")} undoes it.";
 
         // Only the kept stems are summed; with an empty Keep the result is whatever Mix gives for
         // no sources.
