@@ -1,7 +1,5 @@
 namespace Lucent.Audio;
 
-public enum EqualizerFilterKind { LowShelf, Peak, HighShelf }
-
 /// <summary>
 /// One filter's shape: its frequency and bandwidth, fixed, with the gain supplied separately so the
 /// coefficients can be rebuilt for a new gain from two precomputed constants.

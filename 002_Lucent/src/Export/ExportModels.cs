@@ -23,6 +23,4 @@ public enum Mp3Quality { Cbr128, Cbr192, Cbr256, Cbr320, VbrV2, VbrV0 }
 
 public enum PcmDepth { Int16, Int24, Float32 }
 
-public enum FlacCompression { Fast, Normal, Best }
-
 public enum VideoQuality { Good, High, Best }

@@ -2,10 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Lucent.Export;
 
-public enum ExportFormat { Mp3, Flac, Wav, Aiff }
-
-public enum SampleRateChoice { Keep, Rate44100, Rate48000 }
-
 public sealed class ExportOptions
 {
     public ExportFormat Format { get; set; } = ExportFormat.Mp3;

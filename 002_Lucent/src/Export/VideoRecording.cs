@@ -3,13 +3,6 @@ using Lucent.Visualizer;
 
 namespace Lucent.Export;
 
-public enum VideoQuality
-{
-    Good,
-    High,
-    Lossless
-}
-
 public sealed record VideoRecordingOptions
 {
     public required string TrackPath { get; init; }
@@ -47,7 +40,7 @@ public sealed record VideoRecordingOptions
     {
         get
         {
-            // Any quality other than Good or High, including Lossless, uses 0.30.
+            // Any quality other than Good or High, including Best, uses 0.30.
             double bitsPerPixel = Quality switch
             {
                 VideoQuality.Good => 0.12,
