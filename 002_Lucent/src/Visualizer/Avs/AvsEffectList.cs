@@ -514,7 +514,7 @@ public sealed class AvsEffectList : AvsEffect
                 break;
 
             case BlendBuffer:
-                int[]? depth = Shared.Buffer(buffer, width, height);
+                int[]? depth = Shared.Buffer(buffer, width, height, false);
                 if (depth is not null)
                 {
                     bool inverted = invert != 0;

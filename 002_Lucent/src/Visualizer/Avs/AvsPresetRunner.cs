@@ -32,7 +32,7 @@ public sealed class AvsPresetRunner
         Name = preset.Name;
         _shared = new AvsShared(globals) { Folder = folder };
         _context = new AvsRenderContext(_shared);
-        _root = new AvsEffectList(_shared, topLevel: true, depth: 0);
+        _root = new AvsEffectList(_shared, isRoot: true, depth: 0);
         _root.Load(preset.Root);
     }
 

@@ -63,7 +63,7 @@ public sealed class MilkAudio
     /// Fills the PCM arrays and recomputes the smoothed bands, once per frame.
     /// The spectrum is the analyzer's first 256 bins interpolated to 512.
     /// </summary>
-    public void Update(Lucent.Core.Audio.AudioAnalyzer analyzer, double deltaTime)
+    public void Update(AudioAnalyzer analyzer, double deltaTime)
     {
         analyzer.ReadStereoWaveform(WaveLeft, WaveRight);
 

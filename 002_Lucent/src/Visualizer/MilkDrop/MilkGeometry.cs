@@ -75,7 +75,7 @@ public sealed class MilkGeometry
     /// Selects the raster state for everything emitted from this point, closing
     /// the previous batch first when the state actually changes.
     /// </summary>
-    public void Use(bool additive, bool textured)
+    public void Use(bool additive, bool textured = false)
     {
         // Repeating the same state leaves the batch open, so consecutive draws with equal state
         // share one draw call.

@@ -1,3 +1,5 @@
+using Lucent.Visualizer.MilkDrop;
+
 namespace Lucent.Visualizer.Avs.Effects;
 
 /// <summary>
