@@ -13,7 +13,7 @@ public sealed class MilkAudio
     /// <summary>Samples the engine asks for per channel, which is the catalog's buffer patch size.</summary>
     public const int WaveformSamples = 576;
 
-    /// <summary>Spectrum bins exposed as <c>spec</c>, matching <see cref="Lucent.Core.Audio.AudioAnalyzer.TextureData"/>.</summary>
+    /// <summary>Spectrum bins exposed as <c>spec</c>, matching <see cref="AudioAnalyzer.TextureData"/>.</summary>
     public const int SpectrumSamples = 512;
 
     /// <summary>The latest energy per band, before smoothing.</summary>
