@@ -13,7 +13,7 @@ public sealed class MilkAudio
     /// <summary>Samples the engine asks for per channel, which is the catalog's buffer patch size.</summary>
     public const int WaveformSamples = 576;
 
-    /// <summary>Spectrum bins exposed as <c>spec</c>, matching <see cref="Lucent.Core.Audio.AudioAnalyzer.TextureData"/>.</summary>
+    /// <summary>Spectrum bins exposed as <c>spec</c>, matching <see cref="AudioAnalyzer.TextureData"/>.</summary>
     public const int SpectrumSamples = 512;
 
     /// <summary>The latest energy per band, before smoothing.</summary>
@@ -63,7 +63,7 @@ public sealed class MilkAudio
     /// Fills the PCM arrays and recomputes the smoothed bands, once per frame.
     /// The spectrum is the analyzer's first 256 bins interpolated to 512.
     /// </summary>
-    public void Update(Lucent.Core.Audio.AudioAnalyzer analyzer, double deltaTime)
+    public void Update(AudioAnalyzer analyzer, double deltaTime)
     {
         analyzer.ReadStereoWaveform(WaveLeft, WaveRight);
 
