@@ -139,6 +139,36 @@ public sealed partial class AudioQueueOutput : IWavePlayer
         finally { CoreAudio.CFRelease(uid); }
     }
 
+    // Makes the queue for the source's format and primes it: each buffer holds the latency's
+    // worth of whole frames, filled from the source and enqueued before the queue starts.
+    unsafe void OpenQueue()
+    {
+        var format = _source!.WaveFormat;
+        var description = CoreAudio.AudioStreamBasicDescription.Float(format.SampleRate, format.Channels);
+        _self = GCHandle.Alloc(this);
+        try
+        {
+            delegate* unmanaged<nint, nint, CoreAudio.AudioQueueBuffer*, void> callback = &OnBufferFree;
+            CoreAudio.Check(CoreAudio.AudioQueueNewOutput(&description, (nint)callback, GCHandle.ToIntPtr(_self),
+                nint.Zero, nint.Zero, 0, out _queue), "open the sound output");
+            if (_deviceId is not null) ChooseDevice(_deviceId);
+            uint bytes = (uint)((long)format.SampleRate * _latencyMs / 1000 * format.BlockAlign);
+            _scratch = new byte[bytes];
+            _ended = false;
+            _buffersQueued = 0;
+            for (int i = 0; i < BufferCount && !_ended; i++)
+            {
+                CoreAudio.Check(CoreAudio.AudioQueueAllocateBuffer(_queue, bytes, out var buffer), "make room for sound");
+                Fill(buffer);
+            }
+        }
+        catch
+        {
+            DisposeQueue(DetachQueue());
+            throw;
+        }
+    }
+
     // Claims the handles for disposal outside the lock so the device's own
     // callbacks (buffer frees, listener removal) can't deadlock against draining.
     (nint Queue, GCHandle Self) DetachQueue()

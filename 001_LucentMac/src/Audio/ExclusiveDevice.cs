@@ -37,7 +37,7 @@ public sealed class ExclusiveDevice : System.IDisposable
         }
         if (owner == -1)
         {
-            AudioObjectPropertyAddress address = new(CoreAudio.kAudioDevicePropertyHogMode, CoreAudio.Scope.Global);
+            AudioObjectPropertyAddress address = new(CoreAudio.HogModeProperty, CoreAudio.ScopeGlobal);
             int pid = System.Environment.ProcessId;
             CoreAudio.Check(CoreAudio.AudioObjectSetPropertyData(device.ObjectId, &address, 0, null, 4, &pid),
                 "take " + device.Name + " for Lucent alone");
@@ -114,7 +114,7 @@ public sealed class ExclusiveDevice : System.IDisposable
             // another process is left alone.
             if (ReadOwner(Device.ObjectId) == System.Environment.ProcessId)
             {
-                AudioObjectPropertyAddress address = new(CoreAudio.kAudioDevicePropertyHogMode, CoreAudio.Scope.Global);
+                AudioObjectPropertyAddress address = new(CoreAudio.HogModeProperty, CoreAudio.ScopeGlobal);
                 int released = -1;
                 CoreAudio.AudioObjectSetPropertyData(Device.ObjectId, &address, 0, null, 4, &released);
             }
@@ -128,7 +128,7 @@ public sealed class ExclusiveDevice : System.IDisposable
 
     internal static unsafe int ReadOwner(uint device)
     {
-        AudioObjectPropertyAddress address = new(CoreAudio.kAudioDevicePropertyHogMode, CoreAudio.Scope.Global);
+        AudioObjectPropertyAddress address = new(CoreAudio.HogModeProperty, CoreAudio.ScopeGlobal);
         int owner = -1;
         uint size = 4;
         return CoreAudio.AudioObjectGetPropertyData(device, &address, 0, null, ref size, &owner) == CoreAudio.NoError
@@ -137,7 +137,7 @@ public sealed class ExclusiveDevice : System.IDisposable
 
     internal static unsafe double ReadRate(uint device)
     {
-        AudioObjectPropertyAddress address = new(CoreAudio.kAudioDevicePropertyNominalSampleRate, CoreAudio.Scope.Global);
+        AudioObjectPropertyAddress address = new(CoreAudio.NominalSampleRateProperty, CoreAudio.ScopeGlobal);
         double rate = 0;
         uint size = 8;
         return CoreAudio.AudioObjectGetPropertyData(device, &address, 0, null, ref size, &rate) == CoreAudio.NoError
@@ -146,7 +146,7 @@ public sealed class ExclusiveDevice : System.IDisposable
 
     internal static unsafe IReadOnlyList<AudioValueRange> AvailableRates(uint device)
     {
-        AudioObjectPropertyAddress address = new(CoreAudio.kAudioDevicePropertyAvailableNominalSampleRates, CoreAudio.Scope.Global);
+        AudioObjectPropertyAddress address = new(CoreAudio.AvailableSampleRatesProperty, CoreAudio.ScopeGlobal);
         if (CoreAudio.AudioObjectGetPropertyDataSize(device, &address, 0, null, out uint size) != CoreAudio.NoError
             || size < (uint)sizeof(AudioValueRange))
         {
@@ -168,7 +168,7 @@ public sealed class ExclusiveDevice : System.IDisposable
 
     internal static unsafe bool WriteRate(uint device, double rate)
     {
-        AudioObjectPropertyAddress address = new(CoreAudio.kAudioDevicePropertyNominalSampleRate, CoreAudio.Scope.Global);
+        AudioObjectPropertyAddress address = new(CoreAudio.NominalSampleRateProperty, CoreAudio.ScopeGlobal);
         return CoreAudio.AudioObjectSetPropertyData(device, &address, 0, null, 8, &rate) == CoreAudio.NoError;
     }
 

@@ -55,6 +55,53 @@ public sealed partial class LiveInput : IDisposable
         return capture;
     }
 
+    /// <summary>
+    /// Asks the device for the recorder's rate, keeping the rate it had for Dispose to put back,
+    /// then opens an input queue of 32-bit floats over all its channels, hands it its buffers and
+    /// starts it.
+    /// </summary>
+    private unsafe void Open(RecordingInput input)
+    {
+        _device = input.ObjectId;
+        double rate = ExclusiveDevice.ReadRate(_device);
+        if (rate > 0 && Math.Abs(rate - _recorder.SampleRate) >= 0.5 && ExclusiveDevice.WriteRate(_device, _recorder.SampleRate))
+        {
+            _previousRate = rate;
+            rate = ExclusiveDevice.ReadRate(_device);
+        }
+        if (rate <= 0)
+        {
+            throw new System.IO.IOException($"Couldn't read the rate {input.Name} records at.");
+        }
+        _channels = Math.Max(1, LiveInputs.InputChannels(_device));
+        InputRate = (int)Math.Round(rate);
+        AudioStreamBasicDescription format = AudioStreamBasicDescription.Float(InputRate, _channels);
+        _self = GCHandle.Alloc(this);
+        delegate* unmanaged<nint, nint, AudioQueueBuffer*, nint, uint, nint, void> callback = &OnBufferFull;
+        Check(AudioQueueNewInput(&format, (nint)callback, GCHandle.ToIntPtr(_self), nint.Zero, nint.Zero, 0, out nint queue),
+            "open " + input.Name);
+        lock (_lock)
+        {
+            _queue = queue;
+        }
+        nint uid = CreateString(input.Id);
+        try
+        {
+            Check(AudioQueueSetProperty(queue, QueueCurrentDeviceProperty, &uid, (uint)sizeof(nint)), "record from " + input.Name);
+        }
+        finally
+        {
+            CFRelease(uid);
+        }
+        uint bytes = (uint)(InputRate * BufferMs / 1000 * _channels * sizeof(float));
+        for (int i = 0; i < BufferCount; i++)
+        {
+            Check(AudioQueueAllocateBuffer(queue, bytes, out AudioQueueBuffer* buffer), "make room for the recording");
+            Check(AudioQueueEnqueueBuffer(queue, buffer, 0, nint.Zero), "make room for the recording");
+        }
+        Check(AudioQueueStart(queue, nint.Zero), "start recording from " + input.Name);
+    }
+
     [UnmanagedCallersOnly]
     private static unsafe void OnBufferFull(nint userData, nint queue, AudioQueueBuffer* buffer, nint startTime, uint packets, nint descriptions)
     {

@@ -35,8 +35,8 @@ public static class LiveInputs
     {
         try
         {
-            AudioObjectPropertyAddress address = new(CoreAudio.kAudioHardwarePropertyDevices, CoreAudio.Scope.Global);
-            CoreAudio.Check(CoreAudio.AudioObjectGetPropertyDataSize(CoreAudio.kAudioObjectSystemObject, &address, 0, null, out uint bytes),
+            AudioObjectPropertyAddress address = new(CoreAudio.DevicesProperty, CoreAudio.ScopeGlobal);
+            CoreAudio.Check(CoreAudio.AudioObjectGetPropertyDataSize(CoreAudio.SystemObject, &address, 0, null, out uint bytes),
                 "list the sound devices");
             // Device IDs are 4-byte values, so 40 bytes means 10 devices.
             uint[] devices = new uint[bytes / 4];
@@ -44,7 +44,7 @@ public static class LiveInputs
             {
                 fixed (uint* buffer = devices)
                 {
-                    CoreAudio.Check(CoreAudio.AudioObjectGetPropertyData(CoreAudio.kAudioObjectSystemObject, &address, 0, null, ref bytes, buffer),
+                    CoreAudio.Check(CoreAudio.AudioObjectGetPropertyData(CoreAudio.SystemObject, &address, 0, null, ref bytes, buffer),
                         "list the sound devices");
                 }
             }
@@ -81,11 +81,11 @@ public static class LiveInputs
             }
         }
         // A saved ID that no longer matches falls through to the system default input.
-        AudioObjectPropertyAddress address = new(CoreAudio.kAudioHardwarePropertyDefaultInputDevice, CoreAudio.Scope.Global);
-        uint device = CoreAudio.kAudioObjectUnknown;
+        AudioObjectPropertyAddress address = new(CoreAudio.DefaultInputDeviceProperty, CoreAudio.ScopeGlobal);
+        uint device = CoreAudio.UnknownObject;
         uint size = 4;
-        if (CoreAudio.AudioObjectGetPropertyData(CoreAudio.kAudioObjectSystemObject, &address, 0, null, ref size, &device) == CoreAudio.NoError
-            && device != CoreAudio.kAudioObjectUnknown)
+        if (CoreAudio.AudioObjectGetPropertyData(CoreAudio.SystemObject, &address, 0, null, ref size, &device) == CoreAudio.NoError
+            && device != CoreAudio.UnknownObject)
         {
             uint found = device;
             // The default device can lack input channels or a UID and so be missing from the list;
@@ -137,7 +137,7 @@ public static class LiveInputs
     internal static unsafe int InputChannels(uint device)
     {
         AudioObjectPropertyAddress address = new(
-            CoreAudio.kAudioDevicePropertyStreamConfiguration, CoreAudio.kAudioObjectPropertyScopeInput);
+            CoreAudio.StreamConfigurationProperty, CoreAudio.ScopeInput);
         if (CoreAudio.AudioObjectGetPropertyDataSize(device, &address, 0, null, out uint size) != CoreAudio.NoError
             || size < 8)
         {
@@ -170,12 +170,12 @@ public static class LiveInputs
 
     private static RecordingInput? Describe(uint device)
     {
-        string? uid = ReadText(device, CoreAudio.kAudioDevicePropertyDeviceUID);
+        string? uid = ReadText(device, CoreAudio.DeviceUidProperty);
         if (string.IsNullOrEmpty(uid))
         {
             return null;
         }
-        string? name = ReadText(device, CoreAudio.kAudioObjectPropertyName);
+        string? name = ReadText(device, CoreAudio.NameProperty);
         // An empty or unreadable name falls back to the UID, so every listed input shows some
         // text.
         return new RecordingInput(uid, name is { Length: > 0 } ? name : uid) { ObjectId = device };
@@ -183,7 +183,7 @@ public static class LiveInputs
 
     private static unsafe string? ReadText(uint device, uint property)
     {
-        AudioObjectPropertyAddress address = new(property, CoreAudio.Scope.Global);
+        AudioObjectPropertyAddress address = new(property, CoreAudio.ScopeGlobal);
         nint text = nint.Zero;
         uint size = (uint)sizeof(nint);
         if (CoreAudio.AudioObjectGetPropertyData(device, &address, 0, null, ref size, &text) != CoreAudio.NoError

@@ -52,7 +52,7 @@ public sealed class MacAudioFileReader : WaveStream
                 // What the file is actually written in
                 AudioStreamBasicDescription format;
                 uint size = (uint)sizeof(AudioStreamBasicDescription);
-                CoreAudio.Check(CoreAudio.ExtAudioFileGetProperty(_file, CoreAudio.kExtAudioFileProperty_FileDataFormat, ref size, &format),
+                CoreAudio.Check(CoreAudio.ExtAudioFileGetProperty(_file, CoreAudio.FileDataFormatProperty, ref size, &format),
                     "read the file's format");
 
                 // Zero channels or a zero rate in the file header fall back to 1 channel and 44100
@@ -64,13 +64,13 @@ public sealed class MacAudioFileReader : WaveStream
                 // supplied format keeps the interleaving and channel count, so every sample rate,
                 // channel layout and library format CoreAudio reads comes back the same shape.
                 AudioStreamBasicDescription wanted = AudioStreamBasicDescription.Float(rate, channels);
-                CoreAudio.Check(CoreAudio.ExtAudioFileSetProperty(_file, CoreAudio.kExtAudioFileProperty_ClientDataFormat,
+                CoreAudio.Check(CoreAudio.ExtAudioFileSetProperty(_file, CoreAudio.ClientDataFormatProperty,
                     (uint)sizeof(AudioStreamBasicDescription), &wanted), "choose the decoded format");
 
                 size = sizeof(long);
                 long length;
                 // An unreadable or negative length counts as 0 frames, and Length then reads 0.
-                _lengthFrames = CoreAudio.ExtAudioFileGetProperty(_file, CoreAudio.kExtAudioFileProperty_FileLengthFrames,
+                _lengthFrames = CoreAudio.ExtAudioFileGetProperty(_file, CoreAudio.FileLengthFramesProperty,
                     ref size, &length) == CoreAudio.NoError ? Math.Max(0, length) : 0;
 
                 // WaveFormat needs an integer rate, so 44099.6 becomes 44100 here while decoding

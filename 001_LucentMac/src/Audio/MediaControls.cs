@@ -136,6 +136,61 @@ public sealed partial class MediaControls : IDisposable
         nint receiver, nint selector, nint first, nint second);
 
     /// <summary>
+    /// Joins the system's now-playing center and remote commands, through MediaPlayer's classes.
+    /// Where MediaPlayer or its classes are not there, the controls stay unavailable and every
+    /// call does nothing.
+    /// </summary>
+    public unsafe MediaControls()
+    {
+        commands = new List<nint>();
+        commandFor = new Dictionary<MediaCommand, nint>();
+        if (!NativeLibrary.TryLoad(Framework, out var library))
+        {
+            return;
+        }
+
+        try
+        {
+            var commandCenter = Send(Class("MPRemoteCommandCenter"), "sharedCommandCenter");
+            var center = Send(Class("MPNowPlayingInfoCenter"), "defaultCenter");
+            if (center == 0 || commandCenter == 0)
+            {
+                return;
+            }
+
+            keys = new Keys(library);
+            // The handlers are static; the target class only routes each selector to one of them.
+            var targetClass = Subclass("LucentMediaTarget", "NSObject",
+                ("lucentPlayPause:", (nint)(delegate* unmanaged<nint, nint, nint, nint>)&OnPlayPause, HandlerTypes),
+                ("lucentPlay:", (nint)(delegate* unmanaged<nint, nint, nint, nint>)&OnPlay, HandlerTypes),
+                ("lucentPause:", (nint)(delegate* unmanaged<nint, nint, nint, nint>)&OnPause, HandlerTypes),
+                ("lucentStop:", (nint)(delegate* unmanaged<nint, nint, nint, nint>)&OnStop, HandlerTypes),
+                ("lucentNext:", (nint)(delegate* unmanaged<nint, nint, nint, nint>)&OnNext, HandlerTypes),
+                ("lucentPrevious:", (nint)(delegate* unmanaged<nint, nint, nint, nint>)&OnPrevious, HandlerTypes),
+                ("lucentSeek:", (nint)(delegate* unmanaged<nint, nint, nint, nint>)&OnSeek, HandlerTypes));
+            target = Send(Send(targetClass, "alloc"), "init");
+            if (target == 0)
+            {
+                return;
+            }
+
+            current = this;
+            AddCommand(commandCenter, "togglePlayPauseCommand", "lucentPlayPause:", MediaCommand.PlayPause);
+            AddCommand(commandCenter, "playCommand", "lucentPlay:", MediaCommand.Play);
+            AddCommand(commandCenter, "pauseCommand", "lucentPause:", MediaCommand.Pause);
+            AddCommand(commandCenter, "stopCommand", "lucentStop:", MediaCommand.Stop);
+            AddCommand(commandCenter, "nextTrackCommand", "lucentNext:", MediaCommand.Next);
+            AddCommand(commandCenter, "previousTrackCommand", "lucentPrevious:", MediaCommand.Previous);
+            seekCommand = AddCommand(commandCenter, "changePlaybackPositionCommand", "lucentSeek:", null);
+            infoCenter = center;
+        }
+        catch (Exception failure)
+        {
+            ErrorLog.Write("Mac media controls", failure);
+        }
+    }
+
+    /// <summary>
     /// A command is due — on the UI thread.
     /// </summary>
     public event EventHandler<MediaCommand> CommandReceived;
@@ -196,8 +251,8 @@ public sealed partial class MediaControls : IDisposable
         {
             // Play and PlayPause stay usable while paused or stopped; only Pause needs playback to
             // be running.
-            Enable(MediaCommand.PlayPause, state != MediaState.Empty);
-            Enable(MediaCommand.Play, state != MediaState.Empty);
+            Enable(MediaCommand.PlayPause, state != MediaState.Closed);
+            Enable(MediaCommand.Play, state != MediaState.Closed);
             Enable(MediaCommand.Pause, state == MediaState.Playing);
             Enable(MediaCommand.Stop,
                 state is MediaState.Playing or MediaState.Paused);
@@ -332,6 +387,41 @@ public sealed partial class MediaControls : IDisposable
         });
     }
 
+    /// <summary>
+    /// Replaces the artwork: the image is kept for the request block, and a new artwork object
+    /// that asks the block for it goes into the next publish. Zero clears both.
+    /// </summary>
+    private unsafe void SetCover(nint image, CGSize square)
+    {
+        nint old;
+        lock (CoverLock)
+        {
+            old = coverImage;
+            coverImage = image;
+            if (image != 0)
+            {
+                Send(image, "retain");
+                if (coverBlock == 0)
+                {
+                    coverBlock = WebKit.GlobalBlock(
+                        (nint)(delegate* unmanaged<nint, CGSize, nint>)&OnCoverRequested, "@24@?0{CGSize=dd}8");
+                }
+            }
+        }
+
+        Release(old);
+        Release(artwork);
+        artwork = 0;
+        if (image != 0)
+        {
+            artwork = IntPtr_msgSend_CGSize_IntPtr(
+                Send(Class("MPMediaItemArtwork"), "alloc"),
+                Selector("initWithBoundsSize:requestHandler:"),
+                square,
+                coverBlock);
+        }
+    }
+
     private nint AddCommand(
         nint commandCenter, string property, string action, MediaCommand? command)
     {
@@ -413,7 +503,7 @@ public sealed partial class MediaControls : IDisposable
 
         // The playback state is still sent above, so a cleared track reports as stopped with no
         // info.
-        if (track is not { } nowPlaying || state == MediaState.Empty)
+        if (track is not { } nowPlaying || state == MediaState.Closed)
         {
             SendVoid(infoCenter, "setNowPlayingInfo:", 0);
             return;

@@ -173,6 +173,23 @@ internal static partial class AVFoundation
     {
     }
 
+    /// <summary>
+    /// A global block whose invoke is <see cref="InvokeDoNothing"/>; its isa is the runtime's
+    /// global block class, looked up in libSystem.
+    /// </summary>
+    static unsafe nint MakeDoNothingBlock()
+    {
+        NativeLibrary.TryGetExport(NativeLibrary.Load("/usr/lib/libSystem.B.dylib"), "_NSConcreteGlobalBlock", out var isa);
+        var descriptor = (BlockDescriptor*)NativeMemory.AllocZeroed((nuint)sizeof(BlockDescriptor));
+        descriptor->Size = (nuint)sizeof(BlockLiteral);
+        var block = (BlockLiteral*)NativeMemory.AllocZeroed((nuint)sizeof(BlockLiteral));
+        block->Isa = isa;
+        block->Flags = BlockIsGlobal;
+        block->Invoke = (nint)(delegate* unmanaged<nint, void>)&InvokeDoNothing;
+        block->Descriptor = (nint)descriptor;
+        return (nint)block;
+    }
+
     public static nint FileUrl(string path) => ObjC.Send(
         ObjC.Class("NSURL"), "fileURLWithPath:", StringHelper.Create(path).NativePtr);
 

@@ -72,6 +72,16 @@ internal static partial class CoreAudio
     /// </summary>
     public const uint SystemObject = 1;
 
+    /// <summary>
+    /// The id that stands for no object, as a default device reads when there is none.
+    /// </summary>
+    public const uint UnknownObject = 0;
+
+    /// <summary>
+    /// The status every Core Audio call returns on success.
+    /// </summary>
+    public const int NoError = 0;
+
     public const uint ScopeGlobal = 1735159650; // 'glob'
     public const uint ScopeOutput = 1869968496; // 'outp'
     public const uint ScopeInput = 1768845428; // 'inpt'
@@ -213,6 +223,20 @@ internal static partial class CoreAudio
     /// A nonzero immediate stops or disposes at once, without waiting for buffers already enqueued
     /// to play.
     /// </summary>
+    /// <summary>
+    /// Makes a queue that plays the given format and hands each played buffer back to callback,
+    /// on a thread of the queue's own when no run loop is given.
+    /// </summary>
+    [LibraryImport(AudioToolbox)]
+    [return: MarshalAs(UnmanagedType.I4)]
+    public static unsafe partial int AudioQueueNewOutput(AudioStreamBasicDescription* format, IntPtr callback, IntPtr userData, IntPtr runLoop, IntPtr runLoopMode, uint flags, out IntPtr queue);
+    /// <summary>
+    /// The recording counterpart: each buffer the queue fills comes to callback with its start
+    /// time and packet descriptions.
+    /// </summary>
+    [LibraryImport(AudioToolbox)]
+    [return: MarshalAs(UnmanagedType.I4)]
+    public static unsafe partial int AudioQueueNewInput(AudioStreamBasicDescription* format, IntPtr callback, IntPtr userData, IntPtr runLoop, IntPtr runLoopMode, uint flags, out IntPtr queue);
     [LibraryImport(AudioToolbox)] public static partial int AudioQueueDispose(IntPtr queue, byte immediate);
     [LibraryImport(AudioToolbox)] public static partial int AudioQueueStop(IntPtr queue, byte immediate);
     [LibraryImport(AudioToolbox)] public static partial int AudioQueueFlush(IntPtr queue);

@@ -1,4 +1,4 @@
-using Lucent.Mac.ObjC;
+using static Lucent.Mac.Interop.ObjC;
 
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

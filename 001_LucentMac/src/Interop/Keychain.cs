@@ -357,6 +357,23 @@ internal static partial class Keychain
             return Add(key, data);
         }
 
+        /// <summary>
+        /// Made once from what was added; the dictionary keeps its own references to the keys
+        /// and values, and is released with the rest on Dispose.
+        /// </summary>
+        public unsafe nint Build()
+        {
+            if (_dictionary != 0) return _dictionary;
+            var keys = _keys.ToArray();
+            var values = _values.ToArray();
+            fixed (nint* keyList = keys)
+            fixed (nint* valueList = values)
+                _dictionary = CFDictionaryCreate(0, (nint)keyList, (nint)valueList, keys.Length,
+                    _symbols.KeyCallbacks, _symbols.ValueCallbacks);
+            _owned.Add(_dictionary);
+            return _dictionary;
+        }
+
         public void Dispose()
         {
             // A zero entry is a failed create and is skipped, since CFRelease must not receive it.

@@ -1,0 +1,342 @@
+/*
+ * Stand-in for the macOS host: AudioToolbox.framework/AudioToolbox.
+ * The audio queue plays into nothing at real-time pace: each queue has a thread that holds the
+ * buffer at the head of the queue for as long as its samples take to play, then hands it back
+ * through the output callback, so a player's position moves, tracks end and the next one starts.
+ * Start, Pause, Stop, Flush and Dispose act on that clock. There is no input to record from. ExtAudioFile answers that the file's
+ * type is not supported, so the app's own readers decode.
+ * Written for this project from the app's calls; not Apple's code.
+ */
+#include "cf.h"
+#include <errno.h>
+#include <pthread.h>
+#include <stdlib.h>
+#include <string.h>
+#include <time.h>
+
+#define EXPORT __attribute__((visibility("default")))
+
+typedef int32_t OSStatus;
+
+enum {
+    noErr = 0,
+    paramErr = -50,
+    kAudioQueueErr_InvalidBuffer = -66687,
+    kAudioQueueErr_DisposalPending = -66685,
+    kAudioQueueErr_InvalidProperty = -66684,
+    kAudioQueueErr_InvalidPropertySize = -66683,
+    kAudioQueueErr_InvalidDevice = -66680,
+    kAudioQueueErr_BufferInQueue = -66679,
+    kAudioFormatUnsupportedDataFormatError = 0x666d743f,   /* 'fmt?' */
+    kAudioFileUnsupportedFileTypeError = 0x7479703f,       /* 'typ?' */
+};
+
+#define kAudioFormatLinearPCM 0x6c70636du                  /* 'lpcm' */
+#define kAudioQueueProperty_CurrentDevice 0x61716364u      /* 'aqcd' */
+
+/* The one output the CoreAudio stand-in lists. */
+#define STANDIN_OUTPUT_UID "LucentStandInOutput"
+
+typedef struct {
+    double SampleRate;
+    uint32_t FormatID, FormatFlags, BytesPerPacket, FramesPerPacket, BytesPerFrame, ChannelsPerFrame,
+             BitsPerChannel, Reserved;
+} AudioStreamBasicDescription;
+
+typedef struct {
+    const uint32_t AudioDataBytesCapacity;
+    void *const AudioData;
+    uint32_t AudioDataByteSize;
+    void *UserData;
+    const uint32_t PacketDescriptionCapacity;
+    void *const PacketDescriptions;
+    uint32_t PacketDescriptionCount;
+} AudioQueueBuffer;
+
+typedef struct queue queue;
+typedef void (*output_callback)(void *userData, queue *q, AudioQueueBuffer *buffer);
+
+/* The public buffer comes first, so the pointer handed out is also the pointer to this. */
+typedef struct qbuffer {
+    AudioQueueBuffer pub;
+    struct qbuffer *next_owned;
+    struct qbuffer *next_queued;
+    int queued;
+} qbuffer;
+
+struct queue {
+    AudioStreamBasicDescription format;
+    output_callback callback;
+    void *user;
+    pthread_mutex_t lock;
+    pthread_cond_t wake;
+    pthread_t thread;
+    int running;           /* started and not paused or stopped */
+    int disposing;
+    int in_callback;
+    qbuffer *owned;        /* every buffer allocated on this queue */
+    qbuffer *head, *tail;  /* enqueued, not yet played */
+    int64_t head_left_ns;  /* what is left to play of the head buffer */
+    int64_t head_due_ns;   /* when the head buffer is done, while running; 0 when not timing */
+};
+
+static int64_t now_ns(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return (int64_t)t.tv_sec * 1000000000 + t.tv_nsec;
+}
+
+static int64_t duration_ns(const queue *q, const qbuffer *b)
+{
+    double frames = q->format.BytesPerFrame ? (double)b->pub.AudioDataByteSize / q->format.BytesPerFrame : 0;
+    return (int64_t)(frames / q->format.SampleRate * 1e9);
+}
+
+/* Pausing keeps what is left of the head buffer, so resuming plays only the rest. */
+static void stop_clock(queue *q)
+{
+    if (q->head_due_ns) {
+        int64_t left = q->head_due_ns - now_ns();
+        q->head_left_ns = left > 0 ? left : 0;
+        q->head_due_ns = 0;
+    }
+}
+
+static void *play(void *argument)
+{
+    queue *q = argument;
+    pthread_mutex_lock(&q->lock);
+    while (!q->disposing) {
+        if (!q->running || q->head == NULL) {
+            pthread_cond_wait(&q->wake, &q->lock);
+            continue;
+        }
+        if (q->head_due_ns == 0) q->head_due_ns = now_ns() + q->head_left_ns;
+        int64_t due = q->head_due_ns;
+        if (now_ns() < due) {
+            struct timespec until = { (time_t)(due / 1000000000), (long)(due % 1000000000) };
+            pthread_cond_timedwait(&q->wake, &q->lock, &until);
+            continue;
+        }
+        /* Played: the head goes back to its owner, and the next one starts where it ended. */
+        qbuffer *done = q->head;
+        q->head = done->next_queued;
+        if (q->head == NULL) q->tail = NULL;
+        done->queued = 0;
+        done->next_queued = NULL;
+        q->head_due_ns = 0;
+        if (q->head != NULL) {
+            q->head_left_ns = duration_ns(q, q->head);
+            q->head_due_ns = due + q->head_left_ns;
+        }
+        q->in_callback = 1;
+        pthread_mutex_unlock(&q->lock);
+        q->callback(q->user, q, &done->pub);
+        pthread_mutex_lock(&q->lock);
+        q->in_callback = 0;
+        pthread_cond_broadcast(&q->wake);
+    }
+    pthread_mutex_unlock(&q->lock);
+    return NULL;
+}
+
+EXPORT OSStatus AudioQueueNewOutput(const AudioStreamBasicDescription *format, output_callback callback, void *userData,
+                                    const void *runLoop, const void *runLoopMode, uint32_t flags, queue **made)
+{
+    (void)runLoop; (void)runLoopMode; (void)flags;
+    if (made == NULL || format == NULL || callback == NULL) return paramErr;
+    *made = NULL;
+    if (format->FormatID != kAudioFormatLinearPCM || format->SampleRate <= 0 || format->BytesPerFrame == 0
+        || format->ChannelsPerFrame == 0)
+        return kAudioFormatUnsupportedDataFormatError;
+    queue *q = calloc(1, sizeof *q);
+    if (q == NULL) return paramErr;
+    q->format = *format;
+    q->callback = callback;
+    q->user = userData;
+    pthread_mutex_init(&q->lock, NULL);
+    pthread_condattr_t clock;
+    pthread_condattr_init(&clock);
+    pthread_condattr_setclock(&clock, CLOCK_MONOTONIC);
+    pthread_cond_init(&q->wake, &clock);
+    pthread_condattr_destroy(&clock);
+    if (pthread_create(&q->thread, NULL, play, q) != 0) {
+        pthread_cond_destroy(&q->wake);
+        pthread_mutex_destroy(&q->lock);
+        free(q);
+        return paramErr;
+    }
+    *made = q;
+    return noErr;
+}
+
+/* Recording needs an input device, and this machine has none. */
+EXPORT OSStatus AudioQueueNewInput(const AudioStreamBasicDescription *format, void *callback, void *userData,
+                                   const void *runLoop, const void *runLoopMode, uint32_t flags, queue **made)
+{
+    (void)format; (void)callback; (void)userData; (void)runLoop; (void)runLoopMode; (void)flags;
+    if (made == NULL) return paramErr;
+    *made = NULL;
+    return kAudioQueueErr_InvalidDevice;
+}
+
+EXPORT OSStatus AudioQueueAllocateBuffer(queue *q, uint32_t byteSize, AudioQueueBuffer **buffer)
+{
+    if (q == NULL || buffer == NULL) return paramErr;
+    qbuffer *b = calloc(1, sizeof *b);
+    void *data = calloc(1, byteSize ? byteSize : 1);
+    if (b == NULL || data == NULL) { free(b); free(data); return paramErr; }
+    *(uint32_t *)&b->pub.AudioDataBytesCapacity = byteSize;
+    *(void **)&b->pub.AudioData = data;
+    pthread_mutex_lock(&q->lock);
+    b->next_owned = q->owned;
+    q->owned = b;
+    pthread_mutex_unlock(&q->lock);
+    *buffer = &b->pub;
+    return noErr;
+}
+
+EXPORT OSStatus AudioQueueEnqueueBuffer(queue *q, AudioQueueBuffer *buffer, uint32_t packetDescriptions, const void *descriptions)
+{
+    (void)packetDescriptions; (void)descriptions;
+    if (q == NULL || buffer == NULL) return paramErr;
+    qbuffer *b = (qbuffer *)buffer;
+    pthread_mutex_lock(&q->lock);
+    OSStatus status = noErr;
+    qbuffer *mine = q->owned;
+    while (mine != NULL && mine != b) mine = mine->next_owned;
+    if (q->disposing) status = kAudioQueueErr_DisposalPending;
+    else if (mine == NULL || b->pub.AudioDataByteSize > b->pub.AudioDataBytesCapacity) status = kAudioQueueErr_InvalidBuffer;
+    else if (b->queued) status = kAudioQueueErr_BufferInQueue;
+    else {
+        b->queued = 1;
+        b->next_queued = NULL;
+        if (q->tail) q->tail->next_queued = b; else { q->head = b; q->head_left_ns = duration_ns(q, b); q->head_due_ns = 0; }
+        q->tail = b;
+        pthread_cond_broadcast(&q->wake);
+    }
+    pthread_mutex_unlock(&q->lock);
+    return status;
+}
+
+EXPORT OSStatus AudioQueueStart(queue *q, const void *startTime)
+{
+    (void)startTime;
+    if (q == NULL) return paramErr;
+    pthread_mutex_lock(&q->lock);
+    OSStatus status = q->disposing ? kAudioQueueErr_DisposalPending : noErr;
+    if (status == noErr && !q->running) {
+        q->running = 1;
+        q->head_due_ns = 0;
+        pthread_cond_broadcast(&q->wake);
+    }
+    pthread_mutex_unlock(&q->lock);
+    return status;
+}
+
+EXPORT OSStatus AudioQueuePause(queue *q)
+{
+    if (q == NULL) return paramErr;
+    pthread_mutex_lock(&q->lock);
+    if (q->running) { stop_clock(q); q->running = 0; }
+    pthread_cond_broadcast(&q->wake);
+    pthread_mutex_unlock(&q->lock);
+    return noErr;
+}
+
+/* Drops whatever is enqueued; the buffers stay the caller's to enqueue again. */
+static void reset(queue *q)
+{
+    for (qbuffer *b = q->head; b != NULL;) {
+        qbuffer *next = b->next_queued;
+        b->queued = 0;
+        b->next_queued = NULL;
+        b = next;
+    }
+    q->head = q->tail = NULL;
+    q->head_left_ns = 0;
+    q->head_due_ns = 0;
+}
+
+/* Immediate stops at once; otherwise what is enqueued plays out first (the thread keeps going). */
+EXPORT OSStatus AudioQueueStop(queue *q, uint8_t immediate)
+{
+    if (q == NULL) return paramErr;
+    pthread_mutex_lock(&q->lock);
+    if (immediate) {
+        q->running = 0;
+        reset(q);
+    }
+    pthread_cond_broadcast(&q->wake);
+    pthread_mutex_unlock(&q->lock);
+    return noErr;
+}
+
+/* Everything enqueued is already on its way to the (silent) output. */
+EXPORT OSStatus AudioQueueFlush(queue *q)
+{
+    return q == NULL ? paramErr : noErr;
+}
+
+EXPORT OSStatus AudioQueueSetProperty(queue *q, uint32_t propertyId, const void *data, uint32_t size)
+{
+    if (q == NULL || data == NULL) return paramErr;
+    if (propertyId != kAudioQueueProperty_CurrentDevice) return kAudioQueueErr_InvalidProperty;
+    if (size != sizeof(void *)) return kAudioQueueErr_InvalidPropertySize;
+    /* The value is a CFString holding a device UID; only the stand-in's output is there. */
+    const void *uid = *(const void *const *)data;
+    const void *ours = CFStringCreateWithCString(NULL, STANDIN_OUTPUT_UID, kCFStringEncodingUTF8);
+    bool known = cf_equal(uid, ours);
+    CFRelease(ours);
+    return known ? noErr : kAudioQueueErr_InvalidDevice;
+}
+
+EXPORT OSStatus AudioQueueDispose(queue *q, uint8_t immediate)
+{
+    (void)immediate;
+    if (q == NULL) return paramErr;
+    pthread_mutex_lock(&q->lock);
+    if (q->disposing) { pthread_mutex_unlock(&q->lock); return kAudioQueueErr_DisposalPending; }
+    q->disposing = 1;
+    q->running = 0;
+    reset(q);
+    pthread_cond_broadcast(&q->wake);
+    bool own_thread = pthread_equal(pthread_self(), q->thread);
+    pthread_mutex_unlock(&q->lock);
+    if (own_thread) {
+        /* Disposed from its own callback: the thread ends by itself; the memory is left to it. */
+        pthread_detach(q->thread);
+        return noErr;
+    }
+    pthread_join(q->thread, NULL);
+    for (qbuffer *b = q->owned; b != NULL;) {
+        qbuffer *next = b->next_owned;
+        free(b->pub.AudioData);
+        free(b);
+        b = next;
+    }
+    pthread_cond_destroy(&q->wake);
+    pthread_mutex_destroy(&q->lock);
+    free(q);
+    return noErr;
+}
+
+/* ---- ExtAudioFile: no file type is supported, so nothing is ever opened. ---- */
+
+EXPORT OSStatus ExtAudioFileOpenURL(const void *url, void **file)
+{
+    if (file != NULL) *file = NULL;
+    if (url == NULL || file == NULL) return paramErr;
+    return kAudioFileUnsupportedFileTypeError;
+}
+
+EXPORT OSStatus ExtAudioFileDispose(void *file) { (void)file; return paramErr; }
+EXPORT OSStatus ExtAudioFileGetProperty(void *file, uint32_t id, uint32_t *size, void *data)
+{ (void)file; (void)id; (void)size; (void)data; return paramErr; }
+EXPORT OSStatus ExtAudioFileSetProperty(void *file, uint32_t id, uint32_t size, const void *data)
+{ (void)file; (void)id; (void)size; (void)data; return paramErr; }
+EXPORT OSStatus ExtAudioFileRead(void *file, uint32_t *frames, void *data)
+{ (void)data; if (frames) *frames = 0; (void)file; return paramErr; }
+EXPORT OSStatus ExtAudioFileSeek(void *file, int64_t frame) { (void)file; (void)frame; return paramErr; }
+EXPORT OSStatus ExtAudioFileTell(void *file, int64_t *frame) { (void)file; if (frame) *frame = 0; return paramErr; }
