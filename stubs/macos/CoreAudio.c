@@ -3,13 +3,15 @@
  * The machine has one output device, the default, and no inputs: the system object lists it,
  * it has one output stream of two channels, a name and a UID (handed out as CFStrings the caller
  * releases), a nominal sample rate that can be set among the ones it lists, hog mode, and a main
- * volume, mute and decibel level. Process taps and aggregate devices are not supported.
+ * volume, mute and decibel level. Process taps, aggregate devices and device IO procs are not
+ * supported; property listeners are kept but never called, as nothing changes by itself.
  * The audio itself goes through the AudioToolbox stand-in's queue, which plays into nothing.
  * Written for this project from the app's calls; not Apple's code.
  */
 #include "cf.h"
 #include <math.h>
 #include <pthread.h>
+#include <stdlib.h>
 #include <string.h>
 
 #define EXPORT __attribute__((visibility("default")))
@@ -241,6 +243,53 @@ EXPORT OSStatus AudioObjectSetPropertyData(uint32_t object, const AudioObjectPro
     return status;
 }
 
+/* ---- property listeners: kept, and never called, since nothing here ever changes by itself ---- */
+
+typedef struct listener {
+    struct listener *next;
+    uint32_t object;
+    AudioObjectPropertyAddress address;
+    void *proc, *client;
+} listener;
+
+static listener *listeners;
+
+EXPORT OSStatus AudioObjectAddPropertyListener(uint32_t object, const AudioObjectPropertyAddress *address, void *proc, void *client)
+{
+    if (address == NULL || proc == NULL) return kAudioHardwareIllegalOperationError;
+    if (object != SYSTEM_OBJECT && object != OUTPUT_DEVICE && object != OUTPUT_STREAM) return kAudioHardwareBadObjectError;
+    listener *l = calloc(1, sizeof *l);
+    if (l == NULL) return kAudioHardwareIllegalOperationError;
+    l->object = object;
+    l->address = *address;
+    l->proc = proc;
+    l->client = client;
+    pthread_mutex_lock(&gate);
+    l->next = listeners;
+    listeners = l;
+    pthread_mutex_unlock(&gate);
+    return noErr;
+}
+
+EXPORT OSStatus AudioObjectRemovePropertyListener(uint32_t object, const AudioObjectPropertyAddress *address, void *proc, void *client)
+{
+    if (address == NULL || proc == NULL) return kAudioHardwareIllegalOperationError;
+    OSStatus status = kAudioHardwareIllegalOperationError;
+    pthread_mutex_lock(&gate);
+    for (listener **at = &listeners; *at != NULL; at = &(*at)->next) {
+        listener *l = *at;
+        if (l->object == object && l->proc == proc && l->client == client && l->address.selector == address->selector
+            && l->address.scope == address->scope && l->address.element == address->element) {
+            *at = l->next;
+            free(l);
+            status = noErr;
+            break;
+        }
+    }
+    pthread_mutex_unlock(&gate);
+    return status;
+}
+
 /* ---- process taps and aggregate devices: not on this machine ---- */
 
 EXPORT OSStatus AudioHardwareCreateProcessTap(const void *description, uint32_t *tap)
@@ -261,6 +310,13 @@ EXPORT OSStatus AudioHardwareDestroyProcessTap(uint32_t tap) { (void)tap; return
 EXPORT OSStatus AudioHardwareDestroyAggregateDevice(uint32_t device) { (void)device; return kAudioHardwareBadObjectError; }
 
 /* The output is driven only through audio queues here; device IO procs are not supported. */
+EXPORT OSStatus AudioDeviceCreateIOProcID(uint32_t device, void *proc, void *client, void **procId)
+{
+    (void)proc; (void)client;
+    if (procId) *procId = NULL;
+    return device == OUTPUT_DEVICE ? kAudioHardwareIllegalOperationError : kAudioHardwareBadObjectError;
+}
+
 EXPORT OSStatus AudioDeviceDestroyIOProcID(uint32_t device, void *procId)
 {
     (void)procId;

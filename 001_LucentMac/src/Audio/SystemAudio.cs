@@ -272,6 +272,210 @@ public sealed partial class SystemAudio : IDisposable
 		}
 	}
 
+	/// <summary>Whether the capture was told it is listening to other apps, so Dispose tells it they are let go.</summary>
+	private bool _external;
+
+	/// <summary>
+	/// Taps the app (or every app), reads the tap's format, joins the tap and the default output in
+	/// a private aggregate device and starts reading it. With an equalizer, a copy of its settings
+	/// shapes what is heard; the copy follows it as it changes.
+	/// </summary>
+	private unsafe void Open(IReadOnlyList<uint>? processes, Equalizer? equalizer)
+	{
+		const string name = "Lucent listening";
+		_self = GCHandle.Alloc(this);
+
+		var (description, tapUuid) = processes is null
+			? AudioTap.DescribeGlobalTap(name)
+			: AudioTap.DescribeAppTap(name, processes);
+		_description = description;
+		CoreAudio.Check(AudioTap.AudioHardwareCreateProcessTap(_description, out var tap), "listen to other apps");
+		lock (_tapGate)
+			_tap = tap;
+
+		var formatAddress = new CoreAudio.AudioObjectPropertyAddress(AudioTap.TapFormatProperty);
+		var format = default(CoreAudio.AudioStreamBasicDescription);
+		var size = (uint)sizeof(CoreAudio.AudioStreamBasicDescription);
+		CoreAudio.Check(CoreAudio.AudioObjectGetPropertyData(_tap, &formatAddress, 0, null, ref size, &format),
+			"read the format of other apps' sound");
+		_channels = Math.Max(1, (int)format.ChannelsPerFrame);
+		_interleaved = (format.FormatFlags & AudioTap.NonInterleavedFlag) == 0;
+		var rate = (int)Math.Round(format.SampleRate);
+
+		var output = OutputDevices.Open(null)
+			?? throw new IOException("There's no sound output to listen to other apps on.");
+		var aggregate = AudioTap.DescribeAggregate("Lucent-" + Guid.NewGuid(), name, output.Id, tapUuid);
+		CoreAudio.Check(AudioTap.AudioHardwareCreateAggregateDevice(aggregate, out _device),
+			"join other apps' sound to " + output.Name);
+
+		if (equalizer is not null)
+		{
+			_leader = equalizer;
+			_shaping = new Equalizer();
+			_shaping.CopyFrom(equalizer);
+			_leader.Changed += OnLeaderChanged;
+			_block = new BlockSource(rate);
+			_equalized = _shaping.Attach(_block);
+		}
+
+		delegate* unmanaged<uint, nint, CoreAudio.AudioBufferList*, nint, CoreAudio.AudioBufferList*, nint, nint, int> input = &OnInput;
+		CoreAudio.Check(AudioTap.AudioDeviceCreateIOProcID(_device, (nint)input, GCHandle.ToIntPtr(_self), out _procId),
+			"read other apps' sound");
+
+		// A change of default output ends this listening; the owner starts again on the new one.
+		var changed = new CoreAudio.AudioObjectPropertyAddress(CoreAudio.DefaultOutputDeviceProperty);
+		delegate* unmanaged<uint, uint, CoreAudio.AudioObjectPropertyAddress*, nint, int> listener = &OnOutputChanged;
+		CoreAudio.Check(CoreAudio.AudioObjectAddPropertyListener(CoreAudio.SystemObject, &changed, (nint)listener, GCHandle.ToIntPtr(_self)),
+			"follow the sound output");
+		_listening = true;
+
+		_capture.BeginExternal(rate);
+		_external = true;
+		CoreAudio.Check(AudioTap.AudioDeviceStart(_device, _procId), "start listening to other apps");
+	}
+
+	/// <summary>
+	/// Splits the captured block into left, right and mono, shapes and plays it when there is an
+	/// equalizer (silence otherwise, since the app goes on playing itself), and hands it to the
+	/// capture.
+	/// </summary>
+	private unsafe void Take(CoreAudio.AudioBufferList* input, CoreAudio.AudioBufferList* output)
+	{
+		var buffers = &input->Buffer;
+		if (input->NumberBuffers == 0 || buffers[0].Data == null)
+			return;
+
+		var frames = _interleaved
+			? (int)(buffers[0].DataByteSize / sizeof(float) / (uint)_channels)
+			: (int)(buffers[0].DataByteSize / sizeof(float));
+		if (frames <= 0)
+			return;
+		Grow(frames);
+
+		for (var frame = 0; frame < frames; frame++)
+		{
+			float left, right;
+			if (_interleaved)
+			{
+				var samples = (float*)buffers[0].Data;
+				left = samples[frame * _channels];
+				right = _channels > 1 ? samples[frame * _channels + 1] : left;
+			}
+			else
+			{
+				left = ((float*)buffers[0].Data)[frame];
+				right = input->NumberBuffers > 1 && buffers[1].Data != null ? ((float*)buffers[1].Data)[frame] : left;
+			}
+
+			_left[frame] = left;
+			_right[frame] = right;
+			_mono[frame] = (left + right) / 2f;
+		}
+
+		if (_shaping is not null && output is not null)
+			Equalize(frames, output);
+		else if (output is not null)
+			Silence(output);
+
+		_capture.WriteExternal(_mono.AsSpan(0, frames), _left.AsSpan(0, frames), _right.AsSpan(0, frames));
+	}
+
+	private static unsafe void Silence(CoreAudio.AudioBufferList* output)
+	{
+		var buffers = &output->Buffer;
+		for (var i = 0; i < output->NumberBuffers; i++)
+		{
+			if (buffers[i].Data != null)
+				new Span<byte>(buffers[i].Data, (int)buffers[i].DataByteSize).Clear();
+		}
+	}
+
+	/// <summary>
+	/// Writes the shaped block to the output: left and right to its first two channels, the mono
+	/// copy to an output of one, and silence to any further channels.
+	/// </summary>
+	private unsafe void Play(int frames, CoreAudio.AudioBufferList* output)
+	{
+		var buffers = &output->Buffer;
+		for (var i = 0; i < output->NumberBuffers; i++)
+		{
+			var samples = (float*)buffers[i].Data;
+			if (samples == null)
+				continue;
+
+			var channels = (int)Math.Max(1, buffers[i].NumberChannels);
+			var room = (int)(buffers[i].DataByteSize / sizeof(float) / (uint)channels);
+			for (var frame = 0; frame < room; frame++)
+			{
+				for (var channel = 0; channel < channels; channel++)
+				{
+					// Separate buffers are one channel each, counted from the first.
+					var which = output->NumberBuffers > 1 ? i : channel;
+					samples[frame * channels + channel] = frame >= frames ? 0f
+						: channels == 1 && output->NumberBuffers == 1 ? _mono[frame]
+						: which == 0 ? _left[frame]
+						: which == 1 ? _right[frame]
+						: 0f;
+				}
+			}
+		}
+	}
+
+	public unsafe void Dispose()
+	{
+		if (_device != 0 && _procId != 0)
+		{
+			AudioTap.AudioDeviceStop(_device, _procId);
+			AudioTap.AudioDeviceDestroyIOProcID(_device, _procId);
+			_procId = 0;
+		}
+
+		if (_listening)
+		{
+			var changed = new CoreAudio.AudioObjectPropertyAddress(CoreAudio.DefaultOutputDeviceProperty);
+			delegate* unmanaged<uint, uint, CoreAudio.AudioObjectPropertyAddress*, nint, int> listener = &OnOutputChanged;
+			CoreAudio.AudioObjectRemovePropertyListener(CoreAudio.SystemObject, &changed, (nint)listener, GCHandle.ToIntPtr(_self));
+			_listening = false;
+		}
+
+		if (_device != 0)
+		{
+			AudioTap.AudioHardwareDestroyAggregateDevice(_device);
+			_device = 0;
+		}
+
+		lock (_tapGate)
+		{
+			if (_tap != 0)
+			{
+				AudioTap.AudioHardwareDestroyProcessTap(_tap);
+				_tap = 0;
+			}
+		}
+
+		if (_description != 0)
+		{
+			ObjC.Release(_description);
+			_description = 0;
+		}
+
+		if (_leader is not null)
+		{
+			_leader.Changed -= OnLeaderChanged;
+			_leader = null;
+		}
+
+		_shaping?.Detach();
+		if (_external)
+		{
+			_capture.EndExternal();
+			_external = false;
+		}
+
+		if (_self.IsAllocated)
+			_self.Free();
+	}
+
 	/// <summary>Hands the equalizer the block just captured.</summary>
 	private sealed class BlockSource : ISampleProvider
 	{

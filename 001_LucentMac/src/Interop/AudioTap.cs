@@ -61,6 +61,9 @@ internal static class AudioTap
     public static extern int AudioHardwareDestroyAggregateDevice(uint device);
 
     [DllImport(CoreAudioFramework)]
+    public static extern int AudioDeviceCreateIOProcID(uint device, nint proc, nint clientData, out nint procId);
+
+    [DllImport(CoreAudioFramework)]
     public static extern int AudioDeviceDestroyIOProcID(uint device, nint procId);
 
     [DllImport(CoreAudioFramework)]

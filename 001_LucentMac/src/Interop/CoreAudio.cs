@@ -257,6 +257,18 @@ internal static partial class CoreAudio
     [return: MarshalAs(UnmanagedType.I4)]
     public static unsafe partial int AudioQueueEnqueueBuffer(IntPtr queue, AudioQueueBuffer* buffer, uint packetDescriptions, IntPtr descriptions);
 
+    /// <summary>
+    /// listener is called with the object, the count of changed addresses, the addresses and
+    /// clientData; removing takes the same three.
+    /// </summary>
+    [LibraryImport(CoreAudioFramework)]
+    [return: MarshalAs(UnmanagedType.I4)]
+    public static unsafe partial int AudioObjectAddPropertyListener(uint objectId, AudioObjectPropertyAddress* address, IntPtr listener, IntPtr clientData);
+
+    [LibraryImport(CoreAudioFramework)]
+    [return: MarshalAs(UnmanagedType.I4)]
+    public static unsafe partial int AudioObjectRemovePropertyListener(uint objectId, AudioObjectPropertyAddress* address, IntPtr listener, IntPtr clientData);
+
     [LibraryImport(CoreAudioFramework)]
     [return: MarshalAs(UnmanagedType.I4)]
     public static unsafe partial int AudioObjectSetPropertyData(uint objectId, AudioObjectPropertyAddress* address, uint qualifierSize, void* qualifier, uint size, void* data);
