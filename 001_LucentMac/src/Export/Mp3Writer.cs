@@ -35,10 +35,10 @@ public static partial class Mp3Writer
     /// </summary>
     public static int? ConstantBitrate(Mp3Quality quality) => quality switch
     {
-        Mp3Quality.Low => 128,
-        Mp3Quality.Standard => 192,
-        Mp3Quality.High => 256,
-        Mp3Quality.Maximum => 320,
+        Mp3Quality.Cbr128 => 128,
+        Mp3Quality.Cbr192 => 192,
+        Mp3Quality.Cbr256 => 256,
+        Mp3Quality.Cbr320 => 320,
         _ => null
     };
 

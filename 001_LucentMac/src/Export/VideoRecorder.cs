@@ -6,7 +6,6 @@ using Lucent.Audio;
 using Lucent.Export;
 using Lucent.Mac.Interop;
 using Lucent.Mac.Visuals;
-using Lucent.Presets;
 using Lucent.Visualizer;
 
 namespace Lucent.Mac.Export;

@@ -331,7 +331,7 @@ public sealed class VisualEngine : IDisposable
         => MetalPipelines.LoadFunction(_device, source, name, libraries);
 
     private MTLRenderPipelineState MakePipeline(MTLFunction vertex, MTLFunction fragment, MTLPixelFormat format, bool additive)
-        => MetalPipelines.Make(_device, vertex, fragment, format, additive ? MetalBlend.Additive : MetalBlend.Opaque);
+        => MetalPipelines.Make(_device, vertex, fragment, format, additive ? MetalBlend.Add : MetalBlend.None);
 
     private static string Describe(NSError error, string fallback) => MetalPipelines.Describe(error, fallback);
 
