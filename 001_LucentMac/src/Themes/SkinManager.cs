@@ -341,7 +341,7 @@ public static class SkinManager
             CornerRadius = (CornerRadius)resources["TinyCorner"],
             Background = (IBrush)resources["DisplayBrush"],
             BorderBrush = (IBrush)resources["DisplayEdgeBrush"], BorderThickness = new(1),
-            Effect = (Effect)resources["DisplayGlowEffect"],
+            Effect = (IEffect)resources["DisplayGlowEffect"],
         });
         displays.Children.Add(new Border
         {

@@ -33,6 +33,8 @@ public sealed partial class PlayingRowScroll
     private bool _glide;
     /// <summary>When the listener's hand last moved the list. <c>MinValue</c> until it has.</summary>
     private System.DateTime _touchedAt = System.DateTime.MinValue;
+    /// <summary>The list's scroller, found on the first centring.</summary>
+    private ScrollViewer? _scroller;
     /// <summary>The glide in flight.</summary>
     private ScrollGlide? _glideNow;
     /// <summary>Bumped to stop a glide; a frame callback carrying an older number lets go.</summary>

@@ -28,6 +28,9 @@ public static partial class SingleWindow
     /// Whether 'Single window' can do anything.
     public static Func<bool>? IsAvailable { get; set; } = () => true;
 
+    /// The panel a window is drawn as inside the merged one; null when it is a window of its own.
+    public static Func<Window, Control?>? PaneOf { get; set; } = _ => null;
+
     /// Take a window out of the merged one. Returns whether the window left.
     public static Func<Window, bool>? TakeOut { get; set; } = _ => false;
 

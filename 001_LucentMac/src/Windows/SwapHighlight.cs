@@ -11,6 +11,7 @@ public sealed partial class SwapHighlight : Window
     private readonly Border _fill;
     private readonly Border _outline;
     private readonly Border _badge;
+    private readonly TextBlock _label;
 
     public SwapHighlight()
     {

@@ -135,6 +135,9 @@ public static partial class Toast
         }
     }
 
+    /// The note on screen, if any.
+    private static Popup? s_shown;
+
     /// Disposed before the next note opens, or it would hide whatever replaced this one.
     private static Timer? s_closing;
 
@@ -175,6 +178,8 @@ public static partial class Toast
         /// The width the bar's fill is stretched across whole at 100%.
         internal const double BarWidth = 220;
 
+        private readonly Popup? _popup;
+        private readonly TextBlock _label;
         private readonly Border _fill;
 
         internal Busy(Popup? popup, TextBlock label, Border fill)
