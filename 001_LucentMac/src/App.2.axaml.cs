@@ -7,8 +7,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
-using Lucent.Core;
-using Lucent.Mac.Views;
 using Microsoft.Win32;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
@@ -24,6 +22,7 @@ public sealed partial class App : Application
     {
         // The markup is loaded first, so these code-built resources are added afterwards and
         // overwrite any entry in the markup's Resources that uses the same key.
+        Populate(null!, this);
         AvaloniaXamlLoader.Load(this);
         AddThemeResources(Resources);
     }

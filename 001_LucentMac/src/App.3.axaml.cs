@@ -14,19 +14,11 @@ using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-using Velopack;
 
 namespace Lucent.Mac;
 
 public sealed partial class App : Avalonia.Application
 {
-    /// <summary>
-    /// Hands control to Velopack first, which can handle install and update hooks before the app
-    /// runs.
-    /// </summary>
-    public static void Main(string[] args) =>
-        VelopackApp.Build().SetArgs(args).Run();
-
     /// <summary>
     /// Drawn in roughly a 16-unit box: a cuff rectangle on the left and a hand outline going right.
     /// </summary>

@@ -14,22 +14,6 @@ namespace Lucent.Mac
 {
     public sealed partial class App : Application
     {
-        private ControlTheme BuildTextButtonTheme()
-        {
-            return new ControlTheme(typeof(Button))
-            {
-                BasedOn = (ControlTheme?)this.FindResource("IconButton"),
-                Setters =
-                {
-                    new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextBrush")),
-                    new Setter(Layoutable.WidthProperty, double.NaN),
-                    new Setter(Layoutable.HeightProperty, 32d),
-                    new Setter(TemplatedControl.PaddingProperty, new Thickness(12d, 0d, 12d, 0d)),
-                    new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<Button>(BuildTextButtonTemplate)),
-                },
-            };
-        }
-
         private static Control BuildTextButtonTemplate(Button button, INameScope scope)
         {
             var chrome = new Border { Name = "Chrome" };

@@ -15,22 +15,6 @@ namespace Lucent.Mac;
 
 public sealed partial class App : Application
 {
-    public override void Initialize() => AvaloniaXamlLoader.Load(this);
-
-    /// <summary>
-    /// The main window is created only under the classic desktop lifetime; other lifetimes get no
-    /// window from here.
-    /// </summary>
-    public override void OnFrameworkInitializationCompleted()
-    {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            desktop.MainWindow = new MainWindow();
-        }
-
-        base.OnFrameworkInitializationCompleted();
-    }
-
     /// <summary>
     /// Builds the play button's layered look from shared theme resources, so changing a resource
     /// restyles every layer at once.

@@ -4,14 +4,11 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using System.Linq;
-using Lucent.Services;
 
 namespace Lucent.Mac;
 
-public sealed class App : Application
+public sealed partial class App : Application
 {
-    public override void Initialize() => AvaloniaXamlLoader.Load(this);
-
     public override void OnFrameworkInitializationCompleted()
     {
         ErrorLog.Watch();

@@ -18,7 +18,7 @@ public sealed partial class App : Avalonia.Application
         {
             return new ControlTheme(typeof(Slider))
             {
-                BasedOn = (ControlTheme)new StaticResourceExtension("ThinSlider").ProvideValue(serviceProvider),
+                BasedOn = (ControlTheme)Application.Current!.FindResource("ThinSlider")!,
                 Setters =
                 {
                     new Setter(TemplatedControl.TemplateProperty,
@@ -69,7 +69,7 @@ public sealed partial class App : Avalonia.Application
             // If the resource is not a ControlTheme, `as` yields null and the button keeps no
             // explicit theme.
             button.SetValue(StyledElement.ThemeProperty,
-                new StaticResourceExtension("SliderEdgeButton").ProvideValue(serviceProvider) as ControlTheme,
+                Application.Current!.FindResource("SliderEdgeButton") as ControlTheme,
                 BindingPriority.Template);
             // This binding follows the resource, so switching themes recolours the button. The
             // decrease side is the filled part.
@@ -94,7 +94,7 @@ public sealed partial class App : Avalonia.Application
                 Setters =
                 {
                     new Setter(TemplatedControl.TemplateProperty,
-                        new FuncControlTemplate((_, _) => (Control)Build_134(serviceProvider)))
+                        ExpanderTemplate)
                 },
                 Children =
                 {

@@ -114,7 +114,7 @@ public static class SkinManager
     }
 
     /// <summary>Every resource a skin contributes: shapes, fonts, and the finish's brushes.</summary>
-    private static Dictionary<string, object> Build(Skin skin, Theme theme)
+    internal static Dictionary<string, object> Build(Skin skin, Theme theme)
     {
         var bgColor = Color.Parse(theme.Background);
         var surfaceColor = Color.Parse(theme.Surface);

@@ -1,0 +1,48 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Styling;
+using Xunit;
+
+namespace Lucent.Tests.App;
+
+public class AppLookTests
+{
+    /// <summary>
+    /// The app's own App starts headless and its look resolves: every keyed entry of its resource
+    /// dictionary builds, and the markup's theme file is reachable.
+    /// </summary>
+    [Fact]
+    public void AppStartsAndEveryResourceBuilds()
+    {
+        var failures = HeadlessApp.Session.Dispatch(() =>
+        {
+            var app = Application.Current!;
+            var bad = new List<string>();
+            if (app.Resources.Count < 100) bad.Add($"only {app.Resources.Count} resources: the code-built look was not loaded");
+            foreach (var key in app.Resources.Keys.ToList())
+            {
+                try
+                {
+                    if (!app.TryFindResource(key, out var value) || value is null) bad.Add($"{key}: missing");
+                }
+                catch (Exception e)
+                {
+                    bad.Add($"{key}: {e.GetType().Name} {e.Message}");
+                }
+            }
+            if (app.FindResource("LucentSegmentButton") is not ControlTheme) bad.Add("LucentSegmentButton (theme.axaml) not found");
+            if (app.FindResource("SegmentButton") is not ControlTheme) bad.Add("SegmentButton not a theme");
+            return bad;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+        Assert.Empty(failures);
+    }
+}
+
+/// <summary>One headless session for the app's own App, shared by the app tests.</summary>
+internal static class HeadlessApp
+{
+    private static readonly Lazy<HeadlessUnitTestSession> Lazy = new(() => HeadlessUnitTestSession.StartNew(typeof(Lucent.Mac.App)));
+
+    public static HeadlessUnitTestSession Session => Lazy.Value;
+}
