@@ -114,7 +114,7 @@ public static class SkinManager
     }
 
     /// <summary>Every resource a skin contributes: shapes, fonts, and the finish's brushes.</summary>
-    private static Dictionary<string, object> Build(Skin skin, Theme theme)
+    internal static Dictionary<string, object> Build(Skin skin, Theme theme)
     {
         var bgColor = Color.Parse(theme.Background);
         var surfaceColor = Color.Parse(theme.Surface);
@@ -341,7 +341,7 @@ public static class SkinManager
             CornerRadius = (CornerRadius)resources["TinyCorner"],
             Background = (IBrush)resources["DisplayBrush"],
             BorderBrush = (IBrush)resources["DisplayEdgeBrush"], BorderThickness = new(1),
-            Effect = (Effect)resources["DisplayGlowEffect"],
+            Effect = (IEffect)resources["DisplayGlowEffect"],
         });
         displays.Children.Add(new Border
         {
