@@ -54,4 +54,25 @@ public class ClassicSkinTests
         using var file = new MemoryStream(Wsz(withMain: false));
         Assert.Throws<InvalidDataException>(() => ClassicSkin.Load(file, "Broken", null));
     }
+
+    [Fact]
+    public void TheBuiltInSkinFillsWhatASkinLacks()
+    {
+        var builtIn = ClassicSkinLibrary.Default;
+        Assert.Equal(ClassicSkinLibrary.DefaultName, builtIn.Name);
+        Assert.All(ClassicSkin.SheetNames.Where(name => name != "nums_ex"), name => Assert.NotNull(builtIn.Sheet(name)));
+
+        using var file = new MemoryStream(Wsz());
+        var skin = ClassicSkin.Load(file, "MySkin", builtIn);
+        // The skin's own buttons, and the built-in numbers and text it has none of.
+        Assert.Equal(0xFFAA0000u, skin.Sheet("cbuttons")![0, 0]);
+        Assert.Same(builtIn.Sheet("text"), skin.Sheet("text"));
+        var canvas = new SkinCanvas(40, 10);
+        canvas.Text(skin, "ab", 0, 0, 40);
+        var font = builtIn.Sheet("text")!;
+        Assert.Equal(font[1, 0], canvas.Pixels[1]);
+        Assert.NotEqual(font[0, 0], font[1, 0]);
+        // "b" starts one glyph further on, at the font's second column.
+        Assert.Equal(font[5, 0], canvas.Pixels[5]);
+    }
 }
