@@ -67,7 +67,7 @@ public sealed class Track
     public string CoverUrl { get; private init; }
 
     public static Track ForSpotify(string uri, string title, string artist, string album,
-        TimeSpan duration, string coverUrl)
+        TimeSpan duration, string coverUrl = null)
         => new(uri, title, artist, duration, album: album) { CoverUrl = coverUrl };
 
     /// <summary>

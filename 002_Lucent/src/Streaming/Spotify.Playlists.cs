@@ -23,20 +23,20 @@ public static class StreamedSongSelfTest
                 failures++;
             }
         }
-        // Every state carries the same Measured time, so only Time and IsPlaying differ between
+        // Every state carries the same Measured time, so only Position and IsPlaying differ between
         // the states fed to HasEnded.
         RemoteState State(RemoteTrack track, bool playing, double seconds) =>
             new(
                 Track: track,
                 IsPlaying: playing,
-                Time: TimeSpan.FromSeconds(seconds),
-                Measured: now,
-                DeviceName: null,
-                DeviceId: null,
+                Position: TimeSpan.FromSeconds(seconds),
+                ReadAt: now,
+                ListId: null,
+                Device: null,
                 Volume: null,
-                IsExplicit: false,
-                ShuffleState: null,
-                RepeatMode: null,
+                IsElsewhere: false,
+                Shuffle: null,
+                Repeat: null,
                 null);
 
         try

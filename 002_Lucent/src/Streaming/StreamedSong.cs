@@ -54,7 +54,7 @@ public sealed class StreamedSong
     public static RemoteTrack SongOf(Track track) => new(
         Id: track.Path[(track.Path.LastIndexOf(':') + 1)..],
         Title: track.Title, Artist: track.Artist, Album: track.Album,
-        Duration: track.Duration, Uri: null, Url: track.Path, ArtUrl: track.CoverUrl);
+        Duration: track.Duration, Uri: null, ArtworkUrl: track.CoverUrl);
 
     /// <summary>The playlist track for a remote song, or null when its uri isn't a streamed path Lucent
     /// can hold.</summary>
