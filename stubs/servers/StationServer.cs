@@ -1,0 +1,103 @@
+// Stands in for an internet radio station on 127.0.0.1, serving one MP3 recording two ways: as a
+// Shoutcast/Icecast stream ("ICY 200 OK", its song titles inline every icy-metaint bytes) at
+// /stream, and as HLS at /live.m3u8, pieces of MP3 each with an ID3 tag naming its song.
+using System.Text;
+using NAudio.Wave;
+
+namespace Lucent.Stubs.Servers;
+
+public sealed class StationServer : IDisposable
+{
+    readonly LocalHttpServer _server;
+    readonly byte[] _mp3;
+    readonly string[] _titles;
+    readonly int _metaInterval;
+    readonly List<byte[]> _pieces = [];
+
+    /// <param name="titles">The songs, as "Artist - Title", each given an equal share of the recording.</param>
+    public StationServer(byte[] mp3, string[] titles, int metaInterval = 8192)
+    {
+        _mp3 = mp3;
+        _titles = titles;
+        _metaInterval = metaInterval;
+
+        // The recording's frames, cut into one piece per song.
+        var frames = new List<byte[]>();
+        using (var reading = new MemoryStream(mp3))
+            for (Mp3Frame? frame; (frame = Mp3Frame.LoadFromStream(reading)) != null;) frames.Add(frame.RawData);
+        int each = (frames.Count + titles.Length - 1) / titles.Length;
+        for (int i = 0; i < titles.Length; i++)
+            _pieces.Add([.. Id3(titles[i]), .. frames.Skip(i * each).Take(each).SelectMany(frame => frame)]);
+
+        _server = new LocalHttpServer(AnswerAsync);
+    }
+
+    public Uri Address => _server.Address;
+
+    async Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    {
+        if (request.Path == "/stream")
+            await IcyAsync(request, stream, cancel);
+        else if (request.Path == "/live.m3u8")
+        {
+            var list = new StringBuilder("#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:0\n");
+            for (int i = 0; i < _pieces.Count; i++) list.Append($"#EXTINF:1.0,\npiece{i}.mp3\n");
+            list.Append("#EXT-X-ENDLIST\n");
+            await LocalHttpServer.AnswerAsync(stream, 200, "application/vnd.apple.mpegurl", list.ToString());
+        }
+        else if (request.Path.StartsWith("/piece") && int.TryParse(request.Path[6..^4], out int piece) && piece < _pieces.Count)
+            await LocalHttpServer.AnswerAsync(stream, 200, "audio/mpeg", _pieces[piece]);
+        else
+            await LocalHttpServer.AnswerAsync(stream, 404, "text/plain", "no such mount");
+    }
+
+    /// <summary>The recording over and over, the title changing at each song's share; the
+    /// metadata only for a listener that asked for it.</summary>
+    async Task IcyAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    {
+        bool meta = request.Headers.TryGetValue("Icy-MetaData", out var asked) && asked == "1";
+        var head = "ICY 200 OK\r\nicy-name: Local Test FM\r\nicy-genre: Test\r\nicy-br: 128\r\nContent-Type: audio/mpeg\r\n" +
+                   (meta ? $"icy-metaint: {_metaInterval}\r\n" : "") + "\r\n";
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(head), cancel);
+
+        int share = _mp3.Length / _titles.Length, song = -1;
+        long sent = 0;
+        while (!cancel.IsCancellationRequested)
+        {
+            int at = (int)(sent % _mp3.Length);
+            int count = meta ? _metaInterval : 4096;
+            var chunk = new byte[count];
+            for (int i = 0; i < count; i++) chunk[i] = _mp3[(at + i) % _mp3.Length];
+            await stream.WriteAsync(chunk, cancel);
+            sent += count;
+            if (!meta) continue;
+
+            // The title of the song the next audio belongs to; sent once as it changes.
+            int now = Math.Min(_titles.Length - 1, (int)(sent % _mp3.Length) / share);
+            var text = now == song ? [] : Encoding.UTF8.GetBytes($"StreamTitle='{_titles[now]}';");
+            song = now;
+            var block = new byte[1 + (text.Length + 15) / 16 * 16];
+            block[0] = (byte)((text.Length + 15) / 16);
+            text.CopyTo(block, 1);
+            await stream.WriteAsync(block, cancel);
+        }
+    }
+
+    /// <summary>An ID3v2.4 tag with the song's artist (TPE1) and title (TIT2).</summary>
+    static byte[] Id3(string song)
+    {
+        int cut = song.IndexOf(" - ", StringComparison.Ordinal);
+        var frames = Frame("TPE1", song[..cut]).Concat(Frame("TIT2", song[(cut + 3)..])).ToArray();
+        return [.. "ID3"u8, 4, 0, 0, .. SyncSafe(frames.Length), .. frames];
+
+        static byte[] Frame(string id, string text)
+        {
+            byte[] body = [3, .. Encoding.UTF8.GetBytes(text)];
+            return [.. Encoding.ASCII.GetBytes(id), .. SyncSafe(body.Length), 0, 0, .. body];
+        }
+
+        static byte[] SyncSafe(int size) => [(byte)(size >> 21 & 0x7F), (byte)(size >> 14 & 0x7F), (byte)(size >> 7 & 0x7F), (byte)(size & 0x7F)];
+    }
+
+    public void Dispose() => _server.Dispose();
+}

@@ -1,0 +1,87 @@
+using Lucent.Radio;
+using Lucent.Stubs.Servers;
+using Lucent.Tests.Audio;
+using Xunit;
+
+namespace Lucent.Tests.Radio;
+
+public sealed class RadioTests : IDisposable
+{
+    readonly string _folder = Directory.CreateTempSubdirectory("lucent-radio-").FullName;
+
+    static readonly string[] Songs = ["First Band - Opening", "Second Band - Middle", "Third Band - Closing"];
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    /// <summary>Six seconds of tone as MP3, made with libVLC's encoder.</summary>
+    byte[] Mp3() => File.ReadAllBytes(VlcMaker.Encode(VlcMaker.Wav(_folder, 6, 44100), Path.Combine(_folder, "tone.mp3"), "mp3", "raw"));
+
+    [Fact]
+    public async Task DirectorySearchFindsStationsByNameAndTagAndCountsGenres()
+    {
+        using var server = new RadioBrowserServer([
+            new("a1", "Smooth Jazz 24/7", "http://127.0.0.1:1/a", "smooth", "Germany", "DE", "MP3", 128, 50, 900),
+            new("a2", "Late Night", "http://127.0.0.1:1/b", "jazz,blues", "France", "FR", "AAC", 96, 80, 100),
+            new("a3", "Smooth Jazz 24/7 128kbps", "http://127.0.0.1:1/a", "jazz", "Germany", "DE", "MP3", 128, 10, 5),
+            new("a4", "Rock Radio", "http://127.0.0.1:1/c", "rock", "Germany", "DE", "MP3", 192, 99, 1000),
+        ]);
+        using var http = new HttpClient(new LocalRoute(server.Address));
+        var directory = new RadioDirectory(http, "Lucent test");
+
+        var found = await directory.SearchAsync(new RadioQuery("jazz", null, null, 0, RadioSort.Votes, 10, false), CancellationToken.None);
+
+        // By name and by tag, the copy of the same stream left out, the most voted first.
+        Assert.Equal(["Late Night", "Smooth Jazz 24/7"], found.Select(station => station.Name));
+        Assert.Equal("DE", found[1].CountryCode);
+        var counts = await directory.GenreCountsAsync(CancellationToken.None);
+        Assert.Equal(1, counts["rock"]);
+        await directory.CountPlayAsync(found[0]);
+        Assert.Equal(["a2"], server.Counted);
+    }
+
+    [Fact]
+    public async Task IcyStationPlaysAndNamesItsSongsAsTheyChange()
+    {
+        using var server = new StationServer(Mp3(), Songs);
+        using var stream = await RadioStream.OpenAsync(new Uri(server.Address, "/stream").ToString(), "Lucent test", CancellationToken.None);
+        var titles = new List<string>();
+        stream.TitleChanged += titles.Add;
+
+        Assert.Equal("Local Test FM", stream.StationName);
+        Assert.Equal("MP3", stream.Codec);
+        var heard = ReadUntil(stream, () => titles.Contains(Songs[1]));
+        Assert.True(heard > 0.1f, $"only silence came out (peak {heard})");
+        Assert.Equal(Songs[1], stream.NowPlaying);
+    }
+
+    [Fact]
+    public async Task HlsStationPlaysItsPiecesAndNamesTheirSongs()
+    {
+        using var server = new StationServer(Mp3(), Songs);
+        using var stream = await RadioStream.OpenAsync(new Uri(server.Address, "/live.m3u8").ToString(), "Lucent test", CancellationToken.None);
+        var titles = new List<string>();
+        stream.TitleChanged += titles.Add;
+
+        var heard = ReadUntil(stream, () => titles.Contains(Songs[2]));
+        Assert.True(heard > 0.1f, $"only silence came out (peak {heard})");
+        Assert.Equal(Songs[2], stream.NowPlaying);
+    }
+
+    /// <summary>Plays the stream as the speaker would until the condition holds (at most 20
+    /// seconds), and gives the loudest sample heard.</summary>
+    static float ReadUntil(RadioStream stream, Func<bool> done)
+    {
+        var buffer = new byte[stream.WaveFormat.AverageBytesPerSecond / 10 / 4 * 4];
+        float peak = 0;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            int read = stream.Read(buffer, 0, buffer.Length);
+            foreach (var sample in System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(buffer.AsSpan(0, read)))
+                peak = Math.Max(peak, Math.Abs(sample));
+            Thread.Sleep(5);
+        }
+        Assert.True(done(), "the song title never changed");
+        return peak;
+    }
+}
