@@ -14,6 +14,9 @@ public sealed class StationServer : IDisposable
     readonly int _metaInterval;
     readonly List<byte[]> _pieces = [];
 
+    /// <summary>The recording's pace: 128 kbps.</summary>
+    const int BytesPerSecond = 16_000;
+
     /// <param name="titles">The songs, as "Artist - Title", each given an equal share of the recording.</param>
     public StationServer(byte[] mp3, string[] titles, int metaInterval = 8192)
     {
@@ -62,8 +65,13 @@ public sealed class StationServer : IDisposable
 
         int share = _mp3.Length / _titles.Length, song = -1;
         long sent = 0;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         while (!cancel.IsCancellationRequested)
         {
+            // Sent as it is played, as a station does, after a second's burst to fill the
+            // listener's buffer.
+            var due = TimeSpan.FromSeconds((sent - BytesPerSecond) / (double)BytesPerSecond) - clock.Elapsed;
+            if (due > TimeSpan.Zero) await Task.Delay(due, cancel);
             int at = (int)(sent % _mp3.Length);
             int count = meta ? _metaInterval : 4096;
             var chunk = new byte[count];

@@ -42,46 +42,36 @@ public sealed class RadioTests : IDisposable
     [Fact]
     public async Task IcyStationPlaysAndNamesItsSongsAsTheyChange()
     {
-        using var server = new StationServer(Mp3(), Songs);
-        using var stream = await RadioStream.OpenAsync(new Uri(server.Address, "/stream").ToString(), "Lucent test", CancellationToken.None);
-        var titles = new List<string>();
-        stream.TitleChanged += titles.Add;
-
+        var stream = await PlaysAsync("/stream", Songs[1]);
         Assert.Equal("Local Test FM", stream.StationName);
         Assert.Equal("MP3", stream.Codec);
-        var heard = ReadUntil(stream, () => titles.Contains(Songs[1]));
-        Assert.True(heard > 0.1f, $"only silence came out (peak {heard})");
-        Assert.Equal(Songs[1], stream.NowPlaying);
     }
 
     [Fact]
-    public async Task HlsStationPlaysItsPiecesAndNamesTheirSongs()
+    public Task HlsStationPlaysItsPiecesAndNamesTheirSongs() => PlaysAsync("/live.m3u8", Songs[2]);
+
+    /// <summary>Opens the station's stream at the path and plays it as the speaker would until it
+    /// names the song (at most 20 seconds); something other than silence has to come out.</summary>
+    async Task<RadioStream> PlaysAsync(string path, string song)
     {
         using var server = new StationServer(Mp3(), Songs);
-        using var stream = await RadioStream.OpenAsync(new Uri(server.Address, "/live.m3u8").ToString(), "Lucent test", CancellationToken.None);
+        using var stream = await RadioStream.OpenAsync(new Uri(server.Address, path).ToString(), "Lucent test", CancellationToken.None);
         var titles = new List<string>();
         stream.TitleChanged += titles.Add;
 
-        var heard = ReadUntil(stream, () => titles.Contains(Songs[2]));
-        Assert.True(heard > 0.1f, $"only silence came out (peak {heard})");
-        Assert.Equal(Songs[2], stream.NowPlaying);
-    }
-
-    /// <summary>Plays the stream as the speaker would until the condition holds (at most 20
-    /// seconds), and gives the loudest sample heard.</summary>
-    static float ReadUntil(RadioStream stream, Func<bool> done)
-    {
         var buffer = new byte[stream.WaveFormat.AverageBytesPerSecond / 10 / 4 * 4];
         float peak = 0;
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(20))
+        while (!titles.Contains(song) && clock.Elapsed < TimeSpan.FromSeconds(20))
         {
             int read = stream.Read(buffer, 0, buffer.Length);
             foreach (var sample in System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(buffer.AsSpan(0, read)))
                 peak = Math.Max(peak, Math.Abs(sample));
             Thread.Sleep(5);
         }
-        Assert.True(done(), "the song title never changed");
-        return peak;
+        Assert.Contains(song, titles);
+        Assert.Equal(song, stream.NowPlaying);
+        Assert.True(peak > 0.1f, $"only silence came out (peak {peak})");
+        return stream;
     }
 }
