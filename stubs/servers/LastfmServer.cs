@@ -1,0 +1,70 @@
+// Stands in for Last.fm's web service (ws.audioscrobbler.com/2.0/) on 127.0.0.1: checks each
+// call's signature with the shared secret as Last.fm does, takes now-playing and scrobbles, and
+// can be told to be down (error 16, "temporarily unavailable").
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace Lucent.Stubs.Servers;
+
+public sealed class LastfmServer : IDisposable
+{
+    readonly LocalHttpServer _server;
+    readonly string _secret;
+
+    public LastfmServer(string secret)
+    {
+        _secret = secret;
+        _server = new LocalHttpServer(AnswerAsync);
+    }
+
+    public Uri Address => _server.Address;
+
+    /// <summary>While true, every call is answered as Last.fm answers when it is down.</summary>
+    public bool Down { get; set; }
+
+    /// <summary>The scrobbles taken, as "artist – track".</summary>
+    public List<string> Scrobbled { get; } = [];
+
+    /// <summary>The songs told as now playing, as "artist – track".</summary>
+    public List<string> NowPlaying { get; } = [];
+
+    Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    {
+        var text = request.Method == "POST" ? Encoding.UTF8.GetString(request.Body) : request.Query;
+        var fields = text.Split('&', StringSplitOptions.RemoveEmptyEntries)
+            .Select(pair => pair.Split('=', 2))
+            .ToDictionary(pair => Uri.UnescapeDataString(pair[0].Replace('+', ' ')),
+                pair => pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "");
+
+        if (Down) return Error(stream, 503, 16, "There was a temporary error processing your request. Please try again");
+        var signed = string.Concat(fields.Where(field => field.Key is not ("format" or "api_sig"))
+            .OrderBy(field => field.Key, StringComparer.Ordinal).Select(field => field.Key + field.Value)) + _secret;
+        if (!fields.TryGetValue("api_sig", out var sig) || sig != Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(signed))))
+            return Error(stream, 403, 13, "Invalid method signature supplied");
+
+        object answer;
+        switch (fields.GetValueOrDefault("method"))
+        {
+            case "track.updateNowPlaying":
+                lock (NowPlaying) NowPlaying.Add($"{fields["artist"]} – {fields["track"]}");
+                answer = new { nowplaying = new { } };
+                break;
+            case "track.scrobble":
+                int count = 0;
+                lock (Scrobbled)
+                    for (; fields.ContainsKey($"artist[{count}]"); count++)
+                        Scrobbled.Add($"{fields[$"artist[{count}]"]} – {fields[$"track[{count}]"]}");
+                answer = new { scrobbles = new { accepted = count, ignored = 0 } };
+                break;
+            default:
+                return Error(stream, 400, 3, "Invalid Method - No method with that name in this package");
+        }
+        return LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
+    }
+
+    static Task Error(Stream stream, int status, int code, string message) =>
+        LocalHttpServer.AnswerAsync(stream, status, "application/json", JsonSerializer.Serialize(new { error = code, message }));
+
+    public void Dispose() => _server.Dispose();
+}

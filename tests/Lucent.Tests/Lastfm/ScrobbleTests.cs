@@ -1,0 +1,45 @@
+using Lucent.Lastfm;
+using Lucent.Stubs.Servers;
+using Xunit;
+
+namespace Lucent.Tests.Lastfm;
+
+public class ScrobbleTests
+{
+    /// <summary>A song heard past half its length is scrobbled; while Last.fm is down it is kept,
+    /// on disk too, and sent once Last.fm is back and the wait after the failure has passed.</summary>
+    [Fact]
+    public async Task ScrobblesAreKeptWhileLastfmIsDownAndSentWhenItIsBack()
+    {
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_API_KEY", "test-key");
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_SHARED_SECRET", "test-secret");
+        using var server = new LastfmServer("test-secret") { Down = true };
+        using var http = new HttpClient(new LocalRoute(server.Address));
+        var waiting = Path.Combine(Path.GetTempPath(), $"lucent-scrobbles-{Guid.NewGuid():N}.json");
+        var now = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        var scrobbler = new Scrobbler(new LastfmClient(http, "session", "listener"), waiting, () => now);
+        var song = new ScrobbleSong("The Band", "The Song", "The Album", TimeSpan.FromMinutes(3));
+
+        // 95 seconds of a three-minute song, looked at every five seconds.
+        for (int look = 0; look <= 19; look++, now += TimeSpan.FromSeconds(5))
+            scrobbler.Observe(new Listening(song, true, TimeSpan.FromSeconds(look * 5)));
+        await Until(() => scrobbler.Problem != null);
+        Assert.Equal(1, scrobbler.Waiting);
+        Assert.True(File.Exists(waiting));
+
+        server.Down = false;
+        now += TimeSpan.FromMinutes(5);
+        scrobbler.Observe(null);
+        await Until(() => scrobbler.Sent == 1);
+        Assert.Equal(["The Band – The Song"], server.Scrobbled);
+        Assert.Equal(0, scrobbler.Waiting);
+        Assert.Null(scrobbler.Problem);
+        Assert.False(File.Exists(waiting));
+    }
+
+    static async Task Until(Func<bool> done)
+    {
+        for (int wait = 0; wait < 100 && !done(); wait++) await Task.Delay(50);
+        Assert.True(done());
+    }
+}
