@@ -27,4 +27,10 @@ public class RadioSelfTests
 
     [Fact]
     public void StreamedSongSelfTestPasses() => Passes(StreamedSongSelfTest.Run);
+
+    [Fact]
+    public void SpotifyLimitSelfTestPasses() => Passes(SpotifyLimitSelfTest.Run);
+
+    [Fact]
+    public void PlaylistColumnsSelfTestPasses() => Passes(Lucent.Library.PlaylistColumnsSelfTest.Run);
 }
