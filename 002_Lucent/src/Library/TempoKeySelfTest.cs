@@ -40,7 +40,7 @@ public static class TempoKeySelfTest
         var path = Path.Combine(folder, "92 in D major.wav");
 
         // A synthetic piece in D major at 92 BPM, whose answers below are known in advance.
-        var buffer = MusicSelfTest.MakeMusic(92, 0.05, 32, 2, quantized: false);
+        var buffer = MusicSelfTest.MakeMusic(92, 0.05, 32, 2, minor: false);
         WaveFileWriter.CreateWaveFile16(path, new AudioBufferSampleProvider(buffer));
 
         // Untagged: both tempo and key are worked out.
