@@ -61,11 +61,15 @@ public class ImportTests
         string lists = TestFiles.Folder("lists");
         File.WriteAllText(Path.Combine(lists, "Drive.m3u8"), $"#EXTM3U\n#EXTINF:1,Bicep - Saku\n{saku}\n#EXTINF:3,Bicep - Hawk\nC:\\Old\\Hawk.mp3\n");
         File.WriteAllText(Path.Combine(lists, "Walk.pls"), $"[playlist]\nFile1={atlas}\nTitle1=Atlas\nNumberOfEntries=1\nVersion=2\n");
+        // An XSPF list is named by its own title.
+        File.WriteAllText(Path.Combine(lists, "x.xspf"), $"<playlist xmlns=\"http://xspf.org/ns/0/\"><title>Evening</title><trackList>" +
+            $"<track><location>{new Uri(hawk).AbsoluteUri}</location><title>Hawk</title></track></trackList></playlist>");
         var read = PlaylistFileReader.ReadAll(Directory.GetFiles(lists), ImportSource.PlaylistFiles);
-        Assert.Equal(["Drive", "Walk"], read.Playlists.Select(list => list.Name).Order());
+        Assert.Equal(["Drive", "Evening", "Walk"], read.Playlists.Select(list => list.Name).Order());
         var matcher = new LibraryMatcher(files, Track.FromFile);
         Assert.Equal([saku, hawk], read.Playlists.Single(list => list.Name == "Drive").Tracks.Select(matcher.Find));
         Assert.Equal([atlas], read.Playlists.Single(list => list.Name == "Walk").Tracks.Select(matcher.Find));
+        Assert.Equal([hawk], read.Playlists.Single(list => list.Name == "Evening").Tracks.Select(matcher.Find));
     }
 
     [Fact]
