@@ -1,8 +1,12 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
 using Lucent.Diagnostics;
+using Lucent.Settings;
 using Xunit;
 
 namespace Lucent.Tests.Library;
 
+[Collection("App data")]
 public class DiagnosticsTests
 {
     [Fact]
@@ -25,5 +29,42 @@ public class DiagnosticsTests
         Assert.DoesNotContain("Private Folder", scrubbed);
         Assert.Contains(".mp3", scrubbed);
         Assert.Equal(string.Empty, CrashReportScrubber.Scrub(null));
+    }
+
+    /// <summary>A crash recorded while reports are on goes to the Sentry stand-in named by LUCENT_CRASH_DSN, scrubbed.</summary>
+    [Fact]
+    public void ACrashIsRecordedAndSent()
+    {
+        string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/crash-reports/sentry.py"));
+        using var sentry = Process.Start(new ProcessStartInfo("python3", [script]) { RedirectStandardOutput = true })!;
+        try
+        {
+            Environment.SetEnvironmentVariable("LUCENT_CRASH_DSN", sentry.StandardOutput.ReadLine());
+            var settings = AppSettings.Load();
+            settings.SendCrashReports = true;
+            settings.Save();
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            CrashReporter.Start(new CrashReportHost
+            {
+                Platform = "Linux", Version = "1.0", SystemVersion = () => "test", GraphicsCards = () => "none",
+                RecentErrors = _ => $"Could not open {home}/Music/Secret Album/track.flac", FindSystemCrashes = _ => [],
+            });
+            try { throw new InvalidOperationException("Seek went past the end"); }
+            catch (Exception crash) { CrashReporter.Record(crash); }
+
+            var line = sentry.StandardOutput.ReadLineAsync();
+            Assert.True(line.Wait(TimeSpan.FromSeconds(30)));
+            var sent = JsonNode.Parse(line.Result!)!;
+            var exception = sent["exception"]!["values"]![0]!;
+            Assert.Equal("System.InvalidOperationException", (string?)exception["type"]);
+            Assert.Equal("Seek went past the end", (string?)exception["value"]);
+            Assert.Equal("lucent@1.0", (string?)sent["release"]);
+            Assert.DoesNotContain("Secret Album", (string?)sent["extra"]!["recent_errors"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LUCENT_CRASH_DSN", null);
+            sentry.Kill();
+        }
     }
 }
