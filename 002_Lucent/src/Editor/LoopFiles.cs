@@ -85,7 +85,7 @@ public static class LoopFiles
 			var done = i;
 			// Each call of f adds a fraction of one file to the files already done, so progress
 			// climbs from 0 to 1 over the whole batch.
-			ExportPipeline.Write(new AudioBufferSampleProvider(part), part.Frames, output, sourcePath, editAssigned: true, options, seamless: true,
+			ExportPipeline.Write(new AudioBufferSampleProvider(part), part.Frames, output, sourcePath, audioChanged: true, options, replaceExisting: true,
 				f => progress?.Invoke((done + f) / loops.Count), cancellation);
 			Tag(output, i + 1, grid, key);
 			written.Add(output);

@@ -403,7 +403,7 @@ public static class VideoCopy
 				_ => Mp3Quality.Cbr128
 			},
 			FlacBitDepth = Depth(choice.Quality),
-			WavDepth = Depth(choice.Quality) == 24 ? PcmDepth.Pcm24 : PcmDepth.Pcm16
+			WavDepth = Depth(choice.Quality) == 24 ? PcmDepth.Int24 : PcmDepth.Int16
 		};
 		// A null note from the encoder becomes an empty string.
 		return AudioEncoder.Encode(frames, path, options, sampleFrames, done => progress?.Report(done),

@@ -23,6 +23,43 @@ public static class VideoPictureReader
 		return Turned(turned) ? (height, width) : (width, height);
 	}
 
+	/// <summary>Decodes the video's pictures at <paramref name="width"/> by <paramref name="height"/> (BGRA, turned the
+	/// right way up) and hands each to <paramref name="picture"/> with its time in microseconds from the first and
+	/// its stride, until that answers false, the video ends or the read is cancelled. A failure in the reader or the
+	/// decode is thrown here.</summary>
+	public static unsafe void Read(LibVLC libVlc, string path, int width, int height, Func<long, nint, int, bool> picture,
+		CancellationToken cancellation)
+	{
+		var reading = new Reading(width, height, picture);
+		var handle = GCHandle.Alloc(reading);
+		try
+		{
+			var turn = Describe(libVlc, path).Orientation switch
+			{
+				VideoOrientation.RightTop => "vfilter=transform{type=90},",
+				VideoOrientation.BottomRight => "vfilter=transform{type=180},",
+				VideoOrientation.LeftBottom => "vfilter=transform{type=270},",
+				_ => "",
+			};
+			delegate* unmanaged[Cdecl]<nint, nint*, nuint, void> prerender = &Prerender;
+			delegate* unmanaged[Cdecl]<nint, nint, int, int, int, nuint, long, void> postrender = &Postrender;
+			using var media = new Media(libVlc, IoPath.GetFullPath(path));
+			media.AddOption($":sout=#transcode{{{turn}vcodec=RV32,width={width},height={height},acodec=none}}" +
+				$":smem{{video-prerender-callback={(long)prerender},video-postrender-callback={(long)postrender}," +
+				$"video-data={(long)GCHandle.ToIntPtr(handle)},time-sync=false}}");
+			media.AddOption(":no-audio");
+			Run(media, reading, cancellation);
+			cancellation.ThrowIfCancellationRequested();
+			if (reading.Failure != null)
+				throw reading.Failure;
+		}
+		finally
+		{
+			handle.Free();
+			reading.Free();
+		}
+	}
+
 	/// <summary>How long a decode may go without a single picture before it's given up on: a file that opens
 	/// but never produces one must not wedge a worker forever.</summary>
 	private static readonly TimeSpan StallTimeout = TimeSpan.FromSeconds(60);
