@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Lucent.Core;
 using Lucent.Mac.Windows;
 
 namespace Lucent.Mac;

@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using Lucent.Library;
-using Lucent.Mac.Dialogs;
 using Lucent.Mac.Windows;
 using Lucent;
 using Lucent.Playlist;

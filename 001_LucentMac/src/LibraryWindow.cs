@@ -18,7 +18,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lucent.Library;
 using Lucent.Mac.Library;
-using Lucent.Mac.Player;
 using Lucent.Mac.Windows;
 using Lucent.Streaming;
 using Lucent.Settings;

@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.VisualTree;
 using Lucent.ClassicSkins;
 using Lucent.Editor;
-using Lucent.Core;
 using Lucent.Mac.Windows;
 using Lucent.Playlist;
 using SkiaSharp;

@@ -14,9 +14,15 @@ namespace Lucent.Mac;
 /// <summary>"Where should the music in these folders show up in the library?"</summary>
 public partial class SubfolderWindow : Window
 {
+    public SubfolderWindow()
+    {
+        InitializeComponent();
+        Chrome.UseLucentFrame(this);
+    }
+
     /// <summary>
     /// Closing without a button (Escape or the window's own close) yields null, which maps to
-    /// OwnHeadings with Remember false, so a dismissed dialog never stores a choice.
+    /// Separate with Remember false, so a dismissed dialog never stores a choice.
     /// </summary>
     public static async Task<(LibrarySubfolders Mode, bool Remember)> AskAsync(Window owner, IReadOnlyList<string> folders)
     {
@@ -29,11 +35,11 @@ public partial class SubfolderWindow : Window
         var mode = await window.ShowDialog<LibrarySubfolders?>(Windows.SingleWindow.FrameOf(owner));
         return mode is { } chosen
             ? (chosen, window.RememberSwitch.IsChecked == true)
-            : (LibrarySubfolders.OwnHeadings, false);
+            : (LibrarySubfolders.Separate, false);
     }
 
-    private void OnTogether(object? sender, RoutedEventArgs e) => Close(LibrarySubfolders.InOneFolder);
-    private void OnSeparate(object? sender, RoutedEventArgs e) => Close(LibrarySubfolders.OwnHeadings);
+    private void OnTogether(object? sender, RoutedEventArgs e) => Close(LibrarySubfolders.Together);
+    private void OnSeparate(object? sender, RoutedEventArgs e) => Close(LibrarySubfolders.Separate);
     /// <summary>
     /// Escape closes with null, the same result as closing without choosing.
     /// </summary>

@@ -71,17 +71,6 @@ namespace Lucent.Mac
         }
 
         /// <summary>
-        ///     What reading the selection came back with, carried onto the
-        ///     window. <paramref name="PicturesDiffer"/> says whether they
-        ///     disagreed, which decides what an added picture replaces.
-        /// </summary>
-        private sealed record LoadResult(
-            IReadOnlyList<TrackTags> Tracks,
-            IReadOnlyList<(string Path, string Message)> Failed,
-            IReadOnlyList<PictureItem> Pictures,
-            bool PicturesDiffer);
-
-        /// <summary>
         ///     Listens to the whole track and writes down the tempo and the key
         ///     it hears. It fills the boxes rather than saving anything. A
         ///     single track only.

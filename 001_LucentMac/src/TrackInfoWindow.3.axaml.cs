@@ -10,7 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Lucent.Core;
 using System;
 using System.IO;
 using System.Linq;

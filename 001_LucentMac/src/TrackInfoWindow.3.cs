@@ -12,8 +12,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
-using Lucent.Core;
-using Lucent.Services;
 
 namespace Lucent.Mac;
 

@@ -8,8 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using Lucent.Core.Library;
-using Lucent.Core.Play;
 using Velopack;
 
 namespace Lucent.Mac;

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Lucent.Genres;
 using Lucent.Library;
 using Lucent.Mac.Audio;
 using Lucent.Mac.Windows;
