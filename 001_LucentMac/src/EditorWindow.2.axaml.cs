@@ -12,9 +12,7 @@ using Avalonia.Media.TextFormatting;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Lucent.Core;
 using Lucent.Editor;
-using Lucent.Editor.Actions;
 using Lucent.Editor.Plugins;
 using Path = System.IO.Path;
 

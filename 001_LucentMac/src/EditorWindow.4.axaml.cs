@@ -5,14 +5,8 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Lucent.Core;
-using Lucent.Core.Audio;
-using Lucent.Core.Formats;
-using Lucent.Core.Options;
 using Lucent.Editor;
 using Lucent.Editor.Plugins;
-using Lucent.Editor.Appearance;
-using Lucent.Mac.Dialogs;
 
 namespace Lucent.Mac;
 

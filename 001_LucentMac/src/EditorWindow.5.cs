@@ -10,7 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Lucent.Editor;
-using Lucent.Editor.Operations;
 using Lucent.Editor.Stems;
 using Lucent.Editor.Dsp;
 using Lucent.Settings;
@@ -695,19 +694,5 @@ public partial class EditorWindow : Window
     {
         if (WidthValue != null)
             WidthValue.Text = WidthSlider.Value == 0 ? "0% (mono)" : $"{WidthSlider.Value:0}%";
-    }
-
-    private async Task ConvertChannelsAsync(int channels)
-    {
-        if (_session == null || IsBusy)
-            return;
-
-        // Converting to the channel count the file already has is a no-op and asks nothing.
-        if (channels == _session.Audio.ChannelCount ||
-            !await ConfirmWholeFileAsync(channels == 1 ? UndoScope.MakeMono : UndoScope.MakeStereo))
-            return;
-
-        await RunBusyAsync(channels == 1 ? "Mixing down to mono…" : "Making it stereo…",
-            (progress, token) => Task.Run(() => ChannelEditor.ChangeChannels(_session!.Audio, channels), token));
     }
 }

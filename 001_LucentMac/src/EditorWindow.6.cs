@@ -7,13 +7,10 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Lucent.Core;
 using Lucent.Editor;
 using Lucent.Editor.Dsp;
 using Lucent.Editor.Plugins;
-using Lucent.Editor.Templates;
 using Lucent.Export;
-using Lucent.Studio;
 
 namespace Lucent.Mac;
 

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Lucent.Audio;
-using Lucent.Core.Media;
 using Lucent.Editor;
 using SkiaSharp;
 

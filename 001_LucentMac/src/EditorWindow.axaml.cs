@@ -560,36 +560,6 @@ public partial class EditorWindow
         ShowMusic();
     }
 
-    private async Task AnalyzeMusicAsync()
-    {
-        var session = _session;
-        var audio = session?.Audio;
-        // The timer can fire after the sound has changed again. That analysis is skipped, because
-        // a newer restart is pending.
-        if (audio is null || !ReferenceEquals(_musicOf, audio)) return;
-        // Cleared first so CurrentMusic returns null while the analysis runs.
-        _musicFor = null;
-        _musicWork?.Cancel();
-        var work = _musicWork = new CancellationTokenSource();
-        Busy?.Start();
-        try
-        {
-            var result = await Task.Run(() => Analyze.Music(
-                    audio, window: (int)Math.Round(audio.Info.Rate * 0.0464)), work.Token);
-            // A newer run or a closed window cancelled this one. Its result is dropped even if it
-            // finished.
-            if (work.IsCancellationRequested) return;
-            _musicFor = audio;
-            _music = result;
-        }
-        catch (OperationCanceledException) { return; }
-        catch { _music = null; }   // an analysis that fails is a bar missing, nothing more
-        finally { Busy?.Stop(); }
-        // The cancel paths return before this line, so only finished or failed analyses update the
-        // display.
-        UpdateMusic();
-    }
-
     // The analysis, only while it is of the sound on screen.
     private Lucent.Editor.Dsp.MusicAnalysis? CurrentMusic
         => _music is not null && ReferenceEquals(_musicFor, _session?.Audio) ? _music : null;

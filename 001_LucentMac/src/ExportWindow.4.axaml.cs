@@ -14,7 +14,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Lucent.Core;
 using SkiaSharp;
 
 namespace Lucent.Mac;
