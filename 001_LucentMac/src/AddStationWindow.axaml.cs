@@ -34,7 +34,7 @@ public partial class AddStationWindow : Window
   public AddStationWindow()
   {
     InitializeComponent();
-    this.UseLucentFrame();
+    Chrome.UseLucentFrame(this);
     Hint.Text = Explanation;
   }
 

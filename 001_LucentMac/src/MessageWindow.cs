@@ -17,6 +17,12 @@ public partial class MessageWindow : Window
     private MessageResult _result;
     private MessageResult _escape;
 
+    public MessageWindow()
+    {
+        InitializeComponent();
+        KeyDown += OnKeyDown;
+    }
+
     /// <summary>
     /// Shows a modal message with the given buttons. When the owner is missing or hidden, the box
     /// opens centered on screen instead. Closing without a choice returns the escape result.
@@ -98,4 +104,23 @@ public partial class MessageWindow : Window
             Close();
         }
     }
+}
+
+/// <summary>The button sets a message box can offer.</summary>
+public enum MessageButtons
+{
+    Ok,
+    OkCancel,
+    YesNo,
+    YesNoCancel,
+}
+
+/// <summary>The button a message box was answered with; None until one is pressed.</summary>
+public enum MessageResult
+{
+    None,
+    Ok,
+    Cancel,
+    Yes,
+    No,
 }
