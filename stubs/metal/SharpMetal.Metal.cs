@@ -269,7 +269,7 @@ public struct MTLRenderPassColorAttachmentDescriptor
     public MTLClearColor ClearColor { get => default; set { } }
 }
 
-public struct MTLTextureDescriptor
+public struct MTLTextureDescriptor : IDisposable
 {
     public IntPtr NativePtr;
 
@@ -284,6 +284,8 @@ public struct MTLTextureDescriptor
     public ulong Depth { get => 0; set { } }
     public MTLTextureUsage Usage { get => default; set { } }
     public MTLStorageMode StorageMode { get => default; set { } }
+
+    public void Dispose() { }
 }
 
 public struct MTLSamplerDescriptor : IDisposable
