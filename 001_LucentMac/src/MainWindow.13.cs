@@ -18,16 +18,13 @@ using Lucent.Export;
 using Lucent.Layout;
 using Lucent.Library;
 using Lucent.Mac.Audio;
-using Lucent.Mac.Hosting;
 using Lucent.Mac.Library;
-using Lucent.Mac.Metal;
 using Lucent.Mac.Updates;
 using Lucent.Mac.Visualizer;
 using Lucent.Mac.Windows;
 using Lucent.Playlist;
 using Lucent.Recording;
 using Lucent.Settings;
-using Lucent.Updates;
 using Lucent.Radio;
 using Lucent.Visualizer;
 using Lucent.Video;
@@ -78,19 +75,6 @@ public partial class MainWindow : Window
         CheckForUpdates();
     }
 
-    private async void CheckForUpdates()
-    {
-        var result = await VelopackUpdates.CheckAsync();
-        if (result.Outcome == UpdateCheckOutcome.Ready && result.Version != null)
-        {
-            ShowUpdate(result.Version);
-        }
-        else
-        {
-            ShowUpdateStatus(UpdateStatus(result), false);
-        }
-    }
-
     private string UpdateStatus(UpdateCheckResult result) => result.Outcome switch
     {
         UpdateCheckOutcome.Ready => ReadyStatus(result.Version),
@@ -118,22 +102,6 @@ public partial class MainWindow : Window
         UpdateStatusText.IsVisible = status != null;
         RestartToUpdateButton.IsVisible = readyToInstall;
         if (readyToInstall) ShowWhatsNew(); else WhatsNewPanel.IsVisible = false;
-    }
-
-    private async void ShowWhatsNew()
-    {
-        string[]? readyBullets = null;
-        // A failure to fetch the notes is swallowed; the fallback text below is shown instead.
-        try { readyBullets = await Task.Run(UpdateFeed.BulletsForReadyUpdate); }
-        catch { }
-        // The update may have gone away during the await, and then the panel stays as it was.
-        if (AvailableVersion == null) return;
-        WhatsNewTitle.Text = $"What's new in Lucent {AvailableVersion}";
-        WhatsNewBody.Text = readyBullets == null
-            ? "Lucent is installed. Restart when you like to use it."
-            : string.Join(Environment.NewLine + Environment.NewLine, readyBullets.Select(bullet => "• " + bullet));
-        WhatsNewPanel.IsVisible = true;
-        UpdateStatusText.IsVisible = false;
     }
 
     private void OnVideoChanged()

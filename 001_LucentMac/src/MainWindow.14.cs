@@ -8,17 +8,9 @@ using Avalonia.Media.Imaging;
 using Avalonia.Rendering;
 using Avalonia.Threading;
 using Lucent.Audio;
-using Lucent.Audio.Streaming;
-using Lucent.LastFM;
 using Lucent.Library;
-using Lucent.Library.Scanning;
-using Lucent.Library.Smart;
 using Lucent.Mac.Windows;
-using Lucent.Playback;
 using Lucent.Settings;
-using Lucent.UI.Controls;
-using Lucent.UI.Localization;
-using Lucent.UI.Visualization;
 
 namespace Lucent.Mac;
 

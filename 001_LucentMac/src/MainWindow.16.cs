@@ -216,17 +216,4 @@ public partial class MainWindow : Window
         return await SongLinks.FindAsync(StreamingHttp, apple, track, CancellationToken.None);
     }
 
-    /// <summary>Plays dropped files and folders in place of the queue, once any skins among them are taken.</summary>
-    private async void PlayDroppedPaths(IEnumerable<string> paths, Control? over)
-    {
-        // Skins are taken out first; only the rest are loaded as music.
-        var playable = TakeDroppedSkins(paths);
-        if (playable.Count == 0)
-            return;
-
-        var tracks = await LoadPathsAsync(playable, over, "Playing");
-        // Null means the paths were already loading, so the queue is left as it is.
-        if (tracks is not null)
-            ReplaceQueue(tracks, 0);
-    }
 }

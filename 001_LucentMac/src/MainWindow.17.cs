@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Lucent.Mac.Windows;
 using Lucent.Audio;
-using Lucent.Players;
 using Lucent.Radio;
 using Lucent.Streaming;
 using System;
@@ -13,10 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lucent.Layout;
-using Lucent.Display;
-using Lucent.Lyrics;
 using Lucent.Playlist;
-using Lucent.Studio;
 using Lucent.Library;
 using TagLib;
 

@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using Lucent.Core;
-using Lucent.Core.Library;
 using Lucent.Mac.Windows;
 using Lucent.Settings;
 using System.Collections.Generic;

@@ -14,23 +14,14 @@ using Avalonia.Threading;
 using Lucent;
 using Lucent.Audio;
 using Lucent.Diagnostics;
-using Lucent.Geometry;
 using Lucent.Library;
 using Lucent.Mac.Themes;
 using Lucent.Mac.Windows;
 using Lucent.Playlist;
+using Track = Lucent.Playlist.Track;
 using Lucent.Settings;
 using Lucent.Visualizer;
-using Lucent.Visualizer.Bars;
-using Lucent.Visualizer.Blob;
-using Lucent.Visualizer.Blobs;
-using Lucent.Visualizer.Eye;
-using Lucent.Visualizer.Geometric;
 using Lucent.Visualizer.MilkDrop;
-using Lucent.Visualizer.Rings;
-using Lucent.Visualizer.Stripes;
-using Lucent.Visualizer.Ticks;
-using Lucent.Visualizer.Waves;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -540,40 +531,6 @@ public partial class MainWindow : Window
         {
             AddToQueue(tracks);
         }
-    }
-
-    /// <summary>
-    /// Finds the music among the given paths and reads its details. Folders are searched one level
-    /// deep. Nothing playable returns null, and a single skin dragged over says so.
-    /// </summary>
-    private async Task<List<Track>?> LoadPathsAsync(IReadOnlyList<string> paths, Control? over, string done)
-    {
-        // Folders are searched one level deep, as the summary says; an empty result is the only
-        // case that returns null.
-        IReadOnlyList<string>? files = DroppedMusic.FindAudio(paths);
-        if (files.Count == 0)
-        {
-            // The skin hint looks only at the first path and only when a drop target was given, so
-            // picker dialogs never show it.
-            if (over != null && paths.Count > 0 && ClassicSkinFile.IsSkin(paths[0]))
-            {
-                DroppedMusic.Decline(over, "your Videos, not in a skins folder");
-            }
-            return null;
-        }
-        var tracks = new List<Track>();
-        foreach (string file in files)
-        {
-            if (Track.IsStreamedPath(file))
-            {
-                // A streamed path is not a local file, so it can't be read or queued as one.
-                continue;
-            }
-            // Tracks are read one after another, so the queue keeps the order in which the files
-            // were found.
-            tracks.Add(await ReadTrackAsync(file));
-        }
-        return tracks;
     }
 
     /// <summary>Adds tracks to the end and starts playback when the queue was empty.</summary>

@@ -35,11 +35,6 @@ public partial class MainWindow : Window
         OnPlayerResizeFinished();
     }
 
-    private void OnPlayerSizeChanged(object? sender, SizeChangedEventArgs e)
-    {
-        KeepPlayerShape();
-    }
-
     private void OnPlayerLayoutChanged(object? sender, EventArgs e)
     {
         KeepPlayerShape();

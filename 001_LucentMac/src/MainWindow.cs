@@ -81,14 +81,8 @@ public partial class MainWindow : Window
     private ClassicSkin _framedSkin;
     private bool _framesWindowsAsTheyOpen;
     private readonly Dictionary<string, Bitmap> _classicPreviews;
-    private int _computerVolumeTicks;
     private bool _barShowsComputerVolume;
     private RemoteControl _appVolumeHanded;
-    private (double, bool, string)? _computerVolume;
-    private bool _computerVolumeRead;
-    private DateTime _computerVolumeReadAt;
-    private int _computerVolumeSets;
-    private bool _readingComputerVolume;
     private bool _readyToOpenFiles;
     private IReadOnlyList<string> _filesToOpen;
     private const string CouldNotMakeDefault = "Couldn't make Lucent the default. In the Finder, choose a song or video, press ⌘I, pick Lucent under Open with, and click Change All.";

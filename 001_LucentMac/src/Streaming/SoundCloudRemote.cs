@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.Json;
-using Lucent.Streaming.Web;
 
 namespace Lucent.Mac.Streaming;
 

@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using Lucent.Streaming;
-using Lucent.Streaming.Web;
 
 namespace Lucent.Mac.Streaming;
 

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Lucent.Streaming;
-using Lucent.Streaming.Web;
 
 namespace Lucent.Mac.Streaming;
 
