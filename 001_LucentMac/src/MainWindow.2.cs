@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         _updater.InstallAutomatically = _settings.InstallUpdatesAutomatically;
         _updater.RunAsync();
 
-        RestoreQueue();
+        RestoreSavedQueue();
         AddStarterMusic();
         StartOpeningFiles();
         StartStreaming();

@@ -570,9 +570,9 @@ public partial class MainWindow
     {
         _settings.Meter = _settings.Meter switch
         {
-            MeterMode.Playing => MeterMode.Off,
-            MeterMode.Off => MeterMode.All,
-            _ => MeterMode.Playing,
+            MeterMode.Bars => MeterMode.Off,
+            MeterMode.Off => MeterMode.Scope,
+            _ => MeterMode.Bars,
         };
         _meter.Mode = _settings.Meter;
         _settings.Save();

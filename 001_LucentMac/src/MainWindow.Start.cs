@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Lucent.Audio;
+using Lucent.Mac.Audio;
+using Lucent.Mac.Library;
+using Lucent.Mac.Stores;
+using Lucent.Mac.Updates;
+using Lucent.Mac.Visualizer;
+using Lucent.Mac.Windows;
+using Lucent.Playlist;
+using Lucent.Settings;
+
+namespace Lucent.Mac;
+
+/// <summary>
+/// The player window's making: the view, the player and the windows around it, and the
+/// handlers that join them.
+/// </summary>
+public partial class MainWindow
+{
+    private PlayerMeter _meter;
+
+    public MainWindow()
+    {
+        _settings = AppSettings.Load();
+        WindowLocks.Settings = _settings;
+        _random = new Random();
+        _shuffleHistory = new List<PlaylistEntry>();
+        _marqueeClock = Stopwatch.StartNew();
+        _awayWithPlayer = new List<Window>();
+        _loadingPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        _beatMaps = new Dictionary<string, BeatMap>();
+        _beatMapOrder = new Queue<string>();
+        _classicPreviews = new Dictionary<string, Bitmap>();
+        _tileFollowed = new HashSet<Window>();
+        _panes = new Dictionary<Window, Pane>();
+        _takenOut = new HashSet<Window>();
+        _grips = new List<Border>();
+        _listeningWatchdog = new ListeningWatchdog();
+        _display = DisplayInfo.Standard;
+
+        InitializeComponent();
+        _meter = new PlayerMeter();
+        MeterHome.Child = _meter;
+
+        _player = new AudioPlayer();
+        _player.Volume = (float)Math.Clamp(_settings.Volume, 0, 1);
+        _player.TrackEnded += OnPlayerTrackEnded;
+        _player.TrackAdvanced += OnPlayerTrackAdvanced;
+        _player.VideoChanged += OnPlayerVideoChanged;
+        _player.PlaybackFailed += OnPlaybackError;
+        _meter.Capture = _player.Capture;
+        _meter.Mode = _settings.Meter;
+
+        _playlist = new ObservableCollection<PlaylistEntry>();
+        _playlist.CollectionChanged += OnPlaylistChanged;
+
+        // The clock runs four times a second: often enough for the time shown
+        // and the next track lined up, rarely enough to cost nothing.
+        _positionTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _positionTimer.Tick += OnClockTick;
+
+        _visualizer = new VisualizerHost(_player.Capture);
+        _library = new MusicLibrary();
+        _stores = new StoreService(_settings, LinkLibraryFolder);
+        _updater = new AppUpdater();
+
+        _queue = new QueueWindow { Player = this };
+        _queue.PlaylistView.ItemsSource = _playlist;
+        _libraryWindow = new LibraryWindow { Player = this };
+        _libraryWindow.Attach(_library, _settings);
+        _visuals = new VisualizerWindow { Player = this };
+        _visuals.Attach(_visualizer, _settings);
+        _visuals.PlayHereRequested += OnPlayHereRequested;
+
+        _snapper = new WindowSnapper(this);
+
+        VolumeSlider.Value = Math.Clamp(_settings.Volume, 0, 1);
+        VersionText.Text = $"Lucent {AppInfo.Version}";
+
+        AddHandler(DragDrop.DragOverEvent, OnDragOver);
+        AddHandler(DragDrop.DropEvent, OnDrop);
+        AddHandler(PointerWheelChangedEvent, OnPreviewMouseWheel, RoutingStrategies.Tunnel);
+        PropertyChanged += OnPlayerPropertyChanged;
+        SizeChanged += OnPlayerSizeChanged;
+        Opened += OnLoaded;
+        Closing += OnClosing;
+        Closed += OnClosed;
+
+        TrackInfoWindow.TagsSaved += OnTagsSaved;
+        ArtworkWindow.OpenChanged += OnArtworkOpenChanged;
+        AnalyzerWindow.OpenChanged += OnAnalyzerOpenChanged;
+        VideoWindow.OpenChanged += OnVideoOpenChanged;
+        AudioTools.MainPlayerChanged += OnMainPlayerChanged;
+        AudioTools.FilesReplaced += OnTagsSaved;
+
+        BuildMenuBar();
+        SetUpLucentFullScreen();
+        ApplyLook();
+        ApplyVisualizerSettings();
+        ApplyClassicSkin();
+        ApplyPlayerSize();
+        UpdateShuffleRepeatButtons();
+        UpdatePlayPauseButton();
+        ShowNowPlaying(null);
+        _stores.Start();
+        _positionTimer.Start();
+    }
+}
