@@ -3,11 +3,9 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Lucent.Library;
 using Lucent.Mac.Audio;
-using Lucent.Mac.Colors;
 using Lucent.Mac.Updates;
 using Lucent.Playlist;
 using Lucent.Settings;
-using Lucent.Lyrics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,7 +81,7 @@ public partial class MainWindow : Window
         _updater.InstallAutomatically = _settings.InstallUpdatesAutomatically;
         _updater.RunAsync();
 
-        RestoreQueue();
+        RestoreSavedQueue();
         AddStarterMusic();
         StartOpeningFiles();
         StartStreaming();
