@@ -1,6 +1,6 @@
 // Stands in for an internet radio station on 127.0.0.1, serving one MP3 recording two ways: as a
 // Shoutcast/Icecast stream ("ICY 200 OK", its song titles inline every icy-metaint bytes) at
-// /stream, and as HLS at /live.m3u8, pieces of MP3 each with an ID3 tag naming its song.
+// /stream, and as live HLS at /live.m3u8, pieces of MP3 each with an ID3 tag naming its song.
 using System.Text;
 using NAudio.Wave;
 
@@ -13,6 +13,7 @@ public sealed class StationServer : IDisposable
     readonly string[] _titles;
     readonly int _metaInterval;
     readonly List<byte[]> _pieces = [];
+    DateTime? _liveSince;
 
     /// <summary>The recording's pace: 128 kbps.</summary>
     const int BytesPerSecond = 16_000;
@@ -43,9 +44,14 @@ public sealed class StationServer : IDisposable
             await IcyAsync(request, stream, cancel);
         else if (request.Path == "/live.m3u8")
         {
-            var list = new StringBuilder("#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:0\n");
-            for (int i = 0; i < _pieces.Count; i++) list.Append($"#EXTINF:1.0,\npiece{i}.mp3\n");
-            list.Append("#EXT-X-ENDLIST\n");
+            // Live: the newest two pieces, one more every two seconds from the first request on,
+            // and the end said once the last is listed.
+            _liveSince ??= DateTime.UtcNow;
+            int newest = Math.Min(_pieces.Count - 1, (int)((DateTime.UtcNow - _liveSince.Value).TotalSeconds / 2));
+            int first = Math.Max(0, newest - 1);
+            var list = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:{first}\n");
+            for (int i = first; i <= newest; i++) list.Append($"#EXTINF:2.0,\npiece{i}.mp3\n");
+            if (newest == _pieces.Count - 1) list.Append("#EXT-X-ENDLIST\n");
             await LocalHttpServer.AnswerAsync(stream, 200, "application/vnd.apple.mpegurl", list.ToString());
         }
         else if (request.Path.StartsWith("/piece") && int.TryParse(request.Path[6..^4], out int piece) && piece < _pieces.Count)
