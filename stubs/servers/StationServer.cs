@@ -1,6 +1,6 @@
 // Stands in for an internet radio station on 127.0.0.1, serving one MP3 recording two ways: as a
 // Shoutcast/Icecast stream ("ICY 200 OK", its song titles inline every icy-metaint bytes) at
-// /stream, and as live HLS at /live.m3u8, pieces of MP3 each with an ID3 tag naming its song.
+// /stream (also listed by the playlist /listen.pls), and as live HLS at /live.m3u8, pieces of MP3 each with an ID3 tag naming its song.
 using System.Text;
 using NAudio.Wave;
 
@@ -42,6 +42,9 @@ public sealed class StationServer : IDisposable
     {
         if (request.Path == "/stream")
             await IcyAsync(request, stream, cancel);
+        else if (request.Path == "/listen.pls")
+            await LocalHttpServer.AnswerAsync(stream, 200, "audio/x-scpls",
+                $"[playlist]\nNumberOfEntries=1\nFile1={new Uri(Address, "/stream")}\nTitle1=Local Test FM\n");
         else if (request.Path == "/live.m3u8")
         {
             // Live: the newest two pieces, one more every two seconds from the first request on,

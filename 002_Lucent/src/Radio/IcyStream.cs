@@ -140,7 +140,7 @@ internal sealed class IcyStatusStream(Stream inner) : Stream
         {
             _looked = true;
             // The first three bytes say whether the line starts "ICY".
-            var start = new byte[Math.Max(3, 4096)];
+            var start = new byte[4096];
             int got = 0;
             while (got < 3)
             {

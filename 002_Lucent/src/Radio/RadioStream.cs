@@ -617,6 +617,8 @@ public sealed class RadioStream : WaveStream, ILiveStream
                     // itself.
                     if (at > 4) { line = line[(at + 1)..].Trim(); }
                 }
+                // The other entries of a ".pls" (NumberOfEntries=, Title1=, Length1=, Version=) name no stream.
+                else if (System.Text.RegularExpressions.Regex.IsMatch(line, @"^\w+=")) { continue; }
                 if (line.StartsWith('#') || line.StartsWith('[')) { continue; }
                 // Relative lines resolve against the playlist's address; anything not http or
                 // https is skipped.

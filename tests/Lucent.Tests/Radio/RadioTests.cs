@@ -48,6 +48,18 @@ public sealed class RadioTests : IDisposable
     }
 
     [Fact]
+    public Task StationGivenByItsPlaylistIsFollowedToItsStream() => PlaysAsync("/listen.pls", Songs[1]);
+
+    [Fact]
+    public async Task StationThatIsNotThereSaysSo()
+    {
+        using var server = new StationServer(Mp3(), Songs);
+        var problem = await Assert.ThrowsAsync<RadioProblem>(() =>
+            RadioStream.OpenAsync(new Uri(server.Address, "/gone").ToString(), "Lucent test", CancellationToken.None));
+        Assert.Contains("isn't there", problem.Message);
+    }
+
+    [Fact]
     public Task LiveHlsStationPlaysItsPiecesAsTheyComeAndNamesTheirSongs() => PlaysAsync("/live.m3u8", Songs[2]);
 
     /// <summary>Opens the station's stream at the path and plays it as the speaker would until it
