@@ -4,8 +4,15 @@ using Xunit;
 
 namespace Lucent.Tests.Lastfm;
 
-public class ScrobbleTests
+public class ScrobbleTests : IDisposable
 {
+    /// <summary>The test's Last.fm application is taken away again, so nothing else runs with it.</summary>
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_API_KEY", null);
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_SHARED_SECRET", null);
+    }
+
     /// <summary>A song heard past half its length is scrobbled; while Last.fm is down it is kept,
     /// on disk too, and sent once Last.fm is back and the wait after the failure has passed.</summary>
     [Fact]
