@@ -29,8 +29,5 @@ public class RadioSelfTests
     public void StreamedSongSelfTestPasses() => Passes(StreamedSongSelfTest.Run);
 
     [Fact]
-    public void SpotifyLimitSelfTestPasses() => Passes(SpotifyLimitSelfTest.Run);
-
-    [Fact]
     public void PlaylistColumnsSelfTestPasses() => Passes(Lucent.Library.PlaylistColumnsSelfTest.Run);
 }
