@@ -9,9 +9,8 @@ namespace Lucent.Stubs.Servers;
 /// <summary>One purchase: its formats, each with the bytes it downloads as.</summary>
 public sealed record BandcampItem(long Id, string Artist, string Title, bool Album, bool Preorder, Dictionary<string, byte[]> Downloads);
 
-public sealed class BandcampServer : IDisposable
+public sealed class BandcampServer : LocalStandIn
 {
-    readonly LocalHttpServer _server;
     readonly List<BandcampItem> _items;
     readonly string _cookie;
 
@@ -20,15 +19,12 @@ public sealed class BandcampServer : IDisposable
     {
         _cookie = cookie;
         _items = items.ToList();
-        _server = new LocalHttpServer(AnswerAsync);
     }
-
-    public Uri Address => _server.Address;
 
     /// <summary>How many purchases a collection page holds.</summary>
     public int PageSize { get; set; } = 2;
 
-    Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         if (!request.Headers.TryGetValue("Cookie", out var cookies) || !cookies.Contains(_cookie))
             return LocalHttpServer.AnswerAsync(stream, 401, "application/json", "{\"error\":true}");
@@ -74,6 +70,4 @@ public sealed class BandcampServer : IDisposable
 
     static Task Json(Stream stream, object answer) =>
         LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
-
-    public void Dispose() => _server.Dispose();
 }

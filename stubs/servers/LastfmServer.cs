@@ -7,18 +7,14 @@ using System.Text.Json;
 
 namespace Lucent.Stubs.Servers;
 
-public sealed class LastfmServer : IDisposable
+public sealed class LastfmServer : LocalStandIn
 {
-    readonly LocalHttpServer _server;
     readonly string _secret;
 
     public LastfmServer(string secret)
     {
         _secret = secret;
-        _server = new LocalHttpServer(AnswerAsync);
     }
-
-    public Uri Address => _server.Address;
 
     /// <summary>While true, every call is answered as Last.fm answers when it is down.</summary>
     public bool Down { get; set; }
@@ -29,7 +25,7 @@ public sealed class LastfmServer : IDisposable
     /// <summary>The songs told as now playing, as "artist – track".</summary>
     public List<string> NowPlaying { get; } = [];
 
-    Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         var text = request.Method == "POST" ? Encoding.UTF8.GetString(request.Body) : request.Query;
         var fields = text.Split('&', StringSplitOptions.RemoveEmptyEntries)
@@ -65,6 +61,4 @@ public sealed class LastfmServer : IDisposable
 
     static Task Error(Stream stream, int status, int code, string message) =>
         LocalHttpServer.AnswerAsync(stream, status, "application/json", JsonSerializer.Serialize(new { error = code, message }));
-
-    public void Dispose() => _server.Dispose();
 }

@@ -5,21 +5,15 @@ using System.Text.Json;
 
 namespace Lucent.Stubs.Servers;
 
-public sealed class LiveShowsServer : IDisposable
+public sealed class LiveShowsServer : LocalStandIn
 {
-    readonly LocalHttpServer _server;
-
-    public LiveShowsServer() => _server = new LocalHttpServer(AnswerAsync);
-
-    public Uri Address => _server.Address;
-
     /// <summary>NTS's shows by channel ("1", "2"): now first, then the ones after, with when each starts.</summary>
     public Dictionary<string, (string Title, DateTimeOffset Start)[]> Nts { get; } = [];
 
     /// <summary>What each Radio Paradise mix plays, by channel number.</summary>
     public Dictionary<int, (string Artist, string Title)> Paradise { get; } = [];
 
-    Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         object? answer = null;
         if (request.Path == "/api/v2/live")
@@ -38,6 +32,4 @@ public sealed class LiveShowsServer : IDisposable
             ? LocalHttpServer.AnswerAsync(stream, 404, "text/plain", "not here")
             : LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
     }
-
-    public void Dispose() => _server.Dispose();
 }

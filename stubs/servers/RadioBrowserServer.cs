@@ -9,23 +9,19 @@ namespace Lucent.Stubs.Servers;
 public sealed record DirectoryEntry(string Uuid, string Name, string Url, string Tags, string Country,
     string CountryCode, string Codec, int Bitrate, int Votes, int Clicks);
 
-public sealed class RadioBrowserServer : IDisposable
+public sealed class RadioBrowserServer : LocalStandIn
 {
-    readonly LocalHttpServer _server;
     readonly List<DirectoryEntry> _stations;
 
     public RadioBrowserServer(IEnumerable<DirectoryEntry> stations)
     {
         _stations = stations.ToList();
-        _server = new LocalHttpServer(AnswerAsync);
     }
-
-    public Uri Address => _server.Address;
 
     /// <summary>The ids whose plays were counted, in order.</summary>
     public List<string> Counted { get; } = [];
 
-    Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         object? answer = request.Path switch
         {
@@ -79,6 +75,4 @@ public sealed class RadioBrowserServer : IDisposable
             votes = station.Votes, clickcount = station.Clicks, clicktrend = 0,
         }).ToList();
     }
-
-    public void Dispose() => _server.Dispose();
 }

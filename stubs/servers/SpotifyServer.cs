@@ -5,18 +5,14 @@ using System.Text.Json;
 
 namespace Lucent.Stubs.Servers;
 
-public sealed class SpotifyServer : IDisposable
+public sealed class SpotifyServer : LocalStandIn
 {
-    readonly LocalHttpServer _server;
     readonly string _refreshToken;
 
     public SpotifyServer(string refreshToken)
     {
         _refreshToken = refreshToken;
-        _server = new LocalHttpServer(AnswerAsync);
     }
-
-    public Uri Address => _server.Address;
 
     /// <summary>The commands the player was given, as "METHOD path".</summary>
     public List<string> Commands { get; } = [];
@@ -29,7 +25,7 @@ public sealed class SpotifyServer : IDisposable
             images = new[] { new { url = "https://i.scdn.co/image/large" }, new { url = "https://i.scdn.co/image/small" } } },
     };
 
-    Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         if (request.Path == "/api/token")
             return request.Field("refresh_token") == _refreshToken
@@ -72,6 +68,4 @@ public sealed class SpotifyServer : IDisposable
 
     static Task Json(Stream stream, object answer) =>
         LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
-
-    public void Dispose() => _server.Dispose();
 }

@@ -6,9 +6,8 @@ using NAudio.Wave;
 
 namespace Lucent.Stubs.Servers;
 
-public sealed class StationServer : IDisposable
+public sealed class StationServer : LocalStandIn
 {
-    readonly LocalHttpServer _server;
     readonly byte[] _mp3;
     readonly string[] _titles;
     readonly int _metaInterval;
@@ -33,12 +32,9 @@ public sealed class StationServer : IDisposable
         for (int i = 0; i < titles.Length; i++)
             _pieces.Add([.. Id3(titles[i]), .. frames.Skip(i * each).Take(each).SelectMany(frame => frame)]);
 
-        _server = new LocalHttpServer(AnswerAsync);
     }
 
-    public Uri Address => _server.Address;
-
-    async Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
+    protected override async Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         if (request.Path == "/stream")
             await IcyAsync(request, stream, cancel);
@@ -115,6 +111,4 @@ public sealed class StationServer : IDisposable
 
         static byte[] SyncSafe(int size) => [(byte)(size >> 21 & 0x7F), (byte)(size >> 14 & 0x7F), (byte)(size >> 7 & 0x7F), (byte)(size & 0x7F)];
     }
-
-    public void Dispose() => _server.Dispose();
 }
