@@ -129,10 +129,10 @@ public static class FileConverter
             {
                 var (buffer, notes) = Process(job.Source, steps,
                     fraction => progress(fraction * 0.600), cancellation);
-                // The processed buffer may have changed rate, so its rate is taken as the target.
+                // The steps have changed the audio, so its old ReplayGain tags aren't carried over.
                 // The resample note, if any, joins the step notes.
                 string? resampleNote = ExportPipeline.Write(new AudioBufferSampleProvider(buffer), buffer.Frames,
-                    job.Destination, job.Source, rateIsTarget: true,
+                    job.Destination, job.Source, audioChanged: true,
                     options, job.ReplaceExisting,
                     fraction => progress(0.600 + fraction * 0.400), cancellation);
                 if (resampleNote is not null) notes.Add(resampleNote);
@@ -148,7 +148,7 @@ public static class FileConverter
                 ? reader.Length / reader.WaveFormat.BlockAlign : 0;
 
             string? note = ExportPipeline.Write(reader.ToSampleProvider(), frames,
-                job.Destination, job.Source, rateIsTarget: false,
+                job.Destination, job.Source, audioChanged: false,
                 options, job.ReplaceExisting, progress, cancellation);
             return new ConvertResult(job, null, note);
         }
@@ -175,7 +175,7 @@ public static class FileConverter
     {
         // The load is reported as the first slice of the job's progress, and the
         // chain fills the rest.
-        var (buffer, _) = AudioFileLoader.Load(path, new Reporter(f => progress?.Invoke(f * 0.3)), cancellation);
+        var (buffer, _, _) = AudioFileLoader.Load(path, new Reporter(f => progress?.Invoke(f * 0.3)), cancellation);
 
         var notes = new List<string>();
         for (int i = 0; i < steps.Count; i++)

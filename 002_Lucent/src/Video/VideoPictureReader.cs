@@ -46,7 +46,7 @@ public static class VideoPictureReader
 			using var media = new Media(libVlc, IoPath.GetFullPath(path));
 			media.AddOption($":sout=#transcode{{{turn}vcodec=RV32,width={width},height={height},acodec=none}}" +
 				$":smem{{video-prerender-callback={(long)prerender},video-postrender-callback={(long)postrender}," +
-				$"video-data={(long)GCHandle.ToIntPtr(handle)},time-sync=false}}");
+				$"video-data={(long)GCHandle.ToIntPtr(handle)},no-time-sync}}");
 			media.AddOption(":no-audio");
 			Run(media, reading, cancellation);
 			cancellation.ThrowIfCancellationRequested();

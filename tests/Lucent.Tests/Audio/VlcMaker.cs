@@ -25,6 +25,12 @@ internal static class VlcMaker
         var libVlc = VideoEngine.Get();
         using var media = new Media(libVlc, wav, FromType.FromPath);
         media.AddOption($":sout=#transcode{{acodec={codec},ab={kilobits}}}:std{{access=file,mux={mux},dst='{target}'}}");
+        return Run(media, target);
+    }
+
+    /// <summary>Plays `media`, whose options send it to `target`, to its end.</summary>
+    public static string Run(Media media, string target)
+    {
         media.AddOption(":sout-keep");
         using var player = new MediaPlayer(media);
         using var ended = new ManualResetEventSlim();
