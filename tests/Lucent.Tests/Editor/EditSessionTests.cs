@@ -1,5 +1,6 @@
 using Lucent.Editor;
 using Lucent.Editor.Effects;
+using Lucent.Tests.Audio;
 using Xunit;
 
 namespace Lucent.Tests.Editor;
@@ -35,6 +36,21 @@ public class EditSessionTests
         Assert.Equal(950, session.Audio.Frames);
         Assert.Equal(["Opened", "Cut", "Paste"], session.History.Select(h => h.Description));
         Assert.Equal([false, false, true], session.History.Select(h => h.IsUndone));
+    }
+
+    [Fact]
+    public void AFileIsOpenedIntoASessionAtItsOwnRate()
+    {
+        var folder = Directory.CreateTempSubdirectory("lucent-open-").FullName;
+        var path = VlcMaker.Wav(folder, 1, 48_000);
+
+        var (audio, source, downmixed) = AudioFileLoader.Load(path, null, CancellationToken.None);
+        Directory.Delete(folder, true);
+
+        Assert.Equal((48_000, 2, 16, false), (source.SampleRate, source.Channels, source.BitsPerSample, downmixed));
+        var session = new EditSession(audio);
+        Assert.Equal(48_000, session.Audio.Frames);
+        Assert.Equal(Tone.Sample(1000, 1, 48_000, 441, 0.5f), session.Audio.Channels[1][1000], 3);
     }
 
     [Fact]
