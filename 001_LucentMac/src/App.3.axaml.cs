@@ -130,14 +130,14 @@ public sealed partial class App : Avalonia.Application
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-        presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+        presenter.Bind(ContentPresenter.ContentProperty, (IBinding)new TemplateBinding(ContentControl.ContentProperty));
+        presenter.Bind(ContentPresenter.ContentTemplateProperty, (IBinding)new TemplateBinding(ContentControl.ContentTemplateProperty));
 
         var chrome = new Border { Name = "Chrome", Child = presenter };
         // Bound as a dynamic resource so the corner follows the theme's "ControlCorner" value when
         // resources change, not just the value at creation.
         chrome.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("ControlCorner"));
-        chrome.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+        chrome.Bind(Border.BackgroundProperty, (IBinding)new TemplateBinding(TemplatedControl.BackgroundProperty));
 
         // The names are registered by hand because a code-built template has no markup to register
         // them, and the hover style finds the border by the name "Chrome".

@@ -33,7 +33,7 @@ public sealed partial class App : Avalonia.Application
       chrome.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("ControlCorner"));
       // Chrome follows the button's own Background, so a background set on the button tints over
       // the face brush.
-      chrome.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+      chrome.Bind(Border.BackgroundProperty, (IBinding)new TemplateBinding(TemplatedControl.BackgroundProperty));
 
       var lightEdge = new Border { Name = "LightEdge" };
       grid.Children.Add(lightEdge);
@@ -56,7 +56,7 @@ public sealed partial class App : Avalonia.Application
       var presenter = new ContentPresenter { Name = "PART_ContentPresenter" };
       grid.Children.Add(presenter);
       nameScope.Register("PART_ContentPresenter", presenter);
-      presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+      presenter.Bind(ContentPresenter.ContentProperty, (IBinding)new TemplateBinding(ContentControl.ContentProperty));
       presenter.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
       presenter.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
 

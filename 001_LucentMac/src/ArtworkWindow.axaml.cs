@@ -470,7 +470,7 @@ public partial class ArtworkWindow : Window
                 // The art area's rectangle in screen coordinates, used to find how much of it lies
                 // inside the work area.
                 var artRect = new Rect(this.Left() + origin.X, this.Top() + origin.Y, bounds.Width, bounds.Height);
-                var visible = artRect.Intersect(this.WorkArea());
+                var visible = artRect.Intersect(Placement.WorkArea(this));
                 // Margins are applied only when at least half of MinWidth is visible in each
                 // direction. Example: with MinWidth 200, at least 100×100 must be showing.
                 // Otherwise the margin resets to zero.

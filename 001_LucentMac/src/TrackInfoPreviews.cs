@@ -113,7 +113,7 @@ internal static class TrackInfoPreviews
 	private static void MakeTrack(string path, double pitch, Action<TagLib.File> tag)
 	{
 		using (FileStream fs = File.Create(path))
-		using (FlacEncoder encoder = new(fs, 44100, 2, 16, FlacCompression.Default))
+		using (FlacEncoder encoder = new(fs, 44100, 2, 16, FlacCompression.Normal))
 		{
 			// Six seconds at 44100 Hz: 264600 frames, interleaved as 529200 ints for two channels.
 			const int frames = 44100 * 6;

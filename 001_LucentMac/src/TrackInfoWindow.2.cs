@@ -94,7 +94,7 @@ namespace Lucent.Mac
             {
                 var analysis = await Task.Run(() =>
                 {
-                    var (samples, _) = AudioFileLoader.Load(path, null, detecting.Token);
+                    var (samples, _, _) = AudioFileLoader.Load(path, null, detecting.Token);
                     return MusicAnalysis.Analyze(samples, detecting.Token);
                 }, detecting.Token);
 

@@ -158,14 +158,14 @@ public partial class TrackInfoWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
 
-        Resources.Add("WarningBrush", BuildWarningBrush());
-        Resources.Add("FieldLabel", BuildFieldLabelTheme());
-        Resources.Add("FieldBox", BuildFieldBoxTheme());
-        Resources.Add("LongFieldBox", BuildLongFieldBoxTheme());
-        Resources.Add("AccentButton", BuildAccentButtonTheme());
-        Resources.Add("ArtworkButton", BuildArtworkButtonTheme());
-        Resources.Add("PictureThumb", BuildPictureThumbTheme());
-        Resources.Add("LinkButton", BuildLinkButtonTheme());
+        Resources.Add("WarningBrush", CreateWarningBrush());
+        Resources.Add("FieldLabel", CreateFieldLabelTheme());
+        Resources.Add("FieldBox", CreateFieldTextBoxTheme());
+        Resources.Add("LongFieldBox", CreateMultilineFieldTheme());
+        Resources.Add("AccentButton", CreateAccentPillTheme());
+        Resources.Add("ArtworkButton", CreateSpacedPillTheme());
+        Resources.Add("PictureThumb", CreateRingItemTheme());
+        Resources.Add("LinkButton", CreateTextButtonTheme());
 
         Styles.Add(new Style(x => x.OfType<ListBox>().Name("PictureList").Descendant().OfType<ListBoxItem>())
         {
@@ -322,9 +322,9 @@ public partial class TrackInfoWindow : Window
             ItemContainerTheme = Static<ControlTheme>("PictureThumb"),
         }, "PictureList");
         PictureList.SelectionChanged += OnPictureSelected;
-        PictureList.Template = BuildPictureListTemplate();
-        PictureList.ItemsPanel = BuildPictureListPanel();
-        PictureList.ItemTemplate = BuildPictureItemTemplate();
+        PictureList.Template = ItemsListTemplate;
+        PictureList.ItemsPanel = WrapItemsPanel;
+        PictureList.ItemTemplate = ThumbnailTemplate;
 
         RemoveImageButton = Named(ArtworkAction("Remove", OnRemoveImage, "Take this picture out of the file"), "RemoveImageButton");
         SaveImageButton = Named(ArtworkAction("Save as…", OnSaveImage, "Save this picture as an image file"), "SaveImageButton");
@@ -604,7 +604,7 @@ public partial class TrackInfoWindow : Window
         }, "ProblemTitle"), TextBlock.ForegroundProperty, "WarningBrush");
 
         ProblemList = Named(new ItemsControl(), "ProblemList");
-        ProblemList.ItemTemplate = BuildProblemItemTemplate();
+        ProblemList.ItemTemplate = TextTemplate;
 
         ProblemPanel = Named(new Border
         {

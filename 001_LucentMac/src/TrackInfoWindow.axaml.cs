@@ -245,7 +245,7 @@ public partial class TrackInfoWindow : Window
             : $"{paths.Count} tracks";
 
         HideProblems();
-        ShowStatus("Reading…", busy: false);
+        ShowStatus("Reading…", warning: false);
 
         return version;
     }
@@ -284,7 +284,7 @@ public partial class TrackInfoWindow : Window
             DetailsGrid.Children.Clear();
             DetailsGrid.RowDefinitions.Clear();
 
-            ShowStatus(string.Empty, busy: false);
+            ShowStatus(string.Empty, warning: false);
 
             return;
         }
@@ -309,7 +309,7 @@ public partial class TrackInfoWindow : Window
 
         ShowStatus(
             _tracks.Count > 1 ? "Anything you type here is saved into every one of these tracks." : string.Empty,
-            busy: false);
+            warning: false);
 
         (_tracks.Count == 1 ? TitleBox : ArtistBox).Focus();
     }

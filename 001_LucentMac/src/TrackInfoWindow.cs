@@ -165,19 +165,19 @@ public partial class TrackInfoWindow : Window
         string? path = file.TryGetLocalPath();
         if (path != null)
         {
-            await UseImageAsync(() => File.ReadAllBytes(path));
+            await AddPictureAsync(() => File.ReadAllBytes(path));
             return;
         }
 
         try
         {
-            // The whole picture is copied into memory first, so UseImageAsync gets the same bytes
+            // The whole picture is copied into memory first, so AddPictureAsync gets the same bytes
             // from its delegate however often it calls it.
             await using Stream source = await file.OpenReadAsync();
             using var copy = new MemoryStream();
             await source.CopyToAsync(copy);
             byte[] bytes = copy.ToArray();
-            await UseImageAsync(() => bytes);
+            await AddPictureAsync(() => bytes);
         }
         catch (Exception)
         {
@@ -214,15 +214,15 @@ public partial class TrackInfoWindow : Window
             if (file != null)
             {
                 // The picture is used without waiting, so the caller learns at once that something
-                // was taken; reading errors are handled inside UseImageAsync.
-                _ = UseImageAsync(() => File.ReadAllBytes(file));
+                // was taken; reading errors are handled inside AddPictureAsync.
+                _ = AddPictureAsync(() => File.ReadAllBytes(file));
                 return true;
             }
 
             byte[]? png = await clipboard.TryGetValueAsync(PngClipboardFormat);
             if (png is { Length: > 0 })
             {
-                _ = UseImageAsync(() => png);
+                _ = AddPictureAsync(() => png);
                 return true;
             }
 
@@ -231,7 +231,7 @@ public partial class TrackInfoWindow : Window
             {
                 // A bitmap has no file format of its own, so it is stored as a JPEG at quality 92.
                 byte[] jpeg = CoverArt.EncodeJpeg(bitmap, 92);
-                _ = UseImageAsync(() => jpeg);
+                _ = AddPictureAsync(() => jpeg);
                 return true;
             }
         }
@@ -262,7 +262,7 @@ public partial class TrackInfoWindow : Window
             return;
 
         e.Handled = true;
-        await UseImageAsync(() => File.ReadAllBytes(file));
+        await AddPictureAsync(() => File.ReadAllBytes(file));
     }
 
     /// <summary>
@@ -465,8 +465,8 @@ public partial class TrackInfoWindow : Window
                 string example = field switch
                 {
                     TagField.Year => "like 1997",
-                    TagField.BeatsPerMinute => "like 120",
-                    TagField.TrackTotal => "like 12",
+                    TagField.Bpm => "like 120",
+                    TagField.TrackCount => "like 12",
                     _ => "like 3"
                 };
                 Problem(field, $"{label} should be a whole number, {example}.");
@@ -478,8 +478,8 @@ public partial class TrackInfoWindow : Window
                 Problem(field, "Year should have four digits, like 1997.");
         }
 
-        CheckOrder(TagField.TrackNumber, TagField.TrackTotal, "The track number is bigger than the number of tracks.");
-        CheckOrder(TagField.DiscNumber, TagField.DiscTotal, "The disc number is bigger than the number of discs.");
+        CheckOrder(TagField.Track, TagField.TrackCount, "The track number is bigger than the number of tracks.");
+        CheckOrder(TagField.Disc, TagField.DiscCount, "The disc number is bigger than the number of discs.");
 
         return problems;
     }
