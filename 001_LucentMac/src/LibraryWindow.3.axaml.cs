@@ -35,9 +35,9 @@ public partial class LibraryWindow : ToolWindow
         row.Children.Add(accent);
 
         var thumb = new TrackThumb { Margin = new Thickness(2, 0, 0, 0) };
-        thumb.Bind(TrackThumb.PathProperty, new Binding("ArtPath"));
-        thumb.Bind(TrackThumb.UrlProperty, new Binding("ArtUrl"));
-        thumb.Bind(Visual.IsVisibleProperty, new Binding("HasArt"));
+        thumb.Bind(TrackThumb.PathProperty, new Binding("Path"));
+        thumb.Bind(TrackThumb.UrlProperty, new Binding("CoverUrl"));
+        thumb.Bind(Visual.IsVisibleProperty, new Binding("ShowsCover"));
         // No column is set, so the thumbnail sits in column 0 over the accent bar; its 2px left
         // margin keeps it clear of the bar.
         row.Children.Add(thumb);
@@ -64,7 +64,7 @@ public partial class LibraryWindow : ToolWindow
             Margin = new Thickness(0, 2, 0, 0),
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Details"));
         subtitle.Bind(TextBlock.ForegroundProperty, subtitle.GetResourceObservable("MutedTextBrush"));
         text.Children.Add(subtitle);
         row.Children.Add(text);
@@ -86,9 +86,9 @@ public partial class LibraryWindow : ToolWindow
 
         var timeBox = new Border { Margin = new Thickness(0, -9, 0, -9) };
         Grid.SetColumn(timeBox, 3);
-        // The "divided" class is toggled by ShowsDivider; the hairline brush is set here, while
+        // The "divided" class is toggled by HasCells; the hairline brush is set here, while
         // the border thickness comes from that class.
-        timeBox.BindClass("divided", new Binding("ShowsDivider"), null);
+        timeBox.BindClass("divided", new Binding("HasCells"), null);
         timeBox.Bind(Border.BorderBrushProperty, timeBox.GetResourceObservable("HairlineBrush"));
 
         var time = new TextBlock

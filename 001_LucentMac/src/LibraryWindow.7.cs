@@ -119,7 +119,6 @@ namespace Lucent.Mac
             _settings.Save();
         }
         private void OnImportToLibrary(object? sender, RoutedEventArgs e) => Player?.ShowImport();
-        private void OnFindDuplicates(object? sender, RoutedEventArgs e) => FindDuplicates();
         private void OnRemoveFolder(object? sender, RoutedEventArgs e) => RemoveAllLibraryFolders();
         private void OnChooseFolderHint(object? sender, RoutedEventArgs e) => LinkLibraryFolder();
         private void OnOpenMusicStore(object? sender, RoutedEventArgs e) => Player?.ShowStores();

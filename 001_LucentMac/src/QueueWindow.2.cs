@@ -140,17 +140,18 @@ public partial class QueueWindow : ToolWindow
                 break;
             default:
                 // Anything not handled above is mapped to the main player's command, and unmapped
-                // values become None.
-                Player?.RunClassicCommand(command switch
+                // values are dropped.
+                if (command switch
                 {
                     ClassicPlaylistCommand.Previous => ClassicCommand.Previous,
                     ClassicPlaylistCommand.Play => ClassicCommand.Play,
                     ClassicPlaylistCommand.Pause => ClassicCommand.Pause,
                     ClassicPlaylistCommand.Stop => ClassicCommand.Stop,
                     ClassicPlaylistCommand.Next => ClassicCommand.Next,
-                    ClassicPlaylistCommand.Eject => ClassicCommand.Eject,
-                    _ => ClassicCommand.None
-                });
+                    ClassicPlaylistCommand.Eject => ClassicCommand.Open,
+                    _ => (ClassicCommand?)null
+                } is { } mapped)
+                    Player?.RunClassicCommand(mapped);
                 break;
         }
     }

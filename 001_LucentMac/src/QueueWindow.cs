@@ -45,6 +45,7 @@ public partial class QueueWindow : ToolWindow
     // --- The Winamp 2.x playlist window, on the same panel -------------------
 
     private ClassicPlaylistFrame? _frame;
+    private ClassicSurfaceView? _classicView;
     private bool _classicOn;
     private Grid? _classicRoot;
     private Grid? _classicLists;
@@ -225,7 +226,7 @@ public partial class QueueWindow : ToolWindow
     {
         var (header, enabled) = VideoEdit.EditorMenuItem(path);
         OpenInEditorItem.Header = header;
-        OpenInEditorItem.IsEnabled = enabled && !Track.IsStreamedPath(path);
+        OpenInEditorItem.IsEnabled = enabled && !Lucent.Playlist.Track.IsStreamedPath(path);
     }
 
     private void OnOpenInEditor(object? sender, RoutedEventArgs e)
