@@ -398,7 +398,7 @@ public partial class MainWindow
             StopControllingRemote(false);
         SpotifyAccount.Clear();
         SpotifyAccountChanged();
-        ControlRemote(RemoteApp.Spotify, true);
+        ConnectRemote(RemoteApp.Spotify, true);
         UpdateSourcesPanel();
     }
 
@@ -480,19 +480,19 @@ public partial class MainWindow
             return;
         }
         if (track is not null && ShowsAddToPlaylist)
-            FillAddToPlaylistMenu(NowPlayingAddItem, track, ShowSongNotice);
+            FillAddToPlaylistMenu(NowPlayingAddItem, track, AlertChange);
     }
 
     private void OnNowPlayingCopyLink(object? sender, RoutedEventArgs e)
     {
         if (_menuTrack is not null)
-            CopySongLink(_menuTrack, false, ShowSongNotice);
+            CopySongLink(_menuTrack, false, AlertChange);
     }
 
     private void OnNowPlayingCopySongAndLink(object? sender, RoutedEventArgs e)
     {
         if (_menuTrack is not null)
-            CopySongLink(_menuTrack, true, ShowSongNotice);
+            CopySongLink(_menuTrack, true, AlertChange);
     }
 
     /// <summary>Whether the tiles are drawn into the player's own window rather than into separate ones.</summary>
@@ -577,7 +577,7 @@ public partial class MainWindow
         screenRoot.Width = PlayerPaneWidth;
         _paneArea.Children.Add(screenRoot);
         Content = _singleFrame;
-        _paneArea.SizeChanged += OnPanelAreaSized;
+        _paneArea.SizeChanged += OnPaneAreaSizeChanged;
         // the panels sit in this window now, so there is nothing for the link button and its locks to link
         LinkToggle.IsVisible = false;
         foreach (LockButton bolt in TitleButtons.Children.OfType<LockButton>())

@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         if (_remote is not { Player: SpotifyRemote } spotify)
         {
             _playWhenConnected = (Lucent.Streaming.RemoteApp.Spotify, play);
-            ControlRemote(Lucent.Streaming.RemoteApp.Spotify, true, streamed);
+            ConnectRemote(Lucent.Streaming.RemoteApp.Spotify, true, streamed);
             return;
         }
 

@@ -39,7 +39,7 @@ public partial class MainWindow : AvaloniaWindow
     private void StartStreaming()
     {
         // Startup passes signIn false, while clicks pass true.
-        if (_settings.RemoteApp != RemoteApp.None) ControlRemote(_settings.RemoteApp, signIn: false);
+        if (_settings.RemoteApp != RemoteApp.None) ConnectRemote(_settings.RemoteApp, signIn: false);
         UpdateListening();
         ShowVolume();
     }
@@ -50,7 +50,7 @@ public partial class MainWindow : AvaloniaWindow
         if (_settings.RemoteApp == app)
             StopControllingRemote(pause: false);
         else
-            ControlRemote(app, signIn: true);
+            ConnectRemote(app, signIn: true);
     }
 
     /// <summary>Hands control back to Lucent, pausing the web player there first (when <paramref name="pause"/>).</summary>
@@ -242,7 +242,7 @@ public partial class MainWindow : AvaloniaWindow
         {
             // The press is remembered and made once the player has connected.
             _playWhenConnected = (app, play);
-            ControlRemote(app, signIn: true);
+            ConnectRemote(app, signIn: true);
         }
     }
 

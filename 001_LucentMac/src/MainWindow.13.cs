@@ -410,6 +410,6 @@ public partial class MainWindow : Window
         if (OpenEqualizerWindow is null) OpenEqualizer();
         ShowTool(_visuals);
         // Restoring runs at background priority, after the layout changes above have been handled.
-        Dispatcher.UIThread.Post(RestoreWindows, DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(RestoreAllWindows, DispatcherPriority.Background);
     }
 }

@@ -31,6 +31,9 @@ public partial class MainWindow
 
 		public Window? Window { get; }
 		public Border Box { get; }
+		public Control Content { get; }
+		/// <summary>The window's own title bar controls hidden while it is a pane, shown again when it goes back.</summary>
+		public List<Control> Hidden { get; }
 		public List<IStyle> Styles { get; }
 		public SizeToContent Sizing { get; }
 		/// <summary>

@@ -262,7 +262,7 @@ public partial class MainWindow : Window
             updating = true;
             slider.Value = Math.Min(_player.Position.TotalSeconds, total.TotalSeconds);
             updating = false;
-            time.Text = FormatTime(_player.Position) + " / " + FormatTime(total);
+            time.Text = TimeFormat.Format(_player.Position) + " / " + TimeFormat.Format(total);
         }
         Sync();
         var follow = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
         {
             Sync();
             VolumeSlider.Value = e.NewValue;
-            Notification.Quiet("Loudness " + FormatLoudness(e.NewValue));
+            Toast.Show(this, "Loudness " + FormatLoudness(e.NewValue));
         };
         slider.AddHandler(PointerWheelChangedEvent, (_, e) =>
         {

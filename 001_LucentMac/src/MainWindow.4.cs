@@ -392,7 +392,7 @@ public partial class MainWindow : Window
         {
             var swatch = new RadioButton
             {
-                Theme = (ControlTheme?)FindResource("ThemeSwatch"),
+                Theme = (ControlTheme?)this.FindResource("ThemeSwatch"),
                 GroupName = "Skin",
                 Tag = skin.Name,
                 Content = SkinManager.CreatePreview(skin, theme),
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
         {
             var swatch = new RadioButton
             {
-                Theme = (ControlTheme?)FindResource("ThemeSwatch"),
+                Theme = (ControlTheme?)this.FindResource("ThemeSwatch"),
                 GroupName = "Theme",
                 Tag = theme.Name,
                 Content = ThemeManager.CreatePreview(theme),

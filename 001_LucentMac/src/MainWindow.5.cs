@@ -251,7 +251,7 @@ public partial class MainWindow
                 StopStation();
                 return;
             }
-            PlayStation(station, _radioList);
+            BeginTuning(station, _radioList);
             return;
         }
         if (!_player.HasTrack)

@@ -638,7 +638,7 @@ public partial class MainWindow
 			// the way any other radio button is.
 			var pick = new RadioButton
 			{
-				Theme = (Avalonia.Styling.ControlTheme?)FindResource("ThemeSwatch"),
+				Theme = (Avalonia.Styling.ControlTheme?)this.FindResource("ThemeSwatch"),
 				GroupName = "ClassicSkin",
 				Tag = name,
 				Content = swatch,

@@ -15,7 +15,7 @@ public partial class MainWindow
 {
     void SetUpLucentFullScreen()
     {
-        LucentFullScreen.IsOn = () => _lucentFullScreen;
+        LucentFullScreen.IsOn = () => _settings.LucentFullScreen;
         LucentFullScreen.Toggle = ToggleLucentFullScreen;
         LucentFullScreen.Tidy = TidyLayout;
         LucentFullScreen.Reset = ResetLayout;
@@ -24,7 +24,7 @@ public partial class MainWindow
         LucentFullScreen.PlayerEnlarged = () => _settings.PlayerHeight >= 400 && Height > 500 && WindowState == WindowState.Normal;
         LucentFullScreen.NormalPlayerSize = NormalPlayerSize;
         // Lucent's full screen covers only this window, the library and the playlist window.
-        LucentFullScreen.Covers = window => ReferenceEquals(window, this) || ReferenceEquals(window, _libraryWindow) || ReferenceEquals(window, _playlistWindow);
+        LucentFullScreen.Covers = window => ReferenceEquals(window, this) || ReferenceEquals(window, _libraryWindow) || ReferenceEquals(window, _queue);
         _snapper.Swapped += RememberSwap;
         if (((Control)WindowToggles).ContextMenu is { } chipMenu)
         {
@@ -36,17 +36,11 @@ public partial class MainWindow
         LucentPlayer.ContextMenu = playerMenu;
         ((Avalonia.Interactivity.Interactive)TitleBar).AddHandler(PointerPressedEvent, OnTitleBarPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: false);
         // This class handler runs for every window that opens from now on, so each gets
-        // full-screen menu entries, size and close handlers, and a chip in its title bar.
+        // size and close handlers.
         Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) =>
         {
             ((Control)window).SizeChanged += OnAnyWindowSizeChanged;
             window.Closed += OnAnyWindowClosed;
-            // The chip's menu is given items for its own window, so it acts on the window it sits
-            // in.
-            var chip = LucentFullScreen.Button(66, 5);
-            LucentFullScreen.AddTo(chip.ContextMenu!, window);
-            (window as EasterWindow)?.AddLucentFullScreenButton(chip, ((StackPanel)window.BottomBar().Content!).Children.OfType<Button>());
-            ((StackPanel)((Border)window.TitleBar().Content!).Child!).Children.Add(chip);
         });
     }
 }

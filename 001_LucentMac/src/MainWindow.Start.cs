@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Lucent.Audio;
+using Lucent.Layout;
 using Lucent.Mac.Audio;
 using Lucent.Mac.Library;
 using Lucent.Mac.Stores;
@@ -15,6 +19,7 @@ using Lucent.Mac.Updates;
 using Lucent.Mac.Visualizer;
 using Lucent.Mac.Windows;
 using Lucent.Playlist;
+using Lucent.Radio;
 using Lucent.Settings;
 
 namespace Lucent.Mac;
@@ -113,4 +118,63 @@ public partial class MainWindow
         _stores.Start();
         _positionTimer.Start();
     }
+
+    /// <summary>Where a window stands, as the tiling reckons it.</summary>
+    private static TileRect Where(Window window)
+    {
+        Rect bounds = Placement.BoundsOf(window);
+        return new TileRect(bounds.X, bounds.Y, bounds.Width, bounds.Height);
+    }
+
+    /// <summary>The player's loudness as the volume bar shows it.</summary>
+    private static string FormatLoudness(double volume) => $"{volume * 100:0}%";
+
+    /// <summary>Moves the volume by a step, through the volume bar, which does the rest.</summary>
+    private void AdjustVolume(double step) => VolumeSlider.Value = Math.Clamp(VolumeSlider.Value + step, 0, 1);
+
+    /// <summary>The station names a new song: the track made for it is made again and the player shows it.</summary>
+    private void ShowTitle(string title)
+    {
+        if (_station is null)
+            return;
+        _stationTrack = null;
+        ShowStation();
+        UpdateMediaControls();
+    }
+
+    /// <summary>
+    /// The station's stream stopped and can't go on: its backup host is tried when it has one,
+    /// and otherwise the station stops with the reason posted.
+    /// </summary>
+    private void FallBackTo(RadioStation station, Exception error)
+    {
+        if (_station != station)
+            return;
+        if (station.Backup is { } backup)
+        {
+            BeginTuning(backup, _radioList);
+            return;
+        }
+        _radioProblem ??= "Lucent lost the station. " + error.Message;
+        OnStationEnded();
+    }
+
+    /// <summary>Tunes in to the station, or to its backup host when the station itself doesn't answer; says which answered.</summary>
+    private async Task<(ILiveStream Stream, RadioStation Shown)> TuneInWithBackupAsync(RadioStation station, CancellationToken cancel)
+    {
+        try
+        {
+            return (await TuneInAsync(station, cancel), station);
+        }
+        catch (Exception) when (station.Backup is { } backup && !cancel.IsCancellationRequested)
+        {
+            return (await TuneInAsync(backup, cancel), backup);
+        }
+    }
+
+    /// <summary>A window changed size: Lucent's full screen lays the windows out again.</summary>
+    private void OnAnyWindowSizeChanged(object? sender, SizeChangedEventArgs e) => TileSoon();
+
+    /// <summary>A window closed: Lucent's full screen lays the rest out again.</summary>
+    private void OnAnyWindowClosed(object? sender, EventArgs e) => TileSoon();
 }
