@@ -15,6 +15,9 @@ public static class AppInfo
     public static string Version { get; } = ReadVersion();
     public static string Commit { get; } = ReadCommit();
 
+    /// <summary>The user's own Library folder, where macOS keeps what apps store, not music to add.</summary>
+    public static string LibraryFolder { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library");
+
     private static string? ReadCommit() {
         string? informational = typeof(AppInfo).Assembly
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;

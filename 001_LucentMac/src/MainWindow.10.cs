@@ -222,7 +222,7 @@ public partial class MainWindow
         IReadOnlyList<RemotePlaylist> found = [];
         // If there are no playlists to ask, found stays empty. Only an exception reaches the menu
         // as null.
-        await WithPlaylistsAsync(app, async playlists =>
+        await WithRemotePlaylistsAsync(app, async playlists =>
             found = (await playlists.PlaylistsAsync()).Where(playlist => playlist.CanAdd).ToList());
         return found;
     }
@@ -232,30 +232,6 @@ public partial class MainWindow
     /// controlled one.
     /// </summary>
     private bool Controls(RemoteApp? app) => _remote is not null && (app is null || _settings.RemoteApp == app);
-
-    /// <summary>
-    /// Runs the ask over the app's playlists — the controlled app's when Lucent controls it, or else over a
-    /// connection made for it — and says whether there were playlists to ask.
-    /// </summary>
-    private async Task<bool> WithPlaylistsAsync(RemoteApp? app, Func<IRemotePlaylists, Task> ask)
-    {
-        if (Controls(app))
-        {
-            if (_remote!.Player is IRemotePlaylists controlled)
-            {
-                await ask(controlled);
-                return true;
-            }
-            return false;
-        }
-        // Apps that aren't controlled need a connection of their own. A null result means there
-        // was none, and the ask never runs.
-        var connected = await ConnectAsync(app);
-        if (connected is null)
-            return false;
-        await ask(connected.Value.Playlists);
-        return true;
-    }
 
     private string NameOf(RemoteApp? app) =>
         Controls(app) ? _remote!.Player.Name : app switch
@@ -328,7 +304,7 @@ public partial class MainWindow
         try
         {
             RemotePlaylist? made = null;
-            bool done = await WithPlaylistsAsync(app, async playlists =>
+            bool done = await WithRemotePlaylistsAsync(app, async playlists =>
             {
                 // If the app can't make playlists, made stays null and done is still true, so no
                 // notice is shown.
@@ -366,7 +342,7 @@ public partial class MainWindow
         string name = NameOf(app);
         try
         {
-            bool done = await WithPlaylistsAsync(app, async playlists =>
+            bool done = await WithRemotePlaylistsAsync(app, async playlists =>
             {
                 bool already = false;
                 // If the check fails, the song is treated as not in the playlist and is added.
@@ -538,7 +514,7 @@ public partial class MainWindow
 
     /// <summary>Whether a window can be given a pane in the single window — one whose tile is of a kind that takes one.</summary>
     private static bool Hostable(Window window) =>
-        TileKindOf(window) is { } kind and not (TileKind.Main or TileKind.Seekbar);
+        TileKindOf(window) is { } kind and not TileKind.Player;
 
     /// <summary>Puts each panel that has one in the player's own window, and shows the ones that were open there.</summary>
     private void EnterSingleWindow()
@@ -556,7 +532,7 @@ public partial class MainWindow
         RestoreAllWindows();
         SavePlacements();
         // Taken once, before hosting changes which windows stand alone.
-        List<(string Id, Window Window)> tiled = TiledWindows().Where(entry => Hostable(entry.Window)).ToList();
+        List<(string Id, Window Window)> tiled = TiledWindows().Where(entry => Hostable(entry.window)).ToList();
         // the window's place on the screen — remembered from last time, or made around the panels as they are
         Rect area = Placement.WorkArea(this);
         TileRect screen = new(area.X, area.Y, area.Width, area.Height);

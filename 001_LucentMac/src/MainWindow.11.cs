@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         if (!_player.HasTrack || _current == null || _player.Duration - _player.Position > LineUpLead) return;
         if (!_upNextChosen)
         {
-            _upNext = _settings.Repeat == RepeatMode.OneTrack ? new UpNext(_current, false, true)
+            _upNext = _settings.Repeat == RepeatMode.One ? new UpNext(_current, false, true)
                 : ChooseNext(_settings.Repeat == RepeatMode.All);
             _upNextChosen = true;
         }
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
     void FollowStreamedSong()
     {
         if (_streamed is not { } streamed || _remote is not { } remote || !streamed.HasEnded(remote.State)) return;
-        if (_settings.Repeat == RepeatMode.OneTrack)
+        if (_settings.Repeat == RepeatMode.One)
         {
             PlayEntry(streamed.Entry);
             return;

@@ -206,7 +206,7 @@ public partial class MainWindow : Window
 
     public void AddGraphicsItems(ItemsControl menu)
     {
-        menu.Items.Add(Choices("Resolution", new[] { (RenderResolution.Auto, "Automatic"), (RenderResolution.Window, "Window size"), (RenderResolution.P1080, "1080p"), (RenderResolution.P1440, "1440p"), (RenderResolution.P2160, "4K") }, _settings.Resolution, value => _settings.Resolution = value, "How many pixels visuals are drawn at. Automatic matches the window and draws fewer while a visual can't keep up, so it stays smooth. Higher is sharper but more work for the graphics card."));
+        menu.Items.Add(Choices("Resolution", new[] { (RenderResolution.Auto, "Automatic"), (RenderResolution.Window, "Window size"), (RenderResolution.FullHd, "1080p"), (RenderResolution.QuadHd, "1440p"), (RenderResolution.UltraHd, "4K") }, _settings.Resolution, value => _settings.Resolution = value, "How many pixels visuals are drawn at. Automatic matches the window and draws fewer while a visual can't keep up, so it stays smooth. Higher is sharper but more work for the graphics card."));
         menu.Items.Add(Choices("Detail", new[] { (DetailLevel.Low, "Low"), (DetailLevel.Normal, "Normal"), (DetailLevel.High, "High"), (DetailLevel.Ultra, "Ultra") }, _settings.Detail, value => _settings.Detail = value, "Finer detail in the 3D and fractal visuals. Higher is more work for the graphics card."));
         menu.Items.Add(Choices("Glow", new[] { (GlowLevel.Off, "Off"), (GlowLevel.Soft, "Soft"), (GlowLevel.Normal, "Normal"), (GlowLevel.Strong, "Strong") }, _settings.Glow, value => _settings.Glow = value, "How much light blooms around the bright parts of the visuals."));
         menu.Items.Add(Choices("Power", new[] { (PowerMode.Auto, AutoPowerLabel()), (PowerMode.Smoothest, "Smoothest"), (PowerMode.Balanced, "Balanced"), (PowerMode.PowerSaver, "Power saver") }, _settings.Power, value => _settings.Power = value, "Auto picks for your computer: Smoothest on a desktop, Balanced on a laptop, Power saver on battery, in low power mode, or when it runs hot. Smoothest matches your screen's refresh rate, Balanced draws up to 60 frames a second, and Power saver up to 30 at fewer pixels."));
@@ -389,9 +389,9 @@ public partial class MainWindow : Window
         // Locks come off every snapped window before the saved lock list is cleared.
         foreach (var window in _snapper.Windows.ToList()) WindowLocks.SetLocked(window, false);
         _settings.LockedWindows.Clear();
-        _settings.FullScreenStyle = TileStyle.Fill;
+        _settings.FullScreenStyle = TileStyle.AsTheyAre;
         _settings.SingleWindowPlace = null;
-        _settings.SingleWindowStyle = TileStyle.Fill;
+        _settings.SingleWindowStyle = TileStyle.AsTheyAre;
         _settings.SingleWindowSwaps.Clear();
         _settings.SingleWindowDividers.Clear();
         _settings.SingleWindowSizes.Clear();

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             control.Dispose();
             return;
         }
-        StopControllingRemote(keepTheReading: false);
+        StopControllingRemote(pause: false);
         if (_player.IsPlaying)
             _player.Pause();
         _streamed = streamed;

@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         {
             case RemoteApp.Spotify:
                 return await WithSpotifyAsync(spotify => Task.FromResult(spotify.Songs(playlist)));
-            case RemoteApp.MusicApp:
+            case RemoteApp.AppleMusic:
                 using (var apple = new Lucent.Mac.Streaming.AppleMusicRemote()) return await apple.SongsAsync(playlist, CancellationToken.None);
             default: return null;
         }
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         {
             case RemoteApp.Spotify:
                 return await SpotifyPlaylistsAsync();
-            case RemoteApp.MusicApp:
+            case RemoteApp.AppleMusic:
                 using (var remote = new Lucent.Mac.Streaming.AppleMusicRemote())
                 {
                     try { return await remote.PlaylistsAsync(CancellationToken.None); }

@@ -457,6 +457,6 @@ public partial class MainWindow : Window
         // What's already in view keeps its place: anything extra goes into the
         // space left over rather than over the windows that are already there.
         if (OpenWhereLeft(window, false)) return;
-        DockToGroup(window);
+        DockToGroup(window, Array.Empty<Window>());
     }
 }

@@ -108,7 +108,7 @@ public partial class MainWindow : Window
                     Placement.Place(window, slot.X, slot.Y, slot.Width, slot.Height);
                 }
             }
-            else if (!OpenWhereLeft(window, remember: true))
+            else if (!OpenWhereLeft(window, evenDocked: true))
             {
                 // No remembered place. Unknown windows go under the
                 // player; the visualizer defaults to being beside it.
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
 
         // The size each panel was last left at in this window. The visualizer
         // has no fixed size to remember.
-        if (TileKindOf(window) is not TileKind.Visual && KeyOf(pane) is { } key
+        if (TileKindOf(window) is not TileKind.Visuals && KeyOf(pane) is { } key
             && _settings.SingleWindowSizes.TryGetValue(key, out var sized) && sized.Width > 0 && sized.Height > 0)
         {
             pane.Wanted = new Size(sized.Width, sized.Height);
@@ -642,7 +642,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The controls this window arranges as panels, each with the sizes it can take.</summary>
-    private List<(Control Control, TileWindow Window)> PanelTiles()
+    private List<(Control Box, TileWindow Tile)> PanelTiles()
     {
         // Measuring with unlimited height gives the player's natural height, rounded up to whole
         // pixels.
@@ -651,26 +651,26 @@ public partial class MainWindow : Window
         var tiles = new List<(Control, TileWindow)>
         {
             (PlayerRoot, new TileWindow("Player", TileKind.Player,
-                    player_size.Width, player_size.Height, player_size.Width, player_size.Height, Lengthens: true, Fill: null))
+                    player_size.Width, player_size.Height, player_size.Width, player_size.Height, FixedSize: false, LockedAt: null))
         };
         foreach (var pane in _panes.Values)
         {
             // Every hosted window is assumed to have a tile kind.
             var kind = TileKindOf(pane.Window)!.Value;
             var name = WindowLocks.NameOf(pane.Window) ?? kind.ToString();
-            if (kind is TileKind.Visual)
+            if (kind is TileKind.Visuals)
             {
                 // The visualizer has no fixed size, so it uses its current size, or the wanted
                 // size when that is unset (NaN).
                 var size = new Size(
                     double.IsNaN(pane.Window.Width) ? pane.Wanted.Width : pane.Window.Width,
                     double.IsNaN(pane.Window.Height) ? pane.Wanted.Height : pane.Window.Height);
-                tiles.Add((pane.Box, new TileWindow(name, kind, size.Width, size.Height, size.Width, size.Height, Lengthens: true, Fill: null)));
+                tiles.Add((pane.Box, new TileWindow(name, kind, size.Width, size.Height, size.Width, size.Height, FixedSize: false, LockedAt: null)));
                 continue;
             }
             // Other panels never ask for less than their window's minimum size.
             tiles.Add((pane.Box, new TileWindow(name, kind, pane.Window.MinWidth, pane.Window.MinHeight,
-                Math.Max(pane.Wanted.Width, pane.Window.MinWidth), Math.Max(pane.Wanted.Height, pane.Window.MinHeight), Lengthens: false, Fill: null)));
+                Math.Max(pane.Wanted.Width, pane.Window.MinWidth), Math.Max(pane.Wanted.Height, pane.Window.MinHeight), FixedSize: false, LockedAt: null)));
         }
         return tiles;
     }

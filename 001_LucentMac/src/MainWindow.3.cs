@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         // Order matters: every window must be out of single-window mode, full screen and minimized
         // before it is arranged, or the placements saved next would describe the wrong state.
         LeaveSingleWindow();
-        LeaveLucentFullScreen();
+        LeaveLucentFullScreen(putBack: false);
         RestoreAllWindows();
         ArrangeFirstTime();
         SavePlacements();
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
     void FillScreen()
     {
         LeaveSingleWindow();
-        LeaveLucentFullScreen();
+        LeaveLucentFullScreen(putBack: false);
         RestoreAllWindows();
         TileWindows();
     }
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
     void ShrinkWindows()
     {
         LeaveSingleWindow();
-        LeaveLucentFullScreen();
+        LeaveLucentFullScreen(putBack: false);
         RestoreAllWindows();
 
         var width = ActualWidth;

@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         _settings.ClassicSkin = null;
         ApplyClassicSkin();
         BuildClassicSkinSwatches();
-        _settings.Theme = SkinManager.Find(name).Theme;
+        _settings.Theme = SkinManager.Find(name).DefaultTheme;
         ApplyLook();
         // Once after the new look is laid out, and once more when everything has settled.
         Dispatcher.UIThread.Post(FitEqualizerToSkin, DispatcherPriority.Loaded);

@@ -150,9 +150,9 @@ public partial class MainWindow
         }
         _settings.Repeat = _settings.Repeat switch
         {
-            RepeatMode.None => RepeatMode.All,
+            RepeatMode.Off => RepeatMode.All,
             RepeatMode.All => RepeatMode.One,
-            _ => RepeatMode.None,
+            _ => RepeatMode.Off,
         };
         ForgetUpNext();
         UpdateShuffleRepeatButtons();
@@ -191,14 +191,14 @@ public partial class MainWindow
         ThumbDownButton.IsVisible = rated;
         if (rated)
         {
-            ThumbUpButton.IsChecked = _remote!.State?.Rating == SongRating.Liked;
-            ThumbDownButton.IsChecked = _remote.State?.Rating == SongRating.Disliked;
+            ThumbUpButton.IsChecked = _remote!.State?.Rating == SongRating.Up;
+            ThumbDownButton.IsChecked = _remote.State?.Rating == SongRating.Down;
             ToolTip.SetTip(ThumbUpButton, _remote.ThumbUpTip);
             ToolTip.SetTip(ThumbDownButton, _remote.ThumbDownTip);
         }
 
         ShuffleButton.IsChecked = ShownShuffle;
-        RepeatButton.IsChecked = ShownRepeat != RepeatMode.None;
+        RepeatButton.IsChecked = ShownRepeat != RepeatMode.Off;
         RepeatOneBadge.IsVisible = ShownRepeat == RepeatMode.One;
         if (_remote != null && _streamed == null)
         {

@@ -45,7 +45,7 @@ public partial class MainWindow
         }
         // Level runs from 0 to 1, so 0.456 shows as "46%".
         VolumeText.Text = volume.Muted ? "Muted" : $"{volume.Level * 100:0}%";
-        var who = volume.Name ?? "this Mac";
+        var who = volume.Device ?? "this Mac";
         ToolTip.SetTip(VolumeSlider, _remote is { } remote
             ? $"The Mac's volume for {who}. {remote.Player.Name} plays at its full volume, and the analyzer reads it before the Mac's volume. " +
               "(Scrolling over the player changes it too.)"
@@ -142,10 +142,10 @@ public partial class MainWindow
     {
         // When some main types open elsewhere, only those are reported. Only when none do is the
         // wider set checked, and then described together with Lucent's own.
-        var sorted = Interop.LaunchServices.TypesElsewhere(checkRest: false);
+        var sorted = Interop.LaunchServices.TypesElsewhere(everyType: false);
         return sorted.Count > 0
-            ? DefaultPlayerStatus.Describe(sorted, withLucent: false)
-            : DefaultPlayerStatus.Describe(Interop.LaunchServices.TypesElsewhere(checkRest: true), withLucent: true);
+            ? DefaultPlayerStatus.Describe(sorted, musicOpensInLucent: false)
+            : DefaultPlayerStatus.Describe(Interop.LaunchServices.TypesElsewhere(everyType: true), musicOpensInLucent: true);
     }
 
     void OnMakeDefaultPlayer(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => MakeDefaultPlayer(everyType: false);
@@ -491,7 +491,7 @@ public partial class MainWindow
     /// </summary>
     public async void AddFilesToPlaylistFromDialog(Window owner, string name)
     {
-        var files = await owner.StorageProvider.OpenFilesAsync(new()
+        var files = await owner.StorageProvider.OpenFilePickerAsync(new()
         {
             Title = "Add songs to the playlist",
             AllowMultiple = true,
@@ -518,7 +518,7 @@ public partial class MainWindow
     /// </summary>
     public async Task AddPathsToPlaylistAsync(string name, IReadOnlyList<string> paths, Control over)
     {
-        var tracks = await LoadPathsAsync(paths, over);
+        var tracks = await LoadPathsAsync(paths, over, "Added");
         // A null result means loading was abandoned, so no message is shown; an empty list means
         // nothing playable was found.
         if (tracks is null)

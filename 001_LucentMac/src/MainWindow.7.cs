@@ -475,7 +475,7 @@ public partial class MainWindow : Window
         // anything is placed. Otherwise the windows would be measured and moved while inside those
         // modes.
         LeaveSingleWindow();
-        LeaveLucentFullScreen(back: false);
+        LeaveLucentFullScreen(putBack: false);
         RestoreAllWindows();
         foreach (Avalonia.Controls.Window window in System.Linq.Enumerable.ToList((System.Collections.Generic.IEnumerable<Avalonia.Controls.Window>)_snapper.Windows))
         {

@@ -88,8 +88,8 @@ public partial class MainWindow : Window
             // items are disabled and unchecked.
             SongRating? rating = remote == null || !remote.HasRating ? null : remote.State?.Rating;
             thumbUp.IsEnabled = thumbDown.IsEnabled = rating.HasValue;
-            thumbUp.IsChecked = rating == SongRating.ThumbsUp;
-            thumbDown.IsChecked = rating == SongRating.ThumbsDown;
+            thumbUp.IsChecked = rating == SongRating.Up;
+            thumbDown.IsChecked = rating == SongRating.Down;
         };
         bar.Add(new NativeMenuItem("Playback") { Menu = playbackMenu });
 
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
     void ApplyPower()
     {
         VisualsPower.Mode = _settings.Power;
-        if (_settings.Power == PowerMode.Automatic)
+        if (_settings.Power == PowerMode.Auto)
         {
             VisualsPower.State = PowerSource.Read();
             if (_powerCheck == null)

@@ -180,7 +180,7 @@ public partial class MainWindow
 	internal void PreviewSkin(string skin)
 	{
 		_settings.Skin = skin;
-		_settings.Theme = Themes.SkinManager.Find(skin).Theme;
+		_settings.Theme = Themes.SkinManager.Find(skin).DefaultTheme;
 		ApplyLook();
 	}
 

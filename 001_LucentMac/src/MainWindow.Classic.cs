@@ -319,9 +319,9 @@ public partial class MainWindow
 
 			case ClassicCommand.Stop: StopPlayback(); break;
 
-			case ClassicCommand.Next: PlayNext(userAction: true); break;
+			case ClassicCommand.Next: PlayNext(wrap: true); break;
 
-			case ClassicCommand.Eject: AddFilesFromDialog(this); break;
+			case ClassicCommand.Open: AddFilesFromDialog(this); break;
 
 			case ClassicCommand.Shuffle: ToggleShuffle(); break;
 			case ClassicCommand.Repeat: CycleRepeat(); break;
@@ -331,13 +331,13 @@ public partial class MainWindow
 
 			case ClassicCommand.Visuals: ToggleWindow(_visuals); break;
 
-			case ClassicCommand.Options:
+			case ClassicCommand.Menu:
 				// Options opens the same right-click menu at the pointer.
 				if (_classicView?.ContextFlyout is MenuFlyout menu)
 					menu.ShowAt(_classicView, showAtPointer: true);
 				break;
 
-			case ClassicCommand.Minimise: WindowState = WindowState.Minimized; break;
+			case ClassicCommand.Minimize: WindowState = WindowState.Minimized; break;
 
 			case ClassicCommand.Shade:
 				// Shaded hides Lucent's toolbar as well, so only the thin shaded strip shows.
@@ -345,15 +345,15 @@ public partial class MainWindow
 				_classicToolbar.IsVisible = !_classicView.Player.IsShaded;
 				break;
 
-			case ClassicCommand.Exit: Close(); break;
+			case ClassicCommand.Close: Close(); break;
 
-			case ClassicCommand.ToggleTimes: ToggleRemainingTime(); break;
+			case ClassicCommand.ToggleTimeMode: ToggleRemainingTime(); break;
 
-			case ClassicCommand.CycleMeter: CycleMeter(); break;
+			case ClassicCommand.CycleVisualizer: CycleMeter(); break;
 
 			case ClassicCommand.AlwaysOnTop: Topmost = !Topmost; break;
 
-			case ClassicCommand.SongInfo: OnNowPlayingEditInfo(this, new RoutedEventArgs()); break;
+			case ClassicCommand.TrackInfo: OnNowPlayingEditInfo(this, new RoutedEventArgs()); break;
 
 			case ClassicCommand.DoubleSize: ToggleClassicDoubleSize(); break;
 		}

@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         PlaceTiles(windows, result.layout);
 
         var locked = FullScreenLayout.LockedNote(windows
-            .Where(entry => Lucent.Mac.Windows.WindowLocks.Holds(entry.tile.Key))
+            .Where(entry => Lucent.Mac.Windows.WindowLocks.Holds(entry.host))
             .Select(entry => entry.tile.Key)
             .ToList());
         // An empty set of places means the locked windows left no room, so the toast says that
@@ -302,9 +302,9 @@ public partial class MainWindow : Window
         // move it but not resize it.
         return SizesItself(window)
             ? new(name, kind, bounds.Width, bounds.Height, bounds.Width, bounds.Height,
-                fixedSize: true, fixedRect)
+                FixedSize: true, LockedAt: fixedRect)
             : new(name, kind, window.MinWidth, window.MinHeight, bounds.Width, bounds.Height,
-                fixedSize: false, fixedRect);
+                FixedSize: false, LockedAt: fixedRect);
     }
 
     /// <summary>The player and the EQ keep a size of their own. Everything else keeps the size
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
         QueueWindow => TileKind.Queue,
         LibraryWindow => TileKind.Library,
         ArtworkWindow => TileKind.Artwork,
-        VisualizerWindow => TileKind.VisualizerMini,
+        VisualizerWindow => TileKind.Visuals,
         AnalyzerWindow => TileKind.Analyzer,
         VideoWindow => TileKind.Video,
         RadioWindow => TileKind.Radio,
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
         menu.Add(artist);
         menu.Add(separator);
         menu.Add(playPause);
-        menu.Add(Item("Next", () => PlayNext(byUser: true)));
+        menu.Add(Item("Next", () => PlayNext(wrap: true)));
         menu.Add(Item("Previous", PlayPrevious));
         NativeDock.SetMenu(app, menu);
         // The menu shows the song from `Title`, so refresh it whenever that changes.

@@ -30,6 +30,28 @@ public static class LastfmAccount
         }
     }
 
+    /// <summary>Keeps the sign-in in the Keychain, and for the rest of this launch.</summary>
+    public static void Save(string token)
+    {
+        Keychain.Write(Service, Account, Label, Encoding.UTF8.GetBytes(token));
+        lock (Gate)
+        {
+            _token = token;
+            _loaded = true;
+        }
+    }
+
+    /// <summary>Forgets the sign-in, for this launch and in the Keychain.</summary>
+    public static void Clear()
+    {
+        lock (Gate)
+        {
+            _token = null;
+            _loaded = true;
+        }
+        Keychain.Delete(Service, Account);
+    }
+
     private static string? Read()
     {
         // On other systems, or if the keychain or its native library is unavailable, this reports

@@ -48,6 +48,17 @@ public static class BandcampSignIn
         }
     }
 
+    /// <summary>Forgets the sign-in, for this launch and in the Keychain.</summary>
+    public static void Clear()
+    {
+        lock (Gate)
+        {
+            _cookies = null;
+            _loaded = true;
+        }
+        Keychain.Delete(Service, Account);
+    }
+
     /// <summary>
     /// Uses these cookies for this launch only -- not written back to the
     /// Keychain: a one-off attempt has no business overwriting what worked before.

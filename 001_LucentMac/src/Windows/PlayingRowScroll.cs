@@ -221,8 +221,8 @@ public sealed partial class PlayingRowScroll
         TimeSpan zero = _frameZero ??= frame - _clock.Elapsed;
         // Evaluated rather than stepped, so a frame the display skips costs the
         // glide nothing and an interrupted one cannot leave its offset behind.
-        scroller.Offset = new Vector(scroller.Offset.X, _glideNow!.At(frame - zero));
-        if (!_glideNow.IsDone(frame - zero))
+        scroller.Offset = new Vector(scroller.Offset.X, _glideNow!.Value.At(frame - zero));
+        if (!_glideNow.Value.IsDone(frame - zero))
         {
             topLevel.RequestAnimationFrame(next => OnFrame(topLevel, number, next));
         }
