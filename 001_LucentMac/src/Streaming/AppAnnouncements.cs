@@ -55,6 +55,23 @@ internal static unsafe partial class AppAnnouncements
         lock (Lock) Listeners[name] = (EventHandler)Delegate.Remove(Listeners.GetValueOrDefault(name), handler);
     }
 
+    /// <summary>
+    /// Registers the one shared observer for the name with the distributed notification center;
+    /// the observer is made on first use, an instance of a class whose only method is OnAnnounced.
+    /// </summary>
+    private static void Observe(string name)
+    {
+        if (_observer == 0)
+        {
+            ObjC.Subclass("LucentAppAnnouncements", "NSObject",
+                ("announced:", (nint)(delegate* unmanaged<nint, nint, nint, void>)&OnAnnounced, "v@:@"));
+            _observer = ObjC.New("LucentAppAnnouncements");
+        }
+        nint center = ObjC.Send(ObjC.Class("NSDistributedNotificationCenter"), "defaultCenter");
+        void_objc_msgSend_IntPtr_IntPtr_IntPtr_IntPtr(center, ObjC.Selector("addObserver:selector:name:object:"),
+            _observer, ObjC.Selector("announced:"), WebKit.String(name), 0);
+    }
+
     [UnmanagedCallersOnly]
     private static void OnAnnounced(nint self, nint selector, nint notification)
     {

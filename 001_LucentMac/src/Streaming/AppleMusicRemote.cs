@@ -18,6 +18,63 @@ public sealed partial class AppleMusicRemote : IRemotePlayer, IDisposable, IRemo
     /// </summary>
     static readonly string ListScript = SongsScript("current playlist", false);
 
+    const string Osascript = "/usr/bin/osascript";
+
+    /// <summary>The favourites stand as a playlist of their own under this address.</summary>
+    internal const string FavoritesUri = "music:favorites";
+
+    /// <summary>
+    /// One line per playlist of the user's own: its persistent id, its name and how many songs
+    /// it has, tab-separated.
+    /// </summary>
+    const string PlaylistsScript = """
+          if application "Music" is not running then return "closed"
+          tell application "Music"
+              set found to ""
+              repeat with p in user playlists
+                  if special kind of p is none and smart of p is false then
+                      set found to found & (persistent ID of p) & tab & (name of p) & tab & (count of tracks of p) & linefeed
+                  end if
+              end repeat
+              return found
+          end tell
+          """;
+
+    /// <summary>
+    /// One line, tab-separated: the player state (or "closed" or "stopped"), then the track's
+    /// persistent id, name, artist, album, duration and the position in seconds, the AirPlay
+    /// device, the sound volume in percent, shuffle, repeat and the id of the playlist playing.
+    /// </summary>
+    const string ReadScript = """
+          if application "Music" is not running then return "closed"
+          tell application "Music"
+              set state to player state as string
+              if state is "stopped" then return "stopped"
+              set t to current track
+              set device to ""
+              try
+                  set device to name of first AirPlay device whose selected is true
+              end try
+              set listId to ""
+              try
+                  set listId to persistent ID of current playlist
+              end try
+              return state & tab & (persistent ID of t) & tab & (name of t) & tab & (artist of t) & tab & (album of t) & tab & (duration of t) & tab & (player position as string) & tab & device & tab & (sound volume as string) & tab & (shuffle enabled as string) & tab & (song repeat as string) & tab & listId
+          end tell
+          """;
+
+    /// <summary>The current track's first artwork, printed as AppleScript data, or nothing.</summary>
+    const string ArtworkScript = """
+          if application "Music" is not running then return ""
+          tell application "Music"
+              try
+                  return raw data of artwork 1 of current track
+              on error
+                  return ""
+              end try
+          end tell
+          """;
+
     /// <inheritdoc />
     public string Name => "Apple Music";
 
@@ -296,7 +353,7 @@ public sealed partial class AppleMusicRemote : IRemotePlayer, IDisposable, IRemo
         string? listId = fields.Length > 11 && fields[11].Length > 0 ? fields[11] : null;
         // A list id is what makes the queue available to ListAsync, so its presence sets the list
         // flag.
-        return new RemoteState(track, playing, Seconds(fields[6]), now, device, listId, volume, listId != null, shuffle, repeat, null);
+        return new RemoteState(track, playing, Seconds(fields[6]), now, listId, device, volume, listId != null, shuffle, repeat, null);
     }
 
     /// <inheritdoc />

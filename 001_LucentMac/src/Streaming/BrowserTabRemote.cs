@@ -177,8 +177,8 @@ public abstract class BrowserTabRemote(HttpClient http) : IRemotePlayer, IRemote
         var repeating = read.Length > 12 && SetRepeat("'off'") is not null
             ? read[12] switch { "off" => RepeatMode.Off, "all" => RepeatMode.All, "one" => RepeatMode.One, _ => (RepeatMode?)null } : null;
 
-        return new RemoteState(track, read[0] == "playing", Seconds(read[6]), readAt, feed, ReadFor: null, volume,
-            SupportsShuffle: false, Shuffle: shuffling, Repeat: repeating, Thumbs: rating);
+        return new RemoteState(track, read[0] == "playing", Seconds(read[6]), readAt, feed, Volume: volume,
+            Shuffle: shuffling, Repeat: repeating, Rating: rating);
     }
 
     /// <summary>

@@ -16,6 +16,26 @@ public sealed partial class SpotifyAppRemote : IRemotePlayer, IRemoteModes, IRem
 {
 	public string Name => "Spotify";
 
+	private const string Osascript = "/usr/bin/osascript";
+
+	private const string NotOpen = "Open Spotify and play something, then Lucent can show and control it.";
+
+	/// <summary>
+	/// One line, tab-separated: the player state (or "closed" or "stopped"), then the track's
+	/// id, name, artist, album, duration in milliseconds, the position in seconds, the artwork
+	/// link, shuffling, repeating and the sound volume in percent.
+	/// </summary>
+	private const string ReadScript = """
+		if application "Spotify" is not running then return "closed"
+		tell application "Spotify"
+			set state to player state as string
+			if state is "stopped" then return "stopped"
+			set t to current track
+			return state & tab & (id of t) & tab & (name of t) & tab & (artist of t) & tab & (album of t) & tab & (duration of t) & tab & (player position as string) & tab & (artwork url of t) & tab & (shuffling as string) & tab & (repeating as string) & tab & (sound volume as string)
+		end tell
+		""";
+
+
 	/// <summary>
 	/// Subscriptions go straight to the app's playback-changed notification, so adding and removing
 	/// the same handler must pass the same delegate.
@@ -60,12 +80,12 @@ public sealed partial class SpotifyAppRemote : IRemotePlayer, IRemoteModes, IRem
 		bool? shuffling = f.Length > 8 ? Flag(f[8]) : null;
 		// The dictionary has only a true or false repeat flag, so true maps to repeating the whole
 		// context, never one song.
-		RepeatMode? repeat = f.Length > 9 ? Flag(f[9]) switch { true => RepeatMode.Context, false => RepeatMode.Off, _ => null } : null;
+		RepeatMode? repeat = f.Length > 9 ? Flag(f[9]) switch { true => RepeatMode.All, false => RepeatMode.Off, _ => null } : null;
 		// NumberStyles.None rejects signs and decimals, so only a plain integer percent such as 65
 		// becomes 0.65 before conversion.
 		double? volume = f.Length > 10 && int.TryParse(f[10], NumberStyles.None, CultureInfo.InvariantCulture, out int v)
 			? SpotifyVolume.FromSpotify(v / 100.0) : null;
-		return new(track, playing, Seconds(f[6]), heard, Volume: volume, Shuffling: shuffling, Repeat: repeat);
+		return new(track, playing, Seconds(f[6]), heard, Volume: volume, Shuffle: shuffling, Repeat: repeat);
 	}
 
 	public Task SetVolumeAsync(double volume, CancellationToken cancel) =>
@@ -85,7 +105,7 @@ public sealed partial class SpotifyAppRemote : IRemotePlayer, IRemoteModes, IRem
 	/// <summary>A song mode would loop one track, which nothing in the dictionary expresses.</summary>
 	public Task SetRepeatAsync(RepeatMode mode, CancellationToken cancel) => mode switch
 	{
-		RepeatMode.Context => TellAsync("set repeating to true", cancel),
+		RepeatMode.All => TellAsync("set repeating to true", cancel),
 		RepeatMode.Off => TellAsync("set repeating to false", cancel),
 		_ => throw new NotSupportedException("Spotify's AppleScript can't repeat one song."),
 	};
