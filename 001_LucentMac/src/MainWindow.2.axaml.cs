@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -262,7 +263,7 @@ public partial class MainWindow : Window
             updating = true;
             slider.Value = Math.Min(_player.Position.TotalSeconds, total.TotalSeconds);
             updating = false;
-            time.Text = FormatTime(_player.Position) + " / " + FormatTime(total);
+            time.Text = TimeFormat.Format(_player.Position) + " / " + TimeFormat.Format(total);
         }
         Sync();
         var follow = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
@@ -318,7 +319,7 @@ public partial class MainWindow : Window
         {
             Sync();
             VolumeSlider.Value = e.NewValue;
-            Notification.Quiet("Loudness " + FormatLoudness(e.NewValue));
+            Toast.Show(this, "Loudness " + FormatLoudness(e.NewValue));
         };
         slider.AddHandler(PointerWheelChangedEvent, (_, e) =>
         {

@@ -475,7 +475,7 @@ public partial class MainWindow : Window
         // anything is placed. Otherwise the windows would be measured and moved while inside those
         // modes.
         LeaveSingleWindow();
-        LeaveLucentFullScreen(back: false);
+        LeaveLucentFullScreen(putBack: false);
         RestoreAllWindows();
         foreach (Avalonia.Controls.Window window in System.Linq.Enumerable.ToList((System.Collections.Generic.IEnumerable<Avalonia.Controls.Window>)_snapper.Windows))
         {
@@ -618,11 +618,11 @@ public partial class MainWindow : Window
         // When the player would be off this screen, the whole layout is moved together, so the
         // windows stay in place relative to each other. Otherwise each window that would be off
         // screen is left out, and it stays where it already is.
-        if (layout.Windows.TryGetValue("Player", out var player) && (!IsOnScreen(ToRect(player)) || !Lucent.Layout.SavedLayouts.PlayerOn(layout.Windows, screen)))
+        if (layout.Windows.TryGetValue("Player", out var player) && (!IsOnScreen(PaneToRect(player)) || !Lucent.Layout.SavedLayouts.PlayerOn(layout.Windows, screen)))
         {
             return Lucent.Layout.SavedLayouts.MovedOnto(layout.Windows, screen);
         }
-        return System.Linq.Enumerable.ToDictionary<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, string, Lucent.Settings.WindowBounds>(System.Linq.Enumerable.Where<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>>((System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>>)layout.Windows, (System.Func<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, bool>)((System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds> entry) => IsOnScreen(ToRect(entry.Value)))), (System.Func<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, string>)((System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds> entry) => entry.Key), (System.Func<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, Lucent.Settings.WindowBounds>)((System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds> entry) => Lucent.Layout.SavedLayouts.Copy(entry.Value)));
+        return System.Linq.Enumerable.ToDictionary<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, string, Lucent.Settings.WindowBounds>(System.Linq.Enumerable.Where<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>>((System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>>)layout.Windows, (System.Func<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, bool>)((System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds> entry) => IsOnScreen(PaneToRect(entry.Value)))), (System.Func<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, string>)((System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds> entry) => entry.Key), (System.Func<System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds>, Lucent.Settings.WindowBounds>)((System.Collections.Generic.KeyValuePair<string, Lucent.Settings.WindowBounds> entry) => Lucent.Layout.SavedLayouts.Copy(entry.Value)));
     }
 
     /// <summary>
