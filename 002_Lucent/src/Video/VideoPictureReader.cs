@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using IoPath = System.IO.Path;
@@ -19,14 +20,15 @@ public static class VideoPictureReader
 	{
 		// The size is computed before turning, so a portrait phone video's sides come back
 		// swapped.
-		var (width, height, turned) = Describe(libVlc, path);
+		var (width, height, turned, _) = Describe(libVlc, path);
 		return Turned(turned) ? (height, width) : (width, height);
 	}
 
 	/// <summary>Decodes the video's pictures at <paramref name="width"/> by <paramref name="height"/> (BGRA, turned the
 	/// right way up) and hands each to <paramref name="picture"/> with its time in microseconds from the first and
 	/// its stride, until that answers false, the video ends or the read is cancelled. A failure in the reader or the
-	/// decode is thrown here.</summary>
+	/// decode is thrown here. Pictures come at the video's own rate, the first of them twice: the first only says
+	/// where the times begin.</summary>
 	public static unsafe void Read(LibVLC libVlc, string path, int width, int height, Func<long, nint, int, bool> picture,
 		CancellationToken cancellation)
 	{
@@ -34,17 +36,20 @@ public static class VideoPictureReader
 		var handle = GCHandle.Alloc(reading);
 		try
 		{
-			var turn = Describe(libVlc, path).Orientation switch
+			var (_, _, orientation, rate) = Describe(libVlc, path);
+			var turn = orientation switch
 			{
 				VideoOrientation.RightTop => "vfilter=transform{type=90},",
 				VideoOrientation.BottomRight => "vfilter=transform{type=180},",
 				VideoOrientation.LeftBottom => "vfilter=transform{type=270},",
 				_ => "",
 			};
+			// A rate has the transcode hold each picture until the next comes, so they arrive evenly spaced.
+			var fps = rate > 0 ? $"fps={rate.ToString("0.######", CultureInfo.InvariantCulture)}," : "";
 			delegate* unmanaged[Cdecl]<nint, nint*, nuint, void> prerender = &Prerender;
 			delegate* unmanaged[Cdecl]<nint, nint, int, int, int, nuint, long, void> postrender = &Postrender;
 			using var media = new Media(libVlc, IoPath.GetFullPath(path));
-			media.AddOption($":sout=#transcode{{{turn}vcodec=RV32,width={width},height={height},acodec=none}}" +
+			media.AddOption($":sout=#transcode{{{turn}{fps}vcodec=RV32,width={width},height={height},acodec=none}}" +
 				$":smem{{video-prerender-callback={(long)prerender},video-postrender-callback={(long)postrender}," +
 				$"video-data={(long)GCHandle.ToIntPtr(handle)},no-time-sync}}");
 			media.AddOption(":no-audio");
@@ -118,7 +123,7 @@ public static class VideoPictureReader
 		}
 	}
 
-	private static (int Width, int Height, VideoOrientation Orientation) Describe(LibVLC libVlc, string path)
+	private static (int Width, int Height, VideoOrientation Orientation, double Rate) Describe(LibVLC libVlc, string path)
 	{
 		using var media = new Media(libVlc, IoPath.GetFullPath(path));
 		// Parsing runs on the thread pool with a 10 second limit; the calling thread blocks until
@@ -129,7 +134,7 @@ public static class VideoPictureReader
 		var track = media.Tracks.Where(track => track.TrackType == TrackType.Video)
 			.Select(track => track.Data.Video).FirstOrDefault();
 		var (width, height) = VideoFrames.SizeFor((int)track.Width, (int)track.Height, track.SarNum, track.SarDen);
-		return (width, height, track.Orientation);
+		return (width, height, track.Orientation, track.FrameRateDen > 0 ? track.FrameRateNum / (double)track.FrameRateDen : 0);
 	}
 
 	/// <summary>
