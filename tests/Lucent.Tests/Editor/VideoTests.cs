@@ -1,8 +1,4 @@
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using LibVLCSharp.Shared;
 using Lucent.Editor;
-using Lucent.Export;
 using Lucent.Tests.Audio;
 using Lucent.Tests.Video;
 using Lucent.Video;
@@ -17,35 +13,8 @@ public class VideoTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    /// <summary>Two seconds of one orange picture (MPEG-4) over a tone (AAC), made by libVLC from a PNG and a WAV.</summary>
-    private string MakeVideo()
-    {
-        var png = Path.Combine(_folder, "picture.png");
-        var pixels = new byte[64 * 48 * 4];
-        for (var i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 1], pixels[i + 2], pixels[i + 3]) = (0, 128, 255, 255);
-        using (var file = File.Create(png))
-        {
-            var handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-            PngWriter.Write(file, handle.AddrOfPinnedObject(), 64, 48, 64 * 4, CompressionLevel.Fastest);
-            handle.Free();
-        }
-        var wav = VlcMaker.Wav(_folder, 2, 44_100);
-        var target = Path.Combine(_folder, "movie.mp4");
-        using var media = new Media(VideoEngine.Get(), png, FromType.FromPath);
-        media.AddOption(":image-duration=2");
-        media.AddOption(":image-fps=25/1");
-        media.AddOption($":input-slave=file://{wav}");
-        media.AddOption($":sout=#transcode{{vcodec=mp4v,fps=25,acodec=mp4a,ab=128}}:std{{access=file,mux=mp4,dst='{target}'}}");
-        media.AddOption(":sout-keep");
-        using var player = new MediaPlayer(media);
-        using var ended = new ManualResetEventSlim();
-        player.EndReached += (_, _) => ended.Set();
-        player.EncounteredError += (_, _) => ended.Set();
-        player.Play();
-        Assert.True(ended.Wait(TimeSpan.FromSeconds(30)));
-        player.Stop();
-        return target;
-    }
+    /// <summary>Two seconds of one orange picture over a tone, at 25 pictures a second.</summary>
+    private string MakeVideo() => VlcVideo.Write(_folder, new SKColor(255, 128, 0), 2, 25, VlcMaker.Wav(_folder, 2, 44_100));
 
     [Fact]
     public void AVideoIsOpenedCutToItsKeyframesAndWrittenShorter()
@@ -76,7 +45,7 @@ public class VideoTests : IDisposable
         var folder = VideoExport.SaveFrames(video, pictures, _folder, FrameImageFormat.Png, null, CancellationToken.None);
 
         var files = Directory.GetFiles(folder).Order().ToList();
-        Assert.Equal(["movie 00-00-00.480.png", "movie 00-00-01.000.png"], files.Select(Path.GetFileName));
+        Assert.Equal(["still 00-00-00.480.png", "still 00-00-01.000.png"], files.Select(Path.GetFileName));
         using var picture = SKBitmap.Decode(files[1]);
         Assert.Equal((64, 48), (picture.Width, picture.Height));
         var middle = picture.GetPixel(32, 24);
