@@ -63,9 +63,12 @@ public sealed class StoreImporter
     public StoreImportResult ImportPurchase(string path, MusicStore? knownStore = null)
     {
         string ext = Path.GetExtension(path);
-        if (!ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
-            return AudioReaderFactory.IsSupported(path) ? ImportTrack(path, knownStore) : StoreImportResult.NotFromStore;
-        return ImportZip(path, knownStore);
+        StoreImportResult result = !ext.Equals(".zip", StringComparison.OrdinalIgnoreCase)
+            ? AudioReaderFactory.IsSupported(path) ? ImportTrack(path, knownStore) : StoreImportResult.NotFromStore
+            : ImportZip(path, knownStore);
+        // Recorded, so WasSeen leaves the download alone from now on.
+        if (result.Outcome != StoreImportOutcome.NotReady && RecordKey(path) is { } key) Remember(key);
+        return result;
     }
 
     private StoreImportResult ImportZip(string zipPath, MusicStore? knownStore)

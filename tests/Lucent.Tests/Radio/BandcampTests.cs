@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using Lucent.Stores;
+using NAudio.Wave;
 using Lucent.Stubs.Servers;
 using Xunit;
 
@@ -28,6 +30,78 @@ public class BandcampTests
         await client.SaveAsync(download, path, null, CancellationToken.None);
         Assert.Equal([5, 6], File.ReadAllBytes(path));
         File.Delete(path);
+    }
+
+    /// <summary>A sync finds what isn't in the library (not a pre-order), downloads the album's
+    /// zip and imports it into the Bandcamp folder by its tags; the next sync finds nothing new.</summary>
+    [Fact]
+    public async Task SyncDownloadsNewPurchasesIntoTheLibrary()
+    {
+        var folder = Directory.CreateTempSubdirectory("lucent-bandcamp-").FullName;
+        try
+        {
+            using var server = new BandcampServer("identity=fan", [
+                new(1, "First Artist", "An Album", true, false, new() { ["flac"] = AlbumZip(folder) }),
+                new(3, "Third Artist", "Coming Soon", true, true, new()),
+            ]);
+            using var client = new BandcampClient("identity=fan", new LocalRoute(server.Address));
+            var importer = new StoreImporter(Path.Combine(folder, "Music"), Path.Combine(folder, "imported.json"), [MusicStore.Bandcamp]);
+            var sync = new BandcampSync(importer, Path.Combine(folder, "synced.json"));
+
+            var found = await sync.FindNewAsync(client, CancellationToken.None);
+            var result = await sync.DownloadAsync(client, found, "flac", null, CancellationToken.None);
+
+            Assert.Equal(["p1"], found.Select(purchase => purchase.Id));
+            Assert.Equal((1, 0), (result.Downloaded, result.Failed));
+            Assert.True(File.Exists(Path.Combine(folder, "Music", "Bandcamp", "First Artist", "An Album", "01 Opening.wav")));
+            Assert.Empty(await sync.FindNewAsync(client, CancellationToken.None));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>A download once imported is recorded, so the folder watcher leaves it alone the
+    /// next time Lucent starts.</summary>
+    [Fact]
+    public void ImportedDownloadIsSeenAfterwards()
+    {
+        var folder = Directory.CreateTempSubdirectory("lucent-bandcamp-").FullName;
+        try
+        {
+            var zip = Path.Combine(folder, "First Artist - An Album.zip");
+            File.WriteAllBytes(zip, AlbumZip(folder));
+            var importer = new StoreImporter(Path.Combine(folder, "Music"), Path.Combine(folder, "imported.json"), [MusicStore.Bandcamp]);
+
+            Assert.Equal(StoreImportOutcome.Imported, importer.ImportPurchase(zip).Outcome);
+            Assert.True(new StoreImporter(importer.MusicFolder, Path.Combine(folder, "imported.json"), [MusicStore.Bandcamp]).WasSeen(zip));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>An album zip as Bandcamp sends it: a track whose comment names Bandcamp.</summary>
+    static byte[] AlbumZip(string folder)
+    {
+        var track = Path.Combine(folder, "01 Opening.wav");
+        using (var writer = new WaveFileWriter(track, new WaveFormat(44100, 16, 2)))
+            writer.Write(new byte[44100 * 4], 0, 44100 * 4);
+        using (var tags = TagLib.File.Create(track))
+        {
+            tags.Tag.Performers = ["First Artist"];
+            tags.Tag.Album = "An Album";
+            tags.Tag.Title = "Opening";
+            tags.Tag.Comment = "Visit https://firstartist.bandcamp.com";
+            tags.Save();
+        }
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
+            archive.CreateEntryFromFile(track, "01 Opening.wav");
+        File.Delete(track);
+        return zip.ToArray();
     }
 
     [Fact]
