@@ -1,6 +1,9 @@
-// Stands in for an internet radio station on 127.0.0.1, serving one MP3 recording two ways: as a
+// Stands in for an internet radio station on 127.0.0.1, serving one MP3 recording three ways: as a
 // Shoutcast/Icecast stream ("ICY 200 OK", its song titles inline every icy-metaint bytes) at
-// /stream (also listed by the playlist /listen.pls), and as live HLS at /live.m3u8, pieces of MP3 each with an ID3 tag naming its song.
+// /stream (also listed by the playlist /listen.pls); as live HLS at /live.m3u8, pieces of MP3 each
+// with an ID3 tag naming its song; and as live HLS in MP4 pieces at /fmp4.m3u8, an init section
+// and fragments whose event message (emsg) carries the ID3 tag.
+using System.Buffers.Binary;
 using System.Text;
 using NAudio.Wave;
 
@@ -12,6 +15,7 @@ public sealed class StationServer : LocalStandIn
     readonly string[] _titles;
     readonly int _metaInterval;
     readonly List<byte[]> _pieces = [];
+    readonly List<byte[]> _fragments = [];
     DateTime? _liveSince;
 
     /// <summary>The recording's pace: 128 kbps.</summary>
@@ -30,8 +34,11 @@ public sealed class StationServer : LocalStandIn
             for (Mp3Frame? frame; (frame = Mp3Frame.LoadFromStream(reading)) != null;) frames.Add(frame.RawData);
         int each = (frames.Count + titles.Length - 1) / titles.Length;
         for (int i = 0; i < titles.Length; i++)
-            _pieces.Add([.. Id3(titles[i]), .. frames.Skip(i * each).Take(each).SelectMany(frame => frame)]);
-
+        {
+            var own = frames.Skip(i * each).Take(each).ToList();
+            _pieces.Add([.. Id3(titles[i]), .. own.SelectMany(frame => frame)]);
+            _fragments.Add(Fragment(i + 1, Id3(titles[i]), own));
+        }
     }
 
     protected override async Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
@@ -41,20 +48,26 @@ public sealed class StationServer : LocalStandIn
         else if (request.Path == "/listen.pls")
             await LocalHttpServer.AnswerAsync(stream, 200, "audio/x-scpls",
                 $"[playlist]\nNumberOfEntries=1\nFile1={new Uri(Address, "/stream")}\nTitle1=Local Test FM\n");
-        else if (request.Path == "/live.m3u8")
+        else if (request.Path is "/live.m3u8" or "/fmp4.m3u8")
         {
             // Live: the newest two pieces, one more every two seconds from the first request on,
             // and the end said once the last is listed.
+            bool mp4 = request.Path == "/fmp4.m3u8";
             _liveSince ??= DateTime.UtcNow;
             int newest = Math.Min(_pieces.Count - 1, (int)((DateTime.UtcNow - _liveSince.Value).TotalSeconds / 2));
             int first = Math.Max(0, newest - 1);
-            var list = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:{first}\n");
-            for (int i = first; i <= newest; i++) list.Append($"#EXTINF:2.0,\npiece{i}.mp3\n");
+            var list = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:7\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:{first}\n");
+            if (mp4) list.Append("#EXT-X-MAP:URI=\"init.mp4\"\n");
+            for (int i = first; i <= newest; i++) list.Append(mp4 ? $"#EXTINF:2.0,\nfragment{i}.m4s\n" : $"#EXTINF:2.0,\npiece{i}.mp3\n");
             if (newest == _pieces.Count - 1) list.Append("#EXT-X-ENDLIST\n");
             await LocalHttpServer.AnswerAsync(stream, 200, "application/vnd.apple.mpegurl", list.ToString());
         }
         else if (request.Path.StartsWith("/piece") && int.TryParse(request.Path[6..^4], out int piece) && piece < _pieces.Count)
             await LocalHttpServer.AnswerAsync(stream, 200, "audio/mpeg", _pieces[piece]);
+        else if (request.Path == "/init.mp4")
+            await LocalHttpServer.AnswerAsync(stream, 200, "video/mp4", Init());
+        else if (request.Path.StartsWith("/fragment") && int.TryParse(request.Path[9..^4], out int fragment) && fragment < _fragments.Count)
+            await LocalHttpServer.AnswerAsync(stream, 200, "video/iso.segment", _fragments[fragment]);
         else
             await LocalHttpServer.AnswerAsync(stream, 404, "text/plain", "no such mount");
     }
@@ -94,6 +107,42 @@ public sealed class StationServer : LocalStandIn
             text.CopyTo(block, 1);
             await stream.WriteAsync(block, cancel);
         }
+    }
+
+    /// <summary>One MP4 box: its size, its name, what it holds.</summary>
+    static byte[] Box(string name, params byte[][] content)
+    {
+        byte[] box = [0, 0, 0, 0, .. Encoding.ASCII.GetBytes(name), .. content.SelectMany(part => part)];
+        BinaryPrimitives.WriteInt32BigEndian(box, box.Length);
+        return box;
+    }
+
+    static byte[] Int(int value)
+    {
+        var bytes = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(bytes, value);
+        return bytes;
+    }
+
+    /// <summary>The init section: one sound track (id 1) of MP3 (".mp3"), fragmented (mvex).</summary>
+    static byte[] Init() => [.. Box("ftyp", "iso6"u8.ToArray(), Int(0), "iso6"u8.ToArray()), .. Box("moov",
+        Box("trak",
+            Box("tkhd", Int(3), Int(0), Int(0), Int(1), new byte[68]),
+            Box("mdia",
+                Box("hdlr", Int(0), Int(0), "soun"u8.ToArray(), new byte[13]),
+                Box("minf", Box("stbl", Box("stsd", Int(0), Int(1), Box(".mp3", new byte[28])))))),
+        Box("mvex", Box("trex", Int(0), Int(1), Int(1), Int(0), Int(0), Int(0))))];
+
+    /// <summary>One fragment: the song's ID3 tag in an event message, the frames' sizes in the
+    /// moof (offset from the moof's start), the frames in the mdat.</summary>
+    static byte[] Fragment(int sequence, byte[] id3, List<byte[]> frames)
+    {
+        byte[] Moof(int offset) => Box("moof", Box("mfhd", Int(0), Int(sequence)),
+            Box("traf", Box("tfhd", Int(0x020000), Int(1)),
+                Box("trun", [.. Int(0x000201), .. Int(frames.Count), .. Int(offset), .. frames.SelectMany(frame => Int(frame.Length))])));
+        var emsg = Box("emsg", Int(0), "https://aomedia.org/emsg/ID3\0\0"u8.ToArray(), Int(1000), Int(0), Int(0), Int(sequence), id3);
+        int length = Moof(0).Length;
+        return [.. emsg, .. Moof(length + 8), .. Box("mdat", [.. frames.SelectMany(frame => frame)])];
     }
 
     /// <summary>An ID3v2.4 tag with the song's artist (TPE1) and title (TIT2).</summary>

@@ -62,6 +62,9 @@ public sealed class RadioTests : IDisposable
     [Fact]
     public Task LiveHlsStationPlaysItsPiecesAsTheyComeAndNamesTheirSongs() => PlaysAsync("/live.m3u8", Songs[2]);
 
+    [Fact]
+    public Task HlsStationInMp4PiecesPlaysAndNamesItsSongsFromTheirEvents() => PlaysAsync("/fmp4.m3u8", Songs[2]);
+
     /// <summary>Opens the station's stream at the path and plays it as the speaker would until it
     /// names the song (at most 20 seconds); something other than silence has to come out.</summary>
     async Task<RadioStream> PlaysAsync(string path, string song)
