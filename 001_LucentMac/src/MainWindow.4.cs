@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         _settings.ClassicSkin = null;
         ApplyClassicSkin();
         BuildClassicSkinSwatches();
-        _settings.Theme = SkinManager.Find(name).Theme;
+        _settings.Theme = SkinManager.Find(name).DefaultTheme;
         ApplyLook();
         // Once after the new look is laid out, and once more when everything has settled.
         Dispatcher.UIThread.Post(FitEqualizerToSkin, DispatcherPriority.Loaded);
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
         {
             var swatch = new RadioButton
             {
-                Theme = (ControlTheme?)FindResource("ThemeSwatch"),
+                Theme = (ControlTheme?)this.FindResource("ThemeSwatch"),
                 GroupName = "Skin",
                 Tag = skin.Name,
                 Content = SkinManager.CreatePreview(skin, theme),
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
         {
             var swatch = new RadioButton
             {
-                Theme = (ControlTheme?)FindResource("ThemeSwatch"),
+                Theme = (ControlTheme?)this.FindResource("ThemeSwatch"),
                 GroupName = "Theme",
                 Tag = theme.Name,
                 Content = ThemeManager.CreatePreview(theme),
