@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Input;
 
 using Lucent.Layout;
 using Lucent.Library;
@@ -223,7 +224,7 @@ public partial class MainWindow
         // If there are no playlists to ask, found stays empty. Only an exception reaches the menu
         // as null.
         await WithRemotePlaylistsAsync(app, async playlists =>
-            found = (await playlists.PlaylistsAsync()).Where(playlist => playlist.CanAdd).ToList());
+            found = (await playlists.PlaylistsAsync(CancellationToken.None)).Where(playlist => playlist.CanAdd).ToList());
         return found;
     }
 
@@ -310,8 +311,8 @@ public partial class MainWindow
                 // notice is shown.
                 if (playlists is not IRemotePlaylistMaker maker)
                     return;
-                made = await maker.MakePlaylistAsync(title);
-                await playlists.AddToPlaylistAsync(made, track);
+                made = await maker.MakePlaylistAsync(title, CancellationToken.None);
+                await playlists.AddToPlaylistAsync(made, track, CancellationToken.None);
             });
             if (!done)
             {
@@ -346,7 +347,7 @@ public partial class MainWindow
             {
                 bool already = false;
                 // If the check fails, the song is treated as not in the playlist and is added.
-                try { already = await playlists.ContainsAsync(playlist, track); }
+                try { already = await playlists.ContainsAsync(playlist, track, CancellationToken.None); }
                 catch (Exception) { }
                 if (already)
                     already = playlist.IsLiked || !await AskAddAgainAsync(playlist, track);
@@ -355,7 +356,7 @@ public partial class MainWindow
                     notice($"{track.Title} is already in {playlist.Name}.");
                     return;
                 }
-                await playlists.AddToPlaylistAsync(playlist, track);
+                await playlists.AddToPlaylistAsync(playlist, track, CancellationToken.None);
                 notice($"Added {track.Title} to {playlist.Name}.");
             });
             if (!done)

@@ -220,10 +220,10 @@ public partial class MainWindow : AvaloniaWindow
         RemoteControl remote = _remote;
 
         // This message is what the caller sees when the player isn't in control.
-        if (remote == null || remote.Player.App != app)
+        if (remote == null || _settings.RemoteApp != app)
             throw new InvalidOperationException("Switch the player on first.");
 
-        return await remote.Player.PlaylistsAsync(CancellationToken.None);
+        return remote.Player is IRemotePlaylists playlists ? await playlists.PlaylistsAsync(CancellationToken.None) : [];
     }
 
     /// <summary>Starts a playlist in whichever web player is being controlled - switching to that one first when there isn't one.</summary>

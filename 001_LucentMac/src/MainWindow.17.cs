@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         switch (app)
         {
             case RemoteApp.Spotify:
-                return await WithSpotifyAsync(spotify => Task.FromResult(spotify.Songs(playlist)));
+                return await WithSpotifyAsync(spotify => spotify.PlaylistSongsAsync(playlist));
             case RemoteApp.AppleMusic:
                 using (var apple = new Lucent.Mac.Streaming.AppleMusicRemote()) return await apple.SongsAsync(playlist, CancellationToken.None);
             default: return null;
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         // a track library can hold a great many tracks, so reading it off the disk
         // is kept off the running of the app
         (List<SavedSong> songs, int current) = await Task.Run(SavedQueue.Read);
-        List<Track> tracks = await Task.Run(() => songs.Select(song => song.ResolveTrack()).OfType<Track>().ToList());
+        List<Track> tracks = await Task.Run(() => songs.Select(song => song.ToTrack()).OfType<Track>().ToList());
         // Marked restored even when nothing is added, so the saved queue is only restored the
         // once.
         _queueRestored = true;

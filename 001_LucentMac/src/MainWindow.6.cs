@@ -495,7 +495,7 @@ public partial class MainWindow
         {
             Title = "Add songs to the playlist",
             AllowMultiple = true,
-            FileTypeFilter = [new($"Sound and video ({string.Join(", ", Track.SupportedTypes)})") { Patterns = Track.SupportedTypes.Select(ext => $"*{ext}").ToList() }],
+            FileTypeFilter = [new($"Sound and video ({string.Join(", ", PlayableTypes)})") { Patterns = PlayableTypes.Select(ext => $"*{ext}").ToList() }],
         });
         var paths = files.Select(file => file.TryGetLocalPath())
             .Where(path => path is not null)

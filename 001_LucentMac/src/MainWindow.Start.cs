@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -31,6 +32,7 @@ namespace Lucent.Mac;
 public partial class MainWindow
 {
     private PlayerMeter _meter;
+    private ClassicPlayerView? _classicView;
 
     public MainWindow()
     {
@@ -118,6 +120,9 @@ public partial class MainWindow
         _stores.Start();
         _positionTimer.Start();
     }
+
+    /// <summary>The file types the player plays: sound, and video for its sound.</summary>
+    private static IEnumerable<string> PlayableTypes => AudioReaderFactory.SupportedExtensions.Concat(Lucent.Video.VideoFiles.Extensions);
 
     /// <summary>Where a window stands, as the tiling reckons it.</summary>
     private static TileRect Where(Window window)

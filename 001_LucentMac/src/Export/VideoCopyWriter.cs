@@ -23,6 +23,16 @@ public sealed class VideoCopyWriter : IVideoCopyWriter
     }
 
     /// <summary>
+    /// Opens the writer the way <see cref="VideoCopy.CreateWriter"/> asks: path, size, frame rate,
+    /// video bitrate, sample rate, sound bitrate, whether it is HEVC and whether hardware encoding
+    /// may be used.
+    /// </summary>
+    public static IVideoCopyWriter Create(string path, int width, int height, int frameRate, int videoBitrate,
+        int sampleRate, int soundBitrate, bool hevc, bool allowHardware) =>
+        new VideoCopyWriter(Mp4Writer.Create(path, width, height, frameRate, videoBitrate, sampleRate, soundBitrate, allowHardware, hevc),
+            width, height, hevc);
+
+    /// <summary>
     /// Reports whether the hardware or the software encoder was used, because Create can fall back
     /// without telling the caller.
     /// </summary>

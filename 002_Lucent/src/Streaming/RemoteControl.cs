@@ -198,6 +198,11 @@ public sealed partial class RemoteControl : IDisposable
         Player is not IRemoteLists lists ? Task.CompletedTask
             : Run(cancel => lists.PlayFromListAsync(list, track, cancel), null);
 
+    /// <summary>The songs of one of the player's playlists; an empty list when it has none to give.</summary>
+    public Task<RemoteList> PlaylistSongsAsync(RemotePlaylist playlist) =>
+        Player is not IRemotePlaylists playlists ? Task.FromResult(new RemoteList(playlist.Uri, playlist.Name, []))
+            : playlists.SongsAsync(playlist, CancellationToken.None);
+
     public Task PlayPlaylistAsync(RemotePlaylist playlist) =>
         Player is not IRemotePlaylists playlists ? Task.CompletedTask
             : Run(cancel => playlists.PlayPlaylistAsync(playlist, cancel), null);
@@ -285,6 +290,8 @@ public sealed partial class RemoteControl : IDisposable
 
     /// <summary>Whether the player lets Lucent change its shuffle and has said what it is.</summary>
     public bool HasShuffle => Player is IRemoteModes && State?.Shuffle is not null;
+    /// <summary>Whether the player lets Lucent set its volume.</summary>
+    public bool HasVolume => Player is IRemoteVolume;
     public bool HasRepeat => Player is IRemoteModes && State?.Repeat is not null;
 
     /// <summary>What the shuffle button says, going by what it will do and what the player is doing now.</summary>

@@ -76,6 +76,11 @@ public interface IRemotePlayer : IDisposable
     /// </summary>
     string? ListLimit => null;
     /// <summary>
+    /// Why the app's playlists can't be added to from Lucent, said in the menu instead; null when
+    /// there is nothing to say.
+    /// </summary>
+    string? PlaylistsLimit => null;
+    /// <summary>
     /// Null when the app plays nothing it will tell of.
     /// </summary>
     Task<RemoteState?> ReadAsync(CancellationToken cancel);

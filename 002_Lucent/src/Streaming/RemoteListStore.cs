@@ -94,6 +94,15 @@ public static class RemoteListStore
         });
     }
 
+    /// <summary>Forgets every list and playlist kept, on disk and in memory, as when the account they came from signs out.</summary>
+    public static void ForgetAll()
+    {
+        lock (Memory) Memory.Clear();
+        try { System.IO.Directory.Delete(Folder, recursive: true); }
+        catch (System.IO.IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+
     public static System.Threading.Tasks.Task<IReadOnlyList<RemotePlaylist>?> LoadPlaylistsAsync(string app) =>
         System.Threading.Tasks.Task.Run<IReadOnlyList<RemotePlaylist>?>(async () =>
         {
