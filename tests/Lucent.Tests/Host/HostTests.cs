@@ -33,3 +33,33 @@ public class HostTests
         Assert.StartsWith("Open Spotify", problem.Message);
     }
 }
+
+public class PlayerOutputTests
+{
+    /// <summary>
+    /// A made WAV plays through AudioPlayer and the audio queue stand-in at real-time pace: the
+    /// position moves while it plays, and the track ends.
+    /// </summary>
+    [Fact]
+    public async Task AudioPlayerPlaysAMadeWavToItsEnd()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("lucent-play").FullName, "tone.wav");
+        NAudio.Wave.WaveFileWriter.CreateWaveFile16(path, new Lucent.Tests.Audio.Tone(44100, 2, 0.8));
+
+        var (moved, ended) = await Lucent.Tests.App.HeadlessApp.Session.Dispatch(async () =>
+        {
+            using var player = new AudioPlayer();
+            var end = new TaskCompletionSource();
+            player.TrackEnded += (_, _) => end.TrySetResult();
+            player.Load(path);
+            player.Play();
+            await Task.Delay(400);
+            var position = player.Position;
+            bool finished = await Task.WhenAny(end.Task, Task.Delay(TimeSpan.FromSeconds(5))) == end.Task;
+            return (position, finished);
+        }, CancellationToken.None);
+
+        Assert.InRange(moved, TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(800));
+        Assert.True(ended, "the track never ended");
+    }
+}
