@@ -17,6 +17,9 @@ public sealed partial class BandcampSignInWindow : Window
 	/// <summary>Hosts the web view, which poses as Safari.</summary>
 	private sealed partial class BrowserHost : NativeControlHost
 	{
+		private nint _webView;
+		private nint _delegate;
+
 		protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
 		{
 			if (!OperatingSystem.IsMacOS()) return base.CreateNativeControlCore(parent);

@@ -150,6 +150,33 @@ public sealed partial class BandcampSignInWindow : Window
         return request.Task;
     }
 
+    /// <summary>The block WebKit calls with the store's cookies, made once.</summary>
+    private static unsafe nint CookiesBlock() =>
+        _cookiesBlock != 0 ? _cookiesBlock
+            : _cookiesBlock = WebKitInterop.GlobalBlock((nint)(delegate* unmanaged<nint, nint, void>)&OnCookies, "v@?@");
+
+    /// <summary>A completion block that does nothing, made once.</summary>
+    private static unsafe nint DoneBlock() =>
+        _doneBlock != 0 ? _doneBlock
+            : _doneBlock = WebKitInterop.GlobalBlock((nint)(delegate* unmanaged<nint, void>)&OnDone, "v@?");
+
+    /// <summary>
+    /// The web view's navigation and UI delegate class, defined once: it checks the cookies when
+    /// a page finishes and keeps pop-up windows in the same view.
+    /// </summary>
+    private static unsafe nint DelegateClass()
+    {
+        if (_delegateClass != 0)
+            return _delegateClass;
+        _delegateClass = WebKitInterop.DefineClass("LucentBandcampSignInDelegate",
+            ("webView:didFinishNavigation:", (nint)(delegate* unmanaged<nint, nint, nint, nint, void>)&OnNavigationFinished, "v@:@@"),
+            ("webView:createWebViewWithConfiguration:forNavigationAction:windowFeatures:",
+                (nint)(delegate* unmanaged<nint, nint, nint, nint, nint, nint, nint>)&OnNewWindow, "@@:@@@@"));
+        WebKitInterop.AddProtocol(_delegateClass, "WKNavigationDelegate");
+        WebKitInterop.AddProtocol(_delegateClass, "WKUIDelegate");
+        return _delegateClass;
+    }
+
     private static nint _cookiesBlock;
     private static nint _doneBlock;
     private static nint _delegateClass;

@@ -342,7 +342,7 @@ public sealed class StoreService : IDisposable
     /// </summary>
     static bool IsCandidate(string path) =>
         string.Equals(Path.GetExtension(path), ".zip", StringComparison.OrdinalIgnoreCase)
-        || Audio.AudioReaderFactory.IsSupported(path);
+        || Lucent.Audio.AudioReaderFactory.IsSupported(path);
 
     void OnDownloadChanged(object sender, FileSystemEventArgs e)
     {
@@ -371,7 +371,7 @@ public sealed class StoreService : IDisposable
                 StoreImportResult result;
                 try
                 {
-                    result = await Task.Run(() => importer.Import(path));
+                    result = await Task.Run(() => importer.ImportPurchase(path));
                 }
                 catch (Exception ex)
                 {
@@ -382,7 +382,7 @@ public sealed class StoreService : IDisposable
                 }
                 // A file whose tag isn't ready is tried again on later ticks, up to MaxAttempts in
                 // all; after that, or once the file is gone, it is dropped.
-                if (result.Outcome == StoreImportOutcome.NoTagYet && attempts + 1 < MaxAttempts
+                if (result.Outcome == StoreImportOutcome.NotReady && attempts + 1 < MaxAttempts
                     && File.Exists(path))
                 {
                     _pending[path] = attempts + 1;

@@ -31,6 +31,16 @@ public sealed class BandcampClient : IDisposable
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("Lucent");
     }
 
+    /// <summary>The signed-in fan's username: that it comes back is what shows the cookies make a session.</summary>
+    /// <exception cref="BandcampSignInException">The cookies don't sign anyone in.</exception>
+    public async Task<string> GetUsernameAsync(CancellationToken cancel)
+    {
+        using var summary = await JsonAsync(new HttpRequestMessage(HttpMethod.Get, Site + "api/fan/2/collection_summary"), cancel);
+        if (summary.RootElement.TryGetProperty("collection_summary", out var about) && Text(about, "username") is { Length: > 0 } name)
+            return name;
+        throw new BandcampSignInException("Bandcamp didn't sign Lucent in.");
+    }
+
     /// <summary>Every purchase in the collection that has a download, oldest pages last.</summary>
     /// <exception cref="BandcampSignInException">The sign-in is gone.</exception>
     public async Task<IReadOnlyList<BandcampPurchase>> CollectionAsync(CancellationToken cancel)

@@ -63,3 +63,25 @@ public class PlayerOutputTests
         Assert.True(ended, "the track never ended");
     }
 }
+
+public class StoreServiceTests
+{
+    /// <summary>With Bandcamp's downloads to be imported, the store's folder is made in the music folder and linked into the library.</summary>
+    [Fact]
+    public void ApplyingSettingsMakesAndLinksTheStoreFolder()
+    {
+        string music = Directory.CreateTempSubdirectory("lucent-stores").FullName;
+        var linked = Lucent.Tests.App.HeadlessApp.Session.Dispatch(() =>
+        {
+            var found = new List<string>();
+            var settings = new Lucent.Settings.AppSettings { BandcampImport = true, StoreMusicFolder = music, DownloadsWatchFolder = music };
+            using var stores = new Lucent.Mac.Stores.StoreService(settings, found.Add);
+            stores.ApplySettings();
+            return found;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        string folder = Assert.Single(linked);
+        Assert.StartsWith(music, folder);
+        Assert.True(Directory.Exists(folder));
+    }
+}
