@@ -18,4 +18,7 @@ public class SelfTests
 
     [Fact]
     public void ColumnWidthsSelfTestPasses() => Passes(ColumnWidthsSelfTest.Run);
+
+    [Fact]
+    public void TempoKeySelfTestPasses() => Passes(TempoKeySelfTest.Run);
 }
