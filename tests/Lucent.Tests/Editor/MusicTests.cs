@@ -24,9 +24,11 @@ public class MusicTests
             for (var i = 0; i < 1000; i++)
                 samples[(int)(beat * perBeat) + i] = (float)((beat % 4 == 0 ? 0.9 : 0.5) * Math.Exp(-i / 150.0) * Math.Sin(2 * Math.PI * 1500 * i / Made.Rate));
 
-        var grid = BeatGrid.Analyze(new AudioBuffer([samples], Made.Rate))!;
+        var analysis = MusicAnalysis.Analyze(new AudioBuffer([samples], Made.Rate));
 
+        var grid = analysis.Grid!;
         Assert.Equal(tempo, grid.Tempo, 0);
+        Assert.StartsWith("120 BPM", analysis.Summary);
         Assert.All(grid.Beats, b => Assert.InRange(Math.Abs(b - Math.Round(b / perBeat) * perBeat), 0, 0.005 * Made.Rate));
     }
 

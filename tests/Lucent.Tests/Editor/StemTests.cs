@@ -1,5 +1,6 @@
 using Lucent.Editor;
 using Lucent.Editor.Stems;
+using Lucent.Export;
 using Xunit;
 
 namespace Lucent.Tests.Editor;
@@ -7,7 +8,7 @@ namespace Lucent.Tests.Editor;
 public class StemTests
 {
     [Fact]
-    public void StemsAreSplitThroughTheModelAndKeptOrRemovedInTheEditor()
+    public void StemsAreSplitThroughTheModelKeptInTheEditorAndSaved()
     {
         var folder = Directory.CreateTempSubdirectory("lucent-stems-").FullName;
         Environment.SetEnvironmentVariable("LUCENT_STEM_MODEL", TinyStemModel.Write(Path.Combine(folder, "tiny.onnx")));
@@ -23,6 +24,10 @@ public class StemTests
             for (var i = 0; i < music.Frames; i += 97)
                 Assert.Equal(music.Channels[1][i], session.Audio.Channels[1][i], 3);
         }
+
+        var files = StemFiles.Save(StemModel.Splitter.Split(music), "/music/Song.flac", folder, new ExportOptions { Format = ExportFormat.Wav }, null, CancellationToken.None);
+        Assert.Equal(["Song - Vocals.wav", "Song - Instruments.wav"], files.Select(Path.GetFileName));
+        using (var vocals = TagLib.File.Create(files[0])) Assert.Equal("Song - Vocals", vocals.Tag.Title);
         Directory.Delete(folder, true);
     }
 }
