@@ -265,7 +265,7 @@ public partial class LibraryWindow
         RemotePlaylistView.ItemsSource = _openRemoteEntries;
         RemotePlaylistView.SelectedItem = _openRemoteEntries.FirstOrDefault(entry => entry.Track.Id == chosen);
 
-        string account = AppName(_openRemote!.RemoteApp);
+        string account = AppName(_openRemote!.RemoteApp.Value);
         int shown = list?.Tracks.Count ?? 0;
         string count = shown == 1 ? "1 song" : $"{shown:N0} songs";
         // When there are no songs and there is a note, only the account name is shown, since the
@@ -342,13 +342,13 @@ public partial class LibraryWindow
     private void OnPlayRemotePlaylist(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (_openRemote is { RemotePlaylist: { } playlist } row)
-            Player?.PlayRemotePlaylist(row.RemoteApp, playlist);
+            Player?.PlayRemotePlaylist(row.RemoteApp.Value, playlist);
     }
 
     private void PlayRemoteSong(RemoteListEntry? entry)
     {
         if (entry is { } && _openRemote is { } row && _openRemoteList is { } list)
-            Player?.PlayFromRemotePlaylist(row.RemoteApp, list, entry.Track);
+            Player?.PlayFromRemotePlaylist(row.RemoteApp.Value, list, entry.Track);
     }
 
     private void OnRemotePlaylistDoubleClick(object? sender, TappedEventArgs e)
@@ -414,9 +414,9 @@ public partial class LibraryWindow
             show.Click += (_, _) => OpenRemotePlaylist(row);
             menu.Add(show);
 
-            string name = AppName(row.RemoteApp);
+            string name = AppName(row.RemoteApp.Value);
             var use = new MenuItem { Header = $"Play in {name}" };
-            use.Click += (_, _) => Player?.PlayRemotePlaylist(row.RemoteApp, playlist);
+            use.Click += (_, _) => Player?.PlayRemotePlaylist(row.RemoteApp.Value, playlist);
             menu.Add(use);
         }
         var refresh = new MenuItem { Header = "Refresh streaming playlists" };

@@ -82,21 +82,21 @@ public partial class LibraryWindow : ToolWindow
                 }
 
                 var add = new MenuItem { Header = "Add songs…" };
-                add.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.AddSongsToPlaylist(name); } };
+                add.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.AddFilesToPlaylistFromDialog(this, name); } };
 
                 var queued = new MenuItem { Header = "Add the queue's songs",
                     IsEnabled = player.QueueHasSongs };
-                queued.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.AddQueueToPlaylist(name); } };
+                queued.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.AddQueueToPlaylist(this, name); } };
 
                 menu.Items.Add(add);
                 menu.Items.Add(queued);
                 menu.Items.Add(new Separator());
 
                 var rename = new MenuItem { Header = "Rename…" };
-                rename.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.RenamePlaylist(name); } };
+                rename.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.RenamePlaylist(this, name); } };
 
                 var delete = new MenuItem { Header = "Delete playlist" };
-                delete.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.DeletePlaylist(name); } };
+                delete.Click += (s, args) => { if (!CloseWithMenuOpen()) { player.DeletePlaylist(this, name); } };
 
                 menu.Items.Add(rename);
                 menu.Items.Add(delete);
@@ -110,7 +110,7 @@ public partial class LibraryWindow : ToolWindow
                 menu.Items.Add(new Separator());
             }
 
-            AddRemotePlaylistItems(menu.Items);
+            AddRemotePlaylistItems(menu.Items, null);
         }
 
         // New and Back are always offered, even when no group is highlighted.
@@ -120,7 +120,7 @@ public partial class LibraryWindow : ToolWindow
         }
 
         var newOne = new MenuItem { Header = "New playlist…" };
-        newOne.Click += (s, args) => { if (!CloseWithMenuOpen()) { Player?.NewPlaylist(); } };
+        newOne.Click += (s, args) => { if (!CloseWithMenuOpen()) { Player?.CreatePlaylist(this); } };
         menu.Items.Add(newOne);
 
         var back = new MenuItem { Header = "Back to library folders" };
@@ -306,7 +306,9 @@ public partial class LibraryWindow : ToolWindow
     {
         // The folders join the library first, and when nothing was added the drop stops there and
         // no playlist is touched.
-        int added = await _library.AddFoldersAsync(paths);
+        int before = _settings.LibraryFolders.Count;
+        await AddLibraryFolders(paths);
+        int added = _settings.LibraryFolders.Count - before;
 
         // Dropped onto a playlist heading it joins that playlist as well; dropped anywhere else it
         // just joins the library.
@@ -319,13 +321,9 @@ public partial class LibraryWindow : ToolWindow
         var player = Player;
         if (player != null)
         {
-            // Every dropped path gets a request, not only those that were added, so files already
-            // in the library still join the playlist.
-            var requests = paths.Select(path => player.RequestFor(path)).ToList();
-            if (requests.Count > 0)
-            {
-                player.AddToCustomPlaylist(playlist, requests);
-            }
+            // Every dropped path joins, not only those that were added, so files already in the
+            // library still join the playlist.
+            await player.AddPathsToPlaylistAsync(playlist, paths, this);
         }
     }
 

@@ -14,6 +14,7 @@ using Lucent.Library;
 using Lucent.Mac.Library;
 using Lucent.Mac.Windows;
 using Lucent.Playlist;
+using Track = Lucent.Playlist.Track;
 using Lucent.Settings;
 
 namespace Lucent.Mac;
@@ -217,7 +218,7 @@ public partial class LibraryWindow : ToolWindow
             e.Handled = true;
             return;
         }
-        (string label, bool exists) = Editor.VideoEdit.EditorMenuItem(items[0].Path);
+        (string label, bool exists) = Lucent.Editor.VideoEdit.EditorMenuItem(items[0].Path);
         OpenInEditorItem.Header = label;
         var local = items.Any(item => !Track.IsStreamedPath(item.Path));
         // The editor item follows only the first selected song. Edit and convert need just one
@@ -283,10 +284,10 @@ public partial class LibraryWindow : ToolWindow
         var menu = new ContextMenu { PlacementTarget = LibraryView, Placement = PlacementMode.Pointer };
         var noun = LibraryGroups.Noun(_settings.LibraryGrouping);
         var play = new MenuItem { Header = chosen.Count == 1 ? $"Play this {noun}" : $"Play these {noun}s" };
-        play.Click += (_, _) => Player?.AddFoldersToNowPlaying(
+        play.Click += (_, _) => Player?.PlayDroppedPaths(
             songs.Select(item => item.Directory).Distinct());
         var queue = new MenuItem { Header = "Add to queue" };
-        queue.Click += (_, _) => Player?.AddToQueue(songs.Select(item => item.ToTrack()));
+        queue.Click += (_, _) => Player?.AddToQueue(songs.Select(item => item.ToTrack()).ToList());
         menu.Items.Add(play);
         menu.Items.Add(queue);
         LucentFullScreen.AddTo(menu, this);
@@ -304,9 +305,9 @@ public partial class LibraryWindow : ToolWindow
         if (songs.Count > 0)
         {
             var play = new MenuItem { Header = chosen.Count == 1 ? "Play this folder" : "Play these folders" };
-            play.Click += (_, _) => Player?.AddFoldersToNowPlaying(songs.Select(item => item.Directory).Distinct());
+            play.Click += (_, _) => Player?.PlayDroppedPaths(songs.Select(item => item.Directory).Distinct());
             var queue = new MenuItem { Header = "Add to queue" };
-            queue.Click += (_, _) => Player?.AddToQueue(songs.Select(item => item.ToTrack()));
+            queue.Click += (_, _) => Player?.AddToQueue(songs.Select(item => item.ToTrack()).ToList());
             menu.Items.Add(play);
             menu.Items.Add(queue);
             menu.Items.Add(new Separator());
@@ -335,7 +336,7 @@ public partial class LibraryWindow : ToolWindow
             if (ListTogetherMenuItem(directory) is { } together)
                 menu.Items.Add(together);
             var show = new MenuItem { Header = "Show in Finder" };
-            show.Click += (_, _) => Library.RevealInFileManager(directory);
+            show.Click += (_, _) => Player?.ShowInExplorer(directory);
             menu.Items.Add(show);
         }
         LucentFullScreen.AddTo(menu, this);

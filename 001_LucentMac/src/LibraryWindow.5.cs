@@ -10,6 +10,7 @@ using Lucent.Library;
 using Lucent.Mac.Windows;
 using Lucent;
 using Lucent.Playlist;
+using Track = Lucent.Playlist.Track;
 using System.Collections;
 using System.Collections.Generic;
 using System;
@@ -82,7 +83,7 @@ public partial class LibraryWindow : ToolWindow
         FoldAllButton.IsEnabled = !IsSearching;
 
         bool expanded = AnyFolderOpen();
-        if (TryFindResource(expanded ? "CollapseAllIcon" : "ExpandAllIcon", ActualThemeVariant, out object? icon) &&
+        if (this.TryFindResource(expanded ? "CollapseAllIcon" : "ExpandAllIcon", ActualThemeVariant, out object? icon) &&
             icon is Geometry glyph)
             FoldAllIcon.Data = glyph;
 

@@ -115,7 +115,7 @@ namespace Lucent.Mac
         private void OnChangeFolder(object? sender, RoutedEventArgs e) => LinkLibraryFolder();
         private void OnResetSubfolders(object? sender, RoutedEventArgs e)
         {
-            _settings.LibrarySubfolders = LibrarySubfolders.None;
+            _settings.LibrarySubfolders = LibrarySubfolders.Ask;
             _settings.Save();
         }
         private void OnImportToLibrary(object? sender, RoutedEventArgs e) => Player?.ShowImport();

@@ -47,7 +47,7 @@ namespace Lucent.Mac
             _remoteMarked = false;
             _remoteScroll.Forget();
 
-            var app = AppName(row.RemoteApp);
+            var app = AppName(row.RemoteApp.Value);
             RemotePlaylistName.Text = playlist.Name;
             RemotePlaylistDetails.Text = "Reading its songs…";
             ToolTip.SetTip(PlayRemotePlaylistButton, "Play the whole playlist in " + app);
@@ -64,7 +64,7 @@ namespace Lucent.Mac
             RemoteList? list;
             try
             {
-                list = await player.RemotePlaylistSongsAsync(row.RemoteApp, playlist);
+                list = await player.RemotePlaylistSongsAsync(row.RemoteApp.Value, playlist);
             }
             catch (Exception e)
             {

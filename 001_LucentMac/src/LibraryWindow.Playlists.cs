@@ -31,9 +31,9 @@ public partial class LibraryWindow
     private PlaylistColumn ShownPlaylistSort => _openRemoteList is { } remoteList
         && PlaylistColumns.For(remoteList).Contains(_settings.PlaylistSortColumn)
             ? _settings.PlaylistSortColumn
-            : PlaylistColumn.Home;
+            : PlaylistColumn.Order;
 
-    /// <summary>Works the order out against the column the list is sorted by: one the list lacks falls back to Home.</summary>
+    /// <summary>Works the order out against the column the list is sorted by: one the list lacks falls back to Order.</summary>
     private bool ShownPlaylistDescending => _settings.PlaylistSortDescending && ShownPlaylistSort == _settings.PlaylistSortColumn;
 
     /// <summary>Opens straight onto a playlist's songs, in place of the library list.</summary>

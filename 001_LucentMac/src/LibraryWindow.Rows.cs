@@ -7,13 +7,14 @@ using Avalonia.Media;
 using Lucent.Library;
 using Lucent.Mac.Library;
 using Lucent.Mac.Windows;
+using Lucent.Streaming;
 
 namespace Lucent.Mac;
 
 public partial class LibraryWindow : ToolWindow
 {
     /// <summary>The song rows of the list, as BuildTrackRow draws them.</summary>
-    internal static IDataTemplate TrackRowTemplate { get; } =
+    public static IDataTemplate TrackRowTemplate { get; } =
         new FuncDataTemplate<LibraryItem>((_, _) => BuildTrackRow(), supportsRecycling: true);
 
     /// <summary>A heading for the list, open unless the listener closed it, and hooked to OnHeadingChanged.</summary>
@@ -51,5 +52,59 @@ public partial class LibraryWindow : ToolWindow
         text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("MutedTextBrush"));
         border.Child = text;
         return border;
+    }
+
+    /// <summary>The columns chosen in the settings, shown in the heading and in every row.</summary>
+    private void ApplyColumns()
+    {
+        LibraryColumns.Shown = _settings.LibraryColumnsShown.ToList();
+        UpdateColumnHeadings();
+        foreach (var item in _library.Items.Concat(_savedPlaylistItems))
+            item.ColumnsChanged();
+    }
+
+    /// <summary>One toggle item for each optional column of the playlist panel.</summary>
+    private void AddPlaylistColumnChoices(ItemCollection items)
+    {
+        foreach (var column in PlaylistColumns.Choosable)
+        {
+            var item = new MenuItem
+            {
+                Header = PlaylistColumns.Label(column),
+                ToggleType = MenuItemToggleType.CheckBox,
+                IsChecked = _settings.PlaylistColumnsShown.Contains(column),
+                StaysOpenOnClick = true
+            };
+            item.Click += (_, _) =>
+            {
+                TogglePlaylistColumn(column);
+                item.IsChecked = _settings.PlaylistColumnsShown.Contains(column);
+            };
+            items.Add(item);
+        }
+    }
+
+    /// <summary>True when the window was put away while its menu was open, so the menu's choice is let go.</summary>
+    private bool CloseWithMenuOpen() => !IsVisible;
+
+    private void StartPlaying(List<LibraryItem> songs) =>
+        Player?.ReplaceQueue(songs.Select(song => song.ToTrack()).ToList(), 0);
+
+    private void AddToQueue(List<LibraryItem> songs) =>
+        Player?.AddToQueue(songs.Select(song => song.ToTrack()).ToList());
+
+    /// <summary>The open remote playlist's songs as rows, each with its cells.</summary>
+    private List<RemoteListEntry> PlaylistEntries(RemoteList? list) =>
+        list is null ? [] : list.Tracks.Select((track, index) => ToRemoteEntry((track, index))).ToList();
+
+    /// <summary>Says for four seconds what became of a song, under the open playlist.</summary>
+    private async void ShowRemoteSongNotice(string text)
+    {
+        int token = ++_remoteSongNotice;
+        RemotePlaylistNote.Text = text;
+        RemotePlaylistNote.IsVisible = true;
+        await Task.Delay(TimeSpan.FromSeconds(4));
+        // Only the latest notice takes the note away again.
+        if (token == _remoteSongNotice) RemotePlaylistNote.IsVisible = false;
     }
 }

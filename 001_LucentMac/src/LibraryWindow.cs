@@ -68,6 +68,7 @@ namespace Lucent.Mac
         const string MoveOrResize = "Drag to move it, or drag the line beside it to resize it.";
         List<PlaylistColumn> _playlistShown;
         ColumnGrips? _playlistColumnGrips;
+        readonly List<Control> _songMenuItems;
 
         static LibraryWindow()
         {
