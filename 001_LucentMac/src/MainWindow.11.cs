@@ -13,15 +13,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Lucent.Core.Music;
 using Lucent.Layout;
 using Lucent.Mac.Audio;
 using Lucent.Mac.Streaming;
 using Lucent.Settings;
 using Lucent.Streaming;
-using Lucent.Themes;
 using Lucent.Visualizer;
-using Lucent.Wizard;
 using SkiaSharp;
 using PlaylistEntry = Lucent.Playlist.PlaylistEntry;
 using Track = Lucent.Playlist.Track;
@@ -126,7 +123,7 @@ public partial class MainWindow : Window
         if (!_player.HasTrack || _current == null || _player.Duration - _player.Position > LineUpLead) return;
         if (!_upNextChosen)
         {
-            _upNext = _settings.Repeat == RepeatMode.OneTrack ? new UpNext(_current, false, true)
+            _upNext = _settings.Repeat == RepeatMode.One ? new UpNext(_current, false, true)
                 : ChooseNext(_settings.Repeat == RepeatMode.All);
             _upNextChosen = true;
         }
@@ -453,7 +450,7 @@ public partial class MainWindow : Window
         if (_remote is not { Player: SpotifyRemote } spotify)
         {
             _playWhenConnected = (Lucent.Streaming.RemoteApp.Spotify, play);
-            ControlRemote(Lucent.Streaming.RemoteApp.Spotify, true, streamed);
+            ConnectRemote(Lucent.Streaming.RemoteApp.Spotify, true, streamed);
             return;
         }
 
@@ -475,7 +472,7 @@ public partial class MainWindow : Window
     void FollowStreamedSong()
     {
         if (_streamed is not { } streamed || _remote is not { } remote || !streamed.HasEnded(remote.State)) return;
-        if (_settings.Repeat == RepeatMode.OneTrack)
+        if (_settings.Repeat == RepeatMode.One)
         {
             PlayEntry(streamed.Entry);
             return;

@@ -3,11 +3,9 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Lucent.Library;
 using Lucent.Mac.Audio;
-using Lucent.Mac.Colors;
 using Lucent.Mac.Updates;
 using Lucent.Playlist;
 using Lucent.Settings;
-using Lucent.Lyrics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,7 +81,7 @@ public partial class MainWindow : Window
         _updater.InstallAutomatically = _settings.InstallUpdatesAutomatically;
         _updater.RunAsync();
 
-        RestoreQueue();
+        RestoreSavedQueue();
         AddStarterMusic();
         StartOpeningFiles();
         StartStreaming();
@@ -459,6 +457,6 @@ public partial class MainWindow : Window
         // What's already in view keeps its place: anything extra goes into the
         // space left over rather than over the windows that are already there.
         if (OpenWhereLeft(window, false)) return;
-        DockToGroup(window);
+        DockToGroup(window, Array.Empty<Window>());
     }
 }
