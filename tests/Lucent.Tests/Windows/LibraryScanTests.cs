@@ -1,0 +1,32 @@
+using Lucent.Mac.Library;
+using Lucent.Tests.App;
+using Lucent.Tests.Library;
+using Xunit;
+
+namespace Lucent.Tests.Windows;
+
+public class LibraryScanTests
+{
+    /// <summary>A folder added to the library lists its songs, in folders inside it too, with their tags.</summary>
+    [Fact]
+    public void AddedFolderListsItsSongsWithTheirTags()
+    {
+        var folder = TestFiles.Folder("scan");
+        var song = TestFiles.Wav(Path.Combine(folder, "Album", "song.wav"));
+        using (var file = TagLib.File.Create(song)) { file.Tag.Title = "Tagged"; file.Save(); }
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "not music");
+
+        var items = HeadlessApp.Session.Dispatch(async () =>
+        {
+            using var library = new MusicLibrary();
+            var loaded = new TaskCompletionSource();
+            library.TagsLoaded += (_, _) => loaded.TrySetResult();
+            library.SetFolders([folder], [], [], []);
+            await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            return library.Items.Select(item => (item.Path, item.Title)).ToList();
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.Equal([(song, "Tagged")], items);
+    }
+}
