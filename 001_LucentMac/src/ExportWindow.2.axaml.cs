@@ -13,10 +13,10 @@ public partial class ExportWindow : Window
 {
     private static readonly Dictionary<Mp3Quality, string> Mp3Hints = new()
     {
-        [Mp3Quality.Kbps128] = "128 kbps: small files, fine for speech and casual listening.",
-        [Mp3Quality.Kbps192] = "192 kbps: good quality at a modest size.",
-        [Mp3Quality.Kbps256] = "256 kbps: very good quality.",
-        [Mp3Quality.Kbps320] = "320 kbps: the best quality MP3 can do at a constant bitrate.",
+        [Mp3Quality.Cbr128] = "128 kbps: small files, fine for speech and casual listening.",
+        [Mp3Quality.Cbr192] = "192 kbps: good quality at a modest size.",
+        [Mp3Quality.Cbr256] = "256 kbps: very good quality.",
+        [Mp3Quality.Cbr320] = "320 kbps: the best quality MP3 can do at a constant bitrate.",
         [Mp3Quality.VbrV2] = "Variable bitrate, about 190 kbps on average: sounds as good as 256 to most ears, in smaller files.",
         [Mp3Quality.VbrV0] = "Variable bitrate, about 245 kbps on average: LAME's best quality, usually smaller than 320.",
     };

@@ -178,8 +178,8 @@ public partial class ExportWindow : Window
                 _options.Format = Enum.Parse<ExportFormat>(tag);
                 // AIFF has no float depth, so a Float choice is moved to 24-bit. ShowChoices then
                 // hides the Float option for AIFF.
-                if (_options.Format == ExportFormat.Aiff && _options.WavDepth == PcmDepth.Float)
-                    _options.WavDepth = PcmDepth.Bits24; // AIFF has no 32-bit float form
+                if (_options.Format == ExportFormat.Aiff && _options.WavDepth == PcmDepth.Float32)
+                    _options.WavDepth = PcmDepth.Int24; // AIFF has no 32-bit float form
                 break;
             case "Mp3Quality": _options.Mp3Quality = Enum.Parse<Mp3Quality>(tag); break;
             case "FlacBits": _options.FlacBitDepth = int.Parse(tag); break;
@@ -264,7 +264,7 @@ public partial class ExportWindow : Window
     void OnAddStep(object? sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu { Placement = PlacementMode.BottomEdgeAlignedLeft };
-        ProcessingStep Step(ProcessingKind kind, double? level) => new() { Kind = kind, Level = level };
+        ProcessingStep Step(ProcessingKind kind, double? level) => CreateStep(kind, level);
         MenuItem Group(string label, string? tip)
         {
             var group = new MenuItem { Header = label };
@@ -287,15 +287,15 @@ public partial class ExportWindow : Window
         foreach (double db in new[] { -0.1, -1, -3 })
             Item(peak, $"{db:0.0#} dB".Replace("-", "−"), () => Step(ProcessingKind.NormalizePeak, db));
         var loud = Group("Normalize loudness to", "Measured the way streaming services do (ITU BS.1770); peaks are kept below −1 dB");
-        Item(loud, "−14 LUFS  (Spotify, YouTube)", () => Step(ProcessingKind.NormalizeLufs, -14));
-        Item(loud, "−16 LUFS  (Apple Music, podcasts)", () => Step(ProcessingKind.NormalizeLufs, -16));
-        Item(loud, "−23 LUFS  (TV and radio)", () => Step(ProcessingKind.NormalizeLufs, -23));
+        Item(loud, "−14 LUFS  (Spotify, YouTube)", () => Step(ProcessingKind.NormalizeLoudness, -14));
+        Item(loud, "−16 LUFS  (Apple Music, podcasts)", () => Step(ProcessingKind.NormalizeLoudness, -16));
+        Item(loud, "−23 LUFS  (TV and radio)", () => Step(ProcessingKind.NormalizeLoudness, -23));
         var limit = Group("Limit peaks to", "A true-peak limiter: nothing goes over, even after converting to MP3");
-        Item(limit, "−1 dBTP  (recommended)", () => Step(ProcessingKind.TruePeakLimit, -1));
-        Item(limit, "−0.3 dBTP", () => Step(ProcessingKind.TruePeakLimit, -0.3));
+        Item(limit, "−1 dBTP  (recommended)", () => Step(ProcessingKind.Limit, -1));
+        Item(limit, "−0.3 dBTP", () => Step(ProcessingKind.Limit, -0.3));
         var volume = Group("Volume", null);
         foreach (int db in new[] { 6, 3, -3, -6 })
-            Item(volume, $"{db:+0;−0} dB", () => Step(ProcessingKind.Gain, db));
+            Item(volume, $"{db:+0;−0} dB", () => Step(ProcessingKind.Volume, db));
         menu.Items.Add(new Separator());
         Item(menu, "Equalizer, as set up in the editor",
              () =>
@@ -310,7 +310,7 @@ public partial class ExportWindow : Window
         Item(menu, "Compressor, as set up in the editor",
              () =>
              {
-                 var step = Step(ProcessingKind.Compressor, null);
+                 var step = Step(ProcessingKind.Compress, null);
                  // The compressor settings are copied in the same way, at the moment of the click.
                  step.Compressor = EditorSettings.Load().Compressor.Clone();
                  return step;
@@ -320,12 +320,12 @@ public partial class ExportWindow : Window
         var hum = Group("Remove hum", null);
         // A level of 0 means the hum frequency is found automatically. 50 and 60 force that
         // frequency.
-        Item(hum, "Find 50 or 60 Hz", () => Step(ProcessingKind.Hum, 0));
-        Item(hum, "50 Hz  (Europe, Asia, Africa)", () => Step(ProcessingKind.Hum, 50));
-        Item(hum, "60 Hz  (the Americas)", () => Step(ProcessingKind.Hum, 60));
-        Item(menu, "Remove clicks", () => Step(ProcessingKind.Clicks, null), "Vinyl crackle and digital clicks, at a medium sensitivity");
-        Item(menu, "Remove DC offset", () => Step(ProcessingKind.DcOffset, null));
-        Item(menu, "Trim silence from the start and end", () => Step(ProcessingKind.Trim, null), "Anything quieter than −60 dB");
+        Item(hum, "Find 50 or 60 Hz", () => Step(ProcessingKind.RemoveHum, 0));
+        Item(hum, "50 Hz  (Europe, Asia, Africa)", () => Step(ProcessingKind.RemoveHum, 50));
+        Item(hum, "60 Hz  (the Americas)", () => Step(ProcessingKind.RemoveHum, 60));
+        Item(menu, "Remove clicks", () => Step(ProcessingKind.RemoveClicks, null), "Vinyl crackle and digital clicks, at a medium sensitivity");
+        Item(menu, "Remove DC offset", () => Step(ProcessingKind.RemoveDcOffset, null));
+        Item(menu, "Trim silence from the start and end", () => Step(ProcessingKind.TrimSilence, null), "Anything quieter than −60 dB");
         menu.Items.Add(new Separator());
         var fadeIn = Group("Fade in over", null);
         foreach (int seconds in new[] { 1, 2, 5 })
@@ -344,9 +344,6 @@ public partial class ExportWindow : Window
                 await SaveEditedFileAsync();
             else
             {
-                // Converted files never get the tags copied over, whatever the options held
-                // before.
-                _options.CopyTags = false;
                 // The choices are remembered before the conversion starts, so they are kept even
                 // if it fails or is stopped.
                 _settings!.ConvertOptions = _options.Clone();

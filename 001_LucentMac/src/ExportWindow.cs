@@ -35,6 +35,27 @@ public partial class ExportWindow : Window
         }
     };
 
+    /// <summary>The strip's track, with the part named PART_Indicator that ProgressBar sizes to the value on top of it.</summary>
+    static Control BuildProgressBarTemplate(TemplatedControl bar, INameScope scope) => new Grid
+    {
+        Children =
+        {
+            new Border
+            {
+                Name = "PART_Track",
+                CornerRadius = new Avalonia.CornerRadius(2),
+                [!Border.BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("HairlineBrush"),
+            }.RegisterInNameScope(scope),
+            new Border
+            {
+                Name = "PART_Indicator",
+                CornerRadius = new Avalonia.CornerRadius(2),
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
+                [!Border.BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("AccentBrush"),
+            }.RegisterInNameScope(scope),
+        },
+    };
+
     async Task ConvertAsync()
     {
         // The choices are saved before jobs are planned, so they are kept even if planning returns
@@ -116,7 +137,7 @@ public partial class ExportWindow : Window
         }
     }
 
-    async void OnSave()
+    async Task SaveEditedFileAsync()
     {
         // Once results are showing, the primary button only closes the window.
         if (_finished)

@@ -212,6 +212,11 @@ public sealed class AppSettings
     /// <summary>The folder store purchases are moved to, or null for the Music folder.</summary>
     public string? StoreMusicFolder { get; set; }
 
+    // Converting.
+    /// <summary>The converter's format choices and its list of steps, as they were last used.</summary>
+    public Lucent.Export.ExportOptions ConvertOptions { get; set; } = new();
+    public List<Lucent.Export.ProcessingStep> ConvertSteps { get; set; } = new();
+
     // Last.fm.
     public string? LastfmUser { get; set; }
     public bool LastfmScrobbleRadio { get; set; }
