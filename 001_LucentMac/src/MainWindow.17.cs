@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Lucent.Mac.Windows;
 using Lucent.Audio;
-using Lucent.Players;
 using Lucent.Radio;
 using Lucent.Streaming;
 using System;
@@ -13,10 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lucent.Layout;
-using Lucent.Display;
-using Lucent.Lyrics;
 using Lucent.Playlist;
-using Lucent.Studio;
 using Lucent.Library;
 using TagLib;
 
@@ -99,7 +95,7 @@ public partial class MainWindow : Window
         {
             case RemoteApp.Spotify:
                 return await WithSpotifyAsync(spotify => Task.FromResult(spotify.Songs(playlist)));
-            case RemoteApp.MusicApp:
+            case RemoteApp.AppleMusic:
                 using (var apple = new Lucent.Mac.Streaming.AppleMusicRemote()) return await apple.SongsAsync(playlist, CancellationToken.None);
             default: return null;
         }
@@ -110,7 +106,7 @@ public partial class MainWindow : Window
         {
             case RemoteApp.Spotify:
                 return await SpotifyPlaylistsAsync();
-            case RemoteApp.MusicApp:
+            case RemoteApp.AppleMusic:
                 using (var remote = new Lucent.Mac.Streaming.AppleMusicRemote())
                 {
                     try { return await remote.PlaylistsAsync(CancellationToken.None); }
