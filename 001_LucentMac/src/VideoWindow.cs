@@ -141,7 +141,7 @@ public partial class VideoWindow : Window
 			: !string.IsNullOrWhiteSpace(_title) ? _title
 			: !string.IsNullOrWhiteSpace(video.Title) ? video.Title
 			: video.IsLive ? video.Source
-			: Path.GetFileNameWithoutExtension(video.Source);
+			: System.IO.Path.GetFileNameWithoutExtension(video.Source);
 
 		TitleText.Text = name ?? string.Empty;
 		Title = name is null ? "Video - Lucent" : $"{name} - Video - Lucent";
