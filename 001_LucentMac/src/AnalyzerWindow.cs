@@ -22,18 +22,19 @@ namespace Lucent.Mac {
 		/// <summary>The panels there are, with the names they are listed under.</summary>
 		private static readonly (AnalyzerModules Panel, string Name)[] Panels = [
 			(AnalyzerModules.Heatmap, "Heatmap"), (AnalyzerModules.Spectrum, "Spectrum"), (AnalyzerModules.Waveform, "Waveform"),
-			(AnalyzerModules.StereoSpread, "Stereo spread"), (AnalyzerModules.Loudness, "Loudness (LUFS)"),
+			(AnalyzerModules.Stereo, "Stereo spread"), (AnalyzerModules.Loudness, "Loudness (LUFS)"),
 		];
 
 		/// <summary>All the panels that can be chosen.</summary>
 		private const AnalyzerModules MenuModules = AnalyzerModules.Heatmap | AnalyzerModules.Spectrum | AnalyzerModules.Waveform
-			| AnalyzerModules.StereoSpread | AnalyzerModules.Loudness;
+			| AnalyzerModules.Stereo | AnalyzerModules.Loudness;
 
 		private static AnalyzerWindow? _instance;
 
 		private readonly AudioPlayer _player;
 		private readonly AppSettings _settings;
 		private readonly FullScreen _fullScreen;
+		private readonly Spectrogram _spectrogram;
 
 		/// <summary>Whether the analyzer window is open.</summary>
 		public static bool IsOpen => _instance != null;

@@ -24,6 +24,9 @@ public partial class EqualizerWindow : Window
         ((Layoutable)BandsGroup).Margin = new Thickness(8, 0, 8, 0);
     }
     
+    // The curve's drawing height, as DbToY reads it.
+    private struct rs { public double height; }
+
     // Y-axis position in pixels, given a dB value
     
     private static double DbToY(double db, ref rs _)

@@ -154,7 +154,7 @@ public partial class EqualizerWindow : Window
         // and 4 pixels of margin, so a drag across that half-height spans CurveRangeDb. With a
         // 130-pixel frame, (128 / 2) − 4 = 60 pixels, so a CurveRangeDb of 12 gives 0.2 dB per
         // pixel.
-        double scale = this.CurveRangeDb / (((this.CurveFrame.Height - 2) / 2) - 4);
+        double scale = CurveRangeDb / (((this.CurveFrame.Height - 2) / 2) - 4);
         // The gain is measured from where the press caught the band rather than from the pointer's
         // absolute height, so picking a band up never makes it jump. Screen Y grows downward, so
         // dragging up raises the gain.
@@ -520,7 +520,7 @@ public partial class EqualizerWindow : Window
     /// <summary>Passes the streaming action button's click on to its listeners.</summary>
     private void OnStreamingActionClicked(object? sender, RoutedEventArgs e)
     {
-        this.StreamingActionClicked?.Invoke(this, EventArgs.Empty);
+        StreamingActionClicked?.Invoke(this, EventArgs.Empty);
     }
 
     private void OnClosed(object? sender, EventArgs e)

@@ -78,10 +78,63 @@ namespace Lucent.Mac
         static Bitmap _icon;
         static bool _iconLoaded;
         ClassicEqualizer _classic;
+        ClassicSurfaceView _classicView;
         object _lucentContent;
+        readonly EqualizerSpectrum _spectrum;
 
         // A standalone EQ with no player to watch.
         public EqualizerWindow() : this(new AudioPlayer(), new AppSettings(), null) { }
+
+        EqualizerWindow(AudioPlayer player, AppSettings settings, double? fitWidth)
+        {
+            InitializeComponent();
+            Chrome.UseLucentFrame(this);
+            TitleIcon.Source = LucentIcon();
+            _player = player;
+            _settings = settings;
+            _fitWidth = fitWidth;
+            _glideFrom = _glideTo = [];
+            _curveBand = -1;
+
+            // The spectrum lies under the curve, filling the same frame.
+            _spectrum = new EqualizerSpectrum(player.Capture);
+            CurveFrame.Child = null;
+            CurveFrame.Child = new Panel { Children = { _spectrum, CurveCanvas } };
+
+            foreach (int count in EqualizerBands.Counts) {
+                var chip = new RadioButton {
+                    Theme = (ControlTheme)this.FindResource("SegmentButton"),
+                    GroupName = "EqualizerBands", Content = count.ToString(), Tag = count
+                };
+                chip.Click += OnBandCountChosen;
+                BandCountBar.Children.Add(chip);
+            }
+            PreampSlider.ValueChanged += OnPreampChanged;
+            PreampSlider.AddHandler(InputElement.PointerPressedEvent, OnPreampPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+            PreampSlider.AddHandler(InputElement.PointerWheelChangedEvent, OnPreampWheel, RoutingStrategies.Tunnel);
+            SliderArea.AddHandler(InputElement.PointerPressedEvent, OnSliderAreaMouseDown, RoutingStrategies.Tunnel, handledEventsToo: true);
+            CurveFrame.PointerPressed += OnCurvePressed;
+            CurveFrame.PointerMoved += OnCurveMoved;
+            CurveFrame.PointerCaptureLost += OnCurveCaptureLost;
+            CurveFrame.PointerExited += OnCurveExited;
+            CurveFrame.PointerWheelChanged += OnCurveWheel;
+            AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+            PositionChanged += OnPositionChanged;
+            Closed += OnClosed;
+            AudioTools.EditorPlayingChanged += OnEditorPlayingChanged;
+            _saveTimer.Tick += OnSaveTimerTick;
+            _headroomTimer.Tick += OnHeadroomTimerTick;
+            _headroomTimer.Start();
+
+            // The sliders show the standard bands for the stored count, as after a classic skin.
+            Equalizer.ChangeBands(Eq, EqualizerBands.ForCount(Eq.BandCount));
+            _player.Equalizer.Apply(Eq);
+            FitHeader();
+            BuildBands();
+            ShowSettings();
+            if (ClassicSkin is { } classic)
+                SetClassicSkin(classic.Skin, classic.Zoom);
+        }
 
         EqualizerSettings Eq => _settings.Equalizer;
 
@@ -158,7 +211,7 @@ namespace Lucent.Mac
             // and gives null from then on.
             if (!_iconLoaded) {
                 _iconLoaded = true;
-                var path = Path.Combine(AppContext.BaseDirectory, "Assets", "Lucent-64.png");
+                var path = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Lucent-64.png");
                 try { _icon = File.Exists(path) ? new Bitmap(path) : null; }
                 catch (Exception) { _icon = null; }
             }

@@ -64,7 +64,7 @@ namespace Lucent.Mac {
                 };
                 grid.Children.Add(presenter);
                 scope.Register("PART_ContentPresenter", presenter);
-                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
 
                 var track = new Border
                 {
@@ -130,7 +130,7 @@ namespace Lucent.Mac {
                 };
                 ring.Child = presenter;
                 scope.Register("PART_ContentPresenter", presenter);
-                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
 
                 return ring;
             }

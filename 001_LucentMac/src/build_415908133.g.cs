@@ -32,9 +32,9 @@ namespace Lucent.Mac
                 scope.Register("PART_Track", track);
                 track.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Stretch, BindingPriority.Template);
                 track.SetValue(Track.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
-                track.Bind(Track.MinimumProperty, new TemplateBinding(RangeBase.MinimumProperty));
-                track.Bind(Track.MaximumProperty, new TemplateBinding(RangeBase.MaximumProperty));
-                track.Bind(Track.ValueProperty, new TemplateBinding(RangeBase.ValueProperty) { Mode = BindingMode.TwoWay });
+                track.Bind(Track.MinimumProperty, new TemplateBinding(RangeBase.MinimumProperty), BindingPriority.Template);
+                track.Bind(Track.MaximumProperty, new TemplateBinding(RangeBase.MaximumProperty), BindingPriority.Template);
+                track.Bind(Track.ValueProperty, new TemplateBinding(RangeBase.ValueProperty) { Mode = BindingMode.TwoWay }, BindingPriority.Template);
                 return track;
             }
 
@@ -42,7 +42,7 @@ namespace Lucent.Mac
             public static Control BuildThinSliderTrack(Slider slider, INameScope scope)
             {
                 var track = CreateTrack(scope);
-                track.Bind(Track.IsDirectionReversedProperty, new TemplateBinding(Slider.IsDirectionReversedProperty));
+                track.Bind(Track.IsDirectionReversedProperty, new TemplateBinding(Slider.IsDirectionReversedProperty), BindingPriority.Template);
 
                 var decreaseButton = CreateEdgeButton(scope, "PART_DecreaseButton", "SliderEdgeButton", "AccentGradientBrush");
                 track.SetValue(Track.DecreaseButtonProperty, decreaseButton, BindingPriority.Template);

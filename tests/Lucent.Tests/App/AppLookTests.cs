@@ -42,7 +42,11 @@ public class AppLookTests
 /// <summary>One headless session for the app's own App, shared by the app tests.</summary>
 internal static class HeadlessApp
 {
-    private static readonly Lazy<HeadlessUnitTestSession> Lazy = new(() => HeadlessUnitTestSession.StartNew(typeof(Lucent.Mac.App)));
+    private static readonly Lazy<HeadlessUnitTestSession> Lazy = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessApp), AvaloniaTestIsolationLevel.PerAssembly));
+
+    /// <summary>Drawn with Skia, as the app's screenshot mode does, so text is measured with real fonts.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Lucent.Mac.App>().UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public static HeadlessUnitTestSession Session => Lazy.Value;
 }

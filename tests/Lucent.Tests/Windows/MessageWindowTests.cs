@@ -30,7 +30,7 @@ public class MessageWindowTests
     {
         var result = HeadlessApp.Session.Dispatch(() => Answer(
             owner => MessageWindow.ShowAsync(owner, "Keep the edits?", "Lucent", MessageButtons.YesNoCancel),
-            box => Click(box, b => (string?)b.Content == "No")), CancellationToken.None).GetAwaiter().GetResult();
+            box => Click(box, b => Equals(b.Content, "No"))), CancellationToken.None).GetAwaiter().GetResult();
         Assert.Equal(MessageResult.No, result);
     }
 
@@ -41,10 +41,10 @@ public class MessageWindowTests
             owner => PromptWindow.AskAsync(owner, "New playlist", "Name it", "Create"),
             prompt =>
             {
-                Click(prompt, b => (string?)b.Content == "Create");
+                Click(prompt, b => Equals(b.Content, "Create"));
                 Assert.True(prompt.IsVisible);
                 prompt.FindControl<TextBox>("Answer")!.Text = "  Road trip ";
-                Click(prompt, b => (string?)b.Content == "Create");
+                Click(prompt, b => Equals(b.Content, "Create"));
             }), CancellationToken.None).GetAwaiter().GetResult();
         Assert.Equal("Road trip", result);
     }
