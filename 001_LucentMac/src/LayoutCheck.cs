@@ -9,6 +9,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lucent.Mac.Interop;
+using Lucent.Mac.Visualizer;
 using Lucent.Mac.Visuals;
 using Lucent.Mac.Windows;
 
@@ -192,7 +193,7 @@ internal static class LayoutCheck
         SingleWindow.Toggle?.Invoke();
         await Task.Delay(TimeSpan.FromSeconds(2));
 
-        var holds = main.GetVisualDescendants().OfType<MetalView>().Any();
+        var holds = main.GetVisualDescendants().OfType<VisualizerHost>().Any();
         lines.Add(((SingleWindow.IsOn() && SingleWindow.Holds(visuals)) & holds ? "ok" : "MISMATCH")
             + " single window on: the visuals " + (holds ? "are a panel in the player's window" : "aren't in the player's window"));
         // In the single window the visuals' own window should stay open but be off the screen.
@@ -232,7 +233,7 @@ internal static class LayoutCheck
         SingleWindow.Toggle?.Invoke();
         await Task.Delay(TimeSpan.FromSeconds(2));
         var stayed = !SingleWindow.IsOn()
-            && visuals.GetVisualDescendants().OfType<MetalView>().Any() && IsOnScreen(visuals);
+            && visuals.GetVisualDescendants().OfType<VisualizerHost>().Any() && IsOnScreen(visuals);
         lines.Add((stayed ? "ok" : "MISMATCH") + " single window off: the visuals " + (stayed ? "are a window again" : "didn't come back as a window"));
         lines.Add((await SettleAsync(visuals, "single window off")).Line);
 
@@ -677,14 +678,29 @@ internal static class LayoutCheck
         return result;
     }
 
+    /// <summary>
+    /// Whether the visuals' view has a size and lies inside its window, and where it lies: the
+    /// place the native drawing surface is put at.
+    /// </summary>
+    private static (bool Ok, string Details) Geometry(VisualizerHost view)
+    {
+        var window = TopLevel.GetTopLevel(view);
+        var at = window is null ? null : view.TranslatePoint(new Point(0, 0), window);
+        var size = view.Bounds.Size;
+        bool inside = at is { } point && window is not null && point.X >= 0 && point.Y >= 0
+            && point.X + size.Width <= window.Bounds.Width + 0.5 && point.Y + size.Height <= window.Bounds.Height + 0.5;
+        return (size.Width > 0 && size.Height > 0 && inside,
+            $"{size.Width:0}x{size.Height:0} at {(at is { } p ? $"{p.X:0},{p.Y:0}" : "nowhere")} in a {window?.Bounds.Width:0}x{window?.Bounds.Height:0} window");
+    }
+
     private static (bool Ok, string Line) Check(Window visuals, string label)
     {
         // Only the first Metal view is checked.
-        var metal = visuals.GetVisualDescendants().OfType<MetalView>().FirstOrDefault();
+        var metal = visuals.GetVisualDescendants().OfType<VisualizerHost>().FirstOrDefault();
         if (metal is null)
             return (false, $"MISMATCH {label}: no Metal view in the visuals window");
 
-        (var ok, var details) = metal.CheckGeometry();
+        (var ok, var details) = Geometry(metal);
         return (ok, $"{(ok ? "ok" : "MISMATCH")} {label}: {details}");
     }
 }

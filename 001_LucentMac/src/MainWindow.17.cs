@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         }
 
         _radioStream = stream;
-        if (stream is Lucent.Video.VideoStream video) video.PictureStarted += () => Dispatcher.UIThread.Post(() => ShowVideo(video));
+        if (stream is Lucent.Video.VideoStream video) video.PictureStarted += () => Dispatcher.UIThread.Post(() => VideoWindow.ShowVideo(video, _station?.Name));
         stream.TitleChanged += title => Dispatcher.UIThread.Post(() => ShowTitle(title));
         // The handlers capture the station as finally settled above, so a lost stream falls back
         // from that one.

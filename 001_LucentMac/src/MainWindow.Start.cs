@@ -22,6 +22,7 @@ using Lucent.Mac.Windows;
 using Lucent.Playlist;
 using Lucent.Radio;
 using Lucent.Settings;
+using Lucent.Streaming;
 
 namespace Lucent.Mac;
 
@@ -182,4 +183,16 @@ public partial class MainWindow
 
     /// <summary>A window closed: Lucent's full screen lays the rest out again.</summary>
     private void OnAnyWindowClosed(object? sender, EventArgs e) => TileSoon();
+
+    /// <summary>
+    /// Connects the app whose playlists couldn't be read — the one controlled when none is named —
+    /// and fills the menu again once it has had the time to.
+    /// </summary>
+    private async void ConnectForPlaylists(MenuItem menu, RemoteTrack track, Action<string> notice, RemoteApp? app)
+    {
+        ConnectRemote(app ?? _settings.RemoteApp, signIn: true);
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        menu.Items.Clear();
+        FillAddToPlaylistMenu(menu, track, notice, app);
+    }
 }

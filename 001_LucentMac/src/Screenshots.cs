@@ -75,8 +75,8 @@ public static class Screenshots
         ("Message", PreviewMessage),
         ("Library", () => PreviewLibrary()),
         ("LibraryColumns", () => PreviewLibrary(columns: true)),
-        ("LibraryArtists", () => PreviewLibrary(grouping: LibraryGrouping.ByArtist)),
-        ("LibraryAlbums", () => PreviewLibrary(grouping: LibraryGrouping.ByAlbum)),
+        ("LibraryArtists", () => PreviewLibrary(grouping: LibraryGrouping.Artists)),
+        ("LibraryAlbums", () => PreviewLibrary(grouping: LibraryGrouping.Albums)),
         ("Duplicates", PreviewDuplicates),
         ("Queue", PreviewQueue),
         ("Queue-Spotify", PreviewSpotifyQueue),
@@ -122,9 +122,9 @@ public static class Screenshots
         ("RadioVideo", PreviewRadioVideo),
         ("RadioDesk", PreviewRadioDesk),
         ("FullScreen", PreviewFullScreen),
-        ("SingleWindow", () => PreviewSingleWindow(TileStyle.Editorial)),
+        ("SingleWindow", () => PreviewSingleWindow(TileStyle.Classic)),
         ("SingleWindow-Centred", () => PreviewSingleWindow(TileStyle.Centred, artwork: true)),
-        ("SingleWindow-Rearranged", () => PreviewSingleWindow(TileStyle.Editorial, rearrange: true)),
+        ("SingleWindow-Rearranged", () => PreviewSingleWindow(TileStyle.Classic, rearrange: true)),
     };
 
     // The songs the screens are drawn with: folder, title, artist, album, length in seconds and
@@ -414,7 +414,7 @@ public static class Screenshots
         var player = new MainWindow();
         player.PreviewSkin("Lucent");
         player.ShowPreview(new[] { SampleTrack("Bicep", "Glue", TimeSpan.FromSeconds(269), 1411, 44100, 2) }, TimeSpan.FromSeconds(97));
-        player.PreviewThumbs(SongRating.ThumbsUp, "Pandora · Bicep Radio");
+        player.PreviewThumbs(SongRating.Up, "Pandora · Bicep Radio");
         return player;
     }
 
@@ -630,8 +630,8 @@ public static class Screenshots
         };
         if (columns)
         {
-            settings.LibraryColumnsShown = new List<LibraryColumn> { LibraryColumn.Genre, LibraryColumn.Year, LibraryColumn.DateAdded, LibraryColumn.Bpm };
-            settings.LibrarySortColumn = LibraryColumn.DateAdded;
+            settings.LibraryColumnsShown = new List<LibraryColumn> { LibraryColumn.Genre, LibraryColumn.Year, LibraryColumn.Added, LibraryColumn.Bpm };
+            settings.LibrarySortColumn = LibraryColumn.Added;
             settings.GroupLibraryByFolder = false;
         }
 
@@ -802,8 +802,8 @@ public static class Screenshots
 
         var settings = new AppSettings
         {
-            PlaylistColumnsShown = new List<PlaylistColumn> { PlaylistColumn.Title, PlaylistColumn.Album, PlaylistColumn.Year, PlaylistColumn.DateAdded },
-            PlaylistSortColumn = PlaylistColumn.DateAdded,
+            PlaylistColumnsShown = new List<PlaylistColumn> { PlaylistColumn.Title, PlaylistColumn.Album, PlaylistColumn.Year, PlaylistColumn.Added },
+            PlaylistSortColumn = PlaylistColumn.Added,
             PlaylistSortDescending = true,
         };
 
@@ -1411,7 +1411,7 @@ public static class Screenshots
         }).ToList();
 
         var screen = new TileRect(0, 0, 2560, 1440);
-        var layout = FullScreenLayout.Arrange(screen, tiles, TileStyle.Editorial);
+        var layout = FullScreenLayout.Arrange(screen, tiles, TileStyle.Classic);
         // Tiles that do not fit are listed and left out of the picture and the layers.
         if (layout.LeftOut.Count > 0)
         {

@@ -530,7 +530,7 @@ public static partial class SelfTest
                 TrackPath = track,
                 OutputPath = movie,
                 Width = RecordingWidth, Height = RecordingHeight, FrameRate = RecordingFrameRate,
-                Quality = VideoQuality.Standard,
+                Quality = VideoQuality.Good,
                 From = RecordingFrom, To = RecordingTo,
                 Presets = presets,
                 PresetIndex = index,
@@ -745,6 +745,10 @@ public static partial class SelfTest
             writer.WriteSample(sample);
         }
     }
+
+    [System.Runtime.InteropServices.LibraryImport("/usr/lib/libSystem.B.dylib", EntryPoint = "sysctlbyname",
+        StringMarshalling = System.Runtime.InteropServices.StringMarshalling.Utf8)]
+    private static unsafe partial int SysctlByName(string name, int* value, nuint* size, void* newValue, nuint newSize);
 
     /// <summary>Whether this is running on a virtual Mac.</summary>
     static unsafe bool IsVirtualMachine()

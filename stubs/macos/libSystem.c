@@ -15,3 +15,13 @@ EXPORT int pthread_set_qos_class_self_np(int qosClass, int relativePriority)
     (void)qosClass; (void)relativePriority;
     return 0;
 }
+
+/* sysctlbyname: a machine with no names to tell of, so every name is unknown (ENOENT). */
+#include <errno.h>
+#include <stddef.h>
+EXPORT int sysctlbyname(const char *name, void *oldp, size_t *oldlenp, void *newp, size_t newlen)
+{
+    (void)name; (void)oldp; (void)oldlenp; (void)newp; (void)newlen;
+    errno = ENOENT;
+    return -1;
+}
