@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace Lucent.Tests.Video;
 
 /// <summary>
-/// The video VideoSelfTest plays: 4 s of dark 320 × 180 pictures at 30 a second, with a flash (a
+/// A video like the one VideoSelfTest plays: 4 s of dark 320 × 180 pictures at 30 a second, with a flash (a
 /// white, a yellow and a cyan picture) at 1, 2 and 3 s and a beep at half scale at each, as
 /// uncompressed pictures ("2vuy") and sound in an MP4 with a keyframe every half second.
 /// </summary>
