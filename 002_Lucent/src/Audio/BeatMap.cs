@@ -256,6 +256,9 @@ namespace Lucent.Audio
                         low.Add(bassSum / hop);
                         sum = bassSum = 0;
                         inHop = 0;
+                        // Each frame ends at its own hundredth of a second, so at 22050 Hz hops of
+                        // 220 and 221 samples take turns and the frames keep time with the song.
+                        hop = Math.Max(1, (int)((full.Count + 1L) * rate / FramesPerSecond - (long)full.Count * rate / FramesPerSecond));
                     }
                 }
             }

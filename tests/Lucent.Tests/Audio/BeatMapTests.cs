@@ -13,8 +13,9 @@ public class BeatMapTests : IDisposable
     [Fact]
     public void ATracksBeatIsFoundFromItsFile()
     {
-        // 40 s of a kick every beat at 128 BPM, louder on the first of each four, starting 0.3 s in.
-        const int rate = 44100;
+        // 40 s of a kick every beat at 128 BPM, louder on the first of each four, starting 0.3 s in,
+        // at a rate that is no whole number of samples a hundredth of a second.
+        const int rate = 22050;
         var samples = new float[rate * 40];
         for (var beat = 0; 0.3 + beat * 60 / 128.0 < 39.5; beat++)
         {
