@@ -206,9 +206,11 @@ public sealed class StoreService : IDisposable
         {
             using var client = new BandcampClient(cookies);
             // Progress<T> posts its callback to the context it was made on, so Changed fires there
-            // rather than on a worker thread.
+            // rather than on a worker thread; a report posted late, once this download has ended,
+            // is left alone.
             var progress = new Progress<BandcampSyncProgress>(value =>
             {
+                if (_sync != cancel) return;
                 Progress = value;
                 Changed?.Invoke(this, EventArgs.Empty);
             });

@@ -22,10 +22,15 @@ public sealed class BandcampClient : IDisposable
 
     private readonly HttpClient _http;
 
+    /// <summary>Makes the handler for clients made without one: a local stand-in for Bandcamp when
+    /// set; unset, they go to Bandcamp itself.</summary>
+    public static Func<HttpMessageHandler>? Route { get; set; }
+
     /// <param name="cookies">The Cookie header of the signed-in session.</param>
-    /// <param name="handler">Where requests go; Bandcamp itself when none is given.</param>
+    /// <param name="handler">Where requests go; <see cref="Route"/>, or Bandcamp itself, when none is given.</param>
     public BandcampClient(string cookies, HttpMessageHandler? handler = null)
     {
+        handler ??= Route?.Invoke();
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
         _http.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", cookies);
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("Lucent");
