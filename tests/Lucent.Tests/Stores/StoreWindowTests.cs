@@ -28,21 +28,7 @@ public class StoreWindowTests
             BandcampSignIn.Save("identity=fan");
             var settings = new AppSettings { BandcampSync = true, StoreMusicFolder = Path.Combine(folder, "Music"), DownloadsWatchFolder = folder };
             var linked = new List<string>();
-            var status = HeadlessApp.Session.Dispatch(async () =>
-            {
-                var owner = new Window();
-                owner.Show();
-                using var stores = new StoreService(settings, linked.Add);
-                StoreWindow.Open(owner, stores, settings);
-                var window = owner.OwnedWindows.OfType<StoreWindow>().Single();
-                window.FindControl<Button>("SyncButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                for (int wait = 0; wait < 500 && !stores.Status.StartsWith("Added"); wait++)
-                    await Task.Delay(20);
-                var shown = window.FindControl<TextBlock>("StatusText")!.Text;
-                window.Close();
-                owner.Close();
-                return shown;
-            }, CancellationToken.None).GetAwaiter().GetResult();
+            var status = StatusAfter(settings, linked.Add, window => Click(window.FindControl<Button>("SyncButton")!));
 
             Assert.Equal("Added 1 purchase to your library.", status);
             var album = Path.Combine(folder, "Music", "Bandcamp", "First Artist", "An Album");
@@ -56,10 +42,55 @@ public class StoreWindowTests
         }
     }
 
-    /// <summary>An album zip holding one short track.</summary>
-    static byte[] AlbumZip(string folder)
+    /// <summary>With Bandcamp downloads switched on in the window, an album zip waiting in the
+    /// watched folder is filed into the library by its tags.</summary>
+    [Fact]
+    public void SwitchingOnImportFilesAWaitingDownload()
+    {
+        var folder = TestFiles.Folder("downloads");
+        File.WriteAllBytes(Path.Combine(folder, "First Artist - An Album.zip"), AlbumZip(folder, "Visit https://firstartist.bandcamp.com"));
+        var settings = new AppSettings { StoreMusicFolder = Path.Combine(folder, "Music"), DownloadsWatchFolder = folder };
+        var status = StatusAfter(settings, _ => { }, window =>
+        {
+            var bandcamp = window.FindControl<CheckBox>("BandcampImportSwitch")!;
+            bandcamp.IsChecked = true;
+            Click(bandcamp);
+        });
+
+        Assert.Equal("Added First Artist - An Album to your library.", status);
+        Assert.Single(Directory.GetFiles(Path.Combine(folder, "Music", "Bandcamp", "First Artist", "An Album")));
+    }
+
+    /// <summary>Opens the store window on a service of its own, does <paramref name="press"/> in it,
+    /// and gives the status it shows once something was added (or after ten seconds).</summary>
+    static string? StatusAfter(AppSettings settings, Action<string> linkFolder, Action<StoreWindow> press) =>
+        HeadlessApp.Session.Dispatch(async () =>
+        {
+            var owner = new Window();
+            owner.Show();
+            using var stores = new StoreService(settings, linkFolder);
+            StoreWindow.Open(owner, stores, settings);
+            var window = owner.OwnedWindows.OfType<StoreWindow>().Single();
+            press(window);
+            for (int wait = 0; wait < 500 && !stores.Status.StartsWith("Added"); wait++)
+                await Task.Delay(20);
+            var shown = window.FindControl<TextBlock>("StatusText")!.Text;
+            window.Close();
+            owner.Close();
+            return shown;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+    static void Click(Control control) => control.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>An album zip holding one short track, its comment as given.</summary>
+    static byte[] AlbumZip(string folder, string? comment = null)
     {
         var track = TestFiles.Wav(Path.Combine(folder, "01 Opening.wav"));
+        using (var tags = TagLib.File.Create(track))
+        {
+            tags.Tag.Comment = comment;
+            tags.Save();
+        }
         using var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
             archive.CreateEntryFromFile(track, "01 Opening.wav");
