@@ -95,27 +95,36 @@ internal sealed class Spectrogram : Control
     /// <summary>Each row's level in dB, from the largest bin in the span of frequencies the row covers.</summary>
     private void Measure()
     {
-        _capture.ReadLatest(_mono, _capture.DelaySamples);
+        Transform(_capture, _fft, _mono, _re, _im);
         _capture.ReadLatestStereo(_left, _right, _capture.DelaySamples);
-        for (int i = 0; i < Size; i++)
-        {
-            // A Hann window keeps one loud tone from smearing over the whole picture.
-            _re[i] = _mono[i] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (Size - 1)));
-            _im[i] = 0;
-        }
-        _fft.Transform(_re, _im);
         double binHz = _capture.SampleRate / (double)Size;
         for (int row = 0; row < Rows; row++)
         {
             int from = Math.Clamp((int)(Frequency(row / (double)Rows) / binHz), 1, Size / 2 - 1);
             int to = Math.Clamp((int)(Frequency((row + 1) / (double)Rows) / binHz), from, Size / 2 - 1);
-            double peak = 0;
+            double peak = double.NegativeInfinity;
             for (int bin = from; bin <= to; bin++)
-                peak = Math.Max(peak, _re[bin] * _re[bin] + _im[bin] * _im[bin]);
-            // A full-scale sine comes out at Size / 4 after the Hann window.
-            _levels[row] = 10 * Math.Log10(peak / (Size * Size / 16.0) + 1e-12);
+                peak = Math.Max(peak, Db(_re, _im, bin));
+            _levels[row] = peak;
         }
     }
+
+    /// <summary>The newest samples as they are heard, windowed and transformed into re and im.</summary>
+    internal static void Transform(AudioCapture capture, Fft fft, float[] samples, double[] re, double[] im)
+    {
+        capture.ReadLatest(samples, capture.DelaySamples);
+        for (int i = 0; i < samples.Length; i++)
+        {
+            // A Hann window keeps one loud tone from smearing over the whole picture.
+            re[i] = samples[i] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (samples.Length - 1)));
+            im[i] = 0;
+        }
+        fft.Transform(re, im);
+    }
+
+    /// <summary>A bin's level in dB, 0 for a full-scale sine (which comes out at a quarter of the size after the window).</summary>
+    internal static double Db(double[] re, double[] im, int bin) =>
+        10 * Math.Log10((re[bin] * re[bin] + im[bin] * im[bin]) / (re.Length * (double)re.Length / 16) + 1e-12);
 
     /// <summary>How bright a level shows, 0 to 1, with the sensitivity applied.</summary>
     private double Strength(double db) => Math.Clamp((db + SensitivityDb + FloorDb) / FloorDb, 0, 1);

@@ -49,13 +49,7 @@ internal sealed class EqualizerSpectrum : Control
         double width = Bounds.Width, height = Bounds.Height;
         if (Paused || _capture.IsSilent || width <= 0 || height <= 0)
             return;
-        _capture.ReadLatest(_samples, _capture.DelaySamples);
-        for (int i = 0; i < Size; i++)
-        {
-            _re[i] = _samples[i] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (Size - 1)));
-            _im[i] = 0;
-        }
-        _fft.Transform(_re, _im);
+        Spectrogram.Transform(_capture, _fft, _samples, _re, _im);
 
         double binHz = _capture.SampleRate / (double)Size;
         var shape = new StreamGeometry();
@@ -65,9 +59,8 @@ internal sealed class EqualizerSpectrum : Control
             for (double x = 0; x <= width; x += 2)
             {
                 int bin = Math.Clamp((int)Math.Round(_lowestHz * Math.Pow(2, _octaves * x / width) / binHz), 1, Size / 2 - 1);
-                double power = _re[bin] * _re[bin] + _im[bin] * _im[bin];
-                // 0 dB is a full-scale sine; the picture spans the 72 dB under it.
-                double db = 10 * Math.Log10(power / (Size * Size / 16.0) + 1e-12);
+                // The picture spans the 72 dB under a full-scale sine.
+                double db = Spectrogram.Db(_re, _im, bin);
                 figure.LineTo(new Point(x, height - height * Math.Clamp((db + 72) / 72, 0, 1)));
             }
             figure.LineTo(new Point(width, height));
