@@ -115,11 +115,10 @@ namespace Lucent.Mac
         private void OnChangeFolder(object? sender, RoutedEventArgs e) => LinkLibraryFolder();
         private void OnResetSubfolders(object? sender, RoutedEventArgs e)
         {
-            _settings.LibrarySubfolders = LibrarySubfolders.None;
+            _settings.LibrarySubfolders = LibrarySubfolders.Ask;
             _settings.Save();
         }
         private void OnImportToLibrary(object? sender, RoutedEventArgs e) => Player?.ShowImport();
-        private void OnFindDuplicates(object? sender, RoutedEventArgs e) => FindDuplicates();
         private void OnRemoveFolder(object? sender, RoutedEventArgs e) => RemoveAllLibraryFolders();
         private void OnChooseFolderHint(object? sender, RoutedEventArgs e) => LinkLibraryFolder();
         private void OnOpenMusicStore(object? sender, RoutedEventArgs e) => Player?.ShowStores();

@@ -18,7 +18,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lucent.Library;
 using Lucent.Mac.Library;
-using Lucent.Mac.Player;
 using Lucent.Mac.Windows;
 using Lucent.Streaming;
 using Lucent.Settings;
@@ -69,6 +68,7 @@ namespace Lucent.Mac
         const string MoveOrResize = "Drag to move it, or drag the line beside it to resize it.";
         List<PlaylistColumn> _playlistShown;
         ColumnGrips? _playlistColumnGrips;
+        readonly List<Control> _songMenuItems;
 
         static LibraryWindow()
         {

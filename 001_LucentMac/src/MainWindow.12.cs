@@ -39,7 +39,7 @@ public partial class MainWindow : AvaloniaWindow
     private void StartStreaming()
     {
         // Startup passes signIn false, while clicks pass true.
-        if (_settings.RemoteApp != RemoteApp.None) ControlRemote(_settings.RemoteApp, signIn: false);
+        if (_settings.RemoteApp != RemoteApp.None) ConnectRemote(_settings.RemoteApp, signIn: false);
         UpdateListening();
         ShowVolume();
     }
@@ -50,7 +50,7 @@ public partial class MainWindow : AvaloniaWindow
         if (_settings.RemoteApp == app)
             StopControllingRemote(pause: false);
         else
-            ControlRemote(app, signIn: true);
+            ConnectRemote(app, signIn: true);
     }
 
     /// <summary>Hands control back to Lucent, pausing the web player there first (when <paramref name="pause"/>).</summary>
@@ -220,10 +220,10 @@ public partial class MainWindow : AvaloniaWindow
         RemoteControl remote = _remote;
 
         // This message is what the caller sees when the player isn't in control.
-        if (remote == null || remote.Player.App != app)
+        if (remote == null || _settings.RemoteApp != app)
             throw new InvalidOperationException("Switch the player on first.");
 
-        return await remote.Player.PlaylistsAsync(CancellationToken.None);
+        return remote.Player is IRemotePlaylists playlists ? await playlists.PlaylistsAsync(CancellationToken.None) : [];
     }
 
     /// <summary>Starts a playlist in whichever web player is being controlled - switching to that one first when there isn't one.</summary>
@@ -242,7 +242,7 @@ public partial class MainWindow : AvaloniaWindow
         {
             // The press is remembered and made once the player has connected.
             _playWhenConnected = (app, play);
-            ControlRemote(app, signIn: true);
+            ConnectRemote(app, signIn: true);
         }
     }
 

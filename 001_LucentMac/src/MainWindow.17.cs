@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Lucent.Mac.Windows;
 using Lucent.Audio;
-using Lucent.Players;
 using Lucent.Radio;
 using Lucent.Streaming;
 using System;
@@ -13,10 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lucent.Layout;
-using Lucent.Display;
-using Lucent.Lyrics;
 using Lucent.Playlist;
-using Lucent.Studio;
 using Lucent.Library;
 using TagLib;
 
@@ -98,8 +94,8 @@ public partial class MainWindow : Window
         switch (app)
         {
             case RemoteApp.Spotify:
-                return await WithSpotifyAsync(spotify => Task.FromResult(spotify.Songs(playlist)));
-            case RemoteApp.MusicApp:
+                return await WithSpotifyAsync(spotify => spotify.PlaylistSongsAsync(playlist));
+            case RemoteApp.AppleMusic:
                 using (var apple = new Lucent.Mac.Streaming.AppleMusicRemote()) return await apple.SongsAsync(playlist, CancellationToken.None);
             default: return null;
         }
@@ -110,7 +106,7 @@ public partial class MainWindow : Window
         {
             case RemoteApp.Spotify:
                 return await SpotifyPlaylistsAsync();
-            case RemoteApp.MusicApp:
+            case RemoteApp.AppleMusic:
                 using (var remote = new Lucent.Mac.Streaming.AppleMusicRemote())
                 {
                     try { return await remote.PlaylistsAsync(CancellationToken.None); }
@@ -148,7 +144,7 @@ public partial class MainWindow : Window
         // a track library can hold a great many tracks, so reading it off the disk
         // is kept off the running of the app
         (List<SavedSong> songs, int current) = await Task.Run(SavedQueue.Read);
-        List<Track> tracks = await Task.Run(() => songs.Select(song => song.ResolveTrack()).OfType<Track>().ToList());
+        List<Track> tracks = await Task.Run(() => songs.Select(song => song.ToTrack()).OfType<Track>().ToList());
         // Marked restored even when nothing is added, so the saved queue is only restored the
         // once.
         _queueRestored = true;

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -14,7 +15,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Rendering;
 using Avalonia.Styling;
-using Lucent.Core;
 using Lucent.Mac.Audio;
 using Lucent.Mac.Windows;
 using Lucent.Playlist;
@@ -23,11 +23,7 @@ using Lucent.Visualizer;
 using Lucent.Radio;
 using Lucent.Streaming;
 using Lucent.Audio;
-using Lucent.Lyrics;
-using Lucent.Metadata;
-using Lucent.Visualizer.Radial;
 using System.Text.Json;
-using Lucent.Visualizer.Config;
 using Avalonia.Threading;
 using Lucent.Mac.Interop;
 
@@ -267,7 +263,7 @@ public partial class MainWindow : Window
             updating = true;
             slider.Value = Math.Min(_player.Position.TotalSeconds, total.TotalSeconds);
             updating = false;
-            time.Text = FormatTime(_player.Position) + " / " + FormatTime(total);
+            time.Text = TimeFormat.Format(_player.Position) + " / " + TimeFormat.Format(total);
         }
         Sync();
         var follow = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
@@ -323,7 +319,7 @@ public partial class MainWindow : Window
         {
             Sync();
             VolumeSlider.Value = e.NewValue;
-            Notification.Quiet("Loudness " + FormatLoudness(e.NewValue));
+            Toast.Show(this, "Loudness " + FormatLoudness(e.NewValue));
         };
         slider.AddHandler(PointerWheelChangedEvent, (_, e) =>
         {
