@@ -28,7 +28,7 @@ public partial class StoreWindow : Window
 	public StoreWindow()
 	{
 		InitializeComponent();
-		this.UseLucentFrame();
+		Chrome.UseLucentFrame(this);
 		// The parameterless constructor exists so the previewer can draw the
 		// window without the player behind it.
 		_service = null!;
