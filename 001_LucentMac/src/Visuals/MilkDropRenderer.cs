@@ -1,5 +1,6 @@
 #nullable enable
 
+using Lucent.Visualizer;
 using Lucent.Visualizer.MilkDrop;
 using SharpMetal.Metal;
 
@@ -122,6 +123,87 @@ public sealed class MilkDropRenderer : IDisposable
     public MTLFunction ScreenVertices { get; }
 
     public MTLDevice Device => _device;
+
+    /// <summary>
+    /// One frame of a MilkDrop preset into the target: the preset's equations step at their own
+    /// rate, the last image is warped along the mesh, the shapes and waves are drawn over it, the
+    /// blur levels are made from it, and the composite pass puts it on the target.
+    /// </summary>
+    public void Draw(MilkDropVisual milkDrop, MTLCommandBuffer commands, MTLTexture target, int width, int height,
+        AudioAnalyzer analyzer, int frame, int frameSlot, double frameTime, float frameDelta, float quality, float autoCycleSeconds)
+    {
+        var images = milkDrop.ImagesFor(commands, width, height, frameTime);
+        var runner = milkDrop.Runner;
+        // The audio is measured once per frame, however many presets a transition draws.
+        if (_audioFrame != frame)
+        {
+            _audioFrame = frame;
+            Audio.Update(analyzer, frameDelta);
+            _uploads[frameSlot].Reset();
+        }
+
+        double time = frameTime - milkDrop.StartTime;
+        // A frame the preset's rate doesn't call for shows the image the last step made.
+        if (runner.StepDue(time))
+        {
+            // The mesh follows the detail asked for, its rows in the picture's proportions.
+            int meshWidth = Math.Clamp((int)Math.Round(48 * Math.Max(quality, 0.25f)), 8, 192);
+            int meshHeight = Math.Max(6, meshWidth * height / Math.Max(1, width));
+            runner.Render(new MilkFrameInput(time, runner.StepDelta, time / autoCycleSeconds % 1, width, height, meshWidth, meshHeight), Audio);
+            images.Swap();
+
+            // The warp: the last image pulled along the mesh into the new one.
+            var warp = BeginPass(commands, images.Current.Texture);
+            warp.SetViewport(Viewport(width, height));
+            warp.SetRenderPipelineState(milkDrop.Warp ?? _classicWarp);
+            SetConstants(warp, runner.Constants);
+            var (mesh, meshOffset) = _uploads[frameSlot].Put(runner.Mesh, runner.Mesh.Length);
+            warp.SetVertexBuffer(mesh, meshOffset, 1);
+            BindTextures(warp, images.Previous.Texture, images);
+            warp.DrawPrimitives(MTLPrimitiveType.Triangle, 0, (ulong)(runner.Mesh.Length / MilkPresetRunner.MeshFloatsPerVertex));
+            warp.EndEncoding();
+
+            // The shapes and waves, batch by batch, over the warped image.
+            var geometry = runner.Geometry;
+            if (geometry.VertexCount > 0)
+            {
+                var draw = BeginPass(commands, images.Current.Texture);
+                draw.SetViewport(Viewport(width, height));
+                var (vertices, offset) = _uploads[frameSlot].Put(geometry.Data, geometry.VertexCount * MilkGeometry.FloatsPerVertex);
+                draw.SetVertexBuffer(vertices, offset, 0);
+                draw.SetFragmentTexture(images.Previous.Texture, 0);
+                draw.SetFragmentSamplerState(_samplers[1], 0);
+                foreach (var batch in geometry.Batches)
+                {
+                    draw.SetRenderPipelineState(_draw[(batch.Textured ? 2 : 0) + (batch.Additive ? 1 : 0)]);
+                    draw.DrawPrimitives(MTLPrimitiveType.Triangle, (ulong)batch.FirstVertex, (ulong)batch.VertexCount);
+                }
+                draw.EndEncoding();
+            }
+
+            // Each blur level is blurred across into its work image, then down into the level.
+            for (int level = 0; level < images.Blurs.Length; level++)
+            {
+                var (center, reciprocal) = BlurRange(runner.Constants, level);
+                _blurValues[0] = 1f / images.Blurs[level].Width;
+                _blurValues[1] = 1f / images.Blurs[level].Height;
+                _blurValues[2] = center;
+                _blurValues[3] = reciprocal;
+                var source = level == 0 ? images.Current.Texture : images.Blurs[level - 1].Texture;
+                BlurPass(commands, images.BlurWork[level], source, _blurAcross);
+                BlurPass(commands, images.Blurs[level], images.BlurWork[level].Texture, _blurDown);
+            }
+        }
+
+        // The composite: the new image as it is shown.
+        var composite = BeginPass(commands, target);
+        composite.SetViewport(Viewport(width, height));
+        composite.SetRenderPipelineState(milkDrop.Composite ?? _classicComposite);
+        SetConstants(composite, runner.Constants);
+        BindTextures(composite, images.Current.Texture, images);
+        composite.DrawPrimitives(MTLPrimitiveType.Triangle, 0, 3);
+        composite.EndEncoding();
+    }
 
     /// <summary>
     /// The two per-frame constants that describe a blur level's range.
