@@ -1,4 +1,3 @@
-using Lucent.Mac.Library;
 using Lucent.Tests.App;
 using Lucent.Tests.Library;
 using Xunit;
@@ -18,12 +17,7 @@ public class LibraryScanTests
 
         var items = HeadlessApp.Session.Dispatch(async () =>
         {
-            using var library = new MusicLibrary();
-            var loaded = new TaskCompletionSource();
-            library.TagsLoaded += (_, _) => loaded.TrySetResult();
-            library.SetFolders([folder], [], [], []);
-            await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            using var library = await Scanned.Library(folder);
             return library.Items.Select(item => (item.Path, item.Title)).ToList();
         }, CancellationToken.None).GetAwaiter().GetResult();
 

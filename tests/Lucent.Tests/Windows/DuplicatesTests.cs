@@ -1,0 +1,44 @@
+using Avalonia.Controls;
+using Lucent.Library;
+using Lucent.Mac;
+using Lucent.Mac.Library;
+using Lucent.Settings;
+using Lucent.Tests.App;
+using Lucent.Tests.Library;
+using Xunit;
+
+namespace Lucent.Tests.Windows;
+
+public class DuplicatesTests
+{
+    /// <summary>The duplicates window lists a song the library holds twice, and offers to move the spare copy.</summary>
+    [Fact]
+    public void SongHeldTwiceIsListedWithItsCopies()
+    {
+        var folder = TestFiles.Folder("dupes");
+        foreach (var name in new[] { "a/song.wav", "b/song.wav", "other.wav" })
+        {
+            var path = TestFiles.Wav(Path.Combine(folder, name), name == "other.wav" ? 2 : 1);
+            using var file = TagLib.File.Create(path);
+            file.Tag.Title = name == "other.wav" ? "Other" : "Same";
+            file.Tag.Performers = ["Band"];
+            file.Save();
+        }
+
+        var (groups, copies, button) = HeadlessApp.Session.Dispatch(async () =>
+        {
+            using var library = await Scanned.Library(folder);
+
+            var owner = new Window();
+            owner.Show();
+            var window = new DuplicatesWindow();
+            window.Show(owner, library, new AppSettings(), null!);
+            var list = (IEnumerable<DuplicateGroup>)window.FindControl<ItemsControl>("GroupList")!.ItemsSource!;
+            var result = (list.Count(), list.Sum(group => group.Rows.Count), window.FindControl<Button>("RemoveButton")!.Content as string);
+            owner.Close();
+            return result;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.Equal((1, 2, "Move 1 to Trash"), (groups, copies, button));
+    }
+}

@@ -1,0 +1,21 @@
+using Avalonia.Threading;
+using Lucent.Mac.Library;
+
+namespace Lucent.Tests.Windows;
+
+/// <summary>Libraries of made folders, for the window tests.</summary>
+internal static class Scanned
+{
+    /// <summary>The library of one folder, once its songs are listed and their tags read (on the UI thread).</summary>
+    public static async Task<MusicLibrary> Library(string folder)
+    {
+        var library = new MusicLibrary();
+        var loaded = new TaskCompletionSource();
+        library.TagsLoaded += (_, _) => loaded.TrySetResult();
+        library.SetFolders([folder], [], [], []);
+        await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // The tags reach the rows at background priority, after the scan says they are read.
+        Dispatcher.UIThread.RunJobs();
+        return library;
+    }
+}

@@ -1,0 +1,43 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Lucent.Library;
+using Lucent.Mac;
+using Lucent.Mac.Audio;
+using Lucent.Settings;
+using Lucent.Tests.App;
+using Lucent.Tests.Library;
+using Xunit;
+
+namespace Lucent.Tests.Windows;
+
+public class TrackInfoTests
+{
+    /// <summary>The track info window shows a song's tags, and Save writes an edited one into the file.</summary>
+    [Fact]
+    public void EditedTitleIsSavedIntoTheFile()
+    {
+        var song = TestFiles.Wav(Path.Combine(TestFiles.Folder("info"), "song.wav"));
+        using (var file = TagLib.File.Create(song)) { file.Tag.Title = "Old title"; file.Tag.Performers = ["Band"]; file.Save(); }
+
+        var shown = HeadlessApp.Session.Dispatch(async () =>
+        {
+            var owner = new Window();
+            owner.Show();
+            var saved = new TaskCompletionSource();
+            TrackInfoWindow.TagsSaved += (_, _) => saved.TrySetResult();
+            TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), [song]);
+            var window = owner.OwnedWindows.OfType<TrackInfoWindow>().Single();
+            var title = window.FindControl<TextBox>("TitleBox")!;
+            for (int i = 0; i < 200 && string.IsNullOrEmpty(title.Text); i++) await Task.Delay(20);
+            var shown = (title.Text, window.FindControl<TextBox>("ArtistBox")!.Text);
+            title.Text = "New title";
+            window.FindControl<Button>("SaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            owner.Close();
+            return shown;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.Equal(("Old title", "Band"), shown);
+        Assert.Equal("New title", TrackTags.Read(song).Values[TagField.Title]);
+    }
+}
