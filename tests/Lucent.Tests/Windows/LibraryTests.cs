@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.VisualTree;
 using Lucent.Library;
 using Lucent.Mac;
@@ -16,40 +18,79 @@ public class LibraryTests
     [Fact]
     public void FolderSongsAreListedUnderTheirHeadingWithTheirColumns()
     {
-        var folder = TestFiles.Folder("library");
-        foreach (var (name, artist) in new[] { ("first", "Alpha"), ("second", "Beta") })
+        var (rows, texts) = WithWindow(["first", "second"], async window =>
         {
-            var path = TestFiles.Wav(Path.Combine(folder, name + ".wav"));
-            using var file = TagLib.File.Create(path);
-            file.Tag.Title = name;
-            file.Tag.Performers = [artist];
+            var list = window.FindControl<ListBox>("LibraryView")!;
+            return (Rows(window), list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet());
+        });
+
+        Assert.StartsWith("# ", rows[0]);
+        Assert.Equal(["first", "second"], rows.Skip(1).Order());
+        Assert.Subset(texts, new HashSet<string?> { "first", "second", "Artist first", "Artist second" });
+    }
+
+    /// <summary>Typing in the search box keeps only the songs that match.</summary>
+    [Fact]
+    public void SearchKeepsTheSongsThatMatch()
+    {
+        var rows = WithWindow(["alpha", "beta", "alphabet"], async window =>
+        {
+            window.FindControl<TextBox>("SearchBox")!.Text = "alpha";
+            await Task.Delay(400);
+            return Rows(window).Skip(1).Order().ToList();
+        });
+
+        Assert.Equal(["alpha", "alphabet"], rows);
+    }
+
+    /// <summary>Clicking the Title heading sorts by title, and clicking it again the other way.</summary>
+    [Fact]
+    public void TitleHeadingSortsOneWayThenTheOther()
+    {
+        var (first, second) = WithWindow(["b", "c", "a"], async window =>
+        {
+            var heading = window.FindControl<TextBlock>("TitleHeading")!;
+            Release(heading);
+            var first = Rows(window).Skip(1).ToList();
+            Release(heading);
+            return (first, Rows(window).Skip(1).ToList());
+        });
+
+        Assert.Equal(["a", "b", "c"], first);
+        Assert.Equal(["c", "b", "a"], second);
+    }
+
+    /// <summary>The end of a left click on the control (text draws nothing to hit in the headless look).</summary>
+    private static void Release(Control control) =>
+        control.RaiseEvent(new PointerReleasedEventArgs(control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
+            (Visual)control.GetVisualRoot()!, new Point(1, 1), 0,
+            new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+
+    private static List<string> Rows(LibraryWindow window) =>
+        window.FindControl<ListBox>("LibraryView")!.Items
+            .Select(row => row switch { FolderHeading h => "# " + h.DisplayName, LibraryItem i => i.Title, _ => "?" }).ToList();
+
+    /// <summary>A library window over a folder of songs with these titles (each by "Artist title"), the Artist column shown.</summary>
+    private static T WithWindow<T>(string[] titles, Func<LibraryWindow, Task<T>> use)
+    {
+        var folder = TestFiles.Folder("library");
+        foreach (var title in titles)
+        {
+            using var file = TagLib.File.Create(TestFiles.Wav(Path.Combine(folder, title + ".wav")));
+            file.Tag.Title = title;
+            file.Tag.Performers = ["Artist " + title];
             file.Save();
         }
 
-        var (rows, texts) = HeadlessApp.Session.Dispatch(async () =>
+        return HeadlessApp.Session.Dispatch(async () =>
         {
-            var settings = new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist] };
-            using var library = new MusicLibrary();
-            var loaded = new TaskCompletionSource();
-            library.TagsLoaded += (_, _) => loaded.TrySetResult();
             var window = new LibraryWindow();
-            window.Attach(library, settings);
-            library.SetFolders([folder], [], [], []);
-            await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            // The tags reach the rows at background priority, after the scan says they are read.
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            using var library = await Scanned.Library(folder,
+                library => window.Attach(library, new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist] }));
             window.Show();
             await Task.Delay(50);
-            var list = window.FindControl<ListBox>("LibraryView")!;
-            var rows = list.Items.Select(row => row switch { FolderHeading h => "# " + h.DisplayName, LibraryItem i => i.Title, _ => "?" }).ToList();
-            var texts = list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet();
-            window.Close();
-            return (rows, texts);
+            try { return await use(window); }
+            finally { window.Close(); }
         }, CancellationToken.None).GetAwaiter().GetResult();
-
-        Assert.Equal(3, rows.Count);
-        Assert.StartsWith("# ", rows[0]);
-        Assert.Equal(["first", "second"], rows.Skip(1).Order());
-        Assert.Subset(texts!, new HashSet<string?> { "first", "second", "Alpha", "Beta" });
     }
 }

@@ -40,4 +40,41 @@ public class TrackInfoTests
         Assert.Equal(("Old title", "Band"), shown);
         Assert.Equal("New title", TrackTags.Read(song).Values[TagField.Title]);
     }
+
+    /// <summary>Several songs at once: the title that differs shows empty and stays as each file has it, while the edited artist goes into all.</summary>
+    [Fact]
+    public void SeveralSongsKeepTheirTitlesWhenTheArtistIsEdited()
+    {
+        var folder = TestFiles.Folder("infos");
+        var songs = new[] { "one", "two" }.Select(name =>
+        {
+            var path = TestFiles.Wav(Path.Combine(folder, name + ".wav"));
+            using var file = TagLib.File.Create(path);
+            file.Tag.Title = name;
+            file.Save();
+            return path;
+        }).ToList();
+
+        var title = HeadlessApp.Session.Dispatch(async () =>
+        {
+            var owner = new Window();
+            owner.Show();
+            var saved = new TaskCompletionSource();
+            TrackInfoWindow.TagsSaved += (_, _) => saved.TrySetResult();
+            TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), songs);
+            var window = owner.OwnedWindows.OfType<TrackInfoWindow>().Single();
+            var save = window.FindControl<Button>("SaveButton")!;
+            for (int i = 0; i < 200 && !save.IsEnabled; i++) await Task.Delay(20);
+            var title = window.FindControl<TextBox>("TitleBox")!.Text;
+            window.FindControl<TextBox>("ArtistBox")!.Text = "Both";
+            save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            owner.Close();
+            return title;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.True(string.IsNullOrEmpty(title));
+        Assert.Equal([("one", "Both"), ("two", "Both")],
+            songs.Select(TrackTags.Read).Select(tags => (tags.Values[TagField.Title], tags.Values[TagField.Artist])));
+    }
 }
