@@ -140,6 +140,9 @@ public sealed class MusicLibrary : IDisposable
             // later.
             var untagged = items.Where(item => !item.HasTags).ToList();
             await Task.Run(() => ReadTags(untagged, scan.Token), scan.Token);
+            // The tags were posted at background priority, so they are let in before the library
+            // says they are loaded.
+            await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
             if (!scan.IsCancellationRequested) TagsLoaded?.Invoke(this, EventArgs.Empty);
         }
         catch (OperationCanceledException)

@@ -60,6 +60,23 @@ public class LibraryTests
         Assert.Equal(["c", "b", "a"], second);
     }
 
+    /// <summary>Grouped by artist, each artist heads their songs, and a closed heading hides them.</summary>
+    [Fact]
+    public void ArtistHeadingsOpenAndClose()
+    {
+        var (grouped, closed) = WithWindow(["one/Ann", "two/Bo", "three/Ann"], async window =>
+        {
+            var grouped = Rows(window);
+            window.FindControl<ListBox>("LibraryView")!.Items.OfType<FolderHeading>().First(h => h.Name == "Ann").IsExpanded = false;
+            return (grouped, Rows(window));
+        }, LibraryGrouping.Artists);
+
+        Assert.Equal(5, grouped.Count);
+        Assert.Equal(["# Ann", "one", "three"], grouped.SkipWhile(row => row != "# Ann").Take(3).Order());
+        Assert.Equal(3, closed.Count);
+        Assert.Contains("# Ann", closed);
+    }
+
     /// <summary>The end of a left click on the control (text draws nothing to hit in the headless look).</summary>
     private static void Release(Control control) =>
         control.RaiseEvent(new PointerReleasedEventArgs(control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
@@ -70,15 +87,19 @@ public class LibraryTests
         window.FindControl<ListBox>("LibraryView")!.Items
             .Select(row => row switch { FolderHeading h => "# " + h.DisplayName, LibraryItem i => i.Title, _ => "?" }).ToList();
 
-    /// <summary>A library window over a folder of songs with these titles (each by "Artist title"), the Artist column shown.</summary>
-    private static T WithWindow<T>(string[] titles, Func<LibraryWindow, Task<T>> use)
+    /// <summary>
+    /// A library window over a folder of songs with these titles, each by "Artist title" unless
+    /// given as "title/artist", the Artist column shown.
+    /// </summary>
+    private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders)
     {
         var folder = TestFiles.Folder("library");
-        foreach (var title in titles)
+        foreach (var song in songs)
         {
+            var (title, artist) = song.Split('/') is [var t, var a] ? (t, a) : (song, "Artist " + song);
             using var file = TagLib.File.Create(TestFiles.Wav(Path.Combine(folder, title + ".wav")));
             file.Tag.Title = title;
-            file.Tag.Performers = ["Artist " + title];
+            file.Tag.Performers = [artist];
             file.Save();
         }
 
@@ -86,7 +107,7 @@ public class LibraryTests
         {
             var window = new LibraryWindow();
             using var library = await Scanned.Library(folder,
-                library => window.Attach(library, new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist] }));
+                library => window.Attach(library, new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], LibraryGrouping = grouping }));
             window.Show();
             await Task.Delay(50);
             try { return await use(window); }

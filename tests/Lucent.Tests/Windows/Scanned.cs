@@ -1,4 +1,3 @@
-using Avalonia.Threading;
 using Lucent.Mac.Library;
 
 namespace Lucent.Tests.Windows;
@@ -18,8 +17,6 @@ internal static class Scanned
         library.TagsLoaded += (_, _) => loaded.TrySetResult();
         library.SetFolders([folder], [], [], []);
         await loaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        // The tags reach the rows at background priority, after the scan says they are read.
-        Dispatcher.UIThread.RunJobs();
         return library;
     }
 }
