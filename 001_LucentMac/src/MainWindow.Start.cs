@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,6 +22,7 @@ using Lucent.Mac.Windows;
 using Lucent.Playlist;
 using Lucent.Radio;
 using Lucent.Settings;
+using Lucent.Streaming;
 
 namespace Lucent.Mac;
 
@@ -31,6 +33,7 @@ namespace Lucent.Mac;
 public partial class MainWindow
 {
     private PlayerMeter _meter;
+    private ClassicPlayerView? _classicView;
 
     public MainWindow()
     {
@@ -119,6 +122,9 @@ public partial class MainWindow
         _positionTimer.Start();
     }
 
+    /// <summary>The file types the player plays: sound, and video for its sound.</summary>
+    private static IEnumerable<string> PlayableTypes => AudioReaderFactory.SupportedExtensions.Concat(Lucent.Video.VideoFiles.Extensions);
+
     /// <summary>Where a window stands, as the tiling reckons it.</summary>
     private static TileRect Where(Window window)
     {
@@ -177,4 +183,16 @@ public partial class MainWindow
 
     /// <summary>A window closed: Lucent's full screen lays the rest out again.</summary>
     private void OnAnyWindowClosed(object? sender, EventArgs e) => TileSoon();
+
+    /// <summary>
+    /// Connects the app whose playlists couldn't be read — the one controlled when none is named —
+    /// and fills the menu again once it has had the time to.
+    /// </summary>
+    private async void ConnectForPlaylists(MenuItem menu, RemoteTrack track, Action<string> notice, RemoteApp? app)
+    {
+        ConnectRemote(app ?? _settings.RemoteApp, signIn: true);
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        menu.Items.Clear();
+        FillAddToPlaylistMenu(menu, track, notice, app);
+    }
 }
