@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
-public class EditorOverviewTests
+public class EditorViewTests
 {
     /// <summary>The overview strip, clicked a quarter of the way along, asks to go a quarter of the way into it.</summary>
     [Fact]
@@ -32,5 +32,27 @@ public class EditorOverviewTests
         }, CancellationToken.None).GetAwaiter().GetResult();
 
         Assert.Equal(10_000, asked!.Value, 1);
+    }
+
+    /// <summary>Dragging across the waveform selects what it passed over; zooming in keeps the cursor where it was on screen.</summary>
+    [Fact]
+    public void TheWaveformSelectsWhatIsDraggedOverAndZoomsAroundTheCursor()
+    {
+        var audio = Made.Ramp(40_000);
+        var (selection, start, length) = HeadlessApp.Session.Dispatch(() =>
+        {
+            var waveform = new WaveformView { Peaks = PeakCache.Build(audio) };
+            var window = new Window { Width = 400, Height = 100, Content = waveform };
+            window.Show();
+            window.MouseDown(new Point(100, 50), MouseButton.Left);
+            window.MouseMove(new Point(200, 50));
+            window.MouseUp(new Point(200, 50), MouseButton.Left);
+            waveform.Zoom(0.5);
+            window.Close();
+            return (waveform.Selection, waveform.ViewStart, waveform.ViewLength);
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.Equal(new FrameRange(10_000, 10_000), selection);
+        Assert.Equal((5_000, 20_000), (start, length));
     }
 }
