@@ -139,8 +139,8 @@ public sealed partial class AudioQueueOutput : IWavePlayer
         finally { CoreAudio.CFRelease(uid); }
     }
 
-    // Makes the queue for the source's format and primes it: each buffer holds the latency's
-    // worth of whole frames, filled from the source and enqueued before the queue starts.
+    // Makes the queue for the source's format and primes it: the latency is split across the
+    // buffers, each holding whole frames, filled from the source and enqueued before the queue starts.
     unsafe void OpenQueue()
     {
         var format = _source!.WaveFormat;
@@ -152,7 +152,8 @@ public sealed partial class AudioQueueOutput : IWavePlayer
             CoreAudio.Check(CoreAudio.AudioQueueNewOutput(&description, (nint)callback, GCHandle.ToIntPtr(_self),
                 nint.Zero, nint.Zero, 0, out _queue), "open the sound output");
             if (_deviceId is not null) ChooseDevice(_deviceId);
-            uint bytes = (uint)((long)format.SampleRate * _latencyMs / 1000 * format.BlockAlign);
+            uint bytes = (uint)((long)format.SampleRate * format.BlockAlign * _latencyMs / 1000 / BufferCount);
+            bytes -= bytes % (uint)format.BlockAlign;
             _scratch = new byte[bytes];
             _ended = false;
             _buffersQueued = 0;
