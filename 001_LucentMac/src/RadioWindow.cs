@@ -38,6 +38,33 @@ public partial class RadioWindow : Window
         Chrome.UseLucentFrame(this);
     }
 
+    private RadioWindow(MainWindow player, AppSettings settings) : this()
+    {
+        _player = player;
+        _settings = settings;
+        // A search waits for a pause in the typing before asking the directory.
+        _searchDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(450) };
+        _searchDelay.Tick += (_, _) =>
+        {
+            _searchDelay.Stop();
+            ShowStations(keepPlace: false);
+        };
+        SearchBox.AddHandler(KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Tunnel);
+        KeyDown += OnWindowKeyDown;
+        player.StationChanged += OnStationChanged;
+        Closed += (_, _) =>
+        {
+            _searching?.Cancel();
+            _searchDelay.Stop();
+            player.StationChanged -= OnStationChanged;
+            _instance = null;
+        };
+        ShowFilters();
+        ShowSections();
+        ShowStations();
+        LoadDirectoryExtras();
+    }
+
     public static Window? Current => _instance;
 
     /// <summary>
@@ -1118,17 +1145,17 @@ public partial class RadioWindow : Window
 
     private IBrush? ThemeBrush(string key)
     {
-        return TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as IBrush : null;
+        return this.TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as IBrush : null;
     }
 
     private Avalonia.Media.Geometry? ThemeIcon(string key)
     {
-        return TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Media.Geometry : null;
+        return this.TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Media.Geometry : null;
     }
 
     private Avalonia.Styling.ControlTheme? FindTheme(string key)
     {
-        return TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Styling.ControlTheme : null;
+        return this.TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Styling.ControlTheme : null;
     }
 
     private static string Compact(int count) => count switch
