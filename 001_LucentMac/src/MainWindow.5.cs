@@ -251,7 +251,7 @@ public partial class MainWindow
                 StopStation();
                 return;
             }
-            BeginTuning(station, _radioList);
+            PlayStation(station, _radioList);
             return;
         }
         if (!_player.HasTrack)

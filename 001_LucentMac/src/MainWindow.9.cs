@@ -369,7 +369,7 @@ public partial class MainWindow
 		// first entry. Adding count before the second modulo keeps a negative step in range: at
 		// index 0 with step -1 and count 5, (-1 % 5 + 5) % 5 gives 4, the last entry.
 		RadioStation next = _radioList[((index < 0 ? 0 : index + step) % count + count) % count];
-		BeginTuning(next, _radioList);
+		PlayStation(next, _radioList);
 	}
 
 	/// <summary>

@@ -138,6 +138,9 @@ public partial class MainWindow
     /// <summary>Moves the volume by a step, through the volume bar, which does the rest.</summary>
     private void AdjustVolume(double step) => VolumeSlider.Value = Math.Clamp(VolumeSlider.Value + step, 0, 1);
 
+    /// <summary>Tunes in to the station, with the list it was chosen from to step through.</summary>
+    public void PlayStation(RadioStation station, IReadOnlyList<RadioStation> list) => BeginTuning(station, list);
+
     /// <summary>The station names a new song: the track made for it is made again and the player shows it.</summary>
     private void ShowTitle(string title)
     {

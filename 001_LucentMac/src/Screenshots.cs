@@ -109,7 +109,7 @@ public static class Screenshots
         ("EditorEffects", PreviewEditorEffects),
         ("EditorBeats", PreviewEditorBeats),
         ("EditorLoopMaker", PreviewLoopMaker),
-        ("SaveAs", () => ExportWindow.PrepareSaveDialog(Path.Combine(SampleFolder(), "Night Drive.flac"), new ExportOptions { Format = ExportFormat.Mp3 })),
+        ("SaveAs", () => ExportWindow.PrepareSaveDialog(Path.Combine(SampleFolder(), "Night Drive.flac"), new ExportOptions { Format = ExportFormat.Mp3 }, null)),
         ("Convert", () => ExportWindow.PrepareConverter(new[] { "Night Drive.flac", "Harbour Lights.wav", "Glass Garden.mp3", "Slow Orbit.m4a" }.Select(name => Path.Combine(SampleFolder(), name)).ToList(), new AppSettings())),
         ("RecordVideo", PreviewRecordVideo),
         ("Record", RecordWindow.PreparePreview),
