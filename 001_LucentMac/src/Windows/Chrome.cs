@@ -27,7 +27,7 @@ public static class Chrome
     /// <summary>Styles a standard window as its own frame: extended over the titlebar with no system chrome, and
     /// with no titlebar band reserved, so the content occupies the whole window.
     /// Called after construction.</summary>
-    public static void UseLucentFrame(Window window)
+    public static void UseLucentFrame(this Window window)
     {
         window.ExtendClientAreaToDecorationsHint = true;
         window.ExtendClientAreaChromeHints = Avalonia.Platform.ExtendClientAreaChromeHints.NoChrome;

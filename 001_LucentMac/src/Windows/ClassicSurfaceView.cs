@@ -15,7 +15,7 @@ namespace Lucent.Mac.Windows;
 public sealed class ClassicSurfaceView : Control
 {
     WriteableBitmap? _bitmap;
-    int _zoom = 1;
+    double _zoom = 1;
 
     public ClassicSurfaceView(IClassicSurface surface)
     {
@@ -27,12 +27,12 @@ public sealed class ClassicSurfaceView : Control
     public IClassicSurface Surface { get; }
 
     /// <summary>How many screen pixels stand for one of the skin's: 1, or 2 at double size.</summary>
-    public int Zoom
+    public double Zoom
     {
         get => _zoom;
         set
         {
-            _zoom = Math.Max(1, value);
+            _zoom = Math.Max(1, Math.Round(value));
             Refresh();
         }
     }
