@@ -3,89 +3,82 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Lucent.ClassicSkins;
 
 namespace Lucent.Mac.Windows;
 
 /// <summary>
-/// Shows a classic window's surface (the equalizer, the playlist's frame): the pixels it
-/// paints, drawn square at the zoom asked for, with the pointer handed back to it in its own
-/// pixels.
+/// Presents a classic skin's window: the surface's ARGB pixels drawn at a whole-pixel zoom, and
+/// the pointer handed back to the surface in its own coordinates.
 /// </summary>
-public sealed class ClassicSurfaceView : Control
+public class ClassicSurfaceView : Control
 {
-    WriteableBitmap? _bitmap;
-    double _zoom = 1;
+    private readonly IClassicSurface _surface;
+    private WriteableBitmap? _bitmap;
+    private double _zoom = 1;
 
     public ClassicSurfaceView(IClassicSurface surface)
     {
-        Surface = surface;
-        ClipToBounds = true;
-        Surface.Render();
+        _surface = surface;
+        Focusable = true;
     }
 
-    public IClassicSurface Surface { get; }
-
-    /// <summary>How many screen pixels stand for one of the skin's: 1, or 2 at double size.</summary>
+    /// <summary>The zoom asked for; below 1 it counts as 1.</summary>
     public double Zoom
     {
         get => _zoom;
-        set
-        {
-            _zoom = Math.Max(1, Math.Round(value));
-            Refresh();
-        }
+        set { _zoom = value; InvalidateMeasure(); InvalidateVisual(); }
     }
 
-    /// <summary>The zoom as a factor, for sizing a window around the surface.</summary>
-    public double Scale => _zoom;
+    /// <summary>How many screen pixels each skin pixel takes.</summary>
+    public double Scale => Math.Max(1, _zoom);
 
-    /// <summary>Paints the surface again from its state and shows it.</summary>
-    public void Refresh()
-    {
-        Surface.Render();
-        InvalidateMeasure();
-        InvalidateVisual();
-    }
+    /// <summary>Paints the surface again from its state.</summary>
+    public void Refresh() => InvalidateVisual();
 
-    protected override Size MeasureOverride(Size availableSize) => new(Surface.Width * Scale, Surface.Height * Scale);
+    protected override Size MeasureOverride(Size availableSize) => new(_surface.Width * Scale, _surface.Height * Scale);
 
     public override void Render(DrawingContext context)
     {
-        _bitmap = ClassicPlayerView.ToBitmap(Surface.Pixels, Surface.Width, Surface.Height, _bitmap);
-        using (context.PushRenderOptions(new RenderOptions { BitmapInterpolationMode = BitmapInterpolationMode.None }))
-            context.DrawImage(_bitmap, new Rect(0, 0, Surface.Width * Scale, Surface.Height * Scale));
+        _surface.Render();
+        var size = new PixelSize(_surface.Width, _surface.Height);
+        if (_bitmap is null || _bitmap.PixelSize != size)
+            _bitmap = new WriteableBitmap(size, new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+        using (var buffer = _bitmap.Lock())
+            System.Runtime.InteropServices.Marshal.Copy((int[])(object)_surface.Pixels, 0, buffer.Address, size.Width * size.Height);
+        RenderOptions.SetBitmapInterpolationMode(this, Avalonia.Media.Imaging.BitmapInterpolationMode.None);
+        context.DrawImage(_bitmap, new Rect(0, 0, size.Width * Scale, size.Height * Scale));
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)
     {
-        base.OnPointerPressed(e);
-        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
-            return;
-        var at = e.GetPosition(this);
-        if (Surface.PointerDown(at.X / Scale, at.Y / Scale, e.ClickCount))
+        var point = e.GetPosition(this);
+        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed
+            && _surface.PointerDown(point.X / Scale, point.Y / Scale, e.ClickCount))
         {
             e.Pointer.Capture(this);
             e.Handled = true;
+            InvalidateVisual();
+            return;
         }
-        Refresh();
+        base.OnPointerPressed(e);
     }
 
     protected override void OnPointerMoved(PointerEventArgs e)
     {
+        var point = e.GetPosition(this);
+        _surface.PointerMove(point.X / Scale, point.Y / Scale);
+        InvalidateVisual();
         base.OnPointerMoved(e);
-        var at = e.GetPosition(this);
-        Surface.PointerMove(at.X / Scale, at.Y / Scale);
-        if (e.Pointer.Captured == this)
-            Refresh();
     }
 
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
-        base.OnPointerReleased(e);
-        var at = e.GetPosition(this);
-        Surface.PointerUp(at.X / Scale, at.Y / Scale);
+        var point = e.GetPosition(this);
+        _surface.PointerUp(point.X / Scale, point.Y / Scale);
         e.Pointer.Capture(null);
-        Refresh();
+        InvalidateVisual();
+        base.OnPointerReleased(e);
     }
 }
