@@ -181,6 +181,8 @@ public struct MTLTexture : IDisposable
     public MTLPixelFormat PixelFormat => default;
     public void ReplaceRegion(MTLRegion region, ulong level, IntPtr bytes, ulong bytesPerRow) { }
     public void ReplaceRegion(MTLRegion region, ulong level, ulong slice, IntPtr bytes, ulong bytesPerRow, ulong bytesPerImage) { }
+    // Reading a texture back copies nothing: there is no device whose memory it could come from.
+    public void GetBytes(IntPtr bytes, ulong bytesPerRow, MTLRegion region, ulong level) { }
 
     public void Dispose() { }
 }
