@@ -21,6 +21,7 @@ using Lucent.Mac.Windows;
 using Lucent.Settings;
 using Lucent.Visualizer;
 using Lucent.Visualizer.MilkDrop;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Lucent.Mac;
 
@@ -353,7 +354,7 @@ public partial class VisualizerWindow : ToolWindow
 		menu.Items.Add(Item("Next visual", new KeyGesture(Key.N), () => ChangePreset(+1)));
 		menu.Items.Add(Item("Previous visual", new KeyGesture(Key.B), PreviousPreset));
 		menu.Items.Add(_settings.PreviousVisual == PreviousVisualMode.LastShown
-			? Item("Visual above in the list", null, () => PreviousPreset(PreviousVisualMode.PreviousInList),
+			? Item("Visual above in the list", null, () => PreviousPreset(PreviousVisualMode.UpInList),
 					"Go to the visual above this one in the picker.")
 			: Item("Last visual shown", null, () => PreviousPreset(PreviousVisualMode.LastShown),
 					"Go back to the visual shown before this one, even one Auto picked."));

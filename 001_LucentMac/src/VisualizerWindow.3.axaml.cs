@@ -30,14 +30,6 @@ namespace Lucent.Mac
     public partial class VisualizerWindow : ToolWindow
     {
         /// <summary>
-        /// The whole window is built in code here, not loaded from markup.
-        /// </summary>
-        public VisualizerWindow()
-        {
-            BuildLayout();
-        }
-
-        /// <summary>
         /// Returns null when the key is not found. Callers cast with "as", so a missing theme or
         /// geometry leaves the property null instead of throwing.
         /// </summary>
@@ -400,7 +392,7 @@ namespace Lucent.Mac
             BindResource(popupCard, Border.BorderBrushProperty, "HairlineBrush");
             // The tag check resource is built only when something first looks it up, and it is
             // scoped to the popup card. Lookups from outside the card will not find it.
-            popupCard.Resources.AddDeferred("TagCheck", _ => BuildTagCheckResource());
+            ((ResourceDictionary)popupCard.Resources).AddDeferred("TagCheck", _ => CreateCheckBoxTheme());
             presetPopup.Child = popupCard;
 
             // This selector and the folder styles below find the list by the name "PresetList".
@@ -724,8 +716,8 @@ namespace Lucent.Mac
             presetList.KeyDown += OnPresetListKeyDown;
             // Items are matched to a template by their type, so one list can mix folder rows and
             // visual rows.
-            presetList.DataTemplates.Add(new FuncDataTemplate<VisualFamilyFolder>((_, _) => BuildFolderItem()));
-            presetList.DataTemplates.Add(new FuncDataTemplate<VisualChoice>((_, _) => BuildChoiceItem()));
+            presetList.DataTemplates.Add(new FuncDataTemplate<VisualFamilyFolder>((_, _) => BuildFolderExpander()));
+            presetList.DataTemplates.Add(new FuncDataTemplate<VisualChoice>((_, _) => BuildPresetHeader()));
             listPane.Children.Add(presetList);
 
             // Right-hand controls

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -43,10 +45,10 @@ public partial class VisualizerWindow : ToolWindow
         => ChangePreset(1);
 
     private void PrevButton_OnClick(object? sender, RoutedEventArgs e)
-        => PreviousPreset(PreviousVisualMode.Forward);
+        => PreviousPreset(PreviousVisualMode.UpInList);
 
     private void RewindButton_OnClick(object? sender, RoutedEventArgs e)
-        => PreviousPreset(PreviousVisualMode.Restart);
+        => PreviousPreset(PreviousVisualMode.LastShown);
 
     private void LucentButton_OnClick(object? sender, RoutedEventArgs e)
     {
@@ -258,4 +260,47 @@ public partial class VisualizerWindow : ToolWindow
 
         return theme;
     }
+
+    /// <summary>
+    /// The check box's parts as the view's TagCheck theme lays them out: the Row, the Box with its
+    /// Tick, and the content beside them.
+    /// </summary>
+    private static FuncControlTemplate<CheckBox> BuildCheckBoxTemplate() => new((box, scope) =>
+    {
+        var tick = new Avalonia.Controls.Shapes.Path
+        {
+            Name = "Tick", Width = 8, Height = 7, Stretch = Avalonia.Media.Stretch.Uniform, StrokeThickness = 1.6,
+            StrokeLineCap = Avalonia.Media.PenLineCap.Round, StrokeJoin = Avalonia.Media.PenLineJoin.Round, Opacity = 0,
+        };
+        tick.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new DynamicResourceExtension("CheckIcon"));
+        tick.Bind(Avalonia.Controls.Shapes.Shape.StrokeProperty, new DynamicResourceExtension("AccentForegroundBrush"));
+        var mark = new Border
+        {
+            Name = "Box", Width = 14, Height = 14, Margin = new Avalonia.Thickness(0, 0, 8, 0), CornerRadius = new Avalonia.CornerRadius(4),
+            BorderThickness = new Avalonia.Thickness(1.2), VerticalAlignment = VerticalAlignment.Center,
+            Background = Avalonia.Media.Brushes.Transparent, Child = tick,
+        };
+        mark.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("FaintLineBrush"));
+        DockPanel.SetDock(mark, Dock.Left);
+        var presenter = new ContentPresenter
+        {
+            Name = "PART_ContentPresenter", VerticalAlignment = VerticalAlignment.Center,
+            [!ContentPresenter.ContentProperty] = box[!ContentControl.ContentProperty],
+            [!ContentPresenter.ContentTemplateProperty] = box[!ContentControl.ContentTemplateProperty],
+        };
+        var row = new Border
+        {
+            Name = "Row", Padding = new Avalonia.Thickness(6, 5), Margin = new Avalonia.Thickness(0, 1),
+            Background = Avalonia.Media.Brushes.Transparent, Child = new DockPanel { Children = { mark, presenter } },
+        };
+        row.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("TinyCorner"));
+        foreach (Control part in new Control[] { row, mark, tick, presenter })
+        {
+            scope.Register(part.Name!, part);
+        }
+        return row;
+    });
+
+    /// <summary>One tag's row in the tag list, from the view's TagTemplate.</summary>
+    private Control BuildTagItem() => ((IDataTemplate)Resources["TagTemplate"]!).Build(null)!;
 }

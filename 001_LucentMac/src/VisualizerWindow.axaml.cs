@@ -29,7 +29,7 @@ public partial class VisualizerWindow : ToolWindow
         {
             return;
         }
-        if (mode == PreviousVisualMode.Back)
+        if (mode == PreviousVisualMode.LastShown)
         {
             // The predicate passes over history entries whose visual is no longer among the
             // choices, so a removed visual is never picked. FindChoice is then certain to find the
@@ -54,7 +54,7 @@ public partial class VisualizerWindow : ToolWindow
     /// </summary>
     public void UpdatePreviousButton()
     {
-        var list = _settings.PreviousVisual == PreviousVisualMode.List;
+        var list = _settings.PreviousVisual == PreviousVisualMode.UpInList;
         ToolTip.SetTip(PreviousButton,
             list
                 ? "Previous visual in the list (B). Options > Visuals can make it go back to the one shown before instead"
@@ -124,7 +124,7 @@ public partial class VisualizerWindow : ToolWindow
         }
         // These sorts depend on data that changes while the window is open, so the list is rebuilt
         // before it is shown.
-        if (_settings.VisualSort is VisualSort.Added or VisualSort.KindOfProgram)
+        if (_settings.VisualSort is VisualSort.RecentlyUsed or VisualSort.FavoritesFirst)
         {
             ShowActiveList();
         }

@@ -69,6 +69,7 @@ public partial class VisualizerWindow : ToolWindow
     private const double ExitButtonMargin = 16;
 
     private Border? _exitPanel;
+    private Avalonia.Controls.Primitives.Popup? _exitPopup;
     private DispatcherTimer? _exitTimer;
     private DispatcherTimer? _exitFadeTimer;
     private bool _exitShowing;
@@ -83,7 +84,7 @@ public partial class VisualizerWindow : ToolWindow
         ToolTip.SetTip(item, "For shader writers: find, edit, and recompile the visual's shader file.");
         PresetSource? target = AdvancedTarget();
         // A null file means there is nothing to reveal, so Show in Finder is disabled.
-        string? file = target is null ? null : ShaderEditing.FileOf(target, headerSource: null, collectionArchive: null);
+        string? file = target is null ? null : ShaderEditing.FileOf(target);
         bool editable = target is not null && ShaderEditing.CanEdit(target);
         MenuItem show = Item("Show in Finder", null, () => ShowShaderFile(target),
             "Open the folder the visual's file is in, with the file selected.");
@@ -132,7 +133,7 @@ public partial class VisualizerWindow : ToolWindow
     /// <summary>Shows a visual's file in Finder, with it selected.</summary>
     private void ShowShaderFile(PresetSource? source)
     {
-        if (ShaderEditing.FileOf(source, headerSource: null, collectionArchive: null) is not { } file)
+        if (ShaderEditing.FileOf(source) is not { } file)
         {
             return;
         }
@@ -471,6 +472,9 @@ public partial class VisualizerWindow : ToolWindow
     public VisualizerWindow()
     {
         InitializeComponent();
+        // The window's controls are built in code (BuildLayout); the markup holds the tag list's
+        // resources.
+        BuildLayout();
         Chrome.UseLucentFrame(this);
         PlacementName = "Visuals";
         // The window covers the screen only while this returns true.
