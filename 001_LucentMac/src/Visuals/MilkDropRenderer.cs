@@ -124,6 +124,103 @@ public sealed class MilkDropRenderer : IDisposable
     public MTLDevice Device => _device;
 
     /// <summary>
+    /// Draws one frame of a preset into the destination: the preset steps at its own rate, its
+    /// warp carries the last picture on through the mesh, its waves and shapes go on top, the blur
+    /// levels are made from that, and the composite writes the result.
+    /// </summary>
+    public void Draw(MilkDropVisual visual, MTLCommandBuffer commands, MTLTexture destination, int width, int height,
+        Lucent.Visualizer.AudioAnalyzer analyzer, int frame, int frameSlot, double time, float delta, float quality, float autoCycleSeconds)
+    {
+        var upload = _uploads[frameSlot];
+        // The sound and this slot's buffer change once a frame, however many presets draw in it.
+        if (_audioFrame != frame)
+        {
+            _audioFrame = frame;
+            Audio.Update(analyzer, delta);
+            upload.Reset();
+        }
+
+        var images = visual.ImagesFor(commands, width, height, time);
+        var runner = visual.Runner;
+        double presetTime = time - visual.StartTime;
+        if (runner.StepDue(presetTime))
+        {
+            // The mesh is MilkDrop's 48 by 36 at quality 1; progress runs over Auto's time on a preset.
+            runner.Render(new MilkFrameInput(presetTime, runner.StepDelta, presetTime / Math.Max(autoCycleSeconds, 1f),
+                width, height, (int)(48 * quality), (int)(36 * quality)), Audio);
+            images.Swap();
+
+            var warp = BeginPass(commands, images.Current.Texture);
+            warp.SetViewport(Viewport(width, height));
+            warp.SetRenderPipelineState(visual.Warp ?? _classicWarp);
+            SetConstants(warp, runner.Constants);
+            BindTextures(warp, images.Previous.Texture, images);
+            float[] cells = MeshTriangles(runner);
+            var (meshBuffer, meshOffset) = upload.Put(cells, cells.Length);
+            warp.SetVertexBuffer(meshBuffer, meshOffset, 1);
+            warp.DrawPrimitives(MTLPrimitiveType.Triangle, 0, (ulong)(cells.Length / MilkPresetRunner.MeshFloatsPerVertex));
+            warp.EndEncoding();
+
+            var geometry = runner.Geometry;
+            if (geometry.VertexCount > 0)
+            {
+                var draw = BeginPass(commands, images.Current.Texture);
+                draw.SetViewport(Viewport(width, height));
+                SetConstants(draw, runner.Constants);
+                BindTextures(draw, images.Previous.Texture, images);
+                var (buffer, offset) = upload.Put(geometry.Data, geometry.VertexCount * MilkGeometry.FloatsPerVertex);
+                draw.SetVertexBuffer(buffer, offset, 1);
+                foreach (var batch in geometry.Batches)
+                {
+                    draw.SetRenderPipelineState(_draw[(batch.Textured ? 2 : 0) + (batch.Additive ? 1 : 0)]);
+                    draw.DrawPrimitives(MTLPrimitiveType.Triangle, (ulong)batch.FirstVertex, (ulong)batch.VertexCount);
+                }
+                draw.EndEncoding();
+            }
+
+            // Each level blurs the one before it, the first the new picture.
+            for (int level = 0; level < images.Blurs.Length; level++)
+            {
+                var from = level == 0 ? images.Current : images.Blurs[level - 1];
+                (_blurValues[2], _blurValues[3]) = BlurRange(runner.Constants, level);
+                _blurValues[0] = 1f / from.Width;
+                _blurValues[1] = 1f / from.Height;
+                BlurPass(commands, images.BlurWork[level], from.Texture, _blurAcross);
+                BlurPass(commands, images.Blurs[level], images.BlurWork[level].Texture, _blurDown);
+            }
+        }
+
+        var composite = BeginPass(commands, destination);
+        composite.SetViewport(Viewport(width, height));
+        composite.SetRenderPipelineState(visual.Composite ?? _classicComposite);
+        SetConstants(composite, runner.Constants);
+        BindTextures(composite, images.Current.Texture, images);
+        composite.DrawPrimitives(MTLPrimitiveType.Triangle, 0, 3);
+        composite.EndEncoding();
+    }
+
+    /// <summary>The warp mesh's grid as two triangles a cell.</summary>
+    static float[] MeshTriangles(MilkPresetRunner runner)
+    {
+        int columns = runner.MeshWidth, rows = runner.MeshHeight, size = MilkPresetRunner.MeshFloatsPerVertex;
+        var cells = new float[columns * rows * 6 * size];
+        int o = 0;
+        for (int y = 0; y < rows; y++)
+        {
+            for (int x = 0; x < columns; x++)
+            {
+                int topLeft = y * (columns + 1) + x, bottomLeft = topLeft + columns + 1;
+                foreach (int vertex in new[] { topLeft, topLeft + 1, bottomLeft, topLeft + 1, bottomLeft + 1, bottomLeft })
+                {
+                    Array.Copy(runner.Mesh, vertex * size, cells, o, size);
+                    o += size;
+                }
+            }
+        }
+        return cells;
+    }
+
+    /// <summary>
     /// The two per-frame constants that describe a blur level's range.
     /// </summary>
     static (float Center, float Reciprocal) BlurRange(float[] constants, int level)
