@@ -41,6 +41,12 @@ public sealed class VisualChoice : INotifyPropertyChanged
     /// <summary>The name with its author, as a preset's own label reads.</summary>
     public string Label => PresetSource.LabelFor(Name, Author);
 
+    /// <summary>What the label adds after the name: " by" and the author, or nothing.</summary>
+    public string Byline => Label[Name.Length..];
+
+    /// <summary>The family and tags, as the picker's row tells them.</summary>
+    public string StyleText => string.Join(" · ", Tags.Prepend(Family));
+
     /// <summary>The text a search is matched against: the name, author, family and tags.</summary>
     public string SearchKey => string.Join(' ', new[] { Name, Author, Family }.Concat(Tags).OfType<string>());
 
