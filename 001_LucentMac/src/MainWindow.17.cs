@@ -20,7 +20,7 @@ namespace Lucent.Mac;
 
 public partial class MainWindow : Window
 {
-    async void BeginTuning(RadioStation station, IReadOnlyList<RadioStation> list)
+    internal async void BeginTuning(RadioStation station, IReadOnlyList<RadioStation> list)
     {
         // Swap in the latest copy of the station before anything else reads from it.
         station = FeaturedStations.Latest(station);

@@ -38,6 +38,36 @@ public partial class RadioWindow : Window
         Chrome.UseLucentFrame(this);
     }
 
+    private RadioWindow(MainWindow player, AppSettings settings)
+    {
+        InitializeComponent();
+        Chrome.UseLucentFrame(this);
+        _player = player;
+        _settings = settings;
+
+        // The directory is searched once typing has paused for a moment.
+        _searchDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        _searchDelay.Tick += (_, _) =>
+        {
+            _searchDelay.Stop();
+            ShowStations(keepPlace: false);
+        };
+
+        KeyDown += OnWindowKeyDown;
+        _player.StationChanged += OnStationChanged;
+        Closed += (_, _) =>
+        {
+            _player.StationChanged -= OnStationChanged;
+            _searching?.Cancel();
+            _instance = null;
+        };
+
+        ShowFilters();
+        ShowSections();
+        ShowStations();
+        LoadDirectoryExtras();
+    }
+
     public static Window? Current => _instance;
 
     /// <summary>
@@ -734,7 +764,7 @@ public partial class RadioWindow : Window
     /// The shown list is passed along with the station, so the player has the list the station was
     /// played from.
     /// </summary>
-    private void Play(RadioStation station) => _player.PlayStation(station, _shown);
+    private void Play(RadioStation station) => _player.BeginTuning(station, _shown);
 
     private void ShowStationMenu(RadioStation station, Button row)
     {
@@ -1118,17 +1148,17 @@ public partial class RadioWindow : Window
 
     private IBrush? ThemeBrush(string key)
     {
-        return TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as IBrush : null;
+        return this.TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as IBrush : null;
     }
 
     private Avalonia.Media.Geometry? ThemeIcon(string key)
     {
-        return TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Media.Geometry : null;
+        return this.TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Media.Geometry : null;
     }
 
     private Avalonia.Styling.ControlTheme? FindTheme(string key)
     {
-        return TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Styling.ControlTheme : null;
+        return this.TryFindResource(key, ActualThemeVariant, out object? resource) ? resource as Avalonia.Styling.ControlTheme : null;
     }
 
     private static string Compact(int count) => count switch

@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Styling;
 using Lucent.Mac.Audio;
+using Lucent.Mac.Identification;
 
 namespace Lucent.Mac;
 

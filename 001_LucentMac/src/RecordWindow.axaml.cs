@@ -60,8 +60,8 @@ public partial class RecordWindow : Window
     // and holds that stay where a peak was until it's been clear a while.
     private double _levelLeft;
     private double _levelRight;
-    private (double Level, DateTime Until) _holdLeft;
-    private (double Level, DateTime Until) _holdRight;
+    private (double Level, DateTime At) _holdLeft;
+    private (double Level, DateTime At) _holdRight;
     private bool _clipLit;
 
     private bool _busyWithPlugins;
@@ -74,6 +74,38 @@ public partial class RecordWindow : Window
 
     public RecordWindow() : this(new AudioPlayer(), new AppSettings())
     {
+    }
+
+    public RecordWindow(AudioPlayer player, AppSettings appSettings)
+    {
+        InitializeComponent();
+        Windows.Chrome.UseLucentFrame(this);
+        _player = player;
+        _appSettings = appSettings;
+        _settings = RecordingSettings.Load();
+        _inputs = Array.Empty<RecordingInput>();
+
+        // The meters and the clock are read off the recorder about twenty times a second.
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+        _timer.Tick += OnTimerTick;
+
+        NameInput.Text = _settings.Name;
+        TemplateInput.Text = _settings.Template;
+        ListenSwitch.IsChecked = _settings.Listen;
+        DrySwitch.IsChecked = _settings.KeepDryCopy;
+        DetectSwitch.IsChecked = _settings.DetectSongChanges;
+        CueSwitch.IsChecked = _settings.WriteCueSheet;
+        LibrarySwitch.IsChecked = _settings.AddToLibrary;
+        IdentifySwitch.IsChecked = _settings.IdentifySongs;
+
+        KeyDown += keydownasync;
+        Closing += OnClosing;
+        Closed += OnWindowClosed;
+        Opened += OnStartRequested;
+
+        ShowFormat();
+        ShowPlugins();
+        ShowSongId();
     }
 
     /// <summary>Whether a recording is running or still being written out.</summary>

@@ -98,6 +98,22 @@ public sealed class LiveRecorder : ILiveInputSink, IDisposable
     public event EventHandler<Exception>? Failed;
 
     /// <summary>
+    /// The loudest each side has been since the last read, and whether it reached full scale.
+    /// Reading clears them, so the meters see every peak once.
+    /// </summary>
+    public (float Left, float Right, bool Clipped) ReadMeters()
+    {
+        lock (_meterLock)
+        {
+            var read = (_peaks[0], _peaks[1], _clipped);
+            _peaks[0] = 0;
+            _peaks[1] = 0;
+            _clipped = false;
+            return read;
+        }
+    }
+
+    /// <summary>
     /// Raised once a song change has been marked in the sound, from a thread that may not be
     /// the one on screen.
     /// </summary>

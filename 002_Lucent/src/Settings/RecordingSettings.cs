@@ -55,6 +55,16 @@ public sealed class RecordingSettings
 
     public Lucent.Editor.Plugins.ChainPreset Plugins { get; set; }
 
+    /// <summary>
+    /// Switches the slot on or off and keeps the chain as it now runs, so the next window opens
+    /// with the same plugins, switched the same way.
+    /// </summary>
+    public void RememberPlugins(Lucent.Editor.Plugins.PluginChain chain, Lucent.Editor.Plugins.ChainSlot slot)
+    {
+        slot.IsBypassed = !slot.IsBypassed;
+        Plugins = chain.Count > 0 ? Lucent.Editor.Plugins.PluginChain.ToPreset("Record", chain.Slots) : null;
+    }
+
     public static string DefaultFolder => System.IO.Path.Combine(PathsDefaultMusic(), "Lucent Recordings");
 
     static string PathsDefaultMusic()
