@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Lucent.Library;
 using Lucent.Mac;
 using Lucent.Mac.Library;
@@ -40,5 +41,39 @@ public class DuplicatesTests
         }, CancellationToken.None).GetAwaiter().GetResult();
 
         Assert.Equal((1, 2, "Move 1 to Trash"), (groups, copies, button));
+    }
+
+    /// <summary>Moving the ticked copy asks first; a copy the Trash refuses stays, and the window says so.</summary>
+    [Fact]
+    public void CopyTheTrashRefusesStaysAndIsReported()
+    {
+        var folder = TestFiles.Folder("dupes2");
+        var paths = new[] { "a/song.wav", "b/song.wav" }.Select(name =>
+        {
+            var path = TestFiles.Wav(Path.Combine(folder, name));
+            using var file = TagLib.File.Create(path);
+            file.Tag.Title = "Same";
+            file.Save();
+            return path;
+        }).ToList();
+
+        var said = HeadlessApp.Session.Dispatch(async () =>
+        {
+            using var library = await Scanned.Library(folder);
+            var owner = new Window();
+            owner.Show();
+            var window = new DuplicatesWindow();
+            window.Show(owner, library, new AppSettings(), null!);
+            MessageWindowTests.Click(window, button => button.Name == "RemoveButton");
+            while (window.OwnedWindows.Count == 0) await Task.Delay(10);
+            MessageWindowTests.Click(window.OwnedWindows[0], button => Equals(button.Content, "Yes"));
+            while (window.OwnedWindows.Count == 0 || !window.IsEnabled) await Task.Delay(10);
+            var said = window.OwnedWindows[0].GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
+            owner.Close();
+            return said;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.All(paths, path => Assert.True(File.Exists(path)));
+        Assert.Contains(said, text => text?.StartsWith("1 file couldn't be moved to the Trash") == true);
     }
 }
