@@ -5,6 +5,7 @@ using Avalonia.VisualTree;
 using Lucent.Library;
 using Lucent.Mac;
 using Lucent.Mac.Library;
+using Lucent.Playlist;
 using Lucent.Settings;
 using Lucent.Tests.App;
 using Lucent.Tests.Library;
@@ -77,6 +78,28 @@ public class LibraryTests
         Assert.Contains("# Ann", closed);
     }
 
+    /// <summary>The playlist view lists each saved playlist under its name, with its songs in its order.</summary>
+    [Fact]
+    public void SavedPlaylistIsListedWithItsSongs()
+    {
+        var name = "Road trip " + Guid.NewGuid().ToString("N")[..6];
+        var folder = TestFiles.Folder("saved");
+        SavedPlaylists.Write(name, new[] { "second", "first" }.Select(title =>
+        {
+            var path = TestFiles.Wav(Path.Combine(folder, title + ".wav"));
+            using (var file = TagLib.File.Create(path)) { file.Tag.Title = title; file.Save(); }
+            return Track.FromFile(path);
+        }));
+
+        var rows = WithWindow([], async window =>
+        {
+            for (int i = 0; i < 200 && !Rows(window).Contains("# " + name); i++) await Task.Delay(20);
+            return Rows(window);
+        }, playlists: true);
+
+        Assert.Equal(["# " + name, "second", "first"], rows.SkipWhile(row => row != "# " + name).Take(3));
+    }
+
     /// <summary>The end of a left click on the control (text draws nothing to hit in the headless look).</summary>
     private static void Release(Control control) =>
         control.RaiseEvent(new PointerReleasedEventArgs(control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
@@ -91,7 +114,7 @@ public class LibraryTests
     /// A library window over a folder of songs with these titles, each by "Artist title" unless
     /// given as "title/artist", the Artist column shown.
     /// </summary>
-    private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders)
+    private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders, bool playlists = false)
     {
         var folder = TestFiles.Folder("library");
         foreach (var song in songs)
@@ -107,7 +130,7 @@ public class LibraryTests
         {
             var window = new LibraryWindow();
             using var library = await Scanned.Library(folder,
-                library => window.Attach(library, new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], LibraryGrouping = grouping }));
+                library => window.Attach(library, new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], LibraryGrouping = grouping, LibraryShowPlaylists = playlists }));
             window.Show();
             await Task.Delay(50);
             try { return await use(window); }
