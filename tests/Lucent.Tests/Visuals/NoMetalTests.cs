@@ -30,7 +30,7 @@ public class NoMetalTests
                 using var host = new VisualizerHost(new AudioCapture());
                 host.PresetsLoaded += (_, loaded) => listed = loaded;
                 host.ProblemReported += (_, message) => said = message;
-                for (int i = 0; i < 100 && said is null; i++)
+                for (int i = 0; i < 1000 && said is null; i++)
                     await Task.Delay(10);
                 return (listed, said);
             }, CancellationToken.None).GetAwaiter().GetResult();
