@@ -1,0 +1,54 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Lucent.Audio;
+using Lucent.Mac;
+using Lucent.Mac.Visualizer;
+using Lucent.Mac.Visuals;
+using Lucent.Settings;
+using Lucent.Tests.App;
+using Lucent.Visualizer;
+using Xunit;
+
+namespace Lucent.Tests.Windows;
+
+public class VisualizerWindowTests
+{
+    private const string Milk = "[preset00]\nMILKDROP_PRESET_VERSION=201\nzoom=1.01\nper_frame_1=q1 = bass;\n";
+
+    /// <summary>
+    /// The window opens on a host reading the presets folder, lists its MilkDrop and AVS presets,
+    /// and a visual picked in the list becomes the host's; with no Metal device the host says so.
+    /// </summary>
+    [Fact]
+    public void OpensListsThePresetsAndSwitchesToOne()
+    {
+        var files = new MetalShaderFiles();
+        Directory.CreateDirectory(files.MilkDropFolder);
+        File.WriteAllText(Path.Combine(files.MilkDropFolder, "Geiss - Aurora.milk"), Milk);
+        File.WriteAllText(Path.Combine(files.MilkDropFolder, "Geiss - Tunnel.milk"), Milk);
+        Directory.CreateDirectory(files.AvsFolder);
+        File.WriteAllBytes(Path.Combine(files.AvsFolder, "Sparkle.avs"), [.. "Nullsoft AVS Preset 0.2\x1A"u8, 0]);
+        HeadlessApp.Session.Dispatch(() =>
+        {
+            var window = new VisualizerWindow();
+            var host = new VisualizerHost(new AudioCapture());
+            window.Attach(host, new AppSettings { GroupVisualsByFamily = false });
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+
+            var list = window.FindControl<ListBox>("PresetList")!;
+            var rows = list.Items.OfType<VisualChoice>().ToList();
+            Assert.Equal(new[] { "Aurora", "Sparkle", "Tunnel" }, rows.Select(row => row.Name));
+            Assert.True(rows[1].IsAvs);
+            Assert.Contains("Metal", window.FindControl<TextBlock>("VisualizerStatus")!.Text);
+
+            window.TogglePresetPicker();
+            list.SelectedItem = rows[2];
+            list.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            Assert.Equal(rows[2].Index, host.PresetIndex);
+            Assert.Equal("Tunnel by Geiss", window.FindControl<TextBlock>("PresetName")!.Text);
+            window.Close();
+        }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+}
