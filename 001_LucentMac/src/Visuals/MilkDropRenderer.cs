@@ -1,5 +1,6 @@
 #nullable enable
 
+using Lucent.Visualizer;
 using Lucent.Visualizer.MilkDrop;
 using SharpMetal.Metal;
 
@@ -124,52 +125,54 @@ public sealed class MilkDropRenderer : IDisposable
     public MTLDevice Device => _device;
 
     /// <summary>
-    /// Draws one frame of a preset into the destination: the preset steps at its own rate, its
-    /// warp carries the last picture on through the mesh, its waves and shapes go on top, the blur
-    /// levels are made from that, and the composite writes the result.
+    /// One frame of a MilkDrop preset into the target: the preset's equations step at their own
+    /// rate, the last image is warped along the mesh, the shapes and waves are drawn over it, the
+    /// blur levels are made from it, and the composite pass puts it on the target.
     /// </summary>
-    public void Draw(MilkDropVisual visual, MTLCommandBuffer commands, MTLTexture destination, int width, int height,
-        Lucent.Visualizer.AudioAnalyzer analyzer, int frame, int frameSlot, double time, float delta, float quality, float autoCycleSeconds)
+    public void Draw(MilkDropVisual milkDrop, MTLCommandBuffer commands, MTLTexture target, int width, int height,
+        AudioAnalyzer analyzer, int frame, int frameSlot, double frameTime, float frameDelta, float quality, float autoCycleSeconds)
     {
-        var upload = _uploads[frameSlot];
-        // The sound and this slot's buffer change once a frame, however many presets draw in it.
+        var images = milkDrop.ImagesFor(commands, width, height, frameTime);
+        var runner = milkDrop.Runner;
+        // The audio is measured once per frame, however many presets a transition draws.
         if (_audioFrame != frame)
         {
             _audioFrame = frame;
-            Audio.Update(analyzer, delta);
-            upload.Reset();
+            Audio.Update(analyzer, frameDelta);
+            _uploads[frameSlot].Reset();
         }
 
-        var images = visual.ImagesFor(commands, width, height, time);
-        var runner = visual.Runner;
-        double presetTime = time - visual.StartTime;
-        if (runner.StepDue(presetTime))
+        double time = frameTime - milkDrop.StartTime;
+        // A frame the preset's rate doesn't call for shows the image the last step made.
+        if (runner.StepDue(time))
         {
-            // The mesh is MilkDrop's 48 by 36 at quality 1; progress runs over Auto's time on a preset.
-            runner.Render(new MilkFrameInput(presetTime, runner.StepDelta, presetTime / Math.Max(autoCycleSeconds, 1f),
-                width, height, (int)(48 * quality), (int)(36 * quality)), Audio);
+            // The mesh follows the detail asked for, its rows in the picture's proportions.
+            int meshWidth = Math.Clamp((int)Math.Round(48 * Math.Max(quality, 0.25f)), 8, 192);
+            int meshHeight = Math.Max(6, meshWidth * height / Math.Max(1, width));
+            runner.Render(new MilkFrameInput(time, runner.StepDelta, time / autoCycleSeconds % 1, width, height, meshWidth, meshHeight), Audio);
             images.Swap();
 
+            // The warp: the last image pulled along the mesh into the new one.
             var warp = BeginPass(commands, images.Current.Texture);
             warp.SetViewport(Viewport(width, height));
-            warp.SetRenderPipelineState(visual.Warp ?? _classicWarp);
+            warp.SetRenderPipelineState(milkDrop.Warp ?? _classicWarp);
             SetConstants(warp, runner.Constants);
+            var (mesh, meshOffset) = _uploads[frameSlot].Put(runner.Mesh, runner.Mesh.Length);
+            warp.SetVertexBuffer(mesh, meshOffset, 1);
             BindTextures(warp, images.Previous.Texture, images);
-            float[] cells = MeshTriangles(runner);
-            var (meshBuffer, meshOffset) = upload.Put(cells, cells.Length);
-            warp.SetVertexBuffer(meshBuffer, meshOffset, 1);
-            warp.DrawPrimitives(MTLPrimitiveType.Triangle, 0, (ulong)(cells.Length / MilkPresetRunner.MeshFloatsPerVertex));
+            warp.DrawPrimitives(MTLPrimitiveType.Triangle, 0, (ulong)(runner.Mesh.Length / MilkPresetRunner.MeshFloatsPerVertex));
             warp.EndEncoding();
 
+            // The shapes and waves, batch by batch, over the warped image.
             var geometry = runner.Geometry;
             if (geometry.VertexCount > 0)
             {
                 var draw = BeginPass(commands, images.Current.Texture);
                 draw.SetViewport(Viewport(width, height));
-                SetConstants(draw, runner.Constants);
-                BindTextures(draw, images.Previous.Texture, images);
-                var (buffer, offset) = upload.Put(geometry.Data, geometry.VertexCount * MilkGeometry.FloatsPerVertex);
-                draw.SetVertexBuffer(buffer, offset, 1);
+                var (vertices, offset) = _uploads[frameSlot].Put(geometry.Data, geometry.VertexCount * MilkGeometry.FloatsPerVertex);
+                draw.SetVertexBuffer(vertices, offset, 0);
+                draw.SetFragmentTexture(images.Previous.Texture, 0);
+                draw.SetFragmentSamplerState(_samplers[1], 0);
                 foreach (var batch in geometry.Batches)
                 {
                     draw.SetRenderPipelineState(_draw[(batch.Textured ? 2 : 0) + (batch.Additive ? 1 : 0)]);
@@ -178,46 +181,28 @@ public sealed class MilkDropRenderer : IDisposable
                 draw.EndEncoding();
             }
 
-            // Each level blurs the one before it, the first the new picture.
+            // Each blur level is blurred across into its work image, then down into the level.
             for (int level = 0; level < images.Blurs.Length; level++)
             {
-                var from = level == 0 ? images.Current : images.Blurs[level - 1];
-                (_blurValues[2], _blurValues[3]) = BlurRange(runner.Constants, level);
-                _blurValues[0] = 1f / from.Width;
-                _blurValues[1] = 1f / from.Height;
-                BlurPass(commands, images.BlurWork[level], from.Texture, _blurAcross);
+                var (center, reciprocal) = BlurRange(runner.Constants, level);
+                _blurValues[0] = 1f / images.Blurs[level].Width;
+                _blurValues[1] = 1f / images.Blurs[level].Height;
+                _blurValues[2] = center;
+                _blurValues[3] = reciprocal;
+                var source = level == 0 ? images.Current.Texture : images.Blurs[level - 1].Texture;
+                BlurPass(commands, images.BlurWork[level], source, _blurAcross);
                 BlurPass(commands, images.Blurs[level], images.BlurWork[level].Texture, _blurDown);
             }
         }
 
-        var composite = BeginPass(commands, destination);
+        // The composite: the new image as it is shown.
+        var composite = BeginPass(commands, target);
         composite.SetViewport(Viewport(width, height));
-        composite.SetRenderPipelineState(visual.Composite ?? _classicComposite);
+        composite.SetRenderPipelineState(milkDrop.Composite ?? _classicComposite);
         SetConstants(composite, runner.Constants);
         BindTextures(composite, images.Current.Texture, images);
         composite.DrawPrimitives(MTLPrimitiveType.Triangle, 0, 3);
         composite.EndEncoding();
-    }
-
-    /// <summary>The warp mesh's grid as two triangles a cell.</summary>
-    static float[] MeshTriangles(MilkPresetRunner runner)
-    {
-        int columns = runner.MeshWidth, rows = runner.MeshHeight, size = MilkPresetRunner.MeshFloatsPerVertex;
-        var cells = new float[columns * rows * 6 * size];
-        int o = 0;
-        for (int y = 0; y < rows; y++)
-        {
-            for (int x = 0; x < columns; x++)
-            {
-                int topLeft = y * (columns + 1) + x, bottomLeft = topLeft + columns + 1;
-                foreach (int vertex in new[] { topLeft, topLeft + 1, bottomLeft, topLeft + 1, bottomLeft + 1, bottomLeft })
-                {
-                    Array.Copy(runner.Mesh, vertex * size, cells, o, size);
-                    o += size;
-                }
-            }
-        }
-        return cells;
     }
 
     /// <summary>

@@ -1,0 +1,117 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Lucent.Library;
+using Lucent.Mac;
+using Lucent.Mac.Library;
+using Lucent.Settings;
+using Lucent.Tests.App;
+using Lucent.Tests.Library;
+using Xunit;
+
+namespace Lucent.Tests.Windows;
+
+public class LibraryTests
+{
+    /// <summary>A folder in the library shows under its heading, each song with the columns chosen.</summary>
+    [Fact]
+    public void FolderSongsAreListedUnderTheirHeadingWithTheirColumns()
+    {
+        var (rows, texts) = WithWindow(["first", "second"], async window =>
+        {
+            var list = window.FindControl<ListBox>("LibraryView")!;
+            return (Rows(window), list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet());
+        });
+
+        Assert.StartsWith("# ", rows[0]);
+        Assert.Equal(["first", "second"], rows.Skip(1).Order());
+        Assert.Subset(texts, new HashSet<string?> { "first", "second", "Artist first", "Artist second" });
+    }
+
+    /// <summary>Typing in the search box keeps only the songs that match.</summary>
+    [Fact]
+    public void SearchKeepsTheSongsThatMatch()
+    {
+        var rows = WithWindow(["alpha", "beta", "alphabet"], async window =>
+        {
+            window.FindControl<TextBox>("SearchBox")!.Text = "alpha";
+            await Task.Delay(400);
+            return Rows(window).Skip(1).Order().ToList();
+        });
+
+        Assert.Equal(["alpha", "alphabet"], rows);
+    }
+
+    /// <summary>Clicking the Title heading sorts by title, and clicking it again the other way.</summary>
+    [Fact]
+    public void TitleHeadingSortsOneWayThenTheOther()
+    {
+        var (first, second) = WithWindow(["b", "c", "a"], async window =>
+        {
+            var heading = window.FindControl<TextBlock>("TitleHeading")!;
+            Release(heading);
+            var first = Rows(window).Skip(1).ToList();
+            Release(heading);
+            return (first, Rows(window).Skip(1).ToList());
+        });
+
+        Assert.Equal(["a", "b", "c"], first);
+        Assert.Equal(["c", "b", "a"], second);
+    }
+
+    /// <summary>Grouped by artist, each artist heads their songs, and a closed heading hides them.</summary>
+    [Fact]
+    public void ArtistHeadingsOpenAndClose()
+    {
+        var (grouped, closed) = WithWindow(["one/Ann", "two/Bo", "three/Ann"], async window =>
+        {
+            var grouped = Rows(window);
+            window.FindControl<ListBox>("LibraryView")!.Items.OfType<FolderHeading>().First(h => h.Name == "Ann").IsExpanded = false;
+            return (grouped, Rows(window));
+        }, LibraryGrouping.Artists);
+
+        Assert.Equal(5, grouped.Count);
+        Assert.Equal(["# Ann", "one", "three"], grouped.SkipWhile(row => row != "# Ann").Take(3).Order());
+        Assert.Equal(3, closed.Count);
+        Assert.Contains("# Ann", closed);
+    }
+
+    /// <summary>The end of a left click on the control (text draws nothing to hit in the headless look).</summary>
+    private static void Release(Control control) =>
+        control.RaiseEvent(new PointerReleasedEventArgs(control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
+            (Visual)control.GetVisualRoot()!, new Point(1, 1), 0,
+            new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+
+    private static List<string> Rows(LibraryWindow window) =>
+        window.FindControl<ListBox>("LibraryView")!.Items
+            .Select(row => row switch { FolderHeading h => "# " + h.DisplayName, LibraryItem i => i.Title, _ => "?" }).ToList();
+
+    /// <summary>
+    /// A library window over a folder of songs with these titles, each by "Artist title" unless
+    /// given as "title/artist", the Artist column shown.
+    /// </summary>
+    private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders)
+    {
+        var folder = TestFiles.Folder("library");
+        foreach (var song in songs)
+        {
+            var (title, artist) = song.Split('/') is [var t, var a] ? (t, a) : (song, "Artist " + song);
+            using var file = TagLib.File.Create(TestFiles.Wav(Path.Combine(folder, title + ".wav")));
+            file.Tag.Title = title;
+            file.Tag.Performers = [artist];
+            file.Save();
+        }
+
+        return HeadlessApp.Session.Dispatch(async () =>
+        {
+            var window = new LibraryWindow();
+            using var library = await Scanned.Library(folder,
+                library => window.Attach(library, new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], LibraryGrouping = grouping }));
+            window.Show();
+            await Task.Delay(50);
+            try { return await use(window); }
+            finally { window.Close(); }
+        }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+}
