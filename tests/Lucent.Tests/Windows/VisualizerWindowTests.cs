@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Lucent.Audio;
 using Lucent.Mac;
@@ -16,12 +17,8 @@ public class VisualizerWindowTests
 {
     private const string Milk = "[preset00]\nMILKDROP_PRESET_VERSION=201\nzoom=1.01\nper_frame_1=q1 = bass;\n";
 
-    /// <summary>
-    /// The window opens on a host reading the presets folder, lists its MilkDrop and AVS presets,
-    /// and a visual picked in the list becomes the host's; with no Metal device the host says so.
-    /// </summary>
-    [Fact]
-    public void OpensListsThePresetsAndSwitchesToOne()
+    /// <summary>Two MilkDrop presets and an AVS one in the user's presets folder, and the window opened on a host reading it.</summary>
+    private static (VisualizerWindow Window, VisualizerHost Host, ListBox List) Open(AppSettings settings)
     {
         var files = new MetalShaderFiles();
         Directory.CreateDirectory(files.MilkDropFolder);
@@ -29,15 +26,24 @@ public class VisualizerWindowTests
         File.WriteAllText(Path.Combine(files.MilkDropFolder, "Geiss - Tunnel.milk"), Milk);
         Directory.CreateDirectory(files.AvsFolder);
         File.WriteAllBytes(Path.Combine(files.AvsFolder, "Sparkle.avs"), [.. "Nullsoft AVS Preset 0.2\x1A"u8, 0]);
+        var window = new VisualizerWindow();
+        var host = new VisualizerHost(new AudioCapture());
+        window.Attach(host, settings);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, host, window.FindControl<ListBox>("PresetList")!);
+    }
+
+    /// <summary>
+    /// The window lists the folder's MilkDrop and AVS presets, and a visual picked in the list
+    /// becomes the host's; with no Metal device the host says so.
+    /// </summary>
+    [Fact]
+    public void OpensListsThePresetsAndSwitchesToOne()
+    {
         HeadlessApp.Session.Dispatch(() =>
         {
-            var window = new VisualizerWindow();
-            var host = new VisualizerHost(new AudioCapture());
-            window.Attach(host, new AppSettings { GroupVisualsByFamily = false });
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-
-            var list = window.FindControl<ListBox>("PresetList")!;
+            var (window, host, list) = Open(new AppSettings { GroupVisualsByFamily = false });
             var rows = list.Items.OfType<VisualChoice>().ToList();
             Assert.Equal(new[] { "Aurora", "Sparkle", "Tunnel" }, rows.Select(row => row.Name));
             Assert.True(rows[1].IsAvs);
@@ -48,6 +54,25 @@ public class VisualizerWindowTests
             list.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
             Assert.Equal(rows[2].Index, host.PresetIndex);
             Assert.Equal("Tunnel by Geiss", window.FindControl<TextBlock>("PresetName")!.Text);
+            window.Close();
+        }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Auto plays from what the picker shows: the favorites alone while that list is on, every visual again after.</summary>
+    [Fact]
+    public void AutoCyclesThroughTheListShown()
+    {
+        HeadlessApp.Session.Dispatch(() =>
+        {
+            var settings = new AppSettings { FavoriteVisuals = ["Tunnel", "Sparkle"] };
+            var (window, host, _) = Open(settings);
+            Assert.Null(host.AutoCycleNames);
+
+            var favorites = window.FindControl<Button>("FavoritesOnlyButton")!;
+            favorites.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(new[] { "Sparkle", "Tunnel" }, host.AutoCycleNames!.Order());
+            favorites.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Null(host.AutoCycleNames);
             window.Close();
         }, CancellationToken.None).GetAwaiter().GetResult();
     }
