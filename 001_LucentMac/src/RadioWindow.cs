@@ -38,30 +38,27 @@ public partial class RadioWindow : Window
         Chrome.UseLucentFrame(this);
     }
 
-    private RadioWindow(MainWindow player, AppSettings settings)
+    private RadioWindow(MainWindow player, AppSettings settings) : this()
     {
-        InitializeComponent();
-        Chrome.UseLucentFrame(this);
         _player = player;
         _settings = settings;
-
-        // The directory is searched once typing has paused for a moment.
-        _searchDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        // A search waits for a pause in the typing before asking the directory.
+        _searchDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(450) };
         _searchDelay.Tick += (_, _) =>
         {
             _searchDelay.Stop();
             ShowStations(keepPlace: false);
         };
-
+        SearchBox.AddHandler(KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Tunnel);
         KeyDown += OnWindowKeyDown;
-        _player.StationChanged += OnStationChanged;
+        player.StationChanged += OnStationChanged;
         Closed += (_, _) =>
         {
-            _player.StationChanged -= OnStationChanged;
             _searching?.Cancel();
+            _searchDelay.Stop();
+            player.StationChanged -= OnStationChanged;
             _instance = null;
         };
-
         ShowFilters();
         ShowSections();
         ShowStations();
@@ -764,7 +761,7 @@ public partial class RadioWindow : Window
     /// The shown list is passed along with the station, so the player has the list the station was
     /// played from.
     /// </summary>
-    private void Play(RadioStation station) => _player.BeginTuning(station, _shown);
+    private void Play(RadioStation station) => _player.PlayStation(station, _shown);
 
     private void ShowStationMenu(RadioStation station, Button row)
     {
