@@ -3,12 +3,14 @@
  * The audio queue plays into nothing at real-time pace: each queue has a thread that holds the
  * buffer at the head of the queue for as long as its samples take to play, then hands it back
  * through the output callback, so a player's position moves, tracks end and the next one starts.
- * Start, Pause, Stop, Flush and Dispose act on that clock. There is no input to record from. ExtAudioFile answers that the file's
+ * Start, Pause, Stop, Flush and Dispose act on that clock. An input queue, on the CoreAudio stand-in's one input, runs on the
+ * same clock and hands back each buffer filled with a steady 440 Hz tone, as if it heard one. ExtAudioFile answers that the file's
  * type is not supported, so the app's own readers decode.
  * Written for this project from the app's calls; not Apple's code.
  */
 #include "cf.h"
 #include <errno.h>
+#include <math.h>
 #include <pthread.h>
 #include <stdlib.h>
 #include <string.h>
@@ -34,8 +36,9 @@ enum {
 #define kAudioFormatLinearPCM 0x6c70636du                  /* 'lpcm' */
 #define kAudioQueueProperty_CurrentDevice 0x61716364u      /* 'aqcd' */
 
-/* The one output the CoreAudio stand-in lists. */
+/* The one output and the one input the CoreAudio stand-in lists. */
 #define STANDIN_OUTPUT_UID "LucentStandInOutput"
+#define STANDIN_INPUT_UID "LucentStandInInput"
 
 typedef struct {
     double SampleRate;
@@ -55,6 +58,8 @@ typedef struct {
 
 typedef struct queue queue;
 typedef void (*output_callback)(void *userData, queue *q, AudioQueueBuffer *buffer);
+typedef void (*input_callback)(void *userData, queue *q, AudioQueueBuffer *buffer, const void *startTime,
+                               uint32_t packets, const void *descriptions);
 
 /* The public buffer comes first, so the pointer handed out is also the pointer to this. */
 typedef struct qbuffer {
@@ -67,6 +72,8 @@ typedef struct qbuffer {
 struct queue {
     AudioStreamBasicDescription format;
     output_callback callback;
+    int input;             /* an input queue: buffers come back filled, through an input callback */
+    double phase;          /* where the input's tone is, in cycles */
     void *user;
     pthread_mutex_t lock;
     pthread_cond_t wake;
@@ -103,6 +110,19 @@ static void stop_clock(queue *q)
     }
 }
 
+/* What the input hears: a 440 Hz tone at a quarter of full scale on every channel, as 32-bit floats. */
+static void hear(queue *q, qbuffer *b)
+{
+    uint32_t channels = q->format.ChannelsPerFrame, frames = b->pub.AudioDataBytesCapacity / q->format.BytesPerFrame;
+    float *samples = b->pub.AudioData;
+    for (uint32_t frame = 0; frame < frames; frame++) {
+        float level = (float)(0.25 * sin(2 * M_PI * q->phase));
+        q->phase = fmod(q->phase + 440 / q->format.SampleRate, 1);
+        for (uint32_t channel = 0; channel < channels; channel++) samples[frame * channels + channel] = level;
+    }
+    b->pub.AudioDataByteSize = frames * q->format.BytesPerFrame;
+}
+
 static void *play(void *argument)
 {
     queue *q = argument;
@@ -132,7 +152,11 @@ static void *play(void *argument)
         }
         q->in_callback = 1;
         pthread_mutex_unlock(&q->lock);
-        q->callback(q->user, q, &done->pub);
+        if (q->input) {
+            hear(q, done);
+            ((input_callback)(void *)q->callback)(q->user, q, &done->pub, NULL, 0, NULL);
+        } else
+            q->callback(q->user, q, &done->pub);
         pthread_mutex_lock(&q->lock);
         q->in_callback = 0;
         pthread_cond_broadcast(&q->wake);
@@ -141,10 +165,9 @@ static void *play(void *argument)
     return NULL;
 }
 
-EXPORT OSStatus AudioQueueNewOutput(const AudioStreamBasicDescription *format, output_callback callback, void *userData,
-                                    const void *runLoop, const void *runLoopMode, uint32_t flags, queue **made)
+static OSStatus new_queue(const AudioStreamBasicDescription *format, output_callback callback, void *userData, int input,
+                          queue **made)
 {
-    (void)runLoop; (void)runLoopMode; (void)flags;
     if (made == NULL || format == NULL || callback == NULL) return paramErr;
     *made = NULL;
     if (format->FormatID != kAudioFormatLinearPCM || format->SampleRate <= 0 || format->BytesPerFrame == 0
@@ -154,6 +177,7 @@ EXPORT OSStatus AudioQueueNewOutput(const AudioStreamBasicDescription *format, o
     if (q == NULL) return paramErr;
     q->format = *format;
     q->callback = callback;
+    q->input = input;
     q->user = userData;
     pthread_mutex_init(&q->lock, NULL);
     pthread_condattr_t clock;
@@ -171,14 +195,20 @@ EXPORT OSStatus AudioQueueNewOutput(const AudioStreamBasicDescription *format, o
     return noErr;
 }
 
-/* Recording needs an input device, and this machine has none. */
+EXPORT OSStatus AudioQueueNewOutput(const AudioStreamBasicDescription *format, output_callback callback, void *userData,
+                                    const void *runLoop, const void *runLoopMode, uint32_t flags, queue **made)
+{
+    (void)runLoop; (void)runLoopMode; (void)flags;
+    return new_queue(format, callback, userData, 0, made);
+}
+
+/* Records from the stand-in's one input, 32-bit floats only, as the app asks for. */
 EXPORT OSStatus AudioQueueNewInput(const AudioStreamBasicDescription *format, void *callback, void *userData,
                                    const void *runLoop, const void *runLoopMode, uint32_t flags, queue **made)
 {
-    (void)format; (void)callback; (void)userData; (void)runLoop; (void)runLoopMode; (void)flags;
-    if (made == NULL) return paramErr;
-    *made = NULL;
-    return kAudioQueueErr_InvalidDevice;
+    (void)runLoop; (void)runLoopMode; (void)flags;
+    if (format != NULL && format->BitsPerChannel != 32) return kAudioFormatUnsupportedDataFormatError;
+    return new_queue(format, (output_callback)callback, userData, 1, made);
 }
 
 EXPORT OSStatus AudioQueueAllocateBuffer(queue *q, uint32_t byteSize, AudioQueueBuffer **buffer)
@@ -203,6 +233,8 @@ EXPORT OSStatus AudioQueueEnqueueBuffer(queue *q, AudioQueueBuffer *buffer, uint
     if (q == NULL || buffer == NULL) return paramErr;
     qbuffer *b = (qbuffer *)buffer;
     pthread_mutex_lock(&q->lock);
+    /* An input buffer is enqueued to be filled, so it takes as long as its whole room to hear. */
+    if (q->input) b->pub.AudioDataByteSize = b->pub.AudioDataBytesCapacity;
     OSStatus status = noErr;
     qbuffer *mine = q->owned;
     while (mine != NULL && mine != b) mine = mine->next_owned;
@@ -284,9 +316,9 @@ EXPORT OSStatus AudioQueueSetProperty(queue *q, uint32_t propertyId, const void 
     if (q == NULL || data == NULL) return paramErr;
     if (propertyId != kAudioQueueProperty_CurrentDevice) return kAudioQueueErr_InvalidProperty;
     if (size != sizeof(void *)) return kAudioQueueErr_InvalidPropertySize;
-    /* The value is a CFString holding a device UID; only the stand-in's output is there. */
+    /* The value is a CFString holding a device UID; only the stand-in's output and input are there. */
     const void *uid = *(const void *const *)data;
-    const void *ours = CFStringCreateWithCString(NULL, STANDIN_OUTPUT_UID, kCFStringEncodingUTF8);
+    const void *ours = CFStringCreateWithCString(NULL, q->input ? STANDIN_INPUT_UID : STANDIN_OUTPUT_UID, kCFStringEncodingUTF8);
     bool known = cf_equal(uid, ours);
     CFRelease(ours);
     return known ? noErr : kAudioQueueErr_InvalidDevice;

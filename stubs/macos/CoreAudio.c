@@ -1,9 +1,10 @@
 /*
  * Stand-in for the macOS host: CoreAudio.framework/CoreAudio.
- * The machine has one output device, the default, and no inputs: the system object lists it,
- * it has one output stream of two channels, a name and a UID (handed out as CFStrings the caller
- * releases), a nominal sample rate that can be set among the ones it lists, hog mode, and a main
- * volume, mute and decibel level. Process taps, aggregate devices and device IO procs are not
+ * The machine has one output device, the default, and one input: the system object lists both,
+ * the output has one output stream of two channels, a name and a UID (handed out as CFStrings the
+ * caller releases), a nominal sample rate that can be set among the ones it lists, hog mode, and a
+ * main volume, mute and decibel level. The input has one input stream of two channels, its name,
+ * UID and rates; what it hears comes from the AudioToolbox stand-in's input queue. Process taps, aggregate devices and device IO procs are not
  * supported; property listeners are kept but never called, as nothing changes by itself.
  * The audio itself goes through the AudioToolbox stand-in's queue, which plays into nothing.
  * Written for this project from the app's calls; not Apple's code.
@@ -37,6 +38,11 @@ enum {
 #define OUTPUT_NAME "Stand-in Output"
 #define OUTPUT_UID "LucentStandInOutput"
 
+#define INPUT_DEVICE 50u
+#define INPUT_STREAM 51u
+#define INPUT_NAME "Stand-in Input"
+#define INPUT_UID "LucentStandInInput"
+
 #define SCOPE_GLOBAL FOURCC('g', 'l', 'o', 'b')
 #define SCOPE_OUTPUT FOURCC('o', 'u', 't', 'p')
 #define SCOPE_INPUT FOURCC('i', 'n', 'p', 't')
@@ -52,6 +58,7 @@ static const double rates[] = { 44100, 48000, 88200, 96000 };
 
 static pthread_mutex_t gate = PTHREAD_MUTEX_INITIALIZER;
 static double nominal_rate = 48000;
+static double input_rate = 48000;
 static int32_t hog_owner = -1;
 static float main_volume = 1.0f;
 static uint32_t muted = 0;
@@ -101,12 +108,12 @@ static answer look_up(uint32_t object, const AudioObjectPropertyAddress *address
 {
     uint32_t selector = address->selector, scope = address->scope, element = address->element;
     if (object == SYSTEM_OBJECT) {
-        uint32_t device = OUTPUT_DEVICE, none = 0;
+        uint32_t device = OUTPUT_DEVICE, input = INPUT_DEVICE, both[] = { OUTPUT_DEVICE, INPUT_DEVICE };
         switch (selector) {
-        case FOURCC('d', 'e', 'v', '#'): return value(&device, sizeof device);
+        case FOURCC('d', 'e', 'v', '#'): return value(both, sizeof both);
         case FOURCC('d', 'O', 'u', 't'):
         case FOURCC('s', 'O', 'u', 't'): return value(&device, sizeof device);
-        case FOURCC('d', 'I', 'n', ' '): return value(&none, sizeof none);
+        case FOURCC('d', 'I', 'n', ' '): return value(&input, sizeof input);
         default: return no_such();
         }
     }
@@ -152,7 +159,32 @@ static answer look_up(uint32_t object, const AudioObjectPropertyAddress *address
         default: return no_such();
         }
     }
-    if (object == OUTPUT_STREAM) return no_such();
+    if (object == INPUT_DEVICE) {
+        switch (selector) {
+        case FOURCC('l', 'n', 'a', 'm'): return text(INPUT_NAME);
+        case FOURCC('u', 'i', 'd', ' '): return text(INPUT_UID);
+        case FOURCC('s', 't', 'm', '#'): {
+            if (scope != SCOPE_INPUT) return value(NULL, 0);
+            uint32_t stream = INPUT_STREAM;
+            return value(&stream, sizeof stream);
+        }
+        case FOURCC('s', 'l', 'a', 'y'): {
+            AudioBufferList list = { 0, { { 0, 0, NULL } } };
+            if (scope != SCOPE_INPUT) return value(&list, (uint32_t)offsetof(AudioBufferList, buffers));
+            list.count = 1;
+            list.buffers[0].channels = 2;
+            return value(&list, sizeof list);
+        }
+        case FOURCC('n', 's', 'r', 't'): return value(&input_rate, sizeof input_rate);
+        case FOURCC('n', 's', 'r', '#'): {
+            AudioValueRange ranges[RATE_COUNT];
+            for (size_t i = 0; i < RATE_COUNT; i++) ranges[i].minimum = ranges[i].maximum = rates[i];
+            return value(ranges, sizeof ranges);
+        }
+        default: return no_such();
+        }
+    }
+    if (object == OUTPUT_STREAM || object == INPUT_STREAM) return no_such();
     answer bad = { kAudioHardwareBadObjectError, 0, {0}, false };
     return bad;
 }
@@ -200,7 +232,9 @@ EXPORT OSStatus AudioObjectSetPropertyData(uint32_t object, const AudioObjectPro
 {
     (void)qualifierSize; (void)qualifier;
     if (address == NULL || data == NULL) return kAudioHardwareIllegalOperationError;
-    if (object != OUTPUT_DEVICE) return object == SYSTEM_OBJECT ? kAudioHardwareUnknownPropertyError : kAudioHardwareBadObjectError;
+    if (object == INPUT_DEVICE && address->selector != FOURCC('n', 's', 'r', 't')) return kAudioHardwareUnknownPropertyError;
+    if (object != OUTPUT_DEVICE && object != INPUT_DEVICE)
+        return object == SYSTEM_OBJECT ? kAudioHardwareUnknownPropertyError : kAudioHardwareBadObjectError;
     OSStatus status = noErr;
     pthread_mutex_lock(&gate);
     switch (address->selector) {
@@ -210,7 +244,7 @@ EXPORT OSStatus AudioObjectSetPropertyData(uint32_t object, const AudioObjectPro
         memcpy(&rate, data, sizeof rate);
         status = kAudioDeviceUnsupportedFormatError;
         for (size_t i = 0; i < RATE_COUNT; i++)
-            if (fabs(rates[i] - rate) < 0.5) { nominal_rate = rates[i]; status = noErr; }
+            if (fabs(rates[i] - rate) < 0.5) { *(object == INPUT_DEVICE ? &input_rate : &nominal_rate) = rates[i]; status = noErr; }
         break;
     }
     case FOURCC('o', 'i', 'n', 'k'): {
@@ -257,7 +291,8 @@ static listener *listeners;
 EXPORT OSStatus AudioObjectAddPropertyListener(uint32_t object, const AudioObjectPropertyAddress *address, void *proc, void *client)
 {
     if (address == NULL || proc == NULL) return kAudioHardwareIllegalOperationError;
-    if (object != SYSTEM_OBJECT && object != OUTPUT_DEVICE && object != OUTPUT_STREAM) return kAudioHardwareBadObjectError;
+    if (object != SYSTEM_OBJECT && object != OUTPUT_DEVICE && object != OUTPUT_STREAM && object != INPUT_DEVICE)
+        return kAudioHardwareBadObjectError;
     listener *l = calloc(1, sizeof *l);
     if (l == NULL) return kAudioHardwareIllegalOperationError;
     l->object = object;

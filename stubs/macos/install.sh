@@ -36,7 +36,7 @@ make_one() {
 make_one CoreFoundation.c "$cf"
 make_one libobjc.c /usr/lib/libobjc.A.dylib
 make_one libSystem.c /usr/lib/libSystem.B.dylib
-make_one AudioToolbox.c "$fw/AudioToolbox.framework/AudioToolbox" "$cf"
+make_one AudioToolbox.c "$fw/AudioToolbox.framework/AudioToolbox" "$cf" -lm
 make_one CoreAudio.c "$fw/CoreAudio.framework/CoreAudio" "$cf" -lm
 make_one CoreGraphics.c "$fw/CoreGraphics.framework/CoreGraphics" "$cf"
 make_one CoreMedia.c "$fw/CoreMedia.framework/CoreMedia" "$cf"
