@@ -158,10 +158,14 @@ namespace Lucent.Mac
                 }
             };
             ToolTip.SetTip(remove, "Take it out");
-            // This removes every plugin, not only the one on this row.
+            // Taken out of the signal first and freed afterwards, away from the window, as a
+            // cleared chain is.
             remove.Click += async (_, _) =>
             {
-                await ClearPluginsAsync();
+                ChainSlot removed = _chain.RemoveAt(index);
+                _recorder?.SetPlugins(_chain.Slots);
+                ShowPlugins();
+                await Task.Run(removed.Host.Dispose);
             };
 
             DockPanel.SetDock(power, Dock.Left);

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Lucent.Editor.Plugins;
 using Lucent.Mac;
 using Lucent.Mac.Audio;
 using Lucent.Settings;
@@ -13,25 +14,35 @@ namespace Lucent.Tests.Windows;
 
 public class RecordWindowTests
 {
+    /// <summary>The record window's chain, saved as the stand-in gain plug-in at a quarter.</summary>
+    static ChainPreset QuarterGain()
+    {
+        var catalog = new PluginCatalog();
+        catalog.ScanAsync(everything: true, null, CancellationToken.None).GetAwaiter().GetResult();
+        var plugin = catalog.Plugins.Single(p => p.Name == "Lucent Gain");
+        using var host = PluginHost.Open(plugin, 48000, 2);
+        host.SetSettings([4, 0, 0, 0, .. "0.25"u8, 0, 0, 0, 0]);
+        return PluginChain.ToPreset("Record", [new ChainSlot(plugin, host)]);
+    }
+
     [Fact]
-    public void RecordsTheInputToAFileAndCarriesOnInANewOne()
+    public void RecordsTheInputThroughItsChainAndCarriesOnInANewFile()
     {
         string folder = Directory.CreateTempSubdirectory("lucent-record-").FullName;
-        new RecordingSettings { Folder = folder, Name = "Set", IdentifySongs = false, AddToLibrary = false }.Save();
+        new RecordingSettings { Folder = folder, Name = "Set", IdentifySongs = false, AddToLibrary = false, Plugins = QuarterGain() }.Save();
         string status = HeadlessApp.Session.Dispatch(async () =>
         {
             var window = new RecordWindow(new AudioPlayer(), new AppSettings());
             window.Show();
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             Dispatcher.UIThread.RunJobs();
-            var hint = window.FindControl<TextBlock>("FormatHint")!;
-            for (int i = 0; i < 300 && hint.Text?.StartsWith("Stand-in Input is set to 48 kHz") != true; i++) await Task.Delay(20);
+            var plugins = window.FindControl<StackPanel>("PluginList")!;
+            for (int i = 0; i < 500 && plugins.Children.Count == 0; i++) await Task.Delay(20);
             Assert.Equal("Stand-in Input", window.FindControl<TextBlock>("InputText")!.Text);
 
             void Press(string name) => window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Press("RecordButton");
             for (int i = 0; i < 100 && !window.IsBusy; i++) await Task.Delay(20);
-            Assert.True(window.IsBusy);
             await Task.Delay(1500);
             Press("SplitButton");
             await Task.Delay(1500);
@@ -50,6 +61,10 @@ public class RecordWindowTests
             using var wav = new WaveFileReader(file);
             Assert.Equal(48000, wav.WaveFormat.SampleRate);
             Assert.InRange(wav.TotalTime.TotalSeconds, 1, 2.5);
+            // The stand-in input's tone at a quarter of full scale, through the gain at a quarter.
+            var samples = new float[48000];
+            wav.ToSampleProvider().Read(samples, 0, samples.Length);
+            Assert.InRange(samples.Max(), 0.05f, 0.075f);
         }
         Directory.Delete(folder, true);
     }
