@@ -193,6 +193,9 @@ public sealed class VideoPreview : IDisposable
         // Formatted with the current culture, so a decimal comma is turned into the point libVLC's
         // option expects.
         media.AddOption($":start-time={seconds:0.###}".Replace(',', '.'));
+        // libVLC reads a first stretch of the file before it seeks to the start time, and a picture
+        // from it can come out first; started paused, it seeks before reading, and is then let go.
+        media.AddOption(":start-paused");
         _player.Media = media;
         _media!.Dispose();
         _media = media;
@@ -201,6 +204,7 @@ public sealed class VideoPreview : IDisposable
         // PlayNow clears it.
         _pauseOnPicture = showOne;
         _player.Play();
+        _player.SetPause(false);
     }
 
     private uint OnPictureFormat(ref nint opaque, nint chroma, ref uint width, ref uint height, ref uint pitches, ref uint lines)
