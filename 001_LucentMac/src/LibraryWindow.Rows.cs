@@ -54,9 +54,10 @@ public partial class LibraryWindow : ToolWindow
         return border;
     }
 
-    /// <summary>The columns chosen in the settings, shown in the heading and in every row.</summary>
+    /// <summary>The columns chosen in the settings, as wide as they were dragged, shown in the heading and in every row.</summary>
     private void ApplyColumns()
     {
+        ColumnWidths.Custom = _settings.ColumnWidths;
         LibraryColumns.Shown = _settings.LibraryColumnsShown.ToList();
         UpdateColumnHeadings();
         foreach (var item in _library.Items.Concat(_savedPlaylistItems))

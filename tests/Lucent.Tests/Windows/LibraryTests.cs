@@ -100,6 +100,34 @@ public class LibraryTests
         Assert.Equal(["# " + name, "second", "first"], rows.SkipWhile(row => row != "# " + name).Take(3));
     }
 
+    /// <summary>The column heading's menu adds a column, and resets a dragged width to the standard one.</summary>
+    [Fact]
+    public void ColumnMenuAddsAColumnAndResetsWidths()
+    {
+        var settings = new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], ColumnWidths = { ["Artist"] = 300 } };
+        var (dragged, album, reset) = WithWindow(["one"], async window =>
+        {
+            var dragged = LibraryColumns.Width(LibraryColumn.Artist);
+            Choose(window, "Album");
+            Choose(window, "Reset column widths");
+            return (dragged, settings.LibraryColumnsShown.Contains(LibraryColumn.Album), LibraryColumns.Width(LibraryColumn.Artist));
+        }, settings: settings);
+
+        Assert.Equal(300, dragged);
+        Assert.True(album);
+        Assert.Equal(LibraryColumns.StandardWidth(LibraryColumn.Artist), reset);
+    }
+
+    /// <summary>Opens the column heading's menu and clicks the item with this header.</summary>
+    private static void Choose(LibraryWindow window, string header)
+    {
+        ContextMenu? opened = null;
+        using var watch = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu);
+        window.FindControl<Grid>("ColumnHeader")!.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
+        opened!.Items.OfType<MenuItem>().First(item => Equals(item.Header, header)).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        opened.Close();
+    }
+
     /// <summary>The end of a left click on the control (text draws nothing to hit in the headless look).</summary>
     private static void Release(Control control) =>
         control.RaiseEvent(new PointerReleasedEventArgs(control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
@@ -114,7 +142,7 @@ public class LibraryTests
     /// A library window over a folder of songs with these titles, each by "Artist title" unless
     /// given as "title/artist", the Artist column shown.
     /// </summary>
-    private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders, bool playlists = false)
+    private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders, bool playlists = false, AppSettings? settings = null)
     {
         var folder = TestFiles.Folder("library");
         foreach (var song in songs)
@@ -130,7 +158,7 @@ public class LibraryTests
         {
             var window = new LibraryWindow();
             using var library = await Scanned.Library(folder,
-                library => window.Attach(library, new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], LibraryGrouping = grouping, LibraryShowPlaylists = playlists }));
+                library => window.Attach(library, settings ?? new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], LibraryGrouping = grouping, LibraryShowPlaylists = playlists }));
             window.Show();
             await Task.Delay(50);
             try { return await use(window); }
