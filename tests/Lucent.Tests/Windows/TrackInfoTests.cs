@@ -77,4 +77,39 @@ public class TrackInfoTests
         Assert.Equal([("one", "Both"), ("two", "Both")],
             songs.Select(TrackTags.Read).Select(tags => (tags.Values[TagField.Title], tags.Values[TagField.Artist])));
     }
+
+    /// <summary>Removing the song's picture and saving takes the artwork out of the file.</summary>
+    [Fact]
+    public void RemovedPictureIsTakenOutOfTheFile()
+    {
+        var song = TestFiles.Wav(Path.Combine(TestFiles.Folder("infoart"), "song.wav"));
+        using (var file = TagLib.File.Create(song))
+        {
+            file.Tag.Title = "Pictured";
+            file.Tag.Pictures = [new TagLib.Picture(new TagLib.ByteVector(TestFiles.Bmp(8, 8, (x, y) => 0x112233))) { Type = TagLib.PictureType.FrontCover }];
+            file.Save();
+        }
+
+        var listed = HeadlessApp.Session.Dispatch(async () =>
+        {
+            var owner = new Window();
+            owner.Show();
+            var saved = new TaskCompletionSource();
+            TrackInfoWindow.TagsSaved += (_, _) => saved.TrySetResult();
+            TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), [song]);
+            var window = owner.OwnedWindows.OfType<TrackInfoWindow>().Single();
+            var save = window.FindControl<Button>("SaveButton")!;
+            for (int i = 0; i < 200 && !save.IsEnabled; i++) await Task.Delay(20);
+            var pictures = window.FindControl<ListBox>("PictureList")!;
+            var listed = pictures.ItemCount;
+            window.FindControl<Button>("RemoveImageButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            owner.Close();
+            return listed;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.Equal(1, listed);
+        Assert.Empty(TrackTags.Read(song).Pictures);
+    }
 }
