@@ -16,26 +16,15 @@ public class TrackInfoTests
     [Fact]
     public void EditedTitleIsSavedIntoTheFile()
     {
-        var song = TestFiles.Wav(Path.Combine(TestFiles.Folder("info"), "song.wav"));
-        using (var file = TagLib.File.Create(song)) { file.Tag.Title = "Old title"; file.Tag.Performers = ["Band"]; file.Save(); }
+        var song = Song("info", "song", file => { file.Tag.Title = "Old title"; file.Tag.Performers = ["Band"]; });
 
-        var shown = HeadlessApp.Session.Dispatch(async () =>
+        var shown = EditAndSave([song], window =>
         {
-            var owner = new Window();
-            owner.Show();
-            var saved = new TaskCompletionSource();
-            TrackInfoWindow.TagsSaved += (_, _) => saved.TrySetResult();
-            TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), [song]);
-            var window = owner.OwnedWindows.OfType<TrackInfoWindow>().Single();
             var title = window.FindControl<TextBox>("TitleBox")!;
-            for (int i = 0; i < 200 && string.IsNullOrEmpty(title.Text); i++) await Task.Delay(20);
             var shown = (title.Text, window.FindControl<TextBox>("ArtistBox")!.Text);
             title.Text = "New title";
-            window.FindControl<Button>("SaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            owner.Close();
             return shown;
-        }, CancellationToken.None).GetAwaiter().GetResult();
+        });
 
         Assert.Equal(("Old title", "Band"), shown);
         Assert.Equal("New title", TrackTags.Read(song).Values[TagField.Title]);
@@ -45,33 +34,13 @@ public class TrackInfoTests
     [Fact]
     public void SeveralSongsKeepTheirTitlesWhenTheArtistIsEdited()
     {
-        var folder = TestFiles.Folder("infos");
-        var songs = new[] { "one", "two" }.Select(name =>
-        {
-            var path = TestFiles.Wav(Path.Combine(folder, name + ".wav"));
-            using var file = TagLib.File.Create(path);
-            file.Tag.Title = name;
-            file.Save();
-            return path;
-        }).ToList();
+        var songs = new[] { "one", "two" }.Select(name => Song("infos", name, file => file.Tag.Title = name)).ToList();
 
-        var title = HeadlessApp.Session.Dispatch(async () =>
+        var title = EditAndSave(songs, window =>
         {
-            var owner = new Window();
-            owner.Show();
-            var saved = new TaskCompletionSource();
-            TrackInfoWindow.TagsSaved += (_, _) => saved.TrySetResult();
-            TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), songs);
-            var window = owner.OwnedWindows.OfType<TrackInfoWindow>().Single();
-            var save = window.FindControl<Button>("SaveButton")!;
-            for (int i = 0; i < 200 && !save.IsEnabled; i++) await Task.Delay(20);
-            var title = window.FindControl<TextBox>("TitleBox")!.Text;
             window.FindControl<TextBox>("ArtistBox")!.Text = "Both";
-            save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            owner.Close();
-            return title;
-        }, CancellationToken.None).GetAwaiter().GetResult();
+            return window.FindControl<TextBox>("TitleBox")!.Text;
+        });
 
         Assert.True(string.IsNullOrEmpty(title));
         Assert.Equal([("one", "Both"), ("two", "Both")],
@@ -82,34 +51,49 @@ public class TrackInfoTests
     [Fact]
     public void RemovedPictureIsTakenOutOfTheFile()
     {
-        var song = TestFiles.Wav(Path.Combine(TestFiles.Folder("infoart"), "song.wav"));
-        using (var file = TagLib.File.Create(song))
+        var song = Song("infoart", "song", file =>
         {
             file.Tag.Title = "Pictured";
             file.Tag.Pictures = [new TagLib.Picture(new TagLib.ByteVector(TestFiles.Bmp(8, 8, (x, y) => 0x112233))) { Type = TagLib.PictureType.FrontCover }];
-            file.Save();
-        }
+        });
 
-        var listed = HeadlessApp.Session.Dispatch(async () =>
+        var listed = EditAndSave([song], window =>
+        {
+            var listed = window.FindControl<ListBox>("PictureList")!.ItemCount;
+            window.FindControl<Button>("RemoveImageButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return listed;
+        });
+
+        Assert.Equal(1, listed);
+        Assert.Empty(TrackTags.Read(song).Pictures);
+    }
+
+    /// <summary>A made song in a new folder, tagged by <paramref name="tag"/>.</summary>
+    private static string Song(string folder, string name, Action<TagLib.File> tag)
+    {
+        var path = TestFiles.Wav(Path.Combine(TestFiles.Folder(folder), name + ".wav"));
+        using var file = TagLib.File.Create(path);
+        tag(file);
+        file.Save();
+        return path;
+    }
+
+    /// <summary>Opens the window on the songs, lets <paramref name="edit"/> work once they are read, then saves.</summary>
+    private static T EditAndSave<T>(IReadOnlyList<string> songs, Func<TrackInfoWindow, T> edit) =>
+        HeadlessApp.Session.Dispatch(async () =>
         {
             var owner = new Window();
             owner.Show();
             var saved = new TaskCompletionSource();
             TrackInfoWindow.TagsSaved += (_, _) => saved.TrySetResult();
-            TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), [song]);
+            TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), songs);
             var window = owner.OwnedWindows.OfType<TrackInfoWindow>().Single();
             var save = window.FindControl<Button>("SaveButton")!;
             for (int i = 0; i < 200 && !save.IsEnabled; i++) await Task.Delay(20);
-            var pictures = window.FindControl<ListBox>("PictureList")!;
-            var listed = pictures.ItemCount;
-            window.FindControl<Button>("RemoveImageButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var result = edit(window);
             save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
             owner.Close();
-            return listed;
+            return result;
         }, CancellationToken.None).GetAwaiter().GetResult();
-
-        Assert.Equal(1, listed);
-        Assert.Empty(TrackTags.Read(song).Pictures);
-    }
 }
