@@ -50,7 +50,7 @@ namespace Lucent.Mac
             // one at a time in their original order, so signal order and bypass switches survive
             // the reload.
             List<(PluginInfo Plugin, byte[] State, bool BypassedState)> loads = await Task.Run(() => old
-                .Select(slot => (slot.Info, slot.Host.SaveState(), slot.IsBypassed))
+                .Select(slot => (slot.Plugin, slot.Host.GetSettings(), slot.IsBypassed))
                 .ToList());
 
             foreach ((PluginInfo Plugin, byte[] State, bool BypassedState) load in loads)

@@ -13,6 +13,7 @@ using Lucent.Settings;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using Lucent.Mac.Identification;
 
 namespace Lucent.Mac;
 
@@ -164,7 +165,7 @@ public partial class RecordWindow : Window
 
     void OnTimerTick(object? sender, EventArgs e) => ShowProgress();
 
-    async void OnStartRequested(object? sender, EventArgs e) => await StartAsync();
+    async void OnStartRequested(object? sender, EventArgs e) => await OnOpenedAsync();
 
     void OnWindowClosed(object? sender, EventArgs e) => TearDown();
 
@@ -248,11 +249,11 @@ public partial class RecordWindow : Window
     }
 
     Avalonia.Styling.ControlTheme? FindTheme(string key) =>
-        TryFindResource(key, ActualThemeVariant, out var resource) ? resource as Avalonia.Styling.ControlTheme : null;
+        this.TryFindResource(key, ActualThemeVariant, out var resource) ? resource as Avalonia.Styling.ControlTheme : null;
 
     Geometry? ThemeIcon(string key) =>
-        TryFindResource(key, ActualThemeVariant, out var resource) ? resource as Geometry : null;
+        this.TryFindResource(key, ActualThemeVariant, out var resource) ? resource as Geometry : null;
 
     IBrush? ThemeBrush(string key) =>
-        TryFindResource(key, ActualThemeVariant, out var resource) ? resource as IBrush : null;
+        this.TryFindResource(key, ActualThemeVariant, out var resource) ? resource as IBrush : null;
 }

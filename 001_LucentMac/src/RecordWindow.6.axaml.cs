@@ -132,7 +132,7 @@ public partial class RecordWindow : Window
             PluginHint.Text = $"Not installed here, so left out: {string.Join(", ", missing)}.";
     }
 
-    async void addpluginasync(object? sender, RoutedEventArgs e)
+    async void OnAddPlugin(object? sender, RoutedEventArgs e)
     {
         var catalog=await EnsureCatalogAsync();
         if (catalog is null) return;
@@ -158,7 +158,7 @@ public partial class RecordWindow : Window
         menu.Items.Add(new Separator());
 
         MenuItem rescan=new(){Header="Look for plugins again"};
-        rescan.Click+=rescanplugins;
+        rescan.Click+=OnRescan;
         menu.Items.Add(rescan);
         menu.Open(AddPluginButton);
     }
@@ -181,7 +181,7 @@ public partial class RecordWindow : Window
         }
     }
 
-    async Task addpluginasync(ChainSlot slot)
+    async Task ShowPluginWindowAsync(ChainSlot slot)
     {
         // Nothing is added when the host has no window or is gone, because the new plugin has no
         // window to attach to.
@@ -192,7 +192,7 @@ public partial class RecordWindow : Window
         nint owner = (nint)WindowNumber();
         try
         {
-            await Task.Run(() => slot.AddNew(owner));
+            await Task.Run(() => slot.Host.ShowWindow(owner, slot.Title));
         }
         catch (PluginException e)
         {

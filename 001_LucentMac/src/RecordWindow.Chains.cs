@@ -46,7 +46,7 @@ namespace Lucent.Mac
                         // one: a second limiter has nothing to say about the level the first one
                         // left, because it never sees it.
                         await ClearPluginsAsync();
-                        await LoadChainAsync(ChainPreset.Load(path));
+                        await ApplyPresetAsync(ChainPreset.Load(path));
                     }
                     catch (Exception ex)
                     {
@@ -127,6 +127,7 @@ namespace Lucent.Mac
             // the recorder runs.
             power.Click += (_, _) =>
             {
+                slot.IsBypassed = power.IsChecked != true;
                 _settings.RememberPlugins(_chain, slot);
                 _settings.Save();
             };

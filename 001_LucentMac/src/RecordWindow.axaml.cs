@@ -60,8 +60,8 @@ public partial class RecordWindow : Window
     // and holds that stay where a peak was until it's been clear a while.
     private double _levelLeft;
     private double _levelRight;
-    private (double Level, DateTime Until) _holdLeft;
-    private (double Level, DateTime Until) _holdRight;
+    private (double Level, DateTime At) _holdLeft;
+    private (double Level, DateTime At) _holdRight;
     private bool _clipLit;
 
     private bool _busyWithPlugins;
@@ -74,6 +74,37 @@ public partial class RecordWindow : Window
 
     public RecordWindow() : this(new AudioPlayer(), new AppSettings())
     {
+    }
+
+    internal RecordWindow(AudioPlayer player, AppSettings settings)
+    {
+        InitializeComponent();
+        Windows.Chrome.UseLucentFrame(this);
+        _player = player;
+        _appSettings = settings;
+        _settings = RecordingSettings.Load();
+        _inputs = [];
+        // The meters and the clock are redrawn from the recorder a few dozen times a second.
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+        _timer.Tick += OnTimerTick;
+        Opened += OnStartRequested;
+        Closing += OnClosing;
+        Closed += OnWindowClosed;
+        KeyDown += keydownasync;
+
+        // The window shows the settings as they were left.
+        NameInput.Text = _settings.Name;
+        TemplateInput.Text = _settings.Template;
+        ListenSwitch.IsChecked = _settings.Listen;
+        DrySwitch.IsChecked = _settings.KeepDryCopy;
+        DetectSwitch.IsChecked = _settings.DetectSongChanges;
+        CueSwitch.IsChecked = _settings.WriteCueSheet;
+        LibrarySwitch.IsChecked = _settings.AddToLibrary;
+        IdentifySwitch.IsChecked = _settings.IdentifySongs;
+        ShowFolder();
+        ShowFormat();
+        ShowPlugins();
+        ShowRecording(false);
     }
 
     /// <summary>Whether a recording is running or still being written out.</summary>

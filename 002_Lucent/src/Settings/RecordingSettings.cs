@@ -55,6 +55,11 @@ public sealed class RecordingSettings
 
     public Lucent.Editor.Plugins.ChainPreset Plugins { get; set; }
 
+    /// <summary>Keeps the chain as it runs now, each plugin's settings and bypass with it; an empty
+    /// chain clears the stored one. The slot named is the one just changed.</summary>
+    public void RememberPlugins(Lucent.Editor.Plugins.PluginChain chain, Lucent.Editor.Plugins.ChainSlot changed) =>
+        Plugins = chain.Count > 0 ? Lucent.Editor.Plugins.PluginChain.ToPreset("Record", chain.Slots) : null;
+
     public static string DefaultFolder => System.IO.Path.Combine(PathsDefaultMusic(), "Lucent Recordings");
 
     static string PathsDefaultMusic()
