@@ -258,7 +258,7 @@ public partial class EditorWindow : Window {
         // same session even if the field changes meanwhile.
         var session = _session;
         if (session is null || IsBusy || VideoRefuses("Pasting")) { return; }
-        Lucent.Editor.InsertedClip? clip = TakeClip();
+        ClipAudio? clip = TakeClip();
         if (clip is null) {
             ShowStatus("There's nothing to paste. Copy part of a sound first (⌘C).");
             return;
@@ -274,9 +274,8 @@ public partial class EditorWindow : Window {
         bool done = await RunBusyAsync("Pasting…", (progress, ct) => Task.Run(() => {
             // Channel and rate conversion runs on a worker thread under the busy token, so a long
             // conversion can be cancelled; no progress is reported for it.
-            var adapted = clip.Adapted(audio, progress: null, ct);
-            // The PasteSource flag is true only when the session has a non-empty file path.
-            pasted = session.PasteOver(target, adapted.Audio, new Lucent.Editor.PasteSource(session.FilePath.Length > 0));
+            var adapted = clip.ConvertTo(audio.ChannelCount, audio.SampleRate, ct);
+            pasted = session.Paste(target, adapted);
         }, ct));
         // A cancelled or failed run leaves the view and selection untouched.
         if (!done) { return; }

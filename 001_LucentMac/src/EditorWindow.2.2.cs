@@ -149,12 +149,12 @@ public partial class EditorWindow
 		// Rename runs fire-and-forget, so the menu closes without awaiting the prompt.
 		MenuAction("Rename…", delegate { _ = RenameMarkerAsync(index); });
 		MenuAction("Delete marker", delegate {
-			session.DeleteMarker(index);
+			session.RemoveMarker(index);
 			ShowMarkers();
 		});
 		menu.Open(Waveform);
 
-		void MenuAction(string header, Action action, bool enabled = true) => MenuItem(menu, header, action, null, enabled);
+		void MenuAction(string header, Action action, bool enabled = true) => AddMenuAction(menu, header, action, null, enabled);
 	}
 
 	private async Task RenameMarkerAsync(int index) {
@@ -180,24 +180,24 @@ public partial class EditorWindow
 		ContextMenu item = MenuAbove();
 		IReadOnlyList<Marker> markers = session.Markers;
 		bool some = markers.Count > 0;
-		MenuItem(item, "Add a marker at the cursor", delegate {
+		AddMenuAction(item, "Add a marker at the cursor", delegate {
 			AddMarker(Waveform.CursorFrame);
 		}, "M", enabled: true, "Press M while playing to mark spots in time with the music");
-		MenuItem(item, "Previous marker", () => GoToNextMarker(forward: false), "[", some);
-		MenuItem(item, "Next marker", () => GoToNextMarker(forward: true), "]", some);
+		AddMenuAction(item, "Previous marker", () => GoToNextMarker(forward: false), "[", some);
+		AddMenuAction(item, "Next marker", () => GoToNextMarker(forward: true), "]", some);
 		if (some) {
 			item.Items.Add(new Separator());
 			// Only the first ListedMarkers markers get menu entries. The rest are summarised by
 			// count below.
 			foreach (var (marker, i) in markers.Select((Marker m, int i) => (m, i)).Take(ListedMarkers)) {
-				MenuItem(item, marker.Name + "  ·  " + Format(marker.Frame), () => GoToMarker(i));
+				AddMenuAction(item, marker.Name + "  ·  " + Format(marker.Frame), () => GoToMarker(i));
 			}
 			if (markers.Count > ListedMarkers) {
 				item.Items.Add(MenuEntry($"…and {markers.Count - ListedMarkers} more"));
 			}
 			item.Items.Add(new Separator());
-			MenuItem(item, "Split into clips at every marker", SplitAtMarkers, null, enabled: true, "Then each part can be moved, or deleted, on its own");
-			MenuItem(item, "Delete all markers", ClearMarkers);
+			AddMenuAction(item, "Split into clips at every marker", SplitAtMarkers, null, enabled: true, "Then each part can be moved, or deleted, on its own");
+			AddMenuAction(item, "Delete all markers", ClearMarkers);
 		}
 		item.Items.Add(new Separator());
 		item.Items.Add(MenuEntry("Markers aren't saved into the file"));
@@ -238,7 +238,7 @@ public partial class EditorWindow
 			: $"Clipping: {stats.ClippedSamples:N0} clipped sample{(stats.ClippedSamples == 1 ? string.Empty : "s")}. Show clipping marks where.");
 		return text.ToString();
 
-		string Lufs(double value) => double.IsFinite(value) ? value.ToString("0.0", culture) + " LUFS" : "–";
+		string Lufs(double? value) => value is double v && double.IsFinite(v) ? v.ToString("0.0", culture) + " LUFS" : "–";
 
 		void Row(string label, Func<int, string> cell) {
 			text.Append(label.PadRight(20));

@@ -443,12 +443,12 @@ public partial class EditorWindow
 			// Each slot's host is started off the UI thread; the bypass check is a closure read
 			// per block, so switching the chain's bypass or a slot's power during a preview is
 			// heard at once without a restart.
-			stages = await Task.Run(() => slots.Select(slot => new PreviewStage(slot.Host, slot.Host.Start(realTime: false).Samples, () => _chainBypassed || slot.IsBypassed)).ToList());
+			stages = await Task.Run(() => slots.Select(slot => new PreviewStage(slot.Host, slot.Host.Start(offline: false).Generation, () => _chainBypassed || slot.IsBypassed)).ToList());
 			// Play can be called again while plugins are still starting; the request counter makes
 			// any earlier call that finishes late give up, so only the newest one starts playback.
 			if (request != _playRequests)
 				return;
-			PlayFrom(from, to, source => _preview = new PluginPreviewProvider(source, stages));
+			PlayFrom(from, to, source => _preview = new PluginPreviewProvider(source, stages, 1f));
 		}
 		catch (PluginException problem)
 		{

@@ -64,7 +64,7 @@ public partial class EditorWindow
                 OutOfMemoryException => "There isn't enough memory for that. Try a shorter selection, or quit other apps.",
                 PluginException p => p.Message,
                 EditException e => e.Message,
-                _ => Export.FileConverter.FriendlyError(ex),
+                _ => Lucent.Export.FileConverter.FriendlyError(ex),
             };
             await MessageWindow.ShowAsync(this, friendly, "Video and audio editor", MessageButtons.Ok, MessageResult.None);
             return false;
@@ -133,10 +133,10 @@ public partial class EditorWindow
     private async void OnApplyGain(object? sender, RoutedEventArgs e)
     {
         // The value is rounded to the 0.1 dB shown in the label, so anything that displays as 0.0
-        // is skipped. Decibels become a linear factor: +6.0 dB gives 10^(6/20), about 1.995.
+        // is skipped.
         double db = Math.Round(GainSlider.Value, 1);
         if (Math.Abs(db) < 0.05) { return; }
-        await ApplyAsync(new VolumeEffect((float)Math.Pow(10, db / 20)));
+        await ApplyAsync(new GainEffect(db));
     }
 
     private void OnPitch(object? sender, RoutedEventArgs e) => PitchPopup.IsOpen = true;
@@ -218,7 +218,7 @@ public partial class EditorWindow
             await CutVideoAsync(selection, false);
             return;
         }
-        await EditAsync("Delete", s => s.DeleteRange(selection), () => new FrameRange(0, 0));
+        await EditAsync("Delete", s => s.Delete(selection), () => new FrameRange(0, 0));
     }
 
     private void OnSplit(object? sender, RoutedEventArgs e) => SplitAtCursor();
@@ -406,14 +406,13 @@ public partial class EditorWindow
         {
             if (_player.IsPlaying) { StopPlayback(); return; }
             FrameRange from = playRange;
-            MarkerControl.EndFrame = from.End;
-            StartPlayback(from.Start, listen: true);
+            PlayFrom(from.Start, from.End);
         }, "Space", true);
 
         AddMenuItem(menu, onSelection ? "Split around selection" : "Split here", async () => Split(onSelection ? [Selection.Start, Selection.End] : [frame]), "S", true);
         if (split && !onSelection)
         {
-            AddMenuItem(menu, "Select clip", async () => SelectRange(clip), null, true);
+            AddMenuItem(menu, "Select clip", async () => Waveform.Selection = clip, null, true);
         }
         menu.Items.Add(new Separator());
 
@@ -422,16 +421,16 @@ public partial class EditorWindow
             AddMenuItem(menu, "Cut", CutAsync, "⌘X", true);
             AddMenuItem(menu, "Copy", async () =>
         {
-            _clipboard.Store(session.Audio, Selection, session.Peaks);
+            Copy();
         }, "⌘C", true);
         }
         AddMenuItem(menu, onSelection ? "Paste over selection" : "Paste here", PasteAsync, "⌘V", HasClip);
-        AddMenuItem(menu, "Add marker here", async () => ToggleMarkerAt(frame), "M", true);
+        AddMenuItem(menu, "Add marker here", async () => AddMarker(frame), "M", true);
 
         menu.Items.Add(new Separator());
         AddMenuItem(menu, "Fade in", async () => await ApplyAsync(new FadeEffect(FadeDirection.In), FadeRange(FadeDirection.In, clip)), null, true);
         AddMenuItem(menu, "Fade out", async () => await ApplyAsync(new FadeEffect(FadeDirection.Out), FadeRange(FadeDirection.Out, clip)), null, true);
-        AddMenuItem(menu, "Normalize to −1 dB", async () => await ApplyAsync(new NormalizeEffect()), null, true);
+        AddMenuItem(menu, "Normalize to −1 dB", async () => await ApplyAsync(new NormalizeEffect(NormalizeTarget.Peak, -1)), null, true);
         AddMenuItem(menu, "Volume…", async () => GainPopup.IsOpen = true, null, true);
         AddMenuItem(menu, "Pitch…", async () => PitchPopup.IsOpen = true, null, true);
         AddMenuItem(menu, "Reverse", async () => await ApplyAsync(new ReverseEffect()), null, true);
@@ -446,7 +445,7 @@ public partial class EditorWindow
         }
         else if (split)
         {
-            AddMenuItem(menu, "Delete clip", async () => await EditAsync("Delete", x => x.DeleteRange(clip), () => new FrameRange(0, 0)), null, true);
+            AddMenuItem(menu, "Delete clip", async () => await EditAsync("Delete", x => x.Delete(clip), () => new FrameRange(0, 0)), null, true);
         }
 
         if (split && !onSelection)
@@ -465,6 +464,9 @@ public partial class EditorWindow
         AddSilenceItem($"Add silence after {subject}", range.End);
 
         menu.Open(Waveform);
+
+        void AddSilenceItem(string header, int at) =>
+            AddMenuItem(menu, header, async () => await InsertSilenceAsync(at, 1), null, true);
     }
 
     private void JoinAt(int split)

@@ -304,15 +304,16 @@ public partial class EditorWindow : Window
 		var menu = MenuAbove();
 		Add("Frames as images…", "Every frame, or so many a second, as PNG or JPEG files", false);
 		Add("GIF…", "An animated GIF, to share", true);
-		var copy = MenuEntry("Smaller copy or other format…", separated: true,
-			detail: "Re-encoded smaller (H.264 or HEVC), or just the sound as MP3, FLAC or WAV");
+		menu.Items.Add(new Separator());
+		var copy = MenuEntry("Smaller copy or other format…",
+			tip: "Re-encoded smaller (H.264 or HEVC), or just the sound as MP3, FLAC or WAV");
 		copy.Click += async (_, _) => await SaveCopyAsync();
 		menu.Items.Add(copy);
 		menu.Open(SavePicturesButton);
 
 		void Add(string header, string detail, bool gif)
 		{
-			var item = MenuEntry(header, detail: detail);
+			var item = MenuEntry(header, tip: detail);
 			item.Click += async (_, _) => await SavePicturesAsync(gif);
 			menu.Items.Add(item);
 		}

@@ -30,7 +30,7 @@ public partial class EditorWindow : Window
     private void AddChainItems(ItemCollection items, bool saveable)
     {
         MenuItem save = MenuEntry("Save this chain…", enabled: saveable,
-            toolTip: "The plugins, their order, which are on, and all their settings, to open again any time");
+            tip: "The plugins, their order, which are on, and all their settings, to open again any time");
         save.Click += async (_, _) => await SaveChainAsync();
         items.Add(save);
         IReadOnlyList<(string Name, string Path)> saved = ChainPreset.Saved();
@@ -40,7 +40,7 @@ public partial class EditorWindow : Window
             foreach ((string file, string path) in saved)
             {
                 MenuItem open = MenuEntry(file, enabled: true,
-                    toolTip: "Open this chain in place of the plugins open now");
+                    tip: "Open this chain in place of the plugins open now");
                 open.Click += async (_, _) => await OpenChainAsync(path);
                 items.Add(open);
             }
@@ -48,11 +48,11 @@ public partial class EditorWindow : Window
 
         items.Add(new Separator());
         MenuItem pick = MenuEntry("Open a chain file…", enabled: true,
-            toolTip: "A Lucent chain (.lucentchain) or a REAPER FX chain (.RfxChain)");
+            tip: "A Lucent chain (.lucentchain) or a REAPER FX chain (.RfxChain)");
         pick.Click += async (_, _) => await PickChainAsync(false);
         items.Add(pick);
         MenuItem reaper = MenuEntry("Import a REAPER FX chain…", enabled: true,
-            toolTip: "Brings in a chain saved in REAPER (.RfxChain): its VST3 plugins with their settings, in order");
+            tip: "Brings in a chain saved in REAPER (.RfxChain): its VST3 plugins with their settings, in order");
         reaper.Click += async (_, _) => await PickChainAsync(true);
         items.Add(reaper);
         MenuItem folder = MenuEntry("Show the chains folder", enabled: true);
@@ -62,7 +62,7 @@ public partial class EditorWindow : Window
         {
             items.Add(new Separator());
             MenuItem clear = MenuEntry("Close every plugin", enabled: true,
-                toolTip: "Empties the strip; each plugin's settings are remembered for next time");
+                tip: "Empties the strip; each plugin's settings are remembered for next time");
             clear.Click += async (_, _) => await ClosePluginAsync();
             items.Add(clear);
         }
@@ -113,7 +113,7 @@ public partial class EditorWindow : Window
         // alter what is written.
         List<ChainSlot> slots = _chain.Slots.ToList();
         string name = Path.GetFileNameWithoutExtension(path);
-        if (await RunBusyAsync("Saving the chain…", (_, _) => { new ChainPreset(name, slots).Save(path); return Task.CompletedTask; }))
+        if (await RunBusyAsync("Saving the chain…", (_, _) => { PluginChain.ToPreset(name, slots).Save(path); return Task.CompletedTask; }))
         {
             ShowStatus($"Saved the chain \"{name}\". Open it again from Chains.");
         }
@@ -456,20 +456,8 @@ public partial class EditorWindow : Window
     ///     Keeps the checked parts of the selection, or of the whole sound,
     ///     taking the rest out, making the edit part of the undo history.
     /// </summary>
-    private async void OnApplyStems(object? sender, RoutedEventArgs e)
-    {
-        if (_session is null)
-        {
-            return;
-        }
-
-        _settings.StemsKept = StemsKept.ToList();
-        _settings.Save();
-        // The main window is brought forward before the edit runs.
-        Activate();
-        StemSourceAction action = new(StemsKept, Selection.IsEmpty ? null : Selection);
-        await ApplyToSelectionAsync(action, hideStrip: true);
-    }
+    private void OnApplyStems(object? sender, RoutedEventArgs e) =>
+        StemsApply_Click(sender, e);
 
     /// <summary>
     ///     Splits the sound into its parts and opens the player for them:

@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Lucent.Editor;
 using Lucent.Editor.Effects;
+using Lucent.Video;
 
 namespace Lucent.Mac
 {
@@ -57,7 +58,7 @@ namespace Lucent.Mac
         /*
          * Opening the sound the window edits.
          */
-        public async Task OpenSound(string path)
+        private async Task LoadCoreAsync(string path)
         {
             // Captured before anything changes, so the effect chain can later be fitted from the
             // old sound's rate and channel count to the new one.
@@ -83,7 +84,7 @@ namespace Lucent.Mac
             try
             {
                 var token = _busy.Token;
-                ImageSequence? video = null;
+                VideoEdit? video = null;
 
                 // Decoding runs off the UI thread; the video is passed out through the captured
                 // local because the tuple carries only the audio parts.
@@ -91,9 +92,17 @@ namespace Lucent.Mac
                 {
                     // A cancel that arrives before decoding starts skips the decode entirely.
                     token.ThrowIfCancellationRequested();
-                    var decoded = new Media().Decode(path, progress, token);
-                    video = decoded.Video;
-                    return (decoded.Audio, decoded.Info, decoded.MixedDown);
+                    // The editable-video test runs before the general video test, so a file that
+                    // passes both is loaded, not rejected.
+                    if (VideoEdit.IsEditableVideo(path))
+                    {
+                        var decoded = VideoEdit.Load(path, progress, token);
+                        video = decoded.Video;
+                        return (decoded.Buffer, decoded.Info, decoded.WasStereo);
+                    }
+                    if (VideoFiles.IsVideo(path))
+                        throw new AudioFileException("The editor cuts MP4, M4V and MOV videos. Other kinds of video can't be edited yet.");
+                    return AudioFileLoader.Load(path, progress, token);
                 });
 
                 LoadingText.Text = "Drawing the waveform…";

@@ -249,28 +249,8 @@ public partial class EditorWindow : Window
               $"({12 * Math.Log2(Math.Max(ratio, 0.01)):+0.0;−0.0;0} semitones).";
     }
 
-    private async void OnApplyTempo(object? sender, RoutedEventArgs e)
-    {
-        if (_session == null || IsBusy)
-            return;
-        TempoPopup.IsOpen = false;
-
-        int channels = _session.Audio.ChannelCount;
-        int sampleRate = _session.Audio.SampleRate;
-        double speed = TempoSlider.Value / 100;
-        bool keepPitch = TempoKeepPitch.IsChecked == true;
-        string modeName = (keepPitch ? "Keep the pitch" : "Change the speed");
-
-        await ApplyToSelectionAsync(
-            "Changing the tempo…",
-            (audio, region, progress, token) => Task.Run(() =>
-            {
-                var shifter = new TempoShifter(channels, sampleRate, speed, keepPitch: keepPitch);
-                // The undo title names the resulting length, not the speed, so 50% speed reads "…
-                // 200%".
-                return (new TempoOperation(region, shifter, speed), modeName + " " + (100 / speed).ToString("0") + "%");
-            }, token));
-    }
+    private void OnApplyTempo(object? sender, RoutedEventArgs e) =>
+        TempoApply_Click(sender, e);
 
     // --- equaliser ------------------------------------------------------------------------
 
@@ -391,23 +371,8 @@ public partial class EditorWindow : Window
         _eqLive = _toolPreview == eq ? eq : null;
     }
 
-    private async void OnApplyEq(object? sender, RoutedEventArgs e)
-    {
-        if (_session == null || IsBusy)
-            return;
-        EqPopup.IsOpen = false;
-
-        int channels = _session.Audio.ChannelCount;
-        int sampleRate = _session.Audio.SampleRate;
-        // The list is copied so the apply uses the bands as they were at this moment, even if the
-        // equaliser is edited again while it runs; the band objects themselves are shared.
-        var bands = new List<EqBand>(_settings.EqBands);   // the engine carries on after the popup closes
-
-        await ApplyToSelectionAsync(
-            "Applying the equaliser…",
-            (audio, region, progress, token) => Task.Run(() =>
-                (new UndoableOperation(region, new ParametricEq(bands, channels, sampleRate)), "Equaliser"), token));
-    }
+    private void OnApplyEq(object? sender, RoutedEventArgs e) =>
+        EqualizerApplyButtonClick(sender, e);
 
     // --- the dynamics: compressor and limiter --------------------------------------------
 
@@ -524,31 +489,8 @@ public partial class EditorWindow : Window
         }
     }
 
-    private async void OnApplyDynamics(object? sender, RoutedEventArgs e)
-    {
-        if (_session == null || IsBusy)
-            return;
-        DynamicsPopup.IsOpen = false;
-
-        bool limiter = _settings.DynamicsIsLimiter;
-        // These are references to the live settings objects, not copies, so sliders moved during a
-        // long apply can change them before the worker builds the processor.
-        CompressorSettings compressor = _settings.Compressor;
-        LimiterSettings limit = _settings.Limiter;
-        int channels = _session.Audio.ChannelCount;
-        int sampleRate = _session.Audio.SampleRate;
-        // The processor is built inside the worker by a factory, so each apply gets a fresh
-        // instance with no state carried over from a preview.
-        Func<IStreamProcessor> make = limiter
-            ? () => new Limiter(limit, channels, sampleRate)
-            : () => new Compressor(compressor, sampleRate);
-        string title = limiter ? "Limiter" : "Compressor";
-
-        await ApplyToSelectionAsync(
-            "Applying the " + title.ToLowerInvariant() + "…",
-            (audio, region, progress, token) => Task.Run(
-                () => (new UndoableOperation(region, make()), title), token));
-    }
+    private void OnApplyDynamics(object? sender, RoutedEventArgs e) =>
+        DynamicsApplyButtonClick(sender, e);
 
     // --- repair --------------------------------------------------------------------------
 
@@ -560,31 +502,8 @@ public partial class EditorWindow : Window
             ClickValue.Text = $"{ClickSlider.Value:0.0} of 10";
     }
 
-    private async void OnApplyClicks(object? sender, RoutedEventArgs e)
-    {
-        if (_session == null || IsBusy)
-            return;
-        ClickPopup.IsOpen = false;
-        _settings.ClickSensitivity = ClickSlider.Value;
-
-        int channels = _session.Audio.ChannelCount;
-        int sampleRate = _session.Audio.SampleRate;
-        // 1 in the box is the gentlest, 10 the strongest; higher picks up more, including music.
-        double threshold = 10 - ClickSlider.Value;
-
-        await ApplyToSelectionAsync(
-            "Removing clicks…",
-            (audio, region, progress, token) => Task.Run(() =>
-            {
-                // Marks where the bad moments are, then replaces each with the sound around it.
-                IReadOnlyList<FrameRange> found = ClickDetector.Find(audio, region, threshold, progress, token);
-                // With nothing found, the undo entry keeps the plain title "Clicks"; otherwise it
-                // names the count, singular for one.
-                return (new ClickRemovalOperation(found), found.Count == 0
-                    ? "Clicks"
-                    : found.Count == 1 ? "Removed a click" : "Removed " + found.Count + " clicks");
-            }, token));
-    }
+    private void OnApplyClicks(object? sender, RoutedEventArgs e) =>
+        ClickRemovalApplyButtonClick(sender, e);
 
     // --- noise reduction ----------------------------------------------------------------
 
@@ -610,81 +529,12 @@ public partial class EditorWindow : Window
         NoiseApplyButton.IsEnabled = _noiseProfile != null && _noiseProfile.SampleRate == rate;
     }
 
-    private async void OnLearnNoise(object? sender, RoutedEventArgs e)
-    {
-        if (_session == null || IsBusy)
-            return;
-
-        FrameRange selection = Selection;
-        int from = selection.IsEmpty ? 0 : selection.Start;
-        int to = selection.IsEmpty ? _session.Audio.Frames : selection.End;
-        double seconds = (to - from) / (double)_session.Audio.SampleRate;
-
-        // Too short a stretch is refused before any work starts; with no selection the whole file
-        // is measured.
-        if (seconds < NoiseFilter.MinimumLearnSeconds)
-        {
-            ShowStatus("That isn't enough to learn from: select at least " + NoiseFilter.MinimumLearnSeconds +
-                " seconds of just the noise.");
-            return;
-        }
-
-        int channels = _session.Audio.ChannelCount;
-        int sampleRate = _session.Audio.SampleRate;
-        await RunBusyAsync("Learning the noise…",
-            (progress, token) => Task.Run(() =>
-            {
-                _noiseProfile = NoiseFilter.Learn(_session.Audio, new FrameRange(from, to), sampleRate, progress, token);
-                _noiseRegion = new FrameRange(from, to);
-                // A different profile gives a different result, so a stale preview shouldn't keep playing.
-                _pendingNoiseRender = null;
-                _pendingNoiseProfile = null;
-            }, token));
-
-        UpdateNoiseTexts();
-        ShowStatus("Learned it. Preview it on the same stretch first, then apply it to the whole file.");
-    }
+    private void OnLearnNoise(object? sender, RoutedEventArgs e) =>
+        LearnNoise_Click(sender, e);
 
     /// <summary>Removes the noise: from a rendered preview, or from the selection or the whole file.</summary>
-    private async void OnApplyNoise(object? sender, RoutedEventArgs e)
-    {
-        if (_session == null || IsBusy || _noiseProfile == null)
-            return;
-
-        float amount = (float)NoiseAmountSlider.Value;
-        float sensitivity = (float)NoiseSensitivitySlider.Value;
-        int channels = _session.Audio.ChannelCount;
-        int sampleRate = _session.Audio.SampleRate;
-
-        // Click Preview first and the file you then play already has the filter applied.
-        if (_pendingNoiseRender is { } rendered && _pendingNoiseProfile == _noiseProfile)
-        {
-            NoiseFilter noise = NoiseFilter.Adaptive(_noiseProfile, amount, sensitivity);
-            await ApplyRenderedAsync(rendered.Item1, rendered.Item2, UndoAction.RemovedNoise, noise);
-            return;
-        }
-
-        FrameRange selection = Selection;
-        if (selection.IsEmpty)
-        {
-            selection = new FrameRange(0, _session.Audio.Frames);
-            // Applying to the whole file with no selection asks first, and a "no" leaves
-            // everything unchanged.
-            if (!await ConfirmWholeFileAsync(UndoScope.RemoveNoise))
-                return;
-        }
-        NoiseProfile profile = _noiseProfile;
-
-        await ApplyToSelectionAsync(
-            "Removing the noise…",
-            (audio, region, progress, token) => Task.Run(() =>
-            {
-                // Each apply builds a new filter from the profile captured above, so a later Learn
-                // cannot swap the profile partway through.
-                var noise = NoiseFilter.Adaptive(profile, amount, sensitivity);
-                return (new StereoOperation(region, noise), UndoAction.RemovedNoise);
-            }, token));
-    }
+    private void OnApplyNoise(object? sender, RoutedEventArgs e) =>
+        NoiseApplyButtonClick(sender, e);
 
     // --- width and channels --------------------------------------------------------------
 

@@ -10,7 +10,7 @@ using Lucent.Editor.Effects;
 namespace Lucent.Mac;
 
 public partial class EditorWindow : Window {
-    public async Task MixInAsync() {
+    public async Task MixInAsync(Control under) {
         var catalog = _catalog;
         if (catalog == null)
             return;
@@ -62,7 +62,7 @@ public partial class EditorWindow : Window {
             int? channel = !bothChannels && hasRange ? Waveform.SelectedChannel : null;
             (FrameRange Range, string? Message) result = default;
             if (await RunBusyAsync(effect.Description + "…", async (progress, token) =>
-                    result = await Task.Run(() => session.ApplyEffect(effect, target, channel, progress, token)))) {
+                    result = await Task.Run(() => session.Apply(effect, target, progress, token, channel), token))) {
                 ShowAudio();
                 // An explicit selectAfter wins over the range that the effect returns.
                 if (selectAfter is { } after)
@@ -83,7 +83,7 @@ public partial class EditorWindow : Window {
                 await ApplyAsync(new SilenceEffect());
                 ShowStatus("Copied. Only one channel is selected, so that part of it was silenced (both channels must stay the same length).");
             } else
-                await EditAsync("Cut", s => s.DeleteRange(selection), () => selection);
+                await EditAsync("Cut", s => s.Delete(selection), () => selection);
     }
 
     async Task DeleteAsync() {
@@ -94,7 +94,7 @@ public partial class EditorWindow : Window {
                 await ApplyAsync(new SilenceEffect());
                 ShowStatus("Only one channel is selected, so that part of it was silenced (both channels must stay the same length).");
             } else
-                await EditAsync("Delete", s => s.DeleteRange(selection), () => selection);
+                await EditAsync("Delete", s => s.Delete(selection), () => selection);
     }
 
     async Task ConvertChannelsAsync(int channels) {
@@ -142,21 +142,17 @@ public partial class EditorWindow : Window {
                         // edit lambda must use this file's start.
                         var frame = end;
                         var before = session.Audio.Frames;
-                        session.Edit("Add", s => s.InsertFileAtFrame(frame, path));
+                        var loaded = AudioFileLoader.Load(path, null, token).Audio;
+                        bool differs = loaded.ChannelCount != session.Audio.ChannelCount || loaded.SampleRate != session.Audio.SampleRate;
+                        session.Paste(new FrameRange(frame, 0), ClipAudio.Bare(loaded).ConvertTo(session.Audio.ChannelCount, session.Audio.SampleRate, token));
                         // The next file goes right after this one. For example, inserting at 1000:
                         // a first file of 500 frames moves end to 1500, and a second of 300 frames
                         // ends at 1800.
                         end += session.Audio.Frames - before;
                         added++;
-                        converted |= session.LastInsertConverted;
-                    } catch (DecodeException caught) when (caught.Failure == AudioFailure.NotAnAudioFile) {
-                        const string message = "That is not an audio file Lucent can read. It needs to be one your Mac can play.";
-                        ReportAudioFailure(message);
-                    } catch (DecodeException caught) when (caught.Failure == AudioFailure.Corrupt) {
+                        converted |= differs;
+                    } catch (AudioFileException caught) {
                         ReportAudioFailure(caught.Message);
-                    } catch (DecodeException caught) when (caught.Failure == AudioFailure.Unsupported) {
-                        const string message = "Lucent cannot read that file. MP2 and Ogg Vorbis are the useful ones it cannot do yet.";
-                        ReportAudioFailure(message);
                     }
                 }
             }));

@@ -15,9 +15,9 @@ partial class EditorWindow
     async void OnSaveChainClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
         await SaveChainAsync();
     async void OnOpenChainClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
-        await PickChainAsync(merge: false);
+        await PickChainAsync(reaper: false);
     async void OnMergeChainClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
-        await PickChainAsync(merge: true);
+        await PickChainAsync(reaper: true);
     void OnOpenChainsFolderClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
         ShowChainsFolder();
 

@@ -418,7 +418,7 @@ public partial class EditorWindow
         {
             PluginPopup.IsOpen = false;
             // The browser reopens only when the scan reports success. Otherwise it stays closed.
-            if (await ScanPluginsAsync(force: true))
+            if (await ScanPluginsAsync(everything: true))
             {
                 // Resetting the close time clears the 250 ms guard, so reopening straight after
                 // the scan isn't mistaken for a click on the button that just closed the popup.

@@ -1,0 +1,337 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Lucent.Editor;
+using Lucent.Editor.Plugins;
+using Lucent.Export;
+using Lucent.Mac.Audio;
+using Lucent.Mac.Editor;
+using Lucent.Mac.Windows;
+using Lucent.Settings;
+using NAudio.Utils;
+using NAudio.Wave;
+
+namespace Lucent.Mac;
+
+// The members the other pieces call that no piece held: opening, playing, the selection and
+// history lines, undo, saving and the clipboard.
+public partial class EditorWindow
+{
+	// The tools hidden while a video is open, with whether each was visible before.
+	private readonly Dictionary<Control, bool> _hiddenForVideo = new();
+
+	public EditorWindow(string path, AudioPlayer mainPlayer)
+	{
+		_mainPlayer = mainPlayer;
+		_path = path;
+		_settings = EditorSettings.Load();
+		_player = new EditorPlayer();
+		_chain = new PluginChain();
+		InitializeComponent();
+		_fullScreen = new FullScreen(this, FullScreenButton, FullScreenIcon);
+		_playheadTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
+		_playheadTimer.Tick += (_, _) => OnPlayhead();
+		_player.Stopped += (_, _) => Dispatcher.UIThread.Post(OnPlayerStopped);
+		KeyDown += (_, e) => HandleKeyDown(e);
+		LoadTitleIcon();
+		InitTools();
+		InitLoops();
+		if (path.Length == 0)
+		{
+			ShowEmpty();
+			Loading = Task.CompletedTask;
+		}
+		else
+			_ = LoadAsync(path);
+	}
+
+	/// <summary>Editor windows stop together when the main player starts.</summary>
+	public void StopPlaying() => StopPlayback();
+
+	private void StopPlayback()
+	{
+		_player.Stop();
+		_playheadTimer.Stop();
+		_playRequests++;
+		AudioTools.NotifyEditorPlayingChanged();
+	}
+
+	private void TogglePlay()
+	{
+		if (_player.IsPlaying)
+		{
+			StopPlayback();
+			return;
+		}
+		if (_session is not { } session)
+			return;
+		// A selection plays itself; otherwise playing runs from the cursor to the end.
+		var selection = Selection;
+		if (selection.IsEmpty)
+			PlayFrom(Waveform.CursorFrame, session.Audio.Frames, _previewThrough);
+		else
+			PlayFrom(selection.Start, selection.End, _previewThrough);
+	}
+
+	private void PlayFrom(int from, int to, Func<ISampleProvider, ISampleProvider>? through = null)
+	{
+		if (_session is not { } session)
+			return;
+		_player.Stop();
+		_playTo = to;
+		_playRequests++;
+		_player.Play(session.Audio, from, to, through, LoopToggle.IsChecked == true);
+		_playheadTimer.Start();
+		AudioTools.NotifyEditorPlayingChanged();
+	}
+
+	private void OnPlayhead()
+	{
+		if (!_player.IsPlaying)
+		{
+			_playheadTimer.Stop();
+			return;
+		}
+		Waveform.KeepInView(_player.PositionFrame);
+		SelectionInfoText.Text = Format(_player.PositionFrame);
+	}
+
+	private void OnPlayerStopped()
+	{
+		_playheadTimer.Stop();
+		UpdateSelectionInfo();
+	}
+
+	/// <summary>A frame of the open sound as a time, to the millisecond.</summary>
+	private string Format(int frame) =>
+		WaveformView.FormatTime(frame / (double)(_session?.Audio.SampleRate ?? 44100), 0.001);
+
+	private void UpdateSelectionInfo()
+	{
+		if (_session is not { } session)
+		{
+			SelectionInfoText.Text = string.Empty;
+			return;
+		}
+		var selection = Selection;
+		SelectionInfoText.Text = selection.IsEmpty
+			? $"{Format(Waveform.CursorFrame)} of {Format(session.Audio.Frames)}"
+			: $"{Format(selection.Start)} – {Format(selection.End)} ({Format(selection.Length)})";
+	}
+
+	private void UpdateHistory()
+	{
+		var session = _session;
+		HistoryInfoText.Text = session is null ? string.Empty
+			: session.CanUndo ? $"Undo: {session.UndoDescription}" + (session.CanRedo ? $"  ·  Redo: {session.RedoDescription}" : string.Empty)
+			: session.CanRedo ? $"Redo: {session.RedoDescription}" : string.Empty;
+		if (HistoryPanel.IsVisible)
+			UpdateHistoryList();
+	}
+
+	private async Task UndoRedoAsync(bool undo)
+	{
+		var session = _session;
+		if (session is null || IsBusy)
+			return;
+		string? description = undo ? session.UndoDescription : session.RedoDescription;
+		if (description is null)
+		{
+			ShowStatus(undo ? "There's nothing to undo." : "There's nothing to redo.");
+			return;
+		}
+		FrameRange? changed = null;
+		if (!await RunBusyAsync((undo ? "Undoing " : "Redoing ") + description + "…",
+				(progress, token) => Task.Run(() => changed = undo ? session.Undo() : session.Redo(), token)))
+			return;
+		ShowAudio();
+		if (changed is { } range)
+			Waveform.Selection = range;
+		ShowStatus((undo ? "Undid " : "Redid ") + description + ".");
+	}
+
+	/// <summary>
+	/// Writes the edit over the open file, in its own format, and marks the session saved. A file
+	/// of a kind that can't be written asks for a new name instead.
+	/// </summary>
+	private async Task<bool> SaveAsync()
+	{
+		if (_session is not { } session || _info is not { } info)
+			return false;
+		if (IsVideo)
+			return await SaveVideoAsync(_path, true);
+		if (ExportOptions.WritableFormat(_path) is not { } format)
+		{
+			ShowStatus("Lucent can't write this kind of file. Use Save as to keep your edits in another format.");
+			return false;
+		}
+		var target = _path;
+		var options = OptionsLike(info, format);
+		var audio = session.Audio;
+		string? note = null;
+		if (!await RunBusyAsync($"Saving {Path.GetFileName(target)}…", (progress, token) => Task.Run(() =>
+				note = ExportPipeline.Write(new AudioBufferSampleProvider(audio), audio.Frames, target, target,
+					audioChanged: true, options, replaceExisting: true, progress.Report, token), token)))
+			return false;
+		session.MarkSaved();
+		_lastSavedPath = target;
+		AudioTools.NotifyFilesReplaced([target]);
+		UpdateHistory();
+		ShowStatus(note ?? $"Saved \"{Path.GetFileName(target)}\".");
+		ShowFileButton.IsVisible = true;
+		return true;
+	}
+
+	/// <summary>The export settings that write a file like the one opened: its format, rate and depth.</summary>
+	private static ExportOptions OptionsLike(SourceFileInfo info, ExportFormat format) => new()
+	{
+		Format = format,
+		WavDepth = info.IsFloat ? PcmDepth.Float32 : info.BitsPerSample <= 16 ? PcmDepth.Int16 : PcmDepth.Int24,
+		FlacBitDepth = info.BitsPerSample <= 16 ? 16 : 24,
+	};
+
+	/// <summary>
+	/// Asks about unsaved edits before the window goes. True when it may close: the edits were
+	/// saved, or the user chose to drop them.
+	/// </summary>
+	public async Task<bool> ConfirmCloseAsync()
+	{
+		if (!NeedsCloseConfirmation)
+			return true;
+		Activate();
+		var answer = await MessageWindow.ShowAsync(this,
+			$"Save your edits to \"{Path.GetFileName(_path)}\" before closing?",
+			"Video and audio editor", MessageButtons.YesNoCancel, MessageResult.Cancel);
+		if (answer == MessageResult.Cancel || answer == MessageResult.None)
+			return false;
+		if (answer == MessageResult.Yes && !await SaveAsync())
+			return false;
+		_closeConfirmed = true;
+		return true;
+	}
+
+	private void AddMenuItem(ContextMenu menu, string header, Func<Task> action, string? gesture, bool enabled)
+	{
+		MenuItem item = MenuEntry(header, gesture, enabled);
+		item.Click += async (_, _) => await action();
+		menu.Items.Add(item);
+	}
+
+	private Geometry? ThemeIcon(string key) =>
+		this.TryFindResource(key, ActualThemeVariant, out var value) ? value as Geometry : null;
+
+	/// <summary>Copies the selection, for pasting here, in another editor window or in another app.</summary>
+	private void Copy()
+	{
+		var selection = Selection;
+		if (_session is not { } session || selection.IsEmpty)
+		{
+			ShowStatus("Select something to copy first.");
+			return;
+		}
+		s_clip = session.Copy(selection);
+		s_clipChangeCount = AudioClipboard.SetWave(WaveBytes(s_clip.Audio));
+		ShowStatus($"Copied {Format(selection.Length)}. ⌘V pastes it at the cursor or over a selection.");
+	}
+
+	private static bool HasClip => s_clip is not null || AudioClipboard.ContainsAudio();
+
+	/// <summary>
+	/// What a paste puts in: the editor's own clip while the clipboard still holds it, otherwise
+	/// the sound another app copied.
+	/// </summary>
+	private static ClipAudio? TakeClip()
+	{
+		if (s_clip is not null && (s_clipChangeCount is null || AudioClipboard.ChangeCount() == s_clipChangeCount))
+			return s_clip;
+		if (AudioClipboard.GetAudio() is not { } copied)
+			return s_clip;
+		string temporary = Path.Combine(Path.GetTempPath(), $"lucent-paste-{Guid.NewGuid():N}.wav");
+		try
+		{
+			File.WriteAllBytes(temporary, copied.Wave);
+			return ClipAudio.Bare(AudioFileLoader.Load(temporary, null, CancellationToken.None).Audio);
+		}
+		finally
+		{
+			File.Delete(temporary);
+		}
+	}
+
+	private static byte[] WaveBytes(AudioBuffer audio)
+	{
+		using var stream = new MemoryStream();
+		using (var writer = new WaveFileWriter(new IgnoreDisposeStream(stream),
+			WaveFormat.CreateIeeeFloatWaveFormat(audio.SampleRate, audio.ChannelCount)))
+		{
+			var frame = new float[audio.ChannelCount];
+			for (int i = 0; i < audio.Frames; i++)
+			{
+				for (int c = 0; c < frame.Length; c++)
+					frame[c] = audio.Channels[c][i];
+				writer.WriteSamples(frame, 0, frame.Length);
+			}
+		}
+		return stream.ToArray();
+	}
+
+	/// <summary>The blend that stitches a cut or paste together: 5 ms, so the join can't click.</summary>
+	private static int JoinFrames(int sampleRate) => sampleRate / 200;
+
+	private static void AddMenuAction(ContextMenu menu, string header, Action action, string? gesture = null,
+		bool enabled = true, string? tip = null)
+	{
+		MenuItem item = MenuEntry(header, gesture, enabled, tip);
+		item.Click += (_, _) => action();
+		menu.Items.Add(item);
+	}
+
+	private void SplitAtMarkers()
+	{
+		if (_session is { } session)
+			Split(session.Markers.Select(m => m.Frame).ToArray());
+	}
+
+	private void ClearMarkers()
+	{
+		if (_session is not { } session)
+			return;
+		// Removes every marker as one undoable step.
+		int removed = session.RemoveMarkers(_ => true, "Delete all markers");
+		ShowMarkers();
+		ShowStatus($"Deleted {removed} marker{(removed == 1 ? string.Empty : "s")}. ⌘Z brings them back.");
+	}
+
+	/// <summary>A file that couldn't be added, said from whichever thread found it.</summary>
+	private void ReportAudioFailure(string message) => Dispatcher.UIThread.Post(() => ShowStatus(message));
+
+	/// <summary>
+	/// Tab to Transient: moves the cursor to the next hit (or the one before), or with extend
+	/// selects from the cursor up to it.
+	/// </summary>
+	private async Task TabToTransientAsync(bool forward, bool extend)
+	{
+		if (await CurrentTransientsAsync() is not { } transients)
+			return;
+		int from = Waveform.CursorFrame;
+		int? hit = forward ? transients.Next(from, _settings.TransientSensitivity) : transients.Previous(from, _settings.TransientSensitivity);
+		if (hit is not { } frame)
+		{
+			ShowStatus(forward ? "No more transients after the cursor." : "No transients before the cursor.");
+			return;
+		}
+		if (extend)
+			Waveform.Selection = new FrameRange(Math.Min(from, frame), Math.Abs(frame - from));
+		else
+			Waveform.ClearSelection();
+		Waveform.CursorFrame = frame;
+		Waveform.KeepInView(frame);
+		UpdateSelectionInfo();
+	}
+}
