@@ -190,19 +190,6 @@ public sealed class LiveRecorder : ILiveInputSink, IDisposable
     /// <summary>The stream being listened through, or null.</summary>
     public IWaveProvider? Monitor => _monitor;
 
-    /// <summary>The loudest sample on each side since the last reading, and whether any clipped;
-    /// reading clears them for the next.</summary>
-    public (float Left, float Right, bool Clipped) ReadMeters()
-    {
-        lock (_meterLock)
-        {
-            var reading = (_peaks[0], _peaks[1], _clipped);
-            _peaks[0] = _peaks[1] = 0;
-            _clipped = false;
-            return reading;
-        }
-    }
-
     /// <summary>
     /// The stream to play while this is being recorded, or null for silence.
     /// </summary>
