@@ -37,7 +37,7 @@ public partial class RecordWindow : Window
 
         // The plugin chain's restored once there's an input for the plugins to run through --
         // they take the recording's rate and channels, which aren't known until it's open.
-        if (_settings.Plugins is { Plugins.Count: > 0 } chain) await ApplyPresetAsync(chain);
+        if (_settings.Plugins is { Plugins.Count: > 0 } chain) await LoadChainAsync(chain);
     }
 
     /// Finishes the recording in progress, if any, and shows the file it made.

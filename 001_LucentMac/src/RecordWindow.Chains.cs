@@ -46,7 +46,7 @@ namespace Lucent.Mac
                         // one: a second limiter has nothing to say about the level the first one
                         // left, because it never sees it.
                         await ClearPluginsAsync();
-                        await ApplyPresetAsync(ChainPreset.Load(path));
+                        await LoadChainAsync(ChainPreset.Load(path));
                     }
                     catch (Exception ex)
                     {
