@@ -30,14 +30,6 @@ namespace Lucent.Mac
     public partial class VisualizerWindow : ToolWindow
     {
         /// <summary>
-        /// The whole window is built in code here, not loaded from markup.
-        /// </summary>
-        public VisualizerWindow()
-        {
-            BuildLayout();
-        }
-
-        /// <summary>
         /// Returns null when the key is not found. Callers cast with "as", so a missing theme or
         /// geometry leaves the property null instead of throwing.
         /// </summary>

@@ -470,7 +470,9 @@ public partial class VisualizerWindow : ToolWindow
 
     public VisualizerWindow()
     {
+        // The markup holds the window's resources; the window itself is built in code.
         InitializeComponent();
+        BuildLayout();
         Chrome.UseLucentFrame(this);
         PlacementName = "Visuals";
         // The window covers the screen only while this returns true.
