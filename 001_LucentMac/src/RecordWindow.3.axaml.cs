@@ -8,6 +8,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Lucent.Editor.Plugins;
 using Lucent.Mac.Audio;
+using Lucent.Mac.Identification;
 using Lucent.Recording;
 using Lucent.Settings;
 using System.Diagnostics;

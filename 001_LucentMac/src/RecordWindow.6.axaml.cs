@@ -111,7 +111,7 @@ public partial class RecordWindow : Window
     #endregion
 
     #region Plugins
-    async Task ApplyPresetAsync(ChainPreset preset)
+    async Task LoadChainAsync(ChainPreset preset)
     {
         var catalog = await EnsureCatalogAsync();
         if (catalog is null) return;
@@ -183,8 +183,7 @@ public partial class RecordWindow : Window
 
     async Task ShowPluginWindowAsync(ChainSlot slot)
     {
-        // Nothing is added when the host has no window or is gone, because the new plugin has no
-        // window to attach to.
+        // Nothing is shown when the host has no window or is gone.
         if (!slot.Host.HasWindow || slot.Host.IsGone)
             return;
 

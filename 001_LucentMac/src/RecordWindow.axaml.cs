@@ -76,23 +76,19 @@ public partial class RecordWindow : Window
     {
     }
 
-    internal RecordWindow(AudioPlayer player, AppSettings settings)
+    public RecordWindow(AudioPlayer player, AppSettings appSettings)
     {
         InitializeComponent();
         Windows.Chrome.UseLucentFrame(this);
         _player = player;
-        _appSettings = settings;
+        _appSettings = appSettings;
         _settings = RecordingSettings.Load();
-        _inputs = [];
-        // The meters and the clock are redrawn from the recorder a few dozen times a second.
+        _inputs = Array.Empty<RecordingInput>();
+
+        // The meters and the clock are read off the recorder about twenty times a second.
         _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
         _timer.Tick += OnTimerTick;
-        Opened += OnStartRequested;
-        Closing += OnClosing;
-        Closed += OnWindowClosed;
-        KeyDown += keydownasync;
 
-        // The window shows the settings as they were left.
         NameInput.Text = _settings.Name;
         TemplateInput.Text = _settings.Template;
         ListenSwitch.IsChecked = _settings.Listen;
@@ -101,10 +97,15 @@ public partial class RecordWindow : Window
         CueSwitch.IsChecked = _settings.WriteCueSheet;
         LibrarySwitch.IsChecked = _settings.AddToLibrary;
         IdentifySwitch.IsChecked = _settings.IdentifySongs;
-        ShowFolder();
+
+        KeyDown += keydownasync;
+        Closing += OnClosing;
+        Closed += OnWindowClosed;
+        Opened += OnStartRequested;
+
         ShowFormat();
         ShowPlugins();
-        ShowRecording(false);
+        ShowSongId();
     }
 
     /// <summary>Whether a recording is running or still being written out.</summary>

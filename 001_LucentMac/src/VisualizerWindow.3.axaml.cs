@@ -392,7 +392,7 @@ namespace Lucent.Mac
             BindResource(popupCard, Border.BorderBrushProperty, "HairlineBrush");
             // The tag check resource is built only when something first looks it up, and it is
             // scoped to the popup card. Lookups from outside the card will not find it.
-            popupCard.Resources.AddDeferred("TagCheck", _ => BuildTagCheckResource());
+            ((ResourceDictionary)popupCard.Resources).AddDeferred("TagCheck", _ => CreateCheckBoxTheme());
             presetPopup.Child = popupCard;
 
             // This selector and the folder styles below find the list by the name "PresetList".
@@ -716,8 +716,8 @@ namespace Lucent.Mac
             presetList.KeyDown += OnPresetListKeyDown;
             // Items are matched to a template by their type, so one list can mix folder rows and
             // visual rows.
-            presetList.DataTemplates.Add(new FuncDataTemplate<VisualFamilyFolder>((_, _) => BuildFolderItem()));
-            presetList.DataTemplates.Add(new FuncDataTemplate<VisualChoice>((_, _) => BuildChoiceItem()));
+            presetList.DataTemplates.Add(new FuncDataTemplate<VisualFamilyFolder>((_, _) => BuildFolderExpander()));
+            presetList.DataTemplates.Add(new FuncDataTemplate<VisualChoice>((_, _) => BuildPresetHeader()));
             listPane.Children.Add(presetList);
 
             // Right-hand controls

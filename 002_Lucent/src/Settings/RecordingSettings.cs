@@ -55,10 +55,15 @@ public sealed class RecordingSettings
 
     public Lucent.Editor.Plugins.ChainPreset Plugins { get; set; }
 
-    /// <summary>Keeps the chain as it runs now, each plugin's settings and bypass with it; an empty
-    /// chain clears the stored one. The slot named is the one just changed.</summary>
-    public void RememberPlugins(Lucent.Editor.Plugins.PluginChain chain, Lucent.Editor.Plugins.ChainSlot changed) =>
+    /// <summary>
+    /// Switches the slot on or off and keeps the chain as it now runs, so the next window opens
+    /// with the same plugins, switched the same way.
+    /// </summary>
+    public void RememberPlugins(Lucent.Editor.Plugins.PluginChain chain, Lucent.Editor.Plugins.ChainSlot slot)
+    {
+        slot.IsBypassed = !slot.IsBypassed;
         Plugins = chain.Count > 0 ? Lucent.Editor.Plugins.PluginChain.ToPreset("Record", chain.Slots) : null;
+    }
 
     public static string DefaultFolder => System.IO.Path.Combine(PathsDefaultMusic(), "Lucent Recordings");
 

@@ -1,67 +1,71 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Lucent.Editor.Plugins;
 using Lucent.Mac;
+using Lucent.Mac.Audio;
 using Lucent.Settings;
 using Lucent.Tests.App;
+using NAudio.Wave;
 using Xunit;
 
 namespace Lucent.Tests.Windows;
 
 public class RecordWindowTests
 {
-    /// <summary>The record window opens the input it finds, records it to a WAV in the chosen
-    /// folder, and says so when stopped.</summary>
-    [Fact]
-    public void RecordsTheInputToAFile()
+    /// <summary>The record window's chain, saved as the stand-in gain plug-in at a quarter.</summary>
+    static ChainPreset QuarterGain()
     {
-        var folder = Directory.CreateTempSubdirectory("lucent-record-").FullName;
-        var saved = RecordingSettings.Load();
-        var settings = RecordingSettings.Load();
-        settings.Folder = folder;
-        settings.Name = "Test set";
-        settings.AddToLibrary = false;
-        settings.IdentifySongs = false;
-        settings.Save();
-        try
-        {
-            var (input, status) = HeadlessApp.Session.Dispatch(async () =>
-            {
-                var owner = new Window();
-                owner.Show();
-                var window = new RecordWindow();
-                window.Show(owner);
-                var inputText = window.FindControl<TextBlock>("InputText")!;
-                for (int i = 0; i < 500 && inputText.Text == "Looking for inputs…"; i++)
-                    await Task.Delay(10);
-                // The input is open once the listening switch names the speakers it would use.
-                var listen = window.FindControl<CheckBox>("ListenSwitch")!;
-                for (int i = 0; i < 500 && Equals(listen.Content, "Hear it through the speakers"); i++)
-                    await Task.Delay(10);
-                var record = window.FindControl<Button>("RecordButton")!;
-                var statusText = window.FindControl<TextBlock>("StatusText")!;
-                record.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                for (int i = 0; i < 500 && statusText.Text?.StartsWith("Recording") != true; i++)
-                    await Task.Delay(10);
-                record.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                for (int i = 0; i < 500 && statusText.Text?.StartsWith("Saved") != true; i++)
-                    await Task.Delay(10);
-                var shown = (inputText.Text, statusText.Text);
-                window.Close();
-                owner.Close();
-                Dispatcher.UIThread.RunJobs();
-                return shown;
-            }, CancellationToken.None).GetAwaiter().GetResult();
+        var catalog = new PluginCatalog();
+        catalog.ScanAsync(everything: true, null, CancellationToken.None).GetAwaiter().GetResult();
+        var plugin = catalog.Plugins.Single(p => p.Name == "Lucent Gain");
+        using var host = PluginHost.Open(plugin, 48000, 2);
+        host.SetSettings([4, 0, 0, 0, .. "0.25"u8, 0, 0, 0, 0]);
+        return PluginChain.ToPreset("Record", [new ChainSlot(plugin, host)]);
+    }
 
-            Assert.Equal("Stand-in Input", input);
-            var file = Assert.Single(Directory.GetFiles(folder, "*.wav"));
-            Assert.StartsWith("Test set", Path.GetFileName(file));
-            Assert.StartsWith("Saved " + Path.GetFileName(file), status);
-        }
-        finally
+    [Fact]
+    public void RecordsTheInputThroughItsChainAndCarriesOnInANewFile()
+    {
+        string folder = Directory.CreateTempSubdirectory("lucent-record-").FullName;
+        new RecordingSettings { Folder = folder, Name = "Set", IdentifySongs = false, AddToLibrary = false, Plugins = QuarterGain() }.Save();
+        string status = HeadlessApp.Session.Dispatch(async () =>
         {
-            saved.Save();
-            Directory.Delete(folder, true);
+            var window = new RecordWindow(new AudioPlayer(), new AppSettings());
+            window.Show();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            var plugins = window.FindControl<StackPanel>("PluginList")!;
+            for (int i = 0; i < 500 && plugins.Children.Count == 0; i++) await Task.Delay(20);
+            Assert.Equal("Stand-in Input", window.FindControl<TextBlock>("InputText")!.Text);
+
+            void Press(string name) => window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Press("RecordButton");
+            for (int i = 0; i < 100 && !window.IsBusy; i++) await Task.Delay(20);
+            await Task.Delay(1500);
+            Press("SplitButton");
+            await Task.Delay(1500);
+            Press("RecordButton");
+            for (int i = 0; i < 300 && window.IsBusy; i++) await Task.Delay(20);
+            string said = window.FindControl<TextBlock>("StatusText")!.Text!;
+            window.Close();
+            return said;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        var files = Directory.GetFiles(folder, "*.wav").Order().ToList();
+        Assert.Equal(2, files.Count);
+        Assert.StartsWith("Saved Set ", status);
+        foreach (string file in files)
+        {
+            using var wav = new WaveFileReader(file);
+            Assert.Equal(48000, wav.WaveFormat.SampleRate);
+            Assert.InRange(wav.TotalTime.TotalSeconds, 1, 2.5);
+            // The stand-in input's tone at a quarter of full scale, through the gain at a quarter.
+            var samples = new float[48000];
+            wav.ToSampleProvider().Read(samples, 0, samples.Length);
+            Assert.InRange(samples.Max(), 0.05f, 0.075f);
         }
+        Directory.Delete(folder, true);
     }
 }

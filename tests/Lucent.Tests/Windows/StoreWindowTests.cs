@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class StoreWindowTests
 {
     /// <summary>The store window opens over the player's store service and shows its folders and that

@@ -1,0 +1,168 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Lucent.Library;
+using Lucent.Mac;
+using Lucent.Mac.Library;
+using Lucent.Playlist;
+using Lucent.Settings;
+using Lucent.Tests.App;
+using Lucent.Tests.Library;
+using Xunit;
+
+namespace Lucent.Tests.Windows;
+
+public class LibraryTests
+{
+    /// <summary>A folder in the library shows under its heading, each song with the columns chosen.</summary>
+    [Fact]
+    public void FolderSongsAreListedUnderTheirHeadingWithTheirColumns()
+    {
+        var (rows, texts) = WithWindow(["first", "second"], async window =>
+        {
+            var list = window.FindControl<ListBox>("LibraryView")!;
+            return (Rows(window), list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet());
+        });
+
+        Assert.StartsWith("# ", rows[0]);
+        Assert.Equal(["first", "second"], rows.Skip(1).Order());
+        Assert.Subset(texts, new HashSet<string?> { "first", "second", "Artist first", "Artist second" });
+    }
+
+    /// <summary>Typing in the search box keeps only the songs that match.</summary>
+    [Fact]
+    public void SearchKeepsTheSongsThatMatch()
+    {
+        var rows = WithWindow(["alpha", "beta", "alphabet"], async window =>
+        {
+            window.FindControl<TextBox>("SearchBox")!.Text = "alpha";
+            await Task.Delay(400);
+            return Rows(window).Skip(1).Order().ToList();
+        });
+
+        Assert.Equal(["alpha", "alphabet"], rows);
+    }
+
+    /// <summary>Clicking the Title heading sorts by title, and clicking it again the other way.</summary>
+    [Fact]
+    public void TitleHeadingSortsOneWayThenTheOther()
+    {
+        var (first, second) = WithWindow(["b", "c", "a"], async window =>
+        {
+            var heading = window.FindControl<TextBlock>("TitleHeading")!;
+            Release(heading);
+            var first = Rows(window).Skip(1).ToList();
+            Release(heading);
+            return (first, Rows(window).Skip(1).ToList());
+        });
+
+        Assert.Equal(["a", "b", "c"], first);
+        Assert.Equal(["c", "b", "a"], second);
+    }
+
+    /// <summary>Grouped by artist, each artist heads their songs, and a closed heading hides them.</summary>
+    [Fact]
+    public void ArtistHeadingsOpenAndClose()
+    {
+        var (grouped, closed) = WithWindow(["one/Ann", "two/Bo", "three/Ann"], async window =>
+        {
+            var grouped = Rows(window);
+            window.FindControl<ListBox>("LibraryView")!.Items.OfType<FolderHeading>().First(h => h.Name == "Ann").IsExpanded = false;
+            return (grouped, Rows(window));
+        }, LibraryGrouping.Artists);
+
+        Assert.Equal(5, grouped.Count);
+        Assert.Equal(["# Ann", "one", "three"], grouped.SkipWhile(row => row != "# Ann").Take(3).Order());
+        Assert.Equal(3, closed.Count);
+        Assert.Contains("# Ann", closed);
+    }
+
+    /// <summary>The playlist view lists each saved playlist under its name, with its songs in its order.</summary>
+    [Fact]
+    public void SavedPlaylistIsListedWithItsSongs()
+    {
+        var name = "Road trip " + Guid.NewGuid().ToString("N")[..6];
+        var folder = TestFiles.Folder("saved");
+        SavedPlaylists.Write(name, new[] { "second", "first" }.Select(title =>
+        {
+            var path = TestFiles.Wav(Path.Combine(folder, title + ".wav"));
+            using (var file = TagLib.File.Create(path)) { file.Tag.Title = title; file.Save(); }
+            return Track.FromFile(path);
+        }));
+
+        var rows = WithWindow([], async window =>
+        {
+            for (int i = 0; i < 200 && !Rows(window).Contains("# " + name); i++) await Task.Delay(20);
+            return Rows(window);
+        }, playlists: true);
+
+        Assert.Equal(["# " + name, "second", "first"], rows.SkipWhile(row => row != "# " + name).Take(3));
+    }
+
+    /// <summary>The column heading's menu adds a column, and resets a dragged width to the standard one.</summary>
+    [Fact]
+    public void ColumnMenuAddsAColumnAndResetsWidths()
+    {
+        var settings = new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], ColumnWidths = { ["Artist"] = 300 } };
+        var (dragged, album, reset) = WithWindow(["one"], async window =>
+        {
+            var dragged = LibraryColumns.Width(LibraryColumn.Artist);
+            Choose(window, "Album");
+            Choose(window, "Reset column widths");
+            return (dragged, settings.LibraryColumnsShown.Contains(LibraryColumn.Album), LibraryColumns.Width(LibraryColumn.Artist));
+        }, settings: settings);
+
+        Assert.Equal(300, dragged);
+        Assert.True(album);
+        Assert.Equal(LibraryColumns.StandardWidth(LibraryColumn.Artist), reset);
+    }
+
+    /// <summary>Opens the column heading's menu and clicks the item with this header.</summary>
+    private static void Choose(LibraryWindow window, string header)
+    {
+        ContextMenu? opened = null;
+        using var watch = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu);
+        window.FindControl<Grid>("ColumnHeader")!.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
+        opened!.Items.OfType<MenuItem>().First(item => Equals(item.Header, header)).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        opened.Close();
+    }
+
+    /// <summary>The end of a left click on the control (text draws nothing to hit in the headless look).</summary>
+    private static void Release(Control control) =>
+        control.RaiseEvent(new PointerReleasedEventArgs(control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
+            (Visual)control.GetVisualRoot()!, new Point(1, 1), 0,
+            new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
+
+    private static List<string> Rows(LibraryWindow window) =>
+        window.FindControl<ListBox>("LibraryView")!.Items
+            .Select(row => row switch { FolderHeading h => "# " + h.DisplayName, LibraryItem i => i.Title, _ => "?" }).ToList();
+
+    /// <summary>
+    /// A library window over a folder of songs with these titles, each by "Artist title" unless
+    /// given as "title/artist", the Artist column shown.
+    /// </summary>
+    private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders, bool playlists = false, AppSettings? settings = null)
+    {
+        var folder = TestFiles.Folder("library");
+        foreach (var song in songs)
+        {
+            var (title, artist) = song.Split('/') is [var t, var a] ? (t, a) : (song, "Artist " + song);
+            using var file = TagLib.File.Create(TestFiles.Wav(Path.Combine(folder, title + ".wav")));
+            file.Tag.Title = title;
+            file.Tag.Performers = [artist];
+            file.Save();
+        }
+
+        return HeadlessApp.Session.Dispatch(async () =>
+        {
+            var window = new LibraryWindow();
+            using var library = await Scanned.Library(folder,
+                library => window.Attach(library, settings ?? new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], LibraryGrouping = grouping, LibraryShowPlaylists = playlists }));
+            window.Show();
+            await Task.Delay(50);
+            try { return await use(window); }
+            finally { window.Close(); }
+        }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+}
