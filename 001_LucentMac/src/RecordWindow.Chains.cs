@@ -127,7 +127,6 @@ namespace Lucent.Mac
             // the recorder runs.
             power.Click += (_, _) =>
             {
-                slot.IsBypassed = power.IsChecked != true;
                 _settings.RememberPlugins(_chain, slot);
                 _settings.Save();
             };
