@@ -47,7 +47,7 @@ internal sealed class Spectrogram : Control
         _capture = capture;
         ClipToBounds = true;
         _timer.Tick += (_, _) => Advance();
-        AttachedToVisualTree += (_, _) => _timer.Start();
+        AttachedToVisualTree += (_, _) => { if (!_byHand) _timer.Start(); };
         DetachedFromVisualTree += (_, _) => _timer.Stop();
     }
 
@@ -76,11 +76,28 @@ internal sealed class Spectrogram : Control
     }
 
     /// <summary>One frame: the newest samples are measured, and the heatmap moves on by the columns the speed owes.</summary>
+    /// <summary>
+    /// Moved on only by <see cref="Advance(double)"/>, not by the clock, as when screenshots feed
+    /// it a clip frame by frame.
+    /// </summary>
+    public bool AdvancedByHand
+    {
+        get => _byHand;
+        set { _byHand = value; if (value) _timer.Stop(); else if (TopLevel.GetTopLevel(this) is not null) _timer.Start(); }
+    }
+    private bool _byHand;
+
     internal void Advance()
     {
         var now = DateTime.UtcNow;
-        _owed = Math.Min(_owed + (now - _last).TotalSeconds * ColumnsPerSecond, Columns);
+        Advance((now - _last).TotalSeconds);
         _last = now;
+    }
+
+    /// <summary>Takes in the given time of what is heard, a column for each step it makes.</summary>
+    internal void Advance(double seconds)
+    {
+        _owed = Math.Min(_owed + seconds * ColumnsPerSecond, Columns);
         Measure();
         for (; _owed >= 1; _owed--)
             AddColumn();

@@ -29,9 +29,20 @@ internal sealed class EqualizerSpectrum : Control
         _capture = capture;
         IsHitTestVisible = false;
         _timer.Tick += (_, _) => InvalidateVisual();
-        AttachedToVisualTree += (_, _) => _timer.Start();
+        AttachedToVisualTree += (_, _) => { if (!_byHand) _timer.Start(); };
         DetachedFromVisualTree += (_, _) => _timer.Stop();
     }
+
+    /// <summary>Drawn again only by <see cref="Advance"/>, not by the clock, as when screenshots feed it a clip.</summary>
+    public bool AdvancedByHand
+    {
+        get => _byHand;
+        set { _byHand = value; if (value) _timer.Stop(); else if (TopLevel.GetTopLevel(this) is not null) _timer.Start(); }
+    }
+    private bool _byHand;
+
+    /// <summary>Draws what is heard now; the spectrum keeps no history, so the time passed changes nothing else.</summary>
+    public void Advance(float seconds) => InvalidateVisual();
 
     /// <summary>While paused (the editor is playing, not the player) nothing is drawn.</summary>
     public bool Paused { get; set; }
