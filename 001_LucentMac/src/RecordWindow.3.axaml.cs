@@ -14,6 +14,7 @@ using Lucent.Settings;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using Lucent.Mac.Identification;
 
 namespace Lucent.Mac;
 
