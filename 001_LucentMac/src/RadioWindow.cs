@@ -38,7 +38,7 @@ public partial class RadioWindow : Window
         Chrome.UseLucentFrame(this);
     }
 
-    private RadioWindow(MainWindow player, AppSettings settings) : this()
+    internal RadioWindow(MainWindow player, AppSettings settings) : this()
     {
         _player = player;
         _settings = settings;
