@@ -71,12 +71,12 @@ public static class SkinManager
     ];
 
     /// <summary>The named skin, defaulting to Lucent. The legacy name "Classic" becomes Verdes, which succeeded it.</summary>
-    public static Skin Find(string name)
+    public static Skin Find(string? name)
     {
         // Older saved names map to Verdes, so a saved setting still finds a skin. Any other
-        // unknown name, including an empty one, falls back to Skins[0].
-        if (name.Equals("Classic", StringComparison.OrdinalIgnoreCase)
-            || name.Equals("Retro", StringComparison.OrdinalIgnoreCase))
+        // unknown name, including an empty or unset one, falls back to Skins[0].
+        if (string.Equals(name, "Classic", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(name, "Retro", StringComparison.OrdinalIgnoreCase))
             name = "Verdes";
 
         // Matching ignores case. Skins[0] is the fallback, so the first entry in Skins must stay
