@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Lucent.Editor;
+using Lucent.Editor.Dsp;
 using Lucent.Editor.Effects;
 using Lucent.Video;
 
@@ -38,7 +39,7 @@ namespace Lucent.Mac
             var changed = (FrameRange?)null;
             var done = await RunBusyAsync($"{steps} {count} step{(count == 1 ? string.Empty : "s")}…", async (progress, cancel) =>
             {
-                changed = await Task.Run(() => session.MoveInTime(position, progress, cancel));
+                changed = await Task.Run(() => session.JumpTo(position), cancel);
             });
 
             if (!done)
@@ -198,14 +199,16 @@ namespace Lucent.Mac
             var range = Selection.IsEmpty ? new FrameRange(0, audio.Frames) : Selection;
 
             AudioStats? stats    = null;
-            float[]?    spectrum = null;
+            double[]?   spectrum = null;
 
             var done = await RunBusyAsync("Measuring…", async (progress, cancel) =>
             {
                 await Task.Run(() =>
                 {
-                    stats    = AudioStatistics.Compute(audio, range, progress, cancel);
-                    spectrum = Spectrum.Compute(audio, range, cancel);
+                    // Measuring is 0 to 0.9 of the progress; the rest covers the spectrum pass.
+                    stats    = AudioAnalysis.Measure(audio, range, value => progress.Report(value * 0.9), cancel);
+                    cancel.ThrowIfCancellationRequested();
+                    spectrum = AudioAnalysis.AverageSpectrum(audio, range, 8192, 600);
                 }, cancel);
             });
 

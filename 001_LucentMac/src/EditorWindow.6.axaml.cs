@@ -29,19 +29,19 @@ public partial class EditorWindow : Window
         var e = new RoutedEventArgs();
         switch (item.Id)
         {
-            case "normalize-peak-1": await ApplyAsync(new NormalizeEffect(NormalizeTarget.PeakDbfs, -1)); break;
-            case "normalize-peak-3": await ApplyAsync(new NormalizeEffect(NormalizeTarget.PeakDbfs, -3)); break;
-            case "normalize-peak-0.1": await ApplyAsync(new NormalizeEffect(NormalizeTarget.PeakDbfs, -0.1)); break;
-            case "normalize-lufs-14": await ApplyAsync(new NormalizeEffect(NormalizeTarget.IntegratedLks, -14)); break;
-            case "normalize-lufs-16": await ApplyAsync(new NormalizeEffect(NormalizeTarget.IntegratedLks, -16)); break;
-            case "normalize-lufs-23": await ApplyAsync(new NormalizeEffect(NormalizeTarget.IntegratedLks, -23)); break;
+            case "normalize-peak-1": await ApplyAsync(new NormalizeEffect(NormalizeTarget.Peak, -1)); break;
+            case "normalize-peak-3": await ApplyAsync(new NormalizeEffect(NormalizeTarget.Peak, -3)); break;
+            case "normalize-peak-0.1": await ApplyAsync(new NormalizeEffect(NormalizeTarget.Peak, -0.1)); break;
+            case "normalize-lufs-14": await ApplyAsync(new NormalizeEffect(NormalizeTarget.Loudness, -14)); break;
+            case "normalize-lufs-16": await ApplyAsync(new NormalizeEffect(NormalizeTarget.Loudness, -16)); break;
+            case "normalize-lufs-23": await ApplyAsync(new NormalizeEffect(NormalizeTarget.Loudness, -23)); break;
             case "volume": OnGain(this, e); break;
             case "fade-in": await ApplyAsync(new FadeEffect(FadeDirection.In), FadeRange(FadeDirection.In)); break;
             case "fade-out": await ApplyAsync(new FadeEffect(FadeDirection.Out), FadeRange(FadeDirection.Out)); break;
             case "pitch": OnPitch(this, e); break;
             case "tempo": OnTempo(this, e); break;
             case "reverse": await ApplyAsync(new ReverseEffect()); break;
-            case "eq": OnEq(this, e); break;
+            case "eq": Eq_Click(this, e); break;
             case "dynamics": OnDynamics(this, e); break;
             case "hum-50": await ApplyAsync(new HumRemovalEffect(50)); break;
             case "hum-60": await ApplyAsync(new HumRemovalEffect(60)); break;
@@ -50,10 +50,10 @@ public partial class EditorWindow : Window
             case "noise": NoisePopup.IsOpen = true; break;
             case "dc-offset": await ApplyAsync(new DcOffsetEffect()); break;
             case "invert": await ApplyAsync(new InvertEffect()); break;
-            // Effects that alter the channel layout must say so.
-            case "mono-mix": await ApplyAsync(new MonoMixEffect(), changesChannels: true); break;
+            // Effects that alter the channel layout work on both channels.
+            case "mono-mix": await ApplyAsync(new MonoMixEffect(), bothChannels: true); break;
             case "width": WidthPopup.IsOpen = true; break;
-            case "swap-channels": await ApplyAsync(new SwapChannelsEffect(), changesChannels: true); break;
+            case "swap-channels": await ApplyAsync(new SwapChannelsEffect(), bothChannels: true); break;
             case "to-mono": await ConvertChannelsAsync(1); break;
             case "to-stereo": await ConvertChannelsAsync(2); break;
             // The scope is a channel index: 1 is right, 0 is left, and null means both.
@@ -62,11 +62,11 @@ public partial class EditorWindow : Window
             case "scope-both": SetChannelScope(null); break;
             case "silence": await ApplyAsync(new SilenceEffect()); break;
             case "stems": OnStems(this, e); break;
-            case "analyze": OnAnalyze(this, e); break;
+            case "analyze": AnalyzeButtonClick(this, e); break;
         }
     }
 
-    private async Task SaveLoopLikeOptionsAsync(IReadOnlyList<FrameRange> loops)
+    private async Task SaveLoopsAsync(IReadOnlyList<FrameRange> loops)
     {
         if (_session is null || _info is null || loops.Count == 0) return;
         LoopPopup.IsOpen = false;
@@ -81,7 +81,7 @@ public partial class EditorWindow : Window
         // The files list is filled inside the background task and read only when RunBusyAsync
         // reports success. An empty result shows no status.
         if (await RunBusyAsync(loops.Count == 1 ? "Saving the loop…" : $"Saving {loops.Count} loops…",
-            (p, _) => Task.Run(() => files = LoopFiles.WriteLoops(music, source, folder, loops, options, music_, onProgress: p)))
+            (p, token) => Task.Run(() => files = LoopFiles.Save(music, loops, source, folder, options, music_?.Grid, music_?.Key, p.Report, token), token))
             && files.Count > 0)
         {
             // Only the first file is remembered for the show-file button, even when several loops
@@ -95,7 +95,7 @@ public partial class EditorWindow : Window
         }
     }
 
-    private async Task OpenPluginBrowserAsync(string under)
+    private async Task OpenPluginBrowserAsync(Control under)
     {
         // The browser opens only once a catalogue is available.
         if (await EnsureCatalogAsync() is not null) ShowPluginBrowser(under);

@@ -14,7 +14,7 @@ public partial class EditorWindow : Window
     /// Undoes or redoes the last edit of the open session; returns early when there is no session
     /// or nothing to undo or redo.
     /// </summary>
-    async Task PerformUndoRedoAsync(bool undo)
+    async Task UndoRedoAsync(bool undo)
     {
         if (_session is not { } session || (undo ? !session.CanUndo : !session.CanRedo)) return;
         // The description is read before running, since undoing or redoing changes which edit it
@@ -22,8 +22,8 @@ public partial class EditorWindow : Window
         string description = undo ? session.UndoDescription : session.RedoDescription;
         FrameRange? changed = null;
         // A false result from RunBusyAsync ends here, skipping the refresh, selection and status.
-        if (!await RunBusyAsync(undo ? "Undoing…" : "Redoing…", async (_, _) =>
-                changed = undo ? await session.UndoAsync() : await session.RedoAsync()))
+        if (!await RunBusyAsync(undo ? "Undoing…" : "Redoing…", (_, token) =>
+                Task.Run(() => changed = undo ? session.Undo() : session.Redo(), token)))
             return;
 
         ShowAudio();

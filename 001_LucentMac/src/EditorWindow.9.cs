@@ -124,11 +124,11 @@ public partial class EditorWindow : Window
         var session = this._session;
         if (session is null || !await this.EnsureStemModelAsync()) return;
         var audio = this.StemsAudio(session);
-        IReadOnlyDictionary<string, AudioBuffer>? stems = null;
+        StemSet? stems = null;
         // The stems window opens only when the busy run reports success and separation returned a
         // result.
         if (await this.RunBusyAsync("Splitting into stems…",
-                async (progress, token) => stems = await StemSeparator.SeparateAsync(audio, progress, token))
+                (progress, token) => Task.Run(() => stems = StemCache.Split(audio, progress.Report, token), token))
             && stems is not null)
             this.ShowStemsWindow(stems);
     }

@@ -135,27 +135,6 @@ public partial class EditorWindow
 			UpdateHistoryList();
 	}
 
-	private async Task UndoRedoAsync(bool undo)
-	{
-		var session = _session;
-		if (session is null || IsBusy)
-			return;
-		string? description = undo ? session.UndoDescription : session.RedoDescription;
-		if (description is null)
-		{
-			ShowStatus(undo ? "There's nothing to undo." : "There's nothing to redo.");
-			return;
-		}
-		FrameRange? changed = null;
-		if (!await RunBusyAsync((undo ? "Undoing " : "Redoing ") + description + "…",
-				(progress, token) => Task.Run(() => changed = undo ? session.Undo() : session.Redo(), token)))
-			return;
-		ShowAudio();
-		if (changed is { } range)
-			Waveform.Selection = range;
-		ShowStatus((undo ? "Undid " : "Redid ") + description + ".");
-	}
-
 	/// <summary>
 	/// Writes the edit over the open file, in its own format, and marks the session saved. A file
 	/// of a kind that can't be written asks for a new name instead.
@@ -306,6 +285,21 @@ public partial class EditorWindow
 		int removed = session.RemoveMarkers(_ => true, "Delete all markers");
 		ShowMarkers();
 		ShowStatus($"Deleted {removed} marker{(removed == 1 ? string.Empty : "s")}. ⌘Z brings them back.");
+	}
+
+	/// <summary>A plugin picked in the browser: the browser closes and the plugin joins the chain.</summary>
+	private async Task AddFromBrowserAsync(PluginInfo plugin)
+	{
+		PluginPopup.IsOpen = false;
+		await AddPluginAsync(plugin);
+	}
+
+	/// <summary>Puts back the status line a drag over the window replaced.</summary>
+	private void EndDragHint()
+	{
+		if (_statusBeforeDrag is { } text)
+			ShowStatus(text);
+		_statusBeforeDrag = null;
 	}
 
 	/// <summary>A file that couldn't be added, said from whichever thread found it.</summary>

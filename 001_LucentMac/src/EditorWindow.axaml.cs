@@ -82,32 +82,9 @@ public partial class EditorWindow
         return Math.Clamp((int)Math.Round(Waveform.XToFrame(point.X)), 0, session.Audio.Frames);
     }
 
-    // Reads every sound back and lays them down one after another at `at`, as one edit.
-    private async Task InsertSoundsAsync(IReadOnlyList<string> paths, int at)
-    {
-        BusyTask = "inserting";
-        Progress.IsVisible = true;
-        try
-        {
-            // All the paths are read into one piece of audio first, so the session records a
-            // single Insert and one undo removes them all.
-            var result = await AudioOperations.OpenJoinPlanAsync(paths);
-            AddSegments(result.Segments);
-            // The caller only gets here with a session open. After the await it is assumed to
-            // still be there.
-            ApplySession(_session!.Insert(result.Audio, at));
-        }
-        catch (Exception ex)
-        {
-            await ErrorDialog.ShowAsync(this, "This sound could not be added", ex.Message);
-        }
-        finally
-        {
-            // Cleared in finally so a failed insert does not leave the window stuck busy.
-            BusyTask = null;
-            Progress.IsVisible = false;
-        }
-    }
+    // Reads every sound back and lays them down one after another at `at`.
+    private Task InsertSoundsAsync(IReadOnlyList<string> paths, int at) =>
+        AddFilesAsync(paths, at);
 
     private void OnEffects(object? sender, RoutedEventArgs e)
         => ShowEffects();
@@ -301,59 +278,8 @@ public partial class EditorWindow
         return row;
     }
 
-    private async Task RunEffectAsync(EffectItem item)
-    {
-        // The channel rows change the scope rather than the sound, so they never apply an edit or
-        // touch recent effects.
-        if (item.Id is "scope-both" or "scope-left" or "scope-right")
-        {
-            SetChannelScope(item.Id == "scope-left" ? 0 : item.Id == "scope-right" ? 1 : null);
-            return;
-        }
-        // Effects are refused on a video unless its source can be edited as video.
-        if (IsVideo && !VideoEdit.IsEditableVideo(_session?.SourcePath))
-        {
-            VideoRefuses("Applying effects");
-            return;
-        }
-        // A null plan means the effect can't run here. The message depends on the effect and on
-        // whether a region is set.
-        if (await PlanEffectAsync(item) is not { } plan)
-        {
-            if (item.Id == EffectCatalog.SidechainDucking)
-                ShowStatus("Sidechain Ducking needs two stereo sounds in one file: " +
-                    "the audio you hear, then the sound that ducks it.");
-            else
-                ShowStatus(_session?.Region is null
-                    ? $"{item.Title} needs a second sound to work with. Use Insert or Mix to bring one in first."
-                    : $"{item.Title} needs a different selection. Reverse wants {Operations.ReverseLimit / 60} minutes or less.");
-            return;
-        }
-        // Recorded as recent, and the browser reopens at this effect's category next time.
-        _settings.TouchEffect(plan.Item.Id);
-        _effectSection = plan.Item.Category;
-        EffectsPopup.IsOpen = false;
-        BusyTask = "applying " + plan.Item.Title;
-        Progress.IsVisible = true;
-        try
-        {
-            var session = _session;
-            // Without a session, the planned audio is used as the result directly.
-            Lucent.Audio.IAudioReader result = session is null ? plan.Audio
-                : await AudioOperations.EffectSourceAsync(session.Audio, plan.Audio, plan.Range);
-            // The await gives time for the sound to change. The result is applied only if the
-            // session still holds the same audio object the plan was made from. Otherwise it is
-            // dropped.
-            if (_session is not { } current || !ReferenceEquals(current.Audio, plan.Audio)) return;
-            // The range is clamped to the current audio before it becomes the edited region. The
-            // mix region, if there is one, is replaced by the same clamped range.
-            ApplySession(current.Replace(result, AudioOperations.ClampRegion(current.Audio, plan.Range),
-                _session?.Mix is { } mix ? new AudioMix(mix.Left, mix.Right, AudioOperations.ClampRegion(current.Audio, plan.Range), mix.Mono) : null,
-                plan.Title));
-        }
-        catch (Exception e) { await ErrorDialog.ShowAsync(this, "This sound could not be changed", e.Message); }
-        finally { UpdateMusic(); BusyTask = null; Progress.IsVisible = false; }
-    }
+    private Task RunEffectAsync(EffectItem item) =>
+        ApplyEffectItemAsync(item);
 
     // The channel rows in the Effects browser: which channel edits and effects change.
     private void SetChannelScope(int? channel)
@@ -502,7 +428,7 @@ public partial class EditorWindow
     {
         // Clicking the current version, or clicking while busy, does nothing.
         if (position == _session?.HistoryPosition || IsBusy) return;
-        await JumpTitledAsync(position);
+        await MoveInTimeAsync(position);
     }
 
     private IBrush? ThemeBrush(string key)
