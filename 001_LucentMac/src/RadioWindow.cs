@@ -761,7 +761,7 @@ public partial class RadioWindow : Window
     /// The shown list is passed along with the station, so the player has the list the station was
     /// played from.
     /// </summary>
-    private void Play(RadioStation station) => _player.BeginTuning(station, _shown);
+    private void Play(RadioStation station) => _player.PlayStation(station, _shown);
 
     private void ShowStationMenu(RadioStation station, Button row)
     {
