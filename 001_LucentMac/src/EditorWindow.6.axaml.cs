@@ -41,7 +41,7 @@ public partial class EditorWindow : Window
             case "pitch": OnPitch(this, e); break;
             case "tempo": OnTempo(this, e); break;
             case "reverse": await ApplyAsync(new ReverseEffect()); break;
-            case "eq": Eq_Click(this, e); break;
+            case "eq": OnEq(this, e); break;
             case "dynamics": OnDynamics(this, e); break;
             case "hum-50": await ApplyAsync(new HumRemovalEffect(50)); break;
             case "hum-60": await ApplyAsync(new HumRemovalEffect(60)); break;
@@ -62,7 +62,7 @@ public partial class EditorWindow : Window
             case "scope-both": SetChannelScope(null); break;
             case "silence": await ApplyAsync(new SilenceEffect()); break;
             case "stems": OnStems(this, e); break;
-            case "analyze": AnalyzeButtonClick(this, e); break;
+            case "analyze": OnAnalyze(this, e); break;
         }
     }
 

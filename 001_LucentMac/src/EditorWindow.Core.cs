@@ -287,6 +287,11 @@ public partial class EditorWindow
 		ShowStatus($"Deleted {removed} marker{(removed == 1 ? string.Empty : "s")}. ⌘Z brings them back.");
 	}
 
+	// The Equalizer and Analyze buttons open their tools as the rows of the effects browser do.
+	private void OnEq(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Eq_Click(sender, e);
+
+	private void OnAnalyze(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => AnalyzeButtonClick(sender, e);
+
 	/// <summary>A plugin picked in the browser: the browser closes and the plugin joins the chain.</summary>
 	private async Task AddFromBrowserAsync(PluginInfo plugin)
 	{
