@@ -46,7 +46,7 @@ namespace Lucent.Mac
                         // one: a second limiter has nothing to say about the level the first one
                         // left, because it never sees it.
                         await ClearPluginsAsync();
-                        await LoadChainAsync(ChainPreset.Load(path));
+                        await ApplyPresetAsync(ChainPreset.Load(path));
                     }
                     catch (Exception ex)
                     {
@@ -127,6 +127,7 @@ namespace Lucent.Mac
             // the recorder runs.
             power.Click += (_, _) =>
             {
+                slot.IsBypassed = power.IsChecked != true;
                 _settings.RememberPlugins(_chain, slot);
                 _settings.Save();
             };
@@ -158,10 +159,14 @@ namespace Lucent.Mac
                 }
             };
             ToolTip.SetTip(remove, "Take it out");
-            // This removes every plugin, not only the one on this row.
+            // Taken out of the signal first and freed afterwards, away from the window, as a
+            // cleared chain is.
             remove.Click += async (_, _) =>
             {
-                await ClearPluginsAsync();
+                ChainSlot removed = _chain.RemoveAt(index);
+                _recorder?.SetPlugins(_chain.Slots);
+                ShowPlugins();
+                await Task.Run(removed.Host.Dispose);
             };
 
             DockPanel.SetDock(power, Dock.Left);
