@@ -14,6 +14,7 @@ using Avalonia.Threading;
 using Lucent.Audio;
 using Lucent.Layout;
 using Lucent.Mac.Audio;
+using Lucent.Mac.Editor;
 using Lucent.Mac.Library;
 using Lucent.Mac.Stores;
 using Lucent.Mac.Updates;
