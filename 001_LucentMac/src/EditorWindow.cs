@@ -59,7 +59,7 @@ public partial class EditorWindow : Window
 	private AudioBuffer? _musicOf;
 	private CancellationTokenSource? _musicWork;
 	private DispatcherTimer? _musicTimer;
-	private IReadOnlyList<LoopCandidate>? _foundLoops;
+	private IReadOnlyList<LoopCandidate> _foundLoops = Array.Empty<LoopCandidate>();
 	private const int ListedMarkers = 30;
 	private FrameRange _analysisRange;
 	private IReadOnlyList<PluginEntry>? _pluginEntries;
