@@ -40,6 +40,7 @@ public partial class EditorWindow
 		_player.Stopped += (_, _) => Dispatcher.UIThread.Post(OnPlayerStopped);
 		KeyDown += (_, e) => HandleKeyDown(e);
 		LoadTitleIcon();
+		AddSaveButtons();
 		InitTools();
 		InitLoops();
 		if (path.Length == 0)
@@ -163,6 +164,53 @@ public partial class EditorWindow
 		AudioTools.NotifyFilesReplaced([target]);
 		UpdateHistory();
 		ShowStatus(note ?? $"Saved \"{Path.GetFileName(target)}\".");
+		ShowFileButton.IsVisible = true;
+		return true;
+	}
+
+	/// <summary>Save and Save as, in the title bar.</summary>
+	private void AddSaveButtons()
+	{
+		SaveButtons.Children.Add(SaveButton("Save as…", "Saves the edit, or only the selection, as a new file in the format you choose", SaveAsAsync));
+		SaveButtons.Children.Add(SaveButton("Save", "Writes the edit over the file (⌘S)", SaveAsync));
+
+		Button SaveButton(string label, string tip, Func<Task<bool>> save)
+		{
+			var button = new Button { Theme = FindTheme("PillButton"), Content = label };
+			ToolTip.SetTip(button, tip);
+			button.Click += async (_, _) => await save();
+			return button;
+		}
+	}
+
+	/// <summary>
+	/// Saves the edit, or the selection when there is one, under a name and in a format chosen in
+	/// the save dialog. The open file stays as it is unless it's the one chosen.
+	/// </summary>
+	private async Task<bool> SaveAsAsync()
+	{
+		if (_session is not { } session || _info is not { } info || IsBusy)
+			return false;
+		if (IsVideo)
+			return await SaveVideoAsNewAsync();
+		var selection = Selection;
+		var range = selection.IsEmpty ? new FrameRange(0, session.Audio.Frames) : selection;
+		var initial = OptionsLike(info, ExportOptions.WritableFormat(_path) ?? ExportFormat.Wav);
+		if (await ExportWindow.ShowSaveDialogAsync(this, _path, initial, selection.IsEmpty ? null : "Only the selection is saved.") is not { } choice)
+			return false;
+		var audio = session.Audio.Slice(range.Start, range.Length);
+		string? note = null;
+		if (!await RunBusyAsync($"Saving {Path.GetFileName(choice.Path)}…", (progress, token) => Task.Run(() =>
+				note = ExportPipeline.Write(new AudioBufferSampleProvider(audio), audio.Frames, choice.Path, _path,
+					audioChanged: true, choice.Options, replaceExisting: true, progress.Report, token), token)))
+			return false;
+		// Written over the open file, the whole edit is now what's on disk.
+		if (selection.IsEmpty && SamePath(choice.Path, _path))
+			session.MarkSaved();
+		_lastSavedPath = choice.Path;
+		AudioTools.NotifyFilesReplaced([choice.Path]);
+		UpdateHistory();
+		ShowStatus(note ?? $"Saved \"{Path.GetFileName(choice.Path)}\".");
 		ShowFileButton.IsVisible = true;
 		return true;
 	}
