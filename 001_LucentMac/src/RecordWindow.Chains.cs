@@ -46,7 +46,7 @@ namespace Lucent.Mac
                         // one: a second limiter has nothing to say about the level the first one
                         // left, because it never sees it.
                         await ClearPluginsAsync();
-                        await ApplyPresetAsync(ChainPreset.Load(path));
+                        await LoadChainAsync(ChainPreset.Load(path));
                     }
                     catch (Exception ex)
                     {
@@ -127,7 +127,6 @@ namespace Lucent.Mac
             // the recorder runs.
             power.Click += (_, _) =>
             {
-                slot.IsBypassed = power.IsChecked != true;
                 _settings.RememberPlugins(_chain, slot);
                 _settings.Save();
             };
