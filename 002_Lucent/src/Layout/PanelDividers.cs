@@ -82,7 +82,8 @@ public static class PanelDividers
             {
                 var before = rects.Where(entry => Math.Abs(entry.Value.Right - position) < Near)
                                   .Select(entry => entry.Key).ToList();
-                var after = rects.Where(entry => Math.Abs(entry.Value.Left - position) < Near)
+                var after = rects.Where(entry => Math.Abs(entry.Value.Left - position) < Near
+                                                 && !before.Contains(entry.Key))
                                  .Select(entry => entry.Key).ToList();
                 // One edge position can hold several separate lines, such as two unrelated stacks
                 // that happen to share an x. Each connected group becomes its own line.
