@@ -10,8 +10,14 @@ public static class AppDataFolder
     /// <summary>The folder's name before the app took its present name.</summary>
     const string OldName = "lucent";
 
-    /// <summary>The app's data folder under the user's application data; it may not exist yet.</summary>
-    public static string Path => System.IO.Path.Combine(Root, Name);
+    /// <summary>
+    /// The app's data folder under the user's application data, or the one LUCENT_DATA_FOLDER
+    /// names (as the screenshot maker sets, to keep its work out of the real one); it may not
+    /// exist yet.
+    /// </summary>
+    public static string Path => Environment.GetEnvironmentVariable("LUCENT_DATA_FOLDER") is { Length: > 0 } folder
+        ? folder
+        : System.IO.Path.Combine(Root, Name);
 
     static string Root
     {
