@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class VisualizerWindowTests
 {
     private const string Milk = "[preset00]\nMILKDROP_PRESET_VERSION=201\nzoom=1.01\nper_frame_1=q1 = bass;\n";
@@ -44,7 +45,8 @@ public class VisualizerWindowTests
         HeadlessApp.Session.Dispatch(() =>
         {
             var (window, host, list) = Open(new AppSettings { GroupVisualsByFamily = false });
-            var rows = list.Items.OfType<VisualChoice>().ToList();
+            // Other tests may have presets of their own in the folder meanwhile.
+            var rows = list.Items.OfType<VisualChoice>().Where(row => row.Name is "Aurora" or "Sparkle" or "Tunnel").ToList();
             Assert.Equal(new[] { "Aurora", "Sparkle", "Tunnel" }, rows.Select(row => row.Name));
             Assert.True(rows[1].IsAvs);
             Assert.Contains("Metal", window.FindControl<TextBlock>("VisualizerStatus")!.Text);
