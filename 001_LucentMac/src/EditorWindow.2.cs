@@ -116,6 +116,7 @@ public partial class EditorWindow
         Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength);
         UpdateHistory();
         UpdateSelectionInfo();
+        RefreshMusic();
     }
 
     private void OnGain(object? sender, RoutedEventArgs e) => GainPopup.IsOpen = true;

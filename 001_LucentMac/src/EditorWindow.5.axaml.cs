@@ -182,6 +182,7 @@ namespace Lucent.Mac
                 SetEditingEnabled(true);
                 UpdateSelectionInfo();
                 UpdateHistory();
+                RefreshMusic();
 
                 // The effect chain was set up for the sound that was swapped out.
                 if (fitChain)
