@@ -466,8 +466,18 @@ public partial class EditorWindow
 
         menu.Open(Waveform);
 
-        void AddSilenceItem(string header, int at) =>
-            AddMenuItem(menu, header, async () => await InsertSilenceAsync(at, 1), null, true);
+        // Each place gets a submenu of lengths: under a second in ms, the rest in whole seconds.
+        void AddSilenceItem(string header, int at)
+        {
+            MenuItem item = MenuEntry(header);
+            foreach (double seconds in SilenceLengths)
+            {
+                MenuItem length = MenuEntry(seconds < 1 ? $"{seconds * FrequencySteps:0} ms" : $"{seconds:0} second{(seconds == 1 ? "" : "s")}");
+                length.Click += async (_, _) => await InsertSilenceAsync(at, seconds);
+                item.Items.Add(length);
+            }
+            menu.Items.Add(item);
+        }
     }
 
     private void JoinAt(int split)

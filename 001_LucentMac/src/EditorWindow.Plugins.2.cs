@@ -17,7 +17,7 @@ partial class EditorWindow
     async void OnOpenChainClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
         await PickChainAsync(reaper: false);
     async void OnMergeChainClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
-        await PickChainAsync(reaper: true);
+        await PickChainAsync(reaper: false);
     void OnOpenChainsFolderClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
         ShowChainsFolder();
 
