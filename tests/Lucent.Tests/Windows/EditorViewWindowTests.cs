@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class EditorViewWindowTests
 {
     /// <summary>The editor, opened empty and then on a made WAV, names the file and draws its waveform and overview.</summary>
