@@ -34,6 +34,11 @@ public partial class EditorWindow
 		_player = new EditorPlayer();
 		_chain = new PluginChain();
 		InitializeComponent();
+		// The rows the pieces build look these themes up by name: plugin and effect rows, the
+		// empty insert slots, and the history and loop rows (the current one marked).
+		Resources["PluginRow"] = CreateListButtonTheme();
+		Resources["EmptySlot"] = CreateOutlinedButtonTheme();
+		Resources["HistoryRow"] = CreateNavigationButtonTheme();
 		_fullScreen = new FullScreen(this, FullScreenButton, FullScreenIcon);
 		_playheadTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
 		_playheadTimer.Tick += (_, _) => OnPlayhead();
