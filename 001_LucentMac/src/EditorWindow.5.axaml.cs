@@ -5,7 +5,9 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Lucent.Editor;
+using Lucent.Editor.Dsp;
 using Lucent.Editor.Effects;
+using Lucent.Video;
 
 namespace Lucent.Mac
 {
@@ -37,7 +39,7 @@ namespace Lucent.Mac
             var changed = (FrameRange?)null;
             var done = await RunBusyAsync($"{steps} {count} step{(count == 1 ? string.Empty : "s")}…", async (progress, cancel) =>
             {
-                changed = await Task.Run(() => session.MoveInTime(position, progress, cancel));
+                changed = await Task.Run(() => session.JumpTo(position), cancel);
             });
 
             if (!done)
@@ -57,7 +59,7 @@ namespace Lucent.Mac
         /*
          * Opening the sound the window edits.
          */
-        public async Task OpenSound(string path)
+        private async Task LoadCoreAsync(string path)
         {
             // Captured before anything changes, so the effect chain can later be fitted from the
             // old sound's rate and channel count to the new one.
@@ -83,7 +85,7 @@ namespace Lucent.Mac
             try
             {
                 var token = _busy.Token;
-                ImageSequence? video = null;
+                VideoEdit? video = null;
 
                 // Decoding runs off the UI thread; the video is passed out through the captured
                 // local because the tuple carries only the audio parts.
@@ -91,9 +93,17 @@ namespace Lucent.Mac
                 {
                     // A cancel that arrives before decoding starts skips the decode entirely.
                     token.ThrowIfCancellationRequested();
-                    var decoded = new Media().Decode(path, progress, token);
-                    video = decoded.Video;
-                    return (decoded.Audio, decoded.Info, decoded.MixedDown);
+                    // The editable-video test runs before the general video test, so a file that
+                    // passes both is loaded, not rejected.
+                    if (VideoEdit.IsEditableVideo(path))
+                    {
+                        var decoded = VideoEdit.Load(path, progress, token);
+                        video = decoded.Video;
+                        return (decoded.Buffer, decoded.Info, decoded.WasStereo);
+                    }
+                    if (VideoFiles.IsVideo(path))
+                        throw new AudioFileException("The editor cuts MP4, M4V and MOV videos. Other kinds of video can't be edited yet.");
+                    return AudioFileLoader.Load(path, progress, token);
                 });
 
                 LoadingText.Text = "Drawing the waveform…";
@@ -172,6 +182,7 @@ namespace Lucent.Mac
                 SetEditingEnabled(true);
                 UpdateSelectionInfo();
                 UpdateHistory();
+                RefreshMusic();
 
                 // The effect chain was set up for the sound that was swapped out.
                 if (fitChain)
@@ -189,14 +200,16 @@ namespace Lucent.Mac
             var range = Selection.IsEmpty ? new FrameRange(0, audio.Frames) : Selection;
 
             AudioStats? stats    = null;
-            float[]?    spectrum = null;
+            double[]?   spectrum = null;
 
             var done = await RunBusyAsync("Measuring…", async (progress, cancel) =>
             {
                 await Task.Run(() =>
                 {
-                    stats    = AudioStatistics.Compute(audio, range, progress, cancel);
-                    spectrum = Spectrum.Compute(audio, range, cancel);
+                    // Measuring is 0 to 0.9 of the progress; the rest covers the spectrum pass.
+                    stats    = AudioAnalysis.Measure(audio, range, value => progress.Report(value * 0.9), cancel);
+                    cancel.ThrowIfCancellationRequested();
+                    spectrum = AudioAnalysis.AverageSpectrum(audio, range, 8192, 600);
                 }, cancel);
             });
 
