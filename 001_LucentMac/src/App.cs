@@ -21,6 +21,11 @@ public sealed partial class App : Application
             var player = new MainWindow();
             desktop.MainWindow = player;
 
+            // Files named on the command line (Program hands its arguments to the lifetime) open
+            // as the system's do.
+            if (desktop.Args?.Where(arg => File.Exists(arg) || Directory.Exists(arg)).ToList() is { Count: > 0 } named)
+                player.OpenFiles(named);
+
             // Files the system asks the app to open arrive through this activation feature; where
             // the lifetime lacks it, no handler is attached.
             if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime lt)
