@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class EditorWindowTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("lucent-editor-").FullName;

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class ExportWindowTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("lucent-export-").FullName;

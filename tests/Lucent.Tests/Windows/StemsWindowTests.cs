@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class StemsWindowTests
 {
     /// <summary>The stems play through the host's audio queue to their end; a muted one is left out of what is kept.</summary>
