@@ -66,7 +66,7 @@ public static class SkinManager
             "DIN Alternate, Avenir Next Condensed", "DIN Alternate, Avenir Next Condensed",
             FontWeight.Normal, 0.5, RoundShapes: true, SkinFinish.Metal),
         new("Linework", "Square corners, fine lines, and geometric type on true black.", "Ivory",
-            "avares://Lucent/Assets/Fonts#Jost, Avenir Next, Helvetica Neue", "avares://Lucent/Assets/Fonts#Jost, Avenir Next, Helvetica Neue", FontWeight.Medium,
+            "avares://Lucent/Assets/Fonts#Jost", "avares://Lucent/Assets/Fonts#Jost", FontWeight.Medium,
             0, RoundShapes: false, SkinFinish.Flat),
     ];
 

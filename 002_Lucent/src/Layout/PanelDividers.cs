@@ -291,8 +291,7 @@ public static class PanelDividers
     private static List<(List<string> Before, List<string> After)> Joined(
         List<string> before, List<string> after, Dictionary<string, TileRect> rects)
     {
-        // A panel with no width stands on both sides of its own line, so it is one key, once.
-        var keys = before.Concat(after).Distinct().ToList();
+        var keys = before.Concat(after).ToList();
         var group = keys.ToDictionary(key => key, key => key);
         // This is union-find with path compression: each lookup points keys straight at their
         // group's root.
