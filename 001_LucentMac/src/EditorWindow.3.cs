@@ -228,14 +228,15 @@ public partial class EditorWindow
 			LoopList.Children.Add(button);
 		}
 
+		// ShowMusic empties the list when nothing was found, so it runs before the hint goes in.
+		ShowMusic();
+
 		if (_foundLoops.Count == 0)
 			LoopList.Children.Add(new TextBlock
 			{
 				Theme = (ControlTheme)this.FindResource("OptionHint")!,
 				Text  = $"The sound isn't long enough for a {SelectedBars}-bar loop, or it's all quiet.",
 			});
-
-		ShowMusic();
 	}
 
 	private async void OnSaveLoop(object? sender, RoutedEventArgs e)
