@@ -82,7 +82,8 @@ public static class PanelDividers
             {
                 var before = rects.Where(entry => Math.Abs(entry.Value.Right - position) < Near)
                                   .Select(entry => entry.Key).ToList();
-                var after = rects.Where(entry => Math.Abs(entry.Value.Left - position) < Near)
+                var after = rects.Where(entry => Math.Abs(entry.Value.Left - position) < Near
+                                                 && !before.Contains(entry.Key))
                                  .Select(entry => entry.Key).ToList();
                 // One edge position can hold several separate lines, such as two unrelated stacks
                 // that happen to share an x. Each connected group becomes its own line.
@@ -290,7 +291,8 @@ public static class PanelDividers
     private static List<(List<string> Before, List<string> After)> Joined(
         List<string> before, List<string> after, Dictionary<string, TileRect> rects)
     {
-        var keys = before.Concat(after).ToList();
+        // A panel with no width stands on both sides of its own line, so it is one key, once.
+        var keys = before.Concat(after).Distinct().ToList();
         var group = keys.ToDictionary(key => key, key => key);
         // This is union-find with path compression: each lookup points keys straight at their
         // group's root.
