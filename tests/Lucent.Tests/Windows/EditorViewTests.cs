@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Lucent.Editor;
 using Lucent.Mac.Editor;
+using Lucent.Settings;
 using Lucent.Tests.App;
 using Lucent.Tests.Editor;
 using Xunit;
@@ -54,5 +55,23 @@ public class EditorViewTests
 
         Assert.Equal(new FrameRange(10_000, 10_000), selection);
         Assert.Equal((5_000, 20_000), (start, length));
+    }
+
+    /// <summary>The spectrogram view paints itself on its first render, without asking for another render mid-render.</summary>
+    [Fact]
+    public void TheSpectrogramViewDrawsOnItsFirstRender()
+    {
+        var audio = Made.Tone(440, 1);
+        var drawn = HeadlessApp.Session.Dispatch(() =>
+        {
+            var waveform = new WaveformView { Peaks = PeakCache.Build(audio), View = EditorView.Spectrogram };
+            var window = new Window { Width = 400, Height = 100, Content = waveform };
+            window.Show();
+            var frame = window.CaptureRenderedFrame();
+            window.Close();
+            return frame;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.NotNull(drawn);
     }
 }
