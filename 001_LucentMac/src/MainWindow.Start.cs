@@ -112,6 +112,7 @@ public partial class MainWindow
 
         BuildMenuBar();
         SetUpLucentFullScreen();
+        SetUpSingleWindow();
         ApplyLook();
         ApplyVisualizerSettings();
         ApplyClassicSkin();

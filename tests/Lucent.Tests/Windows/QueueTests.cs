@@ -35,4 +35,25 @@ public class QueueTests
         Assert.Equal(["one", "two", "three"], shown);
         Assert.Equal(["one", "three"], selected);
     }
+
+    /// <summary>In Lucent's own look a queue row's title is drawn in the theme's text colour.</summary>
+    [Fact]
+    public void QueueRowsUseTheThemesTextColour()
+    {
+        var entry = new PlaylistEntry(Track.FromFile(TestFiles.Wav(Path.Combine(TestFiles.Folder("queue-look"), "one.wav"))));
+
+        var (foreground, text) = HeadlessApp.Session.Dispatch(() =>
+        {
+            var queue = new QueueWindow();
+            queue.FindControl<ListBox>("PlaylistView")!.ItemsSource = new[] { entry };
+            queue.Show();
+            var row = queue.GetLogicalDescendants().OfType<TextBlock>().First(block => block.Text == "one");
+            var result = (row.Foreground, queue.FindResource("TextBrush"));
+            queue.Close();
+            return result;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.NotNull(text);
+        Assert.Same(text, foreground);
+    }
 }
