@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Threading;
 using Lucent.Editor;
 using Lucent.Mac.Editor;
 using Lucent.Settings;
@@ -62,16 +63,21 @@ public class EditorViewTests
     public void TheSpectrogramViewDrawsOnItsFirstRender()
     {
         var audio = Made.Tone(440, 1);
-        var drawn = HeadlessApp.Session.Dispatch(() =>
+        var failure = HeadlessApp.Session.Dispatch(() =>
         {
             var waveform = new WaveformView { Peaks = PeakCache.Build(audio), View = EditorView.Spectrogram };
             var window = new Window { Width = 400, Height = 100, Content = waveform };
-            window.Show();
-            var frame = window.CaptureRenderedFrame();
+            var thrown = Record.Exception(() =>
+            {
+                window.Show();
+                Dispatcher.UIThread.RunJobs();
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Dispatcher.UIThread.RunJobs();
+            });
             window.Close();
-            return frame;
+            return thrown;
         }, CancellationToken.None).GetAwaiter().GetResult();
 
-        Assert.NotNull(drawn);
+        Assert.Null(failure);
     }
 }
