@@ -1,4 +1,5 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
@@ -8,10 +9,12 @@ using Lucent.Radio;
 using Lucent.Settings;
 using Lucent.Stubs.Servers;
 using Lucent.Tests.App;
+using Lucent.Tests.Audio;
 using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class RadioWindowTests
 {
     [Fact]
@@ -55,5 +58,57 @@ public class RadioWindowTests
             return tuned;
         }, CancellationToken.None).GetAwaiter().GetResult();
         Assert.Equal("Smooth Jazz 24/7", played);
+    }
+
+    /// <summary>A country chosen from the filter's menu narrows the directory to its stations; the one
+    /// played names its songs in the player as the station's titles change.</summary>
+    [Fact]
+    public void FindsStationsByCountryAndShowsTheSongsOfTheOnePlayed()
+    {
+        string folder = Directory.CreateTempSubdirectory("lucent-radio-").FullName;
+        string[] songs = ["First Band - Opening", "Second Band - Middle", "Third Band - Closing"];
+        using var station = new StationServer(File.ReadAllBytes(VlcMaker.Encode(VlcMaker.Wav(folder, 6, 44100),
+            Path.Combine(folder, "tone.mp3"), "mp3", "raw")), songs);
+        using var server = new RadioBrowserServer([
+            new("a1", "Radio Berlin", "http://127.0.0.1:1/a", "pop", "Germany", "DE", "MP3", 128, 50, 900),
+            new("a2", "Radio Paris", new Uri(station.Address, "/stream").ToString(), "pop", "France", "FR", "MP3", 128, 10, 5),
+        ]);
+        using var http = new HttpClient(new LocalRoute(server.Address));
+        var items = new List<MenuItem>();
+        MenuItem.HeaderProperty.Changed.AddClassHandler<MenuItem>((item, _) => items.Add(item));
+        var titles = HeadlessApp.Session.Dispatch(async () =>
+        {
+            var player = new MainWindow();
+            typeof(MainWindow).GetField("_radioDirectory", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .SetValue(player, new RadioDirectory(http, "Lucent test"));
+            player.Show();
+            RadioWindow.Open(player, new AppSettings { RadioSection = "All stations" });
+            var radio = (RadioWindow)RadioWindow.Current!;
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            var rows = radio.FindControl<StackPanel>("StationRows")!;
+            IReadOnlyList<string> Shown() => rows.Children.OfType<Button>().Select(row => ((RadioStation)row.Tag!).Name).ToList();
+            for (int i = 0; i < 300 && Shown().Count != 2; i++) await Task.Delay(20);
+
+            radio.FindControl<Button>("CountryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (int i = 0; i < 300 && !items.Any(item => item.Header is string h && h.StartsWith("France")); i++) await Task.Delay(20);
+            items.First(item => item.Header is string h && h.StartsWith("France")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            for (int i = 0; i < 300 && Shown() is not ["Radio Paris"]; i++) await Task.Delay(20);
+            Assert.Equal(["Radio Paris"], Shown());
+
+            rows.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var seen = new List<string>();
+            for (int i = 0; i < 1000 && !seen.Any(title => title.StartsWith(songs[1])); i++)
+            {
+                if (seen.LastOrDefault() != player.Title) seen.Add(player.Title!);
+                await Task.Delay(20);
+            }
+            radio.Close();
+            player.Close();
+            return seen;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+        Directory.Delete(folder, true);
+        Assert.Contains(titles, title => title.StartsWith(songs[0]));
+        Assert.Contains(titles, title => title.StartsWith(songs[1]));
     }
 }
