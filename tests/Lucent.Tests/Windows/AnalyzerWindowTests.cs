@@ -7,6 +7,7 @@ using Lucent.Mac;
 using Lucent.Mac.Audio;
 using Lucent.Settings;
 using Lucent.Tests.App;
+using Lucent.Tests.Audio;
 using Xunit;
 
 namespace Lucent.Tests.Windows;
@@ -56,5 +57,38 @@ public class AnalyzerWindowTests
             return (tone, low);
         }, CancellationToken.None).GetAwaiter().GetResult();
         Assert.True(tone > low + 100, $"{tone} at 1 kHz, {low} at 100 Hz");
+    }
+
+    /// <summary>A WAV playing through the player shows in the window's spectrum at its tone and in its
+    /// loudness and true peak meters.</summary>
+    [Fact]
+    public void ShowsSpectrumAndLoudnessOfWhatThePlayerPlays()
+    {
+        string folder = Directory.CreateTempSubdirectory("lucent-analyzer-").FullName;
+        var player = new AudioPlayer();
+        player.Load(VlcMaker.Wav(folder, 4, 44100));
+        var (levels, loudness) = HeadlessApp.Session.Dispatch(async () =>
+        {
+            var owner = new Window();
+            owner.Show();
+            Assert.True(AnalyzerWindow.Toggle(owner, player, new AppSettings { AnalyzerModules = AnalyzerModules.All }));
+            var window = (Window)AnalyzerWindow.Current!;
+            player.Play();
+            await Task.Delay(2500);
+            object Seen(object from, string name) => from.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(from)!;
+            var picture = Seen(window, "_spectrogram");
+            var shown = (((double[])Seen(picture, "_levels")).ToArray(), (Lucent.Audio.LoudnessReading)Seen(picture, "_loudness"));
+            window.Close();
+            owner.Close();
+            Dispatcher.UIThread.RunJobs();
+            return shown;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+        player.Stop();
+        Directory.Delete(folder, true);
+
+        // 441 Hz sits at row 114 of 256 from 20 Hz to 20 kHz; 5 kHz at row 204.
+        Assert.True(levels[113..117].Max() > levels[204] + 30, $"{levels[113..117].Max()} at 441 Hz, {levels[204]} at 5 kHz");
+        Assert.InRange(loudness.Integrated, -12, -3);
+        Assert.InRange(loudness.TruePeak, -7.5, -5);
     }
 }
