@@ -75,7 +75,7 @@ public class RadioWindowTests
         ]);
         using var http = new HttpClient(new LocalRoute(server.Address));
         var items = new List<MenuItem>();
-        MenuItem.HeaderProperty.Changed.AddClassHandler<MenuItem>((item, _) => items.Add(item));
+        using var watching = MenuItem.HeaderProperty.Changed.AddClassHandler<MenuItem>((item, _) => items.Add(item));
         var titles = HeadlessApp.Session.Dispatch(async () =>
         {
             var player = new MainWindow();
