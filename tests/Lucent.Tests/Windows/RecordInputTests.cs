@@ -33,4 +33,31 @@ public class RecordInputTests
         Assert.True(new FileInfo(finished.Path).Length > 48000 * 2 * 3 * 0.8);
         Directory.Delete(folder, true);
     }
+
+    /// <summary>The stand-in input's steady tone never changes song, so the recorder the window opens is
+    /// fed made sound: a tone, a gap, another tone. The new song is marked where the second begins.</summary>
+    [Fact]
+    public async Task MarksANewTrackWhereTheSongChanges()
+    {
+        string folder = Directory.CreateTempSubdirectory("lucent-songs-").FullName;
+        FinishedRecording? finished;
+        using (var recorder = new LiveRecorder(new Lucent.Audio.AudioCapture(), 48000, 2))
+        {
+            recorder.Start(new RecordingTarget(Path.Combine(folder, "set.wav"), "set", null!, false));
+            var block = new float[4800 * 2];
+            for (int at = 0; at < 48000 * 14; at += 4800)
+            {
+                double hertz = at < 48000 * 7 ? 440 : at < 48000 * 10 ? 0 : 660;
+                for (int i = 0; i < 4800; i++)
+                    block[2 * i] = block[2 * i + 1] = 0.25f * (float)Math.Sin(2 * Math.PI * hertz * (at + i) / 48000);
+                recorder.Write(block, 4800, 2, 0, 48000);
+            }
+            finished = await recorder.StopAsync();
+        }
+        Directory.Delete(folder, true);
+
+        Assert.Equal(2, finished!.Tracks.Count);
+        Assert.True(finished.Tracks[1].Automatic);
+        Assert.InRange(finished.Tracks[1].Frame / 48000.0, 9.5, 10.6);
+    }
 }
