@@ -1,0 +1,221 @@
+using System.Buffers.Binary;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Lucent.Editor;
+using Lucent.Editor.Plugins;
+using Lucent.Mac;
+using Lucent.Mac.Audio;
+using Lucent.Mac.Editor;
+using Lucent.Settings;
+using Lucent.Tests.App;
+using Lucent.Tests.Video;
+using NAudio.Wave;
+using Xunit;
+
+namespace Lucent.Tests.Windows;
+
+/// <summary>The editor's jobs, each through the window's own keys, buttons and browsers on a made file.</summary>
+[Collection("App data")]
+public class EditorJobsTests : IDisposable
+{
+    private const int Rate = 44_100;
+    private readonly string _folder = Directory.CreateTempSubdirectory("lucent-editor-jobs-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    /// <summary>A stereo float WAV of one second whose every sample is its frame over the length: a ramp that shows where a piece went.</summary>
+    private string Ramp(Func<int, float>? sample = null, int frames = Rate)
+    {
+        var path = Path.Combine(_folder, "ramp.wav");
+        sample ??= i => (float)i / Rate;
+        using var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2));
+        writer.WriteSamples(Enumerable.Range(0, frames * 2).Select(i => sample(i / 2)).ToArray(), 0, frames * 2);
+        return path;
+    }
+
+    private static T Run<T>(string path, Func<EditorWindow, WaveformView, Task<T>> job) => HeadlessApp.Session.Dispatch(async () =>
+    {
+        var editor = new EditorWindow(path, new AudioPlayer());
+        editor.Show();
+        var waveform = editor.FindControl<WaveformView>("Waveform")!;
+        await Until(() => waveform.Peaks is not null && !editor.IsBusy);
+        try { return await job(editor, waveform); }
+        finally { editor.StopPlaying(); editor.Close(); }
+    }, CancellationToken.None).GetAwaiter().GetResult();
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 1000 && !done(); i++) await Task.Delay(10);
+    }
+
+    private static void Press(EditorWindow editor, Key key, RawInputModifiers modifiers = RawInputModifiers.None) =>
+        editor.KeyPress(key, modifiers, PhysicalKey.None, null);
+
+    private static AudioBuffer Audio(WaveformView waveform) => waveform.Peaks!.Audio;
+
+    /// <summary>⌘C and ⌘V put a copy of the first quarter at the end, ⌘Z and ⌘⇧Z take it back and again, ⌘X lifts the first quarter out, Delete the next.</summary>
+    [Fact]
+    public void CopiesPastesUndoesRedoesCutsAndDeletes()
+    {
+        var lengths = Run(Ramp(), async (editor, waveform) =>
+        {
+            var seen = new List<(int Frames, float First, float Last)>();
+            async Task Step(Key key, RawInputModifiers modifiers, int frames)
+            {
+                Press(editor, key, modifiers);
+                await Until(() => Audio(waveform).Frames == frames && !editor.IsBusy);
+                var audio = Audio(waveform);
+                seen.Add((audio.Frames, audio.Channels[0][0], audio.Channels[1][audio.Frames - 1]));
+            }
+            waveform.Selection = new FrameRange(0, Rate / 4);
+            Press(editor, Key.C, RawInputModifiers.Meta);
+            waveform.Selection = default;
+            waveform.CursorFrame = Rate;
+            await Step(Key.V, RawInputModifiers.Meta, Rate * 5 / 4);
+            await Step(Key.Z, RawInputModifiers.Meta, Rate);
+            await Step(Key.Z, RawInputModifiers.Meta | RawInputModifiers.Shift, Rate * 5 / 4);
+            waveform.Selection = new FrameRange(0, Rate / 4);
+            await Step(Key.X, RawInputModifiers.Meta, Rate);
+            waveform.Selection = new FrameRange(0, Rate / 4);
+            await Step(Key.Delete, RawInputModifiers.None, Rate * 3 / 4);
+            return seen;
+        });
+
+        Assert.Equal([Rate * 5 / 4, Rate, Rate * 5 / 4, Rate, Rate * 3 / 4], lengths.Select(s => s.Frames));
+        Assert.Equal((Rate / 4 - 1) / (float)Rate, lengths[0].Last, 4);
+        Assert.Equal((Rate - 1) / (float)Rate, lengths[1].Last, 4);
+        Assert.Equal(0.25f, lengths[3].First, 4);
+        Assert.Equal(0.5f, lengths[4].First, 4);
+    }
+
+    /// <summary>Reverse from the Effects browser turns the selected first half of a ramp round, so it starts at 0.5; the rack's Volume at −6 dB then lowers it; the plug-in
+    /// browser's stand-in gain, added to the inserts and applied, halves it again.</summary>
+    [Fact]
+    public void AppliesAnEffectTheRackAndAPluginChain()
+    {
+        var steps = Run(Ramp(), async (editor, waveform) =>
+        {
+            var seen = new List<float>();
+            async Task Changed(Action act)
+            {
+                var status = editor.FindControl<TextBlock>("StatusText")!;
+                var before = status.Text;
+                act();
+                await Until(() => status.Text != before && !editor.IsBusy);
+                seen.Add(Audio(waveform).Channels[0][0]);
+            }
+            waveform.Selection = new FrameRange(0, Rate / 2);
+            MessageWindowTests.Click(editor, b => Equals(b.Content, "Effects…"));
+            await Changed(() => MessageWindowTests.Click(editor, b => b.Tag is EffectItem { Id: "reverse" }));
+            MessageWindowTests.Click(editor, b => Equals(b.Content, "Volume"));
+            editor.FindControl<Slider>("GainSlider")!.Value = -6;
+            var gain = editor.FindControl<Avalonia.Controls.Primitives.Popup>("GainPopup")!.Child!;
+            await Changed(() => gain.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "Apply"))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
+            MessageWindowTests.Click(editor, b => b.Name == "PluginsButton");
+            await Until(() => editor.FindControl<StackPanel>("PluginRows")!.Children.OfType<Button>().Any());
+            MessageWindowTests.Click(editor, b => b.Tag is PluginEntry { Plugin.Name: "Lucent Gain" });
+            await Until(() => editor.FindControl<Border>("PluginBar")!.IsVisible && !editor.IsBusy);
+            await Changed(() => MessageWindowTests.Click(editor, b => b.Name == "PluginApplyButton"));
+            return seen;
+        });
+
+        Assert.Equal(0.5f, steps[0], 3);
+        Assert.InRange(steps[1], 0.245f, 0.255f);
+        Assert.InRange(steps[2], 0.122f, 0.128f);
+    }
+
+    /// <summary>M sets a marker at the cursor and ] goes back to it; V shows the spectrogram.</summary>
+    [Fact]
+    public void MarksAPlaceAndShowsTheSpectrogram()
+    {
+        var (markers, cursor, view) = Run(Ramp(), async (editor, waveform) =>
+        {
+            waveform.CursorFrame = Rate / 2;
+            Press(editor, Key.M);
+            waveform.CursorFrame = 0;
+            Press(editor, Key.OemCloseBrackets);
+            Press(editor, Key.V);
+            await Until(() => waveform.View == EditorView.Spectrogram);
+            waveform.RenderSpectrogramNow();
+            return (waveform.Markers.Select(m => m.Frame).ToList(), waveform.CursorFrame, waveform.View);
+        });
+
+        Assert.Equal([Rate / 2], markers);
+        Assert.Equal(Rate / 2, cursor);
+        Assert.Equal(EditorView.Spectrogram, view);
+    }
+
+    /// <summary>Save as… with half the sound selected writes only that half, as the FLAC chosen in the save dialog.</summary>
+    [Fact]
+    public void SavesTheSelectionAsFlac()
+    {
+        var status = Run(Ramp(), async (editor, waveform) =>
+        {
+            waveform.Selection = new FrameRange(0, Rate / 2);
+            MessageWindowTests.Click(editor, b => Equals(b.Content, "Save as…"));
+            await Until(() => editor.OwnedWindows.Count > 0);
+            var dialog = editor.OwnedWindows[0];
+            MessageWindowTests.Click(dialog, b => b is RadioButton { GroupName: "Format", Tag: "Flac" });
+            dialog.FindControl<TextBox>("NameInput")!.Text = "half";
+            MessageWindowTests.Click(dialog, b => b.Name == "PrimaryButton");
+            var text = editor.FindControl<TextBlock>("StatusText")!;
+            await Until(() => text.Text == "Saved \"half.flac\".");
+            return text.Text;
+        });
+
+        Assert.Equal("Saved \"half.flac\".", status);
+        var flac = File.ReadAllBytes(Path.Combine(_folder, "half.flac"));
+        Assert.True(flac.AsSpan(0, 4).SequenceEqual("fLaC"u8));
+        // STREAMINFO's last 36 bits of these eight bytes are the frames written.
+        Assert.Equal(Rate / 2, (long)(BinaryPrimitives.ReadUInt64BigEndian(flac.AsSpan(18)) & 0xF_FFFF_FFFF));
+    }
+
+    /// <summary>On a 120 BPM click track the loop maker hears 120 BPM and finds bars to loop.</summary>
+    [Fact]
+    public void FindsLoopsOnAClickTrack()
+    {
+        var beat = Rate / 2;
+        // Clicks over a held note: spans of silence between them would count as mostly quiet.
+        var path = Ramp(i => (i % beat < 200 ? 0.8f * (1 - i % beat / 200f) * (i % 7 - 3) / 3 : 0) + 0.1f * MathF.Sin(i * 220 * MathF.Tau / Rate), Rate * 20);
+        var (music, found) = Run(path, async (editor, waveform) =>
+        {
+            var find = editor.FindControl<Button>("FindLoopsButton")!;
+            MessageWindowTests.Click(editor, b => Equals(b.Content, "Loops"));
+            await Until(() => find.IsEnabled);
+            find.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return (editor.FindControl<TextBlock>("MusicText")!.Text, editor.FindControl<StackPanel>("LoopList")!.Children.OfType<Button>().Count());
+        });
+
+        Assert.StartsWith("120 BPM", music);
+        Assert.True(found > 0);
+    }
+
+    /// <summary>A made MP4 is cut from 1 s to 2 s (both keyframes) with Delete and saved with ⌘S: the sound packets after the cut follow
+    /// straight on, copied as they were.</summary>
+    [Fact]
+    public void CutsAVideoAtKeyframesAndSavesItWithoutReencoding()
+    {
+        var path = Path.Combine(_folder, "movie.mp4");
+        Mp4Maker.Write(path, seconds: 4);
+        var status = Run(path, async (editor, waveform) =>
+        {
+            var rate = Audio(waveform).SampleRate;
+            waveform.Selection = new FrameRange(rate, rate);
+            Press(editor, Key.Delete);
+            await Until(() => editor.HasUnsavedChanges && !editor.IsBusy);
+            Press(editor, Key.S, RawInputModifiers.Meta);
+            await Until(() => !editor.HasUnsavedChanges && !editor.IsBusy && waveform.Peaks is not null);
+            return editor.FindControl<TextBlock>("StatusText")!.Text;
+        });
+
+        Assert.StartsWith("Saved \"movie.mp4\", without re-encoding", status);
+        var (_, audio, _, _) = VideoEdit.Load(path, null, CancellationToken.None);
+        Assert.Equal(3 * Mp4Maker.Rate, audio.Frames);
+        // Packets of 800 frames hold their number × 100: the one after the cut is packet 20.
+        Assert.Equal(2000 / 32768f, audio.Channels[0][Mp4Maker.Rate], 3);
+    }
+}
