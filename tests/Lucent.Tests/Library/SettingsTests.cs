@@ -23,7 +23,7 @@ public class SettingsTests
         Assert.Contains("/music/here", again.LibraryFolders);
         Assert.Equal(RepeatMode.One, again.Repeat);
         Assert.Equal(4.5, again.Equalizer.Gains[3]);
-        Assert.Equal(10, again.Equalizer.Gains.Count);
+        Assert.Equal(settings.Equalizer.Gains.Count, again.Equalizer.Gains.Count);
         Assert.Equal([1.0, -2.0], again.Equalizer.CustomPresets.Single(preset => preset.Name == "Mine").Gains);
         Assert.Equal(300, again.Windows["Player"].Width);
 
