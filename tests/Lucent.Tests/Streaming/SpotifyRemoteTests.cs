@@ -14,6 +14,8 @@ public class SpotifyRemoteTests
     [Fact]
     public async Task ReadsWhatPlaysPressesListsPlaylistsAndKeepsToTheLimits()
     {
+        // The app's self-test mode, run by another test in this process, leaves the same wait behind.
+        await Task.Delay(SpotifyWait.Left);
         var yourId = Environment.GetEnvironmentVariable("LUCENT_SPOTIFY_CLIENT_ID");
         Environment.SetEnvironmentVariable("LUCENT_SPOTIFY_CLIENT_ID", "test-client");
         try
