@@ -18,7 +18,7 @@ public class FormatTests : IDisposable
     private string Make(string extension)
     {
         var made = Directory.CreateDirectory(Path.Combine(_folder, "made")).FullName;
-        var tone = new OffsetSampleProvider(new Tone(44100, 2, 0.5, 440)) { LeadOut = TimeSpan.FromSeconds(extension is ".wav" ? 0 : 0.08) };
+        var tone = new OffsetSampleProvider(new Tone(44100, 2, 0.5, 440)) { LeadOut = TimeSpan.FromSeconds(extension is ".wav" or ".ape" ? 0 : 0.08) };
         var wav = Path.Combine(made, "tone.wav");
         AudioEncoder.Encode(tone, wav, new ExportOptions { Format = ExportFormat.Wav, WavDepth = PcmDepth.Int16 }, 0, null, CancellationToken.None);
         var target = Path.Combine(_folder, "tone" + extension);
@@ -33,6 +33,8 @@ public class FormatTests : IDisposable
             case ".ogg": VlcMaker.Encode(wav, target, "vorb", "ogg"); break;
             case ".opus": VlcMaker.Encode(wav, target, "opus", "ogg"); break;
             case ".m4a": VlcMaker.Encode(wav, target, "mp4a", "mp4"); break;
+            // Monkey's Audio, by the encoder in Debian's libjmac-java.
+            case ".ape": System.Diagnostics.Process.Start("java", ["-jar", "/usr/share/java/jmac.jar", "c2", wav, target])!.WaitForExit(); break;
         }
         Directory.Delete(made, true);
         return target;
@@ -45,6 +47,7 @@ public class FormatTests : IDisposable
     [InlineData(".ogg", "VorbisWaveReader")]
     [InlineData(".opus", "OpusWaveStream")]
     [InlineData(".m4a", "")]
+    [InlineData(".ape", "ApeReader")]
     public void EachFormatDecodesToItsTone(string extension, string reader)
     {
         Make(extension);
