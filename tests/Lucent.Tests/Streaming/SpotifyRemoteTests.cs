@@ -15,7 +15,7 @@ public class SpotifyRemoteTests
     public async Task ReadsWhatPlaysPressesListsPlaylistsAndKeepsToTheLimits()
     {
         // The app's self-test mode, run by another test in this process, leaves the same wait behind.
-        await Task.Delay(SpotifyWait.Left);
+        if (SpotifyWait.IsWaiting) await Task.Delay(SpotifyWait.Left + TimeSpan.FromSeconds(1));
         var yourId = Environment.GetEnvironmentVariable("LUCENT_SPOTIFY_CLIENT_ID");
         Environment.SetEnvironmentVariable("LUCENT_SPOTIFY_CLIENT_ID", "test-client");
         try
