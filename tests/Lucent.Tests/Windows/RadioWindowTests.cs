@@ -17,6 +17,21 @@ namespace Lucent.Tests.Windows;
 [Collection("App data")]
 public class RadioWindowTests
 {
+    /// <summary>The player, with its directory on the stand-in, and the radio window open on all stations.</summary>
+    private static (MainWindow Player, RadioWindow Radio, StackPanel Rows) OpenRadio(HttpClient http)
+    {
+        var player = new MainWindow();
+        typeof(MainWindow).GetField("_radioDirectory", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(player, new RadioDirectory(http, "Lucent test"));
+        player.Show();
+        RadioWindow.Open(player, new AppSettings { RadioSection = "All stations" });
+        var radio = (RadioWindow)RadioWindow.Current!;
+        // Headless, the window counts as loaded once a frame has been drawn.
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        return (player, radio, radio.FindControl<StackPanel>("StationRows")!);
+    }
+
     [Fact]
     public void ListsTheDirectorysStationsFindsThemByNameAndGenreAndPlaysOne()
     {
@@ -27,16 +42,7 @@ public class RadioWindowTests
         using var http = new HttpClient(new LocalRoute(server.Address));
         var played = HeadlessApp.Session.Dispatch(async () =>
         {
-            var player = new MainWindow();
-            typeof(MainWindow).GetField("_radioDirectory", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .SetValue(player, new RadioDirectory(http, "Lucent test"));
-            player.Show();
-            RadioWindow.Open(player, new AppSettings { RadioSection = "All stations" });
-            var radio = (RadioWindow)RadioWindow.Current!;
-            // Headless, the window counts as loaded once a frame has been drawn.
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.RunJobs();
-            var rows = radio.FindControl<StackPanel>("StationRows")!;
+            var (player, radio, rows) = OpenRadio(http);
             IReadOnlyList<string> Shown() => rows.Children.OfType<Button>().Select(row => ((RadioStation)row.Tag!).Name).ToList();
             for (int i = 0; i < 300 && Shown().Count != 2; i++) await Task.Delay(20);
             Assert.Equal(["Rock Radio", "Smooth Jazz 24/7"], Shown());
@@ -78,15 +84,7 @@ public class RadioWindowTests
         using var watching = MenuItem.HeaderProperty.Changed.AddClassHandler<MenuItem>((item, _) => items.Add(item));
         var titles = HeadlessApp.Session.Dispatch(async () =>
         {
-            var player = new MainWindow();
-            typeof(MainWindow).GetField("_radioDirectory", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .SetValue(player, new RadioDirectory(http, "Lucent test"));
-            player.Show();
-            RadioWindow.Open(player, new AppSettings { RadioSection = "All stations" });
-            var radio = (RadioWindow)RadioWindow.Current!;
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.RunJobs();
-            var rows = radio.FindControl<StackPanel>("StationRows")!;
+            var (player, radio, rows) = OpenRadio(http);
             IReadOnlyList<string> Shown() => rows.Children.OfType<Button>().Select(row => ((RadioStation)row.Tag!).Name).ToList();
             for (int i = 0; i < 300 && Shown().Count != 2; i++) await Task.Delay(20);
 
