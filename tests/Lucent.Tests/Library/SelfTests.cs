@@ -5,20 +5,12 @@ namespace Lucent.Tests.Library;
 
 public class SelfTests
 {
-    static void Passes(Func<Action<string>, int> run)
-    {
-        var log = new List<string>();
-        int count = run(log.Add);
-        Assert.DoesNotContain(log, line => line.StartsWith("::error::"));
-        Assert.Equal(0, count);
-    }
+    [Fact]
+    public void LibraryGroupsSelfTestPasses() => SelfTestRun.Passes(LibraryGroupsSelfTest.Run);
 
     [Fact]
-    public void LibraryGroupsSelfTestPasses() => Passes(LibraryGroupsSelfTest.Run);
+    public void ColumnWidthsSelfTestPasses() => SelfTestRun.Passes(ColumnWidthsSelfTest.Run);
 
     [Fact]
-    public void ColumnWidthsSelfTestPasses() => Passes(ColumnWidthsSelfTest.Run);
-
-    [Fact]
-    public void TempoKeySelfTestPasses() => Passes(TempoKeySelfTest.Run);
+    public void TempoKeySelfTestPasses() => SelfTestRun.Passes(TempoKeySelfTest.Run);
 }
