@@ -318,7 +318,7 @@ EXPORT OSStatus AudioQueueSetProperty(queue *q, uint32_t propertyId, const void 
     if (size != sizeof(void *)) return kAudioQueueErr_InvalidPropertySize;
     /* The value is a CFString holding a device UID; only the stand-in's output and input are there. */
     const void *uid = *(const void *const *)data;
-    const void *ours = CFStringCreateWithCString(NULL, q->input ? STANDIN_INPUT_UID : STANDIN_OUTPUT_UID, kCFStringEncodingUTF8);
+    const void *ours = cf_text(q->input ? STANDIN_INPUT_UID : STANDIN_OUTPUT_UID);
     bool known = cf_equal(uid, ours);
     CFRelease(ours);
     return known ? noErr : kAudioQueueErr_InvalidDevice;

@@ -102,6 +102,24 @@ static answer text(const char *s)
     return a;
 }
 
+/* A device's stream configuration: one stereo buffer on the side it has streams on, none on the other. */
+static answer stream_layout(bool has_streams)
+{
+    AudioBufferList list = { 0, { { 0, 0, NULL } } };
+    if (!has_streams) return value(&list, (uint32_t)offsetof(AudioBufferList, buffers));
+    list.count = 1;
+    list.buffers[0].channels = 2;
+    return value(&list, sizeof list);
+}
+
+/* The sample rates a device offers, each as a range of one rate. */
+static answer rate_ranges(void)
+{
+    AudioValueRange ranges[RATE_COUNT];
+    for (size_t i = 0; i < RATE_COUNT; i++) ranges[i].minimum = ranges[i].maximum = rates[i];
+    return value(ranges, sizeof ranges);
+}
+
 static bool output_side(uint32_t scope) { return scope == SCOPE_OUTPUT || scope == SCOPE_GLOBAL || scope == SCOPE_WILDCARD; }
 
 static answer look_up(uint32_t object, const AudioObjectPropertyAddress *address)
@@ -126,19 +144,9 @@ static answer look_up(uint32_t object, const AudioObjectPropertyAddress *address
             uint32_t stream = OUTPUT_STREAM;
             return value(&stream, sizeof stream);
         }
-        case FOURCC('s', 'l', 'a', 'y'): {
-            AudioBufferList list = { 0, { { 0, 0, NULL } } };
-            if (scope == SCOPE_INPUT) return value(&list, (uint32_t)offsetof(AudioBufferList, buffers));
-            list.count = 1;
-            list.buffers[0].channels = 2;
-            return value(&list, sizeof list);
-        }
+        case FOURCC('s', 'l', 'a', 'y'): return stream_layout(scope != SCOPE_INPUT);
         case FOURCC('n', 's', 'r', 't'): return value(&nominal_rate, sizeof nominal_rate);
-        case FOURCC('n', 's', 'r', '#'): {
-            AudioValueRange ranges[RATE_COUNT];
-            for (size_t i = 0; i < RATE_COUNT; i++) ranges[i].minimum = ranges[i].maximum = rates[i];
-            return value(ranges, sizeof ranges);
-        }
+        case FOURCC('n', 's', 'r', '#'): return rate_ranges();
         case FOURCC('o', 'i', 'n', 'k'): return value(&hog_owner, sizeof hog_owner);
         case FOURCC('v', 'o', 'l', 'm'):
             if (!output_side(scope) || element != 0) return no_such();
@@ -168,19 +176,9 @@ static answer look_up(uint32_t object, const AudioObjectPropertyAddress *address
             uint32_t stream = INPUT_STREAM;
             return value(&stream, sizeof stream);
         }
-        case FOURCC('s', 'l', 'a', 'y'): {
-            AudioBufferList list = { 0, { { 0, 0, NULL } } };
-            if (scope != SCOPE_INPUT) return value(&list, (uint32_t)offsetof(AudioBufferList, buffers));
-            list.count = 1;
-            list.buffers[0].channels = 2;
-            return value(&list, sizeof list);
-        }
+        case FOURCC('s', 'l', 'a', 'y'): return stream_layout(scope == SCOPE_INPUT);
         case FOURCC('n', 's', 'r', 't'): return value(&input_rate, sizeof input_rate);
-        case FOURCC('n', 's', 'r', '#'): {
-            AudioValueRange ranges[RATE_COUNT];
-            for (size_t i = 0; i < RATE_COUNT; i++) ranges[i].minimum = ranges[i].maximum = rates[i];
-            return value(ranges, sizeof ranges);
-        }
+        case FOURCC('n', 's', 'r', '#'): return rate_ranges();
         default: return no_such();
         }
     }
@@ -212,7 +210,7 @@ EXPORT OSStatus AudioObjectGetPropertyData(uint32_t object, const AudioObjectPro
     if (a.status != noErr) return a.status;
     if (a.makes_string) {
         if (*size < sizeof(void *)) return kAudioHardwareBadPropertySizeError;
-        const void *made = CFStringCreateWithCString(NULL, (const char *)a.bytes, kCFStringEncodingUTF8);
+        const void *made = cf_text((const char *)a.bytes);
         memcpy(data, &made, sizeof made);
         *size = sizeof made;
         return noErr;

@@ -24,16 +24,6 @@ EXPORT const cf_callbacks kCFTypeDictionaryValueCallBacks = { 0, 0, 0, 0, 0, 0 }
 static cf_boolean true_value = { { CF_MAGIC, CF_BOOLEAN, -1 }, true };
 EXPORT const void *kCFBooleanTrue = &true_value;
 
-static void *cf_new(size_t size, uint32_t kind)
-{
-    cf_object *object = calloc(1, size);
-    if (object == NULL) return NULL;
-    object->magic = CF_MAGIC;
-    object->kind = kind;
-    object->refs = 1;
-    return object;
-}
-
 EXPORT void CFRelease(CFTypeRef item)
 {
     cf_object *object = (cf_object *)item;

@@ -17,8 +17,8 @@ EXPORT const void *kCGColorSpaceExtendedLinearSRGB;
 
 __attribute__((constructor)) static void load(void)
 {
-    kCGColorSpaceSRGB = CFStringCreateWithCString(NULL, "kCGColorSpaceSRGB", kCFStringEncodingUTF8);
-    kCGColorSpaceExtendedLinearSRGB = CFStringCreateWithCString(NULL, "kCGColorSpaceExtendedLinearSRGB", kCFStringEncodingUTF8);
+    kCGColorSpaceSRGB = cf_text("kCGColorSpaceSRGB");
+    kCGColorSpaceExtendedLinearSRGB = cf_text("kCGColorSpaceExtendedLinearSRGB");
 }
 
 typedef struct {
@@ -28,20 +28,10 @@ typedef struct {
     uint32_t info;
 } bitmap_context;
 
-static void *opaque(size_t size)
-{
-    cf_opaque *o = calloc(1, size);
-    if (o == NULL) return NULL;
-    o->base.magic = CF_MAGIC;
-    o->base.kind = CF_OPAQUE;
-    o->base.refs = 1;
-    return o;
-}
-
 EXPORT const void *CGColorSpaceCreateWithName(const void *name)
 {
     if (!cf_equal(name, kCGColorSpaceSRGB) && !cf_equal(name, kCGColorSpaceExtendedLinearSRGB)) return NULL;
-    return opaque(sizeof(cf_opaque));
+    return cf_new(sizeof(cf_opaque), CF_OPAQUE);
 }
 
 EXPORT const void *CGBitmapContextCreate(void *data, size_t width, size_t height, size_t bitsPerComponent,
@@ -49,7 +39,7 @@ EXPORT const void *CGBitmapContextCreate(void *data, size_t width, size_t height
 {
     /* Four components a pixel; a row too short for that, or no colour space, is refused. */
     if (data == NULL || colorSpace == NULL || bitsPerComponent != 8 || bytesPerRow < width * 4) return NULL;
-    bitmap_context *c = opaque(sizeof *c);
+    bitmap_context *c = cf_new(sizeof *c, CF_OPAQUE);
     if (c == NULL) return NULL;
     c->data = data;
     c->width = width;

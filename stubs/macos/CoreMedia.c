@@ -29,12 +29,8 @@ static void free_sample(cf_opaque *o) { CFRelease(((sample_buffer *)o)->data); C
 
 static void *opaque(size_t size, void (*finalize)(cf_opaque *))
 {
-    cf_opaque *o = calloc(1, size);
-    if (o == NULL) return NULL;
-    o->base.magic = CF_MAGIC;
-    o->base.kind = CF_OPAQUE;
-    o->base.refs = 1;
-    o->finalize = finalize;
+    cf_opaque *o = cf_new(size, CF_OPAQUE);
+    if (o != NULL) o->finalize = finalize;
     return o;
 }
 

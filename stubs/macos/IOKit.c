@@ -12,28 +12,18 @@ static const void *ac_power;
 
 __attribute__((constructor)) static void load(void)
 {
-    ac_power = CFStringCreateWithCString(NULL, "AC Power", kCFStringEncodingUTF8);
+    ac_power = cf_text("AC Power");
 }
 
 EXPORT const void *IOPSCopyPowerSourcesInfo(void)
 {
-    cf_opaque *snapshot = calloc(1, sizeof *snapshot);
-    if (snapshot == NULL) return NULL;
-    snapshot->base.magic = CF_MAGIC;
-    snapshot->base.kind = CF_OPAQUE;
-    snapshot->base.refs = 1;
-    return snapshot;
+    return cf_new(sizeof(cf_opaque), CF_OPAQUE);
 }
 
 EXPORT const void *IOPSCopyPowerSourcesList(const void *snapshot)
 {
     if (snapshot == NULL) return NULL;
-    cf_array *list = calloc(1, sizeof *list);
-    if (list == NULL) return NULL;
-    list->base.magic = CF_MAGIC;
-    list->base.kind = CF_ARRAY;
-    list->base.refs = 1;
-    return list;
+    return cf_new(sizeof(cf_array), CF_ARRAY);
 }
 
 EXPORT const void *IOPSGetPowerSourceDescription(const void *snapshot, const void *source)

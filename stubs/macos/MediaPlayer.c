@@ -12,17 +12,15 @@ EXPORT const void *MPMediaItemPropertyTitle, *MPMediaItemPropertyArtist, *MPMedi
     *MPMediaItemPropertyPlaybackDuration, *MPMediaItemPropertyArtwork, *MPNowPlayingInfoPropertyElapsedPlaybackTime,
     *MPNowPlayingInfoPropertyPlaybackRate, *MPNowPlayingInfoPropertyDefaultPlaybackRate, *MPNowPlayingInfoPropertyMediaType;
 
-static const void *make(const char *s) { return CFStringCreateWithCString(NULL, s, kCFStringEncodingUTF8); }
-
 __attribute__((constructor)) static void load(void)
 {
-    MPMediaItemPropertyTitle = make("title");
-    MPMediaItemPropertyArtist = make("artist");
-    MPMediaItemPropertyAlbumTitle = make("albumTitle");
-    MPMediaItemPropertyPlaybackDuration = make("playbackDuration");
-    MPMediaItemPropertyArtwork = make("artwork");
-    MPNowPlayingInfoPropertyElapsedPlaybackTime = make("MPNowPlayingInfoPropertyElapsedPlaybackTime");
-    MPNowPlayingInfoPropertyPlaybackRate = make("MPNowPlayingInfoPropertyPlaybackRate");
-    MPNowPlayingInfoPropertyDefaultPlaybackRate = make("MPNowPlayingInfoPropertyDefaultPlaybackRate");
-    MPNowPlayingInfoPropertyMediaType = make("MPNowPlayingInfoPropertyMediaType");
+    MPMediaItemPropertyTitle = cf_text("title");
+    MPMediaItemPropertyArtist = cf_text("artist");
+    MPMediaItemPropertyAlbumTitle = cf_text("albumTitle");
+    MPMediaItemPropertyPlaybackDuration = cf_text("playbackDuration");
+    MPMediaItemPropertyArtwork = cf_text("artwork");
+    MPNowPlayingInfoPropertyElapsedPlaybackTime = cf_text("MPNowPlayingInfoPropertyElapsedPlaybackTime");
+    MPNowPlayingInfoPropertyPlaybackRate = cf_text("MPNowPlayingInfoPropertyPlaybackRate");
+    MPNowPlayingInfoPropertyDefaultPlaybackRate = cf_text("MPNowPlayingInfoPropertyDefaultPlaybackRate");
+    MPNowPlayingInfoPropertyMediaType = cf_text("MPNowPlayingInfoPropertyMediaType");
 }

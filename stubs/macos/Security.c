@@ -16,19 +16,17 @@ enum { errSecSuccess = 0, errSecParam = -50, errSecDuplicateItem = -25299, errSe
 EXPORT const void *kSecClass, *kSecClassGenericPassword, *kSecAttrService, *kSecAttrAccount, *kSecAttrLabel,
     *kSecValueData, *kSecReturnData, *kSecMatchLimit, *kSecMatchLimitOne;
 
-static const void *make(const char *s) { return CFStringCreateWithCString(NULL, s, kCFStringEncodingUTF8); }
-
 __attribute__((constructor)) static void load(void)
 {
-    kSecClass = make("class");
-    kSecClassGenericPassword = make("genp");
-    kSecAttrService = make("svce");
-    kSecAttrAccount = make("acct");
-    kSecAttrLabel = make("labl");
-    kSecValueData = make("v_Data");
-    kSecReturnData = make("r_Data");
-    kSecMatchLimit = make("m_Limit");
-    kSecMatchLimitOne = make("m_LimitOne");
+    kSecClass = cf_text("class");
+    kSecClassGenericPassword = cf_text("genp");
+    kSecAttrService = cf_text("svce");
+    kSecAttrAccount = cf_text("acct");
+    kSecAttrLabel = cf_text("labl");
+    kSecValueData = cf_text("v_Data");
+    kSecReturnData = cf_text("r_Data");
+    kSecMatchLimit = cf_text("m_Limit");
+    kSecMatchLimitOne = cf_text("m_LimitOne");
 }
 
 typedef struct item {
@@ -124,12 +122,12 @@ EXPORT const void *SecCopyErrorMessageString(int32_t status, void *reserved)
     (void)reserved;
     char text[96];
     switch (status) {
-    case errSecSuccess: return make("No error.");
-    case errSecParam: return make("One or more parameters passed to a function were not valid.");
-    case errSecDuplicateItem: return make("The specified item already exists in the keychain.");
-    case errSecItemNotFound: return make("The specified item could not be found in the keychain.");
+    case errSecSuccess: return cf_text("No error.");
+    case errSecParam: return cf_text("One or more parameters passed to a function were not valid.");
+    case errSecDuplicateItem: return cf_text("The specified item already exists in the keychain.");
+    case errSecItemNotFound: return cf_text("The specified item could not be found in the keychain.");
     default:
         snprintf(text, sizeof text, "OSStatus %d", (int)status);
-        return make(text);
+        return cf_text(text);
     }
 }

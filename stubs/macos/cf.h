@@ -1,6 +1,6 @@
 /*
  * Stand-in for the macOS host (shared header): the object layout of the CoreFoundation stand-in
- * (CoreFoundation.c), read by the other framework stand-ins that hand out or take CF objects
+ * (CoreFoundation.c), made and read by the other framework stand-ins that hand out or take CF objects
  * (CoreAudio's device names, Security's keychain items, IOKit's power sources).
  * Not Apple's code or layout; only what the app's P/Invoke calls need.
  */
@@ -10,6 +10,7 @@
 #include <stdint.h>
 #include <stddef.h>
 #include <stdbool.h>
+#include <stdlib.h>
 
 typedef long CFIndex;
 typedef const void *CFTypeRef;
@@ -72,6 +73,17 @@ typedef struct cf_opaque {
     void (*finalize)(struct cf_opaque *);
 } cf_opaque;
 
+/* A new object of the given size and kind, held once by its maker. */
+static inline void *cf_new(size_t size, uint32_t kind)
+{
+    cf_object *object = calloc(1, size);
+    if (object == NULL) return NULL;
+    object->magic = CF_MAGIC;
+    object->kind = kind;
+    object->refs = 1;
+    return object;
+}
+
 static inline const cf_object *cf_as(const void *ref, uint32_t kind)
 {
     const cf_object *object = (const cf_object *)ref;
@@ -121,5 +133,11 @@ static inline const void *cf_dictionary_get(const void *dictionary, const void *
 extern void CFRelease(CFTypeRef item);
 extern const void *CFStringCreateWithCString(const void *allocator, const char *text, CFStringEncoding encoding);
 extern const void *CFDataCreate(const void *allocator, const uint8_t *bytes, CFIndex length);
+
+/* A string made from UTF-8 text, as the frameworks' named constants are. */
+static inline const void *cf_text(const char *text)
+{
+    return CFStringCreateWithCString(NULL, text, kCFStringEncodingUTF8);
+}
 
 #endif
