@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text;
 
@@ -67,5 +68,21 @@ internal static class TestFiles
             for (int pad = width * 3; pad < row; pad++) writer.Write((byte)0);
         }
         return stream.ToArray();
+    }
+
+    /// <summary>An album zip holding one short track, "01 Opening.wav", tagged by <paramref name="tag"/>.</summary>
+    public static byte[] AlbumZip(string folder, Action<TagLib.Tag> tag)
+    {
+        var track = Wav(Path.Combine(folder, "01 Opening.wav"));
+        using (var tags = TagLib.File.Create(track))
+        {
+            tag(tags.Tag);
+            tags.Save();
+        }
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
+            archive.CreateEntryFromFile(track, "01 Opening.wav");
+        File.Delete(track);
+        return zip.ToArray();
     }
 }

@@ -1,7 +1,6 @@
-using System.IO.Compression;
 using Lucent.Stores;
-using NAudio.Wave;
 using Lucent.Stubs.Servers;
+using Lucent.Tests.Library;
 using Xunit;
 
 namespace Lucent.Tests.Radio;
@@ -84,25 +83,13 @@ public class BandcampTests
     }
 
     /// <summary>An album zip as Bandcamp sends it: a track whose comment names Bandcamp.</summary>
-    static byte[] AlbumZip(string folder)
+    static byte[] AlbumZip(string folder) => TestFiles.AlbumZip(folder, tag =>
     {
-        var track = Path.Combine(folder, "01 Opening.wav");
-        using (var writer = new WaveFileWriter(track, new WaveFormat(44100, 16, 2)))
-            writer.Write(new byte[44100 * 4], 0, 44100 * 4);
-        using (var tags = TagLib.File.Create(track))
-        {
-            tags.Tag.Performers = ["First Artist"];
-            tags.Tag.Album = "An Album";
-            tags.Tag.Title = "Opening";
-            tags.Tag.Comment = "Visit https://firstartist.bandcamp.com";
-            tags.Save();
-        }
-        using var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
-            archive.CreateEntryFromFile(track, "01 Opening.wav");
-        File.Delete(track);
-        return zip.ToArray();
-    }
+        tag.Performers = ["First Artist"];
+        tag.Album = "An Album";
+        tag.Title = "Opening";
+        tag.Comment = "Visit https://firstartist.bandcamp.com";
+    });
 
     [Fact]
     public async Task AGoneSignInSaysSo()

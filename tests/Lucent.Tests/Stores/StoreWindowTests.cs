@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Lucent.Mac;
@@ -83,18 +82,5 @@ public class StoreWindowTests
     static void Click(Control control) => control.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>An album zip holding one short track, its comment as given.</summary>
-    static byte[] AlbumZip(string folder, string? comment = null)
-    {
-        var track = TestFiles.Wav(Path.Combine(folder, "01 Opening.wav"));
-        using (var tags = TagLib.File.Create(track))
-        {
-            tags.Tag.Comment = comment;
-            tags.Save();
-        }
-        using var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
-            archive.CreateEntryFromFile(track, "01 Opening.wav");
-        File.Delete(track);
-        return zip.ToArray();
-    }
+    static byte[] AlbumZip(string folder, string? comment = null) => TestFiles.AlbumZip(folder, tag => tag.Comment = comment);
 }
