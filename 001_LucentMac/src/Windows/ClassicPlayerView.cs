@@ -79,9 +79,9 @@ public sealed class ClassicPlayerView : Control
             : new WriteableBitmap(new PixelSize(width, height), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
         using var buffer = bitmap.Lock();
         // ARGB held in a little-endian uint lies in memory as B, G, R, A: the bitmap's own order.
-        var rows = MemoryMarshal.AsBytes(pixels.AsSpan(0, width * height));
+        // The runtime lets a uint[] be read as the int[] that Marshal.Copy takes, so rows copy as they lie.
         for (int y = 0; y < height; y++)
-            Marshal.Copy(rows.Slice(y * width * 4, width * 4).ToArray(), 0, buffer.Address + y * buffer.RowBytes, width * 4);
+            Marshal.Copy((int[])(object)pixels, y * width, buffer.Address + y * buffer.RowBytes, width);
         return bitmap;
     }
 

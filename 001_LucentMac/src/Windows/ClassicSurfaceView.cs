@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using Lucent.ClassicSkins;
 
 namespace Lucent.Mac.Windows;
@@ -43,10 +42,7 @@ public class ClassicSurfaceView : Control
     {
         _surface.Render();
         var size = new PixelSize(_surface.Width, _surface.Height);
-        if (_bitmap is null || _bitmap.PixelSize != size)
-            _bitmap = new WriteableBitmap(size, new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
-        using (var buffer = _bitmap.Lock())
-            System.Runtime.InteropServices.Marshal.Copy((int[])(object)_surface.Pixels, 0, buffer.Address, size.Width * size.Height);
+        _bitmap = ClassicPlayerView.ToBitmap(_surface.Pixels, size.Width, size.Height, _bitmap);
         RenderOptions.SetBitmapInterpolationMode(this, Avalonia.Media.Imaging.BitmapInterpolationMode.None);
         context.DrawImage(_bitmap, new Rect(0, 0, size.Width * Scale, size.Height * Scale));
     }

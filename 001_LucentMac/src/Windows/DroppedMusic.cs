@@ -1,12 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
-using Lucent.Video;
 
 namespace Lucent.Mac.Windows;
 
 /// <summary>
-/// Files dragged onto a window: whether to take them, their paths, and the music among them.
+/// Files dragged onto a window: whether to take them, and their paths.
 /// </summary>
 public static class DroppedMusic
 {
@@ -25,28 +24,4 @@ public static class DroppedMusic
             .ToList();
         return paths is { Count: > 0 } ? paths : null;
     }
-
-    /// <summary>The playable files among the paths, in order; folders are searched one level deep.</summary>
-    public static IReadOnlyList<string> FindAudio(IReadOnlyList<string> paths)
-    {
-        var found = new List<string>();
-        foreach (string path in paths)
-        {
-            if (Directory.Exists(path))
-            {
-                found.AddRange(Directory.EnumerateFiles(path)
-                    .Where(VideoFiles.IsPlayable)
-                    .Order(StringComparer.OrdinalIgnoreCase));
-            }
-            else if (File.Exists(path) && VideoFiles.IsPlayable(path))
-            {
-                found.Add(path);
-            }
-        }
-        return found;
-    }
-
-    /// <summary>Says over the window why a drop was not taken: a classic skin belongs elsewhere.</summary>
-    public static void Decline(Control over, string where) =>
-        Toast.Show(over, "That's a classic skin, not music. Skins go in " + where + ".");
 }
