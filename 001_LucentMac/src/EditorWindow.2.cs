@@ -168,7 +168,7 @@ public partial class EditorWindow
     {
         double semitones = Math.Round(PitchSlider.Value, 1);
         if (Math.Abs(semitones) < 0.05) { return; }
-        await ApplyAsync(new PitchEffect((float)Math.Pow(2, semitones / 12), KeepSpeedChoice.IsChecked == true));
+        await ApplyAsync(new PitchEffect(semitones, KeepSpeedChoice.IsChecked == true));
     }
 
     private async void OnFadeIn(object? sender, RoutedEventArgs e) => await ApplyAsync(new FadeEffect(FadeDirection.In), FadeRange(FadeDirection.In));
