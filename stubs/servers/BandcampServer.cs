@@ -29,7 +29,7 @@ public sealed class BandcampServer : LocalStandIn
         if (!request.Headers.TryGetValue("Cookie", out var cookies) || !cookies.Contains(_cookie))
             return LocalHttpServer.AnswerAsync(stream, 401, "application/json", "{\"error\":true}");
         if (request.Path == "/api/fan/2/collection_summary")
-            return Json(stream, new { fan_id = 4242, collection_summary = new { username = "listener" } });
+            return JsonAsync(stream, new { fan_id = 4242, collection_summary = new { username = "listener" } });
         if (request.Path == "/api/fancollection/1/collection_items")
         {
             // The token is where the last page ended: the number of purchases already given.
@@ -37,7 +37,7 @@ public sealed class BandcampServer : LocalStandIn
             var token = body.RootElement.GetProperty("older_than_token").GetString()!;
             int from = token.StartsWith("page:") ? int.Parse(token[5..]) : 0;
             var page = _items.Skip(from).Take(PageSize).ToList();
-            return Json(stream, new
+            return JsonAsync(stream, new
             {
                 items = page.Select(item => new { sale_item_type = "p", sale_item_id = item.Id, band_name = item.Artist, item_title = item.Title, is_preorder = item.Preorder }),
                 redownload_urls = page.ToDictionary(item => $"p{item.Id}", item => $"https://bandcamp.com/download?id={item.Id}"),
@@ -67,7 +67,4 @@ public sealed class BandcampServer : LocalStandIn
     }
 
     BandcampItem? Find(string? id) => _items.FirstOrDefault(item => item.Id.ToString() == id);
-
-    static Task Json(Stream stream, object answer) =>
-        LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
 }

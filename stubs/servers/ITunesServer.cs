@@ -1,7 +1,5 @@
 // Stands in for Apple's public catalogue search on 127.0.0.1 (itunes.apple.com's /search and
 // /lookup), answering from the songs it is given.
-using System.Text.Json;
-
 namespace Lucent.Stubs.Servers;
 
 public sealed class ITunesServer : LocalStandIn
@@ -23,6 +21,6 @@ public sealed class ITunesServer : LocalStandIn
             trackViewUrl = $"https://music.apple.com/us/album/{song.Album}?i={song.Id}&uo=4",
             collectionViewUrl = $"https://itunes.apple.com/us/album/{song.Album}?uo=4",
         }).ToList();
-        return LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(new { resultCount = results.Count, results }));
+        return JsonAsync(stream, new { resultCount = results.Count, results });
     }
 }

@@ -3,7 +3,6 @@
 // can be told to be down (error 16, "temporarily unavailable").
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 
 namespace Lucent.Stubs.Servers;
 
@@ -27,11 +26,7 @@ public sealed class LastfmServer : LocalStandIn
 
     protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
-        var text = request.Method == "POST" ? Encoding.UTF8.GetString(request.Body) : request.Query;
-        var fields = text.Split('&', StringSplitOptions.RemoveEmptyEntries)
-            .Select(pair => pair.Split('=', 2))
-            .ToDictionary(pair => Uri.UnescapeDataString(pair[0].Replace('+', ' ')),
-                pair => pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "");
+        var fields = request.Fields;
 
         if (Down) return Error(stream, 503, 16, "There was a temporary error processing your request. Please try again");
         var signed = string.Concat(fields.Where(field => field.Key is not ("format" or "api_sig"))
@@ -56,9 +51,9 @@ public sealed class LastfmServer : LocalStandIn
             default:
                 return Error(stream, 400, 3, "Invalid Method - No method with that name in this package");
         }
-        return LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
+        return JsonAsync(stream, answer);
     }
 
     static Task Error(Stream stream, int status, int code, string message) =>
-        LocalHttpServer.AnswerAsync(stream, status, "application/json", JsonSerializer.Serialize(new { error = code, message }));
+        JsonAsync(stream, new { error = code, message }, status);
 }

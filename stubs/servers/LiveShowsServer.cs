@@ -1,8 +1,6 @@
 // Stands in for the networks' own now-playing services on 127.0.0.1: NTS's live channels
 // (api/v2/live, each channel's show now and the ones after) and Radio Paradise's now playing
 // (api/now_playing?chan=N).
-using System.Text.Json;
-
 namespace Lucent.Stubs.Servers;
 
 public sealed class LiveShowsServer : LocalStandIn
@@ -30,6 +28,6 @@ public sealed class LiveShowsServer : LocalStandIn
             answer = new { artist = song.Artist, title = song.Title, cover = "https://img.radioparadise.com/covers/l/1.jpg" };
         return answer is null
             ? LocalHttpServer.AnswerAsync(stream, 404, "text/plain", "not here")
-            : LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
+            : JsonAsync(stream, answer);
     }
 }

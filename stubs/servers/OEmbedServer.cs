@@ -1,7 +1,5 @@
 // Stands in for YouTube's oEmbed endpoint on 127.0.0.1 (/oembed?format=json&url=...watch?v=ID),
 // which the YouTube Music import asks for each song's title and channel.
-using System.Text.Json;
-
 namespace Lucent.Stubs.Servers;
 
 public sealed class OEmbedServer : LocalStandIn
@@ -14,8 +12,7 @@ public sealed class OEmbedServer : LocalStandIn
         var url = request.Field("url") ?? string.Empty;
         var id = url.Contains("v=") ? url[(url.IndexOf("v=", StringComparison.Ordinal) + 2)..] : string.Empty;
         return request.Path == "/oembed" && Videos.TryGetValue(id, out var video)
-            ? LocalHttpServer.AnswerAsync(stream, 200, "application/json",
-                JsonSerializer.Serialize(new { title = video.Title, author_name = video.Author, type = "video" }))
+            ? JsonAsync(stream, new { title = video.Title, author_name = video.Author, type = "video" })
             : LocalHttpServer.AnswerAsync(stream, 404, "text/plain", "Not Found");
     }
 }

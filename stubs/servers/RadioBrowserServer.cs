@@ -1,8 +1,6 @@
 // Stands in for the Radio Browser station directory (its server list and json/ API) on
 // 127.0.0.1: searches, tag, codec and country counts, and play counts over a few stations given
 // to it.
-using System.Text.Json;
-
 namespace Lucent.Stubs.Servers;
 
 /// <summary>One station as the directory lists it.</summary>
@@ -36,7 +34,7 @@ public sealed class RadioBrowserServer : LocalStandIn
         };
         return answer is null
             ? LocalHttpServer.AnswerAsync(stream, 404, "text/plain", "not here")
-            : LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
+            : JsonAsync(stream, answer);
     }
 
     object Counting(string id)

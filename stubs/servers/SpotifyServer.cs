@@ -1,8 +1,6 @@
 // Stands in for Spotify's accounts service (api/token, a refresh token for an access token) and
 // the Web API's player, profile and playlists (v1/me, v1/me/player, v1/me/playlists,
 // v1/playlists/{id}/tracks) on 127.0.0.1, for one account playing one song.
-using System.Text.Json;
-
 namespace Lucent.Stubs.Servers;
 
 public sealed class SpotifyServer : LocalStandIn
@@ -29,7 +27,7 @@ public sealed class SpotifyServer : LocalStandIn
     {
         if (request.Path == "/api/token")
             return request.Field("refresh_token") == _refreshToken
-                ? Json(stream, new { access_token = "access", expires_in = 3600, refresh_token = _refreshToken + "-renewed" })
+                ? JsonAsync(stream, new { access_token = "access", expires_in = 3600, refresh_token = _refreshToken + "-renewed" })
                 : LocalHttpServer.AnswerAsync(stream, 400, "application/json", "{\"error\":\"invalid_grant\"}");
         if (request.Headers.GetValueOrDefault("Authorization") != "Bearer access")
             return LocalHttpServer.AnswerAsync(stream, 401, "application/json", "{\"error\":{\"status\":401}}");
@@ -57,7 +55,7 @@ public sealed class SpotifyServer : LocalStandIn
         };
         return answer is null
             ? LocalHttpServer.AnswerAsync(stream, 404, "application/json", "{\"error\":{\"status\":404}}")
-            : answer is "" ? LocalHttpServer.AnswerAsync(stream, 204, "application/json", "") : Json(stream, answer);
+            : answer is "" ? LocalHttpServer.AnswerAsync(stream, 204, "application/json", "") : JsonAsync(stream, answer);
     }
 
     string Command(LocalRequest request)
@@ -65,7 +63,4 @@ public sealed class SpotifyServer : LocalStandIn
         lock (Commands) Commands.Add($"{request.Method} {request.Path}");
         return "";
     }
-
-    static Task Json(Stream stream, object answer) =>
-        LocalHttpServer.AnswerAsync(stream, 200, "application/json", JsonSerializer.Serialize(answer));
 }
