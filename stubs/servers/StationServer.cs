@@ -36,8 +36,9 @@ public sealed class StationServer : LocalStandIn
         for (int i = 0; i < titles.Length; i++)
         {
             var own = frames.Skip(i * each).Take(each).ToList();
-            _pieces.Add([.. Id3(titles[i]), .. own.SelectMany(frame => frame)]);
-            _fragments.Add(Fragment(i + 1, Id3(titles[i]), own));
+            var id3 = Id3(titles[i]);
+            _pieces.Add([.. id3, .. own.SelectMany(frame => frame)]);
+            _fragments.Add(Fragment(i + 1, id3, own));
         }
     }
 
@@ -135,7 +136,7 @@ public sealed class StationServer : LocalStandIn
 
     /// <summary>One fragment: the song's ID3 tag in an event message, the frames' sizes in the
     /// moof (offset from the moof's start), the frames in the mdat.</summary>
-    static byte[] Fragment(int sequence, byte[] id3, List<byte[]> frames)
+    internal static byte[] Fragment(int sequence, byte[] id3, List<byte[]> frames)
     {
         byte[] Moof(int offset) => Box("moof", Box("mfhd", Int(0), Int(sequence)),
             Box("traf", Box("tfhd", Int(0x020000), Int(1)),
@@ -146,7 +147,7 @@ public sealed class StationServer : LocalStandIn
     }
 
     /// <summary>An ID3v2.4 tag with the song's artist (TPE1) and title (TIT2).</summary>
-    static byte[] Id3(string song)
+    internal static byte[] Id3(string song)
     {
         int cut = song.IndexOf(" - ", StringComparison.Ordinal);
         var frames = Frame("TPE1", song[..cut]).Concat(Frame("TIT2", song[(cut + 3)..])).ToArray();
