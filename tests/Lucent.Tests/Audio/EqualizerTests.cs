@@ -36,7 +36,6 @@ public class EqualizerTests
     [Fact]
     public void EqualizerSelfTestPasses()
     {
-        var log = new List<string>();
-        Assert.True(EqualizerSelfTest.Run(log.Add) == 0, string.Join("\n", log));
+        SelfTestRun.Passes(EqualizerSelfTest.Run);
     }
 }

@@ -51,8 +51,7 @@ public class FormatTests : IDisposable
     public void EachFormatDecodesToItsTone(string extension, string reader)
     {
         Make(extension);
-        var log = new List<string>();
-        Assert.True(FormatSelfTest.Run(log.Add, _folder) == 0, string.Join("\n", log));
+        var log = SelfTestRun.Passes(write => FormatSelfTest.Run(write, _folder));
         Assert.Contains(log, line => line.StartsWith($"Format tone{extension}: {reader}"));
     }
 }

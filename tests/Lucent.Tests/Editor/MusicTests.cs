@@ -10,8 +10,7 @@ public class MusicTests
     [Fact]
     public void MusicSelfTestPasses()
     {
-        var log = new List<string>();
-        Assert.Equal(0, MusicSelfTest.Run(log.Add));
+        SelfTestRun.Passes(MusicSelfTest.Run);
     }
 
     [Fact]

@@ -12,8 +12,7 @@ public class StemTests
     {
         var folder = Directory.CreateTempSubdirectory("lucent-stems-").FullName;
         Environment.SetEnvironmentVariable("LUCENT_STEM_MODEL", TinyStemModel.Write(Path.Combine(folder, "tiny.onnx")));
-        var log = new List<string>();
-        Assert.True(StemSelfTest.Run(log.Add) == 0, string.Join("\n", log));
+        SelfTestRun.Passes(StemSelfTest.Run);
 
         // Longer than a segment, so the pieces are laid back over each other.
         var music = Made.Tone(440, 0.5);

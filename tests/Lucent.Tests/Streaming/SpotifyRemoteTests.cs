@@ -39,9 +39,7 @@ public class SpotifyRemoteTests
             Assert.Equal((true, false, "Someone"), (playlists[1].CanAdd, playlists[2].CanAdd, playlists[2].Owner));
             Assert.Equal(new DateTime(2026, 10, 1, 12, 0, 0, DateTimeKind.Utc), songs.Tracks.Single().AddedAt);
 
-            var log = new List<string>();
-            Assert.Equal(0, SpotifyLimitSelfTest.Run(log.Add));
-            Assert.DoesNotContain(log, line => line.StartsWith("::error::"));
+            SelfTestRun.Passes(SpotifyLimitSelfTest.Run);
         }
         finally
         {

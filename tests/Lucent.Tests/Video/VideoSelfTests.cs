@@ -12,9 +12,6 @@ public sealed class VideoSelfTests : IDisposable
     [Fact]
     public void VideoSelfTestPassesOnItsSyncVideo()
     {
-        var log = new List<string>();
-        var failed = VideoSelfTest.Run(log.Add, [SyncVideo.Write(_folder)]);
-        Assert.DoesNotContain(log, line => line.StartsWith("::error::"));
-        Assert.Equal(0, failed);
+        SelfTestRun.Passes(log => VideoSelfTest.Run(log, [SyncVideo.Write(_folder)]));
     }
 }
