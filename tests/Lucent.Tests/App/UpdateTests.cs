@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using Lucent.Mac.Updates;
 using Velopack;
@@ -27,7 +26,7 @@ public class UpdateTests
         File.WriteAllText(Path.Combine(feedFolder, "Lucent-1.1.0-full.md"), "Changes\n- Faster scans\n- Fixed the seek bar\n");
 
         VelopackApp.Build().SetArgs([]).SetLocator(new TestVelopackLocator("Lucent", "1.0.0", packages, null)).Run();
-        using var feed = StartFeed(feedFolder, out string address);
+        using var feed = StandIn.Start("update-feed/feed.py", out string address, feedFolder);
         Environment.SetEnvironmentVariable("LUCENT_UPDATE_FEED", address);
         try
         {
@@ -49,13 +48,5 @@ public class UpdateTests
             Environment.SetEnvironmentVariable("LUCENT_UPDATE_FEED", null);
             feed.Kill();
         }
-    }
-
-    private static Process StartFeed(string folder, out string address)
-    {
-        string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/update-feed/feed.py"));
-        var process = Process.Start(new ProcessStartInfo("python3", [script, folder]) { RedirectStandardOutput = true })!;
-        address = process.StandardOutput.ReadLine()!;
-        return process;
     }
 }

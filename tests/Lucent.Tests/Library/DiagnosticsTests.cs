@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Lucent.Diagnostics;
 using Lucent.Settings;
@@ -35,11 +34,10 @@ public class DiagnosticsTests
     [Fact]
     public void ACrashIsRecordedAndSent()
     {
-        string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/crash-reports/sentry.py"));
-        using var sentry = Process.Start(new ProcessStartInfo("python3", [script]) { RedirectStandardOutput = true })!;
+        using var sentry = StandIn.Start("crash-reports/sentry.py", out string dsn);
         try
         {
-            Environment.SetEnvironmentVariable("LUCENT_CRASH_DSN", sentry.StandardOutput.ReadLine());
+            Environment.SetEnvironmentVariable("LUCENT_CRASH_DSN", dsn);
             var settings = AppSettings.Load();
             settings.SendCrashReports = true;
             settings.Save();
