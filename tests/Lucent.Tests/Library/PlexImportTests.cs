@@ -1,8 +1,8 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Lucent.Import;
 using Lucent.Library;
 using Lucent.Playlist;
+using Lucent.Stubs.Servers;
 using Xunit;
 
 namespace Lucent.Tests.Library;
@@ -10,17 +10,6 @@ namespace Lucent.Tests.Library;
 [Collection("App data")]
 public class PlexImportTests
 {
-    /// <summary>Sends what the client asks of plex.tv to the stand-in instead.</summary>
-    private sealed class ToStandIn(string address) : DelegatingHandler(new SocketsHttpHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
-        {
-            if (request.RequestUri!.Host == "plex.tv")
-                request.RequestUri = new Uri(address + request.RequestUri.PathAndQuery);
-            return base.SendAsync(request, cancel);
-        }
-    }
-
     /// <summary>Signs in to the Plex stand-in, reads its music and playlist, and imports them onto the files here.</summary>
     [Fact]
     public async Task APlexLibraryIsSignedInToReadAndImported()
@@ -39,12 +28,10 @@ public class PlexImportTests
             },
             playlists = new[] { new { title = "Plex night", items = new[] { "2", "1" } } },
         }));
-        string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/plex/plex.py"));
-        using var stub = Process.Start(new ProcessStartInfo("python3", [script, library]) { RedirectStandardOutput = true })!;
+        using var stub = StandIn.Start("plex/plex.py", out string address, library);
         try
         {
-            string address = stub.StandardOutput.ReadLine()!;
-            using var plex = new PlexClient("lucent-test", new ToStandIn(address));
+            using var plex = new PlexClient("lucent-test", new LocalRoute(new Uri(address)));
             var pin = await plex.StartSignInAsync(CancellationToken.None);
             Assert.Contains("code=STANDIN", pin.SignInUrl);
             await plex.WaitForSignInAsync(pin, CancellationToken.None);
