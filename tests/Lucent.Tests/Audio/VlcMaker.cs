@@ -20,11 +20,11 @@ internal static class VlcMaker
     }
 
     /// <summary>The WAV encoded with `codec` into `mux`, written to `target`.</summary>
-    public static string Encode(string wav, string target, string codec, string mux, int kilobits = 128)
+    public static string Encode(string wav, string target, string codec, string mux)
     {
         var libVlc = VideoEngine.Get();
         using var media = new Media(libVlc, wav, FromType.FromPath);
-        media.AddOption($":sout=#transcode{{acodec={codec},ab={kilobits}}}:std{{access=file,mux={mux},dst='{target}'}}");
+        media.AddOption($":sout=#transcode{{acodec={codec},ab=128}}:std{{access=file,mux={mux},dst='{target}'}}");
         return Run(media, target);
     }
 
