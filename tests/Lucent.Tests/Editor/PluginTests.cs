@@ -8,9 +8,10 @@ namespace Lucent.Tests.Editor;
 public class PluginTests
 {
     /// <summary>The stand-in's settings: its component (the gain, as text) and no controller, as the helper frames them.</summary>
-    private static readonly byte[] QuarterGain = [4, 0, 0, 0, .. "0.25"u8, 0, 0, 0, 0];
+    internal static readonly byte[] QuarterGain = [4, 0, 0, 0, .. "0.25"u8, 0, 0, 0, 0];
 
-    private static PluginCatalog Scanned()
+    /// <summary>The catalog once it has looked everywhere, the stand-in plug-in among what it found.</summary>
+    internal static PluginCatalog Scanned()
     {
         var catalog = new PluginCatalog();
         catalog.ScanAsync(everything: true, null, CancellationToken.None).GetAwaiter().GetResult();

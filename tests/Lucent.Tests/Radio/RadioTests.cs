@@ -9,12 +9,13 @@ public sealed class RadioTests : IDisposable
 {
     readonly string _folder = Directory.CreateTempSubdirectory("lucent-radio-").FullName;
 
-    static readonly string[] Songs = ["First Band - Opening", "Second Band - Middle", "Third Band - Closing"];
+    /// <summary>The titles the stand-in station names, one after another.</summary>
+    internal static readonly string[] Songs = ["First Band - Opening", "Second Band - Middle", "Third Band - Closing"];
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    /// <summary>Six seconds of tone as MP3, made with libVLC's encoder.</summary>
-    byte[] Mp3() => File.ReadAllBytes(VlcMaker.Encode(VlcMaker.Wav(_folder, 6, 44100), Path.Combine(_folder, "tone.mp3"), "mp3", "raw"));
+    /// <summary>Six seconds of tone as MP3, made in the folder with libVLC's encoder.</summary>
+    internal static byte[] Mp3(string folder) => File.ReadAllBytes(VlcMaker.Encode(VlcMaker.Wav(folder, 6, 44100), Path.Combine(folder, "tone.mp3"), "mp3", "raw"));
 
     [Fact]
     public async Task DirectorySearchFindsStationsByNameAndTagAndCountsGenres()
@@ -53,7 +54,7 @@ public sealed class RadioTests : IDisposable
     [Fact]
     public async Task StationThatIsNotThereSaysSo()
     {
-        using var server = new StationServer(Mp3(), Songs);
+        using var server = new StationServer(Mp3(_folder), Songs);
         var problem = await Assert.ThrowsAsync<RadioProblem>(() =>
             RadioStream.OpenAsync(new Uri(server.Address, "/gone").ToString(), "Lucent test", CancellationToken.None));
         Assert.Contains("isn't there", problem.Message);
@@ -69,7 +70,7 @@ public sealed class RadioTests : IDisposable
     /// names the song (at most 20 seconds); something other than silence has to come out.</summary>
     async Task<RadioStream> PlaysAsync(string path, string song)
     {
-        using var server = new StationServer(Mp3(), Songs);
+        using var server = new StationServer(Mp3(_folder), Songs);
         using var stream = await RadioStream.OpenAsync(new Uri(server.Address, path).ToString(), "Lucent test", CancellationToken.None);
         var titles = new List<string>();
         stream.TitleChanged += titles.Add;

@@ -9,7 +9,7 @@ using Lucent.Radio;
 using Lucent.Settings;
 using Lucent.Stubs.Servers;
 using Lucent.Tests.App;
-using Lucent.Tests.Audio;
+using Lucent.Tests.Radio;
 using Xunit;
 
 namespace Lucent.Tests.Windows;
@@ -72,9 +72,8 @@ public class RadioWindowTests
     public void FindsStationsByCountryAndShowsTheSongsOfTheOnePlayed()
     {
         string folder = Directory.CreateTempSubdirectory("lucent-radio-").FullName;
-        string[] songs = ["First Band - Opening", "Second Band - Middle", "Third Band - Closing"];
-        using var station = new StationServer(File.ReadAllBytes(VlcMaker.Encode(VlcMaker.Wav(folder, 6, 44100),
-            Path.Combine(folder, "tone.mp3"), "mp3", "raw")), songs);
+        string[] songs = RadioTests.Songs;
+        using var station = new StationServer(RadioTests.Mp3(folder), songs);
         using var server = new RadioBrowserServer([
             new("a1", "Radio Berlin", "http://127.0.0.1:1/a", "pop", "Germany", "DE", "MP3", 128, 50, 900),
             new("a2", "Radio Paris", new Uri(station.Address, "/stream").ToString(), "pop", "France", "FR", "MP3", 128, 10, 5),

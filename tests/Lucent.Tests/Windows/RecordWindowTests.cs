@@ -7,6 +7,7 @@ using Lucent.Mac;
 using Lucent.Mac.Audio;
 using Lucent.Settings;
 using Lucent.Tests.App;
+using Lucent.Tests.Editor;
 using NAudio.Wave;
 using Xunit;
 
@@ -17,11 +18,9 @@ public class RecordWindowTests
     /// <summary>The record window's chain, saved as the stand-in gain plug-in at a quarter.</summary>
     static ChainPreset QuarterGain()
     {
-        var catalog = new PluginCatalog();
-        catalog.ScanAsync(everything: true, null, CancellationToken.None).GetAwaiter().GetResult();
-        var plugin = catalog.Plugins.Single(p => p.Name == "Lucent Gain");
+        var plugin = PluginTests.Scanned().Plugins.Single(p => p.Name == "Lucent Gain");
         using var host = PluginHost.Open(plugin, 48000, 2);
-        host.SetSettings([4, 0, 0, 0, .. "0.25"u8, 0, 0, 0, 0]);
+        host.SetSettings(PluginTests.QuarterGain);
         return PluginChain.ToPreset("Record", [new ChainSlot(plugin, host)]);
     }
 
