@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Lucent.Mac;
-using Lucent.Tests.App;
 using Xunit;
 
 namespace Lucent.Tests.Windows;
@@ -10,7 +9,7 @@ public class AddStationWindowTests
     [Fact]
     public void RefusesABadAddressThenAddsTheStation()
     {
-        var answer = HeadlessApp.Session.Dispatch(() => MessageWindowTests.Answer(
+        var answer = MessageWindowTests.Answer(
             AddStationWindow.AskAsync,
             dialog =>
             {
@@ -21,7 +20,7 @@ public class AddStationWindowTests
                 address.Text = " http://127.0.0.1:8000/live ";
                 dialog.FindControl<TextBox>("StationName")!.Text = "Test FM";
                 MessageWindowTests.Click(dialog, b => Equals(b.Content, "Add to favorites"));
-            }), CancellationToken.None).GetAwaiter().GetResult();
+            });
         Assert.NotNull(answer);
         Assert.Equal("http://127.0.0.1:8000/live", answer.Value.station.StreamUrl);
         Assert.Equal("Test FM", answer.Value.station.Name);

@@ -45,7 +45,7 @@ public class ExportWindowTests : IDisposable
     public void SavingAnEditAnswersWithTheNameAndOptionsChosen()
     {
         var source = Path.Combine(_folder, "song.flac");
-        var choice = HeadlessApp.Session.Dispatch(() => MessageWindowTests.Answer(
+        var choice = MessageWindowTests.Answer(
             owner => ExportWindow.ShowSaveDialogAsync(owner, source, new ExportOptions()),
             dialog =>
             {
@@ -54,7 +54,7 @@ public class ExportWindowTests : IDisposable
                 MessageWindowTests.Click(dialog, b => b is RadioButton { GroupName: "SampleRate", Tag: "Rate48000" });
                 dialog.FindControl<TextBox>("NameInput")!.Text = "song (short)";
                 MessageWindowTests.Click(dialog, b => b.Name == "PrimaryButton");
-            }), CancellationToken.None).GetAwaiter().GetResult();
+            });
 
         Assert.Equal(Path.Combine(_folder, "song (short).wav"), choice!.Value.Path);
         Assert.Equal((ExportFormat.Wav, PcmDepth.Int16, SampleRateChoice.Rate48000), (choice.Value.Options.Format, choice.Value.Options.WavDepth, choice.Value.Options.SampleRate));

@@ -9,8 +9,11 @@ namespace Lucent.Tests.Windows;
 
 public class MessageWindowTests
 {
-    /// <summary>Opens over a shown owner, finds the dialog the call opened and presses one of its buttons.</summary>
-    internal static async Task<T> Answer<T>(Func<Window, Task<T>> ask, Action<Window> press)
+    /// <summary>On the UI thread, opens over a shown owner, finds the dialog the call opened and presses one of its buttons.</summary>
+    internal static T Answer<T>(Func<Window, Task<T>> ask, Action<Window> press) =>
+        HeadlessApp.Session.Dispatch(() => Answered(ask, press), CancellationToken.None).GetAwaiter().GetResult();
+
+    private static async Task<T> Answered<T>(Func<Window, Task<T>> ask, Action<Window> press)
     {
         var owner = new Window();
         owner.Show();
@@ -28,16 +31,16 @@ public class MessageWindowTests
     [Fact]
     public void MessageAnswersWithTheButtonPressed()
     {
-        var result = HeadlessApp.Session.Dispatch(() => Answer(
+        var result = Answer(
             owner => MessageWindow.ShowAsync(owner, "Keep the edits?", "Lucent", MessageButtons.YesNoCancel),
-            box => Click(box, b => Equals(b.Content, "No"))), CancellationToken.None).GetAwaiter().GetResult();
+            box => Click(box, b => Equals(b.Content, "No")));
         Assert.Equal(MessageResult.No, result);
     }
 
     [Fact]
     public void PromptRefusesEmptyThenAnswersTrimmed()
     {
-        var result = HeadlessApp.Session.Dispatch(() => Answer(
+        var result = Answer(
             owner => PromptWindow.AskAsync(owner, "New playlist", "Name it", "Create"),
             prompt =>
             {
@@ -45,7 +48,7 @@ public class MessageWindowTests
                 Assert.True(prompt.IsVisible);
                 prompt.FindControl<TextBox>("Answer")!.Text = "  Road trip ";
                 Click(prompt, b => Equals(b.Content, "Create"));
-            }), CancellationToken.None).GetAwaiter().GetResult();
+            });
         Assert.Equal("Road trip", result);
     }
 }

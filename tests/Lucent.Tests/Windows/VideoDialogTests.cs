@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Lucent.Editor;
 using Lucent.Mac;
-using Lucent.Tests.App;
 using Lucent.Tests.Video;
 using NAudio.Wave;
 using Xunit;
@@ -13,9 +12,6 @@ public class VideoDialogTests : IDisposable
     private readonly string _folder = Directory.CreateTempSubdirectory("lucent-dialogs-").FullName;
 
     public void Dispose() => Directory.Delete(_folder, true);
-
-    private static T Answer<T>(Func<Window, Task<T>> ask, Action<Window> press) =>
-        HeadlessApp.Session.Dispatch(() => MessageWindowTests.Answer(ask, press), CancellationToken.None).GetAwaiter().GetResult();
 
     private (VideoEdit Video, AudioBuffer Audio) Movie()
     {
@@ -29,7 +25,7 @@ public class VideoDialogTests : IDisposable
     public void AStretchOfAVideoIsCopiedAsTheSoundChosen()
     {
         var (video, audio) = Movie();
-        var choice = Answer(owner => VideoCopyWindow.AskAsync(owner, video, audio, 1, 3, (64, 48)), dialog =>
+        var choice = MessageWindowTests.Answer(owner => VideoCopyWindow.AskAsync(owner, video, audio, 1, 3, (64, 48)), dialog =>
         {
             MessageWindowTests.Click(dialog, b => b is RadioButton { Tag: "Wav" });
             MessageWindowTests.Click(dialog, b => b.Name == "SaveButton");
@@ -46,7 +42,7 @@ public class VideoDialogTests : IDisposable
     {
         var (video, _) = Movie();
         string? hint = null;
-        var choice = Answer(owner => FrameExportWindow.AskAsync(owner, video, 1, 2, (64, 48), gif: false), dialog =>
+        var choice = MessageWindowTests.Answer(owner => FrameExportWindow.AskAsync(owner, video, 1, 2, (64, 48), gif: false), dialog =>
         {
             MessageWindowTests.Click(dialog, b => b is RadioButton { GroupName: "Rate", Tag: "5" });
             hint = dialog.FindControl<TextBlock>("FramesHint")!.Text;
