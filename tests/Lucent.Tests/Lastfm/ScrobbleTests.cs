@@ -30,23 +30,17 @@ public class ScrobbleTests : IDisposable
         // 95 seconds of a three-minute song, looked at every five seconds.
         for (int look = 0; look <= 19; look++, now += TimeSpan.FromSeconds(5))
             scrobbler.Observe(new Listening(song, true, TimeSpan.FromSeconds(look * 5)));
-        await Until(() => scrobbler.Problem != null);
+        Assert.True(await Waiting.Until(() => scrobbler.Problem != null, 100, 50));
         Assert.Equal(1, scrobbler.Waiting);
         Assert.True(File.Exists(waiting));
 
         server.Down = false;
         now += TimeSpan.FromMinutes(5);
         scrobbler.Observe(null);
-        await Until(() => scrobbler.Sent == 1);
+        Assert.True(await Waiting.Until(() => scrobbler.Sent == 1, 100, 50));
         Assert.Equal(["The Band – The Song"], server.Scrobbled);
         Assert.Equal(0, scrobbler.Waiting);
         Assert.Null(scrobbler.Problem);
         Assert.False(File.Exists(waiting));
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (int wait = 0; wait < 100 && !done(); wait++) await Task.Delay(50);
-        Assert.True(done());
     }
 }

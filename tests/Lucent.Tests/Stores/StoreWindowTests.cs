@@ -71,8 +71,7 @@ public class StoreWindowTests
             StoreWindow.Open(owner, stores, settings);
             var window = owner.OwnedWindows.OfType<StoreWindow>().Single();
             press(window);
-            for (int wait = 0; wait < 500 && !stores.Status.StartsWith("Added"); wait++)
-                await Task.Delay(20);
+            await Waiting.Until(() => stores.Status.StartsWith("Added"), 500, 20);
             var shown = window.FindControl<TextBlock>("StatusText")!.Text;
             window.Close();
             owner.Close();

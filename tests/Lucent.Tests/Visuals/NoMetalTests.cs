@@ -30,8 +30,7 @@ public class NoMetalTests
                 using var host = new VisualizerHost(new AudioCapture());
                 host.PresetsLoaded += (_, loaded) => listed = loaded;
                 host.ProblemReported += (_, message) => said = message;
-                for (int i = 0; i < 1000 && said is null; i++)
-                    await Task.Delay(10);
+                await Waiting.Until(() => said is not null, 1000, 10);
                 return (listed, said);
             }, CancellationToken.None).GetAwaiter().GetResult();
 

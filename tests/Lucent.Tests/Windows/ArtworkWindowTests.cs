@@ -26,7 +26,7 @@ public class ArtworkWindowTests
             using var player = new AudioPlayer();
             ArtworkWindow.Toggle(owner, player, new AppSettings(), Track.FromFile(song));
             var image = ((Window)ArtworkWindow.Current!).FindControl<Image>("ArtImage")!;
-            for (int i = 0; i < 200 && ToolTip.GetTip(image) is null; i++) await Task.Delay(20);
+            await Waiting.Until(() => ToolTip.GetTip(image) is not null, 200, 20);
             var shown = image.IsVisible && image.Source is not null;
             var tip = ToolTip.GetTip(image) as string;
             ArtworkWindow.Toggle(owner, player, new AppSettings(), null);

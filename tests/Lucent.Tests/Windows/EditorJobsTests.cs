@@ -41,15 +41,10 @@ public class EditorJobsTests : IDisposable
         var editor = new EditorWindow(path, new AudioPlayer());
         editor.Show();
         var waveform = editor.FindControl<WaveformView>("Waveform")!;
-        await Until(() => waveform.Peaks is not null && !editor.IsBusy);
+        await Waiting.Until(() => waveform.Peaks is not null && !editor.IsBusy, 1000, 10);
         try { return await job(editor, waveform); }
         finally { editor.StopPlaying(); editor.Close(); }
     }, CancellationToken.None).GetAwaiter().GetResult();
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 1000 && !done(); i++) await Task.Delay(10);
-    }
 
     private static void Press(EditorWindow editor, Key key, RawInputModifiers modifiers = RawInputModifiers.None) =>
         editor.KeyPress(key, modifiers, PhysicalKey.None, null);
@@ -66,7 +61,7 @@ public class EditorJobsTests : IDisposable
             async Task Step(Key key, RawInputModifiers modifiers, int frames)
             {
                 Press(editor, key, modifiers);
-                await Until(() => Audio(waveform).Frames == frames && !editor.IsBusy);
+                await Waiting.Until(() => Audio(waveform).Frames == frames && !editor.IsBusy, 1000, 10);
                 var audio = Audio(waveform);
                 seen.Add((audio.Frames, audio.Channels[0][0], audio.Channels[1][audio.Frames - 1]));
             }
@@ -104,7 +99,7 @@ public class EditorJobsTests : IDisposable
                 var status = editor.FindControl<TextBlock>("StatusText")!;
                 var before = status.Text;
                 act();
-                await Until(() => status.Text != before && !editor.IsBusy);
+                await Waiting.Until(() => status.Text != before && !editor.IsBusy, 1000, 10);
                 seen.Add(Audio(waveform).Channels[0][0]);
             }
             waveform.Selection = new FrameRange(0, Rate / 2);
@@ -116,9 +111,9 @@ public class EditorJobsTests : IDisposable
             await Changed(() => gain.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "Apply"))
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
             MessageWindowTests.Click(editor, b => b.Name == "PluginsButton");
-            await Until(() => editor.FindControl<StackPanel>("PluginRows")!.Children.OfType<Button>().Any());
+            await Waiting.Until(() => editor.FindControl<StackPanel>("PluginRows")!.Children.OfType<Button>().Any(), 1000, 10);
             MessageWindowTests.Click(editor, b => b.Tag is PluginEntry { Plugin.Name: "Lucent Gain" });
-            await Until(() => editor.FindControl<Border>("PluginBar")!.IsVisible && !editor.IsBusy);
+            await Waiting.Until(() => editor.FindControl<Border>("PluginBar")!.IsVisible && !editor.IsBusy, 1000, 10);
             await Changed(() => MessageWindowTests.Click(editor, b => b.Name == "PluginApplyButton"));
             return seen;
         });
@@ -139,7 +134,7 @@ public class EditorJobsTests : IDisposable
             waveform.CursorFrame = 0;
             Press(editor, Key.OemCloseBrackets);
             Press(editor, Key.V);
-            await Until(() => waveform.View == EditorView.Spectrogram);
+            await Waiting.Until(() => waveform.View == EditorView.Spectrogram, 1000, 10);
             waveform.RenderSpectrogramNow();
             return (waveform.Markers.Select(m => m.Frame).ToList(), waveform.CursorFrame, waveform.View);
         });
@@ -157,13 +152,13 @@ public class EditorJobsTests : IDisposable
         {
             waveform.Selection = new FrameRange(0, Rate / 2);
             MessageWindowTests.Click(editor, b => Equals(b.Content, "Save as…"));
-            await Until(() => editor.OwnedWindows.Count > 0);
+            await Waiting.Until(() => editor.OwnedWindows.Count > 0, 1000, 10);
             var dialog = editor.OwnedWindows[0];
             MessageWindowTests.Click(dialog, b => b is RadioButton { GroupName: "Format", Tag: "Flac" });
             dialog.FindControl<TextBox>("NameInput")!.Text = "half";
             MessageWindowTests.Click(dialog, b => b.Name == "PrimaryButton");
             var text = editor.FindControl<TextBlock>("StatusText")!;
-            await Until(() => text.Text == "Saved \"half.flac\".");
+            await Waiting.Until(() => text.Text == "Saved \"half.flac\".", 1000, 10);
             return text.Text;
         });
 
@@ -185,7 +180,7 @@ public class EditorJobsTests : IDisposable
         {
             var find = editor.FindControl<Button>("FindLoopsButton")!;
             MessageWindowTests.Click(editor, b => Equals(b.Content, "Loops"));
-            await Until(() => find.IsEnabled);
+            await Waiting.Until(() => find.IsEnabled, 1000, 10);
             find.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             return (editor.FindControl<TextBlock>("MusicText")!.Text, editor.FindControl<StackPanel>("LoopList")!.Children.OfType<Button>().Count());
         });
@@ -206,9 +201,9 @@ public class EditorJobsTests : IDisposable
             var rate = Audio(waveform).SampleRate;
             waveform.Selection = new FrameRange(rate, rate);
             Press(editor, Key.Delete);
-            await Until(() => editor.HasUnsavedChanges && !editor.IsBusy);
+            await Waiting.Until(() => editor.HasUnsavedChanges && !editor.IsBusy, 1000, 10);
             Press(editor, Key.S, RawInputModifiers.Meta);
-            await Until(() => !editor.HasUnsavedChanges && !editor.IsBusy && waveform.Peaks is not null);
+            await Waiting.Until(() => !editor.HasUnsavedChanges && !editor.IsBusy && waveform.Peaks is not null, 1000, 10);
             return editor.FindControl<TextBlock>("StatusText")!.Text;
         });
 

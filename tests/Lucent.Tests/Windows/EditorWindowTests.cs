@@ -31,12 +31,12 @@ public class EditorWindowTests : IDisposable
             var editor = new EditorWindow(path, new AudioPlayer());
             editor.Show();
             var waveform = editor.FindControl<WaveformView>("Waveform")!;
-            for (var i = 0; i < 500 && (waveform.Peaks is null || editor.IsBusy); i++) await Task.Delay(10);
+            await Waiting.Until(() => waveform.Peaks is not null && !editor.IsBusy, 500, 10);
             waveform.Selection = new FrameRange(0, 22_050);
             MessageWindowTests.Click(editor, b => Equals(b.Content, "Fade in"));
-            for (var i = 0; i < 500 && !editor.HasUnsavedChanges; i++) await Task.Delay(10);
+            await Waiting.Until(() => editor.HasUnsavedChanges, 500, 10);
             editor.KeyPress(Key.S, RawInputModifiers.Meta, PhysicalKey.S, "s");
-            for (var i = 0; i < 500 && editor.HasUnsavedChanges; i++) await Task.Delay(10);
+            await Waiting.Until(() => !editor.HasUnsavedChanges, 500, 10);
             var status = editor.FindControl<TextBlock>("StatusText")!.Text;
             editor.Close();
             return status;

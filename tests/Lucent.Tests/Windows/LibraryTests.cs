@@ -93,7 +93,7 @@ public class LibraryTests
 
         var rows = WithWindow([], async window =>
         {
-            for (int i = 0; i < 200 && !Rows(window).Contains("# " + name); i++) await Task.Delay(20);
+            await Waiting.Until(() => Rows(window).Contains("# " + name), 200, 20);
             return Rows(window);
         }, playlists: true);
 

@@ -44,11 +44,11 @@ public class RadioWindowTests
         {
             var (player, radio, rows) = OpenRadio(http);
             IReadOnlyList<string> Shown() => rows.Children.OfType<Button>().Select(row => ((RadioStation)row.Tag!).Name).ToList();
-            for (int i = 0; i < 300 && Shown().Count != 2; i++) await Task.Delay(20);
+            await Waiting.Until(() => Shown().Count == 2, 300, 20);
             Assert.Equal(["Rock Radio", "Smooth Jazz 24/7"], Shown());
 
             radio.FindControl<TextBox>("SearchBox")!.Text = "jazz";
-            for (int i = 0; i < 300 && Shown().Count != 1; i++) await Task.Delay(20);
+            await Waiting.Until(() => Shown().Count == 1, 300, 20);
             rows.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             string? tuned = player.CurrentStation?.Name;
 
@@ -57,7 +57,7 @@ public class RadioWindowTests
             radio.FindControl<StackPanel>("Sections")!.Children.OfType<Button>()
                 .First(section => section.Content is DockPanel { Children: [.., TextBlock { Text: "Rock" }] })
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            for (int i = 0; i < 300 && Shown() is not ["Rock Radio"]; i++) await Task.Delay(20);
+            await Waiting.Until(() => Shown() is ["Rock Radio"], 300, 20);
             Assert.Equal(["Rock Radio"], Shown());
             radio.Close();
             player.Close();
@@ -85,12 +85,12 @@ public class RadioWindowTests
         {
             var (player, radio, rows) = OpenRadio(http);
             IReadOnlyList<string> Shown() => rows.Children.OfType<Button>().Select(row => ((RadioStation)row.Tag!).Name).ToList();
-            for (int i = 0; i < 300 && Shown().Count != 2; i++) await Task.Delay(20);
+            await Waiting.Until(() => Shown().Count == 2, 300, 20);
 
             radio.FindControl<Button>("CountryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            for (int i = 0; i < 300 && !items.Any(item => item.Header is string h && h.StartsWith("France")); i++) await Task.Delay(20);
+            await Waiting.Until(() => items.Any(item => item.Header is string h && h.StartsWith("France")), 300, 20);
             items.First(item => item.Header is string h && h.StartsWith("France")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            for (int i = 0; i < 300 && Shown() is not ["Radio Paris"]; i++) await Task.Delay(20);
+            await Waiting.Until(() => Shown() is ["Radio Paris"], 300, 20);
             Assert.Equal(["Radio Paris"], Shown());
 
             rows.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -36,17 +36,17 @@ public class RecordWindowTests
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             Dispatcher.UIThread.RunJobs();
             var plugins = window.FindControl<StackPanel>("PluginList")!;
-            for (int i = 0; i < 500 && plugins.Children.Count == 0; i++) await Task.Delay(20);
+            await Waiting.Until(() => plugins.Children.Count > 0, 500, 20);
             Assert.Equal("Stand-in Input", window.FindControl<TextBlock>("InputText")!.Text);
 
             void Press(string name) => window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Press("RecordButton");
-            for (int i = 0; i < 100 && !window.IsBusy; i++) await Task.Delay(20);
+            await Waiting.Until(() => window.IsBusy, 100, 20);
             await Task.Delay(1500);
             Press("SplitButton");
             await Task.Delay(1500);
             Press("RecordButton");
-            for (int i = 0; i < 300 && window.IsBusy; i++) await Task.Delay(20);
+            await Waiting.Until(() => !window.IsBusy, 300, 20);
             string said = window.FindControl<TextBlock>("StatusText")!.Text!;
             window.Close();
             return said;

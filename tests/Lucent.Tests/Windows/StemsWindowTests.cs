@@ -26,7 +26,7 @@ public class StemsWindowTests
             var play = window.FindControl<Button>("PlayButton")!;
             MessageWindowTests.Click(window, b => b == play);
             var played = (string?)play.Content == "PAUSE";
-            for (var wait = 0; (string?)play.Content != "PLAY" && wait < 300; wait++) await Task.Delay(10);
+            await Waiting.Until(() => (string?)play.Content == "PLAY", 300, 10);
             played &= (string?)play.Content == "PLAY";
 
             var drums = window.GetLogicalDescendants().OfType<ToggleButton>().Where(b => (string?)b.Content == "M").ElementAt(1);

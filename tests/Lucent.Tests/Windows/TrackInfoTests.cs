@@ -89,7 +89,7 @@ public class TrackInfoTests
             TrackInfoWindow.Open(owner, new AudioPlayer(), new AppSettings(), songs);
             var window = owner.OwnedWindows.OfType<TrackInfoWindow>().Single();
             var save = window.FindControl<Button>("SaveButton")!;
-            for (int i = 0; i < 200 && !save.IsEnabled; i++) await Task.Delay(20);
+            await Waiting.Until(() => save.IsEnabled, 200, 20);
             var result = edit(window);
             save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));

@@ -31,7 +31,7 @@ public class VideoExportWindowTests
             var file = window.FindControl<TextBlock>("FileText")!.Text;
             MessageWindowTests.Click(window, b => b.Name == "PrimaryButton");
             var progress = window.FindControl<TextBlock>("ProgressText")!;
-            for (var i = 0; i < 300 && progress.Text is null or "Starting…"; i++) await Task.Delay(10);
+            await Waiting.Until(() => progress.Text is not (null or "Starting…"), 300, 10);
             owner.Close();
             return (hint, progress.Text, file);
         }, CancellationToken.None).GetAwaiter().GetResult();
