@@ -49,6 +49,16 @@ internal static class TestFiles
         return path;
     }
 
+    /// <summary>A <see cref="Wav"/> with its tags set by <paramref name="tag"/> and saved into it.</summary>
+    public static string Tagged(string path, Action<TagLib.Tag> tag, double seconds = 1, int rate = 8000)
+    {
+        Wav(path, seconds, rate);
+        using var file = TagLib.File.Create(path);
+        tag(file.Tag);
+        file.Save();
+        return path;
+    }
+
     /// <summary>A 24-bit bottom-up BMP filled by <paramref name="colour"/>(x, y), as 0xRRGGBB.</summary>
     public static byte[] Bmp(int width, int height, Func<int, int, uint> colour)
     {
@@ -73,12 +83,7 @@ internal static class TestFiles
     /// <summary>An album zip holding one short track, "01 Opening.wav", tagged by <paramref name="tag"/>.</summary>
     public static byte[] AlbumZip(string folder, Action<TagLib.Tag> tag)
     {
-        var track = Wav(Path.Combine(folder, "01 Opening.wav"));
-        using (var tags = TagLib.File.Create(track))
-        {
-            tag(tags.Tag);
-            tags.Save();
-        }
+        var track = Tagged(Path.Combine(folder, "01 Opening.wav"), tag);
         using var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
             archive.CreateEntryFromFile(track, "01 Opening.wav");

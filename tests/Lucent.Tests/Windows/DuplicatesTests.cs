@@ -19,11 +19,11 @@ public class DuplicatesTests
         var folder = TestFiles.Folder("dupes");
         foreach (var name in new[] { "a/song.wav", "b/song.wav", "other.wav" })
         {
-            var path = TestFiles.Wav(Path.Combine(folder, name), name == "other.wav" ? 2 : 1);
-            using var file = TagLib.File.Create(path);
-            file.Tag.Title = name == "other.wav" ? "Other" : "Same";
-            file.Tag.Performers = ["Band"];
-            file.Save();
+            TestFiles.Tagged(Path.Combine(folder, name), tag =>
+            {
+                tag.Title = name == "other.wav" ? "Other" : "Same";
+                tag.Performers = ["Band"];
+            }, name == "other.wav" ? 2 : 1);
         }
 
         var (groups, copies, button) = HeadlessApp.Session.Dispatch(async () =>
@@ -48,14 +48,8 @@ public class DuplicatesTests
     public void CopyTheTrashRefusesStaysAndIsReported()
     {
         var folder = TestFiles.Folder("dupes2");
-        var paths = new[] { "a/song.wav", "b/song.wav" }.Select(name =>
-        {
-            var path = TestFiles.Wav(Path.Combine(folder, name));
-            using var file = TagLib.File.Create(path);
-            file.Tag.Title = "Same";
-            file.Save();
-            return path;
-        }).ToList();
+        var paths = new[] { "a/song.wav", "b/song.wav" }
+            .Select(name => TestFiles.Tagged(Path.Combine(folder, name), tag => tag.Title = "Same")).ToList();
 
         var said = HeadlessApp.Session.Dispatch(async () =>
         {

@@ -11,8 +11,7 @@ public class LibraryScanTests
     public void AddedFolderListsItsSongsWithTheirTags()
     {
         var folder = TestFiles.Folder("scan");
-        var song = TestFiles.Wav(Path.Combine(folder, "Album", "song.wav"));
-        using (var file = TagLib.File.Create(song)) { file.Tag.Title = "Tagged"; file.Save(); }
+        var song = TestFiles.Tagged(Path.Combine(folder, "Album", "song.wav"), tag => tag.Title = "Tagged");
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "not music");
 
         var items = HeadlessApp.Session.Dispatch(async () =>

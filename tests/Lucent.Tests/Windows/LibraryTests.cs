@@ -85,11 +85,7 @@ public class LibraryTests
         var name = "Road trip " + Guid.NewGuid().ToString("N")[..6];
         var folder = TestFiles.Folder("saved");
         SavedPlaylists.Write(name, new[] { "second", "first" }.Select(title =>
-        {
-            var path = TestFiles.Wav(Path.Combine(folder, title + ".wav"));
-            using (var file = TagLib.File.Create(path)) { file.Tag.Title = title; file.Save(); }
-            return Track.FromFile(path);
-        }));
+            Track.FromFile(TestFiles.Tagged(Path.Combine(folder, title + ".wav"), tag => tag.Title = title))));
 
         var rows = WithWindow([], async window =>
         {
@@ -148,10 +144,11 @@ public class LibraryTests
         foreach (var song in songs)
         {
             var (title, artist) = song.Split('/') is [var t, var a] ? (t, a) : (song, "Artist " + song);
-            using var file = TagLib.File.Create(TestFiles.Wav(Path.Combine(folder, title + ".wav")));
-            file.Tag.Title = title;
-            file.Tag.Performers = [artist];
-            file.Save();
+            TestFiles.Tagged(Path.Combine(folder, title + ".wav"), tag =>
+            {
+                tag.Title = title;
+                tag.Performers = [artist];
+            });
         }
 
         return HeadlessApp.Session.Dispatch(async () =>

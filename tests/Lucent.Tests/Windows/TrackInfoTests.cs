@@ -16,7 +16,7 @@ public class TrackInfoTests
     [Fact]
     public void EditedTitleIsSavedIntoTheFile()
     {
-        var song = Song("info", "song", file => { file.Tag.Title = "Old title"; file.Tag.Performers = ["Band"]; });
+        var song = Song("info", "song", tag => { tag.Title = "Old title"; tag.Performers = ["Band"]; });
 
         var shown = EditAndSave([song], window =>
         {
@@ -34,7 +34,7 @@ public class TrackInfoTests
     [Fact]
     public void SeveralSongsKeepTheirTitlesWhenTheArtistIsEdited()
     {
-        var songs = new[] { "one", "two" }.Select(name => Song("infos", name, file => file.Tag.Title = name)).ToList();
+        var songs = new[] { "one", "two" }.Select(name => Song("infos", name, tag => tag.Title = name)).ToList();
 
         var title = EditAndSave(songs, window =>
         {
@@ -51,10 +51,10 @@ public class TrackInfoTests
     [Fact]
     public void RemovedPictureIsTakenOutOfTheFile()
     {
-        var song = Song("infoart", "song", file =>
+        var song = Song("infoart", "song", tag =>
         {
-            file.Tag.Title = "Pictured";
-            file.Tag.Pictures = [new TagLib.Picture(new TagLib.ByteVector(TestFiles.Bmp(8, 8, (x, y) => 0x112233))) { Type = TagLib.PictureType.FrontCover }];
+            tag.Title = "Pictured";
+            tag.Pictures = [new TagLib.Picture(new TagLib.ByteVector(TestFiles.Bmp(8, 8, (x, y) => 0x112233))) { Type = TagLib.PictureType.FrontCover }];
         });
 
         var listed = EditAndSave([song], window =>
@@ -69,14 +69,8 @@ public class TrackInfoTests
     }
 
     /// <summary>A made song in a new folder, tagged by <paramref name="tag"/>.</summary>
-    private static string Song(string folder, string name, Action<TagLib.File> tag)
-    {
-        var path = TestFiles.Wav(Path.Combine(TestFiles.Folder(folder), name + ".wav"));
-        using var file = TagLib.File.Create(path);
-        tag(file);
-        file.Save();
-        return path;
-    }
+    private static string Song(string folder, string name, Action<TagLib.Tag> tag) =>
+        TestFiles.Tagged(Path.Combine(TestFiles.Folder(folder), name + ".wav"), tag);
 
     /// <summary>Opens the window on the songs, lets <paramref name="edit"/> work once they are read, then saves.</summary>
     private static T EditAndSave<T>(IReadOnlyList<string> songs, Func<TrackInfoWindow, T> edit) =>
