@@ -123,6 +123,28 @@ public class EditorJobsTests : IDisposable
         Assert.InRange(steps[2], 0.122f, 0.128f);
     }
 
+    /// <summary>Pitch's Apply moves the selection by the semitones on its slider: +12 without keeping the tempo plays the
+    /// first half twice as fast, so it takes a quarter second.</summary>
+    [Fact]
+    public void PitchMovesTheSelectionByItsSemitones()
+    {
+        var frames = Run(Ramp(), async (editor, waveform) =>
+        {
+            waveform.Selection = new FrameRange(0, Rate / 2);
+            MessageWindowTests.Click(editor, b => Equals(b.Content, "Pitch"));
+            editor.FindControl<Slider>("PitchSlider")!.Value = 12;
+            editor.FindControl<CheckBox>("KeepSpeedChoice")!.IsChecked = false;
+            var status = editor.FindControl<TextBlock>("StatusText")!;
+            var before = status.Text;
+            editor.FindControl<Avalonia.Controls.Primitives.Popup>("PitchPopup")!.Child!.GetLogicalDescendants().OfType<Button>()
+                .First(b => Equals(b.Content, "Apply")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Waiting.Until(() => status.Text != before && !editor.IsBusy, 1000, 10);
+            return Audio(waveform).Frames;
+        });
+
+        Assert.InRange(frames, Rate * 3 / 4 - 100, Rate * 3 / 4 + 100);
+    }
+
     /// <summary>M sets a marker at the cursor and ] goes back to it; V shows the spectrogram.</summary>
     [Fact]
     public void MarksAPlaceAndShowsTheSpectrogram()
