@@ -137,8 +137,8 @@ public sealed class LoudnessMeter
             for (var i = 0; i < left.Length; i++)
             {
                 // The left channel's filter state sits in slots 0 to 3, the right's in 4 to 7.
-                var weightedLeft = Weigh(left[i], 0);
-                var weightedRight = Weigh(right[i], 4);
+                var weightedLeft = Weigh(left[i], 0, _state, _shelf, _highPass);
+                var weightedRight = Weigh(right[i], 4, _state, _shelf, _highPass);
                 _pieceSum += weightedLeft * weightedLeft + weightedRight * weightedRight;
                 // A piece is exactly _pieceLength samples, whatever the size of the slices
                 // written, so windows line up across calls.
@@ -265,18 +265,17 @@ public sealed class LoudnessMeter
     }
 
     /// <summary>
-    /// Designs the two filters for a song's rate: the K-weighting's high shelf near 1.7 kHz and
-    /// high-pass near 38 Hz, put at that rate by the bilinear transform, and the true peak's
-    /// oversampling filter.
+    /// The K-weighting's two filters at a rate, the high shelf near 1.7 kHz and the high-pass near
+    /// 38 Hz, put there by the bilinear transform. The editor's meters weigh with them too.
     /// </summary>
-    private void Design(int sampleRate)
+    internal static (Biquad Shelf, Biquad HighPass) KWeights(int sampleRate)
     {
         // The shelf above about 1.7 kHz, its lift about 4 dB.
         double k = Math.Tan(Math.PI * 1681.974450955533 / sampleRate), q = 0.7071752369554196;
         var g = Math.Pow(10, 0.19999219269866736);
         var root = Math.Pow(g, 0.4996667741545416);
         var det = 1 + k / q + k * k;
-        _shelf = new()
+        Biquad shelf = new()
         {
             B0 = (g + root * k / q + k * k) / det, B1 = 2 * (k * k - g) / det, B2 = (g - root * k / q + k * k) / det,
             A1 = 2 * (k * k - 1) / det, A2 = (1 - k / q + k * k) / det,
@@ -285,10 +284,21 @@ public sealed class LoudnessMeter
         k = Math.Tan(Math.PI * 38.13547087602444 / sampleRate);
         q = 0.5003270373238773;
         det = 1 + k / q + k * k;
-        _highPass = new()
+        Biquad highPass = new()
         {
             B0 = 1, B1 = -2, B2 = 1, A1 = 2 * (k * k - 1) / det, A2 = (1 - k / q + k * k) / det,
         };
+        return (shelf, highPass);
+    }
+
+    /// <summary>
+    /// Designs the two filters for a song's rate: the K-weighting's high shelf near 1.7 kHz and
+    /// high-pass near 38 Hz, put at that rate by the bilinear transform, and the true peak's
+    /// oversampling filter.
+    /// </summary>
+    private void Design(int sampleRate)
+    {
+        (_shelf, _highPass) = KWeights(sampleRate);
         // A piece is a tenth of a second: 4410 samples at 44.1 kHz.
         _pieceLength = Math.Max(1, sampleRate / 10);
         // The true peak's oversampling: four phases below 96 kHz, two below 192 kHz, none past
@@ -318,23 +328,25 @@ public sealed class LoudnessMeter
     }
 
     /// <summary>A biquad's coefficients, run in transposed direct form II.</summary>
-    private struct Biquad { public double B0, B1, B2, A1, A2; }
+    internal struct Biquad { public double B0, B1, B2, A1, A2; }
 
-    /// <summary>Pushes one sample through a channel's two filters, that channel's state starting at <paramref name="at"/>.</summary>
-    private double Weigh(float sample, int at)
+    /// <summary>
+    /// Pushes one sample through a channel's two filters, that channel's state in <paramref name="s"/>
+    /// starting at <paramref name="at"/>.
+    /// </summary>
+    internal static double Weigh(float sample, int at, double[] s, in Biquad shelfFilter, in Biquad highPassFilter)
     {
-        var s = _state;
         var v = (double)sample;
         // Transposed direct form II: two delays carry each filter's past, and the order of these
         // lines is what keeps each delay's old value until it has been used.
-        var shelf = _shelf.B0 * v + s[at];
-        s[at] = _shelf.B1 * v - _shelf.A1 * shelf + s[at + 1];
-        s[at + 1] = _shelf.B2 * v - _shelf.A2 * shelf;
+        var shelf = shelfFilter.B0 * v + s[at];
+        s[at] = shelfFilter.B1 * v - shelfFilter.A1 * shelf + s[at + 1];
+        s[at + 1] = shelfFilter.B2 * v - shelfFilter.A2 * shelf;
         // The high-pass numerator 1, -2, 1 is left without the division by det, so its gain is not
         // one; this goes by the shelf's output as it comes.
-        var pass = _highPass.B0 * shelf + s[at + 2];
-        s[at + 2] = _highPass.B1 * shelf - _highPass.A1 * pass + s[at + 3];
-        s[at + 3] = _highPass.B2 * shelf - _highPass.A2 * pass;
+        var pass = highPassFilter.B0 * shelf + s[at + 2];
+        s[at + 2] = highPassFilter.B1 * shelf - highPassFilter.A1 * pass + s[at + 3];
+        s[at + 3] = highPassFilter.B2 * shelf - highPassFilter.A2 * pass;
         return pass;
     }
 
