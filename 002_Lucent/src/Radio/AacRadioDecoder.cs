@@ -65,7 +65,7 @@ internal sealed class AacRadioDecoder : RadioDecoder
                 { Unreadable = true };
         }
 
-        int rate = rateIndex < Rates.Length ? Rates[rateIndex] : 44100;
+        int rate = rateIndex < Mp4Pieces.SampleRates.Length ? Mp4Pieces.SampleRates[rateIndex] : 44100;
         // Frames of 1024 samples each: the frame's bytes times eight, per 1024 samples, per second.
         int bitrate = (int)Math.Round(first.Length * 8.0 * rate / 1024 / 1000);
         return new AacRadioDecoder(audio, decoder, first, WaveFormat.CreateIeeeFloatWaveFormat(rate, Math.Max(1, channels)), bitrate);
@@ -103,7 +103,7 @@ internal sealed class AacRadioDecoder : RadioDecoder
         var header = new byte[7];
         if (audio.Read(header, 0, 7) < 7) return null;
         // Sync word 0xFFF with layer 00: a header; else move on a byte.
-        while (!(header[0] == 0xFF && (header[1] & 0xF6) == 0xF0 && ((header[2] >> 2) & 0xF) < Rates.Length))
+        while (!(header[0] == 0xFF && (header[1] & 0xF6) == 0xF0 && ((header[2] >> 2) & 0xF) < Mp4Pieces.SampleRates.Length))
         {
             Array.Copy(header, 1, header, 0, 6);
             if (audio.Read(header, 6, 1) < 1) return null;
@@ -115,7 +115,4 @@ internal sealed class AacRadioDecoder : RadioDecoder
         header.CopyTo(frame, 0);
         return audio.Read(frame, 7, length - 7) < length - 7 ? null : frame;
     }
-
-    /// <summary>The MPEG-4 sampling frequencies by their index in the header.</summary>
-    private static readonly int[] Rates = [96000, 88200, 64000, 48000, 44100, 32000, 24000, 22050, 16000, 12000, 11025, 8000, 7350];
 }

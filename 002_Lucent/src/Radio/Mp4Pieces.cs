@@ -123,7 +123,7 @@ internal sealed class Mp4Pieces
     /// The MPEG-4 sampling frequency table. Its position, 0 to 12, is what ADTS stores, so the
     /// order must not change.
     /// </summary>
-    private static readonly int[] SampleRates =
+    internal static readonly int[] SampleRates =
         [96000, 88200, 64000, 48000, 44100, 32000, 24000, 22050, 16000, 12000, 11025, 8000, 7350];
 
     /// <summary>The audio frames in <paramref name="piece"/>, in the order the fragments lay them out. It also gives the title that the event boxes along the way last named, if any.</summary>

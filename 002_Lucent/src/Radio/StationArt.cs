@@ -262,17 +262,22 @@ public sealed class StationArt
     public Task<byte[]?> PictureAsync(string address, CancellationToken cancel) =>
         DownloadAsync(address, cancel);
 
+    /// <summary>A picture through this finder's client, no larger than <see cref="MaxBytes"/>.</summary>
+    private Task<byte[]?> DownloadAsync(string address, CancellationToken cancel) =>
+        DownloadAsync(_http, address, MaxBytes, cancel);
+
     /// <summary>
     /// Headers only at first, so an oversized picture is turned away before its body is downloaded.
+    /// Larger than <paramref name="maxBytes"/> is no picture.
     /// </summary>
-    private async Task<byte[]?> DownloadAsync(string address, CancellationToken cancel)
+    internal static async Task<byte[]?> DownloadAsync(HttpClient http, string address, int maxBytes, CancellationToken cancel)
     {
-        using HttpResponseMessage response = await _http.GetAsync(
+        using HttpResponseMessage response = await http.GetAsync(
             address, HttpCompletionOption.ResponseHeadersRead, cancel);
         if (!response.IsSuccessStatusCode
-            || response.Content.Headers.ContentLength is > MaxBytes) return null;
+            || response.Content.Headers.ContentLength > maxBytes) return null;
         byte[] data = await response.Content.ReadAsByteArrayAsync(cancel);
         // An empty body counts as no picture.
-        return data.Length is > 0 and <= MaxBytes ? data : null;
+        return data.Length > 0 && data.Length <= maxBytes ? data : null;
     }
 }

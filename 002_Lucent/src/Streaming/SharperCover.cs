@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using Lucent.Library;
+using Lucent.Radio;
 
 namespace Lucent.Streaming;
 
@@ -105,13 +106,7 @@ public sealed class SharperCover(HttpClient http)
     /// <summary>The picture at the address, or null when it isn't there.</summary>
     private async Task<byte[]?> DownloadAsync(string url, CancellationToken cancel)
     {
-        try
-        {
-            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel);
-            if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength > MaxBytes) return null;
-            var bytes = await response.Content.ReadAsByteArrayAsync(cancel);
-            return bytes.Length is > 0 and <= MaxBytes ? bytes : null;
-        }
+        try { return await StationArt.DownloadAsync(http, url, MaxBytes, cancel); }
         catch (Exception) when (!cancel.IsCancellationRequested) { return null; }
     }
 }
