@@ -31,50 +31,67 @@ public static class Ac3Matroska
     public static void Wrap(string path, string target)
     {
         var data = File.ReadAllBytes(path);
-        var frames = new List<(int Start, int Length)>();
+        var frames = new List<(int Start, int Length, int Samples)>();
         (int Length, int Rate, int Samples, int Channels, bool Enhanced)? first = null;
         for (var at = 0; at + 8 <= data.Length;)
         {
             if (Frame(data.AsSpan(at)) is not { } frame || at + frame.Length > data.Length) break;
             first ??= frame;
-            frames.Add((at, frame.Length));
+            frames.Add((at, frame.Length, frame.Samples));
             at += frame.Length;
         }
         if (first is not { } format) throw new InvalidDataException("This isn't an AC-3 stream.");
 
-        var audio = Element(0xB5, BitConverter.GetBytes(BitConverter.DoubleToInt64Bits(format.Rate)).Reverse().ToArray())
-            .Concat(Element(0x9F, Unsigned(format.Channels)));
-        var entry = Element(0xD7, Unsigned(1)).Concat(Element(0x73C5, Unsigned(1))).Concat(Element(0x83, Unsigned(2)))
-            .Concat(Element(0x86, Encoding.ASCII.GetBytes(format.Enhanced ? "A_EAC3" : "A_AC3")))
-            .Concat(Element(0xE1, audio.ToArray()));
-        var segment = new List<byte>();
-        segment.AddRange(Element(0x1549A966, Element(0x2AD7B1, Unsigned(1_000_000)).Concat(Element(0x4D80, "Lucent"u8.ToArray()))
-            .Concat(Element(0x5741, "Lucent"u8.ToArray())).ToArray()));
-        segment.AddRange(Element(0x1654AE6B, Element(0xAE, entry.ToArray())));
+        using var file = new MemoryStream();
+        var header = Open(file, 0x1A45DFA3);
+        Element(file, 0x4286, Unsigned(1));
+        Element(file, 0x42F7, Unsigned(1));
+        Element(file, 0x42F2, Unsigned(4));
+        Element(file, 0x42F3, Unsigned(8));
+        Element(file, 0x4282, "matroska"u8);
+        Element(file, 0x4287, Unsigned(2));
+        Element(file, 0x4285, Unsigned(2));
+        Close(file, header);
+        var segment = Open(file, 0x18538067);
+        var info = Open(file, 0x1549A966);
+        Element(file, 0x2AD7B1, Unsigned(1_000_000));
+        Element(file, 0x4D80, "Lucent"u8);
+        Element(file, 0x5741, "Lucent"u8);
+        Close(file, info);
+        var tracks = Open(file, 0x1654AE6B);
+        var entry = Open(file, 0xAE);
+        Element(file, 0xD7, Unsigned(1));
+        Element(file, 0x73C5, Unsigned(1));
+        Element(file, 0x83, Unsigned(2));
+        Element(file, 0x86, Encoding.ASCII.GetBytes(format.Enhanced ? "A_EAC3" : "A_AC3"));
+        var audio = Open(file, 0xE1);
+        Element(file, 0xB5, BitConverter.GetBytes(BitConverter.DoubleToInt64Bits(format.Rate)).Reverse().ToArray());
+        Element(file, 0x9F, Unsigned(format.Channels));
+        Close(file, audio);
+        Close(file, entry);
+        Close(file, tracks);
         // A cluster a second, so each block's time fits the 16 bits it is given within one.
         long samples = 0;
         for (var i = 0; i < frames.Count;)
         {
             long clusterMs = samples * 1000 / format.Rate;
-            var cluster = new List<byte>(Element(0xE7, Unsigned(clusterMs)));
+            var cluster = Open(file, 0x1F43B675);
+            Element(file, 0xE7, Unsigned(clusterMs));
             for (; i < frames.Count && samples * 1000 / format.Rate - clusterMs < 1000; i++)
             {
-                var block = new byte[4 + frames[i].Length];
-                block[0] = 0x81;
-                BinaryPrimitives.WriteInt16BigEndian(block.AsSpan(1), (short)(samples * 1000 / format.Rate - clusterMs));
-                block[3] = 0x80;
-                data.AsSpan(frames[i].Start, frames[i].Length).CopyTo(block.AsSpan(4));
-                cluster.AddRange(Element(0xA3, block));
-                samples += Frame(data.AsSpan(frames[i].Start))!.Value.Samples;
+                var block = Open(file, 0xA3);
+                Span<byte> head = [0x81, 0, 0, 0x80];
+                BinaryPrimitives.WriteInt16BigEndian(head[1..], (short)(samples * 1000 / format.Rate - clusterMs));
+                file.Write(head);
+                file.Write(data.AsSpan(frames[i].Start, frames[i].Length));
+                Close(file, block);
+                samples += frames[i].Samples;
             }
-            segment.AddRange(Element(0x1F43B675, cluster.ToArray()));
+            Close(file, cluster);
         }
-        var header = Element(0x4286, Unsigned(1)).Concat(Element(0x42F7, Unsigned(1))).Concat(Element(0x42F2, Unsigned(4)))
-            .Concat(Element(0x42F3, Unsigned(8))).Concat(Element(0x4282, "matroska"u8.ToArray()))
-            .Concat(Element(0x4287, Unsigned(2))).Concat(Element(0x4285, Unsigned(2)));
+        Close(file, segment);
         using var output = File.Create(target);
-        output.Write(Element(0x1A45DFA3, header.ToArray()));
-        output.Write(Element(0x18538067, segment.ToArray()));
+        file.WriteTo(output);
     }
 
     /// <summary>The frame that starts here: its length in bytes, its rate, samples and channels.</summary>
@@ -106,16 +123,32 @@ public static class Ac3Matroska
     }
 
     /// <summary>An EBML element: its id, its size as an eight-byte number, and its body.</summary>
-    private static byte[] Element(uint id, byte[] body)
+    private static void Element(Stream output, uint id, ReadOnlySpan<byte> body)
     {
-        var element = new List<byte>();
+        var at = Open(output, id);
+        output.Write(body);
+        Close(output, at);
+    }
+
+    /// <summary>Writes an element's id and room for its size, and gives where the size goes.</summary>
+    private static long Open(Stream output, uint id)
+    {
         for (var shift = 24; shift >= 0; shift -= 8)
-            if ((id >> shift) != 0) element.Add((byte)(id >> shift));
-        var size = new byte[8];
-        BinaryPrimitives.WriteInt64BigEndian(size, body.Length);
+            if ((id >> shift) != 0) output.WriteByte((byte)(id >> shift));
+        var at = output.Position;
+        output.Write(new byte[8]);
+        return at;
+    }
+
+    /// <summary>Fills in the size of the element opened at <paramref name="at"/>, its body being all written since.</summary>
+    private static void Close(Stream output, long at)
+    {
+        var end = output.Position;
+        Span<byte> size = stackalloc byte[8];
+        BinaryPrimitives.WriteInt64BigEndian(size, end - at - 8);
         size[0] = 0x01;
-        element.AddRange(size);
-        element.AddRange(body);
-        return element.ToArray();
+        output.Position = at;
+        output.Write(size);
+        output.Position = end;
     }
 }

@@ -16,6 +16,8 @@ public sealed class Mp4Movie
     private readonly Box _moov;
     private readonly byte[]? _ftyp;
     private readonly Dictionary<Mp4Track, Box> _boxes;
+    /// <summary>The first picture track with samples, or null when there is none.</summary>
+    private readonly Mp4Track? _video;
 
     private Mp4Movie(string path, Box moov, byte[]? ftyp, uint timescale, Dictionary<Mp4Track, Box> boxes, List<Mp4Track> tracks)
     {
@@ -26,7 +28,7 @@ public sealed class Mp4Movie
         _boxes = boxes;
         Tracks = tracks;
         Duration = tracks.Count == 0 ? 0 : tracks.Max(track => track.End);
-        var video = tracks.FirstOrDefault(track => track.IsVideo && track.Samples.Length > 0);
+        var video = _video = tracks.FirstOrDefault(track => track.IsVideo && track.Samples.Length > 0);
         Keyframes = video == null
             ? []
             : video.CleanPoints.Where(point => point.Index < video.Samples.Length && video.Samples[point.Index].Sync)
@@ -49,7 +51,7 @@ public sealed class Mp4Movie
     public double Duration { get; }
 
     /// <summary>Whether there is a picture track with samples.</summary>
-    public bool HasVideo => Tracks.Any(track => track.IsVideo && track.Samples.Length > 0);
+    public bool HasVideo => _video != null;
 
     /// <summary>
     /// The times a kept part can start at: the first picture track's clean points that are
@@ -138,12 +140,11 @@ public sealed class Mp4Movie
     /// </summary>
     public IReadOnlyList<VideoRange> Snap(IReadOnlyList<VideoRange> ranges)
     {
-        var video = Tracks.FirstOrDefault(track => track.IsVideo && track.Samples.Length > 0);
         var snapped = new List<VideoRange>();
         foreach (var range in ranges)
         {
             double start, end;
-            if (video == null)
+            if (_video == null)
             {
                 start = Math.Clamp(range.Start, 0, Duration);
                 end = Math.Clamp(range.End, 0, Duration);
@@ -151,7 +152,7 @@ public sealed class Mp4Movie
             else
             {
                 start = SnapStart(range.Start);
-                end = video.CleanPoints.FirstOrDefault(point => point.Time >= range.End - 0.0005, video.CleanPoints[^1]).Time;
+                end = _video.CleanPoints.FirstOrDefault(point => point.Time >= range.End - 0.0005, _video.CleanPoints[^1]).Time;
             }
             if (end - start <= 0.0005) continue;
             if (snapped.Count > 0 && start < snapped[^1].End - 0.0005 && start >= snapped[^1].Start)
