@@ -154,7 +154,7 @@ public partial class EditorWindow
 		});
 		menu.Open(Waveform);
 
-		void MenuAction(string header, Action action, bool enabled = true) => AddMenuAction(menu, header, action, null, enabled);
+		void MenuAction(string header, Action action, bool enabled = true) => EditorWindow.MenuAction(menu, header, action, null, enabled);
 	}
 
 	private async Task RenameMarkerAsync(int index) {
@@ -180,24 +180,24 @@ public partial class EditorWindow
 		ContextMenu item = MenuAbove();
 		IReadOnlyList<Marker> markers = session.Markers;
 		bool some = markers.Count > 0;
-		AddMenuAction(item, "Add a marker at the cursor", delegate {
+		MenuAction(item, "Add a marker at the cursor", delegate {
 			AddMarker(Waveform.CursorFrame);
 		}, "M", enabled: true, "Press M while playing to mark spots in time with the music");
-		AddMenuAction(item, "Previous marker", () => GoToNextMarker(forward: false), "[", some);
-		AddMenuAction(item, "Next marker", () => GoToNextMarker(forward: true), "]", some);
+		MenuAction(item, "Previous marker", () => GoToNextMarker(forward: false), "[", some);
+		MenuAction(item, "Next marker", () => GoToNextMarker(forward: true), "]", some);
 		if (some) {
 			item.Items.Add(new Separator());
 			// Only the first ListedMarkers markers get menu entries. The rest are summarised by
 			// count below.
 			foreach (var (marker, i) in markers.Select((Marker m, int i) => (m, i)).Take(ListedMarkers)) {
-				AddMenuAction(item, marker.Name + "  ·  " + Format(marker.Frame), () => GoToMarker(i));
+				MenuAction(item, marker.Name + "  ·  " + Format(marker.Frame), () => GoToMarker(i));
 			}
 			if (markers.Count > ListedMarkers) {
 				item.Items.Add(MenuEntry($"…and {markers.Count - ListedMarkers} more"));
 			}
 			item.Items.Add(new Separator());
-			AddMenuAction(item, "Split into clips at every marker", SplitAtMarkers, null, enabled: true, "Then each part can be moved, or deleted, on its own");
-			AddMenuAction(item, "Delete all markers", ClearMarkers);
+			MenuAction(item, "Split into clips at every marker", SplitAtMarkers, null, enabled: true, "Then each part can be moved, or deleted, on its own");
+			MenuAction(item, "Delete all markers", ClearMarkers);
 		}
 		item.Items.Add(new Separator());
 		item.Items.Add(MenuEntry("Markers aren't saved into the file"));

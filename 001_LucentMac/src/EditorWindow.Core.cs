@@ -14,7 +14,6 @@ using Lucent.Mac.Audio;
 using Lucent.Mac.Editor;
 using Lucent.Mac.Windows;
 using Lucent.Settings;
-using NAudio.Utils;
 using NAudio.Wave;
 
 namespace Lucent.Mac;
@@ -157,18 +156,25 @@ public partial class EditorWindow
 			return false;
 		}
 		var target = _path;
-		var options = OptionsLike(info, format);
-		var audio = session.Audio;
+		return await WriteSavedAsync(session.Audio, target, target, OptionsLike(info, format), session.MarkSaved);
+	}
+
+	/// <summary>
+	/// Writes the audio to path behind the busy screen, copying the tags from source,
+	/// then runs saved and shows the file as saved. False when the write didn't finish.
+	/// </summary>
+	private async Task<bool> WriteSavedAsync(AudioBuffer audio, string path, string source, ExportOptions options, Action saved)
+	{
 		string? note = null;
-		if (!await RunBusyAsync($"Saving {Path.GetFileName(target)}…", (progress, token) => Task.Run(() =>
-				note = ExportPipeline.Write(new AudioBufferSampleProvider(audio), audio.Frames, target, target,
+		if (!await RunBusyAsync($"Saving {Path.GetFileName(path)}…", (progress, token) => Task.Run(() =>
+				note = ExportPipeline.Write(new AudioBufferSampleProvider(audio), audio.Frames, path, source,
 					audioChanged: true, options, replaceExisting: true, progress.Report, token), token)))
 			return false;
-		session.MarkSaved();
-		_lastSavedPath = target;
-		AudioTools.NotifyFilesReplaced([target]);
+		saved();
+		_lastSavedPath = path;
+		AudioTools.NotifyFilesReplaced([path]);
 		UpdateHistory();
-		ShowStatus(note ?? $"Saved \"{Path.GetFileName(target)}\".");
+		ShowStatus(note ?? $"Saved \"{Path.GetFileName(path)}\".");
 		ShowFileButton.IsVisible = true;
 		return true;
 	}
@@ -204,20 +210,12 @@ public partial class EditorWindow
 		if (await ExportWindow.ShowSaveDialogAsync(this, _path, initial, selection.IsEmpty ? null : "Only the selection is saved.") is not { } choice)
 			return false;
 		var audio = session.Audio.Slice(range.Start, range.Length);
-		string? note = null;
-		if (!await RunBusyAsync($"Saving {Path.GetFileName(choice.Path)}…", (progress, token) => Task.Run(() =>
-				note = ExportPipeline.Write(new AudioBufferSampleProvider(audio), audio.Frames, choice.Path, _path,
-					audioChanged: true, choice.Options, replaceExisting: true, progress.Report, token), token)))
-			return false;
-		// Written over the open file, the whole edit is now what's on disk.
-		if (selection.IsEmpty && SamePath(choice.Path, _path))
-			session.MarkSaved();
-		_lastSavedPath = choice.Path;
-		AudioTools.NotifyFilesReplaced([choice.Path]);
-		UpdateHistory();
-		ShowStatus(note ?? $"Saved \"{Path.GetFileName(choice.Path)}\".");
-		ShowFileButton.IsVisible = true;
-		return true;
+		return await WriteSavedAsync(audio, choice.Path, _path, choice.Options, () =>
+		{
+			// Written over the open file, the whole edit is now what's on disk.
+			if (selection.IsEmpty && SamePath(choice.Path, _path))
+				session.MarkSaved();
+		});
 	}
 
 	/// <summary>The export settings that write a file like the one opened: its format, rate and depth.</summary>
@@ -248,12 +246,9 @@ public partial class EditorWindow
 		return true;
 	}
 
-	private void AddMenuItem(ContextMenu menu, string header, Func<Task> action, string? gesture, bool enabled)
-	{
-		MenuItem item = MenuEntry(header, gesture, enabled);
-		item.Click += async (_, _) => await action();
-		menu.Items.Add(item);
-	}
+	/// <summary>The waveform menu's entries, through the shared MenuEntry.</summary>
+	private void AddMenuItem(ContextMenu menu, string header, Func<Task> action, string? gesture, bool enabled) =>
+		MenuEntry(menu, header, action, gesture, enabled);
 
 	private Geometry? ThemeIcon(string key) =>
 		this.TryFindResource(key, ActualThemeVariant, out var value) ? value as Geometry : null;
@@ -296,33 +291,16 @@ public partial class EditorWindow
 		}
 	}
 
+	/// <summary>The sound as a 32-bit float WAV file in memory, interleaved by AudioBufferSampleProvider.</summary>
 	private static byte[] WaveBytes(AudioBuffer audio)
 	{
 		using var stream = new MemoryStream();
-		using (var writer = new WaveFileWriter(new IgnoreDisposeStream(stream),
-			WaveFormat.CreateIeeeFloatWaveFormat(audio.SampleRate, audio.ChannelCount)))
-		{
-			var frame = new float[audio.ChannelCount];
-			for (int i = 0; i < audio.Frames; i++)
-			{
-				for (int c = 0; c < frame.Length; c++)
-					frame[c] = audio.Channels[c][i];
-				writer.WriteSamples(frame, 0, frame.Length);
-			}
-		}
+		WaveFileWriter.WriteWavFileToStream(stream, new AudioBufferSampleProvider(audio).ToWaveProvider());
 		return stream.ToArray();
 	}
 
 	/// <summary>The blend that stitches a cut or paste together: 5 ms, so the join can't click.</summary>
 	private static int JoinFrames(int sampleRate) => sampleRate / 200;
-
-	private static void AddMenuAction(ContextMenu menu, string header, Action action, string? gesture = null,
-		bool enabled = true, string? tip = null)
-	{
-		MenuItem item = MenuEntry(header, gesture, enabled, tip);
-		item.Click += (_, _) => action();
-		menu.Items.Add(item);
-	}
 
 	private void SplitAtMarkers()
 	{
