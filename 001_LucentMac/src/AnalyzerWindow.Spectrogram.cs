@@ -126,14 +126,26 @@ internal sealed class Spectrogram : Control
         }
     }
 
+    /// <summary>The Hann window over Size samples, worked out once rather than on every frame.</summary>
+    private static readonly double[] SizeWindow = HannWindow(Size);
+
+    /// <summary>A Hann window of the length given, which keeps one loud tone from smearing over the whole picture.</summary>
+    private static double[] HannWindow(int length)
+    {
+        var window = new double[length];
+        for (int i = 0; i < length; i++)
+            window[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (length - 1));
+        return window;
+    }
+
     /// <summary>The newest samples as they are heard, windowed and transformed into re and im.</summary>
     internal static void Transform(AudioCapture capture, Fft fft, float[] samples, double[] re, double[] im)
     {
         capture.ReadLatest(samples, capture.DelaySamples);
+        double[] window = samples.Length == Size ? SizeWindow : HannWindow(samples.Length);
         for (int i = 0; i < samples.Length; i++)
         {
-            // A Hann window keeps one loud tone from smearing over the whole picture.
-            re[i] = samples[i] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * i / (samples.Length - 1)));
+            re[i] = samples[i] * window[i];
             im[i] = 0;
         }
         fft.Transform(re, im);
