@@ -58,35 +58,42 @@ public partial class EditorWindow : Window
                 new Setter(RangeBase.MinimumProperty, 0.0),
                 new Setter(RangeBase.MaximumProperty, 1.0),
                 new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<ProgressBar>((_, scope) =>
-                {
-                    // Corner radius 2 is half of the 4-pixel height, so both ends are fully
-                    // rounded.
-                    Border track = new Border
-                    {
-                        Name = "PART_Track",
-                        CornerRadius = new CornerRadius(2, 2, 2, 2),
-                        [!Border.BackgroundProperty] = new DynamicResourceExtension("HairlineBrush"),
-                    }.RegisterInNameScope(scope);
-
-                    // ProgressBar sizes the part named PART_Indicator to the current value. Left
-                    // alignment makes that width grow from the left edge rather than centre the
-                    // fill.
-                    Border indicator = new Border
-                    {
-                        Name = "PART_Indicator",
-                        CornerRadius = new CornerRadius(2, 2, 2, 2),
-                        HorizontalAlignment = HorizontalAlignment.Left,
-                        [!Border.BackgroundProperty] = new DynamicResourceExtension("AccentGradientBrush"),
-                    }.RegisterInNameScope(scope);
-
-                    // The track comes first so the indicator draws on top of it in the shared grid
-                    // cell.
-                    return new Grid
-                    {
-                        Children = { track, indicator },
-                    };
-                })),
+                    ProgressStrip(scope, "AccentGradientBrush"))),
             },
+        };
+    }
+
+    /// <summary>
+    /// The thin progress bar's insides: a track, and on it the fill in the brush named by
+    /// indicatorBrush. The export window's bar is drawn by this too.
+    /// </summary>
+    internal static Control ProgressStrip(INameScope scope, string indicatorBrush)
+    {
+        // Corner radius 2 is half of the 4-pixel height, so both ends are fully
+        // rounded.
+        Border track = new Border
+        {
+            Name = "PART_Track",
+            CornerRadius = new CornerRadius(2, 2, 2, 2),
+            [!Border.BackgroundProperty] = new DynamicResourceExtension("HairlineBrush"),
+        }.RegisterInNameScope(scope);
+
+        // ProgressBar sizes the part named PART_Indicator to the current value. Left
+        // alignment makes that width grow from the left edge rather than centre the
+        // fill.
+        Border indicator = new Border
+        {
+            Name = "PART_Indicator",
+            CornerRadius = new CornerRadius(2, 2, 2, 2),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            [!Border.BackgroundProperty] = new DynamicResourceExtension(indicatorBrush),
+        }.RegisterInNameScope(scope);
+
+        // The track comes first so the indicator draws on top of it in the shared grid
+        // cell.
+        return new Grid
+        {
+            Children = { track, indicator },
         };
     }
 

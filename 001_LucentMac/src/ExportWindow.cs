@@ -36,25 +36,8 @@ public partial class ExportWindow : Window
     };
 
     /// <summary>The strip's track, with the part named PART_Indicator that ProgressBar sizes to the value on top of it.</summary>
-    static Control BuildProgressBarTemplate(TemplatedControl bar, INameScope scope) => new Grid
-    {
-        Children =
-        {
-            new Border
-            {
-                Name = "PART_Track",
-                CornerRadius = new Avalonia.CornerRadius(2),
-                [!Border.BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("HairlineBrush"),
-            }.RegisterInNameScope(scope),
-            new Border
-            {
-                Name = "PART_Indicator",
-                CornerRadius = new Avalonia.CornerRadius(2),
-                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
-                [!Border.BackgroundProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("AccentBrush"),
-            }.RegisterInNameScope(scope),
-        },
-    };
+    static Control BuildProgressBarTemplate(TemplatedControl bar, INameScope scope) =>
+        EditorWindow.ProgressStrip(scope, "AccentBrush");
 
     async Task ConvertAsync()
     {

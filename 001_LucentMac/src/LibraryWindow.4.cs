@@ -287,7 +287,7 @@ public partial class LibraryWindow : ToolWindow
         play.Click += (_, _) => Player?.PlayDroppedPaths(
             songs.Select(item => item.Directory).Distinct());
         var queue = new MenuItem { Header = "Add to queue" };
-        queue.Click += (_, _) => Player?.AddToQueue(songs.Select(item => item.ToTrack()).ToList());
+        queue.Click += (_, _) => AddToQueue(songs);
         menu.Items.Add(play);
         menu.Items.Add(queue);
         LucentFullScreen.AddTo(menu, this);
@@ -307,7 +307,7 @@ public partial class LibraryWindow : ToolWindow
             var play = new MenuItem { Header = chosen.Count == 1 ? "Play this folder" : "Play these folders" };
             play.Click += (_, _) => Player?.PlayDroppedPaths(songs.Select(item => item.Directory).Distinct());
             var queue = new MenuItem { Header = "Add to queue" };
-            queue.Click += (_, _) => Player?.AddToQueue(songs.Select(item => item.ToTrack()).ToList());
+            queue.Click += (_, _) => AddToQueue(songs);
             menu.Items.Add(play);
             menu.Items.Add(queue);
             menu.Items.Add(new Separator());

@@ -128,11 +128,7 @@ public partial class MainWindow
     private static IEnumerable<string> PlayableTypes => AudioReaderFactory.SupportedExtensions.Concat(Lucent.Video.VideoFiles.Extensions);
 
     /// <summary>Where a window stands, as the tiling reckons it.</summary>
-    private static TileRect Where(Window window)
-    {
-        Rect bounds = Placement.BoundsOf(window);
-        return new TileRect(bounds.X, bounds.Y, bounds.Width, bounds.Height);
-    }
+    private static TileRect Where(Window window) => ToTileRect(Placement.BoundsOf(window));
 
     /// <summary>The player's loudness as the volume bar shows it.</summary>
     private static string FormatLoudness(double volume) => $"{volume * 100:0}%";
