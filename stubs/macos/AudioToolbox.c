@@ -4,13 +4,15 @@
  * buffer at the head of the queue for as long as its samples take to play, then hands it back
  * through the output callback, so a player's position moves, tracks end and the next one starts.
  * Start, Pause, Stop, Flush and Dispose act on that clock. An input queue, on the CoreAudio stand-in's one input, runs on the
- * same clock and hands back each buffer filled with a steady 440 Hz tone, as if it heard one. ExtAudioFile answers that the file's
- * type is not supported, so the app's own readers decode.
+ * same clock and hands back each buffer filled with a steady 440 Hz tone, as if it heard one. ExtAudioFile hands decoding on to
+ * libsndfile (WAV, AIFF, FLAC, Ogg Vorbis and Opus, MP3, ...), converting to the client format the app sets (interleaved 32-bit
+ * float or 16/32-bit integer PCM at the file's rate and channels); a file libsndfile can't read gets 'typ?', as on a Mac.
  * Written for this project from the app's calls; not Apple's code.
  */
 #include "cf.h"
 #include <errno.h>
 #include <math.h>
+#include <sndfile.h>
 #include <pthread.h>
 #include <stdlib.h>
 #include <string.h>
@@ -354,21 +356,170 @@ EXPORT OSStatus AudioQueueDispose(queue *q, uint8_t immediate)
     return noErr;
 }
 
-/* ---- ExtAudioFile: no file type is supported, so nothing is ever opened. ---- */
+/* ---- ExtAudioFile, read through libsndfile. ---- */
+
+enum {
+    kExtAudioFileError_InvalidProperty = -66561,
+    kExtAudioFileError_InvalidPropertySize = -66562,
+    kExtAudioFileError_InvalidSeek = -66568,
+};
+
+#define kExtAudioFileProperty_FileDataFormat 0x66666d74u    /* 'ffmt' */
+#define kExtAudioFileProperty_ClientDataFormat 0x63666d74u  /* 'cfmt' */
+#define kExtAudioFileProperty_FileLengthFrames 0x2366726du  /* '#frm' */
+#define kAudioFormatFlagIsFloat 1u
+#define kAudioFormatFlagIsBigEndian 2u
+#define kAudioFormatFlagIsSignedInteger 4u
+#define kAudioFormatFlagIsPacked 8u
+#define kAudioFormatFlagIsNonInterleaved 32u
+
+typedef struct { uint32_t NumberChannels, DataByteSize; void *Data; } AudioBuffer;
+typedef struct { uint32_t NumberBuffers; AudioBuffer Buffers[1]; } AudioBufferList;
+
+typedef struct {
+    SNDFILE *sound;
+    SF_INFO info;
+    AudioStreamBasicDescription client;   /* what reads hand back; 32-bit float until set */
+} ext_file;
+
+static AudioStreamBasicDescription pcm_format(double rate, uint32_t channels, uint32_t bits, uint32_t flags)
+{
+    uint32_t frame = bits / 8 * channels;
+    return (AudioStreamBasicDescription){ rate, kAudioFormatLinearPCM, flags, frame, 1, frame, channels, bits, 0 };
+}
 
 EXPORT OSStatus ExtAudioFileOpenURL(const void *url, void **file)
 {
     if (file != NULL) *file = NULL;
-    if (url == NULL || file == NULL) return paramErr;
-    return kAudioFileUnsupportedFileTypeError;
+    const cf_url *location = (const cf_url *)cf_as(url, CF_URL);
+    if (location == NULL || file == NULL) return paramErr;
+    ext_file *opened = calloc(1, sizeof *opened);
+    if (opened == NULL) return paramErr;
+    opened->sound = sf_open(location->path, SFM_READ, &opened->info);
+    if (opened->sound == NULL || opened->info.channels <= 0 || opened->info.samplerate <= 0) {
+        if (opened->sound != NULL) sf_close(opened->sound);
+        free(opened);
+        return kAudioFileUnsupportedFileTypeError;
+    }
+    opened->client = pcm_format(opened->info.samplerate, (uint32_t)opened->info.channels, 32,
+                                kAudioFormatFlagIsFloat | kAudioFormatFlagIsPacked);
+    *file = opened;
+    return noErr;
 }
 
-EXPORT OSStatus ExtAudioFileDispose(void *file) { (void)file; return paramErr; }
+EXPORT OSStatus ExtAudioFileDispose(void *file)
+{
+    ext_file *opened = file;
+    if (opened == NULL) return paramErr;
+    sf_close(opened->sound);
+    free(opened);
+    return noErr;
+}
+
+/* The file's own format: PCM with its sample size, or the codec's four-character code. */
+static AudioStreamBasicDescription file_format(const SF_INFO *info)
+{
+    uint32_t channels = (uint32_t)info->channels, big = (info->format & SF_FORMAT_ENDMASK) == SF_ENDIAN_BIG
+        || (info->format & SF_FORMAT_TYPEMASK) == SF_FORMAT_AIFF ? kAudioFormatFlagIsBigEndian : 0;
+    uint32_t integer = kAudioFormatFlagIsSignedInteger | kAudioFormatFlagIsPacked | big;
+    if ((info->format & SF_FORMAT_TYPEMASK) == SF_FORMAT_FLAC)
+        return (AudioStreamBasicDescription){ info->samplerate, 0x666c6163u, 0, 0, 0, 0, channels, 0, 0 };   /* 'flac' */
+    switch (info->format & SF_FORMAT_SUBMASK) {
+    case SF_FORMAT_PCM_S8: case SF_FORMAT_PCM_U8: return pcm_format(info->samplerate, channels, 8, integer);
+    case SF_FORMAT_PCM_16: return pcm_format(info->samplerate, channels, 16, integer);
+    case SF_FORMAT_PCM_24: return pcm_format(info->samplerate, channels, 24, integer);
+    case SF_FORMAT_PCM_32: return pcm_format(info->samplerate, channels, 32, integer);
+    case SF_FORMAT_FLOAT: return pcm_format(info->samplerate, channels, 32, kAudioFormatFlagIsFloat | kAudioFormatFlagIsPacked | big);
+    case SF_FORMAT_DOUBLE: return pcm_format(info->samplerate, channels, 64, kAudioFormatFlagIsFloat | kAudioFormatFlagIsPacked | big);
+    }
+    uint32_t code = 0;
+    switch (info->format & SF_FORMAT_SUBMASK) {
+    case SF_FORMAT_MPEG_LAYER_III: code = 0x2e6d7033u; break;   /* '.mp3' */
+    case SF_FORMAT_MPEG_LAYER_II: code = 0x2e6d7032u; break;    /* '.mp2' */
+    case SF_FORMAT_VORBIS: code = 0x766f7262u; break;           /* 'vorb' */
+    case SF_FORMAT_OPUS: code = 0x6f707573u; break;             /* 'opus' */
+    case SF_FORMAT_ALAW: code = 0x616c6177u; break;             /* 'alaw' */
+    case SF_FORMAT_ULAW: code = 0x756c6177u; break;             /* 'ulaw' */
+    }
+    return (AudioStreamBasicDescription){ info->samplerate, code, 0, 0, 0, 0, channels, 0, 0 };
+}
+
 EXPORT OSStatus ExtAudioFileGetProperty(void *file, uint32_t id, uint32_t *size, void *data)
-{ (void)file; (void)id; (void)size; (void)data; return paramErr; }
+{
+    ext_file *opened = file;
+    if (opened == NULL || size == NULL || data == NULL) return paramErr;
+    if (id == kExtAudioFileProperty_FileDataFormat || id == kExtAudioFileProperty_ClientDataFormat) {
+        if (*size < sizeof(AudioStreamBasicDescription)) return kExtAudioFileError_InvalidPropertySize;
+        AudioStreamBasicDescription format = id == kExtAudioFileProperty_FileDataFormat ? file_format(&opened->info) : opened->client;
+        memcpy(data, &format, sizeof format);
+        *size = sizeof format;
+        return noErr;
+    }
+    if (id == kExtAudioFileProperty_FileLengthFrames) {
+        if (*size < sizeof(int64_t)) return kExtAudioFileError_InvalidPropertySize;
+        int64_t frames = opened->info.frames;
+        memcpy(data, &frames, sizeof frames);
+        *size = sizeof frames;
+        return noErr;
+    }
+    return kExtAudioFileError_InvalidProperty;
+}
+
+/* The client format: interleaved, packed, native-endian PCM at the file's rate and channels. */
 EXPORT OSStatus ExtAudioFileSetProperty(void *file, uint32_t id, uint32_t size, const void *data)
-{ (void)file; (void)id; (void)size; (void)data; return paramErr; }
+{
+    ext_file *opened = file;
+    if (opened == NULL || data == NULL) return paramErr;
+    if (id != kExtAudioFileProperty_ClientDataFormat) return kExtAudioFileError_InvalidProperty;
+    if (size != sizeof(AudioStreamBasicDescription)) return kExtAudioFileError_InvalidPropertySize;
+    AudioStreamBasicDescription wanted;
+    memcpy(&wanted, data, sizeof wanted);
+    uint32_t kind = wanted.FormatFlags & (kAudioFormatFlagIsFloat | kAudioFormatFlagIsSignedInteger);
+    bool readable = wanted.FormatID == kAudioFormatLinearPCM
+        && !(wanted.FormatFlags & (kAudioFormatFlagIsBigEndian | kAudioFormatFlagIsNonInterleaved))
+        && ((kind == kAudioFormatFlagIsFloat && wanted.BitsPerChannel == 32)
+            || (kind == kAudioFormatFlagIsSignedInteger && (wanted.BitsPerChannel == 16 || wanted.BitsPerChannel == 32)))
+        && wanted.ChannelsPerFrame == (uint32_t)opened->info.channels && wanted.SampleRate == opened->info.samplerate
+        && wanted.BytesPerFrame == wanted.BitsPerChannel / 8 * wanted.ChannelsPerFrame;
+    if (!readable) return kAudioFormatUnsupportedDataFormatError;
+    opened->client = wanted;
+    return noErr;
+}
+
+/* Reads up to *frames frames into the one interleaved buffer; *frames becomes what was read, 0 at the end. */
 EXPORT OSStatus ExtAudioFileRead(void *file, uint32_t *frames, void *data)
-{ (void)data; if (frames) *frames = 0; (void)file; return paramErr; }
-EXPORT OSStatus ExtAudioFileSeek(void *file, int64_t frame) { (void)file; (void)frame; return paramErr; }
-EXPORT OSStatus ExtAudioFileTell(void *file, int64_t *frame) { (void)file; if (frame) *frame = 0; return paramErr; }
+{
+    ext_file *opened = file;
+    AudioBufferList *list = data;
+    if (opened == NULL || frames == NULL || list == NULL || list->NumberBuffers != 1 || list->Buffers[0].Data == NULL) {
+        if (frames != NULL) *frames = 0;
+        return paramErr;
+    }
+    uint32_t frame = opened->client.BytesPerFrame, room = list->Buffers[0].DataByteSize / frame;
+    sf_count_t wanted = *frames < room ? *frames : room, got;
+    if (opened->client.FormatFlags & kAudioFormatFlagIsFloat) got = sf_readf_float(opened->sound, list->Buffers[0].Data, wanted);
+    else if (opened->client.BitsPerChannel == 16) got = sf_readf_short(opened->sound, list->Buffers[0].Data, wanted);
+    else got = sf_readf_int(opened->sound, list->Buffers[0].Data, wanted);
+    if (got < 0) got = 0;
+    *frames = (uint32_t)got;
+    list->Buffers[0].DataByteSize = (uint32_t)got * frame;
+    return noErr;
+}
+
+EXPORT OSStatus ExtAudioFileSeek(void *file, int64_t frame)
+{
+    ext_file *opened = file;
+    if (opened == NULL) return paramErr;
+    return frame < 0 || sf_seek(opened->sound, frame, SEEK_SET) < 0 ? kExtAudioFileError_InvalidSeek : noErr;
+}
+
+EXPORT OSStatus ExtAudioFileTell(void *file, int64_t *frame)
+{
+    ext_file *opened = file;
+    if (frame != NULL) *frame = 0;
+    if (opened == NULL || frame == NULL) return paramErr;
+    sf_count_t at = sf_seek(opened->sound, 0, SEEK_CUR);
+    if (at < 0) return kExtAudioFileError_InvalidSeek;
+    *frame = at;
+    return noErr;
+}
