@@ -6,12 +6,11 @@ public class SelfTestModeTests
 {
     /// <summary>
     /// The --self-test mode: every core self test, and the decoding of a made file given on the
-    /// command line, run against the macOS stand-in. The one thing it reports is that macOS's Now
-    /// Playing center can't be joined, which is how the stand-in answers (a Mac with nothing to
-    /// show it on); nothing else fails.
+    /// command line, run against the macOS stand-in. Nothing fails, macOS's Now Playing controls
+    /// included: the track, its cover and the remote commands are read back from the stand-in.
     /// </summary>
     [Fact]
-    public void SelfTestModeFindsNothingWrongButTheAbsentNowPlayingCenter()
+    public void SelfTestModeFindsNothingWrong()
     {
         string folder = Directory.CreateTempSubdirectory("lucent-selftest").FullName;
         string wav = Path.Combine(folder, "tone.wav");
@@ -24,8 +23,9 @@ public class SelfTestModeTests
         finally { Console.SetOut(console); }
 
         var errors = said.ToString().Split('\n').Where(line => line.StartsWith("::error::")).ToList();
-        Assert.Equal(["::error::Lucent couldn't join macOS's Now Playing controls (MediaPlayer.framework)."], errors);
-        Assert.Contains("Self-test failed: 1 problem(s).", said.ToString());
-        Assert.Equal(1, result);
+        Assert.Empty(errors);
+        Assert.Contains("Now Playing controls work: the track, its cover, and the remote commands.", said.ToString());
+        Assert.Contains("Self-test passed.", said.ToString());
+        Assert.Equal(0, result);
     }
 }

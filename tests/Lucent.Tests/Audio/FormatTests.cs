@@ -54,4 +54,29 @@ public class FormatTests : IDisposable
         var log = SelfTestRun.Passes(write => FormatSelfTest.Run(write, _folder));
         Assert.Contains(log, line => line.StartsWith($"Format tone{extension}: {reader}"));
     }
+
+    /// <summary>
+    /// With gapless play on, the player pre-opens the next track, an MP3 after a playing WAV,
+    /// through the system decoder as the app joins it (AudioToolbox, libsndfile behind the
+    /// stand-in): it is accepted, so the switch comes without a gap.
+    /// </summary>
+    [Fact]
+    public async Task AnMp3IsPreOpenedToFollowAWavGaplessly()
+    {
+        string wav = Make(".wav"), mp3 = Make(".mp3");
+        var decoder = AudioReaderFactory.OpenWithSystemDecoder;
+        AudioReaderFactory.OpenWithSystemDecoder = path => new Lucent.Mac.Audio.MacAudioFileReader(path);
+        try
+        {
+            bool queued = await Lucent.Tests.App.HeadlessApp.Session.Dispatch(() =>
+            {
+                using var player = new Lucent.Mac.Audio.AudioPlayer { Gapless = true };
+                player.Load(wav);
+                player.Play();
+                return player.QueueNext(mp3);
+            }, CancellationToken.None);
+            Assert.True(queued, "the MP3 was refused as the next track");
+        }
+        finally { AudioReaderFactory.OpenWithSystemDecoder = decoder; }
+    }
 }

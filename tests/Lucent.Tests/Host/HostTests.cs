@@ -1,3 +1,7 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Avalonia.Controls;
+using Lucent.Mac;
 using Lucent.Mac.Audio;
 using Lucent.Mac.Streaming;
 using Lucent.Streaming;
@@ -7,19 +11,48 @@ namespace Lucent.Tests.Host;
 
 /// <summary>
 /// The app's joins to the system, against the macOS stand-in (stubs/macos, installed by
-/// stubs/install.sh): a Mac with nothing attached and no streaming apps running.
+/// stubs/install.sh): a Mac with nothing attached and no streaming apps running, whose Now Playing
+/// center and remote commands answer.
 /// </summary>
 public class HostTests
 {
-    /// <summary>Media keys and Now Playing are joined, and the system answers as absent.</summary>
-    [Fact]
-    public void MediaControlsJoinTheSystemAndAnswerAsAbsent()
-    {
-        using var controls = new MediaControls();
+    /// <summary>What macOS does when a media key is pressed: the MediaPlayer stand-in calls each enabled command's targets.</summary>
+    [DllImport("/System/Library/Frameworks/MediaPlayer.framework/MediaPlayer")]
+    private static extern int MPStandInSendRemoteCommand(string command, double positionTime);
 
-        Assert.False(controls.IsAvailable);
-        controls.ShowState(MediaState.Playing, true);
-        controls.ShowPosition(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10));
+    /// <summary>
+    /// A song playing in the player shows in Now Playing, read back through the app's own media
+    /// controls; next-track sent from the system's side moves the player on to the next song.
+    /// </summary>
+    [Fact]
+    public async Task NowPlayingShowsTheSongAndItsNextTrackCommandMovesThePlayerOn()
+    {
+        string folder = Directory.CreateTempSubdirectory("lucent-nowplaying").FullName;
+        string[] songs = ["Night Drive", "Morning Run"];
+        foreach (var song in songs)
+            NAudio.Wave.WaveFileWriter.CreateWaveFile16(Path.Combine(folder, song + ".wav"), new Lucent.Tests.Audio.Tone(44100, 2, 20));
+
+        var (shown, handled, nowPlaying, playing) = await Lucent.Tests.App.HeadlessApp.Session.Dispatch(async () =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            player.OpenFiles(songs.Select(song => Path.Combine(folder, song + ".wav")).ToList());
+            var controls = (MediaControls)typeof(MainWindow).GetField("_mediaControls", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
+            var readBack = typeof(MediaControls).GetMethod("ReadBack", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            string? Title() => (((string Title, bool, bool?))readBack.Invoke(controls, null)!).Title;
+            await Waiting.Until(() => Title() == songs[0], 50, 100);
+            var shown = Title();
+            int handled = MPStandInSendRemoteCommand("nextTrackCommand", 0);
+            await Waiting.Until(() => Title() == songs[1], 50, 100);
+            var result = (shown, handled, Title(), player.FindControl<TextBlock>("NowPlayingText")?.Text);
+            player.Close();
+            return result;
+        }, CancellationToken.None);
+
+        Assert.Equal(songs[0], shown);
+        Assert.Equal(1, handled);
+        Assert.Equal(songs[1], nowPlaying);
+        Assert.Contains(songs[1], playing);
     }
 
     /// <summary>The Spotify app is a host program that isn't running: reading it says to open it.</summary>

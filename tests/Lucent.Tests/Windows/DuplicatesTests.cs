@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
 using Lucent.Library;
@@ -43,15 +44,35 @@ public class DuplicatesTests
         Assert.Equal((1, 2, "Move 1 to Trash"), (groups, copies, button));
     }
 
-    /// <summary>Moving the ticked copy asks first; a copy the Trash refuses stays, and the window says so.</summary>
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    /// <summary>
+    /// The Trash the stand-in moves to, $XDG_DATA_HOME/Trash: the one the process was started with,
+    /// or else one of the test's own, so the real home's Trash is never touched.
+    /// </summary>
+    private static string TrashFolder()
+    {
+        string? home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        if (string.IsNullOrEmpty(home))
+        {
+            home = TestFiles.Folder("xdg-data");
+            setenv("XDG_DATA_HOME", home, 1);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        }
+        return Path.Combine(home, "Trash");
+    }
+
+    /// <summary>Moving the ticked copy asks first; the copy then lies in the Trash, which says where it came from, and is gone from its folder.</summary>
     [Fact]
-    public void CopyTheTrashRefusesStaysAndIsReported()
+    public void TickedCopyGoesToTheTrash()
     {
         var folder = TestFiles.Folder("dupes2");
         var paths = new[] { "a/song.wav", "b/song.wav" }
             .Select(name => TestFiles.Tagged(Path.Combine(folder, name), tag => tag.Title = "Same")).ToList();
+        string trash = TrashFolder();
 
-        var said = HeadlessApp.Session.Dispatch(async () =>
+        var (said, groups) = HeadlessApp.Session.Dispatch(async () =>
         {
             using var library = await Scanned.Library(folder);
             var owner = new Window();
@@ -61,13 +82,20 @@ public class DuplicatesTests
             MessageWindowTests.Click(window, button => button.Name == "RemoveButton");
             while (window.OwnedWindows.Count == 0) await Task.Delay(10);
             MessageWindowTests.Click(window.OwnedWindows[0], button => Equals(button.Content, "Yes"));
-            while (window.OwnedWindows.Count == 0 || !window.IsEnabled) await Task.Delay(10);
-            var said = window.OwnedWindows[0].GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
+            await Waiting.Until(() => !paths.All(File.Exists) && window.IsEnabled, 100, 50);
+            await Task.Delay(300);
+            var said = window.OwnedWindows.SelectMany(owned => owned.GetLogicalDescendants().OfType<TextBlock>()).Select(text => text.Text).ToList();
+            var groups = ((IEnumerable<DuplicateGroup>)window.FindControl<ItemsControl>("GroupList")!.ItemsSource!).Count();
             owner.Close();
-            return said;
+            return (said, groups);
         }, CancellationToken.None).GetAwaiter().GetResult();
 
-        Assert.All(paths, path => Assert.True(File.Exists(path)));
-        Assert.Contains(said, text => text?.StartsWith("1 file couldn't be moved to the Trash") == true);
+        string gone = Assert.Single(paths, path => !File.Exists(path));
+        string info = Assert.Single(Directory.GetFiles(Path.Combine(trash, "info"), "*.trashinfo"),
+            file => File.ReadLines(file).Any(line => line.StartsWith("Path=") && Uri.UnescapeDataString(line[5..]) == gone));
+        string trashed = Path.Combine(trash, "files", Path.GetFileNameWithoutExtension(info));
+        Assert.Equal(new FileInfo(paths.Single(path => path != gone)).Length, new FileInfo(trashed).Length);
+        Assert.Empty(said);
+        Assert.Equal(0, groups);
     }
 }
