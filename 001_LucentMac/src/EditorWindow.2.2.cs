@@ -136,13 +136,13 @@ public partial class EditorWindow
 		var menu = new ContextMenu { Placement = PlacementMode.Pointer };
 		menu.Items.Add(MenuEntry(marker.Name + "  ·  " + Format(marker.Frame)));
 		MenuAction("Go here", () => GoToMarker(index));
-		MenuAction("Play from here", () => GoToMarker(index));
+		MenuAction("Play from here", () => Play(marker.Frame, session.Audio.Frames));
 		// The last marker selects to the end of the audio. The entry is disabled when the range
 		// would be empty.
 		int end = ((index + 1 < session.Markers.Count) ? session.Markers[index + 1].Frame : session.Audio.Frames);
 		MenuAction(index + 1 < session.Markers.Count ? "Select to the next marker" : "Select to the end", delegate {
 			Waveform.ClearSelection();
-			Waveform.Selection = new FrameRange(marker.Frame, end);
+			Waveform.Selection = new FrameRange(marker.Frame, end - marker.Frame);
 			UpdateSelectionInfo();
 		}, end > marker.Frame);
 		menu.Items.Add(new Separator());

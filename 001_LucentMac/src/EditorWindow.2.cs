@@ -131,14 +131,7 @@ public partial class EditorWindow
         GainValue.Text = $"{GainSlider.Value:+0.0;−0.0;0.0} dB";
     }
 
-    private async void OnApplyGain(object? sender, RoutedEventArgs e)
-    {
-        // The value is rounded to the 0.1 dB shown in the label, so anything that displays as 0.0
-        // is skipped.
-        double db = Math.Round(GainSlider.Value, 1);
-        if (Math.Abs(db) < 0.05) { return; }
-        await ApplyAsync(new GainEffect(db));
-    }
+    private void OnApplyGain(object? sender, RoutedEventArgs e) => GainApplyButtonClick(sender, e);
 
     private void OnPitch(object? sender, RoutedEventArgs e) => PitchPopup.IsOpen = true;
 
@@ -164,12 +157,7 @@ public partial class EditorWindow
               $"({ratio * 100:0}% speed, so the selection gets {(ratio >= 1 ? "shorter" : "longer")}). 12 semitones is an octave.";
     }
 
-    private async void OnApplyPitch(object? sender, RoutedEventArgs e)
-    {
-        double semitones = Math.Round(PitchSlider.Value, 1);
-        if (Math.Abs(semitones) < 0.05) { return; }
-        await ApplyAsync(new PitchEffect(semitones, KeepSpeedChoice.IsChecked == true));
-    }
+    private void OnApplyPitch(object? sender, RoutedEventArgs e) => PitchApplyButtonClick(sender, e);
 
     private async void OnFadeIn(object? sender, RoutedEventArgs e) => await ApplyAsync(new FadeEffect(FadeDirection.In), FadeRange(FadeDirection.In));
 
@@ -431,11 +419,11 @@ public partial class EditorWindow
         menu.Items.Add(new Separator());
         AddMenuItem(menu, "Fade in", async () => await ApplyAsync(new FadeEffect(FadeDirection.In), FadeRange(FadeDirection.In, clip)), null, true);
         AddMenuItem(menu, "Fade out", async () => await ApplyAsync(new FadeEffect(FadeDirection.Out), FadeRange(FadeDirection.Out, clip)), null, true);
-        AddMenuItem(menu, "Normalize to −1 dB", async () => await ApplyAsync(new NormalizeEffect(NormalizeTarget.Peak, -1)), null, true);
-        AddMenuItem(menu, "Volume…", async () => GainPopup.IsOpen = true, null, true);
-        AddMenuItem(menu, "Pitch…", async () => PitchPopup.IsOpen = true, null, true);
-        AddMenuItem(menu, "Reverse", async () => await ApplyAsync(new ReverseEffect()), null, true);
-        AddMenuItem(menu, "Replace with silence", async () => await ApplyAsync(new SilenceEffect()), null, true);
+        AddMenuItem(menu, "Normalize to −1 dB", async () => await ApplyAsync(new NormalizeEffect(NormalizeTarget.Peak, -1), target), null, true);
+        AddMenuItem(menu, "Volume…", async () => { if (split && !onSelection) { Waveform.Selection = clip; } GainPopup.IsOpen = true; }, null, true);
+        AddMenuItem(menu, "Pitch…", async () => { if (split && !onSelection) { Waveform.Selection = clip; } PitchPopup.IsOpen = true; }, null, true);
+        AddMenuItem(menu, "Reverse", async () => await ApplyAsync(new ReverseEffect(), target), null, true);
+        AddMenuItem(menu, "Replace with silence", async () => await ApplyAsync(new SilenceEffect(), target), null, true);
 
         menu.Items.Add(new Separator());
         if (onSelection)
@@ -454,8 +442,8 @@ public partial class EditorWindow
             menu.Items.Add(new Separator());
             AddMenuItem(menu, "Move clip earlier", async () => await MoveClipAsync(clipIndex, clipIndex - 1), null, clipIndex > 0);
             AddMenuItem(menu, "Move clip later", async () => await MoveClipAsync(clipIndex, clipIndex + 1), null, clipIndex < windows.Count - 1);
-            AddMenuItem(menu, "Join with previous clip", async () => JoinAt(clipIndex - 1), null, clipIndex > 0);
-            AddMenuItem(menu, "Join with next clip", async () => JoinAt(clipIndex), null, clipIndex < windows.Count - 1);
+            AddMenuItem(menu, "Join with previous clip", async () => JoinAt(clip.Start), null, clipIndex > 0);
+            AddMenuItem(menu, "Join with next clip", async () => JoinAt(clip.End), null, clipIndex < windows.Count - 1);
         }
         menu.Items.Add(new Separator());
         FrameRange range = onSelection ? Selection : clip;

@@ -59,6 +59,18 @@ public partial class EditorWindow : Window
         // bands this gives -1, which SelectedEqBand treats as none.
         EqCurve.SelectedBand = Math.Min(2, _settings.EqBands.Count - 1);
 
+        // The waveform's clicks and drags, and the overview's.
+        Waveform.RightClicked += (_, point) => OnWaveformRightClick(point);
+        Waveform.SelectionChanged += (_, _) => UpdateSelectionInfo();
+        Waveform.HeardChannelsChanged += (_, _) => OnHeardChannelsChanged();
+        Waveform.ClipSlid += async (_, drag) => await SlideClipAsync(drag.Clip, drag.Offset);
+        Waveform.ClipMoved += async (_, drag) => await MoveClipAsync(drag.Clip, drag.ToIndex);
+        Waveform.ClipEdgeMoved += async (_, drag) => await MoveClipEdgeAsync(drag.Clip, drag.Start, drag.Frame);
+        Waveform.MarkerMoved += (_, drag) => MoveMarker(drag.Index, drag.Frame);
+        Waveform.SplitMoved += (_, drag) => MoveSplit(drag.Split, drag.Frame);
+        Overview.NavigateRequested += (_, frame) => { Waveform.ScrollTo((int)frame, 0.5); Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength); };
+        Overview.ZoomRequested += (_, delta) => { Waveform.Zoom(delta > 0 ? 0.8 : 1.25); Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength); };
+
         // Dynamics.
         BuildDynamicsControls();
         CompressorChoice.IsChecked = !_settings.DynamicsIsLimiter;

@@ -43,10 +43,13 @@ public partial class EditorWindow
 		_playheadTimer.Tick += (_, _) => OnPlayhead();
 		_player.Stopped += (_, _) => Dispatcher.UIThread.Post(OnPlayerStopped);
 		KeyDown += (_, e) => HandleKeyDown(e);
+		Closing += OnWindowClosing;
+		Closed += (_, _) => { StopPlayback(); ClosePluginInBackground(); };
 		LoadTitleIcon();
 		AddSaveButtons();
 		InitTools();
 		InitLoops();
+		InitTransients();
 		if (path.Length == 0)
 		{
 			ShowEmpty();
@@ -62,7 +65,7 @@ public partial class EditorWindow
 	private void StopPlayback()
 	{
 		_player.Stop();
-		_playheadTimer.Stop();
+		OnPlayerStopped();
 		_playRequests++;
 		AudioTools.NotifyEditorPlayingChanged();
 	}
@@ -105,11 +108,14 @@ public partial class EditorWindow
 		}
 		Waveform.KeepInView(_player.PositionFrame);
 		SelectionInfoText.Text = Format(_player.PositionFrame);
+		ShowToolReduction();
 	}
 
 	private void OnPlayerStopped()
 	{
 		_playheadTimer.Stop();
+		ShowPreviewStopped();
+		ShowToolPreviewStopped();
 		UpdateSelectionInfo();
 	}
 
@@ -246,6 +252,34 @@ public partial class EditorWindow
 		return true;
 	}
 
+	/// <summary>
+	/// Closing waits for running work, which it cancels, and asks about unsaved edits; a No to
+	/// closing also calls off the app's quit. The app's own quit asks about every editor itself.
+	/// </summary>
+	private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
+	{
+		if (e.Cancel || e.CloseReason == WindowCloseReason.OwnerWindowClosing)
+			return;
+		if (IsBusy)
+		{
+			e.Cancel = _closeWhenIdle = true;
+			_busy?.Cancel();
+			return;
+		}
+		if (!NeedsCloseConfirmation)
+			return;
+		e.Cancel = true;
+		if (_askingToClose)
+			return;
+		_askingToClose = true;
+		bool close = await ConfirmCloseAsync();
+		_askingToClose = false;
+		if (close)
+			Close();
+		else
+			AudioTools.CancelQuit();
+	}
+
 	/// <summary>The waveform menu's entries, through the shared MenuEntry.</summary>
 	private void AddMenuItem(ContextMenu menu, string header, Func<Task> action, string? gesture, bool enabled) =>
 		MenuEntry(menu, header, action, gesture, enabled);
@@ -341,27 +375,6 @@ public partial class EditorWindow
 	/// <summary>A file that couldn't be added, said from whichever thread found it.</summary>
 	private void ReportAudioFailure(string message) => Dispatcher.UIThread.Post(() => ShowStatus(message));
 
-	/// <summary>
-	/// Tab to Transient: moves the cursor to the next hit (or the one before), or with extend
-	/// selects from the cursor up to it.
-	/// </summary>
-	private async Task TabToTransientAsync(bool forward, bool extend)
-	{
-		if (await CurrentTransientsAsync() is not { } transients)
-			return;
-		int from = Waveform.CursorFrame;
-		int? hit = forward ? transients.Next(from, _settings.TransientSensitivity) : transients.Previous(from, _settings.TransientSensitivity);
-		if (hit is not { } frame)
-		{
-			ShowStatus(forward ? "No more transients after the cursor." : "No transients before the cursor.");
-			return;
-		}
-		if (extend)
-			Waveform.Selection = new FrameRange(Math.Min(from, frame), Math.Abs(frame - from));
-		else
-			Waveform.ClearSelection();
-		Waveform.CursorFrame = frame;
-		Waveform.KeepInView(frame);
-		UpdateSelectionInfo();
-	}
+	/// <summary>Tab to Transient: jumps to the next hit (or the one before), or with extend selects up to it.</summary>
+	private Task TabToTransientAsync(bool forward, bool extend) => SelectNeighbourAsync(extend, forward);
 }
