@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -43,7 +44,14 @@ public class EditorJobsTests : IDisposable
         var waveform = editor.FindControl<WaveformView>("Waveform")!;
         await Waiting.Until(() => waveform.Peaks is not null && !editor.IsBusy, 1000, 10);
         try { return await job(editor, waveform); }
-        finally { editor.StopPlaying(); editor.Close(); }
+        finally
+        {
+            editor.StopPlaying();
+            editor.Close();
+            // Unsaved edits are asked about; the answer drops them.
+            if (editor.OwnedWindows.OfType<MessageWindow>().FirstOrDefault() is { } asked)
+                MessageWindowTests.Click(asked, b => Equals(b.Content, "No"));
+        }
     }, CancellationToken.None).GetAwaiter().GetResult();
 
     private static void Press(EditorWindow editor, Key key, RawInputModifiers modifiers = RawInputModifiers.None) =>
@@ -164,6 +172,82 @@ public class EditorJobsTests : IDisposable
         Assert.Equal([Rate / 2], markers);
         Assert.Equal(Rate / 2, cursor);
         Assert.Equal(EditorView.Spectrogram, view);
+    }
+
+    /// <summary>S splits the ramp in half. Dragging the split, a marker and the first clip's edge in its tab moves each; the second clip's
+    /// right-click menu reverses only that clip and joins it to the one before; a marker's menu selects up to the next marker.</summary>
+    [Fact]
+    public void DragsAndRightClicksClipsAndMarkers()
+    {
+        var (split, marker, history, reversed, joined, selection) = Run(Ramp(), async (editor, waveform) =>
+        {
+            Point At(int frame, double y) => waveform.TranslatePoint(new Point((frame - waveform.ViewStart) / waveform.ViewLength * waveform.Bounds.Width, y), editor)!.Value;
+            void Drag(int from, int to, double y)
+            {
+                editor.MouseDown(At(from, y), MouseButton.Left);
+                editor.MouseMove(At(to, y));
+                editor.MouseUp(At(to, y), MouseButton.Left);
+            }
+            async Task Choose(int frame, string header)
+            {
+                ContextMenu? opened = null;
+                using (MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu))
+                {
+                    editor.MouseDown(At(frame, 60), MouseButton.Right);
+                    editor.MouseUp(At(frame, 60), MouseButton.Right);
+                }
+                opened!.Items.OfType<MenuItem>().First(item => Equals(item.Header, header)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                opened.Close();
+                await Waiting.Until(() => !editor.IsBusy, 1000, 10);
+            }
+            waveform.CursorFrame = Rate / 2;
+            Press(editor, Key.S);
+            Drag(Rate / 2, Rate * 5 / 8, 60);
+            var split = waveform.Splits.Single();
+            waveform.CursorFrame = Rate / 4;
+            Press(editor, Key.M);
+            Drag(Rate / 4, Rate / 8, 60);
+            var marker = waveform.Markers.Single().Frame;
+            Drag(Rate / 1000, Rate / 16, 6);
+            await Waiting.Until(() => !editor.IsBusy, 1000, 10);
+            var history = editor.FindControl<TextBlock>("HistoryInfoText")!.Text;
+            await Choose(Rate * 7 / 8, "Reverse");
+            var reversed = Audio(waveform).Channels[0][Rate - 1] - split / (float)Rate;
+            Press(editor, Key.Escape);
+            await Choose(Rate * 7 / 8, "Join with previous clip");
+            var joined = !waveform.Splits.Contains(split);
+            waveform.CursorFrame = Rate * 3 / 4;
+            Press(editor, Key.M);
+            await Choose(marker, "Select to the next marker");
+            return (split, marker, history, reversed, joined, waveform.Selection);
+        });
+
+        Assert.InRange(split, Rate * 5 / 8 - 100, Rate * 5 / 8 + 100);
+        Assert.InRange(marker, Rate / 8 - 100, Rate / 8 + 100);
+        Assert.StartsWith("Undo: Trim clip", history);
+        Assert.Equal(0, reversed, 3);
+        Assert.True(joined);
+        Assert.Equal(new FrameRange(marker, Rate * 3 / 4 - marker), selection);
+    }
+
+    /// <summary>Closing with an unsaved edit asks first: Cancel keeps the window open with the edit.</summary>
+    [Fact]
+    public void ClosingAsksAboutUnsavedEdits()
+    {
+        var (asked, open) = Run(Ramp(), async (editor, waveform) =>
+        {
+            waveform.Selection = new FrameRange(0, Rate / 4);
+            Press(editor, Key.Delete);
+            await Waiting.Until(() => editor.HasUnsavedChanges && !editor.IsBusy, 1000, 10);
+            editor.Close();
+            var box = editor.OwnedWindows.OfType<MessageWindow>().Single();
+            MessageWindowTests.Click(box, b => Equals(b.Content, "Cancel"));
+            await Waiting.Until(() => !box.IsVisible, 1000, 10);
+            return (box.Title, editor.IsVisible && editor.HasUnsavedChanges);
+        });
+
+        Assert.Equal("Video and audio editor", asked);
+        Assert.True(open);
     }
 
     /// <summary>Save as… with half the sound selected writes only that half, as the FLAC chosen in the save dialog.</summary>
