@@ -42,7 +42,8 @@ public partial class EditorWindow
 		_playheadTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
 		_playheadTimer.Tick += (_, _) => OnPlayhead();
 		_player.Stopped += (_, _) => Dispatcher.UIThread.Post(OnPlayerStopped);
-		KeyDown += (_, e) => HandleKeyDown(e);
+		// Seen on the way in, before Tab moves the focus; typing in a text box is let through there.
+		AddHandler(KeyDownEvent, (_, e) => HandleKeyDown(e), Avalonia.Interactivity.RoutingStrategies.Tunnel);
 		Closing += OnWindowClosing;
 		Closed += (_, _) => { StopPlayback(); ClosePluginInBackground(); };
 		LoadTitleIcon();
@@ -66,7 +67,6 @@ public partial class EditorWindow
 	{
 		_player.Stop();
 		OnPlayerStopped();
-		_playRequests++;
 		AudioTools.NotifyEditorPlayingChanged();
 	}
 
