@@ -88,6 +88,9 @@ namespace Lucent.Mac
         EqualizerWindow(AudioPlayer player, AppSettings settings, double? fitWidth)
         {
             InitializeComponent();
+            // The faders draw with their own vertical template and its parts' themes, not the app's thin horizontal slider.
+            (Resources["BandSliderEdge"], Resources["FaderMark"], Resources["BandThumb"]) = (CreateTrackRepeatButtonTheme(), CreateDividerTheme(), CreateFaderThumbTheme());
+            PreampSlider.Template = new Avalonia.Controls.Templates.FuncControlTemplate<Slider>(BuildBandSliderTemplate);
             Chrome.UseLucentFrame(this);
             TitleIcon.Source = LucentIcon();
             _player = player;
@@ -270,7 +273,7 @@ namespace Lucent.Mac
             _bandSliders.Clear();
             for (int i = 0; i < _bands.Count; i++) {
                 string label = _bands.Labels[i];
-                var slider = new Slider { Theme = sliderTemplate, Tag = i };
+                var slider = new Slider { Theme = sliderTemplate, Template = PreampSlider.Template, Tag = i };
                 ToolTip.SetTip(slider, SpokenFrequency(label) + ". Double-click to reset.");
                 slider.ValueChanged += OnBandChanged;
                 slider.AddHandler(InputElement.PointerPressedEvent, OnBandPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
