@@ -42,6 +42,7 @@ public partial class ExportWindow : Window
     ExportWindow(bool saveMode, ExportOptions options, IReadOnlyList<string> files, AppSettings? settings)
     {
         InitializeComponent();
+        Progress.Theme = CreateProgressBarTheme();
         Chrome.UseLucentFrame(this);
         _saveMode = saveMode;
         // The options are copied so that changes made in the dialog never reach the caller's
@@ -340,7 +341,8 @@ public partial class ExportWindow : Window
     {
         try
         {
-            if (_saveMode)
+            // Once results show, Done closes in either mode.
+            if (_saveMode || _finished)
                 await SaveEditedFileAsync();
             else
             {

@@ -1,4 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Lucent.Export;
 using Lucent.Mac;
 using Lucent.Settings;
@@ -31,11 +34,14 @@ public class ExportWindowTests : IDisposable
             MessageWindowTests.Click(window, b => b is RadioButton { GroupName: "Format", Tag: "Flac" });
             MessageWindowTests.Click(window, b => b.Name == "PrimaryButton");
             while (window.FindControl<TextBlock>("PrimaryText")!.Text != "Done") await Task.Delay(20);
+            var full = window.FindControl<ProgressBar>("Progress")!.Percentage;
+            MessageWindowTests.Click(window, b => b.Name == "PrimaryButton");
+            var closed = !window.IsVisible;
             owner.Close();
-            return window.FindControl<TextBlock>("ProgressText")!.Text;
+            return (window.FindControl<TextBlock>("ProgressText")!.Text, full, closed);
         }, CancellationToken.None).GetAwaiter().GetResult();
 
-        Assert.Equal("Done: tone.flac", said);
+        Assert.Equal(("Done: tone.flac", 100d, true), said);
         Assert.Equal(ExportFormat.Flac, settings.ConvertOptions.Format);
         Assert.True(File.ReadAllBytes(Path.Combine(_folder, "tone.flac")).AsSpan(0, 4).SequenceEqual("fLaC"u8));
     }
@@ -52,7 +58,13 @@ public class ExportWindowTests : IDisposable
                 MessageWindowTests.Click(dialog, b => b is RadioButton { GroupName: "Format", Tag: "Wav" });
                 MessageWindowTests.Click(dialog, b => b is RadioButton { GroupName: "WavDepth", Tag: "Int16" });
                 MessageWindowTests.Click(dialog, b => b is RadioButton { GroupName: "SampleRate", Tag: "Rate48000" });
-                dialog.FindControl<TextBox>("NameInput")!.Text = "song (short)";
+                var name = dialog.FindControl<TextBox>("NameInput")!;
+                var shown = name.GetVisualDescendants().OfType<TextPresenter>().Single();
+                Assert.Equal("song (edited)", shown.Text);
+                name.Focus();
+                name.SelectAll();
+                dialog.KeyTextInput("song (short)");
+                Assert.Equal(("song (short)", 12), (shown.Text, shown.CaretIndex));
                 MessageWindowTests.Click(dialog, b => b.Name == "PrimaryButton");
             });
 
