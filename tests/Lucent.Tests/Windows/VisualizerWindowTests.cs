@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -9,6 +11,7 @@ using Lucent.Mac.Visuals;
 using Lucent.Settings;
 using Lucent.Tests.App;
 using Lucent.Visualizer;
+using Lucent.Visualizer.MilkDrop;
 using Xunit;
 
 namespace Lucent.Tests.Windows;
@@ -56,6 +59,20 @@ public class VisualizerWindowTests
             list.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
             Assert.Equal(rows[2].Index, host.PresetIndex);
             Assert.Equal("Tunnel by Geiss", window.FindControl<TextBlock>("PresetName")!.Text);
+
+            // A right click on the visuals opens their menu, though nothing draws there.
+            ContextMenu? opened = null;
+            using (MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu))
+                window.MouseDown(host.TranslatePoint(new Point(host.Bounds.Width / 2, host.Bounds.Height / 2), window)!.Value, MouseButton.Right);
+            Assert.Equal("Fullscreen", opened!.Items.OfType<MenuItem>().First().Header);
+            opened.Close();
+
+            // A preset imported from its "Author - Name" file is the one shown after.
+            var import = Path.Combine(Directory.CreateTempSubdirectory("lucent-milk-").FullName, "Geiss - Spiral.milk");
+            File.WriteAllText(import, Milk);
+            host.ReloadPresets(MilkDropImport.ImportFiles([import], new MetalShaderFiles().MilkDropFolder).First);
+            Assert.Equal("Spiral", host.Presets[host.PresetIndex].Name);
+            Directory.Delete(Path.GetDirectoryName(import)!, true);
             window.Close();
         }, CancellationToken.None).GetAwaiter().GetResult();
     }

@@ -69,8 +69,9 @@ public static class MilkDropImport
                 }
 
                 added++;
-                // Only the first preset that succeeds is remembered, in enumeration order.
-                first ??= Path.GetFileNameWithoutExtension(path);
+                // Only the first preset that succeeds is remembered, in enumeration order, by the
+                // name the preset list gives it ("Name" of an "Author - Name" file).
+                first ??= PresetSource.MilkDropName(path).Name;
             }
             catch (Exception ex) when (ex is FormatException or IOException or UnauthorizedAccessException)
             {
