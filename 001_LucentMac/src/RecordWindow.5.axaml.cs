@@ -33,6 +33,8 @@ public partial class RecordWindow : Window
             // 480002.
             _pluginFormat = rate * 10 + channels;
             _recorder?.SetPlugins(_chain.Slots);
+            // Open now, so the list's own hint replaces "Opening…".
+            _busyWithPlugins = false;
             ShowPlugins();
 
             if (host.HasWindow && !bypassed && settings is null)

@@ -91,6 +91,13 @@ public partial class RecordWindow : Window
 
         NameInput.Text = _settings.Name;
         TemplateInput.Text = _settings.Template;
+        // A button per template token, typing it in at the caret.
+        foreach ((string token, string explanation) in RecordingNames.Tokens)
+        {
+            var tokenButton = new Button { Theme = FindTheme("PillButton"), Content = token, Margin = new Thickness(0, 0, 6, 6), [ToolTip.TipProperty] = explanation };
+            tokenButton.Click += (_, _) => InsertToken(token);
+            TokenPanel.Children.Add(tokenButton);
+        }
         ListenSwitch.IsChecked = _settings.Listen;
         DrySwitch.IsChecked = _settings.KeepDryCopy;
         DetectSwitch.IsChecked = _settings.DetectSongChanges;

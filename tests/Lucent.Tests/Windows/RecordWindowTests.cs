@@ -38,6 +38,14 @@ public class RecordWindowTests
             var plugins = window.FindControl<StackPanel>("PluginList")!;
             await Waiting.Until(() => plugins.Children.Count > 0, 500, 20);
             Assert.Equal("Stand-in Input", window.FindControl<TextBlock>("InputText")!.Text);
+            Assert.StartsWith("What's recorded is what comes out of the last one.", window.FindControl<TextBlock>("PluginHint")!.Text);
+
+            // The {take} button types its token in at the caret.
+            var template = window.FindControl<TextBox>("TemplateInput")!;
+            template.Text = "{name}";
+            template.CaretIndex = 6;
+            window.FindControl<WrapPanel>("TokenPanel")!.Children.OfType<Button>().Single(b => Equals(b.Content, "{take}")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal("{name} {take}", template.Text);
 
             void Press(string name) => window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Press("RecordButton");
