@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Lucent.Mac.Interop;
@@ -36,6 +37,8 @@ public sealed partial class BandcampSignInWindow : Window
         Background = Brushes.White;
         Content = new BrowserHost();
         _current = this;
+        // Esc closes it unsigned, as the title bar does; off the Mac the page is blank and there may be no title bar.
+        KeyDown += (_, e) => { if (e.Key == Key.Escape) Close(); };
 
         // This runs on every activation. AddEditMenu returns early if an Edit item already exists,
         // so items are not duplicated.

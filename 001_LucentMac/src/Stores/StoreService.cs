@@ -151,6 +151,7 @@ public sealed class StoreService : IDisposable
     {
         Cancel();
         BandcampSignIn.Clear();
+        BandcampSignInWindow.ClearBrowserData();
         _settings.BandcampSync = false;
         _settings.BandcampUsername = null;
         _settings.Save();
