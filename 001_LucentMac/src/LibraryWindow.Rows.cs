@@ -98,14 +98,6 @@ public partial class LibraryWindow : ToolWindow
     private List<RemoteListEntry> PlaylistEntries(RemoteList? list) =>
         list is null ? [] : list.Tracks.Select((track, index) => ToRemoteEntry((track, index))).ToList();
 
-    /// <summary>Says for four seconds what became of a song, under the open playlist.</summary>
-    private async void ShowRemoteSongNotice(string text)
-    {
-        int token = ++_remoteSongNotice;
-        RemotePlaylistNote.Text = text;
-        RemotePlaylistNote.IsVisible = true;
-        await Task.Delay(TimeSpan.FromSeconds(4));
-        // Only the latest notice takes the note away again.
-        if (token == _remoteSongNotice) RemotePlaylistNote.IsVisible = false;
-    }
+    /// <summary>Says for four seconds what became of a song, under the open playlist, then puts its note back.</summary>
+    private void ShowRemoteSongNotice(string text) => FlashRemotePlaylistNote(text);
 }
