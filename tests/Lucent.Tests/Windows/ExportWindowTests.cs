@@ -63,6 +63,7 @@ public class ExportWindowTests : IDisposable
                 Assert.Equal("song (edited)", shown.Text);
                 name.Focus();
                 name.SelectAll();
+                Assert.Equal((0, 13), (shown.SelectionStart, shown.SelectionEnd));
                 dialog.KeyTextInput("song (short)");
                 Assert.Equal(("song (short)", 12), (shown.Text, shown.CaretIndex));
                 MessageWindowTests.Click(dialog, b => b.Name == "PrimaryButton");
