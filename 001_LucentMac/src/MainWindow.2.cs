@@ -22,7 +22,10 @@ public partial class MainWindow : Window
         // shown.
         _openingWindows = true;
         foreach (var window in ToolWindows)
+        {
             _snapper.Add(window);
+            window.PropertyChanged += OnToolWindowPropertyChanged;
+        }
 
         var remember = Saved("Player") is not null;
         // The layout depends on the size of what is open, so the windows are

@@ -781,6 +781,7 @@ public partial class MainWindow
         VideoWindow.OpenChanged -= OnVideoOpenChanged;
         AudioTools.MainPlayerChanged -= OnMainPlayerChanged;
         AudioTools.FilesReplaced -= OnTagsSaved;
+        EqualizerWindow.StreamingActionClicked -= OnStreamingEqualizerAction;
         // The queue and settings are saved before tool windows close and the library and player
         // are disposed.
         SaveQueue();

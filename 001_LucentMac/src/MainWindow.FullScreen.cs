@@ -42,5 +42,6 @@ public partial class MainWindow
             ((Control)window).SizeChanged += OnAnyWindowSizeChanged;
             window.Closed += OnAnyWindowClosed;
         });
+        Window.WindowOpenedEvent.AddClassHandler<Window>(PreserveTileContent);
     }
 }

@@ -77,6 +77,7 @@ public partial class MainWindow
         _positionTimer.Tick += OnClockTick;
 
         _visualizer = new VisualizerHost(_player.Capture);
+        _visualizer.DisplayChanged += OnDisplayChanged;
         _library = new MusicLibrary();
         _stores = new StoreService(_settings, LinkLibraryFolder);
         _updater = new AppUpdater();
@@ -90,6 +91,7 @@ public partial class MainWindow
         _visuals.PlayHereRequested += OnPlayHereRequested;
 
         _snapper = new WindowSnapper(this);
+        _snapper.MoveFinished += OnPlayerResizeEnded;
 
         VolumeSlider.Value = Math.Clamp(_settings.Volume, 0, 1);
         VersionText.Text = $"Lucent {AppInfo.Version}";
@@ -99,6 +101,7 @@ public partial class MainWindow
         AddHandler(PointerWheelChangedEvent, OnPreviewMouseWheel, RoutingStrategies.Tunnel);
         PropertyChanged += OnPlayerPropertyChanged;
         SizeChanged += OnPlayerSizeChanged;
+        LayoutUpdated += OnPlayerLayoutChanged;
         Opened += OnLoaded;
         Closing += OnClosing;
         Closed += OnClosed;
@@ -109,10 +112,17 @@ public partial class MainWindow
         VideoWindow.OpenChanged += OnVideoOpenChanged;
         AudioTools.MainPlayerChanged += OnMainPlayerChanged;
         AudioTools.FilesReplaced += OnTagsSaved;
+        EqualizerWindow.StreamingActionClicked += OnStreamingEqualizerAction;
 
         BuildMenuBar();
+        BuildIconControls();
         SetUpLucentFullScreen();
+        SetUpSavedLayouts();
+        SetUpWindowPlaces();
+        SnapEveryWindow();
+        SetUpTempoKey();
         SetUpSingleWindow();
+        BuildThemeSwatches();
         ApplyLook();
         ApplyVisualizerSettings();
         ApplyClassicSkin();
