@@ -116,8 +116,8 @@ public partial class MainWindow
 
         BuildMenuBar();
         BuildIconControls();
-        SetUpLucentFullScreen();
         SetUpSavedLayouts();
+        SetUpLucentFullScreen();
         SetUpWindowPlaces();
         SnapEveryWindow();
         SetUpTempoKey();

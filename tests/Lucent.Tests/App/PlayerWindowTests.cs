@@ -1,7 +1,11 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Lucent.Mac;
+using Lucent.Tests.Windows;
 using Xunit;
 
 namespace Lucent.Tests.App;
@@ -49,5 +53,85 @@ public class PlayerWindowTests
 
         Assert.Contains("Night Drive", title);
         Assert.NotEqual("0:00", time);
+    }
+
+    /// <summary>A click on the seek bar's track, away from its knob, moves the song to where it was clicked.</summary>
+    [Fact]
+    public async Task AClickOnTheSeekBarMovesTheSong()
+    {
+        string wav = Path.Combine(Directory.CreateTempSubdirectory("lucent-seek").FullName, "Long Road.wav");
+        NAudio.Wave.WaveFileWriter.CreateWaveFile16(wav, new Lucent.Tests.Audio.Tone(44100, 2, 20.0));
+
+        var time = await HeadlessApp.Session.Dispatch(async () =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            player.OpenFiles([wav]);
+            var seek = player.FindControl<Slider>("SeekBar")!;
+            await Waiting.Until(() => seek.IsEnabled, 50, 100);
+            var spot = seek.TranslatePoint(new Point(seek.Bounds.Width * 0.75, seek.Bounds.Height / 2), player)!.Value;
+            player.MouseDown(spot, MouseButton.Left);
+            player.MouseUp(spot, MouseButton.Left);
+            await Task.Delay(600);
+            var result = player.FindControl<TextBlock>("TimeText")!.Text!;
+            player.Close();
+            return result;
+        }, CancellationToken.None);
+
+        Assert.True(TimeSpan.ParseExact(time, @"m\:ss", null) >= TimeSpan.FromSeconds(12), time);
+    }
+
+    /// <summary>Layouts ▸ Save current layout… in the player's menu asks for a name, and the layout saved under it is listed there.</summary>
+    [Fact]
+    public async Task ASavedLayoutIsListedInTheLayoutsMenu()
+    {
+        var listed = await HeadlessApp.Session.Dispatch(async () =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            var menu = player.FindControl<Control>("LucentPlayer")!.ContextMenu!;
+            MenuItem Entry(ItemsControl parent, string header) => parent.Items.OfType<MenuItem>().First(item => Equals(item.Header, header));
+            Entry(Entry(menu, "Layouts"), "Save current layout…").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.True(await Waiting.Until(() => player.OwnedWindows.OfType<PromptWindow>().Any(), 50, 20));
+            var prompt = player.OwnedWindows.OfType<PromptWindow>().Single();
+            prompt.FindControl<TextBox>("Answer")!.Text = "Evening desk";
+            MessageWindowTests.Click(prompt, b => Equals(b.Content, "Save"));
+            await Waiting.Until(() => !player.OwnedWindows.OfType<PromptWindow>().Any(), 50, 20);
+            await Task.Delay(50);
+            // Opening the menu fills its Layouts submenu again.
+            menu.Open();
+            menu.Close();
+            var result = Entry(menu, "Layouts").Items.OfType<MenuItem>().Any(item => Equals(item.Header, "Evening desk"));
+            // Deleted again, so the next run starts from the same settings.
+            if (result)
+                Entry(Entry(Entry(menu, "Layouts"), "Delete layout"), "Evening desk").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            player.Close();
+            return result;
+        }, CancellationToken.None);
+
+        Assert.True(listed);
+    }
+
+    /// <summary>A switch under "Control a streaming app" in the Sources popup hands the player to that app, and a second click takes it back.</summary>
+    [Fact]
+    public void ASourcesSwitchControlsItsApp()
+    {
+        var (on, off) = HeadlessApp.Session.Dispatch(() =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            var pandora = player.FindControl<CheckBox>("PandoraSwitch")!;
+            pandora.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            var turnedOn = pandora.IsChecked;
+            pandora.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            var result = (turnedOn, pandora.IsChecked);
+            player.Close();
+            return result;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.True(on);
+        Assert.False(off);
     }
 }
