@@ -89,24 +89,35 @@ public class PlayerWindowTests
         {
             var player = new MainWindow();
             player.Show();
-            var menu = player.FindControl<Control>("LucentPlayer")!.ContextMenu!;
-            MenuItem Entry(ItemsControl parent, string header) => parent.Items.OfType<MenuItem>().First(item => Equals(item.Header, header));
-            Entry(Entry(menu, "Layouts"), "Save current layout…").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            Assert.True(await Waiting.Until(() => player.OwnedWindows.OfType<PromptWindow>().Any(), 50, 20));
-            var prompt = player.OwnedWindows.OfType<PromptWindow>().Single();
-            prompt.FindControl<TextBox>("Answer")!.Text = "Evening desk";
-            MessageWindowTests.Click(prompt, b => Equals(b.Content, "Save"));
-            await Waiting.Until(() => !player.OwnedWindows.OfType<PromptWindow>().Any(), 50, 20);
-            await Task.Delay(50);
-            // Opening the menu fills its Layouts submenu again.
-            menu.Open();
-            menu.Close();
-            var result = Entry(menu, "Layouts").Items.OfType<MenuItem>().Any(item => Equals(item.Header, "Evening desk"));
-            // Deleted again, so the next run starts from the same settings.
-            if (result)
-                Entry(Entry(Entry(menu, "Layouts"), "Delete layout"), "Evening desk").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            player.Close();
-            return result;
+            // Closed however it ends, so no failure here leaves a player open for the next test.
+            try
+            {
+                var menu = player.FindControl<Control>("LucentPlayer")!.ContextMenu!;
+                MenuItem Entry(ItemsControl parent, string header) => parent.Items.OfType<MenuItem>().First(item => Equals(item.Header, header));
+                Entry(Entry(menu, "Layouts"), "Save current layout…").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                Assert.True(await Waiting.Until(() => player.OwnedWindows.OfType<PromptWindow>().Any(), 50, 20));
+                var prompt = player.OwnedWindows.OfType<PromptWindow>().Single();
+                prompt.FindControl<TextBox>("Answer")!.Text = "Evening desk";
+                MessageWindowTests.Click(prompt, b => Equals(b.Content, "Save"));
+                // A right-click on the player opens the menu, which fills its Layouts submenu again.
+                var details = player.FindControl<TextBlock>("TrackDetails")!;
+                var spot = details.TranslatePoint(new Point(5, 5), player)!.Value;
+                var result = await Waiting.Until(() =>
+                {
+                    player.MouseDown(spot, MouseButton.Right);
+                    player.MouseUp(spot, MouseButton.Right);
+                    menu.Close();
+                    return Entry(menu, "Layouts").Items.OfType<MenuItem>().Any(item => Equals(item.Header, "Evening desk"));
+                }, 50, 20);
+                // Deleted again, so the next run starts from the same settings.
+                if (result)
+                    Entry(Entry(Entry(menu, "Layouts"), "Delete layout"), "Evening desk").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                return result;
+            }
+            finally
+            {
+                player.Close();
+            }
         }, CancellationToken.None);
 
         Assert.True(listed);
