@@ -23,6 +23,8 @@ public class SingleWindowTests
             var queue = player.OwnedWindows.OfType<QueueWindow>().Single();
             var result = SingleWindow.IsOn!() && SingleWindow.Holds(queue);
             player.ToggleSingleWindow();
+            // The queue is closed again, since the player now remembers it open for the next run.
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Q });
             Dispatcher.UIThread.RunJobs();
             player.Close();
             // The equalizer's delayed save lands here, not in a later test's settings.
