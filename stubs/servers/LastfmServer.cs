@@ -1,6 +1,8 @@
 // Stands in for Last.fm's web service (ws.audioscrobbler.com/2.0/) on 127.0.0.1: checks each
 // call's signature with the shared secret as Last.fm does, takes now-playing and scrobbles, and
-// can be told to be down (error 16, "temporarily unavailable").
+// can be told to be down (error 16, "temporarily unavailable"); and for the browser sign-in: a
+// token (auth.getToken) that the sign-in page (www.last.fm/api/auth/) authorises when a browser
+// opens it, and then is traded for a session (auth.getSession).
 using System.Security.Cryptography;
 using System.Text;
 
@@ -24,9 +26,19 @@ public sealed class LastfmServer : LocalStandIn
     /// <summary>The songs told as now playing, as "artist – track".</summary>
     public List<string> NowPlaying { get; } = [];
 
+    /// <summary>The tokens given out, each with whether the page has authorised it.</summary>
+    readonly Dictionary<string, bool> _tokens = [];
+
     protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         var fields = request.Fields;
+        if (request.Path.StartsWith("/api/auth"))
+        {
+            lock (_tokens)
+                if (fields.TryGetValue("token", out var asked) && _tokens.ContainsKey(asked)) _tokens[asked] = true;
+                else return LocalHttpServer.AnswerAsync(stream, 400, "text/html", "<p>This sign-in link is not valid.</p>");
+            return LocalHttpServer.AnswerAsync(stream, 200, "text/html", "<p>You have allowed the application to use your Last.fm account.</p>");
+        }
 
         if (Down) return Error(stream, 503, 16, "There was a temporary error processing your request. Please try again");
         var signed = string.Concat(fields.Where(field => field.Key is not ("format" or "api_sig"))
@@ -47,6 +59,16 @@ public sealed class LastfmServer : LocalStandIn
                     for (; fields.ContainsKey($"artist[{count}]"); count++)
                         Scrobbled.Add($"{fields[$"artist[{count}]"]} – {fields[$"track[{count}]"]}");
                 answer = new { scrobbles = new { accepted = count, ignored = 0 } };
+                break;
+            case "auth.getToken":
+                var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+                lock (_tokens) _tokens[token] = false;
+                answer = new { token };
+                break;
+            case "auth.getSession":
+                lock (_tokens)
+                    if (!_tokens.GetValueOrDefault(fields.GetValueOrDefault("token") ?? "")) return Error(stream, 403, 14, "Unauthorized Token - This token has not been authorized");
+                answer = new { session = new { name = "listener", key = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(fields["token"] + _secret))), subscriber = 0 } };
                 break;
             default:
                 return Error(stream, 400, 3, "Invalid Method - No method with that name in this package");

@@ -1,4 +1,6 @@
-// Stands in for Spotify's accounts service (api/token, a refresh token for an access token) and
+// Stands in for Spotify's accounts service (authorize, where a browser is sent back to the app's
+// redirect address with a code; api/token, the code with its PKCE verifier, or a refresh token,
+// for an access token) and
 // the Web API's player, profile and playlists (v1/me, v1/me/player, v1/me/playlists,
 // v1/playlists/{id}/tracks) on 127.0.0.1, for one account playing one song.
 namespace Lucent.Stubs.Servers;
@@ -23,8 +25,29 @@ public sealed class SpotifyServer : LocalStandIn
             images = new[] { new { url = "https://i.scdn.co/image/large" }, new { url = "https://i.scdn.co/image/small" } } },
     };
 
+    /// <summary>The codes given out at authorize, each with the PKCE challenge it was asked with.</summary>
+    readonly Dictionary<string, string> _codes = [];
+
     protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
+        if (request.Path == "/authorize")
+        {
+            // The account allows the app at once: back to the redirect address with a code and the state.
+            var code = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+            lock (_codes) _codes[code] = request.Field("code_challenge") ?? "";
+            var back = $"{request.Field("redirect_uri")}?code={code}&state={Uri.EscapeDataString(request.Field("state") ?? "")}";
+            return stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"HTTP/1.0 302 Found\r\nLocation: {back}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"), cancel).AsTask();
+        }
+        if (request.Path == "/api/token" && request.Field("grant_type") == "authorization_code")
+        {
+            string? challenge;
+            lock (_codes) _codes.Remove(request.Field("code") ?? "", out challenge);
+            var verified = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(request.Field("code_verifier") ?? "")))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return challenge is not null && challenge == verified
+                ? JsonAsync(stream, new { access_token = "access", expires_in = 3600, refresh_token = _refreshToken })
+                : LocalHttpServer.AnswerAsync(stream, 400, "application/json", "{\"error\":\"invalid_grant\"}");
+        }
         if (request.Path == "/api/token")
             return request.Field("refresh_token") == _refreshToken
                 ? JsonAsync(stream, new { access_token = "access", expires_in = 3600, refresh_token = _refreshToken + "-renewed" })

@@ -21,6 +21,9 @@ public sealed class StationServer : LocalStandIn
     /// <summary>The recording's pace: 128 kbps.</summary>
     const int BytesPerSecond = 16_000;
 
+    /// <summary>Answers its stream as Icecast does ("HTTP/1.0 200 OK"), rather than as Shoutcast ("ICY 200 OK").</summary>
+    public bool Icecast { get; init; }
+
     /// <param name="titles">The songs, as "Artist - Title", each given an equal share of the recording.</param>
     public StationServer(byte[] mp3, string[] titles, int metaInterval = 8192)
     {
@@ -78,7 +81,7 @@ public sealed class StationServer : LocalStandIn
     async Task IcyAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
         bool meta = request.Headers.TryGetValue("Icy-MetaData", out var asked) && asked == "1";
-        var head = "ICY 200 OK\r\nicy-name: Local Test FM\r\nicy-genre: Test\r\nicy-br: 128\r\nContent-Type: audio/mpeg\r\n" +
+        var head = (Icecast ? "HTTP/1.0 200 OK" : "ICY 200 OK") + "\r\nicy-name: Local Test FM\r\nicy-genre: Test\r\nicy-br: 128\r\nContent-Type: audio/mpeg\r\n" +
                    (meta ? $"icy-metaint: {_metaInterval}\r\n" : "") + "\r\n";
         await stream.WriteAsync(Encoding.ASCII.GetBytes(head), cancel);
 
