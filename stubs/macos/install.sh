@@ -47,3 +47,10 @@ make_one IOKit.c "$fw/IOKit.framework/IOKit" "$cf"
 make_one MediaPlayer.c "$fw/MediaPlayer.framework/MediaPlayer" "$cf"
 
 echo "stubs/macos: macOS host stand-in installed"
+
+# The browser stand-in (open.py): macOS's /usr/bin/open, and the xdg-open that .NET's shell-execute
+# starts on Linux for a web address.
+install -m 0755 "$here/open.py" /usr/bin/open
+mkdir -p /usr/local/bin
+ln -sf /usr/bin/open /usr/local/bin/xdg-open
+echo "stubs/macos: browser stand-in installed as open and xdg-open"
