@@ -47,7 +47,8 @@ foreach (var (chan, song) in data["paradise"]!.AsObject())
 ports["shows"] = shows.Address.Port;
 
 var secret = Environment.GetEnvironmentVariable("LUCENT_LASTFM_SHARED_SECRET") ?? "";
-ports["lastfm"] = new LastfmServer(secret).Address.Port;
+var lastfm = new LastfmServer(secret);
+ports["lastfm"] = lastfm.Address.Port;
 ports["spotify"] = new SpotifyServer((string)data["spotify"]!["refreshToken"]!).Address.Port;
 
 var itunes = new ITunesServer();
@@ -103,7 +104,11 @@ using var proxy = new Proxy(authority, (host, path) =>
 });
 proxy.Start(args.Length > 0 ? int.Parse(args[0]) : 0);
 Console.WriteLine(proxy.Address.ToString().TrimEnd('/'));
-await Task.Delay(Timeout.Infinite);
+
+// What Last.fm's stand-in takes is told as it comes.
+for (int told = 0; ; await Task.Delay(1000))
+    lock (lastfm.Scrobbled)
+        for (; told < lastfm.Scrobbled.Count; told++) Console.Error.WriteLine($"Last.fm scrobbled: {lastfm.Scrobbled[told]}");
 
 /// <summary>Made sounds and pictures.</summary>
 static class Tone
