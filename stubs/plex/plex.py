@@ -2,7 +2,7 @@
 """Stand-in for Plex: plex.tv's PIN sign-in and resource list, and a Plex Media Server's music library.
 
 Serves, on 127.0.0.1 only, what Lucent's PlexClient (002_Lucent/src/Import/PlexClient.cs) asks for:
-POST /api/v2/pins, GET /api/v2/pins/ID (linked at once, with a token), GET /api/v2/resources (one server,
+POST /api/v2/pins, GET /api/v2/pins/ID (linked at once, with a token), GET /auth (app.plex.tv's sign-in page), GET /api/v2/resources (one server,
 at this same address, with its own token), and, for requests carrying that token, /identity,
 /library/sections, /library/sections/1/all and /playlists with their items, paged by the
 X-Plex-Container-Start and -Size headers.
@@ -52,6 +52,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def do_GET(self):
         path = urllib.parse.urlsplit(self.path).path
+        if path == "/auth":
+            self.send(200, "<p>Lucent is linked to your Plex account.</p>", "text/html")
+            return
         if path == "/api/v2/pins/1":
             self.send(200, json.dumps({"id": 1, "code": "STANDIN", "authToken": ACCOUNT_TOKEN}), "application/json")
             return
