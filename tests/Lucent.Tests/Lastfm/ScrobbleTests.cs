@@ -1,5 +1,8 @@
+using System.Net;
+using System.Reflection;
 using Lucent.Lastfm;
 using Lucent.Stubs.Servers;
+using Lucent.Tests.Radio;
 using Xunit;
 
 namespace Lucent.Tests.Lastfm;
@@ -11,6 +14,45 @@ public class ScrobbleTests : IDisposable
     {
         Environment.SetEnvironmentVariable("LUCENT_LASTFM_API_KEY", null);
         Environment.SetEnvironmentVariable("LUCENT_LASTFM_SHARED_SECRET", null);
+        Environment.SetEnvironmentVariable("HTTPS_PROXY", null);
+        Environment.SetEnvironmentVariable("NO_PROXY", null);
+    }
+
+    /// <summary>From the start: signing in hands Last.fm's page to the browser (the browser stand-in,
+    /// approving it through the stand-in program's proxy), and a song heard past half its length is
+    /// then scrobbled with the session; the stand-in tells it took the song.</summary>
+    [Fact]
+    public async Task SignsInThroughTheBrowserAndScrobbles()
+    {
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_API_KEY", "test-key");
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_SHARED_SECRET", "test-secret");
+        var told = new List<string>();
+        using var program = RadioTests.StandInProgram(told, out var proxy);
+        var before = HttpClient.DefaultProxy;
+        try
+        {
+            HttpClient.DefaultProxy = new WebProxy(proxy);
+            // The browser is a process of its own: it finds the proxy where the start puts it.
+            Environment.SetEnvironmentVariable("HTTPS_PROXY", proxy.ToString());
+            Environment.SetEnvironmentVariable("NO_PROXY", "127.0.0.1,localhost");
+            using var http = new HttpClient();
+            var openInBrowser = typeof(Lucent.Mac.MainWindow).GetMethod("OpenInBrowser", BindingFlags.NonPublic | BindingFlags.Static)!;
+            var session = await LastfmClient.SignInAsync(http, url => openInBrowser.Invoke(null, [url]), CancellationToken.None);
+            Assert.Equal("listener", session.UserName);
+
+            var waiting = Path.Combine(Path.GetTempPath(), $"lucent-scrobbles-{Guid.NewGuid():N}.json");
+            var now = DateTime.UtcNow;
+            var scrobbler = new Scrobbler(new LastfmClient(http, session.Key, session.UserName), waiting, () => now);
+            var song = new ScrobbleSong("The Band", "The Song", "The Album", TimeSpan.FromMinutes(3));
+            for (int look = 0; look <= 19; look++, now += TimeSpan.FromSeconds(5))
+                scrobbler.Observe(new Listening(song, true, TimeSpan.FromSeconds(look * 5)));
+            Assert.True(await Waiting.Until(() => { lock (told) return told.Contains("Last.fm scrobbled: The Band – The Song"); }, 100, 50));
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = before;
+            program.Kill(true);
+        }
     }
 
     /// <summary>A song heard past half its length is scrobbled; while Last.fm is down it is kept,

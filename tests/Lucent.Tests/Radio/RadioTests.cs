@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Net;
 using Lucent.Radio;
 using Lucent.Stubs.Servers;
 using Lucent.Tests.Audio;
@@ -16,6 +18,43 @@ public sealed class RadioTests : IDisposable
 
     /// <summary>Six seconds of tone as MP3, made in the folder with libVLC's encoder.</summary>
     internal static byte[] Mp3(string folder) => File.ReadAllBytes(VlcMaker.Encode(VlcMaker.Wav(folder, 6, 44100), Path.Combine(folder, "tone.mp3"), "mp3", "raw"));
+
+    /// <summary>Starts the stand-in program as stubs/start.sh does: its first line is its proxy's
+    /// address; each line it tells on standard error goes into <paramref name="told"/>.</summary>
+    internal static Process StandInProgram(List<string> told, out Uri proxy)
+    {
+        var project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/servers/Lucent.StandIns.csproj"));
+        var program = Process.Start(new ProcessStartInfo("dotnet", ["run", "--project", project]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        program.ErrorDataReceived += (_, line) => { lock (told) if (line.Data != null) told.Add(line.Data); };
+        program.BeginErrorReadLine();
+        proxy = new Uri(program.StandardOutput.ReadLine()!);
+        return program;
+    }
+
+    /// <summary>From the start: the app's radio directory, its client going out through the stand-in
+    /// program's proxy (trusting the certificate it makes for the directory's host), lists the
+    /// directory's stations and a genre's.</summary>
+    [Fact]
+    public async Task DirectoryListsItsStationsThroughTheStandInProgram()
+    {
+        using var program = StandInProgram([], out var proxy);
+        var before = HttpClient.DefaultProxy;
+        try
+        {
+            HttpClient.DefaultProxy = new WebProxy(proxy);
+            var directory = new RadioDirectory(new HttpClient(), "Lucent test");
+
+            var all = await directory.SearchAsync(new RadioQuery("", null, null, 0, RadioSort.Votes, 100, false), CancellationToken.None);
+            Assert.Equal(["Tone Jazz Lounge", "Tone Rock Hour", "Tone Ambient Drift", "Tone Classical"], all.Select(station => station.Name));
+            var jazz = await directory.SearchAsync(new RadioQuery("", "jazz", null, 0, RadioSort.Votes, 100, false), CancellationToken.None);
+            Assert.Equal(["Tone Jazz Lounge", "Tone Classical"], jazz.Select(station => station.Name));
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = before;
+            program.Kill(true);
+        }
+    }
 
     [Fact]
     public async Task DirectorySearchFindsStationsByNameAndTagAndCountsGenres()
