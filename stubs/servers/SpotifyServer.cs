@@ -49,7 +49,7 @@ public sealed class SpotifyServer : LocalStandIn
                 : LocalHttpServer.AnswerAsync(stream, 400, "application/json", "{\"error\":\"invalid_grant\"}");
         }
         if (request.Path == "/api/token")
-            return request.Field("refresh_token") == _refreshToken
+            return request.Field("refresh_token")?.StartsWith(_refreshToken) == true
                 ? JsonAsync(stream, new { access_token = "access", expires_in = 3600, refresh_token = _refreshToken + "-renewed" })
                 : LocalHttpServer.AnswerAsync(stream, 400, "application/json", "{\"error\":\"invalid_grant\"}");
         if (request.Headers.GetValueOrDefault("Authorization") != "Bearer access")
