@@ -76,20 +76,20 @@ namespace Lucent.Mac {
                 scope.Register("Track", track);
                 Grid.SetColumn(track, 1);
                 track.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("RoundCorner"));
-                track.Bind(Border.BackgroundProperty, new DynamicResourceExtension("FaintLineBrush"));
+                track.Bind(Border.BackgroundProperty, track.GetResourceObservable("FaintLineBrush"), BindingPriority.Template);
 
                 var thumb = new Border
                 {
                     Name = "Thumb",
                     Width = 14,
                     Height = 14,
-                    Margin = new Thickness(3, 0, 3, 0),
-                    HorizontalAlignment = HorizontalAlignment.Left
+                    Margin = new Thickness(3, 0, 3, 0)
                 };
+                thumb.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Left, BindingPriority.Template);
                 track.Child = thumb;
                 scope.Register("Thumb", thumb);
                 thumb.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("RoundCorner"));
-                thumb.Bind(Border.BackgroundProperty, new DynamicResourceExtension("TextBrush"));
+                thumb.Bind(Border.BackgroundProperty, thumb.GetResourceObservable("TextBrush"), BindingPriority.Template);
 
                 return grid;
             }
