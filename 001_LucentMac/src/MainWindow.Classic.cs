@@ -65,6 +65,9 @@ public partial class MainWindow
 
 			// Its own right-click menu, rebuilt each time it opens.
 			var menu = new MenuFlyout();
+			// Built once now as well: the flyout's panel shows the list its items hold when it is
+			// first made, before the first opening, and an empty menu has none yet.
+			BuildClassicMenu(menu);
 			// Rebuilt on every opening, so the checked skin, double size and always on top reflect
 			// the state at that moment.
 			menu.Opening += (_, _) => BuildClassicMenu(menu);
