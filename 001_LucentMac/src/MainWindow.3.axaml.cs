@@ -668,9 +668,11 @@ public partial class MainWindow : Window
                 tiles.Add((pane.Box, new TileWindow(name, kind, size.Width, size.Height, size.Width, size.Height, FixedSize: false, LockedAt: null)));
                 continue;
             }
-            // Other panels never ask for less than their window's minimum size.
-            tiles.Add((pane.Box, new TileWindow(name, kind, pane.Window.MinWidth, pane.Window.MinHeight,
-                Math.Max(pane.Wanted.Width, pane.Window.MinWidth), Math.Max(pane.Wanted.Height, pane.Window.MinHeight), FixedSize: false, LockedAt: null)));
+            // Other panels never ask for less than their window's minimum size. The equalizer's window
+            // has none but keeps a size of its own, as it does beside the player, so that is its least.
+            var least = SizesItself(pane.Window) ? pane.Wanted : new Size(pane.Window.MinWidth, pane.Window.MinHeight);
+            tiles.Add((pane.Box, new TileWindow(name, kind, least.Width, least.Height,
+                Math.Max(pane.Wanted.Width, least.Width), Math.Max(pane.Wanted.Height, least.Height), FixedSize: SizesItself(pane.Window), LockedAt: null)));
         }
         return tiles;
     }
