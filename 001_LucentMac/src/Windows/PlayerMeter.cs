@@ -19,7 +19,8 @@ public sealed class PlayerMeter : Control
 
     public AudioCapture? Capture { get; set; }
 
-    public MeterMode Mode { get; set; } = MeterMode.Bars;
+    /// <summary>Drawn again on a change, since Tick draws nothing while it is Off.</summary>
+    public MeterMode Mode { get; set { field = value; InvalidateVisual(); } } = MeterMode.Bars;
 
     /// <summary>One frame on: reads what is heard now and lets the bars fall.</summary>
     public void Tick() => Tick(1f / 60f);
