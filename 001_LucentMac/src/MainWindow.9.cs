@@ -192,6 +192,9 @@ public partial class MainWindow
 	{
 		_settings.ClassicSkin = "Lucent Classic";
 		ApplyClassicSkin();
+		// Taken off again as the preview closes, so it isn't saved and the windows drawn after it
+		// keep Lucent's own look.
+		Closing += (_, _) => { _settings.ClassicSkin = null; ApplyClassicSkin(); };
 		var player = _classicView.Player;
 		player.PlayState = ClassicSkins.ClassicPlayState.Playing;
 		player.Position = position;

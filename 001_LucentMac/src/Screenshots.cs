@@ -325,8 +325,9 @@ public static class Screenshots
 
         Directory.CreateDirectory(folder);
 
-        // In a data folder of their own, so nothing the maker does lands in the real one.
-        Environment.SetEnvironmentVariable("LUCENT_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "lucent-screenshots"));
+        // In a new data folder of their own, so nothing the maker does lands in the real one and
+        // every run starts from the same state.
+        Environment.SetEnvironmentVariable("LUCENT_DATA_FOLDER", Directory.CreateTempSubdirectory("lucent-screenshots").FullName);
 
         // Headless, but drawn with Skia so the pictures are real.
         AppBuilder.Configure<App>()
