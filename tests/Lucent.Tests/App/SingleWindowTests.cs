@@ -9,7 +9,7 @@ namespace Lucent.Tests.App;
 [Collection("App data")]
 public class SingleWindowTests
 {
-    /// <summary>With the player in single-window mode, the queue opened from its key becomes a panel inside the player.</summary>
+    /// <summary>With the player in single-window mode, the queue and the equalizer opened from their keys become panels inside the player.</summary>
     [Fact]
     public async Task AQueueOpenedInTheSingleWindowIsTiledInIt()
     {
@@ -19,17 +19,22 @@ public class SingleWindowTests
             player.Show();
             player.ToggleSingleWindow();
             player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Q });
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.E });
             Dispatcher.UIThread.RunJobs();
             var queue = player.OwnedWindows.OfType<QueueWindow>().Single();
             var result = SingleWindow.IsOn!() && SingleWindow.Holds(queue);
+            var equalizer = SingleWindow.PaneOf!(EqualizerWindow.Current)!.Bounds;
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.E });
             player.ToggleSingleWindow();
             Dispatcher.UIThread.RunJobs();
             player.Close();
             // The equalizer's delayed save lands here, not in a later test's settings.
             await Task.Delay(600);
-            return result;
+            return (result, equalizer);
         }, CancellationToken.None);
 
-        Assert.True(held);
+        Assert.True(held.result);
+        // The equalizer opened there keeps its own size, not a strip squeezed in beside the player.
+        Assert.True(held.equalizer.Width >= 300 && held.equalizer.Height >= 200, $"the equalizer's panel is {held.equalizer}");
     }
 }
