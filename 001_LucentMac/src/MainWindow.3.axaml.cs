@@ -660,12 +660,12 @@ public partial class MainWindow : Window
             var name = WindowLocks.NameOf(pane.Window) ?? kind.ToString();
             if (kind is TileKind.Visuals)
             {
-                // The visualizer has no fixed size, so it uses its current size, or the wanted
-                // size when that is unset (NaN).
+                // The visualizer has no fixed size, so it asks for its current size, or the wanted
+                // size when that is unset (NaN), and gives way down to its window's minimum.
                 var size = new Size(
                     double.IsNaN(pane.Window.Width) ? pane.Wanted.Width : pane.Window.Width,
                     double.IsNaN(pane.Window.Height) ? pane.Wanted.Height : pane.Window.Height);
-                tiles.Add((pane.Box, new TileWindow(name, kind, size.Width, size.Height, size.Width, size.Height, FixedSize: false, LockedAt: null)));
+                tiles.Add((pane.Box, new TileWindow(name, kind, pane.Window.MinWidth, pane.Window.MinHeight, size.Width, size.Height, FixedSize: false, LockedAt: null)));
                 continue;
             }
             // Other panels never ask for less than their window's minimum size. The equalizer's window
