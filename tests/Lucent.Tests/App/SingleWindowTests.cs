@@ -24,6 +24,18 @@ public class SingleWindowTests
             var queue = player.OwnedWindows.OfType<QueueWindow>().Single();
             var result = SingleWindow.IsOn!() && SingleWindow.Holds(queue);
             var equalizer = SingleWindow.PaneOf!(EqualizerWindow.Current)!.Bounds;
+            // With the library and the visuals opened too, a window sized as a 1600x900 screen allows still places them all,
+            // the equalizer as whole as before.
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.L });
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.W });
+            player.Width = 1600;
+            player.Height = 900;
+            player.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            var visuals = (player.Bounds.Height, SingleWindow.PaneOf!(player.OwnedWindows.OfType<VisualizerWindow>().Single())!.IsVisible,
+                SingleWindow.PaneOf!(EqualizerWindow.Current)!.Bounds.Size == equalizer.Size);
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.W });
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.L });
             player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.E });
             player.ToggleSingleWindow();
             // The queue is closed again, since the player now remembers it open for the next run.
@@ -32,11 +44,12 @@ public class SingleWindowTests
             player.Close();
             // The equalizer's delayed save lands here, not in a later test's settings.
             await Task.Delay(600);
-            return (result, equalizer);
+            return (result, equalizer, visuals);
         }, CancellationToken.None);
 
         Assert.True(held.result);
         // The equalizer opened there keeps its own size, not a strip squeezed in beside the player.
         Assert.True(held.equalizer.Width >= 300 && held.equalizer.Height >= 200, $"the equalizer's panel is {held.equalizer}");
+        Assert.Equal((900d, true, true), held.visuals);
     }
 }
