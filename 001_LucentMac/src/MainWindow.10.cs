@@ -273,7 +273,7 @@ public partial class MainWindow
             menu.Items.Add(make);
             menu.Items.Add(new Separator());
         }
-        else if (app == RemoteApp.Spotify && _settings.SpotifyAccount is null)
+        if (app == RemoteApp.Spotify && SpotifyAccount.Load() is null)
         {
             menu.Items.Add(new MenuItem { Header = "This Spotify application", IsEnabled = false });
             menu.Items.Add(new MenuItem { Header = "No Lucent login yet", IsEnabled = false });
