@@ -2,7 +2,8 @@
 // redirect address with a code; api/token, the code with its PKCE verifier, or a refresh token,
 // for an access token) and
 // the Web API's player, profile and playlists (v1/me, v1/me/player, v1/me/playlists,
-// v1/playlists/{id}/tracks) on 127.0.0.1, for one account playing one song.
+// v1/playlists/{id}/tracks) on 127.0.0.1, for one account whose player goes through two songs:
+// pause, play, next and previous change what it answers next.
 namespace Lucent.Stubs.Servers;
 
 public sealed class SpotifyServer : LocalStandIn
@@ -16,6 +17,18 @@ public sealed class SpotifyServer : LocalStandIn
 
     /// <summary>The commands the player was given, as "METHOD path".</summary>
     public List<string> Commands { get; } = [];
+
+    static readonly object Song2 = new
+    {
+        id = "t2", name = "Turquoise Hexagon Sun", uri = "spotify:track:t2", duration_ms = 307000, track_number = 14, disc_number = 1,
+        artists = new[] { new { name = "Boards of Canada" } },
+        album = new { name = "Music Has the Right to Children", release_date = "1998-04-20", artists = new[] { new { name = "Boards of Canada" } },
+            images = new[] { new { url = "https://i.scdn.co/image/large" } } },
+    };
+
+    /// <summary>The player: the song playing (of Song and Song2), 30 s in, and whether it plays.</summary>
+    int _song;
+    bool _playing = true;
 
     static readonly object Song = new
     {
@@ -60,7 +73,7 @@ public sealed class SpotifyServer : LocalStandIn
             ("GET", "/v1/me") => new { id = "listener" },
             ("GET", "/v1/me/player") => new
             {
-                is_playing = true, progress_ms = 30000, shuffle_state = false, repeat_state = "context", item = Song,
+                is_playing = _playing, progress_ms = 30000, shuffle_state = false, repeat_state = "context", item = _song == 0 ? Song : Song2,
                 device = new { name = "Desk", volume_percent = 100 }, context = new { uri = "spotify:playlist:p1" },
             },
             ("GET", "/v1/me/playlists") => new
@@ -84,6 +97,12 @@ public sealed class SpotifyServer : LocalStandIn
     string Command(LocalRequest request)
     {
         lock (Commands) Commands.Add($"{request.Method} {request.Path}");
+        switch (request.Path)
+        {
+            case "/v1/me/player/pause": _playing = false; break;
+            case "/v1/me/player/play": _playing = true; break;
+            case "/v1/me/player/next" or "/v1/me/player/previous": _song = 1 - _song; break;
+        }
         return "";
     }
 }
