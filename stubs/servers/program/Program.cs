@@ -134,30 +134,23 @@ static class Tone
         return [.. mp3[..length], .. rest[..flushed]];
     }
 
-    /// <summary>A square white PNG, size by size.</summary>
+    /// <summary>A square white PNG, size by size, written by the app's own PngWriter.</summary>
     public static byte[] BlankPng(int size)
     {
-        var rows = new MemoryStream();
-        using (var zip = new System.IO.Compression.ZLibStream(rows, System.IO.Compression.CompressionLevel.Optimal))
-            for (int y = 0; y < size; y++) zip.Write([0, .. Enumerable.Repeat((byte)255, size * 3)]);
-        byte[] header = [0, 0, 0, (byte)size, 0, 0, 0, (byte)size, 8, 2, 0, 0, 0];
-        return [0x89, .. "PNG\r\n\u001a\n"u8, .. Chunk("IHDR", header), .. Chunk("IDAT", rows.ToArray()), .. Chunk("IEND", [])];
-    }
-
-    static byte[] Chunk(string name, byte[] body)
-    {
-        byte[] named = [.. Encoding.ASCII.GetBytes(name), .. body];
-        uint crc = 0xFFFFFFFF;
-        foreach (var b in named)
+        var white = new byte[size * size * 4];
+        Array.Fill(white, (byte)255);
+        var pinned = GCHandle.Alloc(white, GCHandleType.Pinned);
+        try
         {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1));
+            var png = new MemoryStream();
+            Lucent.Export.PngWriter.Write(png, pinned.AddrOfPinnedObject(), size, size, size * 4);
+            return png.ToArray();
         }
-        crc ^= 0xFFFFFFFF;
-        return [.. BigEndian((uint)body.Length), .. named, .. BigEndian(crc)];
+        finally
+        {
+            pinned.Free();
+        }
     }
-
-    static byte[] BigEndian(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 
     const string Lame = "libmp3lame.so.0";
     [DllImport(Lame)] static extern IntPtr lame_init();
