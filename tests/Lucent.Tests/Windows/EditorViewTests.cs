@@ -58,6 +58,28 @@ public class EditorViewTests
         Assert.Equal((5_000, 20_000), (start, length));
     }
 
+    /// <summary>A marker's flag, pressed beside its line, is what a right-click names and a drag moves.</summary>
+    [Fact]
+    public void AMarkersFlagTakesTheDrag()
+    {
+        var audio = Made.Ramp(40_000);
+        var (named, moved) = HeadlessApp.Session.Dispatch(() =>
+        {
+            var waveform = new WaveformView { Peaks = PeakCache.Build(audio), Markers = [new Marker(10_000, "Verse")] };
+            var window = new Window { Width = 400, Height = 100, Content = waveform };
+            window.Show();
+            (int, int)? to = null;
+            waveform.MarkerMoved += (_, at) => to = at;
+            window.MouseDown(new Point(115, 18), MouseButton.Left);
+            window.MouseMove(new Point(200, 18));
+            window.MouseUp(new Point(200, 18), MouseButton.Left);
+            window.Close();
+            return (waveform.MarkerAt(new Point(115, 18)), to);
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.Equal((0, (0, 20_000)), (named, moved));
+    }
+
     /// <summary>The spectrogram view paints itself on its first render, without asking for another render mid-render.</summary>
     [Fact]
     public void TheSpectrogramViewDrawsOnItsFirstRender()
