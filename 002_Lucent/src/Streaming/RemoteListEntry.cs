@@ -18,6 +18,7 @@ public sealed class RemoteListEntry : System.ComponentModel.INotifyPropertyChang
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
     public RemoteTrack Track { get; }
+    public string Title => Track.Title;
     public bool HasCells => Cells.Count > 0;
     public string ClassicText => string.IsNullOrEmpty(Track.Artist)
         ? Track.Title

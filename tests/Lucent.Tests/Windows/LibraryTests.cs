@@ -7,6 +7,7 @@ using Lucent.Mac;
 using Lucent.Mac.Library;
 using Lucent.Playlist;
 using Lucent.Settings;
+using Lucent.Streaming;
 using Lucent.Tests.App;
 using Lucent.Tests.Library;
 using Xunit;
@@ -161,5 +162,22 @@ public class LibraryTests
             try { return await use(window); }
             finally { window.Close(); }
         }, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    /// <summary>An open Spotify playlist draws each song with its title and its cells.</summary>
+    [Fact]
+    public void SpotifyPlaylistSongsShowTheirTitlesAndCells()
+    {
+        var track = new RemoteTrack("t1", "Roygbiv", "Boards of Canada", "", TimeSpan.Zero);
+        var texts = WithWindow([], async window =>
+        {
+            window.FindControl<DockPanel>("RemotePlaylistPanel")!.IsVisible = true;
+            var list = window.FindControl<ListBox>("RemotePlaylistView")!;
+            list.ItemsSource = new[] { new RemoteListEntry(track) { Cells = PlaylistColumns.Cells([PlaylistColumn.Artist], track, 0) } };
+            await Task.Delay(50);
+            return list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet();
+        });
+
+        Assert.Subset(texts, new HashSet<string?> { "Roygbiv", "Boards of Canada" });
     }
 }

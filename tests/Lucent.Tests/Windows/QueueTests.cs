@@ -1,7 +1,9 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.LogicalTree;
 using Lucent.Mac;
 using Lucent.Playlist;
+using Lucent.Streaming;
 using Lucent.Tests.App;
 using Lucent.Tests.Library;
 using Xunit;
@@ -55,5 +57,29 @@ public class QueueTests
 
         Assert.NotNull(text);
         Assert.Same(text, foreground);
+    }
+
+    /// <summary>A Spotify song in the queue's remote list is drawn with its title, in Lucent's look and the classic one.</summary>
+    [Fact]
+    public void RemoteSongsShowTheirTitles()
+    {
+        var entry = new RemoteListEntry(new RemoteTrack("t1", "Roygbiv", "Boards of Canada", "", TimeSpan.Zero));
+
+        var (shown, classic) = HeadlessApp.Session.Dispatch(() =>
+        {
+            var queue = new QueueWindow();
+            var list = queue.FindControl<ListBox>("RemoteListView")!;
+            list.IsVisible = true;
+            list.ItemsSource = new[] { entry };
+            queue.Show();
+            var shown = queue.GetLogicalDescendants().OfType<TextBlock>().Any(block => block.Text == "Roygbiv");
+            var row = (TextBlock)((IDataTemplate)queue.Resources["ClassicRemoteRow"]!).Build(entry)!;
+            row.DataContext = entry;
+            queue.Close();
+            return (shown, row.Text);
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+        Assert.True(shown);
+        Assert.Equal("Roygbiv", classic);
     }
 }
