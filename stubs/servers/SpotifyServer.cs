@@ -1,7 +1,7 @@
 // Stands in for Spotify's accounts service (authorize, where a browser is sent back to the app's
 // redirect address with a code; api/token, the code with its PKCE verifier, or a refresh token,
 // for an access token) and
-// the Web API's player, profile and playlists (v1/me, v1/me/player, v1/me/playlists,
+// the Web API's player, profile and playlists (v1/me, v1/me/player, v1/me/player/queue, v1/me/playlists,
 // v1/playlists/{id}/tracks) on 127.0.0.1, for one account whose player goes through two songs:
 // pause, play, next and previous change what it answers next.
 namespace Lucent.Stubs.Servers;
@@ -76,6 +76,7 @@ public sealed class SpotifyServer : LocalStandIn
                 is_playing = _playing, progress_ms = 30000, shuffle_state = false, repeat_state = "context", item = _song == 0 ? Song : Song2,
                 device = new { name = "Desk", volume_percent = 100 }, context = new { uri = "spotify:playlist:p1" },
             },
+            ("GET", "/v1/me/player/queue") => new { currently_playing = _song == 0 ? Song : Song2, queue = new[] { _song == 0 ? Song2 : Song } },
             ("GET", "/v1/me/playlists") => new
             {
                 items = new object[]

@@ -9,7 +9,7 @@ public class SpotifyRemoteTests
 {
     /// <summary>Signed in with the saved refresh token (and keeping the one Spotify hands back),
     /// the remote reads what plays, presses a button, and lists the account's playlists and a
-    /// playlist's songs, reading again at once after the press. Then its own check of how it keeps to Spotify's limits passes; that one
+    /// playlist's songs and what plays after the song, reading again at once after the press. Then its own check of how it keeps to Spotify's limits passes; that one
     /// leaves Spotify waited on for half a minute, so it comes after.</summary>
     [Fact]
     public async Task ReadsWhatPlaysPressesListsPlaylistsAndKeepsToTheLimits()
@@ -29,6 +29,7 @@ public class SpotifyRemoteTests
             await spotify.NextAsync(CancellationToken.None);
             // A press has what plays read again at once, not the answer read before it.
             var next = await spotify.ReadAsync(CancellationToken.None);
+            var upNext = await spotify.ListAsync(next!, CancellationToken.None);
             var playlists = await spotify.PlaylistsAsync(CancellationToken.None);
             var songs = await spotify.SongsAsync(playlists[1], CancellationToken.None);
 
@@ -36,6 +37,7 @@ public class SpotifyRemoteTests
                 (state!.Track!.Title, state.Track.Artist, state.IsPlaying, state.Repeat, state.Device));
             Assert.Equal(TimeSpan.FromSeconds(30), state.Position);
             Assert.Equal("Turquoise Hexagon Sun", next!.Track!.Title);
+            Assert.Equal(["Roygbiv"], upNext.Tracks.Select(track => track.Title));
             Assert.Equal("refresh-renewed", saved);
             Assert.Equal(["POST /v1/me/player/next"], server.Commands);
             Assert.Equal(["Liked Songs", "Mine", "Theirs"], playlists.Select(playlist => playlist.Name));
