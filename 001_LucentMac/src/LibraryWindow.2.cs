@@ -258,6 +258,7 @@ public partial class LibraryWindow
     private void ShowRemoteSongs(RemoteList? list, string? note)
     {
         _openRemoteList = list;
+        _playlistShown = _settings.PlaylistColumnsShown.ToList();
         // The chosen song is kept by Id across the refill, so refreshing the list keeps the same
         // song selected if it is still there.
         var chosen = (RemotePlaylistView.SelectedItem as RemoteListEntry)?.Track.Id;
