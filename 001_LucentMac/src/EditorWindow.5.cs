@@ -70,6 +70,7 @@ public partial class EditorWindow : Window
         Waveform.SplitMoved += (_, drag) => MoveSplit(drag.Split, drag.Frame);
         Overview.NavigateRequested += (_, frame) => { Waveform.ScrollTo((int)frame, 0.5); Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength); };
         Overview.ZoomRequested += (_, delta) => { Waveform.Zoom(delta > 0 ? 0.8 : 1.25); Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength); };
+        Waveform.ViewChanged += (_, _) => Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength);
 
         // Dynamics.
         BuildDynamicsControls();

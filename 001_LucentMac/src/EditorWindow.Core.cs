@@ -107,6 +107,7 @@ public partial class EditorWindow
 			return;
 		}
 		Waveform.KeepInView(_player.PositionFrame);
+		Waveform.Playhead = _player.PositionFrame;
 		SelectionInfoText.Text = Format(_player.PositionFrame);
 		ShowToolReduction();
 	}
@@ -114,6 +115,7 @@ public partial class EditorWindow
 	private void OnPlayerStopped()
 	{
 		_playheadTimer.Stop();
+		Waveform.Playhead = null;
 		ShowPreviewStopped();
 		ShowToolPreviewStopped();
 		UpdateSelectionInfo();

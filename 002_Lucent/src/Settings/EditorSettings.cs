@@ -42,8 +42,8 @@ public sealed class EditorSettings
     /// <summary>Tab moves to the next transient instead of the next marker.</summary>
     public bool TabToTransient { get; set; }
 
-    /// <summary>From 0 to 1: how small a transient still counts.</summary>
-    public double TransientSensitivity { get; set; } = 0.5;
+    /// <summary>From 0 to 100: how small a transient still counts.</summary>
+    public double TransientSensitivity { get; set; } = 50;
 
     /// <summary>From 0 to 100: how small a click is still taken out.</summary>
     public double ClickSensitivity { get; set; } = 50;

@@ -174,6 +174,37 @@ public class EditorJobsTests : IDisposable
         Assert.Equal(EditorView.Spectrogram, view);
     }
 
+    /// <summary>Zoomed in, Tab to Transient jumps from the start to a quiet hit a quarter in, before a loud one, at the
+    /// sensitivity a new user has; the waveform scrolls there and the overview's view box follows.</summary>
+    [Fact]
+    public void TabJumpsToTheNextHitAndTheOverviewFollows()
+    {
+        var path = Ramp(i => (i >= Rate / 4 && i < Rate / 2 ? 0.01f : i >= Rate * 3 / 4 ? 0.8f : 0) * MathF.Sin(i * 2000 * MathF.Tau / Rate));
+        var (cursor, before, after) = Run(path, async (editor, waveform) =>
+        {
+            var overview = editor.FindControl<OverviewView>("Overview")!;
+            int[] Strip()
+            {
+                using var buffer = editor.CaptureRenderedFrame()!.Lock();
+                var at = overview.TranslatePoint(new Point(0, overview.Bounds.Height / 2), editor)!.Value;
+                return Enumerable.Range(0, (int)overview.Bounds.Width).Select(x => System.Runtime.InteropServices.Marshal.ReadInt32(buffer.Address, (int)at.Y * buffer.RowBytes + ((int)at.X + x) * 4)).ToArray();
+            }
+            var toggle = editor.FindControl<Avalonia.Controls.Primitives.ToggleButton>("TransientToggle")!;
+            toggle.IsChecked = true;
+            toggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (var i = 0; i < 3; i++) Press(editor, Key.OemPlus);
+            var before = Strip();
+            Press(editor, Key.Tab);
+            await Waiting.Until(() => waveform.CursorFrame != 0, 1000, 10);
+            toggle.IsChecked = false;
+            toggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return (waveform.CursorFrame, before, Strip());
+        });
+
+        Assert.InRange(cursor, Rate / 4 - 300, Rate / 4 + 300);
+        Assert.NotEqual(before, after);
+    }
+
     /// <summary>S splits the ramp in half. Dragging the split, a marker and the first clip's edge in its tab moves each; the second clip's
     /// right-click menu reverses only that clip and joins it to the one before; a marker's menu selects up to the next marker.</summary>
     [Fact]
