@@ -240,5 +240,11 @@ public class EffectTests
         var shifted = Apply(Made.Tone(440, 1, channels: 1), new PitchEffect(12, keepSpeed: true)).Session.Audio;
         Assert.Equal(Made.Rate, shifted.Frames);
         Assert.Equal(880, Frequency(shifted.Channels[0], Made.Rate), 0);
+
+        // A tone in the second half keeps its place: its energy stays centred at 0.75 s.
+        var late = Made.Tone(440, 1, channels: 1);
+        Array.Clear(late.Channels[0], 0, Made.Rate / 2);
+        var moved = Apply(late, new PitchEffect(12, keepSpeed: true)).Session.Audio.Channels[0];
+        Assert.Equal(0.75, moved.Select((v, i) => (double)v * v * i).Sum() / moved.Sum(v => (double)v * v) / Made.Rate, 3);
     }
 }

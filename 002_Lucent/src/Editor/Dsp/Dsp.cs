@@ -140,7 +140,7 @@ public static class PitchShifter
         double ratio = Math.Pow(2.0, semitones / 12.0);
         // The vocoder takes the first three quarters of progress and resampling takes the last
         // quarter.
-        var stretched = Stretch(input, ratio, fraction => progress?.Invoke(fraction * 0.75), cancellation, out int padding);
+        var stretched = Stretch(input, ratio, fraction => progress?.Invoke(fraction * 0.75), cancellation, out double origin);
 
         // The sinc kernel resamples the stretched signal back to the original duration.
         var kernel = new SincKernel(ratio);
@@ -151,13 +151,13 @@ public static class PitchShifter
             var source = stretched[c];
             var result = new float[input.Frames];
 
-            // Output sample m reads stretched position (m + padding) * ratio. Blocks write disjoint
+            // Output sample m reads stretched position origin + m * ratio. Blocks write disjoint
             // ranges, so the loop parallelizes without changing the result.
             Parallel.For(0, (input.Frames + 4095) / 4096, block =>
             {
                 int end = Math.Min(input.Frames, block * 4096 + 4096);
                 for (int m = block * 4096; m < end; m++)
-                    result[m] = kernel.Sample(source, 0, source.Length, (m + padding) * ratio);
+                    result[m] = kernel.Sample(source, 0, source.Length, origin + m * ratio);
             });
 
             planes[c] = result;
@@ -180,12 +180,11 @@ public static class PitchShifter
 
         // A no-op callback stands in for a missing one because Stretch calls progress without a
         // null check.
-        var stretched = Stretch(input, ratio, progress ?? (_ => { }), cancellation, out int padding);
+        var stretched = Stretch(input, ratio, progress ?? (_ => { }), cancellation, out double origin);
 
-        // Overlap-add reconstructs the signal slightly delayed and with a half-window tail, so read
-        // the corresponding region rather than starting at padding, which would drop energy that
-        // still belongs to the phrase.
-        int start = (int)Math.Round(padding * ratio);
+        // Overlap-add reconstructs the signal after the padding and with a half-window tail, so read
+        // from where the input's first frame landed.
+        int start = (int)Math.Round(origin);
         // For example 48000 frames at ratio 1.25 yields 60000 output frames.
         int frames = (int)Math.Round(input.Frames * ratio);
         return new AudioBuffer(stretched.Select(channel =>
@@ -203,7 +202,7 @@ public static class PitchShifter
     /// sizes; their ratio is the stretch ratio.
     /// </summary>
     static float[][] Stretch(AudioBuffer input, double ratio, Action<double> progress,
-        CancellationToken cancellation, out int padding)
+        CancellationToken cancellation, out double origin)
     {
         // A larger window resolves low frequencies better, which matters at higher sample rates
         // where the same hop covers less pitch ambiguity.
@@ -212,7 +211,10 @@ public static class PitchShifter
         int bins = size / 2 + 1;
         // A full window of zeros on each side lets the first and last samples fall in the middle
         // of a frame and receive full overlap.
-        padding = size;
+        int padding = size;
+        // Each synthesis frame sits where its analysis frame's start lands, so a window's centre,
+        // not its start, keeps its place: input frame 0 lands at origin in the stretched signal.
+        origin = (padding - size / 2.0) * ratio + size / 2.0;
         double hop = size / 4.0;
         // The synthesis hop never exceeds a quarter window, so output frames always overlap at
         // least fourfold. For example, size 4096 at ratio 2 gives an analysis hop of 512 and a
