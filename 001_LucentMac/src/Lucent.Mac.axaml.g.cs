@@ -118,9 +118,9 @@ namespace Lucent.Mac {
                 {
                     Name = "Ring",
                     BorderThickness = new Thickness(2, 2, 2, 2),
-                    BorderBrush = new ImmutableSolidColorBrush(16777215u),
                     Padding = new Thickness(2, 2, 2, 2)
                 };
+                ring.SetValue(Border.BorderBrushProperty, new ImmutableSolidColorBrush(16777215u), BindingPriority.Template);
                 scope.Register("Ring", ring);
                 ring.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("CardCorner"));
 

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Styling;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace Lucent.Tests.App;
@@ -36,6 +37,19 @@ public class AppLookTests
             return bad;
         }, CancellationToken.None).GetAwaiter().GetResult();
         Assert.Empty(failures);
+    }
+
+    /// <summary>A checked theme swatch rings itself in the accent, as Options > Look marks the chosen theme.</summary>
+    [Fact]
+    public void CheckedSwatchRingsInTheAccent()
+    {
+        var (ring, accent) = HeadlessApp.Session.Dispatch(() =>
+        {
+            var swatch = new RadioButton { Theme = (ControlTheme)Application.Current!.FindResource("ThemeSwatch")!, IsChecked = true };
+            new Window { Content = swatch }.Show();
+            return ((object?)swatch.GetVisualDescendants().OfType<Border>().First(b => b.Name == "Ring").BorderBrush, Application.Current.FindResource("AccentBrush"));
+        }, CancellationToken.None).GetAwaiter().GetResult();
+        Assert.Same(accent, ring);
     }
 }
 
