@@ -46,8 +46,11 @@ public class AppLookTests
         var (ring, accent) = HeadlessApp.Session.Dispatch(() =>
         {
             var swatch = new RadioButton { Theme = (ControlTheme)Application.Current!.FindResource("ThemeSwatch")!, IsChecked = true };
-            new Window { Content = swatch }.Show();
-            return ((object?)swatch.GetVisualDescendants().OfType<Border>().First(b => b.Name == "Ring").BorderBrush, Application.Current.FindResource("AccentBrush"));
+            var window = new Window { Content = swatch };
+            window.Show();
+            var brush = swatch.GetVisualDescendants().OfType<Border>().First(b => b.Name == "Ring").BorderBrush;
+            window.Close();
+            return ((object?)brush, Application.Current.FindResource("AccentBrush"));
         }, CancellationToken.None).GetAwaiter().GetResult();
         Assert.Same(accent, ring);
     }
