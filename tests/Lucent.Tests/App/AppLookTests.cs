@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Styling;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace Lucent.Tests.App;
@@ -36,6 +37,22 @@ public class AppLookTests
             return bad;
         }, CancellationToken.None).GetAwaiter().GetResult();
         Assert.Empty(failures);
+    }
+
+    /// <summary>A checked theme swatch rings itself in the accent, as Options > Look marks the chosen theme.</summary>
+    [Fact]
+    public void CheckedSwatchRingsInTheAccent()
+    {
+        var (ring, accent) = HeadlessApp.Session.Dispatch(() =>
+        {
+            var swatch = new RadioButton { Theme = (ControlTheme)Application.Current!.FindResource("ThemeSwatch")!, IsChecked = true };
+            var window = new Window { Content = swatch };
+            window.Show();
+            var brush = swatch.GetVisualDescendants().OfType<Border>().First(b => b.Name == "Ring").BorderBrush;
+            window.Close();
+            return ((object?)brush, Application.Current.FindResource("AccentBrush"));
+        }, CancellationToken.None).GetAwaiter().GetResult();
+        Assert.Same(accent, ring);
     }
 }
 
