@@ -86,6 +86,7 @@ public partial class MainWindow
         _queue.PlaylistView.ItemsSource = _playlist;
         _libraryWindow = new LibraryWindow { Player = this };
         _libraryWindow.Attach(_library, _settings);
+        _library.SetFolders(_settings.LibraryFolders, _settings.HiddenLibraryFolders, _settings.LibraryFiles, _settings.LibraryFoldersTogether);
         _visuals = new VisualizerWindow { Player = this };
         _visuals.Attach(_visualizer, _settings);
         _visuals.PlayHereRequested += OnPlayHereRequested;
@@ -99,8 +100,10 @@ public partial class MainWindow
         AddHandler(DragDrop.DragOverEvent, OnDragOver);
         AddHandler(DragDrop.DropEvent, OnDrop);
         AddHandler(PointerWheelChangedEvent, OnPreviewMouseWheel, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
         PropertyChanged += OnPlayerPropertyChanged;
         SizeChanged += OnPlayerSizeChanged;
+        SizeChanged += OnPlayerWidthChanged;
         LayoutUpdated += OnPlayerLayoutChanged;
         Opened += OnLoaded;
         Closing += OnClosing;
@@ -125,12 +128,14 @@ public partial class MainWindow
         BuildThemeSwatches();
         ApplyLook();
         ApplyVisualizerSettings();
+        ApplySoundSettings();
         ApplyClassicSkin();
         ApplyPlayerSize();
         UpdateShuffleRepeatButtons();
         UpdatePlayPauseButton();
         ShowNowPlaying(null);
         _stores.Start();
+        StartScrobbling();
         _positionTimer.Start();
     }
 

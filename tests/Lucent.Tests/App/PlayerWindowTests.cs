@@ -42,20 +42,54 @@ public class PlayerWindowTests
         string wav = Path.Combine(Directory.CreateTempSubdirectory("lucent-open").FullName, "Night Drive.wav");
         NAudio.Wave.WaveFileWriter.CreateWaveFile16(wav, new Lucent.Tests.Audio.Tone(44100, 2, 3.0));
 
-        var (title, time) = await HeadlessApp.Session.Dispatch(async () =>
+        var (title, time, paused) = await HeadlessApp.Session.Dispatch(async () =>
         {
             var player = new MainWindow();
             player.Show();
             player.OpenFiles([wav]);
             await Task.Delay(1500);
             Dispatcher.UIThread.RunJobs();
-            var result = (player.FindControl<TextBlock>("NowPlayingText")?.Text, player.FindControl<TextBlock>("TimeText")?.Text);
+            // Space pressed on the player's own window pauses it.
+            player.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
+            var result = (player.FindControl<TextBlock>("NowPlayingText")?.Text, player.FindControl<TextBlock>("TimeText")?.Text,
+                Equals(player.FindControl<Avalonia.Controls.Shapes.Path>("PlayPauseIcon")!.Data, player.FindResource("PlayIcon")));
             player.Close();
             return result;
         }, CancellationToken.None);
 
         Assert.Contains("Night Drive", title);
         Assert.NotEqual("0:00", time);
+        Assert.True(paused);
+    }
+
+    /// <summary>A crossfade saved on is heard after a restart: with 5 s of it, the second of two 8 s songs comes in before the first has played to its end.</summary>
+    [Fact]
+    public async Task ASavedCrossfadeIsHeardAfterARestart()
+    {
+        var folder = Directory.CreateTempSubdirectory("lucent-fade").FullName;
+        string[] songs = [Path.Combine(folder, "First.wav"), Path.Combine(folder, "Second.wav")];
+        foreach (var song in songs)
+            NAudio.Wave.WaveFileWriter.CreateWaveFile16(song, new Lucent.Tests.Audio.Tone(44100, 2, 8.0));
+        var settings = Lucent.Settings.AppSettings.Load();
+        (settings.Crossfade, settings.CrossfadeSeconds) = (true, 5);
+        settings.Save();
+
+        var title = await HeadlessApp.Session.Dispatch(async () =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            player.OpenFiles(songs);
+            await Task.Delay(5000);
+            Dispatcher.UIThread.RunJobs();
+            var result = player.FindControl<TextBlock>("NowPlayingText")?.Text;
+            player.Close();
+            return result;
+        }, CancellationToken.None);
+        settings = Lucent.Settings.AppSettings.Load();
+        settings.Crossfade = false;
+        settings.Save();
+
+        Assert.Contains("Second", title);
     }
 
     /// <summary>A click on the seek bar's track, away from its knob, moves the song to where it was clicked.</summary>

@@ -1,14 +1,51 @@
 using System.Net;
 using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Lucent.Lastfm;
+using Lucent.Settings;
+using Lucent.Tests.App;
 using Lucent.Stubs.Servers;
 using Lucent.Tests.Radio;
 using Xunit;
 
 namespace Lucent.Tests.Lastfm;
 
+[Collection("App data")]
 public class ScrobbleTests : IDisposable
 {
+    /// <summary>A sign-in kept from before scrobbles again once the player starts: Options tells how songs are scrobbled.</summary>
+    [Fact]
+    public void ASavedSignInScrobblesAfterARestart()
+    {
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_API_KEY", "test-key");
+        Environment.SetEnvironmentVariable("LUCENT_LASTFM_SHARED_SECRET", "test-secret");
+        Lucent.Mac.Lastfm.LastfmAccount.Save("session");
+        var settings = AppSettings.Load();
+        settings.LastfmUser = "listener";
+        settings.Save();
+
+        var status = HeadlessApp.Session.Dispatch(() =>
+        {
+            var player = new Lucent.Mac.MainWindow();
+            player.Show();
+            player.FindControl<ToggleButton>("OptionsButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            var text = player.FindControl<TextBlock>("LastfmStatusText")!;
+            var result = text.IsVisible ? text.Text : null;
+            player.Close();
+            return result;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+        Lucent.Mac.Lastfm.LastfmAccount.Clear();
+        settings = AppSettings.Load();
+        settings.LastfmUser = null;
+        settings.Save();
+
+        Assert.StartsWith("Songs are scrobbled", status);
+    }
+
     /// <summary>The test's Last.fm application is taken away again, so nothing else runs with it.</summary>
     public void Dispose()
     {

@@ -13,8 +13,38 @@ using Xunit;
 
 namespace Lucent.Tests.Windows;
 
+[Collection("App data")]
 public class LibraryTests
 {
+    /// <summary>A folder linked before a restart is listed again by the player's library after it.</summary>
+    [Fact]
+    public async Task ALinkedFolderIsListedAfterARestart()
+    {
+        var folder = TestFiles.Folder("linked");
+        TestFiles.Tagged(Path.Combine(folder, "kept.wav"), tag => tag.Title = "kept");
+        var settings = AppSettings.Load();
+        settings.LibraryFolders.Add(folder);
+        settings.Save();
+
+        var listed = await HeadlessApp.Session.Dispatch(async () =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.L });
+            var window = player.OwnedWindows.OfType<LibraryWindow>().Single();
+            var result = await Waiting.Until(() => Rows(window).Contains("kept"), 100, 50);
+            // Closed again, since the player remembers it open for the next run.
+            player.HandleShortcut(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.L });
+            player.Close();
+            return result;
+        }, CancellationToken.None);
+        settings = AppSettings.Load();
+        settings.LibraryFolders.Remove(folder);
+        settings.Save();
+
+        Assert.True(listed);
+    }
+
     /// <summary>A folder in the library shows under its heading, each song with the columns chosen.</summary>
     [Fact]
     public void FolderSongsAreListedUnderTheirHeadingWithTheirColumns()
