@@ -68,8 +68,8 @@ public partial class EditorWindow : Window
         Waveform.ClipEdgeMoved += async (_, drag) => await MoveClipEdgeAsync(drag.Clip, drag.Start, drag.Frame);
         Waveform.MarkerMoved += (_, drag) => MoveMarker(drag.Index, drag.Frame);
         Waveform.SplitMoved += (_, drag) => MoveSplit(drag.Split, drag.Frame);
-        Overview.NavigateRequested += (_, frame) => { Waveform.ScrollTo((int)frame, 0.5); Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength); };
-        Overview.ZoomRequested += (_, delta) => { Waveform.Zoom(delta > 0 ? 0.8 : 1.25); Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength); };
+        Overview.NavigateRequested += (_, frame) => Waveform.ScrollTo((int)frame, 0.5);
+        Overview.ZoomRequested += (_, delta) => Waveform.Zoom(delta > 0 ? 0.8 : 1.25);
         Waveform.ViewChanged += (_, _) => Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength);
 
         // Dynamics.
