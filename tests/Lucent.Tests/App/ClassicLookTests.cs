@@ -18,6 +18,8 @@ public class ClassicLookTests
             var window = new Window { Content = view, SizeToContent = SizeToContent.WidthAndHeight };
             window.Show();
             view.Tick();
+            // One render before the capture's own: a single tick now and then left no frame (a null capture) late in a full run.
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             using var frame = window.CaptureRenderedFrame()!;
             string? keep = Environment.GetEnvironmentVariable("LUCENT_CLASSIC_PNG");
             if (keep is not null) frame.Save(keep);
