@@ -49,6 +49,8 @@ public partial class EditorWindow : Window
 
     private void InitTools()
     {
+        UpdateGainText();
+        UpdatePitchText();
         UpdateTempoText();
 
         // Equaliser. The points are the band settings themselves, so dragging one changes the preview.

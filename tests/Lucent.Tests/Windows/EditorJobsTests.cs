@@ -131,7 +131,7 @@ public class EditorJobsTests : IDisposable
         Assert.InRange(steps[2], 0.122f, 0.128f);
     }
 
-    /// <summary>Pitch's Apply moves the selection by the semitones on its slider: +12 without keeping the tempo plays the
+    /// <summary>Pitch opens reading 0 semitones; its Apply moves the selection by the semitones on its slider: +12 without keeping the tempo plays the
     /// first half twice as fast, so it takes a quarter second.</summary>
     [Fact]
     public void PitchMovesTheSelectionByItsSemitones()
@@ -140,6 +140,7 @@ public class EditorJobsTests : IDisposable
         {
             waveform.Selection = new FrameRange(0, Rate / 2);
             MessageWindowTests.Click(editor, b => Equals(b.Content, "Pitch"));
+            Assert.Equal("0 semitones", editor.FindControl<TextBlock>("PitchValue")!.Text);
             editor.FindControl<Slider>("PitchSlider")!.Value = 12;
             editor.FindControl<CheckBox>("KeepSpeedChoice")!.IsChecked = false;
             var status = editor.FindControl<TextBlock>("StatusText")!;
