@@ -113,7 +113,6 @@ public partial class EditorWindow
         // Highlights are cleared because they belonged to the audio as it was before this change.
         Waveform.Highlights = Array.Empty<FrameRange>();
         Overview.Peaks = _session.Peaks;
-        Overview.SetVisibleRange(Waveform.ViewStart, Waveform.ViewLength);
         UpdateHistory();
         UpdateSelectionInfo();
         RefreshMusic();

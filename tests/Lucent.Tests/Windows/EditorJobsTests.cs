@@ -175,12 +175,13 @@ public class EditorJobsTests : IDisposable
     }
 
     /// <summary>Zoomed in, Tab to Transient jumps from the start to a quiet hit a quarter in, before a loud one, at the
-    /// sensitivity a new user has; the waveform scrolls there and the overview's view box follows.</summary>
+    /// sensitivity a new user has; the waveform scrolls there and the overview's view box follows, as it does the wheel,
+    /// the hand tool's drag and 0, which shows the whole file as on opening.</summary>
     [Fact]
     public void TabJumpsToTheNextHitAndTheOverviewFollows()
     {
         var path = Ramp(i => (i >= Rate / 4 && i < Rate / 2 ? 0.01f : i >= Rate * 3 / 4 ? 0.8f : 0) * MathF.Sin(i * 2000 * MathF.Tau / Rate));
-        var (cursor, before, after) = Run(path, async (editor, waveform) =>
+        var (cursor, before, after, wheeled, dragged, opened, fitted) = Run(path, async (editor, waveform) =>
         {
             var overview = editor.FindControl<OverviewView>("Overview")!;
             int[] Strip()
@@ -189,6 +190,7 @@ public class EditorJobsTests : IDisposable
                 var at = overview.TranslatePoint(new Point(0, overview.Bounds.Height / 2), editor)!.Value;
                 return Enumerable.Range(0, (int)overview.Bounds.Width).Select(x => System.Runtime.InteropServices.Marshal.ReadInt32(buffer.Address, (int)at.Y * buffer.RowBytes + ((int)at.X + x) * 4)).ToArray();
             }
+            var opened = Strip();
             var toggle = editor.FindControl<Avalonia.Controls.Primitives.ToggleButton>("TransientToggle")!;
             toggle.IsChecked = true;
             toggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -198,11 +200,24 @@ public class EditorJobsTests : IDisposable
             await Waiting.Until(() => waveform.CursorFrame != 0, 1000, 10);
             toggle.IsChecked = false;
             toggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            return (waveform.CursorFrame, before, Strip());
+            var (after, middle) = (Strip(), waveform.TranslatePoint(new Point(waveform.Bounds.Width / 2, 60), editor)!.Value);
+            editor.MouseWheel(middle, new Vector(0, -1));
+            var wheeled = Strip();
+            Press(editor, Key.G);
+            editor.MouseDown(middle, MouseButton.Left);
+            editor.MouseMove(middle - new Vector(100, 0));
+            editor.MouseUp(middle - new Vector(100, 0), MouseButton.Left);
+            Press(editor, Key.G);
+            var dragged = Strip();
+            Press(editor, Key.D0);
+            return (waveform.CursorFrame, before, after, wheeled, dragged, opened, Strip());
         });
 
         Assert.InRange(cursor, Rate / 4 - 300, Rate / 4 + 300);
         Assert.NotEqual(before, after);
+        Assert.NotEqual(after, wheeled);
+        Assert.NotEqual(wheeled, dragged);
+        Assert.Equal(opened, fitted);
     }
 
     /// <summary>S splits the ramp in half. Dragging the split, a marker and the first clip's edge in its tab moves each; the second clip's
