@@ -194,20 +194,33 @@ public class LibraryTests
         }, CancellationToken.None).GetAwaiter().GetResult();
     }
 
-    /// <summary>An open Spotify playlist draws each song with its title and its cells.</summary>
+    /// <summary>
+    /// An open Spotify playlist draws each song's title, cells and length under their headings, the title as the
+    /// library's own stands under its heading.
+    /// </summary>
     [Fact]
-    public void SpotifyPlaylistSongsShowTheirTitlesAndCells()
+    public void SpotifyPlaylistSongsShowTheirTitlesCellsAndLengthsUnderTheirHeadings()
     {
-        var track = new RemoteTrack("t1", "Roygbiv", "Boards of Canada", "", TimeSpan.Zero);
-        var texts = WithWindow([], async window =>
+        RemoteTrack[] tracks = [new("t1", "Roygbiv", "Boards of Canada", "", TimeSpan.FromSeconds(151)), new("t2", "Olson", "", "", TimeSpan.FromSeconds(91))];
+        var settings = new AppSettings { LibraryColumnsShown = [LibraryColumn.Artist], PlaylistColumnsShown = [PlaylistColumn.Artist] };
+        var offsets = WithWindow(["first"], async window =>
         {
-            window.FindControl<DockPanel>("RemotePlaylistPanel")!.IsVisible = true;
-            var list = window.FindControl<ListBox>("RemotePlaylistView")!;
-            list.ItemsSource = new[] { new RemoteListEntry(track) { Cells = PlaylistColumns.Cells([PlaylistColumn.Artist], track, 0) } };
+            double X(Visual visual) => visual.TranslatePoint(default, window)!.Value.X;
+            double In(string list, Func<TextBlock, bool> which) => X(window.FindControl<ListBox>(list)!.GetVisualDescendants().OfType<TextBlock>().First(which));
+            double Heading(string name) => X(window.FindControl<Control>(name)!);
+            var library = In("LibraryView", t => t.Text == "first") - Heading("TitleHeading");
+            typeof(LibraryWindow).GetMethod("ShowPlaylistPreview", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(window,
+                [RemoteApp.Spotify, new RemotePlaylist("p", "Mine", 2, null, false), new RemoteList("p", "Mine", tracks, null, false, null, null)]);
             await Task.Delay(50);
-            return list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToHashSet();
-        });
+            return new[]
+            {
+                In("RemotePlaylistView", t => t.Text == "Roygbiv") - Heading("PlaylistTitleHeading") - library,
+                In("RemotePlaylistView", t => t.Text == "Boards of Canada" && t.Classes.Contains("cell"))
+                    - X(window.FindControl<StackPanel>("PlaylistColumnHeadings")!.GetVisualDescendants().OfType<TextBlock>().Single()),
+                In("RemotePlaylistView", t => t.Text == tracks[0].DurationText) - Heading("PlaylistLengthHeading"),
+            };
+        }, settings: settings);
 
-        Assert.Subset(texts, new HashSet<string?> { "Roygbiv", "Boards of Canada" });
+        Assert.Equal([0, 0, 0], offsets);
     }
 }
