@@ -187,6 +187,8 @@ public class EditorJobsTests : IDisposable
             var overview = editor.FindControl<OverviewView>("Overview")!;
             int[] Strip()
             {
+                // One render before the capture's own, as ClassicLookTests does: now and then the capture showed the frame before.
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
                 using var buffer = editor.CaptureRenderedFrame()!.Lock();
                 var at = overview.TranslatePoint(new Point(0, overview.Bounds.Height / 2), editor)!.Value;
                 return Enumerable.Range(0, (int)overview.Bounds.Width).Select(x => System.Runtime.InteropServices.Marshal.ReadInt32(buffer.Address, (int)at.Y * buffer.RowBytes + ((int)at.X + x) * 4)).ToArray();
