@@ -27,7 +27,10 @@ public sealed class RadioTests : IDisposable
         var program = Process.Start(new ProcessStartInfo("dotnet", ["run", "--project", project]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         program.ErrorDataReceived += (_, line) => { lock (told) if (line.Data != null) told.Add(line.Data); };
         program.BeginErrorReadLine();
-        proxy = new Uri(program.StandardOutput.ReadLine()!);
+        // dotnet run writes what its restore and build warn of to the same output first (one such line, a path, was once read as the proxy).
+        string? line;
+        while ((line = program.StandardOutput.ReadLine()) != null && !line.StartsWith("http://")) { }
+        proxy = new Uri(line!);
         return program;
     }
 
