@@ -81,7 +81,7 @@ public partial class LibraryWindow : ToolWindow
         cells.ItemsPanel = new FuncTemplate<Panel>(() => new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal });
         // Every cell gets a fresh LibraryRowView; recycling lets an existing view be reused for
         // another cell.
-        cells.ItemTemplate = new FuncDataTemplate<LibraryCell>((cell, scope) => LibraryRowView(), supportsRecycling: true);
+        cells.ItemTemplate = CellTemplate;
         row.Children.Add(cells);
 
         var timeBox = new Border { Margin = new Thickness(0, -9, 0, -9) };

@@ -17,6 +17,10 @@ public partial class LibraryWindow : ToolWindow
     public static IDataTemplate TrackRowTemplate { get; } =
         new FuncDataTemplate<LibraryItem>((_, _) => BuildTrackRow(), supportsRecycling: true);
 
+    /// <summary>The cells of a song row, the library's and a streaming playlist's, as LibraryRowView draws them.</summary>
+    public static IDataTemplate CellTemplate { get; } =
+        new FuncDataTemplate<LibraryCell>((_, _) => LibraryRowView(), supportsRecycling: true);
+
     /// <summary>A heading for the list, open unless the listener closed it, and hooked to OnHeadingChanged.</summary>
     private FolderHeading NewHeading(string name, string? label = null)
     {
