@@ -1,8 +1,10 @@
 // Stands in for Last.fm's web service (ws.audioscrobbler.com/2.0/) on 127.0.0.1: checks each
-// call's signature with the shared secret as Last.fm does, takes now-playing and scrobbles, and
-// can be told to be down (error 16, "temporarily unavailable"); and for the browser sign-in: a
-// token (auth.getToken) that the sign-in page (www.last.fm/api/auth/) authorises when a browser
-// opens it, and then is traded for a session (auth.getSession).
+// call's signature with the shared secret as Last.fm does, takes now-playing and scrobbles, loves
+// songs and takes the love back (track.love, track.unlove) for its one account, answers a song
+// (track.getInfo) with whether that account loves it (userloved), and can be told to be down
+// (error 16, "temporarily unavailable"); and for the browser sign-in: a token (auth.getToken) that
+// the sign-in page (www.last.fm/api/auth/) authorises when a browser opens it, and then is traded
+// for a session (auth.getSession).
 using System.Security.Cryptography;
 using System.Text;
 
@@ -28,6 +30,9 @@ public sealed class LastfmServer : LocalStandIn
 
     /// <summary>The tokens given out, each with whether the page has authorised it.</summary>
     readonly Dictionary<string, bool> _tokens = [];
+
+    /// <summary>The songs the one account loves, as "artist – track"; Last.fm matches names without case.</summary>
+    readonly HashSet<string> _loved = new(StringComparer.OrdinalIgnoreCase);
 
     protected override Task AnswerAsync(LocalRequest request, Stream stream, CancellationToken cancel)
     {
@@ -59,6 +64,21 @@ public sealed class LastfmServer : LocalStandIn
                     for (; fields.ContainsKey($"artist[{count}]"); count++)
                         Scrobbled.Add($"{fields[$"artist[{count}]"]} – {fields[$"track[{count}]"]}");
                 answer = new { scrobbles = new { accepted = count, ignored = 0 } };
+                break;
+            case "track.love" or "track.unlove":
+                if (fields.GetValueOrDefault("artist") is not { Length: > 0 } artist || fields.GetValueOrDefault("track") is not { Length: > 0 } title)
+                    return Error(stream, 400, 6, "Invalid parameters - Your request is missing a required parameter");
+                lock (_loved)
+                    if (fields["method"] == "track.love") _loved.Add($"{artist} – {title}");
+                    else _loved.Remove($"{artist} – {title}");
+                answer = new { };
+                break;
+            case "track.getInfo":
+                if (fields.GetValueOrDefault("artist") is not { Length: > 0 } infoArtist || fields.GetValueOrDefault("track") is not { Length: > 0 } infoTitle)
+                    return Error(stream, 400, 6, "Track not found");
+                bool loved;
+                lock (_loved) loved = _loved.Contains($"{infoArtist} – {infoTitle}");
+                answer = new { track = new { name = infoTitle, artist = new { name = infoArtist }, userloved = loved ? "1" : "0" } };
                 break;
             case "auth.getToken":
                 var token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));

@@ -57,7 +57,8 @@ public class ScrobbleTests : IDisposable
 
     /// <summary>From the start: signing in hands Last.fm's page to the browser (the browser stand-in,
     /// approving it through the stand-in program's proxy), and a song heard past half its length is
-    /// then scrobbled with the session; the stand-in tells it took the song.</summary>
+    /// then scrobbled with the session; the stand-in tells it took the song. Loving it (the heart)
+    /// is then told as loved, and taking the love back as not.</summary>
     [Fact]
     public async Task SignsInThroughTheBrowserAndScrobbles()
     {
@@ -84,6 +85,11 @@ public class ScrobbleTests : IDisposable
             for (int look = 0; look <= 19; look++, now += TimeSpan.FromSeconds(5))
                 scrobbler.Observe(new Listening(song, true, TimeSpan.FromSeconds(look * 5)));
             Assert.True(await Waiting.Until(() => { lock (told) return told.Contains("Last.fm scrobbled: The Band – The Song"); }, 100, 50));
+
+            Assert.True(await scrobbler.LoveAsync("The Band", "The Song", true));
+            Assert.True(await scrobbler.IsLovedAsync("The Band", "The Song", CancellationToken.None));
+            Assert.True(await scrobbler.LoveAsync("The Band", "The Song", false));
+            Assert.False(await scrobbler.IsLovedAsync("The Band", "The Song", CancellationToken.None));
         }
         finally
         {
