@@ -164,17 +164,9 @@ public sealed class SpotifyServer : LocalStandIn
     static object Add(Playlist playlist, LocalRequest request)
     {
         if (playlist.Owner != "listener") return Problem(403, "You cannot add tracks to a playlist you don't own.");
-        List<object?> songs;
-        try
-        {
-            using var body = JsonDocument.Parse(request.Body);
-            songs = body.RootElement.GetProperty("uris").EnumerateArray()
-                .Select(uri => uri.GetString() is { } text && text.StartsWith("spotify:track:") ? Catalogue.GetValueOrDefault(text[14..]) : null).ToList();
-        }
-        catch (Exception e) when (e is JsonException or InvalidOperationException or KeyNotFoundException)
-        {
-            return Problem(400, "Invalid request body");
-        }
+        using var body = JsonDocument.Parse(request.Body);
+        var songs = body.RootElement.GetProperty("uris").EnumerateArray()
+            .Select(uri => uri.GetString() is { } text && text.StartsWith("spotify:track:") ? Catalogue.GetValueOrDefault(text[14..]) : null).ToList();
         if (songs.Count == 0 || songs.Contains(null)) return Problem(400, "Invalid track uri");
         playlist.Songs.AddRange(songs.Select(song => (Now(), song!)));
         return (201, new { snapshot_id = $"{playlist.Id}-{playlist.Songs.Count}" });
