@@ -206,6 +206,12 @@ public sealed partial class AudioQueueOutput : IWavePlayer
             _ended = true; // enqueue nothing more; stop when the rest drain
             return;
         }
+        float volume = _volume;
+        if (volume != 1f)
+        {
+            var samples = MemoryMarshal.Cast<byte, float>(_scratch.AsSpan(0, read));
+            for (int i = 0; i < samples.Length; i++) samples[i] *= volume;
+        }
         Marshal.Copy(_scratch, 0, (nint)buffer->AudioData, read);
         buffer->AudioDataByteSize = (uint)read;
         // A rejected enqueue leaves the count unchanged, so draining still reaches zero.
