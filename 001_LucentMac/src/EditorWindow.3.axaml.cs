@@ -292,9 +292,17 @@ public partial class EditorWindow : Window
 		if (file?.TryGetLocalPath() is not { } target) return false;
 		// A name with an extension the cutter can't write is put back to the open video's own
 		// extension.
-		if (!Mp4Cutter.CanCut(target)) target = Path.ChangeExtension(target, extension);
-		// Overwriting is only asked for when the file is already there; the picker has already
-		// confirmed it.
+		if (!Mp4Cutter.CanCut(target))
+		{
+			target = Path.ChangeExtension(target, extension);
+			// The picker only confirmed the name typed, so a file under the changed name is asked about here.
+			if (File.Exists(target) && await MessageWindow.ShowAsync(this,
+					$"\"{Path.GetFileName(target)}\" already exists. Replace it?",
+					"Save", MessageButtons.YesNo, MessageResult.No) != MessageResult.Yes)
+				return false;
+		}
+		// Overwriting is only asked for when the file is already there; the picker, or the question
+		// above, has already confirmed it.
 		return await SaveVideoAsync(target, File.Exists(target));
 	}
 
