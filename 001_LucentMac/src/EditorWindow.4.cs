@@ -244,9 +244,20 @@ public partial class EditorWindow : Window
         }
 
         ShowInserts(true);
-        // When nothing opened, no status is set and the collected notes are not shown.
+        // When nothing opened, no status is set; the collected notes and missing plugins are shown instead.
         if (opened.Count == 0)
         {
+            if (notes.Count > 0)
+            {
+                if (missing.Count > 0)
+                {
+                    notes.Insert(0, "Not installed here, so left out: " + string.Join(", ", missing.Select(Named)) + ".");
+                }
+
+                await MessageWindow.ShowAsync(this,
+                    $"None of the plugins in \"{preset.Name}\" would open.\n\n" + Bullets(notes), "Plugin chains");
+            }
+
             return;
         }
 
