@@ -77,6 +77,7 @@ public partial class EditorWindow : Window {
             var selection = Selection;
             if (_session == null || selection.IsEmpty) { ShowStatus("Select something to cut first."); return; }
             Copy();
+            if (IsVideo) { await CutVideoAsync(selection, false); return; }
             // Deleting from one side would make the channels different lengths, so that side is
             // silenced instead. The copy above still holds the selection.
             if (Waveform.SelectedChannel is not null) { // one side of a stereo file: silence that side in this span

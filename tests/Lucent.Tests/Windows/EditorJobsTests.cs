@@ -368,4 +368,22 @@ public class EditorJobsTests : IDisposable
         // Packets of 800 frames hold their number × 100: the one after the cut is packet 20.
         Assert.Equal(2000 / 32768f, audio.Channels[0][Mp4Maker.Rate], 3);
     }
+
+    /// <summary>⌘X on a made MP4 cuts the selected second out, pictures and sound, as Delete does.</summary>
+    [Fact]
+    public void CutsAVideoWithCommandX()
+    {
+        var path = Path.Combine(_folder, "movie.mp4");
+        Mp4Maker.Write(path, seconds: 4);
+        var frames = Run(path, async (editor, waveform) =>
+        {
+            var rate = Audio(waveform).SampleRate;
+            waveform.Selection = new FrameRange(rate, rate);
+            Press(editor, Key.X, RawInputModifiers.Meta);
+            await Waiting.Until(() => editor.HasUnsavedChanges && !editor.IsBusy, 1000, 10);
+            return Audio(waveform).Frames;
+        });
+
+        Assert.Equal(3 * Mp4Maker.Rate, frames);
+    }
 }
