@@ -366,8 +366,10 @@ public partial class ExportWindow : Window
             // Shows the shortened name from FileLbl, not the full path.
             if (ChFilePath != null) ChFilePath.Text = FileLbl ?? "(random image)";
             if (ChFileBtn  != null) ChFileBtn.IsVisible  = true;
+            if (ChFileBtn  != null) ChFileBtn.Tag        = FileBtnClick;
             // The clear button appears only while an override exists.
             if (ChXBtn     != null) ChXBtn.IsVisible      = hasOverride;
+            if (ChXBtn     != null) ChXBtn.Tag            = ClearBtnClick;
         }
 
         if (ChModeBtnText != null)
@@ -431,6 +433,9 @@ public partial class ExportWindow : Window
             if (VideoFilePath != null) VideoFilePath.Text = path ?? "(random video)";
             if (VideoFileBtn  != null) VideoFileBtn.IsVisible  = true;
             if (VideoXBtn     != null) VideoXBtn.IsVisible     = path != null;
+            var videoField = i switch { 0 => nameof(_udVideo0), 1 => nameof(_udVideo1), 2 => nameof(_udVideo2), _ => nameof(_udVideo3) };
+            if (VideoFileBtn  != null) VideoFileBtn.Tag = (Func<Task>)(() => PickVideo(i, videoField));
+            if (VideoXBtn     != null) VideoXBtn.Tag    = (Action)(() => ClearPick(i, videoField));
         }
 
         if (VideoModeBtnText != null)
@@ -764,6 +769,10 @@ public partial class ExportWindow : Window
 
         var state = GeneratorState.Instance;
 
+        // File and clear buttons of image and video rows carry their action in Tag
+        if (sender is Button { Tag: Func<Task> pick }) { await pick(); return; }
+        if (sender is Button { Tag: Action clear })    { clear(); return; }
+
         // Image slot toggles
         if (sender is Button { Name: "Ch0ModeToggle" })
         {
@@ -920,7 +929,7 @@ public partial class ExportWindow : Window
             return;
         }
         if (sender is Button { Name: "TextureAFileBtn" }) { await PickTextureA(); }
-        if (sender is Button { Name: "TextureAXBtn" })   { GeneratorState.Instance.IChannel7 = null; await DispatcherAwait(RefreshAll); return; }
+        if (sender is Button { Name: "TextureAXBtn" })   { GeneratorState.Instance.IChannel7 = ""; GeneratorState.Instance.PingChanged(nameof(GeneratorState.IChannel7)); await DispatcherAwait(RefreshAll); return; }
     }
 
     // ─── Panels ─────────────────────────────────────────────────────────────
@@ -1058,8 +1067,9 @@ public partial class ExportWindow : Window
 
     private void UpdateErrors(string? error)
     {
-        foreach (var item in new[] { "Window", "Renderer", "Shader", "Frame", "Time", "Resolution", "CameraPos" })
-            this.FindControl<TextBlock>($"Stat{item}")!.Text = "";
+        if (error != null)
+            foreach (var item in new[] { "Window", "Renderer", "Shader", "Frame", "Time", "Resolution", "CameraPos" })
+                this.FindControl<TextBlock>($"Stat{item}")!.Text = "";
         var panel = this.FindControl<Panel>("Errors")!;
         // The panel shows only for a non-empty message.
         panel.IsVisible = !string.IsNullOrEmpty(error);
