@@ -70,12 +70,15 @@ public partial class ExportWindow : Window
     public static async Task<(string Path, ExportOptions Options)?> ShowSaveDialogAsync(Window? owner, string sourcePath, ExportOptions initial, string? note = null)
     {
         ExportWindow window = PrepareSaveDialog(sourcePath, initial, note);
-        // With no owner the window is shown without a modal wait and null comes back at once.
-        // Callers then never receive a choice, even if Save is clicked later.
+        // With no owner the window is shown on its own, and the choice comes back once it
+        // has closed.
         if (owner == null)
         {
+            var closed = new TaskCompletionSource<bool>();
+            window.Closed += (_, _) => closed.TrySetResult(true);
             window.Show();
-            return null;
+            await closed.Task;
+            return window.SaveChoice;
         }
 
         await window.ShowDialog(owner);
