@@ -138,7 +138,9 @@ internal static partial class Keychain
             }
             catch (Exception ex) when (ex is KeychainException or IOException or UnauthorizedAccessException)
             {
-                // Failing to adopt leaves the item as it was read.
+                // Failing to adopt leaves the item as it was read, unless the rewrite removed it, in
+                // which case the failure is passed on.
+                if (ex is KeychainException && ReadItem(service, account) is null) throw;
             }
         }
     }
