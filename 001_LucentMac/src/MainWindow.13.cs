@@ -210,21 +210,21 @@ public partial class MainWindow : Window
         menu.Items.Add(Choices("Detail", new[] { (DetailLevel.Low, "Low"), (DetailLevel.Normal, "Normal"), (DetailLevel.High, "High"), (DetailLevel.Ultra, "Ultra") }, _settings.Detail, value => _settings.Detail = value, "Finer detail in the 3D and fractal visuals. Higher is more work for the graphics card."));
         menu.Items.Add(Choices("Glow", new[] { (GlowLevel.Off, "Off"), (GlowLevel.Soft, "Soft"), (GlowLevel.Normal, "Normal"), (GlowLevel.Strong, "Strong") }, _settings.Glow, value => _settings.Glow = value, "How much light blooms around the bright parts of the visuals."));
         menu.Items.Add(Choices("Power", new[] { (PowerMode.Auto, AutoPowerLabel()), (PowerMode.Smoothest, "Smoothest"), (PowerMode.Balanced, "Balanced"), (PowerMode.PowerSaver, "Power saver") }, _settings.Power, value => _settings.Power = value, "Auto picks for your computer: Smoothest on a desktop, Balanced on a laptop, Power saver on battery, in low power mode, or when it runs hot. Smoothest matches your screen's refresh rate, Balanced draws up to 60 frames a second, and Power saver up to 30 at fewer pixels."));
-        var buildUps = new MenuItem { Header = "Build-ups and drops", ToggleType = MenuItemToggleType.Radio, IsChecked = _settings.BuildUpsAndDrops };
+        var buildUps = new MenuItem { Header = "Build-ups and drops", ToggleType = MenuItemToggleType.CheckBox, IsChecked = _settings.BuildUpsAndDrops };
         ToolTip.SetTip(buildUps, "Visuals close in and change color through a song's build-up, then burst on the drop.");
         buildUps.Click += (_, _) => ChangeGraphics(() => _settings.BuildUpsAndDrops = !_settings.BuildUpsAndDrops);
         menu.Items.Add(buildUps);
-        var mouseParticles = new MenuItem { Header = "Mouse moves particles", ToggleType = MenuItemToggleType.Radio, IsChecked = _settings.MouseMovesParticles };
+        var mouseParticles = new MenuItem { Header = "Mouse moves particles", ToggleType = MenuItemToggleType.CheckBox, IsChecked = _settings.MouseMovesParticles };
         ToolTip.SetTip(mouseParticles, "Move the mouse over a particle visual to push its dots aside, or hold the button to grab and throw them.");
         mouseParticles.Click += (_, _) => ChangeGraphics(() => _settings.MouseMovesParticles = !_settings.MouseMovesParticles);
         menu.Items.Add(mouseParticles);
         // HDR stays enabled while it is on, even with the display's HDR off, so it can still be
         // switched off.
-        var hdr = new MenuItem { Header = "HDR", ToggleType = MenuItemToggleType.Radio, IsChecked = _settings.Hdr, IsEnabled = _display.HdrOn || _settings.Hdr };
+        var hdr = new MenuItem { Header = "HDR", ToggleType = MenuItemToggleType.CheckBox, IsChecked = _settings.Hdr, IsEnabled = _display.HdrOn || _settings.Hdr };
         ToolTip.SetTip(hdr, _display.HdrOn ? "Let highlights shine brighter than normal white on an HDR screen." : HdrOffHint);
         hdr.Click += (_, _) => ChangeGraphics(() => _settings.Hdr = !_settings.Hdr);
         menu.Items.Add(hdr);
-        var frameRate = new MenuItem { Header = "Show frame rate", ToggleType = MenuItemToggleType.Radio, IsChecked = _settings.ShowFrameRate };
+        var frameRate = new MenuItem { Header = "Show frame rate", ToggleType = MenuItemToggleType.CheckBox, IsChecked = _settings.ShowFrameRate };
         ToolTip.SetTip(frameRate, "Show how many frames a second the visuals are drawn at.");
         frameRate.Click += (_, _) => ChangeGraphics(() => _settings.ShowFrameRate = !_settings.ShowFrameRate);
         menu.Items.Add(frameRate);
