@@ -254,12 +254,14 @@ public partial class MainWindow : Window
         }
         // Set every column to bottom on the same line, not just the player's: a
         // column is only ever brought up to that line here, never stretched down.
-        var joinBottom = columns.Select(stack => places[stack[0]].Bottom).Append(bottom).Max();
+        var joinBottom = bottom;
         foreach (var column_of_panels in columns)
         {
-            // The budget is how far this column's bottom sits below the shared line. joinBottom is
-            // never below the lowest bottom, so the budget is never negative.
-            var budget = lowest - joinBottom;
+            // The budget is how far this column's bottom sits below the shared line. A column
+            // already at or above that line gets no budget, and nor does a stack with a panel
+            // under it: that panel's own stack holds it too and shortens it from the bottom.
+            var budget = columns.Any(stack => stack.Count > 1 && ReferenceEquals(stack[1], column_of_panels[0]))
+                ? 0 : Math.Max(0, places[column_of_panels[0]].Bottom - joinBottom);
             foreach (var window in column_of_panels)
             {
                 var rect = places[window];
@@ -441,7 +443,16 @@ public partial class MainWindow : Window
         {
             // A window that is about to open has no native window to order out until it has
             // opened.
-            window.Opened += (_, _) => PutAway(window);
+            EventHandler? opened = null;
+            opened = (_, _) =>
+            {
+                window.Opened -= opened;
+                if (_panes.ContainsKey(window))
+                {
+                    PutAway(window);
+                }
+            };
+            window.Opened += opened;
         }
         else
         {

@@ -1,3 +1,6 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Lucent.Mac;
@@ -51,5 +54,30 @@ public class SingleWindowTests
         // The equalizer opened there keeps its own size, not a strip squeezed in beside the player.
         Assert.True(held.equalizer.Width >= 300 && held.equalizer.Height >= 200, $"the equalizer's panel is {held.equalizer}");
         Assert.Equal((900d, true, true), held.visuals);
+    }
+
+    /// <summary>Leaving the single window brings a column of two panels that reaches lower up to the player's column's
+    /// bottom: its lower panel gives what it can, the one above the rest, and the two close up with no gap.</summary>
+    [Fact]
+    public async Task LeavingLinesTheColumnsUpOnThePlayersBottom()
+    {
+        var bottoms = await HeadlessApp.Session.Dispatch(() =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            var (queue, upper, lower) = (new Window(), new Window { MinHeight = 100 }, new Window { MinHeight = 100 });
+            var places = new Dictionary<Window, Rect>
+            {
+                [player] = new Rect(0, 0, 400, 300),
+                [queue] = new Rect(0, 300, 400, 200),
+                [upper] = new Rect(400, 0, 500, 600),
+                [lower] = new Rect(400, 600, 500, 300),
+            };
+            typeof(MainWindow).GetMethod("LineUpBottoms", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(player, [places]);
+            player.Close();
+            return (places[upper].Bottom, places[lower].Top, places[lower].Bottom);
+        }, CancellationToken.None);
+
+        Assert.Equal((400d, 400d, 500d), bottoms);
     }
 }
