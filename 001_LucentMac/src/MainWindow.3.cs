@@ -329,7 +329,7 @@ public partial class MainWindow : Window
         {
             // Screen bounds are in pixels and window bounds in points, so they are divided by the
             // scale to compare like with like.
-            var scale = Placement.Scale(this);
+            var scale = screen.Scaling;
             var area = new Rect(screen.Bounds.X / scale, screen.Bounds.Y / scale, screen.Bounds.Width / scale, screen.Bounds.Height / scale);
             var shared = area.Intersect(bounds);
 
