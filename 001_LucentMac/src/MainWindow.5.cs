@@ -842,6 +842,11 @@ public partial class MainWindow
         {
             return;
         }
+        catch (Exception)
+        {
+            // A file that cannot be read or decoded simply plays without a beat map.
+            return;
+        }
         finally
         {
             if (_beatSearch == search)
