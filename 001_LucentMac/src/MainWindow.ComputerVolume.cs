@@ -80,7 +80,16 @@ public partial class MainWindow
 
 			// Off the UI thread, since the audio system may take a moment to
 			// answer.
-			var read = await System.Threading.Tasks.Task.Run(static () => ReadComputerVolumeNow());
+			(double level, bool muted, string device)? read;
+			try
+			{
+				read = await System.Threading.Tasks.Task.Run(static () => ReadComputerVolumeNow());
+			}
+			catch (System.Exception)
+			{
+				// A read the audio system fails is left for a later tick to try again.
+				return;
+			}
 
 			// A slider dragged while it was being asked for would be drawn
 			// back down where the read left it, until the next one.
