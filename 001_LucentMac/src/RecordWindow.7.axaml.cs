@@ -56,6 +56,10 @@ public partial class RecordWindow : Window
         {
             ShowFinished(await recorder.StopAsync());
         }
+        catch (Exception e)
+        {
+            ShowProblem($"Couldn't finish the file: {e.Message}");
+        }
         finally
         {
             // Cleared in finally so a failed StopAsync doesn't leave the toggle ignoring every
