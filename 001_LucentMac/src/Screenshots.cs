@@ -1446,7 +1446,7 @@ public static class Screenshots
         if (PreviewClip is { } clip && !string.IsNullOrEmpty(layers))
         {
             SaveClipFrames(clip, Path.Combine(layers, "frames"), windows
-                .Where(entry => moving.Contains(entry.Kind))
+                .Where(entry => moving.Contains(entry.Kind) && layout.Places.ContainsKey(entry.Kind.ToString()))
                 .Select(entry => (entry.Kind.ToString(), entry.Window))
                 .ToList());
         }
