@@ -1289,7 +1289,7 @@ public static partial class SelfTest
             var samples = new List<double>();
             var watch = Stopwatch.StartNew();
             // Up to 5 frames, stopping after 8 s once at least one frame has been timed, so a slow
-            // visual still gives one reading.
+            // visual still gives one reading, or after 8 s of frames that report no time.
             while (samples.Count < TimingFrames && (samples.Count == 0 || watch.Elapsed < TimingPerVisual))
             {
                 var commands = Draw(engine, output, capture, music, ref now);
@@ -1302,6 +1302,8 @@ public static partial class SelfTest
                 var seconds = ObjC.SendDouble(commands.NativePtr, "GPUEndTime") - ObjC.SendDouble(commands.NativePtr, "GPUStartTime");
                 if (seconds > 0)
                     samples.Add(seconds * 1000);
+                else if (watch.Elapsed >= TimingPerVisual)
+                    break;
             }
 
             // The median frame.
