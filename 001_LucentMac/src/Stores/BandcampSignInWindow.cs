@@ -45,8 +45,8 @@ public sealed partial class BandcampSignInWindow : Window
         Activated += (_, _) => AddEditMenu();
         Closed += (_, _) =>
         {
-            // This removes whatever top-level item is titled Edit, including one that AddEditMenu
-            // found already present and did not add.
+            // This removes the top-level Edit item only when AddEditMenu added it, leaving one that
+            // was already present.
             RemoveEditMenu();
             // A newer window may already have replaced _current. Only this window's own entry is
             // cleared.
@@ -183,6 +183,7 @@ public sealed partial class BandcampSignInWindow : Window
     private static nint _cookiesBlock;
     private static nint _doneBlock;
     private static nint _delegateClass;
+    private static bool _editMenuAdded;
     private static readonly (string Title, string Action, string Key)[] EditCommands =
     {
         ("Undo", "undo:", "z"), ("Redo", "redo:", "Z"), ("", "", ""),
@@ -201,9 +202,10 @@ public sealed partial class BandcampSignInWindow : Window
             nint application = ObjC.Send(ObjC.Class("NSApplication"), "sharedApplication");
             nint appMenu = application == nint.Zero ? nint.Zero : ObjC.Send(application, "mainMenu");
             nint existing = appMenu == nint.Zero ? nint.Zero : ObjC.Send(appMenu, "itemWithTitle:", WebKitInterop.String(EditMenuTitle));
-            if (existing != nint.Zero)
+            if (_editMenuAdded && existing != nint.Zero)
             {
                 ObjC.SendVoid(appMenu, "removeItem:", existing);
+                _editMenuAdded = false;
             }
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or TypeInitializationException)
@@ -253,6 +255,7 @@ public sealed partial class BandcampSignInWindow : Window
                 WebKitInterop.String(EditMenuTitle), nint.Zero, WebKitInterop.String(string.Empty));
             ObjC.SendVoid(editItem, "setSubmenu:", editMenu);
             ObjC.SendVoid(appMenu, "addItem:", editItem);
+            _editMenuAdded = true;
             // The main menu and the item now hold the submenu and the item, so both alloc
             // references are released.
             ObjC.Release(editItem);
