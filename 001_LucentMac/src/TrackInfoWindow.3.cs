@@ -154,23 +154,18 @@ public partial class TrackInfoWindow : Window
         bottomBar.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
 
         var copyBtn = MakePillButton("Copy All", Theme.TextMutedBrush);
+        // The values are copied out of the snapshot now, because the JsonDocument is disposed
+        // once the constructor returns.
+        var copyTitle = Json(root, "title");
+        var copyArtist = Json(root, "artist");
+        var copyAlbum = Json(root, "album");
         copyBtn.Click += (_, _) =>
         {
-            // Copy All reads the track that is playing when the button is clicked, looked up in
-            // the library, not the snapshot this window was built from. If playback has moved on,
-            // it copies another track; if nothing is playing or the path is not in the library, it
-            // copies nothing.
-            var appInstance = App.GetCurrentInstance();
-            var cs = appInstance?.GetLucentCore().Player;
-            if (cs?.CurrentPath != null)
-            {
-                // Safe to use the null-forgiving operator here: cs is non-null only when
-                // appInstance was non-null.
-                var cmp = appInstance!.GetLucentCore().Library.FindByPath(cs.CurrentPath);
-                // Copies three lines: title, artist and album. Empty parts still leave their line
-                // breaks, for example "Song\n\nAlbum".
-                if (cmp != null) { CrossPlatformClipboard.SetText($"{cmp.Title}\n{cmp.Artist}\n{cmp.Album}"); }
-            }
+            // Copy All copies the track from the snapshot this window was built from, whatever is
+            // playing when the button is clicked.
+            // Copies three lines: title, artist and album. Empty parts still leave their line
+            // breaks, for example "Song\n\nAlbum".
+            CrossPlatformClipboard.SetText($"{copyTitle}\n{copyArtist}\n{copyAlbum}");
         };
         Grid.SetColumn(copyBtn, 2);
         bottomBar.Children.Add(copyBtn);
