@@ -35,6 +35,9 @@ public partial class VideoCopyWindow : Window
     /// </summary>
     private VideoCopyChoice _choice = new();
 
+    /// <summary>Set when the person says save, for a window shown without an owner.</summary>
+    private bool _saved;
+
     /// <summary>Loads the layout and gives the window the program's own frame.</summary>
     public VideoCopyWindow()
     {
@@ -49,9 +52,23 @@ public partial class VideoCopyWindow : Window
     {
         var window = new VideoCopyWindow();
         window.Prepare(video, audio, from, to, size);
-        // The owner is passed on even when null; the choices become the remembered ones only after
-        // the person says save, so leaving the form keeps the earlier ones.
-        if (!await window.ShowDialog<bool>(owner!)) return null;
+        // Without an owner the window is shown on its own and awaited until it closes; the choices
+        // become the remembered ones only after the person says save, so leaving the form keeps the
+        // earlier ones.
+        bool saved;
+        if (owner != null)
+        {
+            saved = await window.ShowDialog<bool>(owner);
+        }
+        else
+        {
+            var closed = new TaskCompletionSource();
+            window.Closed += (_, _) => closed.TrySetResult();
+            window.Show();
+            await closed.Task;
+            saved = window._saved;
+        }
+        if (!saved) return null;
         VideoCopy.LastChoice = window._choice;
         return window._choice;
     }
@@ -240,6 +257,7 @@ public partial class VideoCopyWindow : Window
                 "Save a copy", MessageButtons.Ok, MessageResult.None);
             return;
         }
+        _saved = true;
         Close(true);
     }
 
