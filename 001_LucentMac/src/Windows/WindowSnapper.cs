@@ -225,6 +225,9 @@ public sealed class WindowSnapper
             return;
         }
 
+        // A resize still waiting to settle is wrapped up before the drag takes over the tracking state.
+        FinishResize();
+
         _moving = window;
         _dragging = true;
         _resized = false;
