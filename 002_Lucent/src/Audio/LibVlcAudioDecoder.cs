@@ -90,6 +90,9 @@ public static class LibVlcAudioDecoder
             // decode to align a replay against.
             if (first is null || counted < 6144)
             {
+                // A short decode that isn't missing anything is already complete.
+                if (first is not null && counted > 0 && !missing)
+                    return new DecodedFile(first, counted, [], destination);
                 first?.Dispose();
                 // Only a file of up to eight seconds that also came up short is worth replaying
                 // whole; otherwise there is nothing to recover.

@@ -67,6 +67,13 @@ public class AudioEncoderTests : IDisposable
         var samples = Tone.ReadAll(decoded);
         Assert.InRange(samples.Length, 44000 * 2, 44100 * 2);
         AssertTone(samples, 44100, 0.01, samples.Length / 2);
+
+        // A tenth of a second decodes whole as it is.
+        var shortPath = Path.Combine(_folder, "short.flac");
+        var shortTone = new Tone(44100, 2, 0.1);
+        AudioEncoder.Encode(shortTone, shortPath, new ExportOptions { Format = ExportFormat.Flac }, shortTone.Frames, null, CancellationToken.None);
+        using var shortDecoded = LibVlcAudioDecoder.Open(shortPath);
+        Assert.InRange(Tone.ReadAll(shortDecoded).Length, 4000 * 2, 4410 * 2);
     }
 
     [Fact]
