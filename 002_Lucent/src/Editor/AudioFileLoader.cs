@@ -74,7 +74,7 @@ public static class AudioFileLoader
 					// Grow by half, and never past the cap.
 					var grown = (int)Math.Min(
 						Array.MaxLength,
-						Math.Max(frames + (long)read, channels[0].Length * 3L / 2));
+						Math.Max(frames + (long)read, Math.Min(channels[0].Length * 3L / 2, (long)(MaxDuration.TotalSeconds * rate + rate))));
 					// Same limit as the initial capacity, so a header that underclaimed still
 					// cannot grow memory past an hour plus a second.
 					if (grown > MaxDuration.TotalSeconds * rate + rate)
