@@ -183,6 +183,15 @@ public class EffectTests
         var tone = Made.Tone(1000, 2, amplitude: 0.3, channels: 1).Channels[0];
         for (var i = 0; i < left.Length; i++) difference[i] = left[i] - tone[i];
         Assert.True(Made.Rms(difference, 20_000, 40_000) < 0.1 / Math.Sqrt(2) / 10);
+
+        // At 192 kHz the hum's lowest bins lie near the first bin of the spectrum; its harmonics tell it.
+        var high = Made.Tone(1000, 2, amplitude: 0.3, channels: 1, rate: 192_000);
+        foreach (var harmonic in new[] { 50, 100, 150, 200 })
+        {
+            var highHum = Made.Tone(harmonic, 2, amplitude: 0.05, channels: 1, rate: 192_000);
+            for (var i = 0; i < high.Frames; i++) high.Channels[0][i] += highHum.Channels[0][i];
+        }
+        Assert.StartsWith("Found 50 Hz hum", Apply(high, new HumRemovalEffect(null)).Note);
     }
 
     [Fact]

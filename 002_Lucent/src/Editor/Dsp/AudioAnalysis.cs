@@ -101,7 +101,8 @@ public static class AudioAnalysis
                 correlation = sumLR / Math.Sqrt(sumLL * sumRR);
         }
 
-        var clipping = FindClipping(audio, range).Sum(r => r.Length);
+        var clipping = FindClipping(audio, range).Sum(r => Enumerable.Range(r.Start, r.Length)
+            .Count(i => audio.Channels.Any(ch => Math.Abs(ch[i]) >= ClipLevel)));
         progress?.Invoke(1.0);
 
         return new AudioStats(peak, truePeak, rms, dc, integrated,
@@ -305,6 +306,7 @@ public static class AudioAnalysis
                 var bin = (int)Math.Round(hz * harmonic / binHz);
                 // Stops before a harmonic whose noise window would run past the last bin.
                 if (bin + 12 >= spectrum.Length) break;
+                if (bin < 12) continue;
                 // Takes the peak over three bins, since averaging smears a tone across its
                 // neighbours.
                 var peak = Enumerable.Range(bin - 1, 3).Max(b => spectrum[b]);
