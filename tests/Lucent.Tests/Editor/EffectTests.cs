@@ -99,6 +99,9 @@ public class EffectTests
         var swapped = Apply(stereo, new SwapChannelsEffect()).Session.Audio;
         Assert.Equal(-1f, swapped.Channels[0][0]);
         Assert.Equal(1f, swapped.Channels[1][0]);
+
+        var surround = new AudioBuffer([new float[] { 1 }, new float[] { -1 }, new float[] { 0.5f }], Made.Rate);
+        Assert.Equal([-1f, 1f, 0.5f], Apply(surround, new SwapChannelsEffect()).Session.Audio.Channels.Select(c => c[0]));
     }
 
     [Fact]

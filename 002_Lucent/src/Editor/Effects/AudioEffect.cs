@@ -442,7 +442,7 @@ public sealed class SwapChannelsEffect : IAudioEffect
     public string Description => "Swap left and right";
 
     public AudioBuffer Process(AudioBuffer input, EffectContext context) =>
-        input.ChannelCount < 2 ? input : new AudioBuffer([input.Channels[1], input.Channels[0]], input.SampleRate);
+        input.ChannelCount < 2 ? input : new AudioBuffer([input.Channels[1], input.Channels[0], .. input.Channels.Skip(2)], input.SampleRate);
 }
 
 /// <summary>Turns a stereo take into mono by averaging the two channels into both. With fewer than two channels, nothing changes.</summary>
