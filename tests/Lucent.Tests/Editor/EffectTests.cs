@@ -136,6 +136,10 @@ public class EffectTests
         var trimmed = Apply(new AudioBuffer([samples], Made.Rate), new TrimSilenceEffect()).Session.Audio;
         Assert.Equal(10_000 + 2 * Made.Rate / 100, trimmed.Frames);
         Assert.Equal(0.5f, trimmed.Channels[0][Made.Rate / 100]);
+
+        var (silent, note) = Apply(new AudioBuffer([new float[Made.Rate]], Made.Rate), new TrimSilenceEffect());
+        Assert.Equal(Made.Rate, silent.Audio.Frames);
+        Assert.Contains("all silence", note);
     }
 
     [Fact]

@@ -23,14 +23,14 @@ public sealed class TrimSilenceEffect(double thresholdDb = -60.0) : IAudioEffect
         var last = input.Frames;
         while (last > first && !AboveFloor(last - 1)) last--;
 
+        var silent = last <= first;
         // A little breathing room, so the edit doesn't land mid-transient — 10 ms each end.
         var pad = input.SampleRate / 100;
         first = Math.Max(0, first - pad);
         last = Math.Min(input.Frames, last + pad);
 
-        // Only a fully silent buffer gets here, since padding never shrinks the span; the input
-        // comes back unchanged with a note.
-        if (last <= first)
+        // A fully silent buffer comes back unchanged with a note.
+        if (silent)
         {
             context.Note = "It's all silence, so nothing was trimmed.";
             return input;
