@@ -23,7 +23,7 @@ public static class ImportRunner
             LibraryMatcher matcher = new LibraryMatcher(libraryFiles, tags) { Cancel = cancel };
             // Each tag-reading step becomes a progress line, for example "(1,200 of 5,000)".
             matcher.TagProgress = new Progress<(int Done, int Total)>(p =>
-                progress!.Report($"Reading your library's tags to find songs by name ({p.Done:N0} of {p.Total:N0})…"));
+                progress?.Report($"Reading your library's tags to find songs by name ({p.Done:N0} of {p.Total:N0})…"));
             return LibraryImporter.Apply(library, matcher, TrackStats.Shared, tags, progress, cancel);
         }, cancel);
     }
