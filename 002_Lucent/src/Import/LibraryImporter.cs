@@ -81,9 +81,13 @@ public static class LibraryImporter
         // Playlists share tracks, and reading a file's tags twice would be the slowest
         // part of this.
         var tracksByPath = new Dictionary<string, Track>(StringComparer.OrdinalIgnoreCase);
+        // How many of the source's playlists so far had each name, so that two of the same name
+        // are remembered apart. Counted before the skip below, so each keeps its own record.
+        var seen = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var playlist in library.Playlists)
         {
             cancel.ThrowIfCancellationRequested();
+            var copy = seen[playlist.Name] = seen.GetValueOrDefault(playlist.Name) + 1;
 
             // Songs that weren't found are dropped from the playlist rather than kept as gaps. A
             // playlist with none found isn't written at all, and its remembered name stays as it
@@ -93,14 +97,14 @@ public static class LibraryImporter
 
             // The name is chosen before the playlist is written, so the Exists check in NameFor
             // never sees this run's own file.
-            var name = record.NameFor(library.Source, playlist.Name);
+            var name = record.NameFor(library.Source, playlist.Name, copy);
             var list = paths.Select(path => tracksByPath.TryGetValue(path, out var track) ? track
                 : tracksByPath[path] = tags(path) ?? Track.FromFile(path)).ToList();
 
             SavedPlaylists.Write(name, list);
             // Remembered after the write, so a playlist that fails to save never gets a record
             // that points at it.
-            record.Remember(library.Source, playlist.Name, name);
+            record.Remember(library.Source, playlist.Name, copy, name);
             names.Add(name);
         }
         // Saved once, after every playlist has been written. A cancellation partway through leaves
@@ -197,6 +201,9 @@ public static class LibraryImporter
         // "source/name" to what Lucent called it.
         readonly Dictionary<string, string> _names;
 
+        // Names already given to a playlist during this import.
+        readonly HashSet<string> _given = new(StringComparer.OrdinalIgnoreCase);
+
         ImportRecord(Dictionary<string, string> names) => _names = names;
 
         public static ImportRecord Load()
@@ -222,12 +229,13 @@ public static class LibraryImporter
         /// What this playlist is called this time. The last name, as long as that playlist
         /// still exists; otherwise the source's own name, with the source added when a
         /// playlist of that name is already there.
-        public string NameFor(ImportSource source, string playlist)
+        public string NameFor(ImportSource source, string playlist, int copy)
         {
-            var key = Key(source, playlist);
+            var key = Key(source, playlist, copy);
             // A remembered name is used only while that playlist still exists. Once the user has
             // deleted it, a fresh name is chosen instead of bringing the old one back.
-            if (_names.TryGetValue(key, out var remembered) && SavedPlaylists.Exists(remembered)) return remembered;
+            // Nor is one that another playlist took during this import.
+            if (_names.TryGetValue(key, out var remembered) && SavedPlaylists.Exists(remembered) && !_given.Contains(remembered)) return remembered;
 
             var taken = SavedPlaylists.CleanName(playlist);
             // A name that cleans down to nothing falls back to the source's label.
@@ -247,8 +255,11 @@ public static class LibraryImporter
             return name;
         }
 
-        public void Remember(ImportSource source, string playlist, string name)
-            => _names[Key(source, playlist)] = name;
+        public void Remember(ImportSource source, string playlist, int copy, string name)
+        {
+            _names[Key(source, playlist, copy)] = name;
+            _given.Add(name);
+        }
 
         public void Save()
         {
@@ -261,8 +272,10 @@ public static class LibraryImporter
         }
 
         /// <summary>
-        /// The key holds the source's own playlist name, not the cleaned one.
+        /// The key holds the source's own playlist name, not the cleaned one. The second and later
+        /// playlists of one name have their count after the source, as in "AppleMusic#2/Night".
         /// </summary>
-        static string Key(ImportSource source, string playlist) => $"{source}/{playlist}";
+        static string Key(ImportSource source, string playlist, int copy)
+            => copy == 1 ? $"{source}/{playlist}" : $"{source}#{copy}/{playlist}";
     }
 }

@@ -70,6 +70,15 @@ public class ImportTests
         Assert.Equal([saku, hawk], read.Playlists.Single(list => list.Name == "Drive").Tracks.Select(matcher.Find));
         Assert.Equal([atlas], read.Playlists.Single(list => list.Name == "Walk").Tracks.Select(matcher.Find));
         Assert.Equal([hawk], read.Playlists.Single(list => list.Name == "Evening").Tracks.Select(matcher.Find));
+
+        // Two lists of one name are saved apart, and a second import puts each back where it went.
+        string more = TestFiles.Folder("lists");
+        File.WriteAllText(Path.Combine(more, "Drive.m3u8"), $"#EXTM3U\n{atlas}\n");
+        var twice = PlaylistFileReader.ReadAll([Path.Combine(lists, "Drive.m3u8"), Path.Combine(more, "Drive.m3u8")], ImportSource.PlaylistFiles);
+        var first = LibraryImporter.Apply(twice, matcher, Lucent.Library.TrackStats.Shared, Track.FromFile).Playlists;
+        Assert.Equal(first, LibraryImporter.Apply(twice, matcher, Lucent.Library.TrackStats.Shared, Track.FromFile).Playlists);
+        Assert.Equal([saku, hawk], SavedPlaylists.Read(first[0]).Select(song => song.Path));
+        Assert.Equal([atlas], SavedPlaylists.Read(first[1]).Select(song => song.Path));
     }
 
     [Fact]
