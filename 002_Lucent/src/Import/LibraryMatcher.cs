@@ -68,7 +68,7 @@ public sealed partial class LibraryMatcher
         // An empty path would otherwise reach the name-based steps with an empty file name.
         if (path == null || path.Length == 0) return false;
 
-        if (_known.Contains(path)) { file = path; return true; }
+        if (_known.TryGetValue(path, out var stored)) { file = stored; return true; }
         if (ByFolders(path, track) is { } mustHit) { file = mustHit; return true; }
         // The file may exist outside the library. It is still returned, and the caller then offers
         // its folder.

@@ -70,6 +70,8 @@ public class ImportTests
         Assert.Equal([saku, hawk], read.Playlists.Single(list => list.Name == "Drive").Tracks.Select(matcher.Find));
         Assert.Equal([atlas], read.Playlists.Single(list => list.Name == "Walk").Tracks.Select(matcher.Find));
         Assert.Equal([hawk], read.Playlists.Single(list => list.Name == "Evening").Tracks.Select(matcher.Find));
+        // A path that differs only in case gives the library's own path.
+        Assert.Equal(saku, matcher.Find(new ImportedTrack { Path = saku.ToUpperInvariant() }));
 
         // Two lists of one name are saved apart, and a second import puts each back where it went.
         string more = TestFiles.Folder("lists");
