@@ -104,7 +104,15 @@ internal sealed class Mp3RadioDecoder : RadioDecoder
     /// <summary>Decodes the next frame into <paramref name="pcm"/>. Returns -1 when the stream has run out of frames, and 0 for a frame that is skipped or fails to decode.</summary>
     public override int Next(byte[] pcm)
     {
-        var frame = this._first.Count > 0 ? this._first.Dequeue() : Mp3Frame.LoadFromStream(this._audio);
+        Mp3Frame frame;
+        try
+        {
+            frame = this._first.Count > 0 ? this._first.Dequeue() : Mp3Frame.LoadFromStream(this._audio);
+        }
+        catch (EndOfStreamException)
+        {
+            return -1;
+        }
         if (frame == null)
         {
             return -1;
