@@ -195,7 +195,7 @@ namespace Lucent.Radio
 			// A relative or malformed address is compared as trimmed lowercase text.
 			if (!Uri.TryCreate(address, UriKind.Absolute, out Uri? uri))
 				return address.Trim().ToLowerInvariant();
-			return (uri.Host + uri.AbsolutePath.TrimEnd('/')).ToLowerInvariant();
+			return (uri.Authority + uri.AbsolutePath.TrimEnd('/') + uri.Query).ToLowerInvariant();
 		}
 
 		public static string NameKey(string name)

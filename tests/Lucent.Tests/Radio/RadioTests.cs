@@ -67,6 +67,7 @@ public sealed class RadioTests : IDisposable
             new("a2", "Late Night", "http://127.0.0.1:1/b", "jazz,blues", "France", "FR", "AAC", 96, 80, 100),
             new("a3", "Smooth Jazz 24/7 128kbps", "http://127.0.0.1:1/a", "jazz", "Germany", "DE", "MP3", 128, 10, 5),
             new("a4", "Rock Radio", "http://127.0.0.1:1/c", "rock", "Germany", "DE", "MP3", 192, 99, 1000),
+            new("a5", "Talk Radio", "http://127.0.0.1:2/c", "talk", "Germany", "DE", "MP3", 128, 20, 10),
         ]);
         using var http = new HttpClient(new LocalRoute(server.Address));
         var directory = new RadioDirectory(http, "Lucent test");
@@ -76,6 +77,9 @@ public sealed class RadioTests : IDisposable
         // By name and by tag, the copy of the same stream left out, the most voted first.
         Assert.Equal(["Late Night", "Smooth Jazz 24/7"], found.Select(station => station.Name));
         Assert.Equal("DE", found[1].CountryCode);
+        // A stream at the same path on another port is another station.
+        var radio = await directory.SearchAsync(new RadioQuery("radio", null, null, 0, RadioSort.Votes, 10, false), CancellationToken.None);
+        Assert.Equal(["Rock Radio", "Talk Radio"], radio.Select(station => station.Name));
         var counts = await directory.GenreCountsAsync(CancellationToken.None);
         Assert.Equal(1, counts["rock"]);
         await directory.CountPlayAsync(found[0]);
