@@ -96,6 +96,17 @@ public sealed record RadioStation {
 	/// <summary>True when <see cref="Id"/> contains no <c>:</c>.</summary>
 	public bool IsFromDirectory => !Id.Contains(':');
 
+	/// <summary>Value equality, comparing <see cref="Tags"/> by content.</summary>
+	public bool Equals(RadioStation? other) =>
+		other is not null && Id == other.Id && Name == other.Name && StreamUrl == other.StreamUrl
+		&& Homepage == other.Homepage && Logo == other.Logo && Tags.SequenceEqual(other.Tags)
+		&& Country == other.Country && CountryCode == other.CountryCode && Codec == other.Codec
+		&& Bitrate == other.Bitrate && Votes == other.Votes && Clicks == other.Clicks && Trend == other.Trend
+		&& Equals(Backup, other.Backup) && Network == other.Network && Video == other.Video;
+
+	/// <summary>Hash consistent with <see cref="Equals(RadioStation?)"/>.</summary>
+	public override int GetHashCode() => HashCode.Combine(Id, Name, StreamUrl, Codec, Bitrate, Tags.Count);
+
 	/// <summary>True when <paramref name="codec"/> is a codec treated as VIDEO.</summary>
 	public static bool IsVideoCodec(string codec) {
 		// Uppercased once because the VideoCodecs entries are all uppercase and Contains is

@@ -77,6 +77,8 @@ public sealed class RadioTests : IDisposable
         // By name and by tag, the copy of the same stream left out, the most voted first.
         Assert.Equal(["Late Night", "Smooth Jazz 24/7"], found.Select(station => station.Name));
         Assert.Equal("DE", found[1].CountryCode);
+        // The same entries found again are equal stations.
+        Assert.Equal(found, await directory.SearchAsync(new RadioQuery("jazz", null, null, 0, RadioSort.Votes, 10, false), CancellationToken.None));
         // A stream at the same path on another port is another station.
         var radio = await directory.SearchAsync(new RadioQuery("radio", null, null, 0, RadioSort.Votes, 10, false), CancellationToken.None);
         Assert.Equal(["Rock Radio", "Talk Radio"], radio.Select(station => station.Name));
