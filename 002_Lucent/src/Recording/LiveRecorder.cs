@@ -277,7 +277,18 @@ public sealed class LiveRecorder : ILiveInputSink, IDisposable
     public Task<FinishedRecording?> StopAsync()
     {
         var done = new TaskCompletionSource<FinishedRecording?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Do(() => done.TrySetResult(Close()));
+        Do(() =>
+        {
+            try
+            {
+                done.TrySetResult(Close());
+            }
+            catch (Exception ex)
+            {
+                done.TrySetException(ex);
+                throw;
+            }
+        });
         return done.Task;
     }
 
@@ -287,9 +298,19 @@ public sealed class LiveRecorder : ILiveInputSink, IDisposable
         var done = new TaskCompletionSource<FinishedRecording?>(TaskCreationOptions.RunContinuationsAsynchronously);
         Do(() =>
         {
-            var finished = Close();
-            Open(next);
-            done.TrySetResult(finished);
+            FinishedRecording? finished = null;
+            try
+            {
+                finished = Close();
+                Open(next);
+                done.TrySetResult(finished);
+            }
+            catch (Exception)
+            {
+                // Null when the close failed. Guard reports the failure through Failed.
+                done.TrySetResult(finished);
+                throw;
+            }
         });
         return done.Task;
     }

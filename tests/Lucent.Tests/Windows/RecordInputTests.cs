@@ -60,4 +60,24 @@ public class RecordInputTests
         Assert.True(finished.Tracks[1].Automatic);
         Assert.InRange(finished.Tracks[1].Frame / 48000.0, 9.5, 10.6);
     }
+
+    /// <summary>A split whose next file can't be made still hands back the file it finished.</summary>
+    [Fact]
+    public async Task SplitIntoAFileThatCannotBeMadeReturnsTheFinishedOne()
+    {
+        string folder = Directory.CreateTempSubdirectory("lucent-split-").FullName;
+        string notAFolder = Path.Combine(folder, "file");
+        File.WriteAllText(notAFolder, "");
+        FinishedRecording? finished;
+        using (var recorder = new LiveRecorder(new Lucent.Audio.AudioCapture(), 48000, 2) { DetectSongChanges = false })
+        {
+            recorder.Start(new RecordingTarget(Path.Combine(folder, "set.wav"), "set", null!, false));
+            recorder.Write(new float[4800 * 2], 4800, 2, 0, 48000);
+            finished = await recorder.SplitAsync(new RecordingTarget(Path.Combine(notAFolder, "next.wav"), "next", null!, false))
+                .WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        Directory.Delete(folder, true);
+
+        Assert.Equal(Path.Combine(folder, "set.wav"), finished!.Path);
+    }
 }
