@@ -53,6 +53,7 @@ public static class Mp4Sound
 		var packet = Array.Empty<byte>();
 		var samples = Array.Empty<float>();
 		var decoded = 0L;
+		var reported = -1;
 
 		for (var at = 0; at < track.Samples.Length; at++)
 		{
@@ -115,8 +116,8 @@ public static class Mp4Sound
 				for (int channel = 0; channel < frames; channel++) Array.Copy(part[channel], from, buffer[channel], at_ + from, to - from);
 			}
 
-			// Reported every 256 samples only, to keep progress calls cheap.
-			if ((at & 0xFF) == 0) progress?.Report(at / (double)track.Samples.Length);
+			// Reported once each time the index passes into a new block of 256 samples, to keep progress calls cheap.
+			if (at >> 8 != reported) { reported = at >> 8; progress?.Report(at / (double)track.Samples.Length); }
 		}
 
 		if (buffer == null) return default;
