@@ -56,7 +56,7 @@ public sealed class VideoFrames : IDisposable
 		if (aspectNum > 0 && aspectDen > 0 && aspectNum != aspectDen)
 			shape = width * (double)aspectNum / aspectDen;
 		// Never bigger than the maximum: a small video plays at its own size, a big one scales down.
-		double scale = Math.Min(1.0, Math.Min(MaxWidth / shape, MaxHeight / height));
+		double scale = Math.Min(1.0, Math.Min(MaxWidth / shape, MaxHeight / (double)height));
 		// Rounding half the side, then doubling, makes it even; Math.Max keeps a tiny picture at 2
 		// rather than 0.
 		int w = Math.Max(2, (int)Math.Round(shape * scale / 2) * 2);

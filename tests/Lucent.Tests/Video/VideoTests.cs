@@ -19,6 +19,12 @@ public class VideoTests : IDisposable
     }
 
     [Fact]
+    public void APictureTallerThanTheMaximumIsScaledDownToFit()
+    {
+        Assert.Equal((3456, 2160), VideoFrames.SizeFor(3840, 2400, 1, 1));
+    }
+
+    [Fact]
     public unsafe void PicturesAreReadEvenlyAfterALeadPicture()
     {
         var seen = new List<(long Time, bool Flash)>();
