@@ -317,8 +317,9 @@ public sealed class VideoStream : WaveStream, IPlayerControlled, ILiveStream
         }
 
         // Once the film has ended, playing again starts it from the beginning.
-        lock (_gate)
-            if (_ended) { Restart(0); return; }
+        bool ended;
+        lock (_gate) ended = _ended;
+        if (ended) { Restart(0); return; }
         _player.SetPause(false);
     }
 
