@@ -45,6 +45,7 @@ public sealed class ColorModifier : AvsEffect
         _recompute = config.ReadInt(_recompute);
         // Forces the table to be rebuilt on the next frame with the newly loaded scripts.
         _tableValid = false;
+        _compiled = null;
     }
 
     public override void Restart()
@@ -56,7 +57,7 @@ public sealed class ColorModifier : AvsEffect
 
     public override int Render(AvsRenderContext context, int[] framebuffer, int[] fbout)
     {
-        // Scripts compile on the first frame and are not rebuilt when a new preset is loaded.
+        // Scripts compile on the first frame after each load.
         var scope = _compiled ??= new Compiled(this);
         var values = scope.Values;
         // Beat is set before init and per-frame code run so both can read it.
