@@ -27,6 +27,16 @@ public class AvsTests
             return this;
         }
 
+        /// <summary>A plugin effect: the plugin id, its 32-byte name, then the size and config.</summary>
+        public PresetWriter Ape(string name, byte[] config)
+        {
+            _data.Write(BitConverter.GetBytes(AvsEffects.ApeId));
+            _data.Write(Encoding.ASCII.GetBytes(name.PadRight(32, '\0')));
+            _data.Write(BitConverter.GetBytes(config.Length));
+            _data.Write(config);
+            return this;
+        }
+
         public byte[] Bytes => _data.ToArray();
     }
 
@@ -148,5 +158,18 @@ public class AvsTests
         Assert.Equal(0xFFFFFFu, pixels[31]);                // top right: white
         Assert.Equal(0xFF0000u, pixels[31 * 32]);           // bottom left: red
         Assert.Equal(0x00FF00u, pixels[32 * 32 - 1]);       // bottom right: green
+    }
+
+    [Fact]
+    public void ColorReductionWithAShortConfigKeepsSevenLevels()
+    {
+        var preset = AvsPreset.Parse(new PresetWriter(1)
+            .Effect(25, Config(1, 0xFFFFFF))                  // Clear Screen: enabled, white
+            .Ape("Color Reduction", Config())                 // no settings at all
+            .Bytes, "Reduced");
+        var runner = new AvsPresetRunner(preset, new EelGlobals());
+
+        Assert.True(runner.Render(32, 32, 0));
+        Assert.All(runner.Picture, pixel => Assert.Equal(0xFEFEFE, pixel));
     }
 }

@@ -18,15 +18,15 @@ public sealed class ColorReduction : AvsEffect
 
     public override void Load(AvsConfigReader config)
     {
-        if (config.Length == SettingsSize)
+        if (config.Length >= SettingsSize)
         {
             config.Position = 260;
             _levels = config.ReadInt();
         }
         else
         {
-            // Any other size sets zero levels, which masks every pixel to black.
-            _levels = 0;
+            // A shorter block keeps the default level count.
+            _levels = 7;
         }
     }
 
