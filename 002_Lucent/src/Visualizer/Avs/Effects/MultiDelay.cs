@@ -160,6 +160,7 @@ public sealed class MultiDelay : AvsEffect
 
             // Largest delay that fits the 512 MiB budget at this frame size.
             int cap = MiscDelayFrames.MaxFrames(frameSize, BudgetBytes);
+            bool frameSizeChanged = frameSize != OldFrameSize;
 
             for (int i = 0; i < BufferCount; i++)
             {
@@ -178,7 +179,7 @@ public sealed class MultiDelay : AvsEffect
 
                 MiscDelayFrames frames = Frames[i];
 
-                if (frameSize != OldFrameSize)
+                if (frameSizeChanged)
                 {
                     // A new frame size: everything starts again.
                     frames.Reset(UseBeats[i] ? 2 * size : size);
