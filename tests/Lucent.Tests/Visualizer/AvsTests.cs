@@ -172,4 +172,21 @@ public class AvsTests
         Assert.True(runner.Render(32, 32, 0));
         Assert.All(runner.Picture, pixel => Assert.Equal(0xFEFEFE, pixel));
     }
+
+    /// <summary>Text running off the bottom right corner is clipped there, not left out.</summary>
+    [Fact]
+    public void TextOverTheBottomRightCornerIsClipped()
+    {
+        // Text (28): enabled, white, no blends, not on beat, no blanks, fixed place, top left aligned, the two
+        // speeds, empty font records, the word, no outline, outline colour, then shifted 90% right and down.
+        var preset = AvsPreset.Parse(new PresetWriter(1)
+            .Effect(28, Config(1, 0xFFFFFF, 0, 0, 0, 0, 0, 0, 0, 15, 15, new byte[120], "M", 0, 0, 90, 90))
+            .Bytes, "Corner");
+        var runner = new AvsPresetRunner(preset, new EelGlobals());
+
+        Assert.True(runner.Render(64, 48, 0));
+        Assert.DoesNotContain(runner.Warnings, warning => warning.Contains("went wrong"));
+        // The M's left stroke starts at x 57 and runs down past the last row.
+        Assert.Equal(0xFFFFFF, runner.Picture[47 * 64 + 57]);
+    }
 }

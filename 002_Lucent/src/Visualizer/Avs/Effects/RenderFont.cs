@@ -174,7 +174,7 @@ internal static class RenderFont
                         continue;
                     }
 
-                    int x0 = Math.Max(glyphLeft + (column * scale), 0);
+                    int x0 = Math.Min(Math.Max(glyphLeft + (column * scale), 0), width);
                     // Bold extends each lit column to the right, so neighbouring columns overlap
                     // rather than leaving gaps.
                     int x1 = Math.Min(glyphLeft + ((column + 1) * scale) + bold, width);
