@@ -272,7 +272,7 @@ public sealed class RenderText(AvsShared shared) : AvsEffect(shared)
         // The text is redrawn into the buffer only when something that affects it changes;
         // otherwise the cached pixels are blended again.
         if (_forceRedraw || _oldHorizontal != _shownHorizontal || _oldVertical != _shownVertical ||
-            _oldWord != _currentWord || (text.Length > 0 && text != _oldText) ||
+            _oldWord != _currentWord || text != _oldText ||
             _oldBlend1 != blend1 || _oldBlend2 != blend2 || _oldBlend3 != blend3 ||
             _oldOutline != _outline || _oldShadow != _shadow || _oldXShift != _shownXShift ||
             _oldYShift != _shownYShift)
