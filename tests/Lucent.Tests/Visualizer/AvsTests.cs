@@ -189,4 +189,23 @@ public class AvsTests
         // The M's left stroke starts at x 57 and runs down past the last row.
         Assert.Equal(0xFFFFFF, runner.Picture[47 * 64 + 57]);
     }
+
+    [Fact]
+    public void VideoDelayHoldsBackTheFramesItIsSetTo()
+    {
+        var preset = AvsPreset.Parse(new PresetWriter(1)
+            .Effect(25, Config(1, 0xFFFFFF))                  // Clear Screen: enabled, white
+            .Ape("Plugin04: Video Delay", Config(1, 0, 2))    // enabled, counted in frames, two of them
+            .Bytes, "Delayed");
+        var runner = new AvsPresetRunner(preset, new EelGlobals());
+
+        for (int frame = 0; frame < 2; frame++)
+        {
+            Assert.True(runner.Render(32, 32, frame));
+            Assert.All(runner.Picture, pixel => Assert.Equal(0, pixel));
+        }
+
+        Assert.True(runner.Render(32, 32, 2));
+        Assert.All(runner.Picture, pixel => Assert.Equal(0xFFFFFF, pixel));
+    }
 }

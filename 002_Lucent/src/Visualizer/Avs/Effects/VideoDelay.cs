@@ -61,6 +61,10 @@ public sealed class VideoDelay : AvsEffect
             }
             _framesSinceBeat++;
         }
+        else
+        {
+            _frameDelay = _delay;
+        }
 
         if (!_enabled || _frameDelay <= 0) return 0;
 
