@@ -118,8 +118,8 @@ public sealed class WaterBump : AvsEffect
 
     private void SineBlob(int x, int y, int radius, int height, int page, int w, int h)
     {
-        // Scales the squared distance so the edge of the radius maps to 1024, the range of the
-        // cosine argument.
+        // Scales the squared distance so the edge of the radius maps to 1024, which the cosine
+        // below takes as half a turn: 65536 at the centre falling to -65536 at the edge.
         double radiusFix = 1024.0 / radius * (1024.0 / radius);
         if (x < 0) x = 1 + radius + Shared.Random.Next(Math.Max(1, w - 2 * radius - 1));
         if (y < 0) y = 1 + radius + Shared.Random.Next(Math.Max(1, h - 2 * radius - 1));
@@ -146,7 +146,7 @@ public sealed class WaterBump : AvsEffect
                 if (index < 0 || index >= heights.Length) continue;
 
                 double s = Math.Sqrt(dist2 * radiusFix);
-                heights[index] += (int)((Math.Cos(s) + 65535.0) * height) >> 19;
+                heights[index] += (int)((Math.Cos(s * Math.PI / 1024) * 65536.0 + 65535.0) * height) >> 19;
             }
         }
     }
