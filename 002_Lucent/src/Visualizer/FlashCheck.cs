@@ -24,6 +24,7 @@ public sealed class FlashCheck
     private double _extreme;
     public int Frames { get; private set; }
     public int Swings { get; private set; }
+    private readonly List<int> _swingFrames = new();
 
     public void Add(double brightness)
     {
@@ -39,6 +40,7 @@ public sealed class FlashCheck
                 _direction = brightness - _darkest >= Swing ? 1 : -1;
                 _extreme = brightness;
                 Swings++;
+                _swingFrames.Add(Frames);
             }
             return;
         }
@@ -52,10 +54,22 @@ public sealed class FlashCheck
         _direction = -_direction;
         _extreme = brightness;
         Swings++;
+        _swingFrames.Add(Frames);
     }
 
     public double FlashesPerSecond(double frameSeconds) =>
-        Frames < 2 ? 0 : Swings / 2.0 / ((Frames - 1) * frameSeconds);
+        Frames < 2 ? 0 : Math.Max(Swings / 2.0 / ((Frames - 1) * frameSeconds), MostSwingsInOneSecond(frameSeconds) / 2.0);
+
+    private int MostSwingsInOneSecond(double frameSeconds)
+    {
+        int most = 0;
+        for (int start = 0, end = 0; end < _swingFrames.Count; end++)
+        {
+            while ((_swingFrames[end] - _swingFrames[start]) * frameSeconds >= 1) start++;
+            most = Math.Max(most, end - start + 1);
+        }
+        return most;
+    }
 
     public bool IsStrobing(double frameSeconds) => FlashesPerSecond(frameSeconds) > MostFlashesPerSecond;
 }
