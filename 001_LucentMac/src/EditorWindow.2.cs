@@ -428,7 +428,7 @@ public partial class EditorWindow
         if (onSelection)
         {
             FrameRange selection = Selection;
-            AddMenuItem(menu, "Trim to selection", async () => await EditAsync("Trim", x => x.TrimTo(selection), () => new FrameRange(0, 0)), null, true);
+            AddMenuItem(menu, "Trim to selection", async () => await (IsVideo ? CutVideoAsync(selection, true) : EditAsync("Trim", x => x.TrimTo(selection), () => new FrameRange(0, 0))), null, true);
             AddMenuItem(menu, "Delete selection", DeleteSelectionAsync, "⌫", true);
         }
         else if (split)
