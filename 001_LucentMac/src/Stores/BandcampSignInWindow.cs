@@ -59,10 +59,21 @@ public sealed partial class BandcampSignInWindow : Window
 
     /// <summary>Shows the sign-in browser and resolves once the user is signed in, or the window
     /// is closed (null). Only the two values the app stores ever leave this type.</summary>
-    public static async Task<(string Session, string Username)?> SignInAsync(Window owner)
+    public static async Task<(string Session, string Username)?> SignInAsync(Window? owner)
     {
         BandcampSignInWindow window = new();
-        await window.ShowDialog(owner);
+        if (owner != null)
+        {
+            await window.ShowDialog(owner);
+        }
+        else
+        {
+            // Without an owner the window is shown on its own and awaited until it closes.
+            var closed = new TaskCompletionSource();
+            window.Closed += (_, _) => closed.TrySetResult();
+            window.Show();
+            await closed.Task;
+        }
         // This is null when the window was closed before a session was confirmed.
         return window.Result;
     }
