@@ -182,8 +182,9 @@ public partial class TrackInfoWindow : Window
         _open = window;
 
         // New windows appear over the one that opened them, but they are not made
-        // modal: playback keeps going while you retag a track.
-        window.Show(owner);
+        // modal: playback keeps going while you retag a track. Without an owner it is shown on its own.
+        if (owner != null) window.Show(owner);
+        else window.Show();
 
         // The result is discarded on purpose; LoadAsync applies its own result when reading
         // finishes.
