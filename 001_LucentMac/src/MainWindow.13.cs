@@ -320,8 +320,15 @@ public partial class MainWindow : Window
         }
         // A window that hasn't shown yet is put in its place once it has opened.
         if (!window.IsVisible)
-            window.Opened += (_, _) => window.Position = new PixelPoint((int)Math.Round(saved.Left),
-                (int)Math.Round(saved.Top));
+        {
+            EventHandler? opened = null;
+            opened = (_, _) =>
+            {
+                window.Opened -= opened;
+                window.Position = new PixelPoint((int)Math.Round(saved.Left), (int)Math.Round(saved.Top));
+            };
+            window.Opened += opened;
+        }
         return true;
     }
 
