@@ -304,7 +304,7 @@ public partial class VideoExportWindow : Window
         var menu = new ContextMenu { PlacementTarget = VisualButton, Placement = PlacementMode.BottomEdgeAlignedLeft };
 
         // "Auto" comes first, above the visuals it starts from.
-        var auto = new MenuItem { Header = "Auto: change visual on the beat", ToggleType = MenuItemToggleType.Radio, IsChecked = _auto };
+        var auto = new MenuItem { Header = "Auto: change visual on the beat", ToggleType = MenuItemToggleType.CheckBox, IsChecked = _auto };
         ToolTip.SetTip(auto,
             "Starts with the visual ticked below, then changes as Auto does on screen " +
             "(from the visuals it's set to pick from)");
