@@ -26,8 +26,8 @@ public sealed class Multiplier : AvsEffect
 
     public override void Load(AvsConfigReader config)
     {
-        // Any config other than exactly four bytes gives InfiniteRoot.
-        _mode = config.Length == 4 ? config.ReadInt(0) : InfiniteRoot;
+        // A config shorter than four bytes keeps the default mode.
+        _mode = config.Length >= 4 ? config.ReadInt(0) : Times2;
     }
 
     public override int Render(AvsRenderContext context, int[] framebuffer, int[] fbout)
