@@ -177,7 +177,7 @@ public partial class MainWindow
             BeginTuning(backup, _radioList);
             return;
         }
-        _radioProblem ??= "Lucent lost the station. " + error.Message;
+        _radioProblem ??= "Lucent lost the station. " + error?.Message;
         OnStationEnded();
     }
 
