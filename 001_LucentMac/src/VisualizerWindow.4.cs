@@ -1,7 +1,0 @@
-using Lucent.Mac.Windows;
-
-namespace Lucent.Mac;
-
-public partial class VisualizerWindow : ToolWindow
-{
-}
