@@ -12,7 +12,7 @@ using Avalonia.Styling;
 
 namespace Lucent.Mac;
 
-// The window's control themes, kept apart from the snapshot window in TrackInfoWindow.3.cs,
+// The window's control themes, kept apart from the snapshot window in TrackInfoWindow.Snapshot.cs,
 // which stays out of the build.
 public partial class TrackInfoWindow : Window
 {
