@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Lucent.Mac;
-
-public partial class RecordWindow : Window
-{
-}
