@@ -77,9 +77,9 @@ public partial class MainWindow : Window
         // Clears the minimum height the panel layout set, before the player size is applied.
         MinHeight = 0;
         ApplyPlayerSize();
-        if (places.TryGetValue(this, out var player_place))
+        if (places.TryGetValue(this, out var playerPlace))
         {
-            Placement.MoveTo(this, player_place.X, player_place.Y);
+            Placement.MoveTo(this, playerPlace.X, playerPlace.Y);
         }
         else if (Saved("Player") is { } saved)
         {
@@ -178,11 +178,11 @@ public partial class MainWindow : Window
             }
             result[window] = rect;
         }
-        var player_at = PlayerRoot.TranslatePoint(new Point(0, 0), this) ?? new Point(0, 0);
-        var player_top = Top + player_at.Y;
+        var playerAt = PlayerRoot.TranslatePoint(new Point(0, 0), this) ?? new Point(0, 0);
+        var playerTop = Top + playerAt.Y;
         // The player's rect includes the header above it, unless it sits at the top of the pane
         // area, where it takes the window's top instead.
-        result[this] = new Rect(Left + player_at.X, Math.Abs(player_top - ground) < 2 ? Top : player_top - HeaderHeight,
+        result[this] = new Rect(Left + playerAt.X, Math.Abs(playerTop - ground) < 2 ? Top : playerTop - HeaderHeight,
             PlayerRoot.Bounds.Width, PlayerRoot.Bounds.Height + HeaderHeight);
         return result;
     }
@@ -255,14 +255,14 @@ public partial class MainWindow : Window
         // Set every column to bottom on the same line, not just the player's: a
         // column is only ever brought up to that line here, never stretched down.
         var joinBottom = bottom;
-        foreach (var column_of_panels in columns)
+        foreach (var columnOfPanels in columns)
         {
             // The budget is how far this column's bottom sits below the shared line. A column
             // already at or above that line gets no budget, and nor does a stack with a panel
             // under it: that panel's own stack holds it too and shortens it from the bottom.
-            var budget = columns.Any(stack => stack.Count > 1 && ReferenceEquals(stack[1], column_of_panels[0]))
-                ? 0 : Math.Max(0, places[column_of_panels[0]].Bottom - joinBottom);
-            foreach (var window in column_of_panels)
+            var budget = columns.Any(stack => stack.Count > 1 && ReferenceEquals(stack[1], columnOfPanels[0]))
+                ? 0 : Math.Max(0, places[columnOfPanels[0]].Bottom - joinBottom);
+            foreach (var window in columnOfPanels)
             {
                 var rect = places[window];
                 // Each window gives up as much of the budget as it can while keeping at least its
@@ -279,10 +279,10 @@ public partial class MainWindow : Window
             // The stack runs from the bottom window upward. The topmost keeps its Y, and each
             // window below is moved to start at the new bottom of the one above it, so the
             // shortened column closes up with no gaps.
-            for (var index = column_of_panels.Count - 2; index >= 0; index--)
+            for (var index = columnOfPanels.Count - 2; index >= 0; index--)
             {
-                var above = places[column_of_panels[index]];
-                places[column_of_panels[index]] = new Rect(above.X, places[column_of_panels[index + 1]].Bottom, above.Width, above.Height);
+                var above = places[columnOfPanels[index]];
+                places[columnOfPanels[index]] = new Rect(above.X, places[columnOfPanels[index + 1]].Bottom, above.Width, above.Height);
             }
         }
     }
@@ -658,11 +658,11 @@ public partial class MainWindow : Window
         // Measuring with unlimited height gives the player's natural height, rounded up to whole
         // pixels.
         PlayerRoot.Measure(new Size(PlayerPaneWidth, double.PositiveInfinity));
-        var player_size = new Size(PlayerPaneWidth, Math.Ceiling(PlayerRoot.DesiredSize.Height));
+        var playerSize = new Size(PlayerPaneWidth, Math.Ceiling(PlayerRoot.DesiredSize.Height));
         var tiles = new List<(Control, TileWindow)>
         {
             (PlayerRoot, new TileWindow("Player", TileKind.Player,
-                    player_size.Width, player_size.Height, player_size.Width, player_size.Height, FixedSize: false, LockedAt: null))
+                    playerSize.Width, playerSize.Height, playerSize.Width, playerSize.Height, FixedSize: false, LockedAt: null))
         };
         foreach (var pane in _panes.Values)
         {
