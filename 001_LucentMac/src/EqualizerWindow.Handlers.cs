@@ -25,15 +25,15 @@ public partial class EqualizerWindow : Window
     }
     
     // The curve's drawing height, as DbToY reads it.
-    private struct rs { public double height; }
+    private struct CurveSize { public double height; }
 
     // Y-axis position in pixels, given a dB value
     
-    private static double DbToY(double db, ref rs _)
+    private static double DbToY(double db, ref CurveSize curve)
     {
         // Clamps db to plus or minus CurveRangeDb, leaving a 4 px margin at top and bottom.
         // Example: height 200, CurveRangeDb 12, db 6 gives 100 - 6*96/12 = 52.
-        return _.height / 2 - Math.Clamp(db, -CurveRangeDb, CurveRangeDb) * (_.height / 2 - 4) / CurveRangeDb;
+        return curve.height / 2 - Math.Clamp(db, -CurveRangeDb, CurveRangeDb) * (curve.height / 2 - 4) / CurveRangeDb;
     }
     
     private void saveButtonClicked(object a, RoutedEventArgs b)
