@@ -9,7 +9,7 @@ namespace Lucent.Mac;
 
 public partial class EqualizerWindow : Window
 {
-    private void curveChanged(object a, RoutedEventArgs b)
+    private void curveChanged(object sender, RoutedEventArgs e)
     {
         RedrawCurve();
     }
@@ -36,12 +36,12 @@ public partial class EqualizerWindow : Window
         return curve.height / 2 - Math.Clamp(db, -CurveRangeDb, CurveRangeDb) * (curve.height / 2 - 4) / CurveRangeDb;
     }
     
-    private void saveButtonClicked(object a, RoutedEventArgs b)
+    private void saveButtonClicked(object sender, RoutedEventArgs e)
     {
         StartSaving();
     }
     
-    private void deleteButtonClicked(object a, RoutedEventArgs b)
+    private void deleteButtonClicked(object sender, RoutedEventArgs e)
     {
         // Posts the delete menu to the UI thread so it opens after this click handler returns.
         Dispatcher.UIThread.Post(ShowDeleteMenu, default(DispatcherPriority));
@@ -61,12 +61,12 @@ public partial class EqualizerWindow : Window
         ClassicChanged();
     }
     
-    private void SourcesShown(object a, EventArgs b)
+    private void SourcesShown(object sender, EventArgs e)
     {
         RefreshClassic();
     }
     
-    private void SourcesHidden(object a, EventArgs b)
+    private void SourcesHidden(object sender, EventArgs e)
     {
         RefreshClassic();
     }
