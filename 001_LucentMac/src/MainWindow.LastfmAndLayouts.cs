@@ -733,11 +733,11 @@ public partial class MainWindow : Window
             }
             return;
         }
-        string text = ListenInputName();
-        ListenSourceName.Text = text;
-        string text2 = WantedInput();
+        string inputName = ListenInputName();
+        ListenSourceName.Text = inputName;
+        string wantedInput = WantedInput();
         // The failure hint shows only when the failed choice is still the one chosen.
-        ListenHint.Text = ((_inputFailed != null && _inputFailed == text2) ? ("Lucent couldn't listen to " + text + ". Is it plugged in, and is Lucent allowed to use inputs (System Settings, Privacy & Security, Microphone)? Pick the input again to retry.") : ("The visuals, meter, and analyzer follow " + text + ". For a DAW on an RME interface, turn on Loopback for the output it plays to in TotalMix, and pick that output's channels here. macOS asks once whether Lucent may use inputs."));
+        ListenHint.Text = ((_inputFailed != null && _inputFailed == wantedInput) ? ("Lucent couldn't listen to " + inputName + ". Is it plugged in, and is Lucent allowed to use inputs (System Settings, Privacy & Security, Microphone)? Pick the input again to retry.") : ("The visuals, meter, and analyzer follow " + inputName + ". For a DAW on an RME interface, turn on Loopback for the output it plays to in TotalMix, and pick that output's channels here. macOS asks once whether Lucent may use inputs."));
     }
 
     /// <summary>What the chosen input is, for the notes and the badge.</summary>
