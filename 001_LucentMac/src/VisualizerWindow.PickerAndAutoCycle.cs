@@ -43,11 +43,11 @@ public partial class VisualizerWindow : ToolWindow
         MenuItem create = new() { Header = "New list…" };
         create.Click += async delegate
         {
-            string text = await AskForListName("New list of visuals", "Give it a name, then right-click visuals to add them.", "Create");
-            if (text is not null)
+            string listName = await AskForListName("New list of visuals", "Give it a name, then right-click visuals to add them.", "Create");
+            if (listName is not null)
             {
-                _settings.VisualLists[text] = [];
-                UseList(text);
+                _settings.VisualLists[listName] = [];
+                UseList(listName);
             }
         };
         menu.Items.Add(create);
@@ -60,16 +60,16 @@ public partial class VisualizerWindow : ToolWindow
             {
                 // activeList is captured when the menu opens, so the rename works on the list that
                 // was active then, even if the ask stays open for a while.
-                string text2 = await AskForListName("Rename list", "Choose a new name.", "Rename", activeList);
+                string newName = await AskForListName("Rename list", "Choose a new name.", "Rename", activeList);
                 // Keeping the same name would copy the list onto itself and then remove it, losing
                 // it, so an unchanged name is skipped.
-                if (text2 is not null && text2 != activeList)
+                if (newName is not null && newName != activeList)
                 {
                     // The new key is added before the old one is removed, so the names list object
                     // moves across without a copy.
-                    _settings.VisualLists[text2] = _settings.VisualLists[activeList];
+                    _settings.VisualLists[newName] = _settings.VisualLists[activeList];
                     _settings.VisualLists.Remove(activeList);
-                    UseList(text2);
+                    UseList(newName);
                 }
             };
             menu.Items.Add(rename);
@@ -201,22 +201,22 @@ public partial class VisualizerWindow : ToolWindow
         MenuItem createList = new() { Header = "New list…" };
         createList.Click += async delegate
         {
-            string text = await AskForListName("New list of visuals", "It starts with " + choice.Name + ".", "Create");
-            if (text is not null)
+            string listName = await AskForListName("New list of visuals", "It starts with " + choice.Name + ".", "Create");
+            if (listName is not null)
             {
-                _settings.VisualLists[text] = [choice.Name];
+                _settings.VisualLists[listName] = [choice.Name];
                 _settings.Save();
                 ShowActiveList();
             }
         };
         add.Items.Add(createList);
         menu.Items.Add(add);
-        string text2 = _settings.ActiveVisualList;
+        string activeList = _settings.ActiveVisualList;
         // "Remove from" is offered only while a named list is active and still exists; TryGetValue
         // guards against a list deleted since.
-        if (text2 != null && text2 != "Favorites" && _settings.VisualLists.TryGetValue(text2, out nameList))
+        if (activeList != null && activeList != "Favorites" && _settings.VisualLists.TryGetValue(activeList, out nameList))
         {
-            MenuItem remove = new() { Header = "Remove from " + text2 };
+            MenuItem remove = new() { Header = "Remove from " + activeList };
             remove.Click += delegate
             {
                 // Removes every case-blind match, so copies that differ only in case go too.
