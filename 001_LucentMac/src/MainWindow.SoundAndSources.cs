@@ -40,10 +40,10 @@ public partial class MainWindow : Window
         var others = _settings.SingleWindowDividers.Where(divider => !shown.Is(divider)).ToList();
         var from = _settings.SingleWindowDividers.FirstOrDefault(shown.Is)?.Offset ?? 0;
 
-        var others0 = PanelDividers.Apply(_laidOutBase, _laidOutTiles, others);
-        var line = PanelDividers.Lines(others0.Places, _laidOutTiles).FirstOrDefault(shown.Is);
+        var othersLayout = PanelDividers.Apply(_laidOutBase, _laidOutTiles, others);
+        var line = PanelDividers.Lines(othersLayout.Places, _laidOutTiles).FirstOrDefault(shown.Is);
         if (line == null) return;
-        var (least, most) = PanelDividers.Room(line, others0.Places, _laidOutTiles);
+        var (least, most) = PanelDividers.Room(line, othersLayout.Places, _laidOutTiles);
         _settings.SingleWindowDividers = others;
         from = Math.Clamp(from, least, most);
         PanelDividers.Remember(_settings.SingleWindowDividers, line, from);
