@@ -16,12 +16,12 @@ public partial class EqualizerWindow : Window
 
     private void updateBands()
     {
-        ((Visual)BandsLabel).IsVisible = true;
+        BandsLabel.IsVisible = true;
     }
 
     private void updateBandsMargin()
     {
-        ((Layoutable)BandsGroup).Margin = new Thickness(8, 0, 8, 0);
+        BandsGroup.Margin = new Thickness(8, 0, 8, 0);
     }
     
     // The curve's drawing height, as DbToY reads it.

@@ -26,7 +26,7 @@ public partial class MainWindow
         // Lucent's full screen covers only this window, the library and the playlist window.
         LucentFullScreen.Covers = window => ReferenceEquals(window, this) || ReferenceEquals(window, _libraryWindow) || ReferenceEquals(window, _queue);
         _snapper.Swapped += RememberSwap;
-        if (((Control)WindowToggles).ContextMenu is { } chipMenu)
+        if (WindowToggles.ContextMenu is { } chipMenu)
         {
             LucentFullScreen.AddTo(chipMenu, this);
         }
@@ -34,12 +34,12 @@ public partial class MainWindow
         var playerMenu = new ContextMenu();
         LucentFullScreen.AddTo(playerMenu, this);
         LucentPlayer.ContextMenu = playerMenu;
-        ((Avalonia.Interactivity.Interactive)TitleBar).AddHandler(PointerPressedEvent, OnTitleBarPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: false);
+        TitleBar.AddHandler(PointerPressedEvent, OnTitleBarPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: false);
         // This class handler runs for every window that opens from now on, so each gets
         // size and close handlers.
         Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) =>
         {
-            ((Control)window).SizeChanged += OnAnyWindowSizeChanged;
+            window.SizeChanged += OnAnyWindowSizeChanged;
             window.Closed += OnAnyWindowClosed;
         });
         Window.WindowOpenedEvent.AddClassHandler<Window>(PreserveTileContent);

@@ -717,7 +717,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateListenSource()
     {
-        ((Avalonia.Visual)ListenSourceButton).IsVisible = _settings.ListenToOtherApps;
+        ListenSourceButton.IsVisible = _settings.ListenToOtherApps;
         if (!_settings.ListenToOtherApps)
         {
             return;
