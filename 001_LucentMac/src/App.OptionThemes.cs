@@ -15,7 +15,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 public sealed partial class App : Avalonia.Application
 {
-    private partial class XamlClosure_1
+    private partial class ResourceBuilders
     {
         public static object Build_100(global::System.IServiceProvider prov)
         {

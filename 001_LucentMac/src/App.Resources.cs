@@ -18,13 +18,13 @@ public sealed partial class App
 {
     /// <summary>The glyph button's template: face, chrome and the two bevel edges around its content.</summary>
     private static IControlTemplate CreateGlyphButtonTemplate() =>
-        new FuncControlTemplate<Button>((_, scope) => XamlClosure_1.Build_95(scope));
+        new FuncControlTemplate<Button>((_, scope) => ResourceBuilders.Build_95(scope));
 
     /// <summary>The thin slider's track, knob and edges.</summary>
     private static Control BuildSliderTemplate(Slider slider, INameScope scope) =>
         ThemeBuilders.BuildThinSliderTrack(slider, scope);
 
-    private partial class XamlClosure_1
+    private partial class ResourceBuilders
     {
         private static App Self => (App)Application.Current!;
 

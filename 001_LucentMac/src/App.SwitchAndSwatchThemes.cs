@@ -14,7 +14,7 @@ namespace Lucent.Mac {
     using Avalonia.Styling;
 
     public sealed partial class App : Application {
-        private partial class XamlClosure_1
+        private partial class ResourceBuilders
         {
             public static object Build_110(IServiceProvider param) {
                 var theme = new ControlTheme(typeof(CheckBox));

@@ -12,7 +12,7 @@ namespace Lucent.Mac;
 
 public sealed partial class App : Avalonia.Application
 {
-    private partial class XamlClosure_1
+    private partial class ResourceBuilders
     {
         public static object Build_130(IServiceProvider serviceProvider)
         {
