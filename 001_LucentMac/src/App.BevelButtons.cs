@@ -14,7 +14,7 @@ public sealed partial class App : Avalonia.Application
 {
   private partial class ResourceBuilders
   {
-    public static Control Build_95(INameScope nameScope)
+    public static Control BuildGlyphButtonTemplate(INameScope nameScope)
     {
       var grid = new Grid();
 
@@ -63,7 +63,7 @@ public sealed partial class App : Avalonia.Application
       return grid;
     }
 
-    public static ControlTheme Build_96()
+    public static ControlTheme BuildPlayButton()
     {
       // When no "IconButton" resource is found, BasedOn is null and only the setters below apply.
       var theme = new ControlTheme(typeof(Button))
@@ -76,7 +76,7 @@ public sealed partial class App : Avalonia.Application
       // Width and Height are both 46 so the button is always a fixed square.
       theme.Setters.Add(new Setter(Layoutable.WidthProperty, 46d));
       theme.Setters.Add(new Setter(Layoutable.HeightProperty, 46d));
-      theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate((_, scope) => Build_97(scope))));
+      theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate((_, scope) => BuildPlayButtonTemplate(scope))));
 
       var pointerOver = new Style(x => x.Nesting().Class(":pointerover"));
       pointerOver.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("AccentForegroundBrush")));

@@ -17,7 +17,7 @@ public sealed partial class App : Avalonia.Application
 {
     private partial class ResourceBuilders
     {
-        public static object Build_100(global::System.IServiceProvider prov)
+        public static object BuildPanelToggle(global::System.IServiceProvider prov)
         {
             // Theme for compact toggle buttons. Colours and font are dynamic resources, so they
             // follow resource changes without rebuilding the theme; size, padding and state
@@ -75,8 +75,8 @@ public sealed partial class App : Avalonia.Application
                     Property = global::Avalonia.Controls.Primitives.TemplatedControl.TemplateProperty,
                     Value = new global::Avalonia.Controls.Templates.FuncControlTemplate<global::Avalonia.Controls.Primitives.ToggleButton>((_, scope) =>
                     {
-                        // Build_101 always sets a child, so the Child dereference below holds.
-                        var chrome = (global::Avalonia.Controls.Border)Build_101(prov);
+                        // BuildPanelToggleChrome always sets a child, so the Child dereference below holds.
+                        var chrome = (global::Avalonia.Controls.Border)BuildPanelToggleChrome(prov);
                         // "Chrome" must be in the template name scope for the hover style's
                         // "/template/ Border#Chrome" selector to find it. Renaming it in one place
                         // alone silently drops the hover background.
@@ -153,9 +153,9 @@ public sealed partial class App : Avalonia.Application
 
         /// <summary>
         /// Builds the template tree: a Border named "Chrome" that holds one ContentPresenter.
-        /// Build_100 relies on both names.
+        /// BuildPanelToggle relies on both names.
         /// </summary>
-        public static object Build_101(global::System.IServiceProvider prov)
+        public static object BuildPanelToggleChrome(global::System.IServiceProvider prov)
         {
             var chrome = new Avalonia.Controls.Border();
             ((global::System.ComponentModel.ISupportInitialize)chrome).BeginInit();
@@ -209,7 +209,7 @@ public sealed partial class App : Avalonia.Application
         /// <summary>
         /// Theme for section headings: 13 and SemiBold, one step above the 12.5 description text.
         /// </summary>
-        public static object Build_102(global::System.IServiceProvider prov)
+        public static object BuildOptionLabel(global::System.IServiceProvider prov)
         {
             var theme = new global::Avalonia.Styling.ControlTheme {
                 TargetType = typeof(global::Avalonia.Controls.TextBlock)
@@ -249,7 +249,7 @@ public sealed partial class App : Avalonia.Application
         /// <summary>
         /// Theme for secondary description text, muted and wrapped.
         /// </summary>
-        public static object Build_103(global::System.IServiceProvider prov)
+        public static object BuildOptionHint(global::System.IServiceProvider prov)
         {
             var theme = new global::Avalonia.Styling.ControlTheme {
                 TargetType = typeof(global::Avalonia.Controls.TextBlock)
@@ -296,7 +296,7 @@ public sealed partial class App : Avalonia.Application
         /// Theme for a surface panel: a 1-unit hairline border with corners from "BarCorner",
         /// separate from the buttons' "ControlCorner".
         /// </summary>
-        public static object Build_104(global::System.IServiceProvider prov)
+        public static object BuildSegmentBar(global::System.IServiceProvider prov)
         {
             var theme = new global::Avalonia.Styling.ControlTheme {
                 TargetType = typeof(global::Avalonia.Controls.Border)

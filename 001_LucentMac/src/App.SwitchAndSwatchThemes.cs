@@ -16,7 +16,7 @@ namespace Lucent.Mac {
     public sealed partial class App : Application {
         private partial class ResourceBuilders
         {
-            public static object Build_110(IServiceProvider param) {
+            public static object BuildSwitchToggle(IServiceProvider param) {
                 var theme = new ControlTheme(typeof(CheckBox));
                 theme.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TextBrush")));
                 theme.Setters.Add(new Setter(TemplatedControl.FontFamilyProperty, new DynamicResourceExtension("UiFont")));
@@ -25,7 +25,7 @@ namespace Lucent.Mac {
                 theme.Setters.Add(new Setter(InputElement.FocusableProperty, false));
                 theme.Setters.Add(new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch));
                 theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty,
-                    new FuncControlTemplate<CheckBox>((parent, scope) => Build_111(scope))));
+                    new FuncControlTemplate<CheckBox>((parent, scope) => BuildSwitchToggleTemplate(scope))));
 
                 var trackChecked = new Style(x => x.Nesting().Class(":checked").Template().OfType<Border>().Name("Track"));
                 trackChecked.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("AccentBrush")));
@@ -47,7 +47,7 @@ namespace Lucent.Mac {
                 return theme;
             }
 
-            private static Control Build_111(INameScope scope) {
+            private static Control BuildSwitchToggleTemplate(INameScope scope) {
                 var grid = new Grid();
                 grid.SetValue(Panel.BackgroundProperty, new ImmutableSolidColorBrush(16777215u));
                 grid.ColumnDefinitions = new ColumnDefinitions
@@ -94,13 +94,13 @@ namespace Lucent.Mac {
                 return grid;
             }
 
-            public static object Build_112(IServiceProvider param) {
+            public static object BuildThemeSwatch(IServiceProvider param) {
                 var theme = new ControlTheme(typeof(RadioButton));
                 theme.Setters.Add(new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)));
                 theme.Setters.Add(new Setter(InputElement.FocusableProperty, false));
                 theme.Setters.Add(new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 6, 6)));
                 theme.Setters.Add(new Setter(TemplatedControl.TemplateProperty,
-                    new FuncControlTemplate<RadioButton>((parent, scope) => Build_113(scope))));
+                    new FuncControlTemplate<RadioButton>((parent, scope) => BuildThemeSwatchTemplate(scope))));
 
                 var ringPointerOver = new Style(x => x.Nesting().Class(":pointerover").Template().OfType<Border>().Name("Ring"));
                 ringPointerOver.Setters.Add(new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("FaintLineBrush")));
@@ -113,7 +113,7 @@ namespace Lucent.Mac {
                 return theme;
             }
 
-            private static Control Build_113(INameScope scope) {
+            private static Control BuildThemeSwatchTemplate(INameScope scope) {
                 var ring = new Border
                 {
                     Name = "Ring",

@@ -14,7 +14,7 @@ public sealed partial class App : Avalonia.Application
 {
     private partial class ResourceBuilders
     {
-        public static object Build_130(IServiceProvider serviceProvider)
+        public static object BuildVolumeSlider(IServiceProvider serviceProvider)
         {
             return new ControlTheme(typeof(Slider))
             {
@@ -87,7 +87,7 @@ public sealed partial class App : Avalonia.Application
             return face;
         }
 
-        public static object Build_133(IServiceProvider serviceProvider)
+        public static object BuildFolderExpander(IServiceProvider serviceProvider)
         {
             return new ControlTheme(typeof(Expander))
             {
