@@ -1069,8 +1069,8 @@ public sealed class WindowSnapper
     {
         const double distance = SnapDistance;
 
-        bool drag = edges.HasFlag(Sides.LeftSide);
-        bool opposite = !drag && edges.HasFlag(Sides.RightSide);
+        bool left = edges.HasFlag(Sides.LeftSide);
+        bool right = !left && edges.HasFlag(Sides.RightSide);
         bool top = edges.HasFlag(Sides.TopSide);
         bool bottom = !top && edges.HasFlag(Sides.BottomSide);
 
@@ -1080,7 +1080,7 @@ public sealed class WindowSnapper
 
         // Where the dragged edges started.
         Box start = _startRect;
-        double startEdgeX = drag ? start.Left : start.Right;
+        double startEdgeX = left ? start.Left : start.Right;
         double startEdgeY = top ? start.Top : start.Bottom;
 
         foreach (SnapTarget target in Targets(window, rect))
@@ -1089,10 +1089,10 @@ public sealed class WindowSnapper
             bool rowsOverlap = rect.Top < target.Bottom + distance && target.Top < rect.Bottom + distance;
             bool columnsOverlap = rect.Left < target.Right + distance && target.Left < rect.Right + distance;
 
-            double edgeX = drag ? rect.Left : rect.Right;
+            double edgeX = left ? rect.Left : rect.Right;
             double edgeY = top ? rect.Top : rect.Bottom;
 
-            if ((drag || opposite) && (rowsOverlap || target.IsScreen))
+            if ((left || right) && (rowsOverlap || target.IsScreen))
             {
                 ConsiderAhead(ref bestX, target.Left, edgeX, startEdgeX);
                 ConsiderAhead(ref bestX, target.Right, edgeX, startEdgeX);
@@ -1106,8 +1106,8 @@ public sealed class WindowSnapper
 
         if (Math.Abs(bestX) <= distance)
         {
-            if (drag) rect.Left += bestX;
-            else if (opposite) rect.Right += bestX;
+            if (left) rect.Left += bestX;
+            else if (right) rect.Right += bestX;
         }
         if (Math.Abs(bestY) <= distance)
         {
@@ -1134,12 +1134,12 @@ public sealed class WindowSnapper
 
             // The edge only stops at a window it started outside of (within 2 points). A window it
             // already overlapped at the start never holds it back.
-            if (opposite && across && start.Right <= otherRect.Left + 2 && rect.Right > otherRect.Left && rect.Right - otherRect.Left <= reach)
+            if (right && across && start.Right <= otherRect.Left + 2 && rect.Right > otherRect.Left && rect.Right - otherRect.Left <= reach)
             {
                 moved = rect.Right - otherRect.Left;
                 rect.Right = otherRect.Left;
             }
-            else if (drag && across && start.Left >= otherRect.Right - 2 && rect.Left < otherRect.Right && otherRect.Right - rect.Left <= reach)
+            else if (left && across && start.Left >= otherRect.Right - 2 && rect.Left < otherRect.Right && otherRect.Right - rect.Left <= reach)
             {
                 moved = otherRect.Right - rect.Left;
                 rect.Left = otherRect.Right;
@@ -1172,7 +1172,7 @@ public sealed class WindowSnapper
         {
             // The minimum is applied last, so it can undo a stop against another window. The side
             // held still is the one not being dragged.
-            if (drag) rect.Left = rect.Right - window.MinWidth;
+            if (left) rect.Left = rect.Right - window.MinWidth;
             else rect.Right = rect.Left + window.MinWidth;
         }
         if (rect.Bottom - rect.Top < window.MinHeight)
