@@ -464,9 +464,9 @@ public sealed class WindowSnapper
 
         // Locked windows the group would have carried - every visible one when every window is told to come
         // along, otherwise the ones touching the group - stay behind and get an outline.
-        bool linked = MoveEveryWindow?.Invoke() == true;
+        bool everyWindow = MoveEveryWindow?.Invoke() == true;
         _leftBehind.AddRange(locked
-            .Where(entry => entry.Window.IsVisible && (linked || group.Any(member => Touching(member.Item2, entry.Item2))))
+            .Where(entry => entry.Window.IsVisible && (everyWindow || group.Any(member => Touching(member.Item2, entry.Item2))))
             .Select(entry => entry.Window));
     }
 
@@ -931,8 +931,8 @@ public sealed class WindowSnapper
 
         // The carried windows' boxes count too, so the whole group can snap to an edge near any
         // member, not only near the dragged window.
-        foreach (Box group in Members(rect))
-            Nearest(window, group, ref bestX, ref bestY);
+        foreach (Box member in Members(rect))
+            Nearest(window, member, ref bestX, ref bestY);
 
         (double keepX, double keepY) = KeepApart(window, rect,
             Math.Abs(bestX) <= distance ? bestX : 0,
@@ -1000,9 +1000,9 @@ public sealed class WindowSnapper
     // group can be overhanging off the top of the work area even when the window being carried isn't.
     private double KeepOnScreen(Window window, Box rect, double dy)
     {
-        foreach (Box group in Members(rect))
+        foreach (Box member in Members(rect))
         {
-            Box at = group.Offset(0, dy);
+            Box at = member.Offset(0, dy);
             // The work area is looked up for each member, so a member on another display is
             // checked against that display.
             Rect work = Placement.WorkAreaAt(window, new(at.Left, at.Top, Math.Max(1, at.Right - at.Left), Math.Max(1, at.Bottom - at.Top)));
