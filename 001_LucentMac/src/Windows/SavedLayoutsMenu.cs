@@ -52,13 +52,13 @@ public static class SavedLayoutsMenu
             // KeyOf may give null, and then the entry gets no shortcut; otherwise the key is
             // parsed as a single digit and added to Key.D0, so "3" becomes the 3 key.
             var key = SavedLayouts.KeyOf(layouts, layout);
-            var gesture = new MenuItem
+            var entry = new MenuItem
             {
                 Header = Shown(layout.Name),
                 InputGesture = key == null ? null : new KeyGesture(Key.D0 + int.Parse(key)),
             };
-            gesture.Click += (_, _) => Open?.Invoke(layout);
-            item.Items.Add(gesture);
+            entry.Click += (_, _) => Open?.Invoke(layout);
+            item.Items.Add(entry);
         }
 
         // The separator only goes in when layouts are listed above it, so an empty list doesn't
