@@ -71,9 +71,9 @@ public sealed class MilkDropVisual : IDisposable
             try
             {
                 var translated = MilkShaderTranslator.Translate(prelude, code, kind);
-                string source2 = files.MilkDropPreset(source, translated);
+                string metal = files.MilkDropPreset(source, translated);
                 // Libraries loaded for this preset are kept to be released with its visual.
-                var function = MetalPipelines.LoadFunction(renderer.Device, source2, MetalTranslation.MetalNames[translated.EntryPoint], libraries);
+                var function = MetalPipelines.LoadFunction(renderer.Device, metal, MetalTranslation.MetalNames[translated.EntryPoint], libraries);
 
                 // Warp shaders use the warp mesh and write the 8-bit image; composite ones use a
                 // full-screen pass and write half floats.
