@@ -238,9 +238,9 @@ public static unsafe class MetalTranslation
             // The SPIR-V byte length must be a multiple of four, since it is reinterpreted as
             // 32-bit words.
             ReadOnlySpan<uint> words = MemoryMarshal.Cast<byte, uint>(spirv);
-            fixed (uint* words_ = words)
+            fixed (uint* pointer = words)
             {
-                Check(api, api.ContextParseSpirv(context, words_, (nuint)words.Length, &ir), context, "read the SPIR-V");
+                Check(api, api.ContextParseSpirv(context, pointer, (nuint)words.Length, &ir), context, "read the SPIR-V");
             }
 
             Compiler* compiler = null;
