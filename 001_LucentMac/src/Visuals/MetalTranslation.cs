@@ -83,7 +83,7 @@ public static unsafe class MetalTranslation
     /// Each tuple maps a SPIR-V binding to Metal buffer, texture and sampler slots; bindings 10 to
     /// 14 are textures shifted by TextureShift and 20 is a sampler shifted by SamplerShift.
     /// </summary>
-    private static readonly (uint b, uint t, uint s, uint u)[] Slots =
+    private static readonly (uint Binding, uint Buffer, uint Texture, uint Sampler)[] Slots =
     [
         (0, 0, 0, 0),
         (10, 0, 0, 0), (11, 0, 1, 0), (12, 0, 2, 0), (13, 0, 3, 0), (14, 1, 4, 0),
@@ -94,9 +94,9 @@ public static unsafe class MetalTranslation
     /// Built from its own helper because the ten texture and four sampler bindings are generated in
     /// loops.
     /// </summary>
-    private static readonly (uint b, uint t, uint s, uint u)[] MilkDropSlots = MakeMilkDropSlots();
+    private static readonly (uint Binding, uint Buffer, uint Texture, uint Sampler)[] MilkDropSlots = MakeMilkDropSlots();
 
-    private static (uint b, uint t, uint s, uint u)[] MakeMilkDropSlots()
+    private static (uint Binding, uint Buffer, uint Texture, uint Sampler)[] MakeMilkDropSlots()
     {
         List<(uint, uint, uint, uint)> slots =
         [
