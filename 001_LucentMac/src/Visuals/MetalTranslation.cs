@@ -107,11 +107,11 @@ public static unsafe class MetalTranslation
         // Texture registers t0 to t9 land on bindings 10 to 19 after the texture shift and map to
         // Metal textures 0 to 9.
         for (uint q = 0; q < 10; q++)
-            slots.Add((10 + q, 0, q, 0));
+            slots.Add((TextureShift + q, 0, q, 0));
         // MilkDrop samplers shift to 40, so s0 to s3 become bindings 40 to 43 and Metal samplers 0
         // to 3.
         for (uint s = 0; s < 4; s++)
-            slots.Add((40 + s, 0, 0, s));
+            slots.Add((MilkDropSamplerShift + s, 0, 0, s));
         return slots.ToArray();
     }
 
