@@ -1017,7 +1017,7 @@ public sealed class VisualEngine : IDisposable
                 }
 
                 // A switch on a drop is short and starts half its length before the drop.
-                var length = _landingOnDrop ? Math.Min((double)transition, 0.5) : transition;
+                var length = _landingOnDrop ? Math.Min(transition, 0.5) : transition;
                 var lead = _landingOnDrop ? length / 2 : length;
                 if (_landing is { } landsAt && song.Position >= landsAt - lead)
                     AutoSwitch(now, length);
@@ -1025,7 +1025,7 @@ public sealed class VisualEngine : IDisposable
                     AutoSwitch(now, transition);
             }
             else if (AutoLanding.Heard(_songFollower, onScreen, seconds, _analyzer.Beat) is { } heard)
-                AutoSwitch(now, heard ? Math.Min((double)_transitionSeconds, 0.25) : _transitionSeconds);
+                AutoSwitch(now, heard ? Math.Min(_transitionSeconds, 0.25) : _transitionSeconds);
         }
 
         if (_fromPreset < 0)
