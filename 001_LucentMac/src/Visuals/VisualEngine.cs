@@ -1160,11 +1160,11 @@ public sealed class VisualEngine : IDisposable
         if (share < 1)
         {
             var windowPixels = (double)windowWidth * windowHeight;
-            var quality = target > 0 ? Math.Min(target, windowPixels)
+            var pixels = target > 0 ? Math.Min(target, windowPixels)
                 : (_autoResolutionOn ? _autoResolution.PixelShare : 1) * windowPixels;
             // The power share scales whichever base applies. A 1000 by 1000 window with share 0.5
             // and no target aims for 500000 pixels.
-            target = Math.Max(1, (int)(quality * share));
+            target = Math.Max(1, (int)(pixels * share));
         }
         else if (target <= 0)
         {
