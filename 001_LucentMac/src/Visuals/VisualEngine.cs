@@ -1387,7 +1387,7 @@ public sealed class VisualEngine : IDisposable
         public bool ParticlesFresh;
         public MilkDropVisual? MilkDrop;
         public AvsVisual? Avs;
-        private readonly MTLTexture?[] _avsPictures = new MTLTexture?[3];
+        private readonly MTLTexture?[] _avsPictures = new MTLTexture?[FramesInFlight];
 
         public void ReleaseParticles()
         {
