@@ -284,7 +284,7 @@ public sealed class VisualEngine : IDisposable
     {
         for (var i = 0; i < FramesInFlight; i++)
         {
-            var descriptor = MTLTextureDescriptor.Texture2DDescriptor(MTLPixelFormat.R32Float, 256, 2, false);
+            var descriptor = MTLTextureDescriptor.Texture2DDescriptor(MTLPixelFormat.R32Float, AudioAnalyzer.TextureWidth, 2, false);
             descriptor.Usage = MTLTextureUsage.ShaderRead;
             descriptor.StorageMode = MTLStorageMode.Shared;
             _audioTextures[i] = _device.NewTexture(descriptor);
@@ -527,8 +527,8 @@ public sealed class VisualEngine : IDisposable
         {
             var region = default(MTLRegion);
             region.origin = default;
-            region.size = new MTLSize { width = 256, height = 2, depth = 1 };
-            audio.ReplaceRegion(region, 0, pinned.AddrOfPinnedObject(), 256u * 4u);
+            region.size = new MTLSize { width = AudioAnalyzer.TextureWidth, height = 2, depth = 1 };
+            audio.ReplaceRegion(region, 0, pinned.AddrOfPinnedObject(), AudioAnalyzer.TextureWidth * 4u);
         }
         finally
         {
