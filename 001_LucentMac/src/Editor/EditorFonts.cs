@@ -10,7 +10,7 @@ internal static class EditorFonts
     /// a font family.
     /// </summary>
     public static FontFamily Ui(Control control) =>
-        control.TryFindResource("UiFont", control.ActualThemeVariant, out var font) && font is FontFamily ? (FontFamily)font : FontFamily.Default;
+        control.TryFindResource("UiFont", control.ActualThemeVariant, out var font) && font is FontFamily family ? family : FontFamily.Default;
 
     /// <summary>
     /// A list of monospace families, so a later name is used when an earlier one is missing.
