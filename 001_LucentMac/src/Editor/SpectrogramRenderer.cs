@@ -49,7 +49,7 @@ public sealed class SpectrogramRenderer
 
         var options = new ParallelOptions { CancellationToken = cancellation };
         Parallel.For(0, width, options,
-            () => (fft: new Fft(size), window: new double[size], imaginary: new double[size], power: new double[bins + 1]),
+            () => (fft: new Fft(size), real: new double[size], imaginary: new double[size], power: new double[bins + 1]),
             (x, _, local) =>
             {
                 var (fft, re, im, power) = local;
