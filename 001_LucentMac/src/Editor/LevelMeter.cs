@@ -111,8 +111,8 @@ public sealed partial class LevelMeter : Control
             dc.DrawRectangle(_holds[c] >= -0.1 ? HotBrush : LabelBrush, null, new Rect(Math.Max(0, hold - 2), top, 2, 5));
         }
         MeterReading? reading = _reading;
-        string loudness = reading == null ? "–" : FormatLevel(AudioAnalysis.ToDb(reading.TruePeak));
-        string text = $"TP {loudness}   M {FormatLevel(reading?.Momentary)}   S {FormatLevel(reading?.ShortTerm)}   I {FormatLevel(reading?.Integrated)} LUFS";
+        string truePeak = reading == null ? "–" : FormatLevel(AudioAnalysis.ToDb(reading.TruePeak));
+        string text = $"TP {truePeak}   M {FormatLevel(reading?.Momentary)}   S {FormatLevel(reading?.ShortTerm)}   I {FormatLevel(reading?.Integrated)} LUFS";
         // Colors the readout hot once the true peak reaches full scale, 1.0 linear or 0 dBTP.
         bool clipping = reading != null && reading.TruePeak >= 1;
         var formatted =
