@@ -303,8 +303,7 @@ public static class AudioTools
     /// </summary>
     public static async void ChooseFileToEdit(Window owner, AudioPlayer player)
     {
-        var files = owner.StorageProvider;
-        var chosen = await files.OpenFilePickerAsync(new FilePickerOpenOptions
+        var chosen = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choose a sound or video to edit",
             FileTypeFilter = FileTypes(videos: true),
@@ -350,8 +349,7 @@ public static class AudioTools
     /// </summary>
     public static async void ChooseFilesToConvert(Window owner, AppSettings settings)
     {
-        var files = owner.StorageProvider;
-        var chosen = await files.OpenFilePickerAsync(new FilePickerOpenOptions
+        var chosen = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choose sounds to convert",
             AllowMultiple = true,
