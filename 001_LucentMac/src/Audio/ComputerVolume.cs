@@ -115,7 +115,7 @@ internal static class ComputerVolume
         uint device = 0, size = sizeof(uint);
         // Object 1 is the system object that owns the default-device property; a device id of 0 is
         // treated as none.
-        return CoreAudio.AudioObjectGetPropertyData(1, &address, 0, null, ref size, &device)
+        return CoreAudio.AudioObjectGetPropertyData(CoreAudio.SystemObject, &address, 0, null, ref size, &device)
                == 0 && device != 0 ? device : null;
     }
 
