@@ -329,7 +329,7 @@ public sealed partial class MediaControls : IDisposable
             }
 
             SendVoid(infoCenter, "setNowPlayingInfo:", 0);
-            SendVoid(infoCenter, "setPlaybackState:", (ulong)StateStopped);
+            SendVoid(infoCenter, "setPlaybackState:", StateStopped);
             SetCover(0, default);
             Release(target);
         });
