@@ -83,8 +83,8 @@ public sealed partial class AppleMusicRemote : IRemotePlayer, IDisposable, IRemo
     {
         // Subscribing attaches the handler to Music's player-info notification, and removing it
         // detaches the handler again.
-        add => AppAnnouncements.Listen("com.apple.Music.playerInfo", value);
-        remove => AppAnnouncements.StopListening("com.apple.Music.playerInfo", value);
+        add => AppAnnouncements.Listen(AppAnnouncements.Music, value);
+        remove => AppAnnouncements.StopListening(AppAnnouncements.Music, value);
     }
 
     /// <inheritdoc />

@@ -42,8 +42,8 @@ public sealed partial class SpotifyAppRemote : IRemotePlayer, IRemoteModes, IRem
 	/// </summary>
 	public event EventHandler Changed
 	{
-		add => AppAnnouncements.Listen("com.spotify.client.PlaybackStateChanged", value);
-		remove => AppAnnouncements.StopListening("com.spotify.client.PlaybackStateChanged", value);
+		add => AppAnnouncements.Listen(AppAnnouncements.Spotify, value);
+		remove => AppAnnouncements.StopListening(AppAnnouncements.Spotify, value);
 	}
 
 	public bool IsOpen => IsRunning();
