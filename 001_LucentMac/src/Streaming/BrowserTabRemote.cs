@@ -131,10 +131,10 @@ public abstract class BrowserTabRemote(HttpClient http) : IRemotePlayer, IRemote
                 // The first two columns are the window id and tab key, so a record with 13 fields
                 // arrives as 15 columns. A line that fails the length or digit checks is dropped
                 // quietly.
-                var tab = line.TrimEnd('\r').Split('\t');
-                if (tab[0] == "nojs") problem ??= AllowJavaScript(browser);
-                else if (tab.Length >= 10 && IsNumber(tab[0]) && IsNumber(tab[1]))
-                    tabs.Add((new Tab(browser, tab[0], tab[1]), tab[2..]));
+                var columns = line.TrimEnd('\r').Split('\t');
+                if (columns[0] == "nojs") problem ??= AllowJavaScript(browser);
+                else if (columns.Length >= 10 && IsNumber(columns[0]) && IsNumber(columns[1]))
+                    tabs.Add((new Tab(browser, columns[0], columns[1]), columns[2..]));
             }
         }
 
