@@ -72,12 +72,10 @@ public abstract class BrowserTabRemote(HttpClient http) : IRemotePlayer, IRemote
 
     public async Task OpenAsync(CancellationToken cancel)
     {
-        var address = Website;
-
         var running = await RunningBrowsersAsync();
 
         // Opens in a browser that is already running, where there is one.
-        await AppOpener.OpenWebsiteAsync(address, running.FirstOrDefault(), cancel);
+        await AppOpener.OpenWebsiteAsync(Website, running.FirstOrDefault(), cancel);
     }
 
     protected virtual string? SetVolume(string volume) => null;
