@@ -378,9 +378,8 @@ public sealed partial class AppleMusicRemote : IRemotePlayer, IDisposable, IRemo
     {
         if (state.ListId == null)
             return null;
-        string id = state.ListId;
         // With no list id there is nothing to read, so no script runs.
-        return ParseList(id, await RunAsync(ListScript, cancel));
+        return ParseList(state.ListId, await RunAsync(ListScript, cancel));
     }
 
     /// <inheritdoc />
