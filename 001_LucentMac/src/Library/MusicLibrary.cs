@@ -230,7 +230,7 @@ public sealed class MusicLibrary : IDisposable
         {
             if (!Directory.Exists(folder)) continue;
             var hiddenIn = LibraryFolderList.HiddenIn(folder, hidden);
-            var treat = LibraryFolderList.IsTogether(together, folder);
+            var isTogether = LibraryFolderList.IsTogether(together, folder);
             // An IO or access failure mid-enumeration abandons the rest of that folder but keeps
             // files already found.
             try
@@ -244,10 +244,10 @@ public sealed class MusicLibrary : IDisposable
                     if (RecordingsInProgress.Contains(path)) continue;
                     // A together folder groups all its files under the top folder; otherwise each
                     // file groups under its own directory.
-                    var player = treat
+                    var directory = isTogether
                         ? folder : Path.GetDirectoryName(path) ?? folder;
-                    var heading = LibraryHeadings.For(folder, player, sections);
-                    found[path] = Found(path, heading, player);
+                    var heading = LibraryHeadings.For(folder, directory, sections);
+                    found[path] = Found(path, heading, directory);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
