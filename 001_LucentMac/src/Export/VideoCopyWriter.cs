@@ -48,9 +48,9 @@ public sealed class VideoCopyWriter : IVideoCopyWriter
         {
             // Only width × 4 bytes of each row are copied, so any padding at the end of the
             // writer's row is left as it is.
-            int width = _width * 4;
+            int rowBytes = _width * 4;
             for (int row = 0; row < _height; row++)
-                Buffer.MemoryCopy((byte*)pixels + row * stride, (byte*)target + row * bytesPerRow, bytesPerRow, width);
+                Buffer.MemoryCopy((byte*)pixels + row * stride, (byte*)target + row * bytesPerRow, bytesPerRow, rowBytes);
         }, frame);
     }
 
