@@ -250,7 +250,7 @@ public static class VideoRecorder
                 writer.WriteAudio(silence, wave, (long)index * samplesPerFrame);
 
                 // The oldest frame is waited on only once three are in flight.
-                if (reader.Pending == 3)
+                if (reader.Pending == VideoFrameReader.Depth)
                 {
                     // Writing the oldest frame first keeps at most three submitted, so the CPU
                     // never runs more than three frames ahead of the GPU.
