@@ -162,10 +162,10 @@ public static class VideoRecorder
 
             // Every preset the recording can reach is prepared up front, so
             // that none is built in the middle of the frames already queued.
-            List<int> preview;
+            List<int> reachable;
             if (!options.Auto)
             {
-                preview = [preset];
+                reachable = [preset];
             }
             else
             {
@@ -173,7 +173,7 @@ public static class VideoRecorder
                     ?? Enumerable.Range(0, options.Presets.Count).ToList();
                 // The starting preset is appended even when it is already among the choices, so it
                 // is prepared even if it is not one of them.
-                preview = choices
+                reachable = choices
                     .Append(preset)
                     .ToList();
             }
@@ -181,7 +181,7 @@ public static class VideoRecorder
             engine.OpenOffscreen(
                 width,
                 height,
-                preview,
+                reachable,
                 (compiled, total) => progress?.Report(new VideoRecordingProgress(
                     "Getting the visuals ready…",
                     (double)compiled / total,
