@@ -302,13 +302,13 @@ public sealed class Mp4Writer : IDisposable
         var finishing = Stopwatch.StartNew();
         // Status 1 is writing and 2 is completed. The finish runs asynchronously, so this polls
         // until the status leaves writing or five minutes pass.
-        while (Status(_writer) == 1) // writing
+        while (Status(_writer) == Writing)
         {
             if (finishing.Elapsed > FinishTimeout)
                 throw new VideoEncoderException("macOS took too long to finish the video file.");
             Thread.Sleep(10);
         }
-        if (Status(_writer) != 2) // completed
+        if (Status(_writer) != Completed)
             throw Failure("macOS couldn't finish the video file.");
     }
 
@@ -331,7 +331,7 @@ public sealed class Mp4Writer : IDisposable
     {
         if (_writer == 0 || !_started || _finished)
             throw new InvalidOperationException("The video file isn't open for writing.");
-        if (Status(_writer) != 1) throw Failure("The video encoder stopped.");
+        if (Status(_writer) != Writing) throw Failure("The video encoder stopped.");
     }
 
     VideoEncoderException Failure(string message)
@@ -346,7 +346,7 @@ public sealed class Mp4Writer : IDisposable
         if (_disposed) return;
         _disposed = true;
         // A file still being written is cancelled rather than left half-finished.
-        if (_writer != 0 && Status(_writer) == 1)
+        if (_writer != 0 && Status(_writer) == Writing)
             SendVoid(_writer, "cancelWriting");
         if (_audioFormat != 0) { CFRelease(_audioFormat); _audioFormat = 0; }
         Release(_adaptor);
