@@ -172,7 +172,7 @@ public sealed class Mp4Writer : IDisposable
             var description = new AudioStreamBasicDescription
             {
                 SampleRate = _sampleRate,
-                FormatId = 0x6C70636D, // 'lpcm'
+                FormatId = LinearPcm,
                 FormatFlags = SignedPackedFlags,
                 BytesPerPacket = 4,
                 FramesPerPacket = 1,
