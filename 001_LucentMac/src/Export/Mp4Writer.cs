@@ -255,7 +255,7 @@ public sealed class Mp4Writer : IDisposable
 
         // The block owns its own memory (a null memory block is passed), so the samples are copied
         // in and the caller's array can be reused once this returns.
-        if (CMBlockBufferCreateWithMemoryBlock(0, 0, (nuint)length, 0, 0, 0, (nuint)length, (uint)1, out nint block) != 0)
+        if (CMBlockBufferCreateWithMemoryBlock(0, 0, (nuint)length, 0, 0, 0, (nuint)length, AssureMemoryNow, out nint block) != 0)
             throw new VideoEncoderException("macOS couldn't make room for the sound.");
 
         nint buffer;
