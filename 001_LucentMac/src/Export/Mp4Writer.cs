@@ -149,7 +149,7 @@ public sealed class Mp4Writer : IDisposable
         _videoInput = AddInput(type, videoSettings, "video");
         // The frames are handed over as BGRA, at the frame size the encoder was given.
         nint imageBuffers = Dictionary(
-            (Constant("kCVPixelBufferPixelFormatTypeKey"), Number((int)Bgra)),
+            (Constant("kCVPixelBufferPixelFormatTypeKey"), Number(Bgra)),
             (Constant("kCVPixelBufferWidthKey"), Number(width)),
             (Constant("kCVPixelBufferHeightKey"), Number(height)),
             (Constant("kCVPixelBufferIOSurfacePropertiesKey"), Dictionary()));
@@ -158,7 +158,7 @@ public sealed class Mp4Writer : IDisposable
         _adaptor = NewPixelBufferAdaptor(_videoInput, imageBuffers);
 
         nint audioSettings = Dictionary(
-            (Constant("AVFormatIDKey"), Number((int)Aac)),
+            (Constant("AVFormatIDKey"), Number(Aac)),
             (Constant("AVSampleRateKey"), Number((double)_sampleRate)),
             (Constant("AVNumberOfChannelsKey"), Number(2)),
             (Constant("AVEncoderBitRateKey"), Number(audioBitrate)));
