@@ -294,19 +294,19 @@ public static class SkinManager
         return resources;
     }
 
-    /// <summary>A small key cap for the menu: the finish's choke colour over its name.</summary>
+    /// <summary>A small key cap for the menu: the preset's gradient over its name.</summary>
     public static Control CreatePreview(Skin skin, Theme theme)
     {
         // Build is called without applying anything, so previewing a skin never changes the live
         // resources.
         var resources = Build(skin, theme);
         var corner = (CornerRadius)resources["RoundCorner"];
-        var choke = ThemeManager.Gradient(theme);
+        var gradient = ThemeManager.Gradient(theme);
 
         var swatch = new Grid { Width = 20, Height = 20, VerticalAlignment = VerticalAlignment.Center };
         // Layers are painted in the order they are added: the preset's gradient, then gloss, then
         // the light top-left edge, then the dark bottom-right edge.
-        swatch.Children.Add(new Border { CornerRadius = corner, Background = choke });
+        swatch.Children.Add(new Border { CornerRadius = corner, Background = gradient });
         swatch.Children.Add(new Border { CornerRadius = corner, Background = (IBrush)resources["PlayGlossBrush"] });
         swatch.Children.Add(new Border
         {
@@ -374,7 +374,7 @@ public static class SkinManager
         // track.
         track.Children.Add(new Border
         {
-            CornerRadius = (CornerRadius)resources["TrackCorner"], Background = choke,
+            CornerRadius = (CornerRadius)resources["TrackCorner"], Background = gradient,
             HorizontalAlignment = HorizontalAlignment.Left, Width = 44,
         });
 
