@@ -384,19 +384,19 @@ public static class SkinManager
 
         // The bar behind it: the frame, the tape panel, and the finish's sheen.
         var barCorner = (CornerRadius)resources["BarCorner"];
-        var swatchBox = new Grid { Height = 52 };
-        ToolTip.SetTip(swatchBox, skin.Description);
+        var bar = new Grid { Height = 52 };
+        ToolTip.SetTip(bar, skin.Description);
         // The surface colour sits underneath because the sheen brush is transparent for Flat and
         // partly clear for the others.
-        swatchBox.Children.Add(new Border { CornerRadius = barCorner, Background = ThemeManager.Solid(theme.Surface) });
-        swatchBox.Children.Add(new Border
+        bar.Children.Add(new Border { CornerRadius = barCorner, Background = ThemeManager.Solid(theme.Surface) });
+        bar.Children.Add(new Border
         {
             CornerRadius = barCorner, Background = (IBrush)resources["PanelSheenBrush"],
             BorderBrush = (IBrush)resources["WindowFrameBrush"], BorderThickness = new(1),
             Padding = new(9, 0, 8, 0), Child = stack,
         });
 
-        return swatchBox;
+        return bar;
     }
 
     // Brush plumbing. Colours are Avalonia values, so everything shares one vocabulary.
