@@ -1036,7 +1036,7 @@ public sealed class VisualEngine : IDisposable
         var elapsed = Math.Clamp((now - _transitionStart) / _transitionLength, 0, 1);
         if (elapsed >= 1)
         {
-            ReleaseParticles(_fromPreset);
+            ReleasePreset(_fromPreset);
             _fromPreset = -1;
             return 1;
         }
@@ -1112,7 +1112,7 @@ public sealed class VisualEngine : IDisposable
         // Whatever was fading out when the previous switch happened can't become active
         // again, so its particles go now.
         if (oldFrom != _fromPreset)
-            ReleaseParticles(oldFrom);
+            ReleasePreset(oldFrom);
         _transitionStart = now;
         _transitionLength = length ?? _transitionSeconds;
         _lastSwitch = now;
@@ -1124,7 +1124,7 @@ public sealed class VisualEngine : IDisposable
     /// Frees what a preset that's no longer shown holds on to: its particles, its MilkDrop
     /// images and its AVS pictures.
     /// </summary>
-    private void ReleaseParticles(int presetIndex)
+    private void ReleasePreset(int presetIndex)
     {
         // The active preset is never released, so a transition back to the outgoing preset keeps
         // its resources.
