@@ -59,7 +59,7 @@ public sealed class ClassicPlayerView : Control
     }
 
     /// <summary>The player in a skin, painted once, for the skin gallery.</summary>
-    public static Bitmap Preview(ClassicSkin skin) => ToBitmap(ClassicPlayer.Preview(skin), PlayerWidth, 116, null);
+    public static Bitmap Preview(ClassicSkin skin) => ToBitmap(ClassicPlayer.Preview(skin), PlayerWidth, ClassicSprites.WindowHeight, null);
 
     protected override Size MeasureOverride(Size availableSize) => new(PlayerWidth * _zoom, Player.Height * _zoom);
 
