@@ -101,7 +101,7 @@ internal static partial class LaunchServices
 
             // Timing starts before the set call, so the elapsed time measures how long the system
             // took to answer.
-            var rejected = Stopwatch.StartNew();
+            var clock = Stopwatch.StartNew();
             if (LSSetDefaultRoleHandlerForContentType(type, AllRoles, identifier) == 0 &&
                 OpensIn(type, lucent))
             {
@@ -111,7 +111,7 @@ internal static partial class LaunchServices
 
             // A failure that came back quickly is passed over; one that took
             // long enough to have been answered is a refusal and ends the sweep.
-            if (rejected.Elapsed < Answered) continue;
+            if (clock.Elapsed < Answered) continue;
             return new(anyAllowed, extension);
         }
 
