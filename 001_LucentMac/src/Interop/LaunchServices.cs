@@ -136,23 +136,23 @@ internal static partial class LaunchServices
 
         foreach (var (uti, extension) in TypesFor(everyType))
         {
-            var role = LSCopyDefaultRoleHandlerForContentType(StringHelper.Create(uti).NativePtr, AllRoles);
-            if (role == 0) continue;
+            var handlerId = LSCopyDefaultRoleHandlerForContentType(StringHelper.Create(uti).NativePtr, AllRoles);
+            if (handlerId == 0) continue;
             try
             {
-                var handler = StringHelper.Read(new NSString(role));
+                var handler = StringHelper.Read(new NSString(handlerId));
                 if (handler is null || string.Equals(handler, lucent, StringComparison.OrdinalIgnoreCase)) continue;
                 // Types that share an extension, such as both .m4a types, are reported once, for
                 // the first type in the list.
                 if (elsewhere.All(other => other.Extension != extension))
                 {
-                    elsewhere.Add((extension, AppName(role)));
+                    elsewhere.Add((extension, AppName(handlerId)));
                 }
             }
             finally
             {
                 // The copied handler is released whether or not the type is kept.
-                CFRelease(role);
+                CFRelease(handlerId);
             }
         }
 
