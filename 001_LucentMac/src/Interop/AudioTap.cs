@@ -217,7 +217,7 @@ internal static class AudioTap
 
         // The second call can report fewer bytes than the first if a process went away in between,
         // so only the returned size is read.
-        foreach (var component in all.Take((int)(size / 4)))
+        foreach (var process in all.Take((int)(size / 4)))
         {
             nint pointer = nint.Zero;
 
@@ -228,7 +228,7 @@ internal static class AudioTap
             uint length = (uint)sizeof(nint);
 
             if (CoreAudio.AudioObjectGetPropertyData(
-                    component, &bundle, 0, null, ref length, &pointer) != 0
+                    process, &bundle, 0, null, ref length, &pointer) != 0
                 || pointer == nint.Zero)
                 continue;
 
@@ -241,7 +241,7 @@ internal static class AudioTap
             // whose IDs extend it. Processes without a bundle ID are skipped.
             if (id is not null && bundlePrefixes.Any(
                     prefix => id.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
-                objects.Add(component);
+                objects.Add(process);
         }
 
         // Sorting gives the same set the same order, whatever order Core Audio listed it in.
