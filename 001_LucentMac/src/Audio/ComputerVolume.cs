@@ -85,7 +85,7 @@ internal static class ComputerVolume
         {
             uint device = DefaultOutput() ?? 0;
             if (device is 0) return false;
-            bool clamped = false;
+            bool taken = false;
             // Element 0 when the device has a main decibel control, else left and right
             // separately.
             foreach (uint element in Get(device, DecibelsProperty, 0) is not null
@@ -101,9 +101,9 @@ internal static class ComputerVolume
                         &limits) == 0)
                     wanted = Math.Clamp(wanted, limits.Minimum, limits.Maximum);
                 // Any channel accepting the write makes the whole call true.
-                clamped |= Put(device, DecibelsProperty, element, (float)wanted);
+                taken |= Put(device, DecibelsProperty, element, (float)wanted);
             }
-            return clamped;
+            return taken;
         }
         catch (Exception) { return false; }
     }
