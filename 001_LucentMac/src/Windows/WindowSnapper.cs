@@ -890,12 +890,12 @@ public sealed class WindowSnapper
     // shared border between two windows looks like.
     private static bool Touching(Box a, Box b)
     {
-        bool sides = a.Left < b.Right && b.Left < a.Right;
+        bool columnsOverlap = a.Left < b.Right && b.Left < a.Right;
         // Sitting side by side needs overlapping rows plus left and right edges within 2 points of
         // each other. Sitting stacked needs overlapping columns plus top and bottom edges within 2
         // points.
         bool rightLeft = a.Top < b.Bottom && b.Top < a.Bottom && (Math.Abs(a.Right - b.Left) <= 2 || Math.Abs(b.Right - a.Left) <= 2);
-        bool topBottom = sides && (Math.Abs(a.Bottom - b.Top) <= 2 || Math.Abs(b.Bottom - a.Top) <= 2);
+        bool topBottom = columnsOverlap && (Math.Abs(a.Bottom - b.Top) <= 2 || Math.Abs(b.Bottom - a.Top) <= 2);
         return rightLeft || topBottom;
     }
 
