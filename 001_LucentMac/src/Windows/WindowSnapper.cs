@@ -1118,7 +1118,6 @@ public sealed class WindowSnapper
         // A window being made bigger doesn't get to silently grow over another window - it stops at the one
         // standing in its way. The screen isn't another window, so growing up to its edge is still what a resize
         // is for.
-        const double overlap = OverlapDistance;
         bool stopped = false;
         foreach ((Window other, Box otherRect) in OtherWindows(window))
         {
@@ -1127,7 +1126,7 @@ public sealed class WindowSnapper
             bool locked = WindowLocks.IsLocked(other);
             // A locked window or the main window blocks the edge whatever the overshoot, while any
             // other window only blocks it within 64 points.
-            double reach = locked || other == _main ? double.MaxValue : overlap;
+            double reach = locked || other == _main ? double.MaxValue : OverlapDistance;
             bool across = rect.Top < otherRect.Bottom - 2 && otherRect.Top < rect.Bottom - 2;
             bool alongside = rect.Left < otherRect.Right - 2 && otherRect.Left < rect.Right - 2;
             double moved = 0;
