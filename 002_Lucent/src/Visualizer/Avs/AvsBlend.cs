@@ -91,7 +91,7 @@ public static class AvsBlend
     }
 
     /// <summary>
-    /// Takes 8.8 fixed-point positions and keeps only the fractional byte.
+    /// Takes 16.16 fixed-point positions and keeps only the top byte of each fraction.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static int Bilinear16(int[] p, int at, int width, int xp, int yp) => Bilinear(p, at, width, (xp >> 8) & 255, (yp >> 8) & 255);
