@@ -355,11 +355,11 @@ public sealed class Movement : AvsEffect
 
                 Radial(effect, ref r, ref d, maxDistance, ref xo);
 
-                double tmp1 = h / 2 + Math.Sin(r) * d + 0.5;
+                double sourceY = h / 2 + Math.Sin(r) * d + 0.5;
                 // xo shifts the source right by xo/256 of the width; effect 14 uses 8, about 3
                 // percent.
-                double tmp2 = w / 2 + Math.Cos(r) * d + 0.5 + xo * w / 256.0;
-                Store(y * w + x, tmp1, tmp2, w, h);
+                double sourceX = w / 2 + Math.Cos(r) * d + 0.5 + xo * w / 256.0;
+                Store(y * w + x, sourceY, sourceX, w, h);
             }
         });
     }
@@ -498,99 +498,99 @@ public sealed class Movement : AvsEffect
 
                 eel.Run();
 
-                double tmp1;
-                double tmp2;
+                double sourceY;
+                double sourceX;
 
                 if (!rectangular)
                 {
                     // Coordinates are polar, angle pre-offset by +pi/2.
                     double distanceBuffer = values[vardD] * maxDistance;
                     double angle = values[vardR] - Math.PI / 2.0;
-                    tmp1 = h / 2 + Math.Sin(angle) * distanceBuffer;
-                    tmp2 = w / 2 + Math.Cos(angle) * distanceBuffer;
+                    sourceY = h / 2 + Math.Sin(angle) * distanceBuffer;
+                    sourceX = w / 2 + Math.Cos(angle) * distanceBuffer;
                 }
                 else
                 {
                     // Undoes the -1..+1 normalisation; y = -1 maps to row 0, y = +1 to row 2*cy.
-                    tmp1 = (values[vardY] + 1.0) * cy;
-                    tmp2 = (values[vardX] + 1.0) * cx;
+                    sourceY = (values[vardY] + 1.0) * cy;
+                    sourceX = (values[vardX] + 1.0) * cx;
                 }
 
                 if (!subpixel)
                 {
                     // Rounding only when not filtering, since filtering keeps the fraction as a
                     // weight.
-                    tmp1 += 0.5;
-                    tmp2 += 0.5;
+                    sourceY += 0.5;
+                    sourceX += 0.5;
                 }
 
-                Store(y * w + x, tmp1, tmp2, w, h);
+                Store(y * w + x, sourceY, sourceX, w, h);
             }
         }
     }
 
     // Integerises a (possibly subpixel) source position into the table: target
     // offset, and the 5-bit interpolation weights where the table is filtered.
-    private void Store(int at, double tmp1, double tmp2, int w, int h)
+    private void Store(int at, double sourceY, double sourceX, int w, int h)
     {
-        int x = (int)tmp1;
-        int y = (int)tmp2;
+        int y = (int)sourceY;
+        int x = (int)sourceX;
 
         if (_tableSubpixel)
         {
             // Fractions become 0 to 31, e.g. column 10.4 gives weight 12.
-            int subX = (int)(32.0 * (tmp2 - y));
-            int subY = (int)(32.0 * (tmp1 - x));
+            int subX = (int)(32.0 * (sourceX - x));
+            int subY = (int)(32.0 * (sourceY - y));
 
             if (_wrap != 0)
             {
                 // Wrapping over w-1 and h-1 keeps the +1 neighbour used by bilinear filtering
                 // inside the frame.
-                y %= w - 1;
-                x %= h - 1;
-
-                if (y < 0)
-                {
-                    y += w - 1;
-                }
+                x %= w - 1;
+                y %= h - 1;
 
                 if (x < 0)
                 {
-                    x += h - 1;
+                    x += w - 1;
+                }
+
+                if (y < 0)
+                {
+                    y += h - 1;
                 }
             }
             else
             {
-                if (y < 0)
+                if (x < 0)
                 {
                     subX = 0;
-                    y = 0;
+                    x = 0;
                 }
 
                 // Clamping to w-2 with full weight 31 still samples the last column through the
                 // right neighbour.
-                if (y >= w - 1)
+                if (x >= w - 1)
                 {
                     subX = 31;
-                    y = w - 2;
+                    x = w - 2;
                 }
 
-                if (x < 0)
+                if (y < 0)
                 {
                     subY = 0;
-                    x = 0;
+                    y = 0;
                 }
 
-                if (x >= h - 1)
+                if (y >= h - 1)
                 {
                     subY = 31;
-                    x = h - 2;
+                    y = h - 2;
                 }
             }
 
             // Both weights are packed into one word, then unpacked.
             uint value = ((uint)subY << 22) | ((uint)subX << 27);
-            _offsets[at] = y + x * w;
+            _offsets[at] = x + y * w;
             // Both end up as the 5-bit weight shifted left by 3, i.e. weight times 8 in 0 to 248.
             _xFraction[at] = (byte)(value >> 24 & 0xF8);
             _yFraction[at] = (byte)(value >> 19 & 0xF8);
@@ -599,27 +599,27 @@ public sealed class Movement : AvsEffect
         {
             if (_wrap != 0)
             {
-                y %= w;
-                x %= h;
-
-                if (y < 0)
-                {
-                    y += w;
-                }
+                x %= w;
+                y %= h;
 
                 if (x < 0)
                 {
-                    x += h;
+                    x += w;
+                }
+
+                if (y < 0)
+                {
+                    y += h;
                 }
             }
             else
             {
                 // Without wrap, out-of-frame sources repeat the edge pixels.
-                y = Math.Clamp(y, 0, w - 1);
-                x = Math.Clamp(x, 0, h - 1);
+                x = Math.Clamp(x, 0, w - 1);
+                y = Math.Clamp(y, 0, h - 1);
             }
 
-            _offsets[at] = y + x * w;
+            _offsets[at] = x + y * w;
         }
     }
 }
