@@ -347,10 +347,10 @@ public sealed class Movement : AvsEffect
             {
                 // Integer halving puts the centre on a whole pixel, so odd sizes are not exactly
                 // centred.
-                double distance = x - w / 2;
+                double dx = x - w / 2;
                 double dy = y - h / 2;
-                double d = Math.Sqrt(distance * distance + dy * dy);
-                double r = Math.Atan2(dy, distance);
+                double d = Math.Sqrt(dx * dx + dy * dy);
+                double r = Math.Atan2(dy, dx);
                 int xo = 0;
 
                 Radial(effect, ref r, ref d, maxDistance, ref xo);
@@ -485,16 +485,16 @@ public sealed class Movement : AvsEffect
         {
             for (int x = 0; x < w; x++)
             {
-                double distance = x - cx;
+                double dx = x - cx;
                 double dy = y - cy;
 
                 // x and y run from -1 to +1 across the frame.
-                values[vardX] = distance * invCx;
+                values[vardX] = dx * invCx;
                 values[vardY] = dy * invCy;
-                values[vardD] = Math.Sqrt(distance * distance + dy * dy) * distanceScale;
+                values[vardD] = Math.Sqrt(dx * dx + dy * dy) * distanceScale;
                 // The +pi/2 offset makes r = 0 point up; it is removed again when turning polar
                 // results back into pixels.
-                values[vardR] = Math.Atan2(dy, distance) + Math.PI / 2.0;
+                values[vardR] = Math.Atan2(dy, dx) + Math.PI / 2.0;
 
                 eel.Run();
 
