@@ -108,11 +108,11 @@ public sealed class DynamicMovement : AvsEffect
         var wAdjust = (subpixel ? w - 2 : w - 1) << 16;
         var hAdjust = (subpixel ? h - 2 : h - 1) << 16;
 
-        var context2 = code.Values;
-        context2[code.W] = w;
-        context2[code.H] = h;
-        context2[code.B] = context.IsBeat ? 1.0 : 0.0;
-        context2[code.Alpha] = 0.5;
+        var values = code.Values;
+        values[code.W] = w;
+        values[code.H] = h;
+        values[code.B] = context.IsBeat ? 1.0 : 0.0;
+        values[code.Alpha] = 0.5;
         // Init runs once per restart; Restart clears Initialised so it runs again.
         if (code.HasInit && !code.Initialised)
         {
@@ -313,7 +313,7 @@ public sealed class DynamicMovement : AvsEffect
     /// </summary>
     private void FillGrid(Compiled code, int w, int h, int xRes, int yRes, int xStep, int yStep, int wAdjust, int hAdjust)
     {
-        var context = code.Values;
+        var values = code.Values;
         var xScaleD = 2.0 / w;
         var yScaleD = 2.0 / h;
         // Half the width in 16.16, the centre; x and y given to the script run -1..1 across the
@@ -337,26 +337,26 @@ public sealed class DynamicMovement : AvsEffect
                 var xd = (xFract - xScale) * (1.0 / 65536.0);
                 var yd = (yFract - yScale) * (1.0 / 65536.0);
                 xFract += xStep;
-                context[code.X] = xd * xScaleD;
-                context[code.Y] = yd * yScaleD;
-                context[code.D] = Math.Sqrt((xd * xd) + (yd * yd)) * invDScale;
+                values[code.X] = xd * xScaleD;
+                values[code.Y] = yd * yScaleD;
+                values[code.D] = Math.Sqrt((xd * xd) + (yd * yd)) * invDScale;
                 // r is measured from straight up: atan2 plus a quarter turn, undone again below.
-                context[code.R] = Math.Atan2(yd, xd) + (Math.PI * 0.5);
+                values[code.R] = Math.Atan2(yd, xd) + (Math.PI * 0.5);
                 code.Point.Run();
 
                 double xOut;
                 double yOut;
                 if (!rectangular)
                 {
-                    var d = context[code.D] * dScale;
-                    var r = context[code.R] - (Math.PI * 0.5);
+                    var d = values[code.D] * dScale;
+                    var r = values[code.R] - (Math.PI * 0.5);
                     xOut = xScale + (Math.Cos(r) * d);
                     yOut = yScale + (Math.Sin(r) * d);
                 }
                 else
                 {
-                    xOut = (context[code.X] + 1.0) * xScale;
-                    yOut = (context[code.Y] + 1.0) * yScale;
+                    xOut = (values[code.X] + 1.0) * xScale;
+                    yOut = (values[code.Y] + 1.0) * yScale;
                 }
 
                 var ix = (int)xOut;
@@ -369,7 +369,7 @@ public sealed class DynamicMovement : AvsEffect
                     iy = Math.Clamp(iy, 0, hAdjust);
                 }
 
-                var alpha = Math.Clamp(context[code.Alpha], 0, 1);
+                var alpha = Math.Clamp(values[code.Alpha], 0, 1);
                 grid[at++] = ix;
                 grid[at++] = iy;
                 grid[at++] = (int)(alpha * 255 * 65536.0);
