@@ -54,9 +54,9 @@ public sealed class RenderText(AvsShared shared) : AvsEffect(shared)
     private int _oldVertical;
     private int _oldXShift;
     private int _oldYShift;
-    private bool _oldBlend1;
-    private bool _oldBlend2;
-    private bool _oldBlend3;
+    private bool _oldAdditive;
+    private bool _oldAverage;
+    private bool _oldShown;
     private bool _forceAlign = true;
     private bool _shiftInit = true;
     private bool _forceRedraw = true;
@@ -265,15 +265,15 @@ public sealed class RenderText(AvsShared shared) : AvsEffect(shared)
 
         // In on-beat mode the text is shown only while the beat hold lasts; otherwise it is shown
         // every frame.
-        bool blend1 = _blend != 0 && (_onBeat == 0 || _beatFrames != 0);
-        bool blend2 = _blendAverage != 0 && (_onBeat == 0 || _beatFrames != 0);
-        bool blend3 = _onBeat == 0 || _beatFrames != 0;
+        bool additive = _blend != 0 && (_onBeat == 0 || _beatFrames != 0);
+        bool average = _blendAverage != 0 && (_onBeat == 0 || _beatFrames != 0);
+        bool shown = _onBeat == 0 || _beatFrames != 0;
 
         // The text is redrawn into the buffer only when something that affects it changes;
         // otherwise the cached pixels are blended again.
         if (_forceRedraw || _oldHorizontal != _shownHorizontal || _oldVertical != _shownVertical ||
             _oldWord != _currentWord || text != _oldText ||
-            _oldBlend1 != blend1 || _oldBlend2 != blend2 || _oldBlend3 != blend3 ||
+            _oldAdditive != additive || _oldAverage != average || _oldShown != shown ||
             _oldOutline != _outline || _oldShadow != _shadow || _oldXShift != _shownXShift ||
             _oldYShift != _shownYShift)
         {
@@ -282,9 +282,9 @@ public sealed class RenderText(AvsShared shared) : AvsEffect(shared)
             _oldVertical = _shownVertical;
             _oldWord = _currentWord;
             _oldText = text;
-            _oldBlend1 = blend1;
-            _oldBlend2 = blend2;
-            _oldBlend3 = blend3;
+            _oldAdditive = additive;
+            _oldAverage = average;
+            _oldShown = shown;
             _oldOutline = _outline;
             _oldShadow = _shadow;
             _oldXShift = _shownXShift;
@@ -294,7 +294,7 @@ public sealed class RenderText(AvsShared shared) : AvsEffect(shared)
 
         // Nothing is blended when the text is hidden or no row was drawn, but the counters still
         // advance.
-        if (!blend3 || _drawnBottom <= _drawnTop)
+        if (!shown || _drawnBottom <= _drawnTop)
         {
             Advance();
             return 0;
@@ -303,7 +303,7 @@ public sealed class RenderText(AvsShared shared) : AvsEffect(shared)
         int[] buffer = _buffer;
         // Additive blend takes precedence over averaging; with neither, the text replaces the
         // pixels.
-        int mode = blend1 ? 1 : blend2 ? 3 : 0;
+        int mode = additive ? 1 : average ? 3 : 0;
         context.ForEachRow(_drawnTop, _drawnBottom, y =>
         {
             int start = y * width;
