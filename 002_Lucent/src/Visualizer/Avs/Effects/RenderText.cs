@@ -303,7 +303,7 @@ public sealed class RenderText(AvsShared shared) : AvsEffect(shared)
         int[] buffer = _buffer;
         // Additive blend takes precedence over averaging; with neither, the text replaces the
         // pixels.
-        int mode = additive ? 1 : average ? 3 : 0;
+        int mode = additive ? LineBlendModes.Add : average ? LineBlendModes.Avg : LineBlendModes.Replace;
         context.ForEachRow(_drawnTop, _drawnBottom, y =>
         {
             int start = y * width;
