@@ -98,7 +98,7 @@ public sealed class Brightness : AvsEffect
         int[] blue = _blue;
         // Additive blend takes precedence over average. With neither set, the table result
         // replaces the pixel.
-        int mode = _blend != 0 ? 1 : _blendAverage != 0 ? 2 : 0;
+        int mode = _blend != 0 ? AvsBlendModes.Add : _blendAverage != 0 ? AvsBlendModes.Average : 0;
         bool exclude = _exclude != 0;
         int colour = _colour;
         int distance = _distance;
@@ -121,8 +121,8 @@ public sealed class Brightness : AvsEffect
 
                     framebuffer[index] = mode switch
                     {
-                        1 => AvsBlend.Add(c, luma),
-                        2 => AvsBlend.Average(c, luma),
+                        AvsBlendModes.Add => AvsBlend.Add(c, luma),
+                        AvsBlendModes.Average => AvsBlend.Average(c, luma),
                         _ => luma,
                     };
                 }

@@ -59,7 +59,7 @@ public sealed class Grain : AvsEffect
         // Amount is a percentage mapped onto 0..255; at 100 the threshold is 255, above any
         // selection value.
         int threshold = (_amount * 255) / 100;
-        int mode = _blend != 0 ? 1 : (_blendAverage != 0 ? 2 : 0);
+        int mode = _blend != 0 ? AvsBlendModes.Add : (_blendAverage != 0 ? AvsBlendModes.Average : 0);
         byte[] pattern = _pattern;
         bool isStatic = _static != 0;
         // One seed per frame, so rows can run in parallel yet draw different noise each frame.
@@ -109,8 +109,8 @@ public sealed class Grain : AvsEffect
 
                 framebuffer[offset] = mode switch
                 {
-                    1 => AvsBlend.Add(pixel, noise),
-                    2 => AvsBlend.Average(pixel, noise),
+                    AvsBlendModes.Add => AvsBlend.Add(pixel, noise),
+                    AvsBlendModes.Average => AvsBlend.Average(pixel, noise),
                     _ => noise,
                 };
             }

@@ -133,7 +133,7 @@ public sealed class Mosaic : AvsEffect
         }
 
         // The blend mode is read once per frame rather than once per painted pixel.
-        int mode = _blend != 0 ? 1 : (_blendAverage != 0 ? 2 : 0);
+        int mode = _blend != 0 ? AvsBlendModes.Add : (_blendAverage != 0 ? AvsBlendModes.Average : 0);
         context.ForEachRow(y =>
         {
             int sourceRow = rows[y] * width;
@@ -143,8 +143,8 @@ public sealed class Mosaic : AvsEffect
                 int value = framebuffer[sourceRow + columns[x]];
                 fbout[destination] = mode switch
                 {
-                    1 => AvsBlend.Add(framebuffer[destination], value),
-                    2 => AvsBlend.Average(framebuffer[destination], value),
+                    AvsBlendModes.Add => AvsBlend.Add(framebuffer[destination], value),
+                    AvsBlendModes.Average => AvsBlend.Average(framebuffer[destination], value),
                     _ => value,
                 };
                 destination++;

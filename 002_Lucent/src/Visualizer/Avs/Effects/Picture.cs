@@ -105,10 +105,10 @@ public sealed class Picture : AvsEffect
         // frame adds while on a beat or while the countdown is running, and averages otherwise.
         // With adapt off, blendAvg chooses between average and replace.
         int mode = _blend == 0 && (_adapt == 0 || (!context.IsBeat && _persistCount == 0))
-            ? _blendAverage == 0 && _adapt == 0 ? 0 : 3
-            : 1;
+            ? _blendAverage == 0 && _adapt == 0 ? LineBlendModes.Replace : LineBlendModes.Avg
+            : LineBlendModes.Add;
 
-        if (mode == 0)
+        if (mode == LineBlendModes.Replace)
         {
             // Replace writes the whole screen at once. It needs no row pass because it doesn't
             // read the old pixels.
@@ -122,7 +122,7 @@ public sealed class Picture : AvsEffect
             int row = y * width;
             for (int pixel = row, rowEnd = row + width; pixel < rowEnd; pixel++)
             {
-                framebuffer[pixel] = mode == 1
+                framebuffer[pixel] = mode == LineBlendModes.Add
                     ? AvsBlend.Add(stretched[pixel], framebuffer[pixel])
                     : AvsBlend.Average(stretched[pixel], framebuffer[pixel]);
             }
