@@ -96,25 +96,25 @@ public sealed class BlitterFeedback(AvsShared shared) : AvsEffect(shared)
             int pos = startY + (y * dsX);
             int srcIndex = (pos >> 16) * w;
             // The row fraction is rescaled from 0..255 to 0..254.
-            int xsub = ((pos >> 8) & 255) * 255 >> 8;
+            int rowFraction = ((pos >> 8) & 255) * 255 >> 8;
             int xp = startX;
 
             int dest = y * w;
             int end = dest + w;
             while (dest < end)
             {
-                int x;
+                int pixel;
                 if (subpixel)
                 {
                     int start = Math.Max(0, Math.Min(srcIndex + (xp >> 16), lastStart));
-                    x = AvsBlend.Bilinear(framebuffer, start, w, (xp >> 8) & 255, xsub);
+                    pixel = AvsBlend.Bilinear(framebuffer, start, w, (xp >> 8) & 255, rowFraction);
                 }
                 else
                 {
-                    x = framebuffer[srcIndex + (xp >> 16)];
+                    pixel = framebuffer[srcIndex + (xp >> 16)];
                 }
 
-                fbout[dest] = blend ? AvsBlend.Average(framebuffer[dest], x) : x;
+                fbout[dest] = blend ? AvsBlend.Average(framebuffer[dest], pixel) : pixel;
                 dest++;
                 xp += dsX;
             }
@@ -171,9 +171,9 @@ public sealed class BlitterFeedback(AvsShared shared) : AvsEffect(shared)
 
         // Only the shrunk rectangle was written into fbout, so only that area is copied back. The
         // rest of the frame stays as it was.
-        for (int dest = 0; dest < yLength; dest++)
+        for (int y = 0; y < yLength; y++)
         {
-            int row = ((dest + startY) * w) + startX;
+            int row = ((y + startY) * w) + startX;
             Array.Copy(fbout, row, framebuffer, row, xLength);
         }
     }
