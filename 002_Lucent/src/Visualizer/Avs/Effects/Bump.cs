@@ -158,7 +158,7 @@ public sealed class Bump : AvsEffect
         if (w >= 3 && h >= 3)
         {
             bool invert = _invert != 0;
-            int mode = _blend != 0 ? 1 : _blendAverage != 0 ? 2 : 0;
+            int mode = _blend != 0 ? AvsBlendModes.Add : _blendAverage != 0 ? AvsBlendModes.Average : 0;
 
             context.ForEachRow(1, h - 1, y =>
             {
@@ -193,8 +193,8 @@ public sealed class Bump : AvsEffect
 
                         fbout[row] = mode switch
                         {
-                            1 => AvsBlend.Add(c, lit),
-                            2 => AvsBlend.Average(c, lit),
+                            AvsBlendModes.Add => AvsBlend.Add(c, lit),
+                            AvsBlendModes.Average => AvsBlend.Average(c, lit),
                             _ => lit,
                         };
                     }

@@ -45,10 +45,10 @@ public sealed class ClearScreen(AvsShared shared) : AvsEffect(shared)
         // precedence over average.
         int mode = _blend == 2
             ? Shared.LineBlendMode
-            : _blend is not 0 ? 1 : _blendAverage is not 0 ? 3 : 0;
+            : _blend is not 0 ? LineBlendModes.Add : _blendAverage is not 0 ? LineBlendModes.Avg : LineBlendModes.Replace;
 
         // With no blending the fill writes straight over the frame.
-        if (mode == 0)
+        if (mode == LineBlendModes.Replace)
         {
             Array.Fill(framebuffer, colour, 0, w * h);
             return 0;
