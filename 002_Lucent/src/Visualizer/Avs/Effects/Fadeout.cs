@@ -30,8 +30,8 @@ public sealed class Fadeout : AvsEffect
             {
                 // Each channel steps by _length toward the target colour's channel and stops
                 // there, e.g. target 100, length 16: 50 becomes 66, 110 becomes 100.
-                var pi = i <= c - _length ? i + _length : i >= c + _length ? i - _length : c;
-                _table[(p * 256) + i] = (byte)pi;
+                var faded = i <= c - _length ? i + _length : i >= c + _length ? i - _length : c;
+                _table[(p * 256) + i] = (byte)faded;
             }
         }
     }
