@@ -101,7 +101,7 @@ public sealed class Interleave : AvsEffect
         int colour = _colour & 0x00FFFFFF;
 
         // The blend mode is read once per frame rather than once per painted pixel.
-        int mode = _blend != 0 ? 1 : (_blendAverage != 0 ? 2 : 0);
+        int mode = _blend != 0 ? AvsBlendModes.Add : (_blendAverage != 0 ? AvsBlendModes.Average : 0);
 
         context.ForEachRow(y =>
         {
@@ -147,8 +147,8 @@ public sealed class Interleave : AvsEffect
         {
             framebuffer[start] = mode switch
             {
-                1 => AvsBlend.Add(framebuffer[start], colour),
-                2 => AvsBlend.Average(framebuffer[start], colour),
+                AvsBlendModes.Add => AvsBlend.Add(framebuffer[start], colour),
+                AvsBlendModes.Average => AvsBlend.Average(framebuffer[start], colour),
                 _ => colour,
             };
         }

@@ -101,10 +101,10 @@ public sealed class MovingParticle : AvsEffect
         // use mode 1.
         int blend = _blend switch
         {
-            0 => 0,
-            2 => 3,
-            3 => Shared.LineBlendMode,
-            _ => 1,
+            0 => LineBlendModes.Replace,
+            AvsBlendModes.Average => LineBlendModes.Avg,
+            AvsBlendModes.UseEffectBlendMode => Shared.LineBlendMode,
+            _ => LineBlendModes.Add,
         };
 
         // Gives a dot.

@@ -50,7 +50,7 @@ public sealed class UniqueTone : AvsEffect
         bool invert = _invert != 0;
 
         // Additive blending takes priority over average when both are set.
-        int mode = _blend != 0 ? 1 : _blendAverage != 0 ? 2 : 0;
+        int mode = _blend != 0 ? AvsBlendModes.Add : _blendAverage != 0 ? AvsBlendModes.Average : 0;
 
         int width = context.Width;
         context.ForEachRow(y =>
@@ -68,8 +68,8 @@ public sealed class UniqueTone : AvsEffect
 
                 framebuffer[x] = mode switch
                 {
-                    1 => AvsBlend.Add(c, tone),
-                    2 => AvsBlend.Average(c, tone),
+                    AvsBlendModes.Add => AvsBlend.Add(c, tone),
+                    AvsBlendModes.Average => AvsBlend.Average(c, tone),
                     _ => tone
                 };
             }
