@@ -142,10 +142,10 @@ internal static class RenderFont
 
     /// <summary>The pixel width of a line of text: six pixels per glyph less the trailing spacing, scaled, with bold added.</summary>
     public static int Width(string text, int scale, int bold)
-        => text.Length == 0 ? 0 : ((text.Length * 6) - 1) * scale + bold;
+        => text.Length == 0 ? 0 : ((text.Length * CellWidth) - 1) * scale + bold;
 
     /// <summary>The pixel height of one line of text.</summary>
-    public static int Height(int scale) => 8 * scale;
+    public static int Height(int scale) => CellHeight * scale;
 
     /// <summary>
     /// Draws <paramref name="text"/>, clipped to the buffer, one glyph every six font pixels (scaled). Each lit
@@ -155,10 +155,10 @@ internal static class RenderFont
     {
         for (int i = 0; i < text.Length; i++)
         {
-            int glyphLeft = left + i * 6 * scale;
+            int glyphLeft = left + i * CellWidth * scale;
             // The skip test includes the whole six-pixel cell plus bold, so a glyph partly off the
             // left edge is still drawn.
-            if (glyphLeft >= width || glyphLeft + (6 * scale) + bold <= 0)
+            if (glyphLeft >= width || glyphLeft + (CellWidth * scale) + bold <= 0)
             {
                 continue;
             }
