@@ -68,10 +68,10 @@ public sealed class OscilloscopeStar : AvsEffect
         int centreX = centreMode == 2 ? width / 2 : centreMode == 0 ? width / 4 : width / 2 + width / 4;
         int position = 0;
 
-        for (int footprint = 0; footprint < 5; footprint++)
+        for (int arm = 0; arm < 5; arm++)
         {
-            double sinTh = Math.Sin(_rotation + footprint * 1.2566359999999999);
-            double cosTh = Math.Cos(_rotation + footprint * 1.2566359999999999);
+            double sinTh = Math.Sin(_rotation + arm * 1.2566359999999999);
+            double cosTh = Math.Cos(_rotation + arm * 1.2566359999999999);
             double r = 0;
             int x1 = centreX;
             int y1 = height / 2;
