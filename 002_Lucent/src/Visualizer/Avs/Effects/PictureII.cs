@@ -187,7 +187,7 @@ public sealed class PictureII : AvsEffect
             double fy = 0.5 + (double)row * (imageHeight - 2) / height;
             int sourceRow = (int)fy;
             // This is the fraction scaled to 0..255, and it serves as the weight for the next row.
-            byte row1 = (byte)(((fy - sourceRow) * 0x100));
+            byte rowFraction = (byte)(((fy - sourceRow) * 0x100));
             // The 1 + skips the top border row. The long product keeps row × height from
             // overflowing.
             int sourceStart = (1 + (int)((long)row * (imageHeight - 2) / height)) * imageWidth;
@@ -196,9 +196,9 @@ public sealed class PictureII : AvsEffect
             {
                 double fx = 0.5 + (double)column * (imageWidth - 2) / width;
                 int sourceColumn = (int)fx;
-                byte col1 = (byte)(((fx - sourceColumn) * 0x100));
+                byte columnFraction = (byte)(((fx - sourceColumn) * 0x100));
 
-                smooth[row * width + column] = AvsBlend.Bilinear(image, sourceColumn + sourceRow * imageWidth, imageWidth, col1, row1);
+                smooth[row * width + column] = AvsBlend.Bilinear(image, sourceColumn + sourceRow * imageWidth, imageWidth, columnFraction, rowFraction);
                 // The +1 skips the left border column.
                 plain[row * width + column] = image[sourceStart + 1 + (int)((long)column * (imageWidth - 2) / width)];
             }
