@@ -187,17 +187,17 @@ public sealed class TriangleRender : AvsEffect
         if (y == v1.Y) y++;
         // The upper half runs to v2's row and the lower half stops before v3's row, both held
         // inside the frame; -1 lets a loop run zero times.
-        long z1 = Math.Max(-1L, Math.Min((long)h - 1, v2.Y));
-        long z2 = Math.Max(-1L, Math.Min((long)h, v3.Y));
+        long upperEnd = Math.Max(-1L, Math.Min((long)h - 1, v2.Y));
+        long lowerEnd = Math.Max(-1L, Math.Min((long)h, v3.Y));
 
-        for (; y <= z1; y++)
+        for (; y <= upperEnd; y++)
         {
             long xl = (v2.X - v1.X) * (y - v1.Y) / (v2.Y - v1.Y) + v1.X;
             long xr = (v3.X - v1.X) * (y - v1.Y) / (v3.Y - v1.Y) + v1.X;
             Span(framebuffer, (int)y * w, xl, xr, z, w, depth, colour, blend);
         }
 
-        for (; y < z2; y++)
+        for (; y < lowerEnd; y++)
         {
             long xl = (v3.X - v2.X) * (y - v2.Y) / (v3.Y - v2.Y) + v2.X;
             long xr = (v3.X - v1.X) * (y - v1.Y) / (v3.Y - v1.Y) + v1.X;
