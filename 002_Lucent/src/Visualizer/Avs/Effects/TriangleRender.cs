@@ -97,8 +97,8 @@ public sealed class TriangleRender : AvsEffect
         double di = n > 1 ? 1.0 / (n - 1.0) : 1.0;
         double i = 0.0;
 
-        double halfW = (double)(w - 1) / 2.0;
-        double halfH = (double)(h - 1) / 2.0;
+        double halfW = (w - 1) / 2.0;
+        double halfH = (h - 1) / 2.0;
 
         values = comp.Values;
         values[comp.I] = i;
