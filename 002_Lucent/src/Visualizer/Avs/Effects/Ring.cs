@@ -43,7 +43,7 @@ public sealed class Ring : AvsEffect
         // value at three quarters.
         int position = _effect >> 4;
         int blend = Shared.LineBlendMode;
-        int width2 = RenderHelpers.LineWidth(context);
+        int thickness = RenderHelpers.LineWidth(context);
         // The size is in 32nds of the smaller frame side, so the default 8 allows a quarter of it.
         double radius = _size / 32.0;
         double maximumRadius = Math.Min(height * radius, width * radius);
@@ -67,7 +67,7 @@ public sealed class Ring : AvsEffect
             if ((x >= 0 && x < width && y >= 0 && y < height) ||
                 (lastX >= 0 && lastX < width && lastY >= 0 && lastY < height))
             {
-                AvsDraw.Line(framebuffer, x, y, lastX, lastY, width, height, colour, width2, blend);
+                AvsDraw.Line(framebuffer, x, y, lastX, lastY, width, height, colour, thickness, blend);
             }
 
             lastX = x;

@@ -31,7 +31,7 @@ public sealed class RotatingStars : AvsEffect
         var audio = context.Audio;
         int colour = RenderHelpers.CycleColour(_colours, _colourCount, ref _colourPosition);
         int blend = Shared.LineBlendMode;
-        int width2 = RenderHelpers.LineWidth(context);
+        int thickness = RenderHelpers.LineWidth(context);
         // The two stars sit on opposite sides of the centre, a quarter of the frame out, circling
         // as _rotation grows.
         int reverseOffsetX = (int)(Math.Cos(_rotation) * width / 4.0);
@@ -77,7 +77,7 @@ public sealed class RotatingStars : AvsEffect
                 int x2 = (int)(Math.Cos(angle) * x + (width / 2) + offsetX);
                 int y2 = (int)(Math.Sin(angle) * y + (height / 2) + offsetY);
                 angle += 2.51327;
-                AvsDraw.Line(framebuffer, x1, y1, x2, y2, width, height, colour, width2, blend);
+                AvsDraw.Line(framebuffer, x1, y1, x2, y2, width, height, colour, thickness, blend);
                 x1 = x2;
                 y1 = y2;
             }

@@ -51,7 +51,7 @@ public sealed class SimpleSpectrum : AvsEffect
 
         int blend = Shared.LineBlendMode;
 
-        int width2 = RenderHelpers.LineWidth(context);
+        int thickness = RenderHelpers.LineWidth(context);
         int dotSize = RenderHelpers.DotSize(context);
 
         // Bit 64 draws dots without the shared blend mode; otherwise lines are drawn with it.
@@ -143,7 +143,7 @@ public sealed class SimpleSpectrum : AvsEffect
 
                             int sy = centerY - offset;
                             int dy = centerY + offset + (int)((val * mult) - 1.0f);
-                            AvsDraw.Line(framebuffer, x, sy, x, dy, width, height, colour, width2, blend);
+                            AvsDraw.Line(framebuffer, x, sy, x, dy, width, height, colour, thickness, blend);
                         }
 
                         break;
@@ -172,7 +172,7 @@ public sealed class SimpleSpectrum : AvsEffect
                         {
                             int h = centerY + (int)(data[x] * mult);
                             int newx = (int)(x * e);
-                            AvsDraw.Line(framebuffer, oldx, oldh, newx, h, width, height, colour, width2, blend);
+                            AvsDraw.Line(framebuffer, oldx, oldh, newx, h, width, height, colour, thickness, blend);
                             oldh = h;
                             oldx = newx;
                         }
@@ -190,7 +190,7 @@ public sealed class SimpleSpectrum : AvsEffect
                         {
                             int newx = (int)(x * e);
                             int newy = h + (int)((data[x] ^ 128) * v);
-                            AvsDraw.Line(framebuffer, oldx, oldy, newx, newy, width, height, colour, width2, blend);
+                            AvsDraw.Line(framebuffer, oldx, oldy, newx, newy, width, height, colour, thickness, blend);
                             oldx = newx;
                             oldy = newy;
                         }
@@ -207,7 +207,7 @@ public sealed class SimpleSpectrum : AvsEffect
                             float p = x * f;
                             float frac = p - (int)p;
                             float val = ((data[(int)p] ^ 128) * (1f - frac)) + ((data[(int)p + 1] ^ 128) * frac);
-                            AvsDraw.Line(framebuffer, x, topper - 1, x, h + (int)(val * v), width, height, colour, width2, blend);
+                            AvsDraw.Line(framebuffer, x, topper - 1, x, h + (int)(val * v), width, height, colour, thickness, blend);
                         }
                         break;
                     }
