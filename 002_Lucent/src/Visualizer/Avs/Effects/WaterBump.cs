@@ -116,7 +116,7 @@ public sealed class WaterBump : AvsEffect
         return 1;
     }
 
-    private void SineBlob(int x, int y, int radius, int height, int page, int w, int h)
+    private void SineBlob(int x, int y, int radius, int depth, int page, int w, int h)
     {
         // Scales the squared distance so the edge of the radius maps to 1024, which the cosine
         // below takes as half a turn: 65536 at the centre falling to -65536 at the edge.
@@ -146,7 +146,7 @@ public sealed class WaterBump : AvsEffect
                 if (index < 0 || index >= heights.Length) continue;
 
                 double s = Math.Sqrt(dist2 * radiusFix);
-                heights[index] += (int)((Math.Cos(s * Math.PI / 1024) * 65536.0 + 65535.0) * height) >> 19;
+                heights[index] += (int)((Math.Cos(s * Math.PI / 1024) * 65536.0 + 65535.0) * depth) >> 19;
             }
         }
     }
