@@ -6,13 +6,13 @@ public static class AvsDraw
     // Thick lines march along the major axis, drawing a run of lineWidth pixels across the minor one.
     public static void Line(int[] fb, int x1, int y1, int x2, int y2, int width, int height, int colour, int lineWidth, int blendMode)
     {
-        int sizeH = Math.Abs(y2 - y1);
-        int sizeV = Math.Abs(x2 - x1);
+        int dy = Math.Abs(y2 - y1);
+        int dx = Math.Abs(x2 - x1);
         // Thickness is clamped to 1..255 and centred on the line by shifting back half of it.
         int t = Math.Clamp(lineWidth, 1, 255);
         int pushBack = t / 2;
 
-        if (sizeV == 0) // vertical
+        if (dx == 0) // vertical
         {
             x1 -= pushBack;
             if (x1 + t < 0 || x1 >= width)
@@ -60,7 +60,7 @@ public static class AvsDraw
                     fb[at] = AvsBlend.Line(fb[at++], colour, blendMode);
             }
         }
-        else if (sizeH <= sizeV)
+        else if (dy <= dx)
         {
             // Drawing always runs left to right, so the endpoints are swapped when needed.
             if (x2 < x1)
@@ -68,17 +68,17 @@ public static class AvsDraw
             int yInc = y2 > y1 ? 1 : -1;
             y1 -= pushBack;
             // Bresenham error term: d < 0 keeps the row, otherwise the minor axis steps by yInc.
-            int d = sizeH + sizeH - sizeV;
-            int inc1 = sizeH + sizeH;
-            int inc2 = d - sizeV;
+            int d = dy + dy - dx;
+            int inc1 = dy + dy;
+            int inc2 = d - dx;
             if (x2 < 0 || x1 >= width)
                 return;
             // Skips the off-screen part by moving y1 proportionally; d is left unchanged, so the
-            // result is approximate. E.g. with sizeH 1, sizeV 4 and x1 -8, y1 moves by 2.
+            // result is approximate. E.g. with dy 1, dx 4 and x1 -8, y1 moves by 2.
             if (x1 < 0)
             {
                 int l = yInc * -x1;
-                l = l * sizeH / sizeV;
+                l = l * dy / dx;
                 y1 += l;
                 x1 = 0;
             }
@@ -109,9 +109,9 @@ public static class AvsDraw
             if (y2 < y1)
                 (x1, x2, y1, y2) = (x2, x1, y2, y1);
             int xInc = x2 > x1 ? 1 : -1;
-            int d = sizeV + sizeV - sizeH;
-            int inc1 = sizeV + sizeV;
-            int inc2 = d - sizeH;
+            int d = dx + dx - dy;
+            int inc1 = dx + dx;
+            int inc2 = d - dy;
             x1 -= pushBack;
             if (y2 < 0 || y1 >= height)
                 return;
@@ -119,7 +119,7 @@ public static class AvsDraw
             if (y1 < 0)
             {
                 int l = xInc * -y1;
-                l = l * sizeV / sizeH;
+                l = l * dx / dy;
                 x1 += l;
                 y1 = 0;
             }
