@@ -136,7 +136,7 @@ internal sealed class AvsBitmap
         int headerSize = BinaryPrimitives.ReadInt32LittleEndian(bmp[14..]);
 
         // OS/2 palettes use three-byte entries; every other header uses four.
-        int width, height, bits, compression = 0, colors = 0, triple = 4;
+        int width, height, bits, compression = 0, colors = 0, entrySize = 4;
         uint redMask = 0, greenMask = 0, blueMask = 0;
         if (headerSize == 12)
         {
@@ -144,7 +144,7 @@ internal sealed class AvsBitmap
             width = BinaryPrimitives.ReadInt16LittleEndian(bmp[18..]);
             height = BinaryPrimitives.ReadInt16LittleEndian(bmp[20..]);
             bits = BinaryPrimitives.ReadInt16LittleEndian(bmp[24..]);
-            triple = 3;
+            entrySize = 3;
         }
         else if (headerSize >= 40)
         {
@@ -189,7 +189,7 @@ internal sealed class AvsBitmap
             for (int i = 0; i < count && entry + 2 < file.Length; i++)
             {
                 palette[i] = file[entry] | file[entry + 1] << 8 | file[entry + 2] << 16;
-                entry += triple;
+                entry += entrySize;
             }
         }
 
