@@ -41,11 +41,11 @@ public abstract class AvsEffect
     protected internal EelCode Compile(EelContext context, string code, string label)
     {
         List<string> warnings = new();
-        EelCode? code2;
+        EelCode? compiled;
         try
         {
             // Control characters are blanked before compiling.
-            code2 = EelCompiler.Compile(AvsScript.Clean(code), context, warnings);
+            compiled = EelCompiler.Compile(AvsScript.Clean(code), context, warnings);
         }
         catch (EelException e)
         {
@@ -57,6 +57,6 @@ public abstract class AvsEffect
 
         foreach (string warning in warnings)
             Warn($"{label}: {warning}");
-        return code2;
+        return compiled;
     }
 }
