@@ -77,15 +77,15 @@ public static class AvsBlend
     public static int Bilinear(int[] p, int at, int width, int xp, int yp)
     {
         // The four corner weights sum to roughly 255, and truncation can lose a little brightness.
-        int atOneMXY = Scale(255 - xp, 255 - yp);
-        int atXYOne = Scale(xp, 255 - yp);
-        int atOneMXYOne = Scale(255 - xp, yp);
-        int atXYOneOne = Scale(xp, yp);
+        int ltWeight = Scale(255 - xp, 255 - yp);
+        int rtWeight = Scale(xp, 255 - yp);
+        int lbWeight = Scale(255 - xp, yp);
+        int rbWeight = Scale(xp, yp);
 
         int lt = p[at], rt = p[at + 1], lb = p[at + width], rb = p[at + width + 1];
-        int r = Scale(lt & 255, atOneMXY) + Scale(rt & 255, atXYOne) + Scale(lb & 255, atOneMXYOne) + Scale(rb & 255, atXYOneOne);
-        int g = Scale((lt >> 8) & 255, atOneMXY) + Scale((rt >> 8) & 255, atXYOne) + Scale((lb >> 8) & 255, atOneMXYOne) + Scale((rb >> 8) & 255, atXYOneOne);
-        int b = Scale((lt >> 16) & 255, atOneMXY) + Scale((rt >> 16) & 255, atXYOne) + Scale((lb >> 16) & 255, atOneMXYOne) + Scale((rb >> 16) & 255, atXYOneOne);
+        int r = Scale(lt & 255, ltWeight) + Scale(rt & 255, rtWeight) + Scale(lb & 255, lbWeight) + Scale(rb & 255, rbWeight);
+        int g = Scale((lt >> 8) & 255, ltWeight) + Scale((rt >> 8) & 255, rtWeight) + Scale((lb >> 8) & 255, lbWeight) + Scale((rb >> 8) & 255, rbWeight);
+        int b = Scale((lt >> 16) & 255, ltWeight) + Scale((rt >> 16) & 255, rtWeight) + Scale((lb >> 16) & 255, lbWeight) + Scale((rb >> 16) & 255, rbWeight);
         // Each sum is capped at 255 before being packed back into place.
         return Math.Min(r, 255) | (Math.Min(g, 255) << 8) | (Math.Min(b, 255) << 16);
     }
