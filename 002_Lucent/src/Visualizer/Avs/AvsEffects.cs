@@ -159,7 +159,7 @@ public static class AvsEffects
         return ape ?? (id >= 0 && id < BuiltInNames.Length ? BuiltInNames[id] : $"Effect {id}");
     }
 
-    private static (Dictionary<int, Type> Byid, Dictionary<string, Type> ByApe) FindTypes()
+    private static (Dictionary<int, Type> ById, Dictionary<string, Type> ByApe) FindTypes()
     {
         var byId = new Dictionary<int, Type>();
         var byApe = new Dictionary<string, Type>(StringComparer.Ordinal);
