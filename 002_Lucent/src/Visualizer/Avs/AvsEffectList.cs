@@ -418,7 +418,7 @@ public sealed class AvsEffectList : AvsEffect
 
             // Bit 0 of an effect's result says it drew into the other buffer, rather than the one
             // it was given.
-            if ((result & 1) != 0)
+            if ((result & Swapped) != 0)
             {
                 toOther = !toOther; // the effect drew into the other buffer
             }
