@@ -514,8 +514,8 @@ public sealed class AvsEffectList : AvsEffect
                 break;
 
             case BlendBuffer:
-                int[]? depth = Shared.Buffer(buffer, width, height, false);
-                if (depth is not null)
+                int[]? mixBuffer = Shared.Buffer(buffer, width, height, false);
+                if (mixBuffer is not null)
                 {
                     bool inverted = invert != 0;
                     context.ForEachRow(y =>
@@ -523,7 +523,7 @@ public sealed class AvsEffectList : AvsEffect
                         int i = y * width, end = i + width;
                         for (; i < end; i++)
                         {
-                            int b = depth[i];
+                            int b = mixBuffer[i];
                             // The buffer pixel's brightest channel, 0–255, sets the mix for that
                             // pixel; the invert switch turns it around.
                             int bright = Math.Max(Math.Max(b & 0xFF, (b >> 8) & 0xFF), (b >> 16) & 0xFF);
