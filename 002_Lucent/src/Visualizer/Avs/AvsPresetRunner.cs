@@ -87,7 +87,7 @@ public sealed class AvsPresetRunner
 
         _shared.Time = time;
         _shared.DotScale = Math.Max(1f, dotScale);
-        // Every frame starts from the additive blend; container effects nest and restore around their children.
+        // Every frame starts from the replace blend; container effects nest and restore around their children.
         _shared.LineBlendMode = 0;
 
         _context.Width = width;
