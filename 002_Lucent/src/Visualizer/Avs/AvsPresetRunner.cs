@@ -96,7 +96,7 @@ public sealed class AvsPresetRunner
 
         // Bit 0 of the result means the frame ended in the back buffer; swapping makes Picture
         // always the finished frame.
-        if ((_root.Render(_context, _front, _back) & 1) != 0)
+        if ((_root.Render(_context, _front, _back) & AvsEffect.Swapped) != 0)
         {
             (_front, _back) = (_back, _front);
         }
