@@ -580,12 +580,12 @@ public sealed class EelCompiler
             return Expression.Block(typeof(double), args.Select(Generate).Append(Expression.Constant(0.0)));
         }
 
-        var population = method.GetParameters().Length;
-        if (args.Count != population)
-            _warnings.Add($"'{call.Name}' takes {population} value(s) but was given {args.Count}.");
+        var parameterCount = method.GetParameters().Length;
+        if (args.Count != parameterCount)
+            _warnings.Add($"'{call.Name}' takes {parameterCount} value(s) but was given {args.Count}.");
         // Built-ins follow the same padding rule: missing arguments become 0 and extras are
         // dropped without being evaluated.
-        var padded = Enumerable.Range(0, population).Select(i => i < args.Count ? Generate(args[i]) : (Expression)Expression.Constant(0.0)).ToArray();
+        var padded = Enumerable.Range(0, parameterCount).Select(i => i < args.Count ? Generate(args[i]) : (Expression)Expression.Constant(0.0)).ToArray();
         return Expression.Call(method, padded);
     }
 
