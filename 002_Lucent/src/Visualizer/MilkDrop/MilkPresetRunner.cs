@@ -61,8 +61,8 @@ public sealed class MilkPresetRunner
     /// <summary>
     /// Both arrays must hold QCount values.
     /// </summary>
-    private readonly double[] _qAfterInit = new double[32];
-    private readonly double[] _q = new double[32];
+    private readonly double[] _qAfterInit = new double[QCount];
+    private readonly double[] _q = new double[QCount];
 
     private readonly EelContext _pixel;
     private readonly EelCode _perPixel;
