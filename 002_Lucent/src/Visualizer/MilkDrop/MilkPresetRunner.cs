@@ -1001,7 +1001,7 @@ public sealed class MilkPresetRunner
         private readonly EelCode _init, _perFrame, _perPoint;
         private readonly int[] _inputs, _q, _t;
         private readonly int _r, _g, _b, _a, _samples, _sample, _value1, _value2, _x, _y;
-        private readonly double[] _tAfterInit = new double[8];
+        private readonly double[] _tAfterInit = new double[TCount];
         private readonly float[] _data1 = new float[512], _data2 = new float[512];
 
         public WaveRunner(MilkPresetRunner owner, MilkCustomWave wave, EelGlobals globals)
@@ -1011,7 +1011,7 @@ public sealed class MilkPresetRunner
             _context = new EelContext(globals);
             _inputs = Indices(_context, InputNames);
             _q = Indices(_context, Enumerable.Range(1, QCount).Select(i => $"q{i}"));
-            _t = Indices(_context, Enumerable.Range(1, 8).Select(i => $"t{i}"));
+            _t = Indices(_context, Enumerable.Range(1, TCount).Select(i => $"t{i}"));
             _r = _context.Index("r");
             _g = _context.Index("g");
             _b = _context.Index("b");
@@ -1039,7 +1039,7 @@ public sealed class MilkPresetRunner
             _init.Run();
 
             var values = _context.Values;
-            for (int i = 0; i < 8; i++) _tAfterInit[i] = Safe(values[_t[i]], 0);
+            for (int i = 0; i < TCount; i++) _tAfterInit[i] = Safe(values[_t[i]], 0);
         }
 
         private void SetCommon(double[] q)
@@ -1140,7 +1140,7 @@ public sealed class MilkPresetRunner
         private readonly int[] _inputs, _q, _t, _slots;
         private readonly double[] _base;
         private readonly int _instance, _instances;
-        private readonly double[] _tAfterInit = new double[8];
+        private readonly double[] _tAfterInit = new double[TCount];
 
         public ShapeRunner(MilkPresetRunner owner, MilkCustomShape shape, EelGlobals globals)
         {
@@ -1149,7 +1149,7 @@ public sealed class MilkPresetRunner
             _context = new EelContext(globals);
             _inputs = Indices(_context, InputNames);
             _q = Indices(_context, Enumerable.Range(1, QCount).Select(i => $"q{i}"));
-            _t = Indices(_context, Enumerable.Range(1, 8).Select(i => $"t{i}"));
+            _t = Indices(_context, Enumerable.Range(1, TCount).Select(i => $"t{i}"));
             _slots = Indices(_context, ShapeVariables.Select(v => v.Name));
             _base = ShapeVariables.Select(v => shape.Value(v.Legacy, v.Default)).ToArray();
             _instance = _context.Index("instance");
@@ -1179,7 +1179,7 @@ public sealed class MilkPresetRunner
             _init.Run();
 
             values = _context.Values;
-            for (int i = 0; i < 8; i++) _tAfterInit[i] = Safe(values[_t[i]], 0);
+            for (int i = 0; i < TCount; i++) _tAfterInit[i] = Safe(values[_t[i]], 0);
         }
 
         public void Draw()
