@@ -496,19 +496,19 @@ public sealed class MilkPresetRunner
         int cornerY = Math.Min((int)sampleY, _meshHeight - 1);
         double fractionX = sampleX - cornerX;
         double fractionY = sampleY - cornerY;
-        int left = cornerY * (_meshWidth + 1) + cornerX;
-        // left+1 is the next vertex in the same row, and bottom is the same column in the next
-        // row.
-        int top = left + 1, bottom = left + _meshWidth + 1, right = bottom + 1;
+        int topLeft = cornerY * (_meshWidth + 1) + cornerX;
+        // topLeft+1 is the next vertex in the same row, and bottomLeft is the same column in the
+        // next row.
+        int topRight = topLeft + 1, bottomLeft = topLeft + _meshWidth + 1, bottomRight = bottomLeft + 1;
 
         double Read(int vertex, int offset) => Mesh[vertex * MeshFloatsPerVertex + offset];
 
         double sourceX =
-            (Read(left, 2) * (1 - fractionX) + Read(top, 2) * fractionX) * (1 - fractionY) +
-            (Read(bottom, 2) * (1 - fractionX) + Read(right, 2) * fractionX) * fractionY;
+            (Read(topLeft, 2) * (1 - fractionX) + Read(topRight, 2) * fractionX) * (1 - fractionY) +
+            (Read(bottomLeft, 2) * (1 - fractionX) + Read(bottomRight, 2) * fractionX) * fractionY;
         double sourceY =
-            (Read(left, 3) * (1 - fractionX) + Read(top, 3) * fractionX) * (1 - fractionY) +
-            (Read(bottom, 3) * (1 - fractionX) + Read(right, 3) * fractionX) * fractionY;
+            (Read(topLeft, 3) * (1 - fractionX) + Read(topRight, 3) * fractionX) * (1 - fractionY) +
+            (Read(bottomLeft, 3) * (1 - fractionX) + Read(bottomRight, 3) * fractionX) * fractionY;
         return (sourceX, sourceY);
     }
 
