@@ -431,11 +431,11 @@ public sealed class MilkPresetRunner
             sampleX = (sampleX - 0.5) / aspectX + 0.5 - dx;
             sampleY = (sampleY - 0.5) / aspectY + 0.5 - dy;
 
-            int i2 = vertex * MeshFloatsPerVertex;
+            int o = vertex * MeshFloatsPerVertex;
             // A non-finite result leaves this vertex undisplaced, so it copies the previous frame
             // in place.
-            mesh[i2 + 2] = (float)(double.IsFinite(sampleX) ? sampleX : x * 0.5 + 0.5);
-            mesh[i2 + 3] = (float)(double.IsFinite(sampleY) ? sampleY : -y * 0.5 + 0.5);
+            mesh[o + 2] = (float)(double.IsFinite(sampleX) ? sampleX : x * 0.5 + 0.5);
+            mesh[o + 3] = (float)(double.IsFinite(sampleY) ? sampleY : -y * 0.5 + 0.5);
         }
     }
 
