@@ -125,7 +125,7 @@ public sealed class MilkPresetRunner
             var entry = FrameVariables[i];
             // A value stored under the second name takes precedence over one stored under the
             // first. Without either, the default applies.
-            _base[i] = preset.Value(entry.LuaName, preset.Value(entry.ProjectM, entry.Default));
+            _base[i] = preset.Value(entry.Legacy, preset.Value(entry.ProjectM, entry.Default));
         }
 
         _frame = new EelContext(globals);
@@ -943,7 +943,7 @@ public sealed class MilkPresetRunner
     /// Per-frame variables: the name the equations use, the name a preset file may store the
     /// value under instead, and the default.
     /// </summary>
-    private static readonly (string ProjectM, string LuaName, double Default)[] FrameVariables =
+    private static readonly (string ProjectM, string Legacy, double Default)[] FrameVariables =
     {
         ("zoom", "zoom", 1), ("zoomexp", "fzoomexponent", 1), ("rot", "rot", 0),
         ("warp", "warp", 1), ("cx", "cx", 0.5), ("cy", "cy", 0.5), ("dx", "dx", 0), ("dy", "dy", 0),
