@@ -112,8 +112,7 @@ public sealed class AudioAnalyzer
         {
             // Looks render a window length behind the audio, so pair each frame
             // with the audio it will be heard over rather than with the newest.
-            var delayedByFrames = _capture.DelaySamples;
-            _capture.ReadLatest(_samples, delayedByFrames);
+            _capture.ReadLatest(_samples, _capture.DelaySamples);
         }
 
         // Without a capture the band layout assumes 44.1 kHz.
@@ -222,8 +221,7 @@ public sealed class AudioAnalyzer
         }
         else
         {
-            var delayedByFrames = _capture.DelaySamples;
-            _capture.ReadLatestStereo(left, right, delayedByFrames);
+            _capture.ReadLatestStereo(left, right, _capture.DelaySamples);
         }
     }
 
