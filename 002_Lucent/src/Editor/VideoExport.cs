@@ -318,18 +318,18 @@ public static class VideoExport
             string cut = Path.Combine(Path.GetTempPath(), $"lucent-frames-{Guid.NewGuid():N}.mp4");
             try
             {
-                double extraSeconds = Mp4Cutter.WritePictures(pictureList, start, end + 1.5, cut, cancellation);
-                var times2 = Mp4Cutter.Read(cut).PictureTimes;
+                double cutStart = Mp4Cutter.WritePictures(pictureList, start, end + 1.5, cut, cancellation);
+                var cutTimes = Mp4Cutter.Read(cut).PictureTimes;
                 // Places are counted in pictures from where the cut really begins, which may not
                 // be the start that was asked for.
-                int landedAt = Nearest(times, extraSeconds);
+                int landedAt = Nearest(times, cutStart);
                 var wanted = new List<(int Place, VideoExportPicture Picture)>();
                 for (int k = i; k <= j; k++)
                 {
                     wanted.Add((Nearest(times, pictures[k].Original) - landedAt, pictures[k]));
                 }
 
-                ReadPiece(libVlc, cut, times2, wanted, width, height, save, cancellation);
+                ReadPiece(libVlc, cut, cutTimes, wanted, width, height, save, cancellation);
             }
             finally
             {
