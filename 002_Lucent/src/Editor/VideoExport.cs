@@ -288,17 +288,17 @@ public static class VideoExport
     /// <summary>Decodes each of these pictures at <paramref name="width"/> by <paramref name="height"/> and hands them to <paramref name="save"/> in order. Rather than seeking to each picture, the movie is cut into pieces, each starting at a sync picture before the first of its pictures and running a little past the last, and libVLC reads each piece through.</summary>
     internal static void Read(LibVLC libVlc, VideoEdit video, IReadOnlyList<VideoExportPicture> pictures, int width, int height, Action<VideoExportPicture, IntPtr, int> save, CancellationToken cancellation)
     {
-        var pictureList = video.Movie;
-        var times = pictureList.PictureTimes;
+        var movie = video.Movie;
+        var times = movie.PictureTimes;
         int i = 0;
         while (i < pictures.Count)
         {
             int stretch = pictures[i].Stretch;
-            double key = pictureList.SnapStart(pictures[i].Original);
+            double key = movie.SnapStart(pictures[i].Original);
             int j = i;
             // A piece grows while its pictures stay in the same kept range, keep moving forward,
             // and either lie within 10 s of the sync picture or still share it.
-            while (j + 1 < pictures.Count && pictures[j + 1].Stretch == stretch && pictures[j + 1].Original >= pictures[j].Original && (pictures[j + 1].Original - key <= PieceSeconds || pictureList.SnapStart(pictures[j + 1].Original) <= key + 0.000_5))
+            while (j + 1 < pictures.Count && pictures[j + 1].Stretch == stretch && pictures[j + 1].Original >= pictures[j].Original && (pictures[j + 1].Original - key <= PieceSeconds || movie.SnapStart(pictures[j + 1].Original) <= key + 0.000_5))
             {
                 j++;
             }
@@ -309,16 +309,16 @@ public static class VideoExport
             // cut starts one sync picture earlier, so decoding has settled before the pictures
             // that are wanted.
             double start = wantedAt - keyAt < 8
-                ? pictureList.Keyframes.LastOrDefault(time => time < key - 0.000_5, key)
+                ? movie.Keyframes.LastOrDefault(time => time < key - 0.000_5, key)
                 : key;
             int lastAt = LowerBound(times, pictures[j].Original - 0.000_001);
             // The cut runs to the picture after the last wanted one, plus 1.5 s, so that picture
             // still gets decoded.
-            double end = lastAt + 1 < times.Count ? times[lastAt + 1] : pictureList.Duration;
+            double end = lastAt + 1 < times.Count ? times[lastAt + 1] : movie.Duration;
             string cut = Path.Combine(Path.GetTempPath(), $"lucent-frames-{Guid.NewGuid():N}.mp4");
             try
             {
-                double cutStart = Mp4Cutter.WritePictures(pictureList, start, end + 1.5, cut, cancellation);
+                double cutStart = Mp4Cutter.WritePictures(movie, start, end + 1.5, cut, cancellation);
                 var cutTimes = Mp4Cutter.Read(cut).PictureTimes;
                 // Places are counted in pictures from where the cut really begins, which may not
                 // be the start that was asked for.
