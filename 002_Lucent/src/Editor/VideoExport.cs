@@ -358,7 +358,7 @@ public static class VideoExport
         byte[]? previous = null;
         int previousStride = 0;
 
-        void ere(VideoExportPicture picture)
+        void saveStandIn(VideoExportPicture picture)
         {
             unsafe
             {
@@ -404,7 +404,7 @@ public static class VideoExport
                 // Wanted pictures that were passed over get the last picture decoded before them.
                 while (next < wanted.Count && wanted[next].Place < now)
                 {
-                    ere(wanted[next++].Picture);
+                    saveStandIn(wanted[next++].Picture);
                 }
 
                 while (next < wanted.Count && wanted[next].Place == now)
@@ -439,7 +439,7 @@ public static class VideoExport
 
         while (next < wanted.Count)
         {
-            ere(wanted[next++].Picture);
+            saveStandIn(wanted[next++].Picture);
         }
 
         if (standIns > Math.Max(2, wanted.Count / 4))
