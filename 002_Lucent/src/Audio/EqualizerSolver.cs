@@ -149,8 +149,8 @@ public sealed class EqualizerSolver
 
         // Three points below the lowest usable slider, at one, two thirds and one third of a band
         // spacing down, so the extra low peak has something to fit.
-        for (int step2 = PointsBetween + 1; step2 >= 1; step2--)
-            Keep(bands.Centres[bandFilters[0]] / Math.Pow(2, spacing * step2 / (PointsBetween + 1)));
+        for (int step = PointsBetween + 1; step >= 1; step--)
+            Keep(bands.Centres[bandFilters[0]] / Math.Pow(2, spacing * step / (PointsBetween + 1)));
 
         for (int index = 0; index < bandFilters.Length; index++)
         {
@@ -171,8 +171,8 @@ public sealed class EqualizerSolver
             }
         }
 
-        for (int step2 = 1; step2 <= PointsBetween; step2++)
-            Keep(bands.Centres[bandFilters[bandFilters.Length - 1]] * Math.Pow(2, spacing * step2 / (PointsBetween + 1)));
+        for (int step = 1; step <= PointsBetween; step++)
+            Keep(bands.Centres[bandFilters[bandFilters.Length - 1]] * Math.Pow(2, spacing * step / (PointsBetween + 1)));
 
         double Cosine(double hertz) => Math.Cos(2 * Math.PI * hertz / sampleRate);
         double TwinCosine(double hertz) => Math.Cos(4 * Math.PI * hertz / sampleRate);
