@@ -191,9 +191,9 @@ public sealed class EqualizerSolver
         {
             // Peak and shelf responses in dB are not linear in gain, so this slope is only an
             // approximation; the refinement passes in Solve correct what it misses.
-            BiquadCoefficients at12 = shapes[_usedFilters[filter]].At(ProbeGainDb);
+            BiquadCoefficients atProbe = shapes[_usedFilters[filter]].At(ProbeGainDb);
             for (int point = 0; point < points; point++)
-                probe[point, filter] = at12.ResponseDb(_fitCosW[point], _fitCos2W[point]) / ProbeGainDb;
+                probe[point, filter] = atProbe.ResponseDb(_fitCosW[point], _fitCos2W[point]) / ProbeGainDb;
         }
 
         // The weighted normal equations of the least-squares fit: how much every pair of
