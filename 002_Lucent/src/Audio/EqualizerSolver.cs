@@ -198,21 +198,21 @@ public sealed class EqualizerSolver
 
         // The weighted normal equations of the least-squares fit: how much every pair of
         // filters overlaps over the fitting points.
-        var alone = new double[filters, filters];
+        var overlap = new double[filters, filters];
         for (int filter = 0; filter < filters; filter++)
         {
-            for (int filter2 = 0; filter2 < filters; filter2++)
+            for (int other = 0; other < filters; other++)
             {
                 double sum = 0;
                 for (int point = 0; point < points; point++)
-                    sum += probe[point, filter] * weights[point] * probe[point, filter2];
-                alone[filter, filter2] = sum;
+                    sum += probe[point, filter] * weights[point] * probe[point, other];
+                overlap[filter, other] = sum;
             }
         }
 
         // The matrix has one row per usable filter; it needs at least as many fitting points as
         // filters for the fit to have a unique answer.
-        double[,] inverse = Invert(alone);
+        double[,] inverse = Invert(overlap);
 
         // How an error at each fitting point turns into a change of each filter's request.
         _projection = new double[filters, points];
