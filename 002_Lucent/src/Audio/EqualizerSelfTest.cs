@@ -70,14 +70,14 @@ public static class EqualizerSelfTest
         }
 
         // And changing the gains mid-song must take effect on the music already playing.
-        var default10 = EqualizerBands.ForCount(8);
+        var eightBands = EqualizerBands.ForCount(8);
         var editor = new Equalizer();
-        editor.Configure(true, default10, new double[8], 0);
-        var edited = editor.Attach(new Tone(default10.Centres[2], SampleRate));
+        editor.Configure(true, eightBands, new double[8], 0);
+        var edited = editor.Attach(new Tone(eightBands.Centres[2], SampleRate));
 
         double before = Level(edited, 0.5);
         var edit = new double[8]; edit[2] = -12;
-        editor.Configure(true, default10, edit, 0);
+        editor.Configure(true, eightBands, edit, 0);
         // Lets the filters settle on the new gains before the second measurement.
         Level(edited, 0.3);
         double after = Level(edited, 0.5);
