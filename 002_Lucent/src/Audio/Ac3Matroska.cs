@@ -109,9 +109,9 @@ public static class Ac3Matroska
         }
         if (bsid > 16) return null;
         int length = (((head[2] & 0x07) << 8) | head[3]) + 1;
-        int code2 = head[4] >> 6;
-        int rate = code2 == 3 ? new[] { 24000, 22050, 16000, 0 }[(head[4] >> 4) & 3] : new[] { 48000, 44100, 32000 }[code2];
-        int blocks = code2 == 3 ? 6 : new[] { 1, 2, 3, 6 }[(head[4] >> 4) & 3];
+        int rateCode = head[4] >> 6;
+        int rate = rateCode == 3 ? new[] { 24000, 22050, 16000, 0 }[(head[4] >> 4) & 3] : new[] { 48000, 44100, 32000 }[rateCode];
+        int blocks = rateCode == 3 ? 6 : new[] { 1, 2, 3, 6 }[(head[4] >> 4) & 3];
         return rate == 0 ? null : (length * 2, rate, blocks * 256, Channels[(head[4] >> 1) & 7], true);
     }
 
