@@ -1542,7 +1542,7 @@ public sealed class EditSession
         var tail = Math.Min(Math.Min(join, room), Math.Min(Math.Min(end, frames - end), insertLength / 2));
         var middle = insertLength - lead - tail;
 
-        var result2 = new float[channels][];
+        var splicedChannels = new float[channels][];
 
         for (var channel = 0; channel < channels; channel++)
         {
@@ -1576,10 +1576,10 @@ public sealed class EditSession
                 spliced[backStart + i] = Clip(insertLength - tail + i) * (1 - amount) + source[end - tail + i] * amount;
             }
 
-            result2[channel] = spliced;
+            splicedChannels[channel] = spliced;
         }
 
-        return new Change(start - lead, end - start + lead + tail, new AudioBuffer(result2, buffer.SampleRate));
+        return new Change(start - lead, end - start + lead + tail, new AudioBuffer(splicedChannels, buffer.SampleRate));
     }
 
     /// <summary>
