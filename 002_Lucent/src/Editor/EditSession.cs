@@ -1035,7 +1035,7 @@ public sealed class EditSession
                 {
                     // Before its start, the next clip's hidden lead; under its fade in, what that fade
                     // was laid over; after that, the clip as it is.
-                    var source2 = i < afterClip.Start
+                    var nextSample = i < afterClip.Start
                         ? nextHidden!.Channels[channelIndex][nextHidden.Frames - (afterClip.Start - i)]
                         : nextHead is not null && i < afterClip.Start + nextHead.Length
                             ? nextHead.Original.Channels[channelIndex][i - afterClip.Start]
@@ -1047,7 +1047,7 @@ public sealed class EditSession
                     {
                         if (i < setup.NextPlacedStart + overlapOut)
                         {
-                            joinNext[channelIndex][i - setup.NextPlacedStart] = source2;
+                            joinNext[channelIndex][i - setup.NextPlacedStart] = nextSample;
                             gain = FadeGain(i - setup.NextPlacedStart, overlapOut, rising: true, joinOut);
                         }
                     }
@@ -1056,7 +1056,7 @@ public sealed class EditSession
                         gain = FadeGain(i - afterClip.Start, nextHead.Length, rising: true, nextHead.Shape);
                     }
 
-                    render[i - joinFrom] += source2 * gain;
+                    render[i - joinFrom] += nextSample * gain;
                 }
             }
         }
