@@ -77,10 +77,10 @@ public sealed record ClipAudio(AudioBuffer Audio, AudioBuffer Before, AudioBuffe
 			for (var i = 0; i < frames; i++)
 				mix[i] += channel[i] / audio.ChannelCount;
 
-		var channels2 = new float[channels][];
+		var mixed = new float[channels][];
 		for (var i = 0; i < channels; i++)
-			channels2[i] = i == 0 ? mix : (float[])mix.Clone();
-		return new AudioBuffer(channels2, audio.SampleRate);
+			mixed[i] = i == 0 ? mix : (float[])mix.Clone();
+		return new AudioBuffer(mixed, audio.SampleRate);
 	}
 
 	static AudioBuffer Padded(AudioBuffer audio, int start, int length)
