@@ -286,11 +286,11 @@ public sealed class TrackChain : ISampleProvider
             total = gotten;
         }
 
-        int count2 = Math.Min(take, total);
+        int mixCount = Math.Min(take, total);
 
         // Indexed by frame, the same for both halves of a frame, so the mix stays
         // stereo rather than swinging one ear to the other song.
-        for (var i = 0; i < count2; i++)
+        for (var i = 0; i < mixCount; i++)
         {
             // Integer division gives the frame index, so both channels of one frame get the same
             // gain.
