@@ -439,10 +439,10 @@ public sealed class StemSplitter : IDisposable
         {
             // Kept so the device note can explain why the processor is in use from now on.
             GraphicsCardProblem = $"{exception.GetType().Name}: {exception.Message}";
-            using var options2 = BaseOptions();
+            using var sessionOptions = BaseOptions();
             // The replacement is opened before the old session is disposed, so a failure here
             // leaves the old session in place.
-            var replacement = new InferenceSession(_modelPath, options2);
+            var replacement = new InferenceSession(_modelPath, sessionOptions);
             _session.Dispose();
             _session = replacement;
             Device = ProcessorName;
