@@ -613,8 +613,8 @@ public sealed class ApeReader : BlockAudioReader
     /// <summary>The adaptive elements that turn decoded residuals back into samples: level 1000 is the plain predictor, 2000 and 3000 put one neural-network filter ahead of it, 4000 two and 5000 three.</summary>
     private sealed class Predictor
     {
-        private const int IeWindowSizeValue = 4096;
-        private const int IeHistoryBufferSize = 8;
+        private const int WindowBlocks = 4096;
+        private const int HistoryElements = 8;
         private readonly bool _wide, _legacy;
         private readonly int _bits;
         private readonly NnFilter? _filter0, _filter1, _filter2;
@@ -624,10 +624,10 @@ public sealed class ApeReader : BlockAudioReader
         private int _stage1B;
         private readonly long[] _ma = new long[8];
         private readonly long[] _mb = new long[8];
-        private readonly long[] _predA = new long[IeHistoryBufferSize + IeWindowSizeValue];
-        private readonly long[] _predB = new long[IeHistoryBufferSize + IeWindowSizeValue];
-        private readonly long[] _adaptA = new long[IeHistoryBufferSize + IeWindowSizeValue];
-        private readonly long[] _adaptB = new long[IeHistoryBufferSize + IeWindowSizeValue];
+        private readonly long[] _predA = new long[HistoryElements + WindowBlocks];
+        private readonly long[] _predB = new long[HistoryElements + WindowBlocks];
+        private readonly long[] _adaptA = new long[HistoryElements + WindowBlocks];
+        private readonly long[] _adaptB = new long[HistoryElements + WindowBlocks];
 
         public Predictor(int level, int version, int bits, bool legacy)
         {
@@ -642,7 +642,7 @@ public sealed class ApeReader : BlockAudioReader
                 case 5000: _filter0 = new NnFilter(1280, 15, version, _wide, legacy); _filter1 = new NnFilter(256, 13, version, _wide, legacy); _filter2 = new NnFilter(16, 11, version, _wide, legacy); break;
             }
             _ma[0] = 360; _ma[1] = 317; _ma[2] = -109; _ma[3] = 98; // the starting weights
-            _at = IeHistoryBufferSize;
+            _at = HistoryElements;
         }
 
         /// <summary>Below 32 bits, values wrap like 32-bit ints.</summary>
@@ -652,10 +652,10 @@ public sealed class ApeReader : BlockAudioReader
         {
             // At the window's end the last eight history entries move to the front, so the
             // at-1..at-4 lookbacks stay in range.
-            if (_index == IeWindowSizeValue)
+            if (_index == WindowBlocks)
             {
                 Roll(_predA); Roll(_predB); Roll(_adaptA); Roll(_adaptB);
-                _at = IeHistoryBufferSize; _index = 0;
+                _at = HistoryElements; _index = 0;
             }
 
             long a = W(inputA), b = W(inputB);
@@ -720,13 +720,13 @@ public sealed class ApeReader : BlockAudioReader
         }
 
         /// <summary>The last eight elements slide back to the head of each buffer at the window's end.</summary>
-        private void Roll(long[] buffer) => Array.Copy(buffer, _at - IeHistoryBufferSize, buffer, 0, IeHistoryBufferSize);
+        private void Roll(long[] buffer) => Array.Copy(buffer, _at - HistoryElements, buffer, 0, HistoryElements);
     }
 
     /// <summary>An adaptive filter used from level 2000 up: a sign-sign LMS whose recent steps are larger and shrink as they age.</summary>
     private sealed class NnFilter
     {
-        private const int IeWindow = 4096;
+        private const int WindowElements = 4096;
         private readonly int _order, _shift, _round, _version;
         private readonly bool _wide, _legacy;
         private readonly short[] _m, _input, _delta;
@@ -738,9 +738,9 @@ public sealed class ApeReader : BlockAudioReader
         {
             _order = order; _shift = shift; _round = 1 << (shift - 1); _version = version; _wide = wide; _legacy = legacy;
             _m = new short[order];
-            _input = new short[IeWindow + order]; // the order's worth of head slack
-            _delta = new short[IeWindow + order];
-            if (wide) { _m32 = new int[order]; _delta32 = new int[IeWindow + order]; }
+            _input = new short[WindowElements + order]; // the order's worth of head slack
+            _delta = new short[WindowElements + order];
+            if (wide) { _m32 = new int[order]; _delta32 = new int[WindowElements + order]; }
             _at = order;
         }
 
@@ -816,7 +816,7 @@ public sealed class ApeReader : BlockAudioReader
             _at++;
             // At the window's end the last _order entries are copied back to the front, so the dot
             // product's lookback stays in bounds.
-            if (_at == IeWindow + _order)
+            if (_at == WindowElements + _order)
             {
                 Array.Copy(_input, _at - _order, _input, 0, _order);
                 Array.Copy(_delta, _at - _order, _delta, 0, _order);
