@@ -77,7 +77,7 @@ public sealed class EqualizerCurve
     public double[] Sample(EqualizerBands bands)
     {
         return bands.Centres.Select(hertz =>
-                Math.Clamp(Math.Round(GainAt(hertz) * 2) / 2, -12, 12))
+                Math.Clamp(Math.Round(GainAt(hertz) * 2) / 2, -Equalizer.MaxGainDb, Equalizer.MaxGainDb))
             .ToArray();
     }
 
