@@ -269,7 +269,7 @@ public sealed class EqualizerSolver
                 for (int point = 0; point < points; point++)
                     step += _projection[filter, point] * error[point];
                 // Each gain is held within ±36 dB, so a fit that cannot be met never runs away.
-                request[filter] = Math.Clamp(request[filter] + step, -36, 36);
+                request[filter] = Math.Clamp(request[filter] + step, -EqualizerDesign.MaxFilterGainDb, EqualizerDesign.MaxFilterGainDb);
             }
 
             // The last pass applies its correction without re-measuring, since nothing follows
