@@ -223,27 +223,27 @@ internal sealed class EqualizerFilterChain
         ref double s2)
     {
         double inverseLength = 1.0 / length;
-        var (f0, f1, f2, a1, a2) = from;
+        var (b0, b1, b2, a1, a2) = from;
         // Each coefficient is stepped before use, so the first sample already moves one step and
         // the last sample uses exactly the target.
-        double stepB0 = (to.B0 - f0) * inverseLength;
-        double stepB1 = (to.B1 - f1) * inverseLength;
-        double stepB2 = (to.B2 - f2) * inverseLength;
+        double stepB0 = (to.B0 - b0) * inverseLength;
+        double stepB1 = (to.B1 - b1) * inverseLength;
+        double stepB2 = (to.B2 - b2) * inverseLength;
         double stepA1 = (to.A1 - a1) * inverseLength;
         double stepA2 = (to.A2 - a2) * inverseLength;
 
         for (int i = 0; i < length; i++)
         {
-            f0 += stepB0;
-            f1 += stepB1;
-            f2 += stepB2;
+            b0 += stepB0;
+            b1 += stepB1;
+            b2 += stepB2;
             a1 += stepA1;
             a2 += stepA2;
 
             double x = planar[row + i];
-            double y = f0 * x + s1;
-            s1 = f1 * x - a1 * y + s2;
-            s2 = f2 * x - a2 * y;
+            double y = b0 * x + s1;
+            s1 = b1 * x - a1 * y + s2;
+            s2 = b2 * x - a2 * y;
             planar[row + i] = y;
         }
     }
