@@ -284,7 +284,7 @@ public static class LibVlcAudioDecoder
         if (!player.Play()) throw new NotSupportedException("libVLC couldn't start decoding the file.");
 
         long lastTime = -1;
-        var sincedProgress = Stopwatch.StartNew();
+        var sinceProgress = Stopwatch.StartNew();
         var sincePlay = Stopwatch.StartNew();
         // Every 250 ms the cap, cancellation and progress are checked; a player time unchanged for
         // 30 s counts as hung.
@@ -304,9 +304,9 @@ public static class LibVlcAudioDecoder
             if (time != lastTime)
             {
                 lastTime = time;
-                sincedProgress.Restart();
+                sinceProgress.Restart();
             }
-            else if (sincedProgress.Elapsed > TimeSpan.FromSeconds(30))
+            else if (sinceProgress.Elapsed > TimeSpan.FromSeconds(30))
             {
                 player.Stop();
                 throw new NotSupportedException("libVLC stopped making progress decoding the file.");
