@@ -88,7 +88,7 @@ public static class LibVlcAudioDecoder
 
             // Below 6144 frames, fewer than UntrustedFrames plus MatchFrames, there is too little
             // decode to align a replay against.
-            if (first is null || counted < 6144)
+            if (first is null || counted < UntrustedFrames + MatchFrames)
             {
                 // A short decode that isn't missing anything is already complete.
                 if (first is not null && counted > 0 && !missing)
