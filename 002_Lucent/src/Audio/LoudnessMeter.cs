@@ -164,8 +164,8 @@ public sealed class LoudnessMeter
     }
 
     /// <summary>Mean power as loudness, silence measuring minus infinity.</summary>
-    private static double Lufs(double power) => power > 0 ? -0.691 + HistogramTop * Math.Log10(power) : double.NegativeInfinity;
-    private static double PowerOf(double lufs) => Math.Pow(HistogramTop, (lufs + 0.691) / HistogramTop);
+    private static double Lufs(double power) => power > 0 ? -0.691 + 10 * Math.Log10(power) : double.NegativeInfinity;
+    private static double PowerOf(double lufs) => Math.Pow(10, (lufs + 0.691) / 10);
 
     /// <summary>The mean power of the last <paramref name="count"/> pieces.</summary>
     private double Mean(int count)
