@@ -63,11 +63,11 @@ public static class LoudnessSelfTest
 
         // A tone at a quarter of the rate, its samples all 3 dB below its crests, reads its true
         // peak within 0.4 dB.
-        var half = new LoudnessMeter(48000);
+        var peakMeter = new LoudnessMeter(48000);
         // At a quarter of the rate with a π/4 phase, every sample sits at ±sin(45°) of the crest,
         // 3 dB under the true peak the oversampling has to find.
-        Tone(half, 48000, 12000, -6.02, 1, Math.PI / 4);
-        var truePeak = half.Read().TruePeak;
+        Tone(peakMeter, 48000, 12000, -6.02, 1, Math.PI / 4);
+        var truePeak = peakMeter.Read().TruePeak;
         Check(Math.Abs(truePeak + 6.02) < 0.4,
             "A tone peaking between samples at -6.02 dBFS read " + Show(truePeak) + " dBTP instead.");
 
