@@ -11,7 +11,7 @@ namespace Lucent.Audio;
 public sealed class OpusWaveStream : WaveStream
 {
     private const int SampleRate = 48000, Channels = 2;
-    private readonly WaveFormat _format = new(48000, 16, 2);
+    private readonly WaveFormat _format = new(SampleRate, 16, Channels);
     private readonly FileStream _file;
     private readonly OpusOggReadStream _ogg;
     private readonly long _length;
