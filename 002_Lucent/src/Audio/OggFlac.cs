@@ -79,7 +79,7 @@ public static class OggFlac
         var header = new byte[27];
         var segments = new byte[255];
         // 255 segments of up to 255 bytes is the largest body a page can hold.
-        var frame = new byte[255 * 255];
+        var body = new byte[255 * 255];
         var skipped = 0;
         while (ReadPage(input, header, ref skipped))
         {
@@ -87,7 +87,7 @@ public static class OggFlac
             ReadExactly(input, segments, segmentCount);
             var bodyLength = 0;
             for (var i = 0; i < segmentCount; i++) bodyLength += segments[i];
-            ReadExactly(input, frame, bodyLength);
+            ReadExactly(input, body, bodyLength);
             var pageSerial = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(14));
             if (serial == null) serial = pageSerial; // The first stream's; a chain's other links are other music.
             // Pages of other streams are read through and dropped, so the loop stays aligned on
@@ -98,7 +98,7 @@ public static class OggFlac
             var at = 0;
             for (var i = 0; i < segmentCount; i++)
             {
-                packet.Write(frame, at, segments[i]);
+                packet.Write(body, at, segments[i]);
                 at += segments[i];
                 // A 255-byte segment means the packet continues; only a shorter one, zero
                 // included, ends it.
