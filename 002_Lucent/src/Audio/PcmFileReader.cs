@@ -207,7 +207,7 @@ public sealed class PcmFileReader : WaveStream
         stream.Position = 12;
         if (!HasWaveTag(stream))
             return null;
-        long? sixtyFour = null;
+        long? ds64DataSize = null;
         Format? format = null;
         while (stream.Position + 8 <= stream.Length)
         {
@@ -220,7 +220,7 @@ public sealed class PcmFileReader : WaveStream
                     // The first ds64 field is skipped. The second field is the one used as the
                     // data size.
                     reader.ReadUInt64();
-                    sixtyFour = (long)reader.ReadUInt64();
+                    ds64DataSize = (long)reader.ReadUInt64();
                     break;
                 case "fmt ":
                     format = ReadWaveFormat(reader, (int)size, reverse);
@@ -230,7 +230,7 @@ public sealed class PcmFileReader : WaveStream
                         return null;
                     // In RF64 and BW64, a size of 0xFFFFFFFF defers to the ds64 data size. A size
                     // of 0 is treated as unknown, so the data runs to the end of the file.
-                    long? dataBytes = size == uint.MaxValue ? sixtyFour : size == 0 ? null : size;
+                    long? dataBytes = size == uint.MaxValue ? ds64DataSize : size == 0 ? null : size;
                     return format.Layout(chunk, dataBytes, reverse);
             }
             // Chunks are padded to an even length. The walk stops on a sentinel size, on
