@@ -258,8 +258,8 @@ public sealed class PcmFileReader : WaveStream
     {
         var reader = new BinaryReader(stream);
         stream.Position = 24;
-        var riff = reader.ReadBytes(16);
-        if (Encoding.ASCII.GetString(riff, 0, 4) != "wave")
+        var waveId = reader.ReadBytes(16);
+        if (Encoding.ASCII.GetString(waveId, 0, 4) != "wave")
             return null;
         Format? format = null;
         while (stream.Position + 24 <= stream.Length)
