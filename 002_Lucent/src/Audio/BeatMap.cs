@@ -522,7 +522,7 @@ namespace Lucent.Audio
                 // drops in the list overwrite earlier ones.
                 if (position >= d.BuildStart && position < d.At)
                     buildUp = (position - d.BuildStart) / Math.Max(0.001, d.At - d.BuildStart);
-                else if (position >= d.At && position < d.At + 4)
+                else if (position >= d.At && position < d.At + DropFade)
                     drop = Math.Exp(-1.5 * (position - d.At));
             }
             return new SongMoment((float)phase, (float)bar, (float)Math.Clamp(intensity, 0, 1), (float)buildUp, (float)drop, (float)Math.Clamp(into, 0, 1));
