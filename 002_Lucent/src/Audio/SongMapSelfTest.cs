@@ -37,11 +37,11 @@ public static class SongMapSelfTest
         // than landing on whole bars from zero.
         var lead = 0.21;
         var song = MakeSong(lead);
-        var (time, energy, _) = BeatMap.MeasureEnergy(song, SampleRate);
+        var (full, low, _) = BeatMap.MeasureEnergy(song, SampleRate);
         // One bar in seconds: four beats at 128 BPM is 240 / 128 = 1.875 s.
         var bar = 4 * 60 / Tempo;
 
-        BeatMap? map = BeatMap.FromEnergy(time, energy, CancellationToken.None);
+        BeatMap? map = BeatMap.FromEnergy(full, low, CancellationToken.None);
         if (map is null)
         {
             log("Song map: no beat found in the test song.");
