@@ -198,7 +198,7 @@ public sealed class EditSession
             throw new InvalidOperationException($"{effect.Description} changed the channels or sample rate.");
         }
 
-        if (channel is int half)
+        if (channel is int chosen)
         {
             if (processed.Frames != range.Length)
             {
@@ -207,7 +207,7 @@ public sealed class EditSession
 
             for (var channelIndex = 0; channelIndex < Audio.ChannelCount; channelIndex++)
             {
-                if (channelIndex != half)
+                if (channelIndex != chosen)
                 {
                     // For one channel, every other channel of the result is overwritten with the
                     // untouched input. The step then changes only the chosen channel, even though
