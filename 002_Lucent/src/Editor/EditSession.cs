@@ -516,8 +516,8 @@ public sealed class EditSession
             RenderClip(
                 fade.Crossfade ? "Crossfade shape" : "Fade shape",
                 clipIndex, clip.Start, clip.End,
-                fadeIn ? headLength : headLength,
-                fadeIn ? tailLength : tailLength,
+                headLength,
+                tailLength,
                 keepEnd: !fadeIn,
                 inShape: fadeIn ? shape : FadeAt(clip.Start, fadeIn: true)?.Shape,
                 outShape: fadeIn ? FadeAt(clip.End, fadeIn: false)?.Shape : shape);
