@@ -975,7 +975,7 @@ public sealed class EditSession
                 {
                     // The clip before is redrawn from under its own fade out, then faded again: into
                     // this clip where they overlap, or with that fade where they don't.
-                    var fadedValue = previousTail is not null && i >= beforeClip.End - previousTail.Length
+                    var previousSample = previousTail is not null && i >= beforeClip.End - previousTail.Length
                         ? previousTail.Original.Channels[channelIndex][i - (beforeClip.End - previousTail.Length)]
                         : source[i];
 
@@ -985,7 +985,7 @@ public sealed class EditSession
                     {
                         if (i >= beforeClip.End - overlapIn)
                         {
-                            beforeOut[channelIndex][i - (beforeClip.End - overlapIn)] = fadedValue;
+                            beforeOut[channelIndex][i - (beforeClip.End - overlapIn)] = previousSample;
                             gain = FadeGain(i - (beforeClip.End - overlapIn), overlapIn, rising: false, joinIn);
                         }
                     }
@@ -994,7 +994,7 @@ public sealed class EditSession
                         gain = FadeGain(i - (beforeClip.End - previousTail.Length), previousTail.Length, rising: false, previousTail.Shape);
                     }
 
-                    render[i - joinFrom] = fadedValue * gain;
+                    render[i - joinFrom] = previousSample * gain;
                 }
             }
 
