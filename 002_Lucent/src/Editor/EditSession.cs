@@ -1696,8 +1696,7 @@ public sealed class EditSession
             // Positions are scaled in long arithmetic so frame offsets times lengths can't
             // overflow int. For example, frame 150 in a 100-frame edit at 100 replaced by 50
             // frames maps to 100 + 50·50/100 = 125.
-            var inside = edit.Start + (int)((long)(frame - edit.Start) * edit.NewLength / edit.Length);
-            return inside;
+            return edit.Start + (int)((long)(frame - edit.Start) * edit.NewLength / edit.Length);
         }
 
         return keepInside ? edit.Start : -1;
