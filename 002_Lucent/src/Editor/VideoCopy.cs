@@ -244,13 +244,13 @@ public static class VideoCopy
 		}
 
 		// The edit's own sound: a rate other than 44.1 or 48 kHz is resampled to 48 kHz.
-		var frames = Sound(audio, from, to, out var sampleFrames);
+		var sound = Sound(audio, from, to, out var sampleFrames);
 		var sampleRate = audio.SampleRate == 44100 || audio.SampleRate == 48000
 			? audio.SampleRate
 			: 48000;
 		if (sampleRate != audio.SampleRate)
 		{
-			frames = new ResamplingSampleProvider(frames, sampleRate);
+			sound = new ResamplingSampleProvider(sound, sampleRate);
 			// The frame count is scaled with the rate, so the final flush after the last picture
 			// knows when to stop.
 			sampleFrames = (long)(sampleFrames * (double)sampleRate / audio.SampleRate);
@@ -311,7 +311,7 @@ public static class VideoCopy
 				// count is in stereo frames; Read is asked for two floats per frame, and its
 				// result is halved back to frames.
 				var count = (int)Math.Min(4096, until - soundWritten);
-				var blocks = frames.Read(floats, 0, count * 2) / 2;
+				var blocks = sound.Read(floats, 0, count * 2) / 2;
 				if (blocks <= 0)
 				{
 					// The sound ran out: soundWritten is pushed to the maximum so later calls
@@ -387,7 +387,7 @@ public static class VideoCopy
 	private static string SaveSound(AudioBuffer audio, double from, double to, VideoCopyChoice choice, string path,
 		IProgress<double>? progress, CancellationToken cancellation)
 	{
-		var frames = Sound(audio, from, to, out var sampleFrames);
+		var sound = Sound(audio, from, to, out var sampleFrames);
 		var options = new ExportOptions
 		{
 			Format = choice.Format switch
@@ -406,7 +406,7 @@ public static class VideoCopy
 			WavDepth = Depth(choice.Quality) == 24 ? PcmDepth.Int24 : PcmDepth.Int16
 		};
 		// A null note from the encoder becomes an empty string.
-		return AudioEncoder.Encode(frames, path, options, sampleFrames, done => progress?.Report(done),
+		return AudioEncoder.Encode(sound, path, options, sampleFrames, done => progress?.Report(done),
 			cancellation) ?? string.Empty;
 	}
 
