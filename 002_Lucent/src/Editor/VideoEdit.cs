@@ -92,9 +92,9 @@ public sealed class VideoEdit
 			{
 				// Channels above two mean the sound was more than stereo; that is what the last
 				// value reports.
-				var (samples, sourceRate, channels, sourceFrames, bitDepth) = direct.Value;
+				var (samples, sourceRate, channels, bits, kilobits) = direct.Value;
 				return (new VideoEdit(movie, sourceRate), new AudioBuffer(samples, sourceRate),
-					new SourceFileInfo(path, sourceRate, channels, sourceFrames, false, bitDepth),
+					new SourceFileInfo(path, sourceRate, channels, bits, false, kilobits),
 					channels > 2);
 			}
 		}
