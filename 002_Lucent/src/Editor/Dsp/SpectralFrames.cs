@@ -84,10 +84,10 @@ public sealed class SpectralFrames
 		var channelCount = audio.ChannelCount;
 		// MaxDegreeOfParallelism -1 means no limit.
 		Parallel.For(0, frames, new ParallelOptions { CancellationToken = cancel, MaxDegreeOfParallelism = cores },
-			() => (Fft: new Fft(Size), Frame: new double[Size], Zero: new double[Size]),
+			() => (Fft: new Fft(Size), Frame: new double[Size], Imaginary: new double[Size]),
 			(f, _, scratch) =>
 			{
-				var (fft, frame, zero) = scratch;
+				var (fft, frame, imaginary) = scratch;
 				var offset = f * Size;
 
 				double energy = 0;
@@ -100,9 +100,9 @@ public sealed class SpectralFrames
 					frame[i] = mono * window[i];
 					// The transform works in place on the reused scratch, so the imaginary part
 					// must be zeroed for every frame.
-					zero[i] = 0;
+					imaginary[i] = 0;
 				}
-				fft.Transform(frame, zero, inverse: false);
+				fft.Transform(frame, imaginary, inverse: false);
 
 				var chromaFrame = new double[12];
 				var bandFrame = new double[BandEdges.Length - 1];
@@ -110,7 +110,7 @@ public sealed class SpectralFrames
 				{
 					// The magnitude overwrites the real part. Only the first 2048 bins are read
 					// after this.
-					frame[b] = Math.Sqrt(frame[b] * frame[b] + zero[b] * zero[b]);
+					frame[b] = Math.Sqrt(frame[b] * frame[b] + imaginary[b] * imaginary[b]);
 					if (band[b] >= 0) bandFrame[band[b]] += frame[b] * frame[b];
 				}
 				// A bin credits its note only when it is a local peak standing above the bins
