@@ -89,28 +89,28 @@ public static class MusicSelfTest
 		// A steady grid, so no audio has to be analysed.
 		var grid = BeatGrid.Steady(120, 0, 2_646_000, SampleRate);
 		// 22,050 frames is one beat at 120 BPM, half a second.
-		var eighth = 22_050;
+		var beat = 22_050;
 		var cases = new (FrameRange Region, string Expected)[]
 		{
-			(new FrameRange(0, eighth * 8), "2 bars"),
-			(new FrameRange(eighth * 4, eighth * 9), "2 bars 1 beat"),
-			(new FrameRange(eighth, eighth * 3), "3 beats"),
-			(new FrameRange(0, eighth * 4), "1 bar"),
-			(new FrameRange(0, eighth * 5 + eighth / 2), "about 1 bar 1.5 beats")
+			(new FrameRange(0, beat * 8), "2 bars"),
+			(new FrameRange(beat * 4, beat * 9), "2 bars 1 beat"),
+			(new FrameRange(beat, beat * 3), "3 beats"),
+			(new FrameRange(0, beat * 4), "1 bar"),
+			(new FrameRange(0, beat * 5 + beat / 2), "about 1 bar 1.5 beats")
 		};
 		var failures = 0;
 		foreach (var (region, expected) in cases)
 		{
 			var text = grid.Measure(region).Text;
-			if (text != expected) { log($"Music: {region.Length / (double)eighth} beats read as \"{text}\", not \"{expected}\"."); failures++; }
+			if (text != expected) { log($"Music: {region.Length / (double)beat} beats read as \"{text}\", not \"{expected}\"."); failures++; }
 		}
 		// Making a loop by bars is the same arithmetic against the grid, and moving or stretching
 		// one steps and scales whole bars the same way -- two bars from the downbeat before the
 		// position, then moved on by its own length, then twice as long.
-		var bars = grid.BarsAt(eighth * 9, 2, 2_646_000);
-		if (bars != new FrameRange(eighth * 8, eighth * 8)
-			|| grid.Move(bars!.Value, 1, 2_646_000) != new FrameRange(eighth * 16, eighth * 8)
-			|| grid.Resize(bars.Value, 2, 2_646_000) != new FrameRange(eighth * 8, eighth * 16))
+		var bars = grid.BarsAt(beat * 9, 2, 2_646_000);
+		if (bars != new FrameRange(beat * 8, beat * 8)
+			|| grid.Move(bars!.Value, 1, 2_646_000) != new FrameRange(beat * 16, beat * 8)
+			|| grid.Resize(bars.Value, 2, 2_646_000) != new FrameRange(beat * 8, beat * 16))
 		{
 			log($"Music: making, moving or stretching a loop by bars went wrong.");
 			failures++;
