@@ -312,9 +312,9 @@ public static class AudioAnalysis
                 var peak = Enumerable.Range(bin - 1, 3).Max(b => spectrum[b]);
                 // The floor is taken from two six-bin bands, 7 to 12 bins away on each side, clear
                 // of the peak itself.
-                var floorN = (Enumerable.Range(bin - 12, 6).Average(b => spectrum[b])
+                var noiseFloor = (Enumerable.Range(bin - 12, 6).Average(b => spectrum[b])
                             + Enumerable.Range(bin + 7, 6).Average(b => spectrum[b])) / 2.0;
-                total += Math.Max(0.0, peak - floorN);
+                total += Math.Max(0.0, peak - noiseFloor);
             }
             return total;
         }
