@@ -232,7 +232,6 @@ public static class PitchShifter
         bool stereo = input.ChannelCount > 1;
         var left = input.Channels[0];
         var right = stereo ? input.Channels[1] : left;
-        int padded = padding;
 
         // Enough analysis frames to cover the input plus both paddings.
         int frameCount = (int)Math.Ceiling((input.Frames + 2.0 * padding - size) / analysisHop) + 1;
@@ -272,7 +271,7 @@ public static class PitchShifter
                 {
                     // Analysis positions count from the start of the leading padding, so positions
                     // outside the input read as zero.
-                    long position = f.AnalysisAt + i - padded;
+                    long position = f.AnalysisAt + i - padding;
                     bool inside = position >= 0 && position < left.Length;
                     f.Re[i] = inside ? left[position] * window[i] : 0;
                     // With mono input the imaginary part stays zero and the right spectrum comes
