@@ -628,14 +628,14 @@ public static class ClickRepair
         // Concatenates the context before and after the damage, so the model is fitted on healthy
         // audio only. The join between the two halves contributes a small amount to the
         // autocorrelation.
-        var past = new double[2 * context];
+        var around = new double[2 * context];
         for (int i = 0; i < context; i++)
         {
-            past[i] = samples[start - context + i];
-            past[context + i] = samples[end + i];
+            around[i] = samples[start - context + i];
+            around[context + i] = samples[end + i];
         }
 
-        var a = Coefficients(past, Order);
+        var a = Coefficients(around, Order);
         var m = new double[Order + 1];
         m[0] = 1;
         // The prediction-error filter 1 - Σ a·z^-lag, whose output is the residual that is
