@@ -274,9 +274,8 @@ public sealed class PluginCatalog
             }
             // An empty bundle falls back to the folder's own time, because Max of no values would
             // throw.
-            var newest = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
+            return Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories)
                 .Select(file => File.GetLastWriteTimeUtc(file).Ticks).DefaultIfEmpty(Directory.GetLastWriteTimeUtc(path).Ticks).Max();
-            return newest;
         }
         catch (Exception)
         {
