@@ -42,8 +42,6 @@ public sealed class StemsEffect(IReadOnlyList<string> sources) : IAudioEffect
 
         // Only the kept stems are summed; with an empty Keep the result is whatever Mix gives for
         // no sources.
-        var mixed = stems.Mix(Keep);
-
-        return mixed;
+        return stems.Mix(Keep);
     }
 }
