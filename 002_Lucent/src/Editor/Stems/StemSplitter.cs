@@ -414,11 +414,11 @@ public sealed class StemSplitter : IDisposable
 
         return stems.Select(stem => stem.Select(channel =>
         {
-            var normalised = new float[length];
+            var restored = new float[length];
             // Undoes the standardisation, so the stems come back at the track's own level and
             // offset.
-            for (int n = 0; n < length; n++) normalised[n] = (float)(channel[n] / totals[n] * std + mean);
-            return normalised;
+            for (int n = 0; n < length; n++) restored[n] = (float)(channel[n] / totals[n] * std + mean);
+            return restored;
         }).ToArray()).ToArray();
     }
 
