@@ -106,17 +106,17 @@ public sealed class SkinCanvas {
     /// accents where that leaves one with a glyph, and the rest become spaces.
     /// </summary>
     public static string Simplify(string text) {
-        var text_ = new System.Text.StringBuilder(text.Length);
+        var simplified = new System.Text.StringBuilder(text.Length);
         foreach (var c in text) {
-            if (ClassicSprites.Glyph(c) is not null) { text_.Append(c); continue; }
+            if (ClassicSprites.Glyph(c) is not null) { simplified.Append(c); continue; }
             // Decomposing splits an accented letter into its base and its marks, so 'é' becomes
             // 'e' followed by a combining accent, and the first part with a glyph is kept.
             var plain = c.ToString().Normalize(System.Text.NormalizationForm.FormD)
                               .FirstOrDefault(d => ClassicSprites.Glyph(d) is not null);
             // When no part has a glyph, the default char comes back and the character becomes a
             // space.
-            text_.Append(plain == default ? ' ' : plain);
+            simplified.Append(plain == default ? ' ' : plain);
         }
-        return text_.ToString();
+        return simplified.ToString();
     }
 }
