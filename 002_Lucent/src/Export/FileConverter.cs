@@ -91,7 +91,7 @@ public static class FileConverter
 
         // Running an effect chain loads the whole file into memory, so at most two
         // files convert at once when steps are queued.
-        var options2 = new ParallelOptions
+        var parallelOptions = new ParallelOptions
         {
             MaxDegreeOfParallelism = steps.Count > 0 ? Math.Min(2, Parallelism) : Parallelism,
             CancellationToken = cancellation,
@@ -99,7 +99,7 @@ public static class FileConverter
 
         try
         {
-            await Parallel.ForEachAsync(Enumerable.Range(0, jobs.Count), options2, (index, token) =>
+            await Parallel.ForEachAsync(Enumerable.Range(0, jobs.Count), parallelOptions, (index, token) =>
             {
                 results[index] = ConvertOne(jobs[index], options, steps,
                     fraction => Report(index, fraction), token);
