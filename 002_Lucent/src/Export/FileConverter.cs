@@ -130,12 +130,12 @@ public static class FileConverter
                 var (buffer, notes) = Process(job.Source, steps,
                     fraction => progress(fraction * 0.600), cancellation);
                 // The steps have changed the audio, so its old ReplayGain tags aren't carried over.
-                // The resample note, if any, joins the step notes.
-                string? resampleNote = ExportPipeline.Write(new AudioBufferSampleProvider(buffer), buffer.Frames,
+                // The export's note, if any, joins the step notes.
+                string? exportNote = ExportPipeline.Write(new AudioBufferSampleProvider(buffer), buffer.Frames,
                     job.Destination, job.Source, audioChanged: true,
                     options, job.ReplaceExisting,
                     fraction => progress(0.600 + fraction * 0.400), cancellation);
-                if (resampleNote is not null) notes.Add(resampleNote);
+                if (exportNote is not null) notes.Add(exportNote);
                 // Duplicate notes from repeated steps are reported only once.
                 return new ConvertResult(job, null,
                     notes.Count > 0 ? string.Join(" ", notes.Distinct()) : null);
