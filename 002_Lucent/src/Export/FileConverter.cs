@@ -216,7 +216,7 @@ public static class FileConverter
             IOException io when SafeFile.IsFileInUse(io) =>
                 "The file is open in another program, or playing in Lucent.",
             IOException io when (io.HResult & 0xFFFF) == 0x70 => "The disk is full.",
-            IOException io => "The file couldn't be written (" + ex.Message + ").",
+            IOException => "The file couldn't be written (" + ex.Message + ").",
             _ => "The file couldn't be read or converted (" + ex.Message + ")."
         };
     }
