@@ -119,28 +119,28 @@ public sealed class Scrobbler
     private static string Count( int scrobbles ) => scrobbles == 1 ? "1 scrobble" : $"{scrobbles} scrobbles";
 
     /// <summary>Takes what is playing now, or null if nothing is, and counts the time since the last look toward the song while it plays.</summary>
-    public void Observe( Listening? now )
+    public void Observe( Listening? playing )
     {
         // How much time has passed since the last look, capped, since a computer that was asleep would
         // otherwise have a song counting for the whole of the time it slept.
-        DateTime now_ = _clock();
+        DateTime now = _clock();
 
         // The first look has nothing to measure from, so it adds no listening time.
-        TimeSpan step = _lastLook == default( DateTime ) ? TimeSpan.Zero : now_ - _lastLook;
+        TimeSpan step = _lastLook == default( DateTime ) ? TimeSpan.Zero : now - _lastLook;
 
         // The step is held between zero and LongestStep. A 90-second gap after sleep adds only 5
         // seconds, and a clock set backwards adds nothing.
         step = step < TimeSpan.Zero ? TimeSpan.Zero : step > LongestStep ? LongestStep : step;
 
-        _lastLook = now_;
+        _lastLook = now;
 
-        if ( now is { } listening && listening.Song is var heard && heard.Artist.Trim().Length > 0 && heard.Title.Trim().Length > 0 )
+        if ( playing is { } listening && listening.Song is var heard && heard.Artist.Trim().Length > 0 && heard.Title.Trim().Length > 0 )
         {
             // PlayedAgain is checked even for the same song, so a replay counts again. Going from
             // 3:00 back to 0:05 is a restart, but landing on 0:20 is not, since that is past
             // RestartWithin.
             if ( _song is null || !heard.IsSameSong( _song ) || PlayedAgain( listening.Position ) )
-                Start( listening, now_ );
+                Start( listening, now );
             else
             {
                 // Time counts only when this look and the one before both saw the song playing. A
@@ -188,7 +188,7 @@ public sealed class Scrobbler
             _toldNowPlaying = false;
         }
 
-        if ( _waiting.Count > 0 && !_sending && now_ >= _sendAfter )
+        if ( _waiting.Count > 0 && !_sending && now >= _sendAfter )
             _ = SendAsync();
     }
 
