@@ -349,10 +349,10 @@ public sealed class Scrobbler
             // listen rather than when it was sent.
             DateTimeOffset tooOld = new( DateTime.SpecifyKind( _clock() - KeepFor, DateTimeKind.Utc ) );
             // Unix seconds here, to match Scrobble.StartedAt.
-            long tooOld_ = tooOld.ToUnixTimeSeconds();
+            long tooOldSeconds = tooOld.ToUnixTimeSeconds();
 
             // The file is written only when something was actually dropped.
-            if ( _waiting.RemoveAll( scrobble => scrobble.StartedAt < tooOld_ ) > 0 )
+            if ( _waiting.RemoveAll( scrobble => scrobble.StartedAt < tooOldSeconds ) > 0 )
                 Save();
 
             while ( _waiting.Count > 0 )
