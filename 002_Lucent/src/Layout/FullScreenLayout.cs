@@ -312,12 +312,12 @@ public static partial class FullScreenLayout
         if (asked is { } askedLeft)
         {
             left = askedLeft;
-            var half = new TileRect(area.Left, area.Top, left - area.Left, area.Height);
-            var half2 = new TileRect(left + column, area.Top, area.Right - left - column, area.Height);
+            var leftHalf = new TileRect(area.Left, area.Top, left - area.Left, area.Height);
+            var rightHalf = new TileRect(left + column, area.Top, area.Right - left - column, area.Height);
             // The side takes the left half, unless the right half is the narrower one and too
             // narrow for the others.
-            (sideRegion, othersRegion) = half2.Width >= half.Width || half2.Width >= NeededWidth(others)
-                ? (half, half2) : (half2, half);
+            (sideRegion, othersRegion) = rightHalf.Width >= leftHalf.Width || rightHalf.Width >= NeededWidth(others)
+                ? (leftHalf, rightHalf) : (rightHalf, leftHalf);
             if (!keepSide || sideRegion.Width < NeededWidth(side)) MoveSide(side, sideQueues, others, usable, column);
         }
         else
