@@ -114,16 +114,16 @@ public static partial class FullScreenLayout
         TileRect screen, List<TileWindow> windows)
     {
         var player = windows.First(window => window.Kind == TileKind.Player);
-        var visualiser = windows.FirstOrDefault(window => window.Kind == TileKind.Equalizer);
+        var equalizer = windows.FirstOrDefault(window => window.Kind == TileKind.Equalizer);
         var queue = windows.FirstOrDefault(window => window.Kind == TileKind.Queue);
         var others = windows.Where(window => window.Kind is TileKind.Library or TileKind.Artwork).ToList();
         var main = windows.Where(window => window.Kind is TileKind.Visuals or TileKind.Video or TileKind.Analyzer or TileKind.Radio or TileKind.Editor)
             .OrderBy(window => window.Kind).ToList();
-        var column = Math.Max(player.Width, visualiser?.Width ?? 0);
+        var column = Math.Max(player.Width, equalizer?.Width ?? 0);
         // The queue takes at least its minimum height, or four fifths of the column. For example,
-        // a player 300x200 and a visualiser 400x100 give a column of 400. With a queue MinHeight
+        // a player 300x200 and an equalizer 400x100 give a column of 400. With a queue MinHeight
         // of 250, height = 200 + 100 + max(250, 320) = 620.
-        var height = player.Height + (visualiser?.Height ?? 0) + (queue == null ? 0 : Math.Max(queue.MinHeight, column * 0.8));
+        var height = player.Height + (equalizer?.Height ?? 0) + (queue == null ? 0 : Math.Max(queue.MinHeight, column * 0.8));
         // Windows beside the column need some height to sit in, so the block is kept at least 0.9
         // of the column tall.
         if (others.Count > 0 || main.Count > 0) height = Math.Max(height, column * 0.9);
@@ -247,9 +247,9 @@ public static partial class FullScreenLayout
             area = Beside(area, window.LockedAt.Value);
         var free = windows.Where(window => !window.LockedAt.HasValue).ToList();
         var player = windows.FirstOrDefault(window => window.Kind == TileKind.Player);
-        var visualiser = free.FirstOrDefault(window => window.Kind == TileKind.Equalizer);
+        var equalizer = free.FirstOrDefault(window => window.Kind == TileKind.Equalizer);
         // The column is never wider than the area left after the locked windows.
-        var column = Math.Min(player?.Width ?? visualiser?.Width ?? 0, area.Width);
+        var column = Math.Min(player?.Width ?? equalizer?.Width ?? 0, area.Width);
         var height = player?.Height ?? 0;
 
         // A player that asked where it goes keeps that place, pulled back inside the area, and is
@@ -265,9 +265,9 @@ public static partial class FullScreenLayout
         }
         var centred = !asked.HasValue && style is TileStyle.Centred or TileStyle.CentredMirrored;
         var mirrored = !asked.HasValue && style is TileStyle.CentredMirrored or TileStyle.Mirrored;
-        // The visualiser sits under the player when there is height for it, and joins the others when not.
-        var visualiserAtTop = visualiser != null && top + height + visualiser.Height > area.Bottom + 0.5;
-        var reserve = visualiser == null || visualiserAtTop ? 0 : visualiser.Height;
+        // The equalizer sits under the player when there is height for it, and joins the others when not.
+        var equalizerAtTop = equalizer != null && top + height + equalizer.Height > area.Bottom + 0.5;
+        var reserve = equalizer == null || equalizerAtTop ? 0 : equalizer.Height;
         var under = top + height + reserve;
         var usable = area.Bottom - under;
 
@@ -278,7 +278,7 @@ public static partial class FullScreenLayout
             .OrderBy(window => window.Kind).ToList();
         // Inserting at 1 keeps the first of the others first, since the first window packed into a
         // region takes its full width.
-        if (visualiserAtTop) others.Insert(others.Count > 0 ? 1 : 0, visualiser);
+        if (equalizerAtTop) others.Insert(others.Count > 0 ? 1 : 0, equalizer);
 
         // A queue that does not fit under the player joins the others.
         if (sideQueues.Count > 0)
@@ -363,7 +363,7 @@ public static partial class FullScreenLayout
         }
         // A locked player is not placed; it stays where the user put it.
         if (player != null && !player.LockedAt.HasValue) result.Places[player.Key] = new TileRect(left, top, player.Width, player.Height);
-        if (visualiser != null && !visualiserAtTop) result.Places[visualiser.Key] = new TileRect(left, top + height, column, reserve);
+        if (equalizer != null && !equalizerAtTop) result.Places[equalizer.Key] = new TileRect(left, top + height, column, reserve);
 
         // What is under the player takes the whole width when nothing else shares the screen.
         var underWidth = others.Count == 0 && side.Count == 0 && !asked.HasValue ? area.Right - left : column;
