@@ -159,10 +159,10 @@ internal sealed class Mp4Pieces
                     {
                         // Frames from a run with no data offset are counted from this mdat's body.
                         // The rest are byte positions in the piece and are taken as they stand.
-                        var at2 = absolute ? box.Body + offset : offset;
-                        if (at2 >= box.Body && at2 + size <= box.End)
+                        var frameAt = absolute ? box.Body + offset : offset;
+                        if (frameAt >= box.Body && frameAt + size <= box.End)
                         {
-                            Write(audio, piece.AsSpan((int)at2, size));
+                            Write(audio, piece.AsSpan((int)frameAt, size));
                         }
                     }
 
