@@ -48,7 +48,7 @@ public static class Mp4Sound
 		using var file = new FileStream(movie.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16);
 
 		float[][]? buffer = null;
-		int frames = 0, rate = 0, channels = 0, error = 0;
+		int keptChannels = 0, rate = 0, channels = 0, error = 0;
 		long shift = 0, delay = 0;
 		var packet = Array.Empty<byte>();
 		var samples = Array.Empty<float>();
@@ -94,9 +94,9 @@ public static class Mp4Sound
 				if (track.End > longest.TotalSeconds) throw new InvalidDataException("This video's sound is longer than the editor can hold in memory.");
 
 				// `[0]` and `[1]` are left and right
-				(frames, shift, delay) = (Math.Min(2, channels), (long)Math.Round((double)track.Shift * rate / track.Timescale), (long)Math.Round(track.Delay * rate));
+				(keptChannels, shift, delay) = (Math.Min(2, channels), (long)Math.Round((double)track.Shift * rate / track.Timescale), (long)Math.Round(track.Delay * rate));
 				int length = (int)Math.Max(1, Math.Round(track.End * rate));
-				buffer = Enumerable.Range(0, frames).Select(_ => new float[length]).ToArray();
+				buffer = Enumerable.Range(0, keptChannels).Select(_ => new float[length]).ToArray();
 			}
 
 			// Packets whose rate or channels differ from the first decoded one are left out
@@ -110,10 +110,10 @@ public static class Mp4Sound
 			int from = (int)Math.Clamp(-at_, 0, wave), to = (int)Math.Clamp(buffer[0].Length - at_, 0, wave);
 			if (to > from)
 			{
-				float[][] part = new float[frames][];
-				for (int channel = 0; channel < frames; channel++) part[channel] = new float[wave];
+				float[][] part = new float[keptChannels][];
+				for (int channel = 0; channel < keptChannels; channel++) part[channel] = new float[wave];
 				AudioFileLoader.CopyFrames(samples, wave, channels, part, 0);
-				for (int channel = 0; channel < frames; channel++) Array.Copy(part[channel], from, buffer[channel], at_ + from, to - from);
+				for (int channel = 0; channel < keptChannels; channel++) Array.Copy(part[channel], from, buffer[channel], at_ + from, to - from);
 			}
 
 			// Reported once each time the index passes into a new block of 256 samples, to keep progress calls cheap.
