@@ -104,16 +104,16 @@ public static class Mp4Sound
 			// The sample's decode time moved to the buffer's rate, less the edit shift and plus
 			// the start delay. At 48000 Hz on a 90000 timescale, a Dts of 180000 with no shift or
 			// delay lands at frame 96000.
-			var at_ = (long)Math.Round((double)sample.Dts * rate / track.Timescale) - shift + delay;
+			var landsAt = (long)Math.Round((double)sample.Dts * rate / track.Timescale) - shift + delay;
 
 			// Only the part that falls within the buffer is copied
-			int from = (int)Math.Clamp(-at_, 0, wave), to = (int)Math.Clamp(buffer[0].Length - at_, 0, wave);
+			int from = (int)Math.Clamp(-landsAt, 0, wave), to = (int)Math.Clamp(buffer[0].Length - landsAt, 0, wave);
 			if (to > from)
 			{
 				float[][] part = new float[keptChannels][];
 				for (int channel = 0; channel < keptChannels; channel++) part[channel] = new float[wave];
 				AudioFileLoader.CopyFrames(samples, wave, channels, part, 0);
-				for (int channel = 0; channel < keptChannels; channel++) Array.Copy(part[channel], from, buffer[channel], at_ + from, to - from);
+				for (int channel = 0; channel < keptChannels; channel++) Array.Copy(part[channel], from, buffer[channel], landsAt + from, to - from);
 			}
 
 			// Reported once each time the index passes into a new block of 256 samples, to keep progress calls cheap.
