@@ -144,7 +144,7 @@ public static class Mp4Sound
 
 		// The sound sample entry's version, channel count, sample size in bits and 16.16 rate
 		int version = BinaryPrimitives.ReadUInt16BigEndian(entry.AsSpan(0x10)),
-			samples = BinaryPrimitives.ReadUInt16BigEndian(entry.AsSpan(0x18)),
+			channels = BinaryPrimitives.ReadUInt16BigEndian(entry.AsSpan(0x18)),
 			inBits = BinaryPrimitives.ReadUInt16BigEndian(entry.AsSpan(0x1A)),
 			rate = (int)BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(0x20)) >>> 16;
 		uint? flags = null;
@@ -155,7 +155,7 @@ public static class Mp4Sound
 		{
 			if (entry.Length < 72) return default;
 			rate = (int)double.Round(BinaryPrimitives.ReadDoubleBigEndian(entry.AsSpan(0x28)));
-			samples = (int)BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(0x30));
+			channels = (int)BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(0x30));
 			inBits = (int)BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(0x38));
 			flags = BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(0x3C));
 		}
@@ -177,28 +177,28 @@ public static class Mp4Sound
 				if (Find(entry, "pcmC") is not { } child || child + 14 > entry.Length) return default;
 				// `pcmC` holds a version and flags, then a format byte whose low bit means little
 				// endian, then the sample size in bits.
-				layout = new(rate, samples, entry[child + 13] / 8, format == "fpcm", (entry[child + 12] & 1) != 0);
+				layout = new(rate, channels, entry[child + 13] / 8, format == "fpcm", (entry[child + 12] & 1) != 0);
 				break;
 
 			// Flags: 1 floating point, 2 big endian, 4 signed integer
-			case "lpcm" when flags is { } i: layout = new(rate, samples, inBits / 8, (i & 1) != 0, (i & 2) == 0, (i & 5) == 0); break;
+			case "lpcm" when flags is { } i: layout = new(rate, channels, inBits / 8, (i & 1) != 0, (i & 2) == 0, (i & 5) == 0); break;
 
 			// Little endian signed integers
-			case "sowt": layout = new(rate, samples, inBits / 8, false, true); break;
+			case "sowt": layout = new(rate, channels, inBits / 8, false, true); break;
 
 			// Big endian signed integers
-			case "twos": layout = new(rate, samples, inBits / 8, false, false); break;
+			case "twos": layout = new(rate, channels, inBits / 8, false, false); break;
 
 			// 8-bit unsigned integers
-			case "raw ": layout = new(rate, samples, 1, false, false, true); break;
+			case "raw ": layout = new(rate, channels, 1, false, false, true); break;
 
 			// QuickTime's 24 or 32 bit integers
-			case "in24": layout = new(rate, samples, 3, false, littleEndian); break;
-			case "in32": layout = new(rate, samples, 4, false, littleEndian); break;
+			case "in24": layout = new(rate, channels, 3, false, littleEndian); break;
+			case "in32": layout = new(rate, channels, 4, false, littleEndian); break;
 
 			// QuickTime's 32 or 64 bit floating point
-			case "fl32": layout = new(rate, samples, 4, true, littleEndian); break;
-			case "fl64": layout = new(rate, samples, 8, true, littleEndian); break;
+			case "fl32": layout = new(rate, channels, 4, true, littleEndian); break;
+			case "fl64": layout = new(rate, channels, 8, true, littleEndian); break;
 
 			default: return default;
 		}
