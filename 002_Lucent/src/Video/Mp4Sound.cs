@@ -232,20 +232,20 @@ public static class Mp4Sound
 		if (at < 0) return null;
 
 		// BE `esds`' length, which might go over `entry`'s
-		int size = 8 + at - 4;
-		uint length = BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(size));
+		int esdsAt = 8 + at - 4;
+		uint length = BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(esdsAt));
 		// The descriptors are read no further than both the box's stated end and the entry's end.
-		int limit = (int)Math.Min(entry.Length, size + (long)length), body = size + 0xC;
+		int limit = (int)Math.Min(entry.Length, esdsAt + (long)length), body = esdsAt + 0xC;
 		if (ReadDescriptor(entry, ref body, limit) is not (3, var es)) return null;
 
 		// ES_Descriptor: its ID, then flags for a dependency, a URL and an OCR stream
 		body += 2;
-		var forget = entry[body++];
+		var flags = entry[body++];
 		// Each optional field is skipped only when its flag is set; the URL's first byte is its
 		// length.
-		if ((forget & 0x80) != 0) body += 2;
-		if ((forget & 0x40) != 0 && body < es) body += 1 + entry[body];
-		if ((forget & 0x20) != 0) body += 2;
+		if ((flags & 0x80) != 0) body += 2;
+		if ((flags & 0x40) != 0 && body < es) body += 1 + entry[body];
+		if ((flags & 0x20) != 0) body += 2;
 
 		// DecoderConfigDescriptor, whose object type has to be MPEG-4 or MPEG-2 AAC
 		if (ReadDescriptor(entry, ref body, es) is not (4, var descriptor) || body + 13 > descriptor) return null;
