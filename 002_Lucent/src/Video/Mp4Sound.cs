@@ -266,9 +266,9 @@ public static class Mp4Sound
 		// The size takes at most four 7-bit bytes, high bit meaning more follow.
 		for (int each = 0; each < 4 && at < limit; each++)
 		{
-			var then = data[at++];
-			size = size << 7 | then & 0x7F;
-			if ((then & 0x80) == 0) break;
+			var sizeByte = data[at++];
+			size = size << 7 | sizeByte & 0x7F;
+			if ((sizeByte & 0x80) == 0) break;
 		}
 		var end = at + size;
 		return end <= limit ? ((int)tag, end) : null;
