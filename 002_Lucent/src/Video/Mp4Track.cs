@@ -309,7 +309,7 @@ public sealed class Mp4Track
         {
             double first = ranges[r].Start, end = ranges[r].End;
             double target = first + claim;
-            int kept0 = kept.Count;
+            int keptBefore = kept.Count;
             for (var i = 0; i < Samples.Length; i++)
             {
                 double shown = Shown(i), length = (double)Samples[i].Duration / Timescale;
@@ -339,7 +339,7 @@ public sealed class Mp4Track
             // that ends inside it: the excess carries into the next range rather than
             // being padded away — what lines the audio up with the picture.
             claim = (double)at / Timescale + mute - (starts[r] + ranges[r].Length);
-            if (kept.Count == kept0) claim = 0;
+            if (kept.Count == keptBefore) claim = 0;
         }
         var span = Math.Max(0.0, Math.Min(total, (double)at / Timescale + mute) - mute);
         return new TrackPlan(kept, 0, mute, span);
