@@ -327,10 +327,10 @@ public sealed class Mp4Track
                     // A picture belongs to every range it overlaps, by its share of it:
                     // a 30fps frame is no instant, and dropping either it or the frame
                     // before it would cost that range half a frame it was promised.
-                    double length2 = Math.Min(end, shown + length) - Math.Max(first, shown);
-                    if (length2 <= 0) continue;
+                    double overlap = Math.Min(end, shown + length) - Math.Max(first, shown);
+                    if (overlap <= 0) continue;
                     if (r == 0 && kept.Count == 0 && shown > first + 0.0005) mute = shown - first;
-                    uint ticks = (uint)Math.Max(1, Math.Round(length2 * Timescale));
+                    uint ticks = (uint)Math.Max(1, Math.Round(overlap * Timescale));
                     kept.Add(Samples[i] with { Dts = at, Duration = ticks, CompositionOffset = 0 });
                     at += ticks;
                 }
