@@ -192,7 +192,7 @@ public sealed class Mp4Track
         else throw new InvalidDataException("A track has no chunk offsets.");
 
         var location = new long[total];
-        var chunkIndex = new uint[total];
+        var sampleDescription = new uint[total];
         var stsc = stbl.Find("stsc") ?? throw new InvalidDataException("A track has no chunk table.");
         int sample = 0;
         {
@@ -209,7 +209,7 @@ public sealed class Mp4Track
                     for (var within = 0; within < samplesPerChunk && sample < total; sample++, within++)
                     {
                         location[sample] = at;
-                        chunkIndex[sample] = description;
+                        sampleDescription[sample] = description;
                         at += size[sample];
                     }
                 }
@@ -258,7 +258,7 @@ public sealed class Mp4Track
         long now = 0;
         for (var i = 0; i < total; i++)
         {
-            samples[i] = new Mp4Sample(location[i], size[i], now, duration[i], composition[i], sync[i], chunkIndex[i]);
+            samples[i] = new Mp4Sample(location[i], size[i], now, duration[i], composition[i], sync[i], sampleDescription[i]);
             now += duration[i];
         }
         return samples;
