@@ -383,8 +383,8 @@ public sealed class VideoStream : WaveStream, IPlayerControlled, ILiveStream
                 long due = block.Pts + block.Used * 1_000_000L / _rate;
                 // This is the time the next output frame will be heard. Frames already written in
                 // this call push it later by written/rate seconds.
-                long maxima = at + written * 1_000_000L / _rate;
-                long error = due - maxima;
+                long heardAt = at + written * 1_000_000L / _rate;
+                long error = due - heardAt;
                 // Before the sound is lined up, the tolerance is tight (15 ms) so it can settle in
                 // place. Once lined, the wider 60 ms lets small clock jitter pass without
                 // repeatedly skipping or padding.
