@@ -217,8 +217,8 @@ public sealed class VideoStream : WaveStream, IPlayerControlled, ILiveStream
     private static bool IsPlaylist(string address)
     {
         if (!Uri.TryCreate(address, UriKind.Absolute, out var uri)) return false;
-        string mine = Path.GetExtension(uri.AbsolutePath).ToLowerInvariant();
-        return mine is ".pls" or ".m3u" or ".asx" or ".xspf";
+        string extension = Path.GetExtension(uri.AbsolutePath).ToLowerInvariant();
+        return extension is ".pls" or ".m3u" or ".asx" or ".xspf";
     }
 
     // A four-character codec code is not something a person reads.
