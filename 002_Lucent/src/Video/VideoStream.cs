@@ -126,10 +126,9 @@ public sealed class VideoStream : WaveStream, IPlayerControlled, ILiveStream
         HasSound = live || tracks.Any(track => track.TrackType == TrackType.Audio);
         _hasPicture = tracks.Any(track => track.TrackType == TrackType.Video);
         {
-            var track = audio;
             // Rates outside 8 kHz to 384 kHz, including 0 from an unknown track, fall back to
             // 48000.
-            _rate = track.Rate is >= 8000 and <= 384000 ? (int)track.Rate : DefaultRate;
+            _rate = audio.Rate is >= 8000 and <= 384000 ? (int)audio.Rate : DefaultRate;
             _format = WaveFormat.CreateIeeeFloatWaveFormat(_rate, Channels);
             // A station's buffering and the heard delay both sit ahead of the playhead,
             // so it has to hold well over them to be ahead at all.
