@@ -405,8 +405,8 @@ public static class VideoSelfTest {
 		// A hundredth of a second of sound in bytes, and the integer division drops any fraction:
 		// at 48000 Hz with an 8-byte block (two float channels) it is 480 × 8 = 3840 bytes, and at
 		// 44100 Hz it is 441 frames.
-		var quarter = hertz / 100 * video.WaveFormat.BlockAlign;
-		var buffer = new byte[quarter];
+		var hundredth = hertz / 100 * video.WaveFormat.BlockAlign;
+		var buffer = new byte[hundredth];
 		var apart = int.MaxValue;
 		// The sound is read a hundredth of a second at a time, once every 10 ms.
 		var time = Stopwatch.StartNew();
