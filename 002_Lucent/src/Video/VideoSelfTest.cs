@@ -343,14 +343,14 @@ public static class VideoSelfTest {
 		}
 		// Just after the flashes at 1 s and 2 s, and between them.
 		var atOne = Still(1.034);
-		var atTwoHalves = Still(1.5);
+		var atOneAndAHalf = Still(1.5);
 		var atTwo = Still(2.034);
 		// The is-null patterns also catch a still that came back with no frame.
-		if (atOne is null or "dark" || atTwoHalves != "dark" || atTwo is null or "dark") {
-			log($"::error::Video: the editor's picture of {name} at 1 s, 1.5 s and 2 s was {atOne ?? "nothing"}, {atTwoHalves ?? "nothing"} and {atTwo ?? "nothing"}, not the flash, the dimmed pattern, then the flash.");
+		if (atOne is null or "dark" || atOneAndAHalf != "dark" || atTwo is null or "dark") {
+			log($"::error::Video: the editor's picture of {name} at 1 s, 1.5 s and 2 s was {atOne ?? "nothing"}, {atOneAndAHalf ?? "nothing"} and {atTwo ?? "nothing"}, not the flash, the dimmed pattern, then the flash.");
 			return 1;
 		}
-		log($"Video: the editor shows {name}'s pictures where asked ({atOne} at 1 s, {atTwoHalves} at 1.5 s, {atTwo} at 2 s).");
+		log($"Video: the editor shows {name}'s pictures where asked ({atOne} at 1 s, {atOneAndAHalf} at 1.5 s, {atTwo} at 2 s).");
 		return 0;
 	}
 
