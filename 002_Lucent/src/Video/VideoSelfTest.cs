@@ -463,7 +463,7 @@ public static class VideoSelfTest {
 						// The beep's time in microseconds: the clock taken before this read, plus
 						// 100 ms, plus how far into the chunk it fell. At 48000 Hz, frame 240 adds
 						// 240 × 1_000_000 / 48000 = 5000 µs.
-						run.Beeps.Add(picture + 100_000 + (beep * 1_000_000 / hertz));
+						run.Beeps.Add(picture + VideoStream.HeardDelayUs + (beep * 1_000_000 / hertz));
 					}
 					apart = 0;
 				}
