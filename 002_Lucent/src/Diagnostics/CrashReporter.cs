@@ -292,7 +292,7 @@ public static class CrashReporter
             return File.Exists(CheckedFile)
                 && DateTime.TryParse(File.ReadAllText(CheckedFile), null, System.Globalization.DateTimeStyles.RoundtripKind, out var time)
                 ? time.ToUniversalTime()
-                : (DateTime?)null;
+                : null;
         }
         catch (Exception)
         {

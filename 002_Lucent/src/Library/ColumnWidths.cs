@@ -253,11 +253,11 @@ public static class ColumnWidthsSelfTest
 
         Check("fit to the widest text and its padding",
             [ColumnWidths.Fit(widths, 0, 70.2, Room)],
-            [(double)88], log, ref failures);
+            [88], log, ref failures);
 
         Check("fit no narrower than the least",
             [ColumnWidths.Fit(widths, 1, 3, Room)],
-            [(double)48], log, ref failures);
+            [48], log, ref failures);
 
         Check("a double-click on the title's line fits the first column",
             ColumnWidths.FittedBy(0).Select(index => (double)index), [0], log, ref failures);

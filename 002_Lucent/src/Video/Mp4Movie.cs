@@ -229,7 +229,7 @@ public sealed class Mp4Movie
         {
             var trak = _boxes[track];
             var media = trak.Find("mdia");
-            long mediaLength = plan.Samples.Sum(sample => (long)sample.Duration);
+            long mediaLength = plan.Samples.Sum(sample => sample.Duration);
             long movieLength = (long)Math.Round((plan.Delay + plan.Length) * Timescale);
             longest = Math.Max(longest, movieLength);
             var edits = new BoxData().U32(0).U32(plan.Delay > 0 ? 2u : 1u);

@@ -235,7 +235,7 @@ public static class Mp4Sound
 		int esdsAt = 8 + at - 4;
 		uint length = BinaryPrimitives.ReadUInt32BigEndian(entry.AsSpan(esdsAt));
 		// The descriptors are read no further than both the box's stated end and the entry's end.
-		int limit = (int)Math.Min(entry.Length, esdsAt + (long)length), body = esdsAt + 0xC;
+		int limit = (int)Math.Min(entry.Length, esdsAt + length), body = esdsAt + 0xC;
 		if (ReadDescriptor(entry, ref body, limit) is not (3, var es)) return null;
 
 		// ES_Descriptor: its ID, then flags for a dependency, a URL and an OCR stream
@@ -271,7 +271,7 @@ public static class Mp4Sound
 			if ((sizeByte & 0x80) == 0) break;
 		}
 		var end = at + size;
-		return end <= limit ? ((int)tag, end) : null;
+		return end <= limit ? (tag, end) : null;
 	}
 
 	private sealed class PcmDecoder(PcmFormat format) : IPacketDecoder

@@ -203,7 +203,7 @@ public sealed class VideoStream : WaveStream, IPlayerControlled, ILiveStream
         {
             // The audio track's own four-character code, which only exists once
             // the stream is playing.
-            uint fourcc = (uint)(_player.Media?.Tracks.FirstOrDefault(track => track.TrackType == TrackType.Audio).Codec ?? 0);
+            uint fourcc = _player.Media?.Tracks.FirstOrDefault(track => track.TrackType == TrackType.Audio).Codec ?? 0;
             return fourcc == 0 ? null : CodecName(fourcc);
         }
     }
