@@ -98,7 +98,7 @@ public static class LibraryColumns
             LibraryColumn.Key => tags.Key,
             LibraryColumn.Length => item.DurationText,
             LibraryColumn.Bitrate => item.Track is { Bitrate: > 0 } track ? $"{track.Bitrate} kbps" : string.Empty,
-            LibraryColumn.SampleRate => item.Track is { SampleRate: > 0 } platform ? $"{platform.SampleRate / 1000.0:0.#} kHz" : string.Empty,
+            LibraryColumn.SampleRate => item.Track is { SampleRate: > 0 } track ? $"{track.SampleRate / 1000.0:0.#} kHz" : string.Empty,
             LibraryColumn.Format => FormatOf(item),
             LibraryColumn.Rating => TrackStats.Stars(item.Rating),
             LibraryColumn.Plays => item.Plays > 0 ? item.Plays.ToString("N0") : string.Empty,
