@@ -50,7 +50,7 @@ public sealed class LibraryItemComparer : IComparer {
 			return result;
 		}
 
-		int use = _sort switch {
+		int order = _sort switch {
 			LibrarySort.Newest => b.Added.CompareTo(a.Added),
 			LibrarySort.Oldest => a.Added.CompareTo(b.Added),
 			LibrarySort.Title => CompareText(a.Title, b.Title),
@@ -60,8 +60,8 @@ public sealed class LibraryItemComparer : IComparer {
 			LibrarySort.Rating => Then(b.Rating.CompareTo(a.Rating), a, b),
 			_ => CompareText(a.FileName, b.FileName)
 		};
-		if (use == 0) return string.Compare(a.Path, b.Path, StringComparison.OrdinalIgnoreCase);
-		return use;
+		if (order == 0) return string.Compare(a.Path, b.Path, StringComparison.OrdinalIgnoreCase);
+		return order;
 	}
 
 	// Ties on the other sorts fall back to the artist, rather than by whatever order the
