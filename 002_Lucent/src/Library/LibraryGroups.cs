@@ -173,11 +173,10 @@ public static class LibraryGroups
             _unknownLast = settings.LibraryGrouping != LibraryGrouping.Folders;
             // Album order keeps an album's songs together in track order, within the sorts where
             // songs are not ranked by name.
-            bool albumOrder = settings.LibrarySortColumn is null &&
+            _albumOrder = settings.LibrarySortColumn is null &&
                 settings.LibrarySort is LibrarySort.Newest or LibrarySort.Oldest or LibrarySort.Artist;
             bool byName = settings.LibrarySortColumn is null &&
                 settings.LibrarySort is LibrarySort.Title or LibrarySort.FileName;
-            _albumOrder = albumOrder;
             List<LibraryItem> songs = items.Where(item => !item.IsPlaceholder).ToList();
             if (byName)
             {
