@@ -155,7 +155,7 @@ public sealed partial class TempoKeyFiller : IDisposable
             return false;
         // The temporary and backup copies made while saving share the song's path plus a suffix,
         // so the suffix is cut off before the lookup.
-        foreach (var suffix in new[] { ".lucent-saving", ".lucent-backup" })
+        foreach (var suffix in new[] { TagWriter.TempSuffix, TagWriter.BackupSuffix })
         {
             if (path.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 path = path.Substring(0, path.Length - suffix.Length);
