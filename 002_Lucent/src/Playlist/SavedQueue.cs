@@ -75,14 +75,14 @@ public static class SavedQueue
                 // to the entry that follows them.
                 if (line.Length == 0 || line.StartsWith('#')) { notes.Take(line); continue; }
 
-                var tags = notes.Song(line);
+                var streamed = notes.Song(line);
                 // a file that has gone is left out of the queue it was put into
-                if (tags != null || (Path.IsPathRooted(line) && File.Exists(line)))
+                if (streamed != null || (Path.IsPathRooted(line) && File.Exists(line)))
                 {
                     // The index is taken before the add, so it counts only the kept songs and
                     // stays valid when earlier files have gone.
                     if (marked) current = songs.Count;
-                    songs.Add(new SavedSong(line, tags));
+                    songs.Add(new SavedSong(line, streamed));
                 }
 
                 marked = false;
