@@ -120,9 +120,9 @@ namespace Lucent.Radio
 				return _videoCodecs;
 
 			// Only the most used codecs that carry video and hold stations are asked for.
-			List<DirectoryCount> tags = await GetAsync<List<DirectoryCount>>(
+			List<DirectoryCount> codecs = await GetAsync<List<DirectoryCount>>(
 				"json/codecs?order=stationcount&reverse=true&hidebroken=true", cancel);
-			_videoCodecs = tags
+			_videoCodecs = codecs
 				.Where(codec => codec.StationCount > 0 && RadioStation.IsVideoCodec(codec.Name))
 				.Select(codec => codec.Name)
 				.Take(12)
