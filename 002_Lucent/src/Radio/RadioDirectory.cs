@@ -248,9 +248,8 @@ namespace Lucent.Radio
 					using HttpResponseMessage response = await _http.SendAsync(request, cancel);
 					response.EnsureSuccessStatusCode();
 					await using Stream content = await response.Content.ReadAsStreamAsync(cancel);
-					T payload = await JsonSerializer.DeserializeAsync<T>(content, JsonOptions, cancel)
+					return await JsonSerializer.DeserializeAsync<T>(content, JsonOptions, cancel)
 						?? throw new InvalidDataException("The radio directory sent nothing back.");
-					return payload;
 				}
 				catch (Exception ex) when (!(ex is OperationCanceledException) || !cancel.IsCancellationRequested)
 				{
