@@ -70,16 +70,16 @@ public sealed class GifEncoder
 
             for (var x = 0; x < Width; x++)
             {
-                var blue = row[x * 4 + 2];
+                var red = row[x * 4 + 2];
                 var green = row[x * 4 + 1];
-                var red = row[x * 4];
+                var blue = row[x * 4];
 
-                rgb[at++] = blue;
-                rgb[at++] = green;
                 rgb[at++] = red;
+                rgb[at++] = green;
+                rgb[at++] = blue;
                 // The histogram is counted as each picture arrives, so Write never rescans the
                 // frames to build the palette.
-                _histogram[Bin(blue, green, red)]++;
+                _histogram[Bin(red, green, blue)]++;
             }
         }
 
