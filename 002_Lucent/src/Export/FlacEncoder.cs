@@ -464,7 +464,7 @@ public sealed class FlacEncoder : IDisposable
 
         // LPC, only on blocks longer than 32 samples. An order whose residual would not fit the
         // residual coder is dropped outright rather than risk a frame it could not write.
-        if (_settings.MaxLpcOrder > 0 && n > BatchBlocks)
+        if (_settings.MaxLpcOrder > 0 && n > 32)
         {
             foreach (var (order, precision, shift, coefficients) in LpcCandidates(samples, bits))
             {
