@@ -42,7 +42,7 @@ public static class CueSheet
     {
         List<TrackMark> tracks = [];
         string? title = null, performer = null;
-        var horizon = false;
+        var inTrack = false;
         var files = 0;
         foreach (var file in File.ReadLines(path))
         {
@@ -52,9 +52,9 @@ public static class CueSheet
             {
                 // Title and performer start over with each track.
                 (title, performer) = (null, null);
-                horizon = true;
+                inTrack = true;
             }
-            else if (horizon && line.StartsWith("PERFORMER ", StringComparison.OrdinalIgnoreCase)) performer = line[10..].Trim().Trim('"');
+            else if (inTrack && line.StartsWith("PERFORMER ", StringComparison.OrdinalIgnoreCase)) performer = line[10..].Trim().Trim('"');
             else if (line.StartsWith("TITLE ", StringComparison.OrdinalIgnoreCase)) title = line[6..].Trim().Trim('"');
             else if (line.StartsWith("INDEX 01 ", StringComparison.OrdinalIgnoreCase))
             {
