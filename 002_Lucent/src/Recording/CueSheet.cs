@@ -44,9 +44,9 @@ public static class CueSheet
         string? title = null, performer = null;
         var inTrack = false;
         var files = 0;
-        foreach (var file in File.ReadLines(path))
+        foreach (var raw in File.ReadLines(path))
         {
-            var line = file.Trim();
+            var line = raw.Trim();
             if (line.StartsWith("FILE ", StringComparison.OrdinalIgnoreCase) && ++files > 1) break;  // a second file is a different recording
             if (line.StartsWith("TRACK ", StringComparison.OrdinalIgnoreCase))
             {
