@@ -416,7 +416,7 @@ public sealed class LiveRecorder : ILiveInputSink, IDisposable
     private void Process(float[] block)
     {
         // The cast undoes the float encoding made in Write.
-        var framesInRate = (int)block[0];
+        var inputRate = (int)block[0];
         var frames = (block.Length - 1) / Channels;
 
         // The block counts as leaving the queue here, before its work is done, so a slow write
@@ -424,9 +424,9 @@ public sealed class LiveRecorder : ILiveInputSink, IDisposable
         Interlocked.Add(ref _queuedFrames, -frames);
 
         var audio = block.AsSpan(1);
-        if (framesInRate != SampleRate)
+        if (inputRate != SampleRate)
         {
-            audio = Resample(audio, frames, framesInRate);
+            audio = Resample(audio, frames, inputRate);
             frames = audio.Length / Channels;
             // Early blocks can yield nothing while the resampler fills its filter. Such a block is
             // then skipped entirely, including the meters.
