@@ -65,9 +65,9 @@ public sealed class RecordingSettings
         Plugins = chain.Count > 0 ? Lucent.Editor.Plugins.PluginChain.ToPreset("Record", chain.Slots) : null;
     }
 
-    public static string DefaultFolder => System.IO.Path.Combine(PathsDefaultMusic(), "Lucent Recordings");
+    public static string DefaultFolder => System.IO.Path.Combine(DefaultMusicFolder(), "Lucent Recordings");
 
-    static string PathsDefaultMusic()
+    static string DefaultMusicFolder()
     {
         string music = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
         // When the platform reports no Music folder, a Music folder under the user profile is used
