@@ -193,7 +193,7 @@ public sealed class AppSettings
     /// <summary>The country code stations are limited to, or null for anywhere.</summary>
     public string? RadioCountry { get; set; }
     public bool RadioVideoOnly { get; set; }
-    public double RadioDetailsWidth { get; set; } = 240;
+    public double RadioDetailsWidth { get; set; } = RadioGuide.DetailsWidth;
     public List<RadioStation> RadioFavorites { get; set; } = new();
     public List<RadioStation> RadioRecent { get; set; } = new();
 
