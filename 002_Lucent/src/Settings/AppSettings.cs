@@ -184,7 +184,7 @@ public sealed class AppSettings
     public List<string> VisualTagFilter { get; set; } = new();
 
     // Radio.
-    public string RadioSection { get; set; } = "Featured";
+    public string RadioSection { get; set; } = RadioGuide.Featured;
     public RadioSort RadioSort { get; set; }
 
     /// <summary>The lowest bitrate shown in kbps; 0 shows every station.</summary>
