@@ -227,22 +227,22 @@ public sealed class StoreImporter
 
     private static bool HasBeatportMark(TagLib.File file)
     {
-        if (Contains(file.Tag.Comment)) return true;
+        if (MentionsBeatport(file.Tag.Comment)) return true;
         // In MP3s any URL, identifier or user text frame that names Beatport will do.
         if (file.GetTag(TagTypes.Id3v2) is TagLib.Id3v2.Tag mp3)
             foreach (TagLib.Id3v2.Frame frame in mp3.GetFrames())
             {
                 bool mark = frame switch
                 {
-                    TagLib.Id3v2.UrlLinkFrame link => link.Text.Any(Contains),
-                    TagLib.Id3v2.UniqueFileIdentifierFrame identifier => Contains(identifier.Owner),
-                    TagLib.Id3v2.UserTextInformationFrame text => Contains(text.Description) || text.Text.Any(Contains),
+                    TagLib.Id3v2.UrlLinkFrame link => link.Text.Any(MentionsBeatport),
+                    TagLib.Id3v2.UniqueFileIdentifierFrame identifier => MentionsBeatport(identifier.Owner),
+                    TagLib.Id3v2.UserTextInformationFrame text => MentionsBeatport(text.Description) || text.Text.Any(MentionsBeatport),
                     _ => false
                 };
                 if (mark) return true;
             }
         if (file.GetTag(TagTypes.Xiph) is XiphComment xiph)
-            return xiph.Cast<string>().Any(field => Contains(field) || xiph.GetField(field).Any(Contains));
+            return xiph.Cast<string>().Any(field => MentionsBeatport(field) || xiph.GetField(field).Any(MentionsBeatport));
         return false;
     }
 
@@ -282,7 +282,7 @@ public sealed class StoreImporter
         return reserved ? "_" + safe : safe;
     }
 
-    internal static bool Contains(string? text) => text?.Contains("beatport", StringComparison.OrdinalIgnoreCase) ?? false;
+    internal static bool MentionsBeatport(string? text) => text?.Contains("beatport", StringComparison.OrdinalIgnoreCase) ?? false;
 
     private sealed record FileTags(string? Artist, string? Album, string? Title, MusicStore? Store);
 
