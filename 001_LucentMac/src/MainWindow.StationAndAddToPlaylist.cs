@@ -438,7 +438,7 @@ public partial class MainWindow
         if (link is not null)
             return link;
         AppleMusicSong? song = await Lucent.Streaming.AppleMusicLookup.FindAsync(StreamingHttp, track.Title, track.Artist);
-        return string.IsNullOrEmpty(song?.CollectionViewUrl) ? null : LibraryPage.WithMusicUserAgent(song.CollectionViewUrl);
+        return string.IsNullOrEmpty(song?.CollectionViewUrl) ? null : LibraryPage.AsMusicAppLink(song.CollectionViewUrl);
     }
 
     /// <summary>Shows the now-playing menu's items for the song the app is playing, and fills its Add to Playlist menu.</summary>
