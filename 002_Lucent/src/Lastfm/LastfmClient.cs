@@ -208,7 +208,7 @@ public sealed class LastfmClient : IScrobbleService
         };
         // Only indices 0 to 49 are written; a 60-item list sends its first 50 and silently drops
         // the other 10. An empty list still sends a request with no tracks.
-        for (int i = 0; i < scrobbles.Count && i < 50; i++)
+        for (int i = 0; i < scrobbles.Count && i < Scrobbler.MaxBatch; i++)
         {
             Scrobble scrobble = scrobbles[i];
             fields[$"artist[{i}]"] = scrobble.Artist;
