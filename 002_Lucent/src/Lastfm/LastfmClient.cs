@@ -310,7 +310,7 @@ public sealed class LastfmClient : IScrobbleService
 
         using HttpRequestMessage request = post
             ? new(HttpMethod.Post, ApiUrl) { Content = new FormUrlEncodedContent(fields) }
-            : new(HttpMethod.Get, "https://ws.audioscrobbler.com/2.0/?" +
+            : new(HttpMethod.Get, ApiUrl + "?" +
                 string.Join("&", fields.Select(field => Uri.EscapeDataString(field.Key) + "=" + Uri.EscapeDataString(field.Value))));
         // TryAddWithoutValidation lets the parenthesised text through, which the strict
         // product-token parser could reject.
