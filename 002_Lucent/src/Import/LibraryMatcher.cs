@@ -69,7 +69,7 @@ public sealed partial class LibraryMatcher
         if (path == null || path.Length == 0) return false;
 
         if (_known.TryGetValue(path, out var stored)) { file = stored; return true; }
-        if (ByFolders(path, track) is { } mustHit) { file = mustHit; return true; }
+        if (ByFolders(path, track) is { } matched) { file = matched; return true; }
         // The file may exist outside the library. It is still returned, and the caller then offers
         // its folder.
         if (Exists(path)) { file = path; return true; }
