@@ -58,8 +58,8 @@ public static class CrashReportScrubber
             var lastFileEnd = FileEnd.Matches(match.Value, separator + 1).LastOrDefault();
             // Cuts the match after the last extension-like ending in the final segment, so text
             // after the path, such as ": access denied", is kept.
-            var directory = lastFileEnd is not null ? match.Value[..(lastFileEnd.Index + lastFileEnd.Length)] : match.Value.TrimEnd('.', ' ', ':');
-            return Describe(directory) + match.Value[directory.Length..];
+            var path = lastFileEnd is not null ? match.Value[..(lastFileEnd.Index + lastFileEnd.Length)] : match.Value.TrimEnd('.', ' ', ':');
+            return Describe(path) + match.Value[path.Length..];
         });
         // Runs last so names that are part of paths or addresses have already been removed with
         // them.
