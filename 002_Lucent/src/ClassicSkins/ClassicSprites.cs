@@ -137,7 +137,7 @@ public static class ClassicSprites {
     /// Button offsets are relative to the clutter bar, not the window, and each button's pressed
     /// sprite sits lower in the same column.
     /// </summary>
-    public static readonly (int X, int Y, Sprite Sprite)[] ClutterButtons = [
+    public static readonly (int Offset, int Height, Sprite Pressed)[] ClutterButtons = [
         (3, 8, new("titlebar", 304, 47, 8, 8)),
         (11, 7, new("titlebar", 312, 55, 8, 7)),
         (18, 7, new("titlebar", 320, 62, 8, 7)),
