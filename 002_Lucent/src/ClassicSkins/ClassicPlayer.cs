@@ -40,12 +40,12 @@ public sealed class ClassicPlayer
     }
 
     /// <summary>The frame to upload.</summary>
-    public uint[] Pixels { get; } = new uint[Width * 116];
+    public uint[] Pixels { get; } = new uint[Width * ClassicSprites.WindowHeight];
 
     public ClassicSkin Skin { get => _skin; set => _skin = value; }
 
     /// <summary>The window is 116 pixels tall, or 14 when shaded.</summary>
-    public int Height => IsShaded ? 14 : 116;
+    public int Height => IsShaded ? 14 : ClassicSprites.WindowHeight;
 
     public ClassicPlayState PlayState { get; set; }
     public TimeSpan Position { get; set; }
@@ -159,7 +159,7 @@ public sealed class ClassicPlayer
         DrawButton(ClassicSprites.CloseButton, Control.Close);
 
         // The clutter bar latches its toggles, so those draw down instead.
-        Draw(ClassicSprites.ClutterBar, 10, 22);
+        Draw(ClassicSprites.ClutterBar, ClassicSprites.ClutterBarX, ClassicSprites.ClutterBarY);
         for (int i = 0; i < ClassicSprites.ClutterButtons.Length; i++)
         {
             // Clutter controls are declared in the same order as the sprite table, so the index
@@ -175,7 +175,7 @@ public sealed class ClassicPlayer
             if (IsDown(control) || latched)
             {
                 var (offset, _, down) = ClassicSprites.ClutterButtons[i];
-                Draw(down, 10, 22 + offset);
+                Draw(down, ClassicSprites.ClutterBarX, ClassicSprites.ClutterBarY + offset);
             }
         }
 
@@ -184,13 +184,13 @@ public sealed class ClassicPlayer
         DrawMonoStereo();
 
         // The title line scrolls when it is too long to fit.
-        DrawText(TitleText(), 111, 27, 154, scroll: true);
+        DrawText(TitleText(), ClassicSprites.TitleX, ClassicSprites.TitleY, ClassicSprites.TitleWidth, scroll: true);
 
         // Bitrate and sample rate stay visible when stopped only if a bitrate is still known.
         if (PlayState != ClassicPlayState.Stopped || Kbps > 0)
         {
-            DrawText(KbpsText(), 111, 43, 15, rightAlign: true);
-            DrawText(KhzText(), 156, 43, 10, rightAlign: true);
+            DrawText(KbpsText(), ClassicSprites.KbpsX, ClassicSprites.RateY, 15, rightAlign: true);
+            DrawText(KhzText(), ClassicSprites.KhzX, ClassicSprites.RateY, 10, rightAlign: true);
         }
 
         DrawVisualizer();
@@ -224,14 +224,14 @@ public sealed class ClassicPlayer
         switch (PlayState)
         {
             case ClassicPlayState.Playing:
-                Draw(ClassicSprites.Working, 24, 28);
-                Draw(ClassicSprites.Playing, 26, 28);
+                Draw(ClassicSprites.Working, ClassicSprites.WorkingX, ClassicSprites.PlayStateY);
+                Draw(ClassicSprites.Playing, ClassicSprites.PlayStateX, ClassicSprites.PlayStateY);
                 break;
             case ClassicPlayState.Paused:
-                Draw(ClassicSprites.Paused, 26, 28);
+                Draw(ClassicSprites.Paused, ClassicSprites.PlayStateX, ClassicSprites.PlayStateY);
                 break;
             default:
-                Draw(ClassicSprites.Stopped, 26, 28);
+                Draw(ClassicSprites.Stopped, ClassicSprites.PlayStateX, ClassicSprites.PlayStateY);
                 break;
         }
     }
@@ -251,8 +251,8 @@ public sealed class ClassicPlayer
         var (remaining, minutes, seconds) = TimeParts(_pressed == Control.Seek ? DragPosition : Position);
 
         if (remaining)
-            Draw(extended ? ClassicSprites.MinusExtended : ClassicSprites.Minus, 38,
-                extended ? 26 : 32);
+            Draw(extended ? ClassicSprites.MinusExtended : ClassicSprites.Minus, ClassicSprites.MinusX,
+                extended ? ClassicSprites.DigitY : ClassicSprites.MinusY);
 
         int[] digits =
         [
@@ -263,7 +263,7 @@ public sealed class ClassicPlayer
         ];
 
         for (int i = 0; i < 4; i++)
-            Draw(ClassicSprites.Digit(digits[i], extended), ClassicSprites.DigitX[i], 26);
+            Draw(ClassicSprites.Digit(digits[i], extended), ClassicSprites.DigitX[i], ClassicSprites.DigitY);
     }
 
     private (bool Remaining, int Minutes, int Seconds) TimeParts(TimeSpan position)
@@ -288,8 +288,8 @@ public sealed class ClassicPlayer
     private void DrawMonoStereo()
     {
         bool playing = PlayState != ClassicPlayState.Stopped;
-        Draw(playing && Channels >= 2 ? ClassicSprites.StereoOn : ClassicSprites.Stereo, 239, 41);
-        Draw(playing && Channels == 1 ? ClassicSprites.MonoOn : ClassicSprites.Mono, 212, 41);
+        Draw(playing && Channels >= 2 ? ClassicSprites.StereoOn : ClassicSprites.Stereo, ClassicSprites.StereoX, ClassicSprites.MonoStereoY);
+        Draw(playing && Channels == 1 ? ClassicSprites.MonoOn : ClassicSprites.Mono, ClassicSprites.MonoX, ClassicSprites.MonoStereoY);
     }
 
     private string TitleText() => _pressed switch
@@ -340,8 +340,8 @@ public sealed class ClassicPlayer
     private void DrawVisualizer()
     {
         var colors = _skin.VisColors;
-        const int left = 24;
-        const int top = 43;
+        const int left = ClassicSprites.VisX;
+        const int top = ClassicSprites.VisY;
 
         // Black backing, with the faint grid every other pixel, as the original had.
         for (int row = 0; row < 16; row++)
@@ -408,7 +408,7 @@ public sealed class ClassicPlayer
     {
         if (CanSeek)
         {
-            Draw(ClassicSprites.SeekBar, 16, 72);
+            Draw(ClassicSprites.SeekBar, ClassicSprites.SeekX, ClassicSprites.SeekY);
             // While dragging, the thumb shows the pending value; with no known duration it rests
             // at the start.
             double value = _pressed == Control.Seek
@@ -420,24 +420,24 @@ public sealed class ClassicPlayer
             // thumb flush with the bar's right end.
             int travel = ClassicSprites.SeekBar.Width - ClassicSprites.SeekThumb.Width;
             Draw(IsDown(Control.Seek) ? ClassicSprites.SeekThumbDown : ClassicSprites.SeekThumb,
-                16 + (int)Math.Round(value * travel), 72);
+                ClassicSprites.SeekX + (int)Math.Round(value * travel), ClassicSprites.SeekY);
         }
 
         // Volume, with 28 frames across its 68 pixel travel.
         double volume = Math.Clamp(Volume, 0, 1);
         // Volume 0.8 selects frame 22 of 0 to 27, and places the 14 pixel thumb 43 pixels along
         // its 54 pixel travel.
-        Draw(ClassicSprites.VolumeFrame((int)Math.Round(volume * 27)), 107, 57);
+        Draw(ClassicSprites.VolumeFrame((int)Math.Round(volume * 27)), ClassicSprites.VolumeX, ClassicSprites.VolumeY);
         Draw(IsDown(Control.Volume) ? ClassicSprites.VolumeThumbDown : ClassicSprites.VolumeThumb,
-            107 + (int)Math.Round(volume * (68 - 14)), 58);
+            ClassicSprites.VolumeX + (int)Math.Round(volume * (ClassicSprites.VolumeWidth - ClassicSprites.ThumbWidth)), 58);
 
         // Balance, with 28 frames across 38 pixels, half of them per side.
         double balance = Math.Clamp(Balance, -1, 1);
         // The background frame follows the distance from centre, so full left and full right share
         // frame 27.
-        Draw(ClassicSprites.BalanceFrame((int)Math.Round(Math.Abs(balance) * 27)), 177, 57);
+        Draw(ClassicSprites.BalanceFrame((int)Math.Round(Math.Abs(balance) * 27)), ClassicSprites.BalanceX, ClassicSprites.BalanceY);
         Draw(IsDown(Control.Balance) ? ClassicSprites.BalanceThumbDown : ClassicSprites.BalanceThumb,
-            177 + (int)Math.Round((balance + 1) / 2 * (38 - 14)), 58);
+            ClassicSprites.BalanceX + (int)Math.Round((balance + 1) / 2 * (ClassicSprites.BalanceWidth - ClassicSprites.ThumbWidth)), 58);
     }
 
     private void DrawButton((Sprite Up, Sprite Down, int X, int Y) button, Control control)
@@ -527,7 +527,7 @@ public sealed class ClassicPlayer
         {
             int y = top + row;
             // 116 is the full window height; drawing never leaves the pixel buffer.
-            if (y < 0 || y >= 116)
+            if (y < 0 || y >= ClassicSprites.WindowHeight)
                 continue;
 
             for (int column = 0; column < width; column++)
@@ -543,7 +543,7 @@ public sealed class ClassicPlayer
 
     private void Plot(int x, int y, uint colour)
     {
-        if (x < 0 || x >= Width || y < 0 || y >= 116)
+        if (x < 0 || x >= Width || y < 0 || y >= ClassicSprites.WindowHeight)
             return;
         // The alpha byte is forced opaque, as skin colours may carry none.
         Pixels[y * Width + x] = 0xFF000000 | colour;
@@ -593,20 +593,20 @@ public sealed class ClassicPlayer
                 int travel = ClassicSprites.SeekBar.Width - ClassicSprites.SeekThumb.Width;
                 // The pointer grabs the thumb by its middle, so the value is measured from the
                 // thumb's centre.
-                _dragValue = Math.Clamp((x - 16 - ClassicSprites.SeekThumb.Width / 2.0) / travel,
+                _dragValue = Math.Clamp((x - ClassicSprites.SeekX - ClassicSprites.SeekThumb.Width / 2.0) / travel,
                     0, 1);
                 break;
 
             case Control.Volume:
                 // The offset of 7 is half the 14 pixel thumb, so the thumb centres under the
                 // pointer across the 54 pixel travel.
-                Volume = Math.Clamp((x - 107 - 7) / (68.0 - 14), 0, 1);
+                Volume = Math.Clamp((x - ClassicSprites.VolumeX - 7) / (ClassicSprites.VolumeWidth - ClassicSprites.ThumbWidth), 0, 1);
                 VolumeChanged?.Invoke(Volume);
                 break;
 
             case Control.Balance:
                 // The original snaps back to the middle near its centre.
-                double value = Math.Clamp((x - 177 - 7) / (38.0 - 14), 0, 1) * 2 - 1;
+                double value = Math.Clamp((x - ClassicSprites.BalanceX - 7) / (ClassicSprites.BalanceWidth - ClassicSprites.ThumbWidth), 0, 1) * 2 - 1;
                 // Within 12% of centre the balance settles at exactly zero.
                 Balance = Math.Abs(value) < 0.12 ? 0 : value;
                 BalanceChanged?.Invoke(Balance);
@@ -685,7 +685,7 @@ public sealed class ClassicPlayer
         for (int i = 0; i < ClassicSprites.ClutterButtons.Length; i++)
         {
             var (offset, height, _) = ClassicSprites.ClutterButtons[i];
-            if (Inside(x, y, 10, 22 + offset, 8, height))
+            if (Inside(x, y, ClassicSprites.ClutterBarX, ClassicSprites.ClutterBarY + offset, 8, height))
                 return Control.ClutterO + i;
         }
 
@@ -708,18 +708,18 @@ public sealed class ClassicPlayer
                 return control;
         }
 
-        if (CanSeek && Inside(x, y, 16, 72, ClassicSprites.SeekBar.Width, ClassicSprites.SeekBar.Height))
+        if (CanSeek && Inside(x, y, ClassicSprites.SeekX, ClassicSprites.SeekY, ClassicSprites.SeekBar.Width, ClassicSprites.SeekBar.Height))
             return Control.Seek;
-        if (Inside(x, y, 107, 57, 68, 13))
+        if (Inside(x, y, ClassicSprites.VolumeX, ClassicSprites.VolumeY, ClassicSprites.VolumeWidth, ClassicSprites.SliderHeight))
             return Control.Volume;
-        if (Inside(x, y, 177, 57, 38, 13))
+        if (Inside(x, y, ClassicSprites.BalanceX, ClassicSprites.BalanceY, ClassicSprites.BalanceWidth, ClassicSprites.SliderHeight))
             return Control.Balance;
 
         // The time readout and meter are checked last, after the sliders and buttons drawn beside
         // them.
         if (Inside(x, y, 36, 26, 64, 13))
             return Control.Time;
-        if (Inside(x, y, 24, 43, 76, 16))
+        if (Inside(x, y, ClassicSprites.VisX, ClassicSprites.VisY, ClassicSprites.VisWidth, ClassicSprites.VisHeight))
             return Control.Vis;
 
         return Control.None;
