@@ -101,7 +101,7 @@ public sealed class ClassicPlayer
         {
             _scrollTimer -= ScrollStep;
             // Five pixels is one glyph width, so each step moves the title by a whole character.
-            _scroll += 5;
+            _scroll += ClassicSprites.GlyphWidth;
         }
 
         if (Visualizer == MeterMode.Off)
