@@ -344,8 +344,8 @@ public sealed class ClassicPlayer
         const int top = ClassicSprites.VisY;
 
         // Black backing, with the faint grid every other pixel, as the original had.
-        for (int row = 0; row < 16; row++)
-            for (int column = 0; column < 76; column++)
+        for (int row = 0; row < ClassicSprites.VisHeight; row++)
+            for (int column = 0; column < ClassicSprites.VisWidth; column++)
                 Plot(left + column, top + row,
                     column % 2 == 1 && row % 2 == 1 ? colors[1] : colors[0]);
 
@@ -357,17 +357,17 @@ public sealed class ClassicPlayer
                 {
                     // A full bar lights all 16 rows; row r takes colors[2 + r], so the top row
                     // uses colors[2] and the bottom colors[17].
-                    int lit = (int)Math.Round(_bars[bar] * 16);
-                    for (int row = 16 - lit; row < 16; row++)
+                    int lit = (int)Math.Round(_bars[bar] * ClassicSprites.VisHeight);
+                    for (int row = ClassicSprites.VisHeight - lit; row < ClassicSprites.VisHeight; row++)
                         for (int x = 0; x < 3; x++)
                             Plot(left + bar * 4 + x, top + row, colors[2 + row]);
 
-                    int peak = (int)Math.Round(_peaks[bar] * 16);
+                    int peak = (int)Math.Round(_peaks[bar] * ClassicSprites.VisHeight);
                     if (peak > 0)
                     {
                         // The marker sits one row above the top of a bar of the same height,
                         // clamped so a full peak stays on row 0.
-                        int row = Math.Clamp(16 - peak - 1, 0, 15);
+                        int row = Math.Clamp(ClassicSprites.VisHeight - peak - 1, 0, 15);
                         for (int x = 0; x < 3; x++)
                             Plot(left + bar * 4 + x, top + row, colors[23]);
                     }
@@ -379,12 +379,12 @@ public sealed class ClassicPlayer
                 // so the trace stays continuous at this resolution.
                 var waveform = _analyzer.TextureData.AsSpan(256);
                 int previous = -1;
-                for (int column = 0; column < 76; column++)
+                for (int column = 0; column < ClassicSprites.VisWidth; column++)
                 {
                     // Spreads the 76 columns evenly over the waveform samples, so column 0 takes
                     // the first and column 75 the last; the trailing data from index 256 holds the
                     // waveform.
-                    float sample = waveform[column * (waveform.Length - 1) / (76 - 1)];
+                    float sample = waveform[column * (waveform.Length - 1) / (ClassicSprites.VisWidth - 1)];
                     // A sample of +1 maps to row 0 and -1 to row 15 once clamped; 7.5 centres
                     // silence between rows 7 and 8, which rounding settles on 8.
                     int row = Math.Clamp((int)Math.Round(7.5 - sample * 8), 0, 15);
