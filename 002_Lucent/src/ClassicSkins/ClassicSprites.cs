@@ -9,7 +9,7 @@ public static class ClassicSprites {
     // The fixed window.
     public const int WindowWidth = 275;
     public const int WindowHeight = 116;
-    public static readonly Sprite Main = new("main", 0, 0, 275, 116);
+    public static readonly Sprite Main = new("main", 0, 0, WindowWidth, WindowHeight);
 
     // The clutter bar: five squares down the left edge.
     public const int ClutterBarX = 10;
