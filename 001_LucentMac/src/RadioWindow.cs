@@ -466,7 +466,7 @@ public partial class RadioWindow : Window
     {
         e.Handled = true;
         // The width the divider goes back to on double-click.
-        _settings.RadioDetailsWidth = 240;
+        _settings.RadioDetailsWidth = RadioGuide.DetailsWidth;
         _settings.Save();
         SizeDetails();
         StationScroller.UpdateLayout();
