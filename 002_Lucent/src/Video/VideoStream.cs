@@ -11,7 +11,7 @@ namespace Lucent.Video;
 /// Plays a video file or a station through libVLC and takes its sound and
 /// pictures into memory. The sound card and the window each read what libVLC
 /// has filled, and the sound is kept in step with libVLC's clock.
-/// Layer: 2 - the only place that knows libVLC can decode a video.
+/// It is the only place that knows libVLC can decode a video.
 /// </summary>
 public sealed class VideoStream : WaveStream, IPlayerControlled, ILiveStream
 {
