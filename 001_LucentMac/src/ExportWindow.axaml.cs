@@ -72,16 +72,7 @@ public partial class ExportWindow : Window
         ExportWindow window = PrepareSaveDialog(sourcePath, initial, note);
         // With no owner the window is shown on its own, and the choice comes back once it
         // has closed.
-        if (owner == null)
-        {
-            var closed = new TaskCompletionSource<bool>();
-            window.Closed += (_, _) => closed.TrySetResult(true);
-            window.Show();
-            await closed.Task;
-            return window.SaveChoice;
-        }
-
-        await window.ShowDialog(owner);
+        await window.ShowAndWaitAsync(owner);
         return window.SaveChoice;
     }
 

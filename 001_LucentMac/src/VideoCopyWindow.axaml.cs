@@ -35,7 +35,7 @@ public partial class VideoCopyWindow : Window
     /// </summary>
     private VideoCopyChoice _choice = new();
 
-    /// <summary>Set when the person says save, for a window shown without an owner.</summary>
+    /// <summary>Set when the person says save.</summary>
     private bool _saved;
 
     /// <summary>Loads the layout and gives the window the program's own frame.</summary>
@@ -55,20 +55,8 @@ public partial class VideoCopyWindow : Window
         // Without an owner the window is shown on its own and awaited until it closes; the choices
         // become the remembered ones only after the person says save, so leaving the form keeps the
         // earlier ones.
-        bool saved;
-        if (owner != null)
-        {
-            saved = await window.ShowDialog<bool>(owner);
-        }
-        else
-        {
-            var closed = new TaskCompletionSource();
-            window.Closed += (_, _) => closed.TrySetResult();
-            window.Show();
-            await closed.Task;
-            saved = window._saved;
-        }
-        if (!saved) return null;
+        await window.ShowAndWaitAsync(owner);
+        if (!window._saved) return null;
         VideoCopy.LastChoice = window._choice;
         return window._choice;
     }

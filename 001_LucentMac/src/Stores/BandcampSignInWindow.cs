@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Lucent.Mac.Interop;
+using Lucent.Mac.Windows;
 using Lucent.Stores;
 using WebKitInterop = Lucent.Mac.Interop.WebKit;
 
@@ -62,18 +63,7 @@ public sealed partial class BandcampSignInWindow : Window
     public static async Task<(string Session, string Username)?> SignInAsync(Window? owner)
     {
         BandcampSignInWindow window = new();
-        if (owner != null)
-        {
-            await window.ShowDialog(owner);
-        }
-        else
-        {
-            // Without an owner the window is shown on its own and awaited until it closes.
-            var closed = new TaskCompletionSource();
-            window.Closed += (_, _) => closed.TrySetResult();
-            window.Show();
-            await closed.Task;
-        }
+        await window.ShowAndWaitAsync(owner);
         // This is null when the window was closed before a session was confirmed.
         return window.Result;
     }

@@ -24,6 +24,21 @@ public static class Chrome
     /// <summary>Marks or clears a window-drag panel.</summary>
     public static void SetIsCaption(Control control, bool value) => control.SetValue(IsCaptionProperty, value);
 
+    /// <summary>Shows the window over its owner and waits until it has closed. Without an owner it is
+    /// shown on its own, and waiting on Closed keeps the caller paused as ShowDialog would.</summary>
+    public static async Task ShowAndWaitAsync(this Window window, Window? owner)
+    {
+        if (owner != null)
+        {
+            await window.ShowDialog(owner);
+            return;
+        }
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Show();
+        await closed.Task;
+    }
+
     /// <summary>Styles a standard window as its own frame: extended over the titlebar with no system chrome, and
     /// with no titlebar band reserved, so the content occupies the whole window.
     /// Called after construction.</summary>
