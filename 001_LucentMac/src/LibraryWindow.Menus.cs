@@ -285,7 +285,7 @@ public partial class LibraryWindow : ToolWindow
         var noun = LibraryGroups.Noun(_settings.LibraryGrouping);
         var play = new MenuItem { Header = chosen.Count == 1 ? $"Play this {noun}" : $"Play these {noun}s" };
         play.Click += (_, _) => Player?.PlayDroppedPaths(
-            songs.Select(item => item.Directory).Distinct());
+            songs.Select(item => item.Path));
         var queue = new MenuItem { Header = "Add to queue" };
         queue.Click += (_, _) => AddToQueue(songs);
         menu.Items.Add(play);

@@ -109,6 +109,37 @@ public class LibraryTests
         Assert.Contains("# Ann", closed);
     }
 
+    /// <summary>Grouped by album, playing one album's heading plays only its songs, not the others in their folder.</summary>
+    [Fact]
+    public void PlayingAnAlbumHeadingPlaysOnlyItsSongs()
+    {
+        var (shown, queued) = WithWindow(["b2/Ann/Blue", "r1/Ann/Red", "b1/Ann/Blue"], async window =>
+        {
+            var player = new MainWindow();
+            player.Show();
+            window.Player = player;
+            var list = window.FindControl<ListBox>("LibraryView")!;
+            var blue = list.Items.OfType<FolderHeading>().Single(h => h.Name.StartsWith("Blue"));
+            ContextMenu? opened = null;
+            using (MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu))
+                list.ContainerFromItem(blue)!.RaiseEvent(new ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
+            opened!.Items.OfType<MenuItem>().First(item => Equals(item.Header, "Play this album")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+            opened.Close();
+            var queue = (System.Collections.ObjectModel.ObservableCollection<PlaylistEntry>)typeof(MainWindow)
+                .GetField("_playlist", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(player)!;
+            await Waiting.Until(() => queue.Count > 0, 100, 50);
+            // Given time to take in any more songs, so a queue that keeps growing is caught.
+            await Task.Delay(200);
+            var shown = Rows(window).SkipWhile(row => row != "# " + blue.DisplayName).Skip(1).TakeWhile(row => !row.StartsWith("# ")).ToList();
+            var queued = queue.Select(entry => entry.Track.Title).ToList();
+            player.Close();
+            return (shown, queued);
+        }, LibraryGrouping.Albums);
+
+        Assert.Equal(["b1", "b2"], shown.Order());
+        Assert.Equal(shown, queued);
+    }
+
     /// <summary>The playlist view lists each saved playlist under its name, with its songs in its order.</summary>
     [Fact]
     public void SavedPlaylistIsListedWithItsSongs()
@@ -167,18 +198,25 @@ public class LibraryTests
 
     /// <summary>
     /// A library window over a folder of songs with these titles, each by "Artist title" unless
-    /// given as "title/artist", the Artist column shown.
+    /// given as "title/artist" (or "title/artist/album" for an album too), the Artist column shown.
     /// </summary>
     private static T WithWindow<T>(string[] songs, Func<LibraryWindow, Task<T>> use, LibraryGrouping grouping = LibraryGrouping.Folders, bool playlists = false, AppSettings? settings = null)
     {
         var folder = TestFiles.Folder("library");
         foreach (var song in songs)
         {
-            var (title, artist) = song.Split('/') is [var t, var a] ? (t, a) : (song, "Artist " + song);
+            var (title, artist, album) = song.Split('/') switch
+            {
+                [var t, var a, var b] => (t, a, b),
+                [var t, var a] => (t, a, null),
+                _ => (song, "Artist " + song, (string?)null)
+            };
             TestFiles.Tagged(Path.Combine(folder, title + ".wav"), tag =>
             {
                 tag.Title = title;
                 tag.Performers = [artist];
+                if (album != null)
+                    tag.Album = album;
             });
         }
 
