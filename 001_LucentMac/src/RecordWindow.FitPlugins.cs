@@ -53,6 +53,15 @@ namespace Lucent.Mac
                 .Select(slot => (slot.Plugin, slot.Host.GetSettings(), slot.IsBypassed))
                 .ToList());
 
+            // With their state read, the old hosts are freed off the window's thread.
+            await Task.Run(() =>
+            {
+                foreach (ChainSlot slot in old)
+                {
+                    slot.Host.Dispose();
+                }
+            });
+
             foreach ((PluginInfo Plugin, byte[] State, bool BypassedState) load in loads)
             {
                 await AddPluginAsync(load.Plugin, load.State, load.BypassedState);

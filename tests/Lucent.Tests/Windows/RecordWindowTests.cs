@@ -56,6 +56,18 @@ public class RecordWindowTests
             Press("RecordButton");
             await Waiting.Until(() => !window.IsBusy, 300, 20);
             string said = window.FindControl<TextBlock>("StatusText")!.Text!;
+
+            // A new rate reloads the chain's plugin in a new host and lets the old one go.
+            var chain = (PluginChain)typeof(RecordWindow).GetField("_chain", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(window)!;
+            PluginHost old = chain.Slots.Single().Host;
+            byte[] state = old.GetSettings();
+            window.FindControl<Panel>("RatePanel")!.Children.OfType<RadioButton>().Single(b => Equals(b.Content, "44.1")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Waiting.Until(() => chain.Count == 1 && chain.Slots[0].Host != old, 300, 20);
+            PluginHost fresh = chain.Slots.Single().Host;
+            Assert.Equal(44100, fresh.SampleRate);
+            Assert.False(fresh.IsGone);
+            Assert.Equal(state, fresh.GetSettings());
+            Assert.True(old.IsGone);
             window.Close();
             return said;
         }, CancellationToken.None).GetAwaiter().GetResult();
