@@ -118,6 +118,9 @@ public class LibraryTests
             var player = new MainWindow();
             player.Show();
             window.Player = player;
+            // The player's saved queue goes in ahead of what is played meanwhile, so it is let in first.
+            var restored = typeof(MainWindow).GetField("_queueRestored", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            await Waiting.Until(() => (bool)restored.GetValue(player)!, 100, 50);
             var list = window.FindControl<ListBox>("LibraryView")!;
             var blue = list.Items.OfType<FolderHeading>().Single(h => h.Name.StartsWith("Blue"));
             ContextMenu? opened = null;
